@@ -1,0 +1,31 @@
+using System.IO;
+
+namespace Nordetia.Core.Imaging
+{
+    /// <summary>
+    /// Byte arrays pass through unchanged. Streams are copied into a buffer sized to the full
+    /// stream length.
+    /// </summary>
+    public class DefaultPixelDataExtractor : IImagePixelDataExtractor
+    {
+        public byte[] GetPixelBytes(byte[] imageBytes)
+        {
+            return imageBytes;
+        }
+
+        public byte[] GetPixelBytes(Stream stream)
+        {
+            // An empty stream yields null, not an empty array.
+            if (stream.Length == 0)
+            {
+                return null;
+            }
+
+            byte[] image = new byte[stream.Length];
+
+            stream.Read(image, 0, image.Length);
+
+            return image;
+        }
+    }
+}

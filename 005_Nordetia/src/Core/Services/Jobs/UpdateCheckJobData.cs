@@ -1,0 +1,9 @@
+namespace Nordetia.Core.Services.Jobs
+{
+    /// <summary>
+    /// Data passed to the update check job
+    /// </summary>
+    public class UpdateCheckJobData
+    {
+    }
+}

@@ -1,0 +1,48 @@
+using System.Runtime.CompilerServices;
+using EntityFrameworkCore.DbContextScope;
+using MvvmCross;
+using Nordetia.Windows.Ipc;
+
+namespace PipeHandlers.Base
+{
+	/// <summary>
+	/// Base for pipe command handlers: a handler claims a message whose payload equals its
+	/// CommandName, then handles it.
+	/// </summary>
+	internal abstract class PipeHandlerBase
+	{
+		private IDbContextScopeFactory scopeFactory;
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool IsMatch(PipeMessage pipeMessage)
+		{
+			bool result;
+			if (pipeMessage == null)
+			{
+				result = false;
+				return result;
+			}
+			if (pipeMessage.Payload != CommandName)
+			{
+				result = false;
+				return result;
+			}
+			return true;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		protected IDbContextScopeFactory GetScopeFactory()
+		{
+			if (scopeFactory == null)
+			{
+				// Resolved on first use and cached for the handler's lifetime.
+				scopeFactory = Mvx.IoCProvider.Resolve<IDbContextScopeFactory>();
+			}
+			return scopeFactory;
+		}
+
+		public abstract string CommandName { get; }
+
+		public abstract PipeMessage HandleMessage(PipeMessage pipeMessage);
+	}
+}

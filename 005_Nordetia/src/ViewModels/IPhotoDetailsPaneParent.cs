@@ -1,0 +1,10 @@
+namespace Nordetia.ViewModels
+{
+    /// <summary>
+    /// Parent of the photo details pane.
+    /// </summary>
+    public interface IPhotoDetailsPaneParent
+    {
+        void DisplaySelectedInPhotoViewer();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Nordetia.ViewModels
+{
+    public partial class SuggestionsWorkspaceViewModel
+    {
+    }
+}
