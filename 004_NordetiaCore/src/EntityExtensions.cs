@@ -59,10 +59,10 @@ namespace Nordetia.Core
             string relativePath = IOUtilities.MakeRelativePath(normalizedFilePath, library.Path).ToLower();
 
             // Anything that is not an .xmp file cannot be a sidecar, so there is no match.
-            if (!relativePath.EndsWith(IOUtilities.XMP_FILE_EXTENSION, StringComparison.OrdinalIgnoreCase))
+            if (!relativePath.EndsWith(ImageUtils.XMP_SIDECAR_EXT, StringComparison.OrdinalIgnoreCase))
                 return null;
 
-            basePath = relativePath.Substring(0, relativePath.Length - IOUtilities.XMP_FILE_EXTENSION.Length);
+            basePath = relativePath.Substring(0, relativePath.Length - ImageUtils.XMP_SIDECAR_EXT.Length);
 
             // When a stored path has no dot, Math.Max turns the -1 into 0 and the extensionless
             // form becomes empty, so only the full-path comparison can match.
@@ -173,7 +173,7 @@ namespace Nordetia.Core
 
         public static bool IsSupportedFileType(this ImageFileType imageFileType)
         {
-            return imageFileType != ImageFileType.Unknown;
+            return imageFileType != ImageFileType.Unsupported;
         }
 
         /// <summary>Region rectangle centered at face.X, face.Y, for non-rotated display.</summary>

@@ -78,12 +78,12 @@ namespace Nordetia.Core
 
         public static IEnumerable<FileData> FilterForXmpSidecarFiles(this IEnumerable<FileData> enumerable)
         {
-            return enumerable.Where(f => Path.GetExtension(f.Name).ToLower() == XMP_FILE_EXTENSION);
+            return enumerable.Where(f => Path.GetExtension(f.Name).ToLower() == ImageUtils.XMP_SIDECAR_EXT);
         }
 
         public static IEnumerable<FileData> FilterForProxyJpegFiles(this IEnumerable<FileData> enumerable)
         {
-            return enumerable.Where(f => Path.GetExtension(f.Name).ToLower() == ImageUtils.PROXY_TEMP_EXT);
+            return enumerable.Where(f => Path.GetExtension(f.Name).ToLower() == ImageUtils.NORDETIA_PROXY_JPEG_EXT);
         }
 
         public static IEnumerable<FileData> FilterForExifToolFiles(this IEnumerable<FileData> enumerable)
@@ -221,7 +221,7 @@ namespace Nordetia.Core
         /// Returns true when the file is already gone. It makes at most retryCount attempts, 100 ms
         /// apart, so a retryCount of 0 or less returns false for an existing file.
         /// </summary>
-        public static bool DeleteFile(string filePath, int retryCount)
+        public static bool DeleteFile(string filePath, int retryCount = 5)
         {
             if (filePath == null)
                 throw new ArgumentNullException(nameof(filePath));
@@ -344,7 +344,7 @@ namespace Nordetia.Core
             if (fileName == null)
                 throw new ArgumentNullException(nameof(fileName));
 
-            return Path.GetFileNameWithoutExtension(fileName) + XMP_FILE_EXTENSION;
+            return Path.GetFileNameWithoutExtension(fileName) + ImageUtils.XMP_SIDECAR_EXT;
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace Nordetia.Core
             if (fileName == null)
                 throw new ArgumentNullException(nameof(fileName));
 
-            return fileName + XMP_FILE_EXTENSION;
+            return fileName + ImageUtils.XMP_SIDECAR_EXT;
         }
 
         public static string ResolveExistingXmpSidecar(string imageFilePath, SidecarNamingMode preferredMode = SidecarNamingMode.Auto)

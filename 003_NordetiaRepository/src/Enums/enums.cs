@@ -4,7 +4,8 @@ public enum DatePrecision
 {
     FullDateTime,
     DateOnly,
-    YearOnly
+    YearOnly,
+    Month
 }
 
 [Flags]

@@ -25,7 +25,12 @@ public enum ImageFileType
     Png,
     Tiff,
     Heic,
-    Raw
+    Raw,
+    Video,
+    BMP,
+    Tga,
+    Gif,
+    Webp
 }
 
 public enum NordetiaImageStatus

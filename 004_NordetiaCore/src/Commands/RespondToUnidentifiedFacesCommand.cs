@@ -231,7 +231,7 @@ public class RespondToUnidentifiedFacesCommand : UndoableCommand
     private static void AddToDirtyImageMetadata(IEntityChangeTracker entityChangeTracker, long? nordetiaImageId)
     {
         if (nordetiaImageId.HasValue)
-            entityChangeTracker.AddImageWithDirtyMetadata(nordetiaImageId.Value, Repository.Enums.MetadataSections.Photographs);
+            entityChangeTracker.AddImageWithDirtyMetadata(nordetiaImageId.Value, Repository.Enums.MetadataSections.FaceRegions);
     }
 
     /// <summary>

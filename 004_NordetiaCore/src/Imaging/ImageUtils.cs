@@ -140,7 +140,7 @@ namespace Nordetia.Core.Imaging
                 var pixelFormat = src.PixelFormat;
                 // Clone is not asked to produce CMYK output, so the region is converted to 24-bit
                 // RGB instead.
-                if ( pixelFormat == PixelFormat.Format32bppCmyk )
+                if ( pixelFormat == (PixelFormat)0x200F ) // Format32bppCmyk (GDI+ PixelFormat32bppCMYK), unnamed in System.Drawing.Common 6.0
                 {
                     pixelFormat = PixelFormat.Format24bppRgb;
                 }

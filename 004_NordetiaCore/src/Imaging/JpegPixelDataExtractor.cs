@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Nordetia.Core.Imaging.Metadata.Jpeg;
 
 namespace Nordetia.Core.Imaging
 {

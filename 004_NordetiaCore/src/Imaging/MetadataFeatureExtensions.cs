@@ -1,5 +1,3 @@
-using Nordetia.Repository.DAL;
-using Nordetia.Repository.Entities;
 using Nordetia.Repository.Models;
 
 namespace Nordetia.Core.Imaging;

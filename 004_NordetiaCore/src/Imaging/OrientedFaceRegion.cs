@@ -1,5 +1,3 @@
-using Nordetia.Repository.DAL;
-using Nordetia.Repository.Entities;
 
 namespace Nordetia.Core.Imaging;
 

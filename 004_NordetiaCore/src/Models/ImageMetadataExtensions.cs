@@ -264,7 +264,7 @@ namespace Nordetia.Core.Models
         public static Face CreateFaceEntity(this MetadataFaceRegion metadataFaceRegion)
         {
             var entity = new Face();
-            entity.Source = FaceSource.METADATA;
+            entity.Source = FaceSource.ImportedFace;
             entity.X = metadataFaceRegion.X;
             entity.Y = metadataFaceRegion.Y;
             entity.Width = metadataFaceRegion.Width;

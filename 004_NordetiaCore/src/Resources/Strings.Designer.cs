@@ -681,6 +681,12 @@ namespace Nordetia.Core.Resources {
             }
         }
         
+        internal static string Task_Report_ProcessingChanges {
+            get {
+                return ResourceManager.GetString("Task_Report_ProcessingChanges", resourceCulture);
+            }
+        }
+        
         internal static string Task_Report_PurgingSuggestionsClusters {
             get {
                 return ResourceManager.GetString("Task_Report_PurgingSuggestionsClusters", resourceCulture);

@@ -202,7 +202,7 @@ namespace Nordetia.Core.ScheduledEvents
                                     {
                                         BodyText = string.Format(Strings.LicenseReminder_ExtEval_10DayExpiryNotice_Body, daysUntilExpiry),
                                         LicenseDialogLinkText = Strings.LicenseReminder_LinkText1,
-                                        LinkDestinaton = LicenseExpiryReminderLinkDestinaton.SolteNiaWebsite
+                                        LinkDestinaton = LicenseExpiryReminderLinkDestinaton.TagThatPhotoWebsite
                                     };
 
                                     dialogService.ShowLicenseExpiryReminderDialog(reminderDialogParameters);
@@ -251,7 +251,7 @@ namespace Nordetia.Core.ScheduledEvents
                         {
                             BodyText = Strings.LicenseReminder_Eval_Expired,
                             LicenseDialogLinkText = Strings.LicenseReminder_LinkText1,
-                            LinkDestinaton = LicenseExpiryReminderLinkDestinaton.SolteNiaWebsite
+                            LinkDestinaton = LicenseExpiryReminderLinkDestinaton.TagThatPhotoWebsite
                         };
 
                         if (platformServices.IsMainApplicationWindowActivated())

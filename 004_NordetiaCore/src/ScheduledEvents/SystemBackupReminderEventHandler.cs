@@ -26,7 +26,7 @@ namespace Nordetia.Core.ScheduledEvents
         private async Task HandleScheduledEventInteraction()
         {
             var platformServices = MvvmCross.Mvx.IoCProvider.Resolve<IPlatformServices>();
-            await platformServices.NavigateToWorkspace(nameof(SettingsViewModel.SettingsViewModel));
+            await platformServices.NavigateToWorkspace("SettingsViewModel");
             platformServices.ActivateMainWindow();
         }
 

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Messaging;
-using Nordetia.Core.Messaging.UiMessages;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.DataStore;
 using Nordetia.Core.Services.Entities;
@@ -21,6 +20,7 @@ using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
+using Microsoft.EntityFrameworkCore;
 using Zejji.Entity;
 
 namespace Nordetia.Core.Services
@@ -504,9 +504,9 @@ namespace Nordetia.Core.Services
 
         public async Task ScheduleJobs()
         {
-            // Images still marked Publishing at startup are treated as left over from an earlier
+            // Images still marked Removed at startup are treated as left over from an earlier
             // run, and trigger a cleanup job.
-            var publishingImages = await nordetiaImageService.GetImagesWithStatus(Repository.Models.NordetiaImageStatus.Publishing);
+            var publishingImages = await nordetiaImageService.GetImagesWithStatus(Repository.Models.NordetiaImageStatus.Removed);
             if (publishingImages.Any())
             {
                 // Delete any processing images left behind from a previous execution
@@ -542,19 +542,19 @@ namespace Nordetia.Core.Services
             }
 
             // If no update check job has been scheduled in the DB, schedule one
-            var existingUpdateCheckJobs = await scheduledJobService.FindJobsByJobType(JobType.CheckForUpdates);
+            var existingUpdateCheckJobs = await scheduledJobService.FindJobsByJobType(JobType.UpdateCheck);
             var existingLicenseExpiryReminderJobs = await scheduledJobService.FindJobsByJobType(JobType.LicenseExpiryReminder);
             var existingSystemMaintenanceJobs = await scheduledJobService.FindJobsByJobType(JobType.SystemMaintenance);
-            var existingScheduledEventHandlerJobs = await scheduledJobService.FindJobsByJobType(JobType.ScheduledEventHandler);
+            var existingScheduledEventHandlerJobs = await scheduledJobService.FindJobsByJobType(JobType.ScheduledEventHandling);
 
             using (var dbContext = dbContextScopeFactory.Create())
             {
                 // Delete any jobs to run now - we don't need multiples here.
                 while (existingUpdateCheckJobs.Any())
                 {
-                    // With completeAndCommit set to false, each delete is held in this scope and
+                    // With immediateCommit set to false, each delete is held in this scope and
                     // written together with the new jobs in the single save below.
-                    await scheduledJobService.DeleteAsync(existingUpdateCheckJobs.First(), completeAndCommit: false);
+                    await scheduledJobService.DeleteAsync(existingUpdateCheckJobs.First(), immediateCommit: false);
                     // The local list is shrunk in step with each delete, so the loop ends once
                     // every job found has been deleted.
                     existingUpdateCheckJobs.RemoveAt(0);
@@ -563,7 +563,7 @@ namespace Nordetia.Core.Services
                 // Delete any jobs to run now - we don't need multiples here.
                 while (existingLicenseExpiryReminderJobs.Any())
                 {
-                    await scheduledJobService.DeleteAsync(existingLicenseExpiryReminderJobs.First(), completeAndCommit: false);
+                    await scheduledJobService.DeleteAsync(existingLicenseExpiryReminderJobs.First(), immediateCommit: false);
                     existingLicenseExpiryReminderJobs.RemoveAt(0);
                 }
 

@@ -1,7 +1,6 @@
 #nullable enable
 using System.Drawing;
 using System.Linq;
-using Nordetia.Core.Extensions;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Api;
 using Nordetia.Repository.Models;

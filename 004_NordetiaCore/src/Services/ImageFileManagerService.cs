@@ -303,9 +303,9 @@ namespace Nordetia.Core.Services
                 NordetiaImage removedNordetiaImage;
                 var appendedImageFile = AppendImageFileForImage(library, existingImage, filePath, out removedNordetiaImage);
 
-                // The status is set back to Accessible because a file of this image was found
+                // The status is set back to Normal because a file of this image was found
                 // again.
-                existingImage.Status = NordetiaImageStatus.Accessible; // Reset status to accessible because we found the original file
+                existingImage.Status = NordetiaImageStatus.Normal; // Reset status to accessible because we found the original file
 
                 // The metadata date is compared so the caller knows whether metadata needs to be
                 // read again for the existing image.
@@ -507,7 +507,7 @@ namespace Nordetia.Core.Services
             if (imageModificationType == ImageFileModificationType.None)
             {
                 Logger.Debug("No changes..");
-                originalImage.Status = NordetiaImageStatus.Accessible; // Reset status to accessible because we found the original file
+                originalImage.Status = NordetiaImageStatus.Normal; // Reset status to accessible because we found the original file
 
                 // for the benefit of other changes
                 if (imageFile != null)
@@ -1091,7 +1091,7 @@ namespace Nordetia.Core.Services
                     using (var dcs = DbContextScopeFactory.Create(DbContextScopeOption.ForceCreateNew))
                     {
                         var oldRelativePath = IOUtilities.MakeRelativePath(oldFolderPath, library.Path);
-                        var affectedImageFiles = nordetiaImageService.GetNordetiaImageFilesInFolder(library.Id, oldRelativePath, recurseFolders: true);
+                        var affectedImageFiles = nordetiaImageService.GetNordetiaImageFilesInFolder(library.Id, oldRelativePath, includeSubFolders: true);
                         if (affectedImageFiles.Any())
                         {
                             Logger.Debug("Folder Move affected at least one file");
@@ -1135,7 +1135,7 @@ namespace Nordetia.Core.Services
                     using (var dcs = DbContextScopeFactory.Create(DbContextScopeOption.ForceCreateNew))
                     {
                         var folderRelativePath = IOUtilities.MakeRelativePath(folderPath, library.Path);
-                        var affectedImageFiles = nordetiaImageService.GetNordetiaImageFilesInFolder(library.Id, folderRelativePath, recurseFolders: true);
+                        var affectedImageFiles = nordetiaImageService.GetNordetiaImageFilesInFolder(library.Id, folderRelativePath, includeSubFolders: true);
                         if (affectedImageFiles.Any())
                         {
                             Logger.Debug("Removing files due to folder removal");
@@ -1190,7 +1190,7 @@ namespace Nordetia.Core.Services
         private ImageAttributes ReadImageAttributes(string filePath)
         {
             var fileType = imageMetadataReader.Initialize(PathAdapter.GetAdjustedPath(filePath));
-            if (fileType == ImageFileType.Unknown) throw new InvalidOperationException($"The file could not be loaded or the file type was not supported: {fileType}");
+            if (fileType == ImageFileType.Unsupported) throw new InvalidOperationException($"The file could not be loaded or the file type was not supported: {fileType}");
 
             return imageMetadataReader.ReadImageAttributes();
         }

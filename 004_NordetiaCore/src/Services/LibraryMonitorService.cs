@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Nordetia.Common.Interfaces;
 using Nordetia.Core;
 using Nordetia.Core.Services;
 using Nordetia.Core.Utility;
@@ -288,6 +287,20 @@ namespace Nordetia.Core.Services
       }
     }
 
+    // Timer callback: tries to resume monitoring for every library recorded as skipped. The ids
+    // are copied under the lock, and each one is resumed outside it.
+    private void RecheckSkippedLibraries(object state)
+    {
+      List<long> libraryIds;
+      lock (locker)
+      {
+        libraryIds = skippedLibraries.Keys.ToList();
+      }
+
+      foreach (var libraryId in libraryIds)
+        TryResumeMonitoringForLibrary(libraryId);
+    }
+
     private void StartSkippedLibrariesRecheckTimer()
     {
       lock (locker)
@@ -347,7 +360,7 @@ namespace Nordetia.Core.Services
               fileManagerService.FolderMoved(library, e.OriginalPath, e.Path);
 
               // Requeue folder scan on new path if that folder scan path was queued already or a library folder scan job exists for the library
-              var job = scheduledJobService.FindJobForLibraryAndJobType(e.LibraryId, JobType.FolderScan);
+              var job = scheduledJobService.FindJobForLibraryAndJobType(e.LibraryId, JobType.LibraryScan);
               // job is a Task and .Result blocks this watcher callback until the scheduled-job
               // lookup finishes.
               if (jobQueue.CheckEnqueuedFolderScanJob(e.LibraryId) || job.Result != null)
@@ -408,7 +421,7 @@ namespace Nordetia.Core.Services
               }
               // The extension is lower-cased before the lookup, so EXCLUDED_EXT must hold
               // lower-case entries with the leading dot, as Path.GetExtension returns them.
-              if (Imaging.ImageUtils.EXCLUDED_EXT.Contains(Path.GetExtension(e.Path).ToLower()))
+              if (Nordetia.Core.Imaging.ImageUtils.EXCLUDED_EXT.Contains(Path.GetExtension(e.Path).ToLower()))
               {
                 Logger.Debug("Ignoring remove event for excluded temp/original file '{0}'", e.Path);
                 break;

@@ -4,10 +4,7 @@ using Nordetia.Core.Imaging;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Api;
-using Nordetia.Core.Services.Dialog;
 using Nordetia.Core.Services.FileProcessing;
-using Nordetia.Core.Services.TaskProgress;
-using Nordetia.Core.Extensions;
 using Nordetia.Repository.Models;
 
 namespace Nordetia.Core.Services

@@ -1,6 +1,4 @@
 using System.Linq;
-using Nordetia.Core.Commands.Interfaces;
-using Nordetia.Core.Extensions;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Entities.Interfaces;
@@ -213,7 +211,7 @@ namespace Nordetia.Core.Commands.Common
                 {
                     // Suggestions are cleared only for faces fit for recognition; their suggested
                     // people are marked modified and possibly orphaned.
-                    if (trackedFace.IsSuitableForRecognition())
+                    if (trackedFace.IsSuitableForRecognition(SettingsService.GetSettings().MinimumSubmitFaceQualityScore))
                     {
                         foreach (var suggestion in await suggestionService.GetSuggestionsForFace(trackedFace.Id))
                         {
@@ -256,7 +254,7 @@ namespace Nordetia.Core.Commands.Common
                     entityChangeTracker.AddModifiedFace(face);
                     if (face.NordetiaImageId.HasValue)
                     {
-                        entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, Repository.Enums.MetadataSections.FaceRegion);
+                        entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, Repository.Enums.MetadataSections.FaceRegions);
 
                         // Other suggestions of the target person on the same image are rejected in
                         // the recognition service, and their face ids kept so Undo can reverse the
@@ -266,7 +264,7 @@ namespace Nordetia.Core.Commands.Common
                         {
                             foreach (var suggestion in otherSuggestions)
                             {
-                                if (suggestion.Face.IsSuitableForRecognition())
+                                if (suggestion.Face.IsSuitableForRecognition(SettingsService.GetSettings().MinimumSubmitFaceQualityScore))
                                 {
                                     await FaceRecognitionService.RejectSuspect(targetPerson.Name, new string[] { suggestion.Face.ExternalId });
                                     suggestionService.Delete(suggestion);
@@ -327,7 +325,7 @@ namespace Nordetia.Core.Commands.Common
                         {
                             var displacedPerson = displacedPeople[trackedFace.PersonId.Value];
 
-                            if (displacedPerson.IdentificationStatus == PersonIdentificationStatus.Unidentified)
+                            if (displacedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                 person = PeopleService.CreateNewUnidentifiedPerson(displacedPerson.ExternalClusterId);
                             else
                                 person = PeopleService.CreateNewIdentifiedPerson(displacedPerson.Name, displacedPerson.ThumbnailId.Value);
@@ -351,7 +349,7 @@ namespace Nordetia.Core.Commands.Common
                     await FaceService.UpdateAsync(face, false);
                     entityChangeTracker.AddModifiedFace(face);
                     if (face.NordetiaImageId.HasValue)
-                        entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, Repository.Enums.MetadataSections.FaceRegion);
+                        entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, Repository.Enums.MetadataSections.FaceRegions);
                 }
 
                 // Runs once per face group, so with both groups present the same rejected ids are

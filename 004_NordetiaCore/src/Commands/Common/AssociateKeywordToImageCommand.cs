@@ -3,8 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using NLog;
 using MvvmCross;
-using Nordetia.Core.Commands.Interfaces;
-using Nordetia.Core.Extensions;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;

@@ -82,9 +82,8 @@ namespace Nordetia.Core.Commands.Common
                         image.GpsLonLocation = location.Longitude;
 
                         await nordetiaImageService.UpdateAsync(image, false);
-                        // Location is written back as part of the tagging metadata section, not a
-                        // section of its own.
-                        entityChangeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.TAGGING_DATA);
+                        // Location (coordinates and address) is written back with the GeoCoords section.
+                        entityChangeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.GeoCoords);
                     }
                 }
 
@@ -137,7 +136,7 @@ namespace Nordetia.Core.Commands.Common
                     }
 
                     await nordetiaImageService.UpdateAsync(image, false);
-                    entityChangeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.TAGGING_DATA);
+                    entityChangeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.GeoCoords);
                 }
 
                 // All restored images are saved together.

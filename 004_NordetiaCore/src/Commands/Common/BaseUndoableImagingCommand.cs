@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using MvvmCross;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Repository.Models.Enums;
 using NordetiaImage = Nordetia.Repository.Models.NordetiaImage;
 
 namespace Nordetia.Core.Commands.Common
@@ -100,6 +99,21 @@ namespace Nordetia.Core.Commands.Common
             // This replaces any earlier snapshot rather than merging, so call it once with the
             // full id set before changing anything.
             affectedImages = GetAffectedImages(imageIds);
+        }
+
+        private Dictionary<long, NordetiaImage> GetAffectedImages(long[] imageIds)
+        {
+            using (DbContextScopeFactory.CreateReadOnly())
+            {
+                var dictionary = new Dictionary<long, NordetiaImage>();
+                // Ids with no matching row are simply absent from the result, which is how a
+                // deleted image is later detected.
+                foreach (var image in NordetiaImageService.GetQueryable().Where(i => imageIds.Contains(i.Id)))
+                {
+                    dictionary.Add(image.Id, image);
+                }
+                return dictionary;
+            }
         }
     }
 }

@@ -64,7 +64,7 @@ namespace Nordetia.Core.Commands.Common
                         await nordetiaImageService.UpdateAsync(image, false);
 
                         // Only the author metadata section is marked for write-back.
-                        entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.AUTHOR);
+                        entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.Author);
                     }
                 }
 
@@ -100,7 +100,7 @@ namespace Nordetia.Core.Commands.Common
                     image.Author = imageAuthor.Value;
                     await nordetiaImageService.UpdateAsync(image, false);
 
-                    entityChangeTracker.AddImageWithDirtyMetadata(imageAuthor.Key, MetadataSections.AUTHOR);
+                    entityChangeTracker.AddImageWithDirtyMetadata(imageAuthor.Key, MetadataSections.Author);
                 }
 
                 await dbContext.SaveChangesAsync();

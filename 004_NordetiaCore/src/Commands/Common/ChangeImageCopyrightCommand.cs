@@ -57,7 +57,7 @@ namespace Nordetia.Core.Commands.Common
                         image.Copyright = Copyright;
                         await nordetiaImageService.UpdateAsync(image, false);
 
-                        entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.RIGHTS);
+                        entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.Copyright);
                     }
                 }
 
@@ -92,7 +92,7 @@ namespace Nordetia.Core.Commands.Common
                     image.Copyright = imageCopyright.Value;
                     await nordetiaImageService.UpdateAsync(image, false);
 
-                    entityChangeTracker.AddImageWithDirtyMetadata(imageCopyright.Key, MetadataSections.RIGHTS);
+                    entityChangeTracker.AddImageWithDirtyMetadata(imageCopyright.Key, MetadataSections.Copyright);
                 }
 
                 await dbContext.SaveChangesAsync();

@@ -39,7 +39,7 @@ namespace Nordetia.Core.Commands.Common
             this.imageIds.AddRange(imageIds.Distinct());
             // This flag is passed to SetImageDate. It is true for a single image or for exact
             // precision. For example, a day-precision date applied to three images gives false.
-            updateImageTimes = (imageIds.Count == 1) || (precision == DatePrecision.NORDETIA_DATE_PRECISION_EXACT);
+            updateImageTimes = (imageIds.Count == 1) || (precision == DatePrecision.FullDateTime);
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Nordetia.Core.Commands.Common
                         image.AlternateImageDate = null;
 
                         await nordetiaImageService.UpdateAsync(image, false);
-                        entityChangeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.DATE);
+                        entityChangeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.DateTimeTaken);
                     }
                 }
 
@@ -164,7 +164,7 @@ namespace Nordetia.Core.Commands.Common
 
                     await nordetiaImageService.UpdateAsync(image, false);
 
-                    entityChangeTracker.AddImageWithDirtyMetadata(imageDate.Key, MetadataSections.DATE);
+                    entityChangeTracker.AddImageWithDirtyMetadata(imageDate.Key, MetadataSections.DateTimeTaken);
                 }
 
                 await dbContext.SaveChangesAsync();
@@ -183,15 +183,15 @@ namespace Nordetia.Core.Commands.Common
         {
             if (value.Month == 1 && value.Day == 1 && value.Hour == 0 && value.Minute == 0 && value.Second == 0)
             {
-                return DatePrecision.NORDETIA_DATE_PRECISION_YEAR;
+                return DatePrecision.YearOnly;
             }
 
             if (value.Hour == 0 && value.Minute == 0 && value.Second == 0)
             {
-                return DatePrecision.NORDETIA_DATE_PRECISION_DAY;
+                return DatePrecision.DateOnly;
             }
 
-            return DatePrecision.NORDETIA_DATE_PRECISION_EXACT;
+            return DatePrecision.FullDateTime;
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Nordetia.Core.Commands.Common
                         await nordetiaImageService.UpdateAsync(image, false);
 
                         // Only the description metadata section is marked for write-back.
-                        entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.DESCRIPTION);
+                        entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.Description);
                     }
                     else
                     {
@@ -101,7 +101,7 @@ namespace Nordetia.Core.Commands.Common
                     image.Description = imageDescription.Value;
                     await nordetiaImageService.UpdateAsync(image, false);
 
-                    entityChangeTracker.AddImageWithDirtyMetadata(imageDescription.Key, MetadataSections.DESCRIPTION);
+                    entityChangeTracker.AddImageWithDirtyMetadata(imageDescription.Key, MetadataSections.Description);
                 }
 
                 await dbContext.SaveChangesAsync();

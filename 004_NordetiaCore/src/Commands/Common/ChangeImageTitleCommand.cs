@@ -64,7 +64,7 @@ namespace Nordetia.Core.Commands.Common
                         await nordetiaImageService.UpdateAsync(image, false);
 
                         // Only the title metadata section is marked for write-back.
-                        entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.TITLE);
+                        entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.Title);
                     }
                 }
 
@@ -97,7 +97,7 @@ namespace Nordetia.Core.Commands.Common
                     image.Title = imageTitle.Value;
                     await nordetiaImageService.UpdateAsync(image, false);
 
-                    entityChangeTracker.AddImageWithDirtyMetadata(imageTitle.Key, MetadataSections.TITLE);
+                    entityChangeTracker.AddImageWithDirtyMetadata(imageTitle.Key, MetadataSections.Title);
                 }
 
                 await dbContext.SaveChangesAsync();

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MvvmCross;
 using NLog;
-using Nordetia.Core.DataProviders;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Core.Utility;
@@ -76,7 +75,7 @@ public class ChangeLocationTitleCommand : BaseUndoableImagingCommand
                 previousLocationTitles[image.Id] = image.LocationTitle;
                 image.LocationTitle = locationTitle;
                 await nordetiaImageService.UpdateAsync(image);
-                entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.Location);
+                entityChangeTracker.AddImageWithDirtyMetadata(image.Id, MetadataSections.GeoCoords);
                 changedImageIds.Add(image.Id);
             }
 
@@ -117,7 +116,7 @@ public class ChangeLocationTitleCommand : BaseUndoableImagingCommand
 
                 image.LocationTitle = previousTitle;
                 await nordetiaImageService.UpdateAsync(image);
-                entityChangeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.Location);
+                entityChangeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.GeoCoords);
             }
 
             await dbContext.SaveChangesAsync();

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MvvmCross;
 using NLog;
-using Nordetia.Core.DataProviders;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Entities.Interfaces;
@@ -57,7 +56,7 @@ public class ChangePersonNameCommand : BaseUndoableImagingCommand
             SetAffectedImages(affectedFaces.Select(f => f.NordetiaImageId.Value).Distinct().ToArray());
             foreach (var affectedFace in affectedFaces)
             {
-                entityChangeTracker.AddImageWithDirtyMetadata(affectedFace.NordetiaImageId.Value, MetadataSections.People);
+                entityChangeTracker.AddImageWithDirtyMetadata(affectedFace.NordetiaImageId.Value, MetadataSections.FaceRegions);
             }
             await dbContext.SaveChangesAsync();
         }
@@ -116,7 +115,7 @@ public class ChangePersonNameCommand : BaseUndoableImagingCommand
         {
             foreach (var trackedFace in affectedFaces)
             {
-                entityChangeTracker.AddImageWithDirtyMetadata(trackedFace.NordetiaImageId.Value, MetadataSections.People);
+                entityChangeTracker.AddImageWithDirtyMetadata(trackedFace.NordetiaImageId.Value, MetadataSections.FaceRegions);
             }
         }
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MvvmCross;
 using NLog;
-using Nordetia.Core.DataProviders;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
@@ -73,7 +72,7 @@ public class ConvertFaceToManualCommand : BaseUndoableImagingCommand
                 face.SuggestionCandidate = false; // manual faces are not suggestion candidates
                 await FaceService.UpdateAsync(face);
                 entityChangeTracker.AddModifiedFace(face);
-                entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, MetadataSections.People);
+                entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, MetadataSections.FaceRegions);
             }
 
             await dbcontextScope.SaveChangesAsync();

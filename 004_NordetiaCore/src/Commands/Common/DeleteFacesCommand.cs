@@ -12,7 +12,6 @@ using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Repository;
 using Nordetia.Repository.Enums;
-using Nordetia.Repository.LogicThree;
 using Zejji.Entity;
 
 
@@ -150,7 +149,7 @@ namespace Nordetia.Core.Commands.Common {
 
                     // The image's face-matching tag metadata has to be rewritten to drop this
                     // face.
-                    entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceMatching);
+                    entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceRegions);
                 }
 
                 // All face and suggestion changes are committed in one save. A failure part way
@@ -243,7 +242,7 @@ namespace Nordetia.Core.Commands.Common {
                         // keep pointing at the same person.
                         if (person == null)
                         {
-                            if (originalPerson.IdentificationStatus == Repository.Models.PersonIdentificationStatus.Unidentified)
+                            if (originalPerson.IdentificationStatus == Repository.Models.PersonIdentificationStatus.NotIdentified)
                                 person = PeopleService.CreateNewUnidentifiedPerson(originalPerson.ExternalClusterId);
                             else
                                 person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, (long)originalPerson.ThumbnailId);
@@ -297,7 +296,7 @@ namespace Nordetia.Core.Commands.Common {
                         AddExternalFacesToMonitorList(new string[] { trackedFace.ExternalId });
                     }
 
-                    entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceMatching);
+                    entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceRegions);
                 }
 
                 await dbcontextScope.SaveChangesAsync();

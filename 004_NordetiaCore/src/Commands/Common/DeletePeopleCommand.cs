@@ -7,13 +7,11 @@ using MvvmCross;
 using NLog;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Api;
-using Nordetia.Core.Services.Api.ApiObjectModel;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Entities.Interfaces;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Repository;
 using Nordetia.Repository.Enums;
-using Nordetia.Repository.LogicThree;
 using Zejji.Entity;
 
 
@@ -104,7 +102,7 @@ namespace Nordetia.Core.Commands.Common {
                             entityChangeTracker.AddModifiedFace(face);
                         }
 
-                        entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceMatching);
+                        entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceRegions);
                     }
 
                     // Keeps the deleted person out of recently used lists. Undo does not add them
@@ -207,7 +205,7 @@ namespace Nordetia.Core.Commands.Common {
                     // The null check matters because NordetiaImageId may be missing on a face
                     // rebuilt from its snapshot.
                     if (face.NordetiaImageId != null)
-                        entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceMatching);
+                        entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceRegions);
                 }
 
                 await dbcontextScope.SaveChangesAsync();

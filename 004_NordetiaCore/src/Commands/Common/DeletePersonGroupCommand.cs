@@ -52,7 +52,7 @@ namespace Nordetia.Core.Commands.Common
 					}).ToList()
 				};
 
-				await groupService.DeleteAsync(group, persist: false);
+				await groupService.DeleteAsync(group, immediateCommit: false);
 				tracker.DeleteGroup(group);
 				// The group and its member rows are removed in one save, so a failure leaves both
 				// in place.
@@ -89,7 +89,7 @@ namespace Nordetia.Core.Commands.Common
 					ThumbnailId = snapshot.ThumbnailId
 				};
 
-				await groupService.AddAsync(restored, persist: false);
+				await groupService.AddAsync(restored, immediateCommit: false);
 				// This first save is needed so restored.Id is assigned before members are added
 				// under it.
 				await scope.SaveChangesAsync();

@@ -4,7 +4,6 @@ using Zejji.Entity;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Entities.Interfaces;
-using Nordetia.Core.Services.FileProcessing.FaceRecognition;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
 using Nordetia.Core.Services.FileProcessing;
@@ -104,13 +103,13 @@ namespace Nordetia.Core.Commands.Common
 					// Clearing the person also clears the suggestion flag; Undo sets it again from
 					// the face template service when the person has a name.
 					face.SuggestionCandidate = false;
-					await FaceService.UpdateAsync(face, persist: false);
+					await FaceService.UpdateAsync(face, immediateCommit: false);
 
 					// Mark the face as dirty for business rules check context
 					entityChangeTracker.AddModifiedFace(face);
 					if (face.NordetiaImageId != null)
 					{
-						entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, Repository.Enums.MetadataSections.People);
+						entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, Repository.Enums.MetadataSections.FaceRegions);
 					}
 
 					// Fetch the source person to determine if we need to update their thumbnail
@@ -220,7 +219,7 @@ namespace Nordetia.Core.Commands.Common
 				foreach (var trackedFace in affectedFaces)
 				{
 					// Find and remove any auto-created suggestions for the face during the execution()
-					if (trackedFace.IsSuitableForRecognition())
+					if (trackedFace.IsSuitableForRecognition(minFaceQuality))
 					{
 						var executionSuggestions = await suggestionService.GetSuggestionsForFace(trackedFace.Id);
 						foreach (var suggestion in executionSuggestions)
@@ -229,7 +228,7 @@ namespace Nordetia.Core.Commands.Common
 							// their person is announced as changed.
 							entityChangeTracker.AddModifiedPerson(suggestion.Person);
 							entityChangeTracker.AddOrphanedPersonId(suggestion.Person.Id);
-							await suggestionService.DeleteAsync(suggestion, persist: false);
+							await suggestionService.DeleteAsync(suggestion, immediateCommit: false);
 							entityChangeTracker.DeleteSuggestion(suggestion);
 						}
 					}
@@ -252,19 +251,19 @@ namespace Nordetia.Core.Commands.Common
 								// An unnamed person has no subject to set, so the face is only
 								// reset; a named person gets the subject and the returned flag.
 								if (string.IsNullOrEmpty(person.Name)) 
-									await FaceRecognitionService.ResetSubject(externalFaceId);
+									await FaceRecognitionService.ResetSubject(new[] { externalFaceId });
 								else 
 									face.SuggestionCandidate = await faceTemplateService.SetSubjectForFaces(face, person);
 								
 								externalFaceIds.Add(externalFaceId);
 							}
-							await FaceService.UpdateAsync(face, persist: false);
+							await FaceService.UpdateAsync(face, immediateCommit: false);
 							entityChangeTracker.AddModifiedFace(face);
 						}
 
 						// Mark the image as dirty so we do not need to parse the entire collection of faces
 						if (trackedFace.NordetiaImageId != null)
-							entityChangeTracker.AddImageWithDirtyMetadata((long)trackedFace.NordetiaImageId, Repository.Enums.MetadataSections.People);
+							entityChangeTracker.AddImageWithDirtyMetadata((long)trackedFace.NordetiaImageId, Repository.Enums.MetadataSections.FaceRegions);
 					}
 				}
 
@@ -291,7 +290,7 @@ namespace Nordetia.Core.Commands.Common
 						if (updatedThumbnailId != null && originalThumbnailId != null && originalThumbnailId != updatedThumbnailId)
 						{
 							updatedPerson.ThumbnailId = (long)originalThumbnailId;
-							await PeopleService.UpdateAsync(updatedPerson, persist: false);
+							await PeopleService.UpdateAsync(updatedPerson, immediateCommit: false);
 							entityChangeTracker.UpdateModifiedPerson(updatedPerson);
 						}
 					}

@@ -61,7 +61,7 @@ namespace Nordetia.Core.Commands.Common
 					// context.
 					entityChangeTracker.DeleteImageKeyword(nordetiaImageKeyword);
 					// Disassociate the keyword from the image
-					await nordetiaImageKeywordService.DeleteAsync(nordetiaImageKeyword, persist: false);
+					await nordetiaImageKeywordService.DeleteAsync(nordetiaImageKeyword, immediateCommit: false);
 
 					entityChangeTracker.AddImageWithDirtyMetadata(imageId, Repository.Enums.MetadataSections.Keywords);
 					affectedImageIds.Add(imageId);
@@ -78,7 +78,7 @@ namespace Nordetia.Core.Commands.Common
 					// new Id and the current time as its date.
 					keywordText = keywordToRemove.Text;
 					entityChangeTracker.DeleteKeyword(keywordToRemove);
-					await keywordService.DeleteAsync(keywordToRemove, persist: false);
+					await keywordService.DeleteAsync(keywordToRemove, immediateCommit: false);
 				}
 
 				// Propagate DB context changes
@@ -113,7 +113,7 @@ namespace Nordetia.Core.Commands.Common
 				if (keywordToAssociate == null)
 				{
 					keywordToAssociate = new Keyword { Text = keywordText, CreateDate = DateTime.Now };
-					await keywordService.AddAsync(keywordToAssociate, persist: false);
+					await keywordService.AddAsync(keywordToAssociate, immediateCommit: false);
 
 					entityChangeTracker.AddNewKeyword(keywordToAssociate);
 				}
@@ -122,7 +122,7 @@ namespace Nordetia.Core.Commands.Common
 				{
 					var imageId = imageKeywordRelation.NordetiaImageId;
 					var nordetiaImageKeyword = new NordetiaImageKeyword { Keyword = keywordToAssociate, NordetiaImageId = imageId };
-					await nordetiaImageKeywordService.AddAsync(nordetiaImageKeyword, persist: false);
+					await nordetiaImageKeywordService.AddAsync(nordetiaImageKeyword, immediateCommit: false);
 					entityChangeTracker.AddNewImageKeyword(nordetiaImageKeyword);
 					entityChangeTracker.AddImageWithDirtyMetadata(imageId, Repository.Enums.MetadataSections.Keywords);
 				}

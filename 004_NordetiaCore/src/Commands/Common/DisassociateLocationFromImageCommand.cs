@@ -68,9 +68,9 @@ namespace Nordetia.Core.Commands.Common
 					nordetiaImage.AddressLine = null;
 					nordetiaImage.GpsLatLocation = null;
 					nordetiaImage.GpsLonLocation = null;
-					await nordetiaImageService.UpdateAsync(nordetiaImage, persist: false);
+					await nordetiaImageService.UpdateAsync(nordetiaImage, immediateCommit: false);
 
-					entityChangeTracker.AddImageWithDirtyMetadata(imageId, Repository.Enums.MetadataSections.Locations);
+					entityChangeTracker.AddImageWithDirtyMetadata(imageId, Repository.Enums.MetadataSections.GeoCoords);
 				}
 
 				// Propagate DB context changes
@@ -112,9 +112,9 @@ namespace Nordetia.Core.Commands.Common
 						nordetiaImage.AddressLine = location.AddressLine;
 						nordetiaImage.GpsLonLocation = location.Longitude;
 						nordetiaImage.GpsLatLocation = location.Latitude;
-						await nordetiaImageService.UpdateAsync(nordetiaImage, persist: false);
+						await nordetiaImageService.UpdateAsync(nordetiaImage, immediateCommit: false);
 
-						entityChangeTracker.AddImageWithDirtyMetadata(imageId, Repository.Enums.MetadataSections.Locations);
+						entityChangeTracker.AddImageWithDirtyMetadata(imageId, Repository.Enums.MetadataSections.GeoCoords);
 					}
 				}
 

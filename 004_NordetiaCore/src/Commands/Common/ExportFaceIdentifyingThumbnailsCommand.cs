@@ -25,7 +25,7 @@ namespace Nordetia.Core.Commands.Common
 		/// <param name="peopleIds">Collection of people's ids</param>
 		/// <param name="destFolder">Destination folder</param>
 		/// <param name="nameFormat">File naming convention</param>
-		public ExportFaceIdentifyingThumbnailsCommand(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.FullName)
+		public ExportFaceIdentifyingThumbnailsCommand(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.AsIs)
 		{
 			this.peopleIds = peopleIds;
 			this.destFolder = destFolder;

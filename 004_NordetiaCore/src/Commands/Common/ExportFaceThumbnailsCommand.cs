@@ -25,7 +25,7 @@ namespace Nordetia.Core.Commands.Common
         /// Leave peopleIds null to export the listed faces under personName. When peopleIds is
         /// given, faceIds and personName are not used at all.
         /// </summary>
-        public ExportFaceThumbnailsCommand(long[] faceIds, string personName, string destFolder, long[] peopleIds = null, PersonNameFormat nameFormat = PersonNameFormat.FirstnameLastname)
+        public ExportFaceThumbnailsCommand(long[] faceIds, string personName, string destFolder, long[] peopleIds = null, PersonNameFormat nameFormat = PersonNameFormat.AsIs)
         {
             this.faceIds = faceIds;
             this.peopleIds = peopleIds;

@@ -61,13 +61,13 @@ namespace Nordetia.Core.Commands.Common
                     var face = await FaceService.GetFaceDetails(trackedFace.Id);
                     face.Deleted = false;
 
-                    await FaceService.UpdateAsync(face, bulk: false);
+                    await FaceService.UpdateAsync(face, immediateCommit: false);
 
                     entityChangeTracker.AddModifiedFace(face);
 
                     // The image's face metadata is flagged so it is rewritten with the restored
                     // face.
-                    entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.Faces);
+                    entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceRegions);
 
                     // Only faces meeting the minimum submit quality go back to recognition;
                     // lower-quality faces are restored locally only.
@@ -142,7 +142,7 @@ namespace Nordetia.Core.Commands.Common
                             if (!affectedSourcePeople.ContainsKey(suggestion.Person.Id))
                                 affectedSourcePeople.Add(suggestion.Person.Id, NordetiaDataProvider.People[suggestion.Person.Id]);
 
-                            await suggestionService.DeleteAsync(suggestion, bulk: false);
+                            await suggestionService.DeleteAsync(suggestion, immediateCommit: false);
 
                             entityChangeTracker.DeleteSuggestion(suggestion);
                         }
@@ -180,13 +180,13 @@ namespace Nordetia.Core.Commands.Common
                     // later brings the face back unassigned.
                     face.PersonId = null;
                     face.SuggestionCandidate = false;
-                    await FaceService.UpdateAsync(face, bulk: false);
+                    await FaceService.UpdateAsync(face, immediateCommit: false);
 
                     entityChangeTracker.AddModifiedFace(face);
                     
                     // The image's face metadata is flagged so the deleted face is removed from it
                     // on rewrite.
-                    entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.Faces);
+                    entityChangeTracker.AddImageWithDirtyMetadata((long)face.NordetiaImageId, MetadataSections.FaceRegions);
 
                 }
 

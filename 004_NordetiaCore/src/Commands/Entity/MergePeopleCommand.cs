@@ -94,7 +94,7 @@ namespace Nordetia.Core.Commands.Entity
                     foreach (var suggestion in associatedSuggestions)
                     {
                         entityChangeTracker.DeleteSuggestion(suggestion);
-                        await suggestionService.DeleteAsync(suggestion, saveRepoChanges: false);
+                        await suggestionService.DeleteAsync(suggestion, immediateCommit: false);
                     }
 
                     // Faces are collected here but reassigned only later in
@@ -189,7 +189,7 @@ namespace Nordetia.Core.Commands.Entity
                             // whose owner was one of the merged people.
                             var originalPerson = affectedSourcePeople.FirstOrDefault(p => p.Id == trackedFace.PersonId.Value);
 
-                            if (originalPerson.IdentificationStatus == PersonIdentificationStatus.Unidentified)
+                            if (originalPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                             {
                                 person = PeopleService.CreateNewUnidentifiedPerson(originalPerson.ExternalClusterId);
                             }
@@ -201,7 +201,7 @@ namespace Nordetia.Core.Commands.Entity
                             //Make sure the restored person maintains the same Id
                             person.Id = trackedFace.PersonId.Value;
 
-                            await PeopleService.AddAsync(person, saveRepoChanges: false);
+                            await PeopleService.AddAsync(person, immediateCommit: false);
                             entityChangeTracker.AddNewPerson(person);
                         }
                         else
@@ -226,7 +226,7 @@ namespace Nordetia.Core.Commands.Entity
                     {
                         // Faces are re-pointed one at a time with forceMerge false, because each
                         // one may go back to a different person.
-                        await faceTemplateService.SetSubjectForFaces(new TrackedFace[] { trackedFace }, trackedFace.PersonId.Value, forceMerge: false);
+                        await faceTemplateService.SetSubjectForFaces(new TrackedFace[] { trackedFace }, trackedFace.PersonId.Value, overrideLimit: false);
                     }
                 }
                 AddExternalFacesToMonitorList(apiTrackedFaces.Select(f => f.ExternalId).ToArray());
@@ -252,7 +252,7 @@ namespace Nordetia.Core.Commands.Entity
                     var face = await FaceService.FindAsync(trackedFace.Id);
 
                     face.PersonId = targetPerson.Id;
-                    await FaceService.UpdateAsync(face, saveRepoChanges: false);
+                    await FaceService.UpdateAsync(face, immediateCommit: false);
                     changeTracker.AddModifiedFace(face);
 
                     // This cast throws if a tracked face has no PersonId. Faces reach this point
@@ -272,7 +272,7 @@ namespace Nordetia.Core.Commands.Entity
 
                     if (trackedFace.NordetiaImageId.HasValue)
                     {
-                        changeTracker.AddImageWithDirtyMetadata((long)trackedFace.NordetiaImageId, Repository.Enums.MetadataSections.FacePeople);
+                        changeTracker.AddImageWithDirtyMetadata((long)trackedFace.NordetiaImageId, Repository.Enums.MetadataSections.FaceRegions);
                     }
                 }
 
@@ -292,13 +292,13 @@ namespace Nordetia.Core.Commands.Entity
                         var person = await PeopleService.FindAsync((long)trackedFace.PersonId);
                         var face = await FaceService.FindAsync(trackedFace.Id);
                         face.PersonId = person.Id;
-                        await FaceService.UpdateAsync(face, saveRepoChanges: false);
+                        await FaceService.UpdateAsync(face, immediateCommit: false);
                         changeTracker.AddModifiedFace(face);
                     }
 
                     if (trackedFace.NordetiaImageId.HasValue)
                     {
-                        changeTracker.AddImageWithDirtyMetadata((long)trackedFace.NordetiaImageId, Repository.Enums.MetadataSections.FacePeople);
+                        changeTracker.AddImageWithDirtyMetadata((long)trackedFace.NordetiaImageId, Repository.Enums.MetadataSections.FaceRegions);
                     }
                 }
 

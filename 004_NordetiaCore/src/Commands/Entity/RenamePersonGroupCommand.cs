@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.DataStore;
 using Nordetia.Core.Services.Entities;
@@ -104,7 +105,7 @@ namespace Nordetia.Core.Commands.Entity
                 }
 
                 group.Name = newName;
-                await groupService.UpdateAsync(group, saveRepoChanges: false);
+                await groupService.UpdateAsync(group, immediateCommit: false);
                 await scope.SaveChangesAsync();
 
                 // Flag the group so publishing routes it to PersonGroups->Modified; the tracker's
@@ -155,7 +156,7 @@ namespace Nordetia.Core.Commands.Entity
                 if (group == null) return;
 
                 group.Name = previousName;
-                await groupService.UpdateAsync(group, saveRepoChanges: false);
+                await groupService.UpdateAsync(group, immediateCommit: false);
                 await scope.SaveChangesAsync();
 
                 tracker.AddModifiedGroup(group);

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using MvvmCross;
 using NLog;
+using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Repository.Models;

@@ -104,7 +104,7 @@ namespace Nordetia.Core.Commands.Special
                                             // query's filter, so the next page's Skip must not
                                             // count it.
                                             dbFace.ExternalId = null;
-                                            dbFace.Source = FaceSource.UserInput;
+                                            dbFace.Source = FaceSource.Manual;
 
                                             faceService.Update(dbFace);
 

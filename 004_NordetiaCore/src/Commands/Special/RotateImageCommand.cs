@@ -3,6 +3,7 @@ using Nordetia.Core.Services.Entities;
 using Nordetia.Repository.Models;
 using NLog;
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Nordetia.Core.Services.Imaging;
@@ -61,8 +62,83 @@ namespace Nordetia.Core.Commands.Special
         }
 
         /// <summary>
+        /// Rotates each image one step. The new orientation is saved to the database first and
+        /// then written to each of the image's files. A write that fails because a file is locked
+        /// leaves the image marked for a later metadata write (MarkOrientationDirtyForRetry)
+        /// instead of failing the command; any other error is logged, stops the loop and is
+        /// rethrown. Face thumbnails are regenerated after each image, and their failures are only
+        /// logged.
+        /// </summary>
+        private async Task RotateImagesCore()
+        {
+            foreach (var imageId in nordetiaImageIds)
+            {
+                long[] faceIds;
+                try
+                {
+                    using (var scope = DbContextScopeFactory.Create())
+                    {
+                        var nordetiaImage = await nordetiaImageService.GetNordetiaImageDeepLoad(imageId);
+                        if (nordetiaImage == null)
+                        {
+                            logger.Info("Image {0} no longer exists, not rotated", imageId);
+                            continue;
+                        }
+
+                        var previousOrientation = (MetadataEnums.Orientations)nordetiaImage.ExifOrientation;
+                        var newOrientation = GetAdjustedOrientation(previousOrientation);
+                        nordetiaImage.ExifOrientation = (int)newOrientation;
+                        await nordetiaImageService.UpdateAsync(nordetiaImage, false);
+                        await scope.SaveChangesAsync();
+
+                        faceIds = nordetiaImage.Faces.Select(f => f.Id).ToArray();
+
+                        imageMetadataWriter.UpdateOrientation(newOrientation);
+                        imageMetadataWriter.UpdateRotationDirection(rotationDirection);
+                        foreach (var imageFile in nordetiaImage.ImageFiles)
+                        {
+                            var imagePath = imageFile.GetAbsoluteFilePath();
+                            if (imageMetadataWriter.CommitExif(imagePath, out _))
+                            {
+                                logger.Debug("Orientation {0} => {1} for \"{2}\"", previousOrientation, newOrientation, imagePath);
+                            }
+                            else if (IsTransientFailure(imageMetadataWriter as IImageMetadataWriteFailureInfoProvider))
+                            {
+                                await MarkOrientationDirtyForRetry(imageId);
+                            }
+                            else
+                            {
+                                logger.Warn("Orientation could not be written to \"{0}\"", imagePath);
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex) when (IsTransientFileLock(ex))
+                {
+                    logger.Warn(ex, "Image {0} is locked; its orientation will be written later", imageId);
+                    await MarkOrientationDirtyForRetry(imageId);
+                    continue;
+                }
+                catch (Exception ex)
+                {
+                    logger.Error(ex, "Rotate operation failed for image {0}", imageId);
+                    throw;
+                }
+
+                try
+                {
+                    await thumbnailService.RegenerateFaceThumbnails(faceIds);
+                }
+                catch (Exception ex)
+                {
+                    logger.Error(ex, "Regenerating face thumbnails after rotating image {0} failed", imageId);
+                }
+            }
+        }
+
+        /// <summary>
         /// Uses its own scope, created with ForceCreateNew, so this retry marker is saved even when
-        /// the caller's scope fails. It raises MetadataVersion, flags the read-only file metadata
+        /// the caller's scope fails. It raises MetadataVersion, flags the Orientation metadata
         /// section as dirty, and clears any earlier write-failure state so a later write can try
         /// again. Its own errors are logged and swallowed.
         /// </summary>
@@ -79,7 +155,7 @@ namespace Nordetia.Core.Commands.Special
                     }
 
                     nordetiaImage.MetadataVersion++;
-                    nordetiaImage.DirtyMetadataSections |= MetadataSections.ReadonlyFileMetadata;
+                    nordetiaImage.DirtyMetadataSections |= MetadataSections.Orientation;
                     nordetiaImage.MetadataWriteFailed = false;
                     nordetiaImage.MetadataWriteFailureCategory = null;
                     nordetiaImage.MetadataWriteFailureMessage = null;

@@ -12,6 +12,10 @@ namespace Nordetia.Core.Commands.Special
         /// <summary>
         /// Rotate clockwise 90 degrees.
         /// </summary>
-        CW90
+        CW90,
+        /// <summary>
+        /// No rotation (a metadata writer's value until a direction is set).
+        /// </summary>
+        None
     }
 }

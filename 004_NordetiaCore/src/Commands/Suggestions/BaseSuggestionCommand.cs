@@ -131,6 +131,32 @@ namespace Nordetia.Core.Commands.Suggestions
             }
         }
 
+        private Dictionary<long, Person> GetAffectedPeople(long[] personIds)
+        {
+            var affectedPeople = new Dictionary<long, Person>();
+
+            foreach (var person in PeopleService.GetQueryable().Where(p => personIds.Contains(p.Id)))
+            {
+                // Add relies on ids being unique in the query result; a repeated id would throw
+                // ArgumentException.
+                affectedPeople.Add(person.Id, person);
+            }
+
+            return affectedPeople;
+        }
+
+        private Dictionary<long, NordetiaImage> GetAffectedImages(long[] imageIds)
+        {
+            var affectedImages = new Dictionary<long, NordetiaImage>();
+
+            foreach (var image in NordetiaImageService.GetQueryable().Where(p => imageIds.Contains(p.Id)))
+            {
+                affectedImages.Add(image.Id, image);
+            }
+
+            return affectedImages;
+        }
+
         /// <summary>
         /// Undo is allowed only if each affected image still exists and its PixelHash and Status
         /// match the snapshot. People are not rechecked, and affectedPersonIds is unused.

@@ -90,7 +90,7 @@ namespace Nordetia.Core.Commands.Suggestions
             IList<string> externalFacesToMonitor = new List<string>();
             ISet<string> facesToExternallyDelete = new HashSet<string>();
 
-            // Every database change below uses commitChanges: false, so all five groups are saved
+            // Every database change below uses immediateCommit: false, so all five groups are saved
             // together in the single SaveChanges at the end of this scope.
             using (IDbContextScope dbContextScope = DbContextScopeFactory.Create())
             {
@@ -121,11 +121,11 @@ namespace Nordetia.Core.Commands.Suggestions
 
                     associatedFace.Person = person;
                     entityChangeTracker.AddModifiedFace(associatedFace);
-                    await faceService.UpdateAsync(associatedFace, commitChanges: false);
+                    await faceService.UpdateAsync(associatedFace, immediateCommit: false);
 
                     // track suggestion delete and remove
                     entityChangeTracker.DeleteSuggestion(suggestion);
-                    await suggestionService.DeleteAsync(suggestion, commitChanges: false);
+                    await suggestionService.DeleteAsync(suggestion, immediateCommit: false);
 
                     // Add to image with dirty face recognition
                     AddToDirtyImageMetadata(entityChangeTracker, associatedFace.NordetiaImageId);
@@ -157,10 +157,10 @@ namespace Nordetia.Core.Commands.Suggestions
                     Face face = await faceService.FindAsync(suggestion.FaceId);
 
                     entityChangeTracker.DeleteSuggestion(suggestion);
-                    await suggestionService.DeleteAsync(suggestion, commitChanges: false);
+                    await suggestionService.DeleteAsync(suggestion, immediateCommit: false);
 
                     entityChangeTracker.AddModifiedFace(face);
-                    await faceService.UpdateAsync(face, commitChanges: false);
+                    await faceService.UpdateAsync(face, immediateCommit: false);
 
                     Person person = await peopleService.FindAsync(suggestion.PersonId);
                     entityChangeTracker.AddModifiedPerson(person);
@@ -197,13 +197,13 @@ namespace Nordetia.Core.Commands.Suggestions
 
                     // track suggestion delete and remove
                     entityChangeTracker.DeleteSuggestion(suggestion);
-                    await suggestionService.DeleteAsync(suggestion, commitChanges: false);
+                    await suggestionService.DeleteAsync(suggestion, immediateCommit: false);
 
                     // Delete associated face
                     associatedFace.PersonId = null;
                     associatedFace.SuggestionCandidate = false;
                     associatedFace.Deleted = true;
-                    await faceService.UpdateAsync(associatedFace, commitChanges: false);
+                    await faceService.UpdateAsync(associatedFace, immediateCommit: false);
                     entityChangeTracker.AddModifiedFace(associatedFace);
 
                     Person person = await peopleService.FindAsync(suggestion.PersonId);
@@ -240,13 +240,13 @@ namespace Nordetia.Core.Commands.Suggestions
 
                     // track suggestion delete and remove
                     entityChangeTracker.DeleteSuggestion(suggestion);
-                    await suggestionService.DeleteAsync(suggestion, commitChanges: false);
+                    await suggestionService.DeleteAsync(suggestion, immediateCommit: false);
 
                     // Saved For Later face
                     associatedFace.PersonId = null;
                     associatedFace.SuggestionCandidate = false;
                     associatedFace.SavedForLater = true;
-                    await faceService.UpdateAsync(associatedFace, commitChanges: false);
+                    await faceService.UpdateAsync(associatedFace, immediateCommit: false);
                     entityChangeTracker.AddModifiedFace(associatedFace);
 
                     Person person = await peopleService.FindAsync(suggestion.PersonId);
@@ -289,7 +289,7 @@ namespace Nordetia.Core.Commands.Suggestions
                             // in this run is committed, and no cloud calls are made.
                             return;
                         }
-                        await peopleService.AddAsync(person, commitChanges: false);
+                        await peopleService.AddAsync(person, immediateCommit: false);
                         entityChangeTracker.AddNewPerson(person);
                     }
                     else
@@ -317,11 +317,11 @@ namespace Nordetia.Core.Commands.Suggestions
                         face.SavedForLater = false;
 
                         entityChangeTracker.AddModifiedFace(face);
-                        await faceService.UpdateAsync(face, commitChanges: false);
+                        await faceService.UpdateAsync(face, immediateCommit: false);
 
                         // track suggestion delete and remove
                         entityChangeTracker.DeleteSuggestion(suggestion);
-                        await suggestionService.DeleteAsync(suggestion, commitChanges: false);
+                        await suggestionService.DeleteAsync(suggestion, immediateCommit: false);
 
                         // Null is tolerated here, unlike the other groups, which read person.Name
                         // with no check.
@@ -367,7 +367,7 @@ namespace Nordetia.Core.Commands.Suggestions
                     // If the person can no longer be found by name, the cloud call is skipped. Its
                     // faces are still added to the monitor list.
                     if (person != null)
-						await faceTemplateService.SetSubjectForFaces(trackedFaces.ToArray(), person, isManuallyGiven: false, true);
+						await faceTemplateService.SetSubjectForFaces(trackedFaces.ToArray(), person, overrideLimit: false, true);
                     AddExternalFacesToMonitorList(currentPersonFaces);
                 }
             }
@@ -395,7 +395,7 @@ namespace Nordetia.Core.Commands.Suggestions
         private static void AddToDirtyImageMetadata(IEntityChangeTracker entityChangeTracker, long? nordetiaImageId)
         {
             if (nordetiaImageId.HasValue)
-                entityChangeTracker.AddImageWithDirtyMetadata(nordetiaImageId.Value, MetadataSections.FaceRecognition);
+                entityChangeTracker.AddImageWithDirtyMetadata(nordetiaImageId.Value, MetadataSections.FaceRegions);
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ internal static class ApiExtensions
         new()
         {
             ExternalId = faceDetectionResult.FaceId,
-            Source = FaceSource.Api,
+            Source = FaceSource.ARFaceRecLib,
             X = faceDetectionResult.Box.Cx,
             Y = faceDetectionResult.Box.Cy,
             Width = faceDetectionResult.Box.Width,

@@ -3,9 +3,7 @@
 using Microsoft.EntityFrameworkCore;
 using MvvmCross;
 using NLog;
-using Nordetia.Core.DatabaseProvider.CommandService;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Core.Services.Families;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Repository.Enums;
@@ -532,7 +530,7 @@ namespace Nordetia.Core.Services.Api
                                             // other faces of the old person are flagged modified
                                             // because that person loses a face and may become
                                             // orphaned.
-                                            if (originalPerson?.IdentificationStatus == PersonIdentificationStatus.Unknown)
+                                            if (originalPerson?.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                             {
                                                 entityChangeTracker.AddModifiedPerson(face.Person);
                                                 entityChangeTracker.AddOrphanedPersonId(face.PersonId.Value);
@@ -770,7 +768,7 @@ namespace Nordetia.Core.Services.Api
                                     // image's metadata is marked for rewriting.
                                     if (face.NordetiaImageId.HasValue)
                                     {
-                                        entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, MetadataSections.KeywordsAndRegions);
+                                        entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, MetadataSections.Keywords | MetadataSections.FaceRegions);
                                     }
                                 }
                             }
@@ -794,7 +792,7 @@ namespace Nordetia.Core.Services.Api
                                 face.SuggestionCandidate = false;
 
                                 if (face.NordetiaImageId.HasValue)
-                                    entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, MetadataSections.KeywordsAndRegions);
+                                    entityChangeTracker.AddImageWithDirtyMetadata(face.NordetiaImageId.Value, MetadataSections.Keywords | MetadataSections.FaceRegions);
                             }
 
                         }

@@ -100,7 +100,7 @@ namespace Nordetia.Core.Services.Api
         /// <param name="suspects">Suspects to look up, API will find and populate Ids of matching faces.</param>
         /// <param name="subjects">Subjects to look up, API will find and populate Ids of matching faces.</param>
         /// <param name="addMissingFaces">when true, if a face is not found by FaceId, it will be created</param>
-        Task<RecognizedFace[]> GetFaces(string[] faceIds, string[] suspects, string[] subjects, bool addMissingFaces = true);
+        Task<RecognizedFace[]> GetFaces(string[] faceIds, string[] suspects = null, string[] subjects = null, bool addMissingFaces = true);
 
         /// <summary>
         /// Watches for changes to the server provided face data, timeout or -1 for unlimited wait (default)
@@ -126,6 +126,6 @@ namespace Nordetia.Core.Services.Api
         /// Always reported at MAX_VERSION server-side.
         /// </summary>
         /// <param name="targetVersion">The current TARGET_VERSION used in comparison logic.</param>
-        Task<FaceTemplateDistributionResponse> GetTemplateDistribution(int? targetVersion);
+        Task<FaceTemplateDistributionResponse> GetTemplateDistribution(int? targetVersion = null);
     }
 }

@@ -1,9 +1,6 @@
 using System.Threading.Tasks;
-using Nordetia.Core.Constants;
-using Nordetia.Core.DependencyInjection;
 using Nordetia.Core.Services.Api.Models;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Core.Services.System;
 
 namespace Nordetia.Core.Services.Api
 {

@@ -1,9 +1,5 @@
 using System.Threading.Tasks;
-using Nordetia.Core.Constants;
-using Nordetia.Core.DependencyInjection;
-using Nordetia.Core.Services.Configuration;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Core.Services.System;
 
 namespace Nordetia.Core.Services.Api
 {

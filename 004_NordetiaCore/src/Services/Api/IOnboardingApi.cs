@@ -1,15 +1,11 @@
 using System.Threading.Tasks;
-using Nordetia.Core.Constants;
-using Nordetia.Core.DependencyInjection;
 using System.Net.Http;
 using System;
 using Nordetia.Core.Services.Entities;
 using System.Security.Cryptography.X509Certificates;
 using Nordetia.Repository.Models;
 using Newtonsoft.Json;
-using Nordetia.Core.Services.Logging;
 using Nordetia.Core.Services.Api.Models;
-using Nordetia.Core.Services.System;
 
 namespace Nordetia.Core.Services.Api
 {

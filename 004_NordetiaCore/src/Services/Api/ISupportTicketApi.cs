@@ -2,10 +2,7 @@ using System;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Nordetia.Core.Constants;
-using Nordetia.Core.Services.Logging;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Core.Services.System;
 
 namespace Nordetia.Core.Services.Api
 {

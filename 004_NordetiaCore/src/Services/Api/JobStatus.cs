@@ -1,8 +1,4 @@
-using Nordetia.Core.Constants;
-using Nordetia.Core.DependencyInjection;
-using Nordetia.Core.Services.Configuration;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Core.Services.System;
 
 namespace Nordetia.Core.Services.Api
 {

@@ -16,6 +16,11 @@ namespace Nordetia.Core.Services.Api
         public const int MaxUserFileCount = 3;
 
         /// <summary>
+        /// diagnosticType of the log and catalog archives the app packs itself.
+        /// </summary>
+        public const string DiagnosticTypeZip = "ZIP";
+
+        /// <summary>
         /// Maps by extension only, ignoring case: png/jpg/jpeg become SCREENSHOT; pdf, mp4 and docx
         /// become FILE. Any other extension, or a null, blank or extension-less path, returns false
         /// with both outputs null.

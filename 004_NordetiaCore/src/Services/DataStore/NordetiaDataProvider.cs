@@ -162,7 +162,7 @@ public class NordetiaDataProvider : INordetiaDataProviderService
                 if (f.Person != null)
                 {
                     trackedFace.IdentificationStatus = f.Person.IdentificationStatus;
-                    if (f.Person.IdentificationStatus == PersonIdentificationStatus.Tentative)
+                    if (f.Person.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                     {
                         // Assumes a face with a loaded Person has PersonId set and that person is
                         // already in People; otherwise the indexer throws.

@@ -59,7 +59,7 @@ namespace Nordetia.Core.Services.Entities
                 // and it also has no suggestion, is not set aside and is not deleted.
                 long[] unknownFaces = await GetAmbientDbContext().Faces
                     .Where(f =>
-                        (f.Person.IdentificationStatus == PersonIdentificationStatus.Unknown || f.Person == null || f.PersonId == null) &&
+                        (f.Person.IdentificationStatus == PersonIdentificationStatus.NotIdentified || f.Person == null || f.PersonId == null) &&
                         (f.Suggestion == null) &&
                         (f.SavedForLater == false) &&
                         (f.Deleted == false))
@@ -198,7 +198,7 @@ namespace Nordetia.Core.Services.Entities
                 else
                 {
                     tf.NumFacesInCluster = 1;
-                    tf.IdentificationStatus = PersonIdentificationStatus.Unknown;
+                    tf.IdentificationStatus = PersonIdentificationStatus.NotIdentified;
                 }
             });
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Nordetia.Core.DependencyInjection;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.DataStore;
 using Nordetia.Repository.Models;

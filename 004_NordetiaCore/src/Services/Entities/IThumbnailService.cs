@@ -21,16 +21,16 @@ namespace Nordetia.Core.Services.Entities
         /// <summary>
         /// Exports one person's face thumbnails, with that person's name used for naming.
         /// </summary>
-        Task ExportFaceThumbnails(long[] faceIds, string personName, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.LastNameFirstName);
+        Task ExportFaceThumbnails(long[] faceIds, string personName, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.LastNameFirst);
         /// <summary>
         /// Exports thumbnails for several people, with names written in the given format.
         /// </summary>
-        Task ExportFaceThumbnails(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.LastNameFirstName);
+        Task ExportFaceThumbnails(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.LastNameFirst);
         /// <summary>
         /// Exports one identifying thumbnail per person; its default name format is first name
         /// first, unlike the other export calls.
         /// </summary>
-        Task ExportFaceIdentifyingThumbnails(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.FirstNameLastName);
+        Task ExportFaceIdentifyingThumbnails(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.AsIs);
         Task RegenerateFaceThumbnail(Face face, NordetiaImage nordetiaImage);
         /// <summary>
         /// Produces a face-sized thumbnail from a file path, orientation and rectangle.

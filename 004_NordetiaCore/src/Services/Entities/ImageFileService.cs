@@ -5,10 +5,9 @@ using System.Threading.Tasks;
 using LinqKit;
 using Microsoft.EntityFrameworkCore;
 using Nordetia.Core.Models;
-using static IOUtilities;
-using static StringExtensions;
+using static Nordetia.Core.IOUtilities;
+using static Nordetia.Core.StringExtensions;
 using Nordetia.Core.Utility;
-using Nordetia.Core.Interfaces;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
 using Zejji.Entity;
@@ -251,7 +250,7 @@ public class ImageFileService : GenericEntityService<ImageFile, NordetiaDataCont
 
             // Takes libraries that are the folder itself (ignoring a trailing backslash and case)
             // or that the folder sits inside.
-            if (!IsSubPathOf(normalizedBase, normalizedLibrary) &&
+            if (!normalizedBase.IsSubPathOf(normalizedLibrary) &&
                 !string.Equals(normalizedBase.TrimEnd('\\'), normalizedLibrary.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 continue;
 
@@ -329,7 +328,7 @@ public class ImageFileService : GenericEntityService<ImageFile, NordetiaDataCont
                     // Drops images with any confirmed face whose person is unnamed or not in the
                     // included list.
                     hq = hq.And(i => !i.NordetiaImage.Faces
-                                        .Where(f => f.Person.IdentificationStatus == PersonIdentificationStatus.Confirmed)
+                                        .Where(f => f.Person.IdentificationStatus == PersonIdentificationStatus.Identified)
                                         .Any(f => f.Person.Name == null || !includedNamesLower.Contains(f.Person.Name.ToLower())));
                 }
             }
@@ -352,7 +351,7 @@ public class ImageFileService : GenericEntityService<ImageFile, NordetiaDataCont
 
         if (imageFileSearchCriteria.IncludePhotosWithUntaggedFaces)
         {
-            q = q.Or(i => i.NordetiaImage.Faces.Count() > 0 && i.NordetiaImage.Faces.Any(f => f.Person.IdentificationStatus == PersonIdentificationStatus.Unidentified));
+            q = q.Or(i => i.NordetiaImage.Faces.Count() > 0 && i.NordetiaImage.Faces.Any(f => f.Person.IdentificationStatus == PersonIdentificationStatus.NotIdentified));
         }
         
         return q;

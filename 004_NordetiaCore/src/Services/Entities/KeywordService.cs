@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Nordetia.Core.Interfaces;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
 using Microsoft.EntityFrameworkCore;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Nordetia.Repository.Models;
-using Nordetia.Repository.Interfaces;
 using Nordetia.Repository;
 using Zejji.Entity;
 

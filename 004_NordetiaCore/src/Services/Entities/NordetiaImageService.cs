@@ -5,10 +5,8 @@ namespace Nordetia.Core.Services.Entities
     using System.IO;
     using System.Linq;
     using System.Threading.Tasks;
-    using Core.Services.Enums;
     using Core.Services.Import;
     using Core.Services.Imaging;
-    using Enums;
     using global::Nordetia.Repository;
     using global::Nordetia.Repository.Enums;
     using global::Nordetia.Repository.Models;
@@ -20,7 +18,6 @@ namespace Nordetia.Core.Services.Entities
     using Utility;
 
     using Zejji.Entity;
-    using Zejji.Extensions;
 
     public class NordetiaImageService : GenericEntityService<NordetiaImage, NordetiaDataContext>, INordetiaImageService
     {
@@ -377,11 +374,11 @@ public NordetiaImage GetNordetiaImage(Library library, string filePath)
                 other.NordetiaImage?.ImageFiles.Remove(other);
                 dbContext.ImageFiles.Remove(other);
 
-                // An image whose last file row was removed here is marked MissingFile rather than
+                // An image whose last file row was removed here is marked Removed rather than
                 // deleted, so its catalog data stays in place.
                 if (other.NordetiaImage != null && !other.NordetiaImage.ImageFiles.Any() &&
-                    other.NordetiaImage.Status != NordetiaImageStatus.MissingFile)
-                    other.NordetiaImage.Status = NordetiaImageStatus.MissingFile;
+                    other.NordetiaImage.Status != NordetiaImageStatus.Removed)
+                    other.NordetiaImage.Status = NordetiaImageStatus.Removed;
             }
         }
 
@@ -517,11 +514,11 @@ public NordetiaImage GetNordetiaImage(Library library, string filePath)
                 foreach (NordetiaImage nordetiaImage in nordetiaImages)
                 {
                     // Images that still have a file in another library are left Normal; only
-                    // images wholly inside this library are marked MissingFile. Rows are marked,
+                    // images wholly inside this library are marked Removed. Rows are marked,
                     // not deleted.
                     if (nordetiaImage.ImageFiles.All(f => f.LibraryId == libraryId))
                     {
-                        nordetiaImage.Status = NordetiaImageStatus.MissingFile;
+                        nordetiaImage.Status = NordetiaImageStatus.Removed;
                         db.Update(nordetiaImage);
                     }
                 }
@@ -537,8 +534,8 @@ public NordetiaImage GetNordetiaImage(Library library, string filePath)
 
                 foreach (NordetiaImage nordetiaImage in nordetiaImages)
                 {
-                    // RAW images are marked MissingFile rather than deleted.
-                    nordetiaImage.Status = NordetiaImageStatus.MissingFile;
+                    // RAW images are marked Removed rather than deleted.
+                    nordetiaImage.Status = NordetiaImageStatus.Removed;
                     db.Update(nordetiaImage);
                 }
             });
@@ -701,7 +698,7 @@ public NordetiaImage GetNordetiaImage(Library library, string filePath)
                 return DatePrecision.YearOnly;
             if (dt.Hour == 0 && dt.Minute == 0 && dt.Second == 0)
                 return DatePrecision.DateOnly;
-            return DatePrecision.Exact;
+            return DatePrecision.FullDateTime;
         }
 
         public Task FlagAllImagesWithFacesAsDirty()

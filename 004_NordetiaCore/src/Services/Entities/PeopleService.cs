@@ -362,7 +362,7 @@ namespace Nordetia.Core.Services.Entities
             // save it.
             Person newPerson = new Person
             {
-                IdentificationStatus = PersonIdentificationStatus.Unidentified,
+                IdentificationStatus = PersonIdentificationStatus.NotIdentified,
                 ExternalClusterId = clusterId,
                 CreateDate = DateTime.Now
             };

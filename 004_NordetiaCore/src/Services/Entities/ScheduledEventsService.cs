@@ -49,12 +49,12 @@ namespace Nordetia.Core.Services.Entities
                     Add(activationReminderEvent);
                 }
 
-                if (!db.ScheduledEvents.Any(s => s.EventType == ScheduledEventType.LicenseValidityVerification))
+                if (!db.ScheduledEvents.Any(s => s.EventType == ScheduledEventType.LicenseValidityCheck))
                 {
                     Logger.Debug("Creating new License Validity check event");
                     var licenseValidityCheckEvent = new ScheduledEvent
                     {
-                        EventType = ScheduledEventType.LicenseValidityVerification,
+                        EventType = ScheduledEventType.LicenseValidityCheck,
                         TriggerOnDate = DateTime.Now.AddMinutes(5),
                         Active = true,
                         CreatedOn = DateTime.Now
@@ -75,12 +75,12 @@ namespace Nordetia.Core.Services.Entities
                     Add(systemBackupReminderEvent);
                 }
 
-                if (!db.ScheduledEvents.Any(s => s.EventType == ScheduledEventType.CatalogBackup))
+                if (!db.ScheduledEvents.Any(s => s.EventType == ScheduledEventType.CloudCatalogBackup))
                 {
                     Logger.Debug("Creating new Cloud Catalog Backup event");
                     var cloudCatalogBackupEvent = new ScheduledEvent
                     {
-                        EventType = ScheduledEventType.CatalogBackup,
+                        EventType = ScheduledEventType.CloudCatalogBackup,
                         TriggerOnDate = DateTime.Now.AddMinutes(20), 
                         Active = true,
                         CreatedOn = DateTime.Now

@@ -33,6 +33,14 @@ namespace Nordetia.Core.Services.Entities
 
         public const int FACE_REC_SUGGESTION_ACCURACY_TOTAL_FACES_WARNING = 100000;
 
+        /// <summary>
+        /// File names of the face SDK's template and detection tools, which the face template
+        /// upgrade keeps when it clears the data files.
+        /// </summary>
+        public const string FaceNetTemplateGenExe = "facenet_template_gen.exe";
+        public const string OpenFaceTemplateGenExe = "openface_template_gen.exe";
+        public const string LibfaceDetectExe = "libface_detect.exe";
+
         private Settings cachedSettings;
         private object syncLock = new Object();
 

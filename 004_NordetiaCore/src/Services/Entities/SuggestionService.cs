@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using NLog;
 using Zejji.Entity;
 using Nordetia.Core.Commands.Suggestions;
-using Nordetia.Core.Extensions;
 using Nordetia.Repository.Models;
 using Nordetia.Repository;
 using Nordetia.Core.Services.Import;

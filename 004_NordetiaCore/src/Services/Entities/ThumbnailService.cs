@@ -12,6 +12,7 @@ using Nordetia.Core.Services.Imaging;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
+using Microsoft.EntityFrameworkCore;
 using Zejji.Entity;
 
 namespace Nordetia.Core.Services.Entities
@@ -266,7 +267,7 @@ namespace Nordetia.Core.Services.Entities
         /// cannot be created, the whole export returns early without a summary dialog. Any
         /// exception is logged, not rethrown.
         /// </summary>
-        public async Task ExportFaceThumbnails(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.ExportFormat)
+        public async Task ExportFaceThumbnails(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.AsIs)
         {
             using (DbContextScopeFactory.Create(DbContextScopeOption.JoinExisting))
             {
@@ -325,7 +326,7 @@ namespace Nordetia.Core.Services.Entities
         /// The dialog reports faceIds.Length, the requested count. Ids dropped for having no image
         /// or no thumbnail are still counted in it.
         /// </summary>
-        public async Task ExportFaceThumbnails(long[] faceIds, string personName, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.ExportFormat)
+        public async Task ExportFaceThumbnails(long[] faceIds, string personName, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.AsIs)
         {
             using (DbContextScopeFactory.Create(DbContextScopeOption.JoinExisting))
             {
@@ -375,7 +376,7 @@ namespace Nordetia.Core.Services.Entities
         /// no sequence prefix. That means two people whose formatted names match will overwrite the
         /// same file.
         /// </summary>
-        public async Task ExportFaceIdentifyingThumbnails(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.SmallFilenameFormat)
+        public async Task ExportFaceIdentifyingThumbnails(long[] peopleIds, string destFolder, PersonNameFormat nameFormat = PersonNameFormat.LastNameFirst)
         {
             using (DbContextScopeFactory.Create(DbContextScopeOption.JoinExisting))
             {
@@ -552,7 +553,7 @@ namespace Nordetia.Core.Services.Entities
         /// UnauthorizedAccessException, which stops the export of the remaining faces. Faces with
         /// no thumbnail are skipped without using up a number.
         /// </summary>
-        private async Task PrepareToExportThumbnails(long[] faceIds, string personName, string tmbnFolder, PersonNameFormat nameFormat = PersonNameFormat.ExportFormat)
+        private async Task PrepareToExportThumbnails(long[] faceIds, string personName, string tmbnFolder, PersonNameFormat nameFormat = PersonNameFormat.AsIs)
         {
             // Processes the faceids to export their thumbnails
             int totalFaces = faceIds.Length;
@@ -590,7 +591,7 @@ namespace Nordetia.Core.Services.Entities
         /// Returns false when the thumbnail row is missing or the write fails. A write failure
         /// shows an error dialog first. Any existing file of the same name is overwritten.
         /// </summary>
-        private async Task<bool> WriteThumbnailToFile(long thumbnailId, string personName, string tmbnFolder, int sequenceNumber = 1, int paddingWidth = 6, bool useSequencePrefix = true, PersonNameFormat nameFormat = PersonNameFormat.ExportFormat)
+        private async Task<bool> WriteThumbnailToFile(long thumbnailId, string personName, string tmbnFolder, int sequenceNumber = 1, int paddingWidth = 6, bool useSequencePrefix = true, PersonNameFormat nameFormat = PersonNameFormat.AsIs)
         {
             var thumbnail = await GetThumbnailAsync(thumbnailId);
             if (thumbnail == null)
@@ -632,7 +633,7 @@ namespace Nordetia.Core.Services.Entities
         /// treat the empty string as a signal to stop. The person's name is formatted and sanitized
         /// before use in the folder name.
         /// </summary>
-        private string CreateThumbnailFolder(string tmbnFolder, string personName, bool isIdentifyingThumbnail = false, PersonNameFormat nameFormat = PersonNameFormat.ExportFormat)
+        private string CreateThumbnailFolder(string tmbnFolder, string personName, bool isIdentifyingThumbnail = false, PersonNameFormat nameFormat = PersonNameFormat.AsIs)
         {
             try
             {
@@ -663,10 +664,10 @@ namespace Nordetia.Core.Services.Entities
         }
 
         /// <summary>
-        /// A blank or null name becomes "Unknown". Only ExportFormat keeps the name order, and
+        /// A blank or null name becomes "Unknown". Only AsIs keeps the name order, and
         /// every other format is reordered surname first.
         /// </summary>
-        private string FormatPersonNameForFile(string personName, PersonNameFormat nameFormat = PersonNameFormat.ExportFormat)
+        private string FormatPersonNameForFile(string personName, PersonNameFormat nameFormat = PersonNameFormat.AsIs)
         {
             if (string.IsNullOrWhiteSpace(personName))
                 return "Unknown";
@@ -674,7 +675,7 @@ namespace Nordetia.Core.Services.Entities
             // Trim the name
             var trimmedName = personName.Trim();
 
-            if (nameFormat == PersonNameFormat.ExportFormat)
+            if (nameFormat == PersonNameFormat.AsIs)
             {
                 // Regular format: just return the trimmed name as-is
                 return trimmedName;

@@ -327,7 +327,7 @@ namespace Nordetia.Core.Services.Export
 
             // Deleted faces are left out; the rest are sorted by display name, and faces with the
             // same name by X position, so left comes before right.
-            var faces = (await faceService.GetFacesByNordetiaImage(nordetiaImage.Id, includePerson: true))
+            var faces = (await faceService.GetFacesByNordetiaImage(nordetiaImage.Id, includePeople: true))
                 .Where(f => !f.Deleted)
                 .OrderBy(f => PersonDisplayName(f), StringComparer.CurrentCultureIgnoreCase)
                 .ThenBy(f => f.X)
@@ -450,9 +450,9 @@ namespace Nordetia.Core.Services.Export
         {
             switch (source)
             {
-                case FaceSource.Imported:
+                case FaceSource.ImportedFace:
                     return "Imported";
-                case FaceSource.Detected:
+                case FaceSource.ARFaceRecLib:
                     return "Detected";
                 case FaceSource.Manual:
                     return "Manual";

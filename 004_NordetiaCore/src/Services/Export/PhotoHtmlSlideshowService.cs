@@ -304,7 +304,7 @@ public class PhotoHtmlSlideshowService : ServiceBase, IPhotoHtmlSlideshowService
         // "2019-07" rather than an invented day.
         switch (nordetiaImage.ImageDatePrecision)
         {
-            case Nordetia.Repository.Enums.DatePrecision.Year:
+            case Nordetia.Repository.Enums.DatePrecision.YearOnly:
                 return date.ToString("yyyy");
 
             case Nordetia.Repository.Enums.DatePrecision.Month:

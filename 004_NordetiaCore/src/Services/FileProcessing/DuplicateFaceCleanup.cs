@@ -146,7 +146,7 @@ namespace Nordetia.Core.Services.FileProcessing
             // suggestion state alone (4) beats Person plus user source (2 + 1 = 3).
             if (face.SuggestionCandidate) score += 4;   // grouping-page state
             if (face.PersonId.HasValue) score += 2;     // user assigned to a Person
-            if (face.Source == FaceSource.User) score++;
+            if (face.Source == FaceSource.Manual) score++;
             return score;
         }
 

@@ -695,7 +695,7 @@ namespace Nordetia.Core.Services.FileProcessing
                                 // Only an Unknown person with a non-empty name has its recognition
                                 // subject removed. The name is collected now and deleted only
                                 // after SaveChanges succeeds.
-                                if (orphanedPerson.IdentificationStatus == PersonIdentificationStatus.Unknown &&
+                                if (orphanedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified &&
                                     !string.IsNullOrEmpty(orphanedPerson.Name))
                                 {
                                     subjectNamesToDelete.Add(orphanedPerson.Name);

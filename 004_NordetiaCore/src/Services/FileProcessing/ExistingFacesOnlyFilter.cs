@@ -8,7 +8,7 @@ using Nordetia.Core.Models;
 namespace Nordetia.Core.Services.FileProcessing;
 
 /// <summary>
-/// Applies <see cref="FaceScanMode.DatabaseOnly"/> rules to filter API face results.
+/// Applies <see cref="FaceScanMode.ExistingFacesOnly"/> rules to filter API face results.
 /// </summary>
 public static class ExistingFacesOnlyFilter
 {
@@ -22,7 +22,7 @@ public static class ExistingFacesOnlyFilter
   {
     // Only the restricted scan mode honours the deleted flag; in every other mode a deleted match
     // does not stop the face being recreated.
-    return mode == FaceScanMode.DatabaseOnly && deleted;
+    return mode == FaceScanMode.ExistingFacesOnly && deleted;
   }
 
   /// <summary>
@@ -34,7 +34,7 @@ public static class ExistingFacesOnlyFilter
     // Faces that are deleted, parked for later or imported from a sidecar are never treated as
     // unnamed, whatever the suggestion or person state.
     if (face is null || face.Deleted || face.SavedForLater ||
-        face.Source == FaceSource.ImportedSidecar)
+        face.Source == FaceSource.ImportedFace)
     {
       return false;
     }

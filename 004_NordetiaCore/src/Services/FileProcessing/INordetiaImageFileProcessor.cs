@@ -14,7 +14,7 @@ namespace Nordetia.Core.Services.FileProcessing
         /// <summary>
         /// Creates a new NordetiaImage with file attributes. Does NOT persist — caller owns addition to repository and SaveChanges.
         /// </summary>
-        Task<NordetiaImage> ProcessNordetiaImage(ImageFileOperationResult imageFileOperationResult, ImageFaceDetectionResult imageFaceDetectionResult, bool submitSdkFaces = true, FaceScanMode faceScanMode = FaceScanMode.FindAllFaces, bool forceRescan = false);
+        Task<NordetiaImage> ProcessNordetiaImage(ImageFileOperationResult imageFileOperationResult, ImageFaceDetectionResult imageFaceDetectionResult, bool submitSdkFaces = true, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces, bool forceRescan = false);
 
         /// <summary>
         /// Updates an existing NordetiaImage with SDK detection results (Phase C - people-made-known).

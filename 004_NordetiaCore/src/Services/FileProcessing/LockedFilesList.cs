@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
 using NLog;
-using Nordetia.Core.Config;
 using Nordetia.Core.Imaging;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Utility;
@@ -75,7 +74,7 @@ public class LockedFilesList : ServiceBase, ILockedFilesList
 
       // The sidecar path is locked whether or not the file exists, and Release must build the same
       // path so nothing is left behind.
-      if (nordetiaImage.Type.IsFeatureMetadataSupported(Imaging.MetadataFeatures.ReadSidecarXmp))
+      if (nordetiaImage.Type.IsFeatureMetadataSupported(MetadataFeatures.ReadSidecarXmp))
       {
         // Also lock the XMP sidecar if one exists
         var xmpPath = IOUtilities.BuildXmpSidecarFilePath(filePath);
@@ -97,7 +96,7 @@ public class LockedFilesList : ServiceBase, ILockedFilesList
   {
     // Short-path resolution can touch the disk, so it is done before the read lock is taken to
     // keep the lock held briefly.
-    var adjustedPath = fileName.GetAdjustedPath();
+    var adjustedPath = PathAdapter.GetAdjustedPath(fileName);
     var rawPath = PathAdapter.StripLongPathPrefix(fileName);
     var shortPath = TryGetShortPath(fileName);
 
@@ -111,12 +110,12 @@ public class LockedFilesList : ServiceBase, ILockedFilesList
 
       // The input is checked in three forms: adjusted, without the long-path prefix, and as its
       // short name. Any one of them matching counts as locked.
-      if (!string.IsNullOrWhiteSpace(rawPath) && lockedFiles.Contains(rawPath.GetAdjustedPath()))
+      if (!string.IsNullOrWhiteSpace(rawPath) && lockedFiles.Contains(PathAdapter.GetAdjustedPath(rawPath)))
       {
         return true;
       }
 
-      if (!string.IsNullOrWhiteSpace(shortPath) && lockedFiles.Contains(PathAdapter.StripLongPathPrefix(shortPath).GetAdjustedPath()))
+      if (!string.IsNullOrWhiteSpace(shortPath) && lockedFiles.Contains(PathAdapter.GetAdjustedPath(PathAdapter.StripLongPathPrefix(shortPath))))
       {
         return true;
       }
@@ -157,7 +156,7 @@ public class LockedFilesList : ServiceBase, ILockedFilesList
       var filePath = imageFile.GetAbsoluteFilePath(library);
       RemovePathWithVariants(filePath);
 
-      if (nordetiaImage.Type.IsFeatureMetadataSupported(Imaging.MetadataFeatures.ReadSidecarXmp))
+      if (nordetiaImage.Type.IsFeatureMetadataSupported(MetadataFeatures.ReadSidecarXmp))
       {
         // Also release the XMP sidecar if we locked one
         var xmpPath = IOUtilities.BuildXmpSidecarFilePath(filePath);
@@ -181,13 +180,13 @@ public class LockedFilesList : ServiceBase, ILockedFilesList
       return;
     }
 
-    var adjustedPath = path.GetAdjustedPath();
+    var adjustedPath = PathAdapter.GetAdjustedPath(path);
     lockedFiles.Add(adjustedPath);
 
     var shortPath = TryGetShortPath(path);
     if (!string.IsNullOrWhiteSpace(shortPath))
     {
-      var adjustedShortPath = PathAdapter.StripLongPathPrefix(shortPath).GetAdjustedPath();
+      var adjustedShortPath = PathAdapter.GetAdjustedPath(PathAdapter.StripLongPathPrefix(shortPath));
       lockedFiles.Add(adjustedShortPath);
     }
   }
@@ -199,7 +198,7 @@ public class LockedFilesList : ServiceBase, ILockedFilesList
       return;
     }
 
-    var adjustedPath = path.GetAdjustedPath();
+    var adjustedPath = PathAdapter.GetAdjustedPath(path);
     // Removing a path drops one entry per spelling and keeps no count, so two Adds of a path are
     // undone by a single Release.
     lockedFiles.Remove(adjustedPath);
@@ -209,7 +208,7 @@ public class LockedFilesList : ServiceBase, ILockedFilesList
     {
       // The short name is looked up again here; if the file is gone by now the short entry cannot
       // be resolved and stays in the set.
-      var adjustedShortPath = PathAdapter.StripLongPathPrefix(shortPath).GetAdjustedPath();
+      var adjustedShortPath = PathAdapter.GetAdjustedPath(PathAdapter.StripLongPathPrefix(shortPath));
       lockedFiles.Remove(adjustedShortPath);
     }
   }
@@ -231,7 +230,7 @@ public class LockedFilesList : ServiceBase, ILockedFilesList
     }
 
     // If the raw path fails, the adjusted form is tried, for example a long-path-prefixed path.
-    var adjustedPath = rawPath.GetAdjustedPath();
+    var adjustedPath = PathAdapter.GetAdjustedPath(rawPath);
     if (!string.Equals(adjustedPath, rawPath, StringComparison.Ordinal))
     {
       shortPath = TryGetShortPathNative(adjustedPath);

@@ -83,7 +83,7 @@ namespace Nordetia.Core.Services.FileProcessing
         /// Create records in the Application data store that match the "Regioninfo" contained in an image's XMP metadata 
         /// </summary>
         public async Task<NordetiaImage> ProcessNordetiaImage(ImageFileOperationResult imageFileOperationResult,
-            ImageFaceDetectionResult imageFaceDetectionResult, bool submitSdkFaces = true, FaceScanMode faceScanMode = FaceScanMode.All, bool forceRescan = false)
+            ImageFaceDetectionResult imageFaceDetectionResult, bool submitSdkFaces = true, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces, bool forceRescan = false)
         {
             NordetiaImage nordetiaImage = imageFileOperationResult.NordetiaImage;
             ImageFile imageFile = imageFileOperationResult.ImageFile;
@@ -374,7 +374,7 @@ namespace Nordetia.Core.Services.FileProcessing
                     if (descriptionChanged) dirtySections |= MetadataSections.Description;
                     if (authorChanged) dirtySections |= MetadataSections.Author;
                     if (copyrightChanged) dirtySections |= MetadataSections.Copyright;
-                    if (locationTitleChanged) dirtySections |= MetadataSections.Location;
+                    if (locationTitleChanged) dirtySections |= MetadataSections.GeoCoords;
                     // An empty flag set is never queued, so a metadata change that altered no
                     // tracked text adds no write-back entry.
                     if (dirtySections != MetadataSections.None)
@@ -543,11 +543,11 @@ namespace Nordetia.Core.Services.FileProcessing
                  !string.IsNullOrWhiteSpace(nordetiaImage.AddressLine) ||
                  !string.IsNullOrWhiteSpace(nordetiaImage.LocationTitle)))
             {
-                dirtySections |= MetadataSections.Location;
+                dirtySections |= MetadataSections.GeoCoords;
             }
 
             if (settings.ExportDateTimeTaken.GetValueOrDefault() && nordetiaImage.ImageDate.HasValue)
-                dirtySections |= MetadataSections.ImageDate;
+                dirtySections |= MetadataSections.DateTimeTaken;
             if (settings.ExportTitle.GetValueOrDefault() && !string.IsNullOrWhiteSpace(nordetiaImage.Title))
                 dirtySections |= MetadataSections.Title;
             if (settings.ExportDescription.GetValueOrDefault() && !string.IsNullOrWhiteSpace(nordetiaImage.Description))
@@ -806,7 +806,7 @@ namespace Nordetia.Core.Services.FileProcessing
                 dbFace.ExternalId = apiFace.FaceId;
                 dbFace.Quality = apiFace.Quality;
                 // For faces imported through a third-party application, we give preference to the coordinates received from metadata.
-                if (dbFace.Source != FaceSource.ImportingApplication)
+                if (dbFace.Source != FaceSource.ImportedFace)
                 {
                     dbFace.X = apiFace.Box.Cx;
                     dbFace.Y = apiFace.Box.Cy;
@@ -822,7 +822,7 @@ namespace Nordetia.Core.Services.FileProcessing
                         // An unassigned or unidentified face goes to recognition. An identified
                         // face that is a suggestion candidate instead updates its person's
                         // subject.
-                        if (dbFace.Person == null || dbFace.Person.IdentificationStatus == PersonIdentificationStatus.Unidentified)
+                        if (dbFace.Person == null || dbFace.Person.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                             await faceRecognitionService.AddFaces(new string[] { dbFace.ExternalId });
 
                         else if (dbFace.SuggestionCandidate)
@@ -1006,7 +1006,7 @@ namespace Nordetia.Core.Services.FileProcessing
                         {
                             Logger.Debug("ExistingFacesOnly: leaving unmatched deleted face {0} deleted", item.DbFace.Id);
                         }
-                        else if (item.DbFace.Source != FaceSource.ImportingApplication)
+                        else if (item.DbFace.Source != FaceSource.ImportedFace)
                         {
                             await DiscardFaceMissingFromScan(item.DbFace);
                         }
@@ -1049,11 +1049,11 @@ namespace Nordetia.Core.Services.FileProcessing
             if (face.PersonId.HasValue)
             {
                 Person person = peopleService.Find(face.PersonId);
-                shouldHardDelete = person.IdentificationStatus == PersonIdentificationStatus.Unidentified;
+                shouldHardDelete = person.IdentificationStatus == PersonIdentificationStatus.NotIdentified;
 
                 if (!shouldHardDelete)
                 {
-                    face.Source = FaceSource.ImportingApplication;
+                    face.Source = FaceSource.ImportedFace;
                     faceService.Update(face);
                     entityChangeTracker.AddModifiedFace(face);
                     entityChangeTracker.AddModifiedPerson(person);
@@ -1411,7 +1411,7 @@ namespace Nordetia.Core.Services.FileProcessing
             // Otherwise the stored coordinates are kept.
             bool isGpsDataComplete = (gpsPosition != null &&
                                       gpsPosition.IsValidCoordinate &&
-                                      gpsPosition.Dimension >= 2);
+                                      gpsPosition.Dimension >= GpsPosition.Dimensions.XY);
 
             // Always load gps lat/lon coords if they are complete
             if (isGpsDataComplete)
@@ -1479,7 +1479,7 @@ namespace Nordetia.Core.Services.FileProcessing
                                           || UserMetadataText.HasImplausibleBinaryText(originalLine);
             if (locationChanged && (fromMetadataChange || clearedImplausibleAddress))
             {
-                entityChangeTracker?.AddImageWithDirtyMetadata(nordetiaImage.Id, MetadataSections.Location);
+                entityChangeTracker?.AddImageWithDirtyMetadata(nordetiaImage.Id, MetadataSections.GeoCoords);
             }
         }
 

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Nordetia.Core.Services.ImageImport;
 using Nordetia.Core.Services.Imaging;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Imaging.Metadata;
@@ -403,7 +402,7 @@ namespace Nordetia.Core.Services.FileProcessing
                         }
                     }
 
-                    if ((metadataSections & MetadataSections.Location) == MetadataSections.Location)
+                    if ((metadataSections & MetadataSections.GeoCoords) == MetadataSections.GeoCoords)
                     {
                         Logger.Debug("Updating GeoCoords");
                         var gpsPostion = nordetiaImage.BuildGPSPosition();
@@ -461,7 +460,7 @@ namespace Nordetia.Core.Services.FileProcessing
                 }
 
 
-                if ((metadataSections & MetadataSections.DateTaken) == MetadataSections.DateTaken)
+                if ((metadataSections & MetadataSections.DateTimeTaken) == MetadataSections.DateTimeTaken)
                 {
                     Logger.Debug("Updating DateTaken to '{0}'",
                         nordetiaImage.ImageDate.HasValue ? nordetiaImage.ImageDate.Value.ToString("s") : "<empty>");
@@ -740,8 +739,7 @@ namespace Nordetia.Core.Services.FileProcessing
                                 try
                                 {
                                     imageStream.Seek(0, SeekOrigin.Begin);
-                                    pixelHash = imageStream
-                                        .CalculatePixelDataMD5Hash(fileType)
+                                    pixelHash = ImageUtils.CalculatePixelDataMD5Hash(imageStream, fileType)
                                         .FormatAsHexString();
                                 }
                                 catch (Exception ex)
@@ -937,17 +935,17 @@ namespace Nordetia.Core.Services.FileProcessing
         internal static bool IsFullMetadataRewrite(MetadataSections sections)
         {
             return (sections & (MetadataSections.FaceRegions
-                | MetadataSections.Location
+                | MetadataSections.GeoCoords
                 | MetadataSections.Keywords
-                | MetadataSections.DateTaken
+                | MetadataSections.DateTimeTaken
                 | MetadataSections.Title
                 | MetadataSections.Description
                 | MetadataSections.Author
                 | MetadataSections.Copyright))
                 == (MetadataSections.FaceRegions
-                    | MetadataSections.Location
+                    | MetadataSections.GeoCoords
                     | MetadataSections.Keywords
-                    | MetadataSections.DateTaken
+                    | MetadataSections.DateTimeTaken
                     | MetadataSections.Title
                     | MetadataSections.Description
                     | MetadataSections.Author

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Nordetia.Repository.Models;
 using Nordetia.Core.Models;
-using Nordetia.Core.Utils;
 using Nordetia.Core.Imaging;
 
 namespace Nordetia.Core.Services.Imaging
@@ -48,7 +47,7 @@ namespace Nordetia.Core.Services.Imaging
                     // Also reached when the file is shorter than 8 bytes, because ReadExactly
                     // throws EndOfStreamException.
                     Logger.Debug("File '" + filePath + "' had an error on opening for reading with message " + ex.Message);
-                    return ImageFileType.Unknown;
+                    return ImageFileType.Unsupported;
                 }
             }
 
@@ -71,7 +70,7 @@ namespace Nordetia.Core.Services.Imaging
         {
             // Need at least 4 bytes to identify TIFF and HEIC formats
             if (imgBytes == null || imgBytes.Length < 4)
-                return ImageFileType.Unknown;
+                return ImageFileType.Unsupported;
 
             if (imgBytes.Take(BYTE_HEADER_JPEG.Length).SequenceEqual(BYTE_HEADER_JPEG))
             {
@@ -98,7 +97,7 @@ namespace Nordetia.Core.Services.Imaging
                 return ImageFileType.Heic;
             }
 
-            return ImageFileType.Unknown;
+            return ImageFileType.Unsupported;
         }
 
         public ImageFileType GetImageFileTypeFromFileName(string filePath)
@@ -153,7 +152,7 @@ namespace Nordetia.Core.Services.Imaging
                 case ".sr2":
                 case ".srf":
                 case ".srw":
-                case ".x3f": return ImageFileType.Other;
+                case ".x3f": return ImageFileType.Raw;
                 // These RAW-like extensions are deliberately grouped with default and treated as
                 // Unknown, so they are not imported.
                 case ".ari":
@@ -161,7 +160,7 @@ namespace Nordetia.Core.Services.Imaging
                 case ".gpr":
                 case ".r3d":
                 case ".rwz":
-                default: return ImageFileType.Unknown;
+                default: return ImageFileType.Unsupported;
             }
         }
 
@@ -337,12 +336,12 @@ namespace Nordetia.Core.Services.Imaging
         {
             // Non-RAW known types always qualify. Among RAW (Other) files only the listed
             // extensions do, and an empty path means no.
-            if (imageFileType == ImageFileType.Unknown)
+            if (imageFileType == ImageFileType.Unsupported)
             {
                 return false;
             }
 
-            if (imageFileType != ImageFileType.Other)
+            if (imageFileType != ImageFileType.Raw)
             {
                 return true;
             }

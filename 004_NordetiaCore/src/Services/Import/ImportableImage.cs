@@ -12,7 +12,7 @@ namespace Nordetia.Core.Services.Import
     public class ImportableImage
     {
         public string Path { get; set; } = null!;
-        public ImageAttributes ImageAttributes { get; set; } = null!;
+        public ImageAttributes ImageAttributes { get; set; }
         public byte[] Hash { get; set; } = null!;
         public List<MetadataFaceRegion> FaceRegions { get; set; } = null!;
         public GpsPosition GpsPosition { get; set; } = null!;

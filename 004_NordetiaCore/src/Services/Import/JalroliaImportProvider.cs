@@ -128,7 +128,7 @@ public class JalroliaImportProvider : IImageImportProvider
 
         this.logger.Debug("Importing file '{0}'", jalroliaFileData.Path);
 
-        ImageFileType imageFileType = ImageFileType.Undetermined;
+        ImageFileType imageFileType = ImageFileType.Unsupported;
         ImageAttributes imageAttributes = default;
         ImageMetadata metadata = null!;
 
@@ -197,7 +197,7 @@ public class JalroliaImportProvider : IImageImportProvider
     if (string.IsNullOrWhiteSpace(xmlPath))
       return xmlPath;
 
-    string normalized = xmlPath.NormalizePath();
+    string normalized = IOUtilities.NormalizePath(xmlPath);
     if (File.Exists(normalized))
       return Path.GetFullPath(normalized);
 
@@ -207,7 +207,7 @@ public class JalroliaImportProvider : IImageImportProvider
     // Trailing separators are trimmed so that the root plus "\" prefix test and the Substring
     // offsets line up. For example, root "D:\Lib\" gives "D:\Lib", and "D:\Lib\a\b.jpg" gives
     // relative "a\b.jpg".
-    string normalizedRoot = Path.GetFullPath(libraryRoot.NormalizePath().TrimEnd('\\'));
+    string normalizedRoot = Path.GetFullPath(IOUtilities.NormalizePath(libraryRoot).TrimEnd('\\'));
     string relative;
 
     if (Path.IsPathRooted(normalized))

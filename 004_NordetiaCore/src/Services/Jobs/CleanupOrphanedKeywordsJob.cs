@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
-using Nordetia.Core.Services.Metadata;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Repository.Models;
 using Zejji.Entity;

@@ -12,11 +12,9 @@ using Nordetia.Core.Messaging;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
-using Nordetia.Core.Services.Scanning;
 using Nordetia.Core.Services.Imaging;
 using Nordetia.Repository.Enums;
 using Nordetia.Repository.Models;
-using Nordetia.Repository.Utility;
 
 namespace Nordetia.Core.Services.Jobs
 {
@@ -52,7 +50,7 @@ namespace Nordetia.Core.Services.Jobs
         /// Throws if the library cannot be loaded. The folder and the rule set are fixed here and
         /// not reloaded when the job runs.
         /// </summary>
-        public FileScanJob(ImageFileOperationResult fileOperationResult, JobPriority jobPriority = JobPriority.High, FaceScanMode faceScanMode = FaceScanMode.FullRescan, bool forceRescan = false)
+        public FileScanJob(ImageFileOperationResult fileOperationResult, JobPriority jobPriority = JobPriority.High, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces, bool forceRescan = false)
         {
             if (fileOperationResult == null) throw new ArgumentNullException("fileOperationResult");
 
@@ -190,13 +188,13 @@ namespace Nordetia.Core.Services.Jobs
                     }
 
                     // Any exclusion removes the file record. The image is cleaned up only when
-                    // that removal leaves it PendingRemoval.
+                    // that removal leaves it Removed.
                     if (fileDoesNotExist | fileIsExcludedByTypeRule | fileIsExcludedByNameRule | fileIsExcludedByFolderRule)
                     {
                         // The file matches a configured exclusion rule, so it must be
                         // removed (and, if it was the last non-deleted copy, cleaned up) from the catalog.
                         ImageFileOperationResult removalOperationResult = imageFileManagerService.FileRemoved(library, Path);
-                        if (removalOperationResult.NordetiaImage != null && removalOperationResult.NordetiaImage.Status == NordetiaImageStatus.PendingRemoval)
+                        if (removalOperationResult.NordetiaImage != null && removalOperationResult.NordetiaImage.Status == NordetiaImageStatus.Removed)
                         {
                             await nordetiaImageFileProcessor.CleanupNordetiaImageOnRemoval(removalOperationResult.NordetiaImage);
                         }

@@ -2,15 +2,12 @@ using System;
 using Nordetia.Core.Resources;
 using MvvmCross;
 using NLog;
-using Nordetia.Core.Services.Scanning;
 using Nordetia.Core.Services.Imaging;
-using Nordetia.Repository.Utility;
 using System.Collections.Generic;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;   
 using Nordetia.Repository.Models; 
 using Nordetia.Repository.Enums;
-using Nordetia.Repository.Services;
 using LinqKit;
 using Zejji.Entity;
 

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Nordetia.Core.Messaging;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Core.Services.FileHandling;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Core.Services.Import;
 using Nordetia.Repository.Models;

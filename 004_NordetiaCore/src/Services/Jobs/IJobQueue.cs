@@ -23,7 +23,7 @@ namespace Nordetia.Core.Services.Jobs
         /// <param name="faceScanMode">Main, Peripheral, or both. Defaults to FindAllFaces.</param>
         /// <param name="isUserInitiated">True for user-initiated scans.</param>
         /// <returns>True if the job was enqueued, false if the job queue is in a state where it doesn't accept anymore jobs.</returns>
-        bool EnqueueFolderScan(long libraryId, string path, bool forceRescanFolder, JobPriority jobPriority = JobPriority.Normal, FaceScanMode faceScanMode = FaceScanMode.FindAllFaces, bool isUserInitiated = false);
+        bool EnqueueFolderScan(long libraryId, string path, bool forceRescanFolder, JobPriority jobPriority = JobPriority.Normal, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces, bool isUserInitiated = false);
 
         /// <summary>
         /// Queue a job that resumes image processing for a library after an interrupted attempt.
@@ -40,7 +40,7 @@ namespace Nordetia.Core.Services.Jobs
         /// <param name="jobPriority">Job priority, defaults to high</param>
         /// <param name="faceScanMode">Main, Peripheral, or both scan mode. Defaults to FindAllFaces.</param>
         /// <returns>True if the job was enqueued, false if the job queue is in a state where it doesn't accept anymore jobs.</returns>
-        bool EnqueueFileScan(long libraryId, string path, bool forceEnqueue, JobPriority jobPriority = JobPriority.High, FaceScanMode faceScanMode = FaceScanMode.FindAllFaces);
+        bool EnqueueFileScan(long libraryId, string path, bool forceEnqueue, JobPriority jobPriority = JobPriority.High, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces);
 
         /// <summary>
         /// Queue a file scan without having to look up library id or root folder (library unmanaged jobs)
@@ -50,7 +50,7 @@ namespace Nordetia.Core.Services.Jobs
         /// <param name="forceEnqueue">True to enqueue even if the file already exists</param>
         /// <param name="jobPriority">Job priority, defaults to high</param>
         /// <param name="faceScanMode">Main, Peripheral, or both scan mode. Defaults to FindAllFaces.</param>
-        bool EnqueueFileScan(ImageFileOperationResult imageFileOperationResult, bool forceEnqueue, JobPriority jobPriority = JobPriority.High, FaceScanMode faceScanMode = FaceScanMode.FindAllFaces);
+        bool EnqueueFileScan(ImageFileOperationResult imageFileOperationResult, bool forceEnqueue, JobPriority jobPriority = JobPriority.High, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces);
 
         /// <summary>
         /// Queue a generic job.

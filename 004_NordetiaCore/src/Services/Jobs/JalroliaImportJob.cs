@@ -13,7 +13,6 @@ using Zejji.Entity;
 using System;
 using System.IO;
 using Nordetia.Core.Services.Import;
-using Nordetia.Core.Services.FileHandling;
 using Nordetia.Core.Resources;
 
 namespace Nordetia.Core.Services.Jobs

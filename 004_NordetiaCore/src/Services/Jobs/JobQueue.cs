@@ -104,7 +104,7 @@ namespace Nordetia.Core.Services.Jobs
 		/// </summary>
 		/// <param name="path">Path to image</param>
 		/// <returns>True if the file scan was enqueued or False if the image file couldn't be enqueued</returns>
-		public bool EnqueueFileScan(long libraryId, string path, bool forceEnqueue, JobPriority jobPriority, FaceScanMode faceScanMode = FaceScanMode.None)
+		public bool EnqueueFileScan(long libraryId, string path, bool forceEnqueue, JobPriority jobPriority, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces)
 		{
 			Logger.Debug("EnqueueFileScan()");
 
@@ -134,7 +134,7 @@ namespace Nordetia.Core.Services.Jobs
 			}
 		}
 
-		public bool EnqueueFileScan(ImageFileOperationResult imageFileOperationResult, bool forceEnqueue, JobPriority jobPriority, FaceScanMode faceScanMode = FaceScanMode.None)
+		public bool EnqueueFileScan(ImageFileOperationResult imageFileOperationResult, bool forceEnqueue, JobPriority jobPriority, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces)
 		{
 			Logger.Debug("EnqueueFileScan()");
 
@@ -174,7 +174,7 @@ namespace Nordetia.Core.Services.Jobs
 			return canEnqueue;
 		}
 
-		public bool EnqueueFolderScan(long libraryId, string path, bool forceRescanFolder, JobPriority jobPriority, FaceScanMode faceScanMode = FaceScanMode.None, bool isUserInitiated = false)
+		public bool EnqueueFolderScan(long libraryId, string path, bool forceRescanFolder, JobPriority jobPriority, FaceScanMode faceScanMode = FaceScanMode.AddNewFaces, bool isUserInitiated = false)
 		{
 			Logger.Info("EnqueueFolderScan(libraryId={0}, forceRescan={1}, faceScanMode={2}, path='{3}')", libraryId, forceRescanFolder, faceScanMode, path);
 
@@ -222,7 +222,7 @@ namespace Nordetia.Core.Services.Jobs
 					libraryPath,
 					forceRescan: false,
 					jobPriority: JobPriority.Low,
-					faceScanMode: FaceScanMode.None,
+					faceScanMode: FaceScanMode.AddNewFaces,
 					recursive: true,
 					note: null,
 					isUserInitiated: false,

@@ -116,7 +116,7 @@ namespace Nordetia.Core.Services.Jobs
 									Logger.Debug("Creating new System Maintenance job from Id {0}", job.Id);
 									queueJob = new SystemMaintenanceJob(job.Id);
 									break;
-								case JobType.ScheduledEventsExecution:
+								case JobType.ScheduledEventHandling:
 									Logger.Debug("Creating new Scheduled Event Handling job from Id {0}", job.Id);
 									queueJob = new ScheduledEventHandlerJob(job.Id);
 									break;
@@ -267,7 +267,7 @@ namespace Nordetia.Core.Services.Jobs
 		{
 			var job = new ScheduledJob()
 			{
-				JobType = JobType.ScheduledEventsExecution,
+				JobType = JobType.ScheduledEventHandling,
 				Name = "Scheduled Event Handling",
 				NextScheduledExecuteTime = DateTime.Now.AddMinutes(2)
 			};

@@ -8,7 +8,7 @@ using Nordetia.Repository.Models;
 namespace Nordetia.Core.Services.Jobs;
 
 /// <summary>
-/// Removes images whose status is MarkedForRemoval, one at a time, reporting progress per image and
+/// Removes images whose status is Removed, one at a time, reporting progress per image and
 /// continuing past individual failures.
 /// </summary>
 public class LibraryCleanupJob : BaseJob, IJob
@@ -36,7 +36,7 @@ public class LibraryCleanupJob : BaseJob, IJob
         {
             // The list is fetched once up front, so images marked for removal while the job runs
             // wait for the next run.
-            var imagesToCleanup = await nordetiaImageService.GetImagesWithStatus(NordetiaImageStatus.MarkedForRemoval);
+            var imagesToCleanup = await nordetiaImageService.GetImagesWithStatus(NordetiaImageStatus.Removed);
 
             for (int i = 0; i < imagesToCleanup.Count; i++)
             {

@@ -65,8 +65,8 @@ public class LicenseExpiryReminderJob : PersistentJob<LicenseExpiryReminderJobDa
                         Strings.Dialog_LicenseExpiredHelpLabel,
                         hyperlinkCallback);
                     break;
-                case LicenseType.AnnualSubscription:
-                case LicenseType.MonthlySubscription:
+                case LicenseType.Full:
+                case LicenseType.Lite:
                     dialogService.DispatchAlertDialog(string.Format(Strings.Dialog_LicenseExpired, daysAgo),
                         Strings.Dialog_LicenseExpiredTitle,
                         "https://www.photo-vendor.example/plans",

@@ -5,10 +5,8 @@ using System.Threading.Tasks;
 using MvvmCross;
 using NLog;
 using Nordetia.Core.Services.Api;
-using Nordetia.Core.Services.CoreSdkApi;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
-using Nordetia.Core.Services.Windows.Previews;
 using Nordetia.Repository.Models;
 using Zejji.Entity;
 using Nordetia.Core.Services.Platform;
@@ -57,7 +55,7 @@ internal class RebuildFaceClustersJob : BaseJob, IJob
                 using (dbContextScopeFactory.CreateReadOnly())
                 {
                     // Only confirmed people are rebuilt.
-                    var people = await peopleService.GetQueryable().Where(p => p.IdentificationStatus == IdentificationStatus.Confirmed).ToListAsync();
+                    var people = await peopleService.GetQueryable().Where(p => p.IdentificationStatus == PersonIdentificationStatus.Identified).ToListAsync();
 
                     for (var pi = 0; pi < people.Count; pi++)
                     {

@@ -15,7 +15,6 @@ using Nordetia.Core.Services.Licensing;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
 using Zejji.Entity;
-using Extensions = Nordetia.Core.Services.FileProcessing.Extensions;
 
 namespace Nordetia.Core.Services.Jobs;
 

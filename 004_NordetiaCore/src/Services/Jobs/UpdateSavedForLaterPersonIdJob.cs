@@ -13,7 +13,6 @@ using Nordetia.Core.Services.DataStore;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Core.Utils;
 
 namespace Nordetia.Core.Services.Jobs
 {

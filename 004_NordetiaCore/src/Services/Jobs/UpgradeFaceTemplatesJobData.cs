@@ -11,7 +11,6 @@ using NLog;
 using Zejji.Entity;
 using Microsoft.EntityFrameworkCore;
 using Nordetia.Core.Services.Api;
-using Nordetia.Core.Utils;
 
 namespace Nordetia.Core.Services.Jobs
 {

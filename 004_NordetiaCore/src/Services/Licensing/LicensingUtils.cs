@@ -1,12 +1,9 @@
 using System;
 using NLog;
 using System.Threading.Tasks;
-using Nordetia.Core.Environment;
 using Nordetia.Core.Resources;
-using Nordetia.Core.Services.Applications;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Core.Exceptions;
 
 namespace Nordetia.Core.Services.Licensing
 {

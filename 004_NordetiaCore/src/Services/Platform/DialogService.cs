@@ -1,11 +1,8 @@
 using NLog;
-using Nordetia.Core.Exceptions;
 using Nordetia.Core.Resources;
 using Nordetia.Core.Services.Licensing;
-using Nordetia.Core.ViewModels.Dialogs;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
-using Nordetia.Core.Services.Applications;
 using System.Collections.Generic;
 
 namespace Nordetia.Core.Services.Platform

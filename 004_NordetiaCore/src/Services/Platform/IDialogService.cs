@@ -155,7 +155,7 @@ namespace Nordetia.Core.Services.Platform
         /// </summary>
         /// <param name="defaultMode">The default selection.</param>
         /// <returns>The selected FaceScanMode, or null if cancelled.</returns>
-        FaceScanMode? PromptForFaceScanMode(FaceScanMode defaultMode = FaceScanMode.FindAllFaces);
+        FaceScanMode? PromptForFaceScanMode(FaceScanMode defaultMode = FaceScanMode.AddNewFaces);
 
         /// <summary>
         /// Prompts user to select a folder in the library to import.

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace Nordetia.Core.Services.Platform
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Newtonsoft.Json;
-using Nordetia.Common.Interfaces;
 using Nordetia.Core.Services.Platform;
 
 namespace Nordetia.Core.Services.Sdk

@@ -786,7 +786,7 @@ namespace Nordetia.Core.Collections
 					// For Ascending, inv is -1 and rev is 1. A null first value then returns -1
 					// and sorts first, and CompareTo results keep their sign. For Descending, both
 					// signs flip.
-					int inv = (sd.Direction == System.ComponentModel.ListSortDirection.Ascending ? -1 : 1);
+					int inv = (sd.Direction == ListSortDirection.Ascending ? -1 : 1);
 					int rev = -inv;
 
 					if (x == null && y == null)

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using App.Resources2;
+using Nordetia.Core.Resources;
 using MvvmCross.ViewModels;
 using NLog;
 using Nordetia.Core.Services;
@@ -143,7 +143,7 @@ namespace Nordetia.Core.Commands
                     Log.Error(ex, "Command could not be executed.");
                     // The dialog is marshalled to the UI thread because this continuation may run
                     // after an await on a different thread.
-                    InvokeOnMainThread(() => _dialog.AlertDialog(string.Format(StringResources.CommandManager_ExecuteError, ex.Message), StringResources.CommandManager_ExecuteError_Title));
+                    InvokeOnMainThread(() => _dialog.AlertDialog(string.Format(Strings.CommandManager_ExecuteError, ex.Message), Strings.CommandManager_ExecuteError_Title));
                     // The finally block still runs before this return, so the background job
                     // manager is resumed and Complete is raised even on failure.
                     return false;
@@ -316,7 +316,7 @@ namespace Nordetia.Core.Commands
                         await RaisePropertyChanged(nameof(CanUndo));
 
                         // And give the user a warning that things aren't all working as they expect...
-                        InvokeOnMainThread(() => _dialog.AlertDialog(StringResources.CommandManager_CantUndo));
+                        InvokeOnMainThread(() => _dialog.AlertDialog(Strings.CommandManager_CantUndo));
                     }
                 }
                 catch (OperationCanceledException ex)
@@ -332,7 +332,7 @@ namespace Nordetia.Core.Commands
                     await RaisePropertyChanged(nameof(CanUndo));
 
                     Log.Error(ex, "Command could not be undone.");
-                    InvokeOnMainThread(() => _dialog.ExceptionDialog(ex, StringResources.CommandManager_ExecuteError_Title));
+                    InvokeOnMainThread(() => _dialog.ExceptionDialog(ex, Strings.CommandManager_ExecuteError_Title));
                     return false;
                 }
             }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using EntityFrameworkCore.DbContextScope;
+using Zejji.Entity;
 using MvvmCross;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.DataStore;

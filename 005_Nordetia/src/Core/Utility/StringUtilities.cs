@@ -17,6 +17,19 @@ namespace Nordetia.Core.Utility
             // text is blank is dropped too.
             return string.Join(separator, values.Where(x => x != null).Select(x =>  x.ToString().Trim()).Where(x => !string.IsNullOrWhiteSpace(x)).ToArray());
         }
+
+        /// <summary>
+        /// Compares two optional texts: null, empty and blank all mean "no text" and match each
+        /// other; any other text must match exactly (ordinal).
+        /// </summary>
+        public static bool AreEquivalentOptionalText(string first, string second)
+        {
+            if (string.IsNullOrWhiteSpace(first) || string.IsNullOrWhiteSpace(second))
+            {
+                return string.IsNullOrWhiteSpace(first) && string.IsNullOrWhiteSpace(second);
+            }
+            return string.Equals(first, second, StringComparison.Ordinal);
+        }
 		/// <param name="testString">The string to test against the wildcard string</param>
 		/// <param name="pattern">The wildcard search string.  Use cavalcade wildcard (-*-) to search words inside string</param>
 		public static bool MatchesWildcardPattern(this string testString, string pattern, bool caseSensitive = false)

@@ -91,7 +91,7 @@ namespace Nordetia.NorriNex.Services
 		/// StatusCode 0 for exceptions or the server's code, and ErrorMessage filled in, so callers
 		/// must check it.
 		/// </summary>
-		protected async Task<ApiResponseModel<T>> SendRequestAndParseResponse<T>(HttpMethod method, string resource, string requestContent, string mediaType = "application/json", string acceptLanguage = null)
+		protected async Task<ApiResponseModel<T>> SendRequestAndParseResponse<T>(HttpMethod method, string resource, string requestContent = null, string mediaType = "application/json", string acceptLanguage = null)
 		{
 			ApiResponseModel<T> responseModel = new ApiResponseModel<T>() { StatusCode = 0, ErrorMessage = null };
 

@@ -527,7 +527,7 @@ namespace Nordetia.Core.Services.Jobs.Test
                     CreateNoWindow = true
                 };
 
-                using (var process = Process.Start(startInfo))
+                using (var process = System.Diagnostics.Process.Start(startInfo))
                 {
                     var output = process.StandardOutput.ReadToEnd();
                     var error = process.StandardError.ReadToEnd();

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
+using Nordetia.Repository.Enums;
 using Nordetia.Repository.Models;
 
 namespace Nordetia.Core.Commands.Suggestions

@@ -19,6 +19,11 @@ namespace Nordetia.Core.Services.Import
         private string exportPath;
         private CancellationToken token;
 
+        public JalroliaExportService()
+            : base("JalroliaExportService")
+        {
+        }
+
         public void CreateExportXMLFile(string rootPath)
         {
             CreateExportXMLFile(rootPath, CancellationToken.None);

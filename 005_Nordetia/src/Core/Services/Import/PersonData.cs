@@ -1,3 +1,5 @@
+using System.Xml.Serialization;
+
 namespace Nordetia.Core.Services.Import
 {
     /// <summary>
@@ -9,7 +11,9 @@ namespace Nordetia.Core.Services.Import
         public string Name;
         public double X;
         public double Y;
+        [XmlElement("W")]
         public double Width;
+        [XmlElement("H")]
         public double Height;
     }
 

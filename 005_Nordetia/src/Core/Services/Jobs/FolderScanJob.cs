@@ -7,23 +7,20 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using App.Resources2;
-using EntityFrameworkCore.DbContextScope;
+using Nordetia.Core.Resources;
+using Zejji.Entity;
 using Microsoft.EntityFrameworkCore;
 using MvvmCross;
 using NLog;
-using Nordetia.Core.Adapters.EntityFramework;
-using Nordetia.Core.Extensions;
-using Nordetia.Core.Helper;
 using Nordetia.Core.Imaging;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Core.Services.Imaging;
-using Nordetia.Core.Services.Interfaces;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Core.Utility;
+using Nordetia.Repository.Enums;
 using Nordetia.Repository.Models;
 
 namespace Nordetia.Core.Services.Jobs
@@ -87,8 +84,23 @@ namespace Nordetia.Core.Services.Jobs
             _folderScanJobProgress = jobProgress;
         }
 
+        /// <summary>
+        /// Form used by the job queue and the scheduled library scan: the face scan mode is handed
+        /// to the image processor, and sub-folders are scanned only when recursive is set.
+        /// </summary>
+        public FolderScanJob(long libraryId, string folderPath, bool forceRescan, JobPriority jobPriority, FaceScanMode faceScanMode, bool recursive,
+            string note = null, bool isUserInitiated = false, bool isPendingResume = false)
+            : this(libraryId, folderPath, forceRescan, jobPriority)
+        {
+            _faceScanMode = faceScanMode;
+            _recursive = recursive;
+        }
+
+        private FaceScanMode _faceScanMode = FaceScanMode.AddNewFaces;
+        private bool _recursive = true;
+
         // Dependencies
-        private readonly EntityFrameworkCore.DbContextScope.IDbContextScopeFactory _dbContextScopeFactory = Mvx.IoCProvider.Resolve<EntityFrameworkCore.DbContextScope.IDbContextScopeFactory>();
+        private readonly Zejji.Entity.IDbContextScopeFactory _dbContextScopeFactory = Mvx.IoCProvider.Resolve<Zejji.Entity.IDbContextScopeFactory>();
         private readonly IDirectoryEnumeratorService _directoryService = Mvx.IoCProvider.Resolve<IDirectoryEnumeratorService>();
         private readonly ILibraryService _libraryService = Mvx.IoCProvider.Resolve<ILibraryService>();
         private readonly ILibraryFolderService _folderService = Mvx.IoCProvider.Resolve<ILibraryFolderService>();
@@ -108,7 +120,7 @@ namespace Nordetia.Core.Services.Jobs
             if (!Directory.Exists(Path))
             {
                 _logger.Warn("Attempted to scan nonexistent folder: {0}", Path);
-                _dialogService.DispatchAlertDialog(string.Format(StringResources.Task_FolderScanJob_RemoteDeviceUnavailable, Path));
+                _dialogService.DispatchAlertDialog(string.Format(Strings.Task_FolderScanJob_RemoteDeviceUnavailable, Path));
                 throw new Exception($"Attempted to scan nonexistent folder: {Path}.");
             }
 
@@ -201,7 +213,7 @@ namespace Nordetia.Core.Services.Jobs
                         else
                         {
                             _logger.Trace("Attempted to scan nonexistent folder.");
-                            _dialogService.DispatchAlertDialog(string.Format(StringResources.Task_FolderScanJob_RemoteDeviceUnavailable, Path));
+                            _dialogService.DispatchAlertDialog(string.Format(Strings.Task_FolderScanJob_RemoteDeviceUnavailable, Path));
                             throw new Exception($"Attempted to scan nonexistent folder: {Path}.");
                         }
                     }
@@ -252,8 +264,8 @@ namespace Nordetia.Core.Services.Jobs
                 {
                     TaskReportingService.ReportOngoingEvent(
                         _folderScanJobProgress.ProgressCounters.TaskId,
-                        string.Format(StringResources.Task_FolderScanJob_ScanningFolder, adjustedPath),
-                        StringResources.Task_Category_Folder_Scan
+                        string.Format(Strings.Task_FolderScanJob_ScanningFolder, adjustedPath),
+                        Strings.Task_Category_Folder_Scan
                     );
 
                     _logger.Trace("Scanning library folder: {0}", folder);
@@ -444,13 +456,13 @@ namespace Nordetia.Core.Services.Jobs
 
                     // Update the progress counter for the folder scan job
                     int newProcessedImageCount = _folderScanJobProgress.ProgressCounters.ProcessedImageCount + (filesInDirectory.Length - excludedActualFileInFolder.Count);
-                    string taskMessage = string.Format(StringResources.Task_FolderScanJob_ScanningFolder, adjustedPath);
+                    string taskMessage = string.Format(Strings.Task_FolderScanJob_ScanningFolder, adjustedPath);
                     TaskReportingService.ReportOngoingEvent(
                         _folderScanJobProgress.ProgressCounters.TaskId,
                         taskMessage,
                         _folderScanJobProgress.ProgressCounters.TotalApplicableFiles,
                         newProcessedImageCount,
-                        StringResources.Task_Category_Folder_Scan
+                        Strings.Task_Category_Folder_Scan
                     );
 
                     // Do the scan. For each file, submit a free and detachable file modified/created operation
@@ -537,7 +549,7 @@ namespace Nordetia.Core.Services.Jobs
                             {
                                 // Optimisation. If we haven't found the image to require processing, use the modification type to hint at whether a reprocess will be worth it. Do manually what PostSubmitAction would normally do.
                                 // Don't "if" the whole block; we still need requiresProcessing to define whether we try calling the API.
-                                if (imageFileOperationResult.ModificationType != ImageFileModificationType.NoChange)
+                                if (imageFileOperationResult.ModificationType != ImageFileModificationType.None)
                                 {
                                     imageFileOperationResult.NordetiaImage.Version += 1;
                                     requiresProcessing = imageFileOperationResult.NordetiaImage.RequiresProcessing(); // According to the hint, add/update this image for processing.
@@ -568,13 +580,13 @@ namespace Nordetia.Core.Services.Jobs
                                 processedFileCount++;
                                 newProcessedImageCount++;
                                 // Update the progress counter for the folder scan job
-                                taskMessage = string.Format(StringResources.Task_Report_ScanningFile, newProcessedImageCount, _folderScanJobProgress.ProgressCounters.TotalApplicableFiles, imageFileOperationResult.NordetiaImage.Name);
+                                taskMessage = string.Format(Strings.Task_Report_ScanningFile, newProcessedImageCount, _folderScanJobProgress.ProgressCounters.TotalApplicableFiles, imageFileOperationResult.NordetiaImage.Name);
                                 TaskReportingService.ReportOngoingEvent(
                                     _folderScanJobProgress.ProgressCounters.TaskId, 
                                     taskMessage, 
                                     _folderScanJobProgress.ProgressCounters.TotalApplicableFiles, 
                                     newProcessedImageCount,
-                                    StringResources.Task_Category_File_Scan
+                                    Strings.Task_Category_File_Scan
                                 );
                             }
                         }
@@ -632,7 +644,7 @@ namespace Nordetia.Core.Services.Jobs
                 }
 
                 // Scan any sub-folders.
-                if (!ct.IsCancellationRequested)
+                if (!ct.IsCancellationRequested && _recursive)
                 {
                     try
                     {
@@ -719,7 +731,7 @@ namespace Nordetia.Core.Services.Jobs
                 if (!File.Exists(rootFilePath))
                 {
                     _logger.Info("Deleting file: {0}", file.Path);
-                    IOUtilities.DeleteFile(file.Path, DeletionMethod.RecycleBin);
+                    IOUtilities.DeleteFile(file.Path, 5);
                 }
                 else
                 {
@@ -745,7 +757,7 @@ namespace Nordetia.Core.Services.Jobs
                 if (timeSinceLastRun.TotalSeconds > 10 && timeSinceLastRun.TotalDays < 30)
                 {
                     _logger.Info("Deleting file: {0}", file.Path);
-                    IOUtilities.DeleteFile(file.Path, DeletionMethod.RecycleBin);
+                    IOUtilities.DeleteFile(file.Path, 5);
                 }
             }
         }
@@ -841,19 +853,19 @@ namespace Nordetia.Core.Services.Jobs
                     }
 
                     _logger.Debug("Processing {0}, {1}. Processed {2}/{3}", resultElement.NordetiaImage.Id, resultElement.NordetiaImage.Name, processedImageCount + (i + 1), _folderScanJobProgress.ProgressCounters.TotalApplicableFiles);
-                    string taskMessage = string.Format(StringResources.Task_Report_ScanningFile, (processedImageCount + (i + 1)), _folderScanJobProgress.ProgressCounters.TotalApplicableFiles, resultElement.NordetiaImage.Name);
+                    string taskMessage = string.Format(Strings.Task_Report_ScanningFile, (processedImageCount + (i + 1)), _folderScanJobProgress.ProgressCounters.TotalApplicableFiles, resultElement.NordetiaImage.Name);
 
                     TaskReportingService.ReportOngoingEvent(
                         _folderScanJobProgress.ProgressCounters.TaskId, 
                         taskMessage, 
                         _folderScanJobProgress.ProgressCounters.TotalApplicableFiles, 
                         processedImageCount + (i + 1),
-                        StringResources.Task_Category_File_Scan
+                        Strings.Task_Category_File_Scan
                     );
 
                     try
                     {
-                        _fileProcessor.ProcessNordetiaImage(resultElement.State as ImageFileOperationResult, resultElement, _submitSdkFaces).Wait();
+                        _fileProcessor.ProcessNordetiaImage(resultElement.State as ImageFileOperationResult, resultElement, _submitSdkFaces, _faceScanMode, _forceRescanAll).Wait();
                         localProcessedImageCount++;
                     }
                     catch (Exception ex)
@@ -938,23 +950,6 @@ namespace Nordetia.Core.Services.Jobs
             }
 
             return applicableFilesCount;
-        }
-    }
-    
-    public class OnFolderScanCompletedEventArgs : EventArgs
-    {
-        public long LibraryId { get; }
-
-        // The library folder that we finished scanning
-        public long LibraryFolderId { get; }
-
-        public int TotalFilesScanned { get; }
-
-        public OnFolderScanCompletedEventArgs(long libraryId, long libraryFolderId, int totalFilesScanned)
-        {
-            LibraryId = libraryId;
-            LibraryFolderId = libraryFolderId;
-            TotalFilesScanned = totalFilesScanned;
         }
     }
 }

@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using App.Resources2;
-using EntityFrameworkCore.DbContextScope;
+using Nordetia.Core.Resources;
+using Zejji.Entity;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Nordetia.Core.Services;
@@ -196,7 +196,7 @@ namespace Nordetia.Core.Services.Jobs
                             // twice within the query.
                             var externalIds = _faceService.GetQueryable()
                                 .Include(f => f.Person)
-                                .Where(f => (f.PersonId == null || f.Person.IdentificationStatus == IdentificationStatus.Unconfirmed)
+                                .Where(f => (f.PersonId == null || f.Person.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                             && f.Quality >= minimumSubmitQualityScore
                                             && f.ExternalId != null
                                             && !f.Deleted)
@@ -226,7 +226,7 @@ namespace Nordetia.Core.Services.Jobs
                         IList<Person> personList = new List<Person>();
                         using (var dbContextScope = _dbContextScopeFactory.CreateReadOnly())
                         {
-                            personList = await _peopleService.GetQueryable().Where(p => p.IdentificationStatus == IdentificationStatus.Confirmed).ToListAsync();
+                            personList = await _peopleService.GetQueryable().Where(p => p.IdentificationStatus == PersonIdentificationStatus.Identified).ToListAsync();
                             logger.Debug($"{personList.Count} People Found");
                         }
 
@@ -267,8 +267,8 @@ namespace Nordetia.Core.Services.Jobs
                                     {
                                         //reportProgress
                                         TaskReportingService.ReportOngoingEvent(personTaskId,
-                                            string.Format(StringResources.Task_Report_FacesToUpgradeTemplate, person.Name),
-                                            personList.Count, ++personCount, StringResources.Task_Category_System_Upgrade);
+                                            string.Format(Strings.Task_Report_FacesToUpgradeTemplate, person.Name),
+                                            personList.Count, ++personCount, Strings.Task_Category_System_Upgrade);
 
                                         await _faceTemplateService.SetSubjectForUpgradeFaceTemplate(
                                             faceList.ToArray(), person.Name);
@@ -317,14 +317,14 @@ namespace Nordetia.Core.Services.Jobs
                         // The application is also unlocked in finally. This earlier call unlocks
                         // it before the notification and dialogs are shown.
                         _applicationManagerService.UnlockApplication();
-                        _userNotificationService.ShowNotification(StringResources.Task_Report_RebuildTemplates_Completed_Title, StringResources.Task_Report_RebuildTemplates_Completed_Description);
+                        _userNotificationService.ShowNotification(Strings.Task_Report_RebuildTemplates_Completed_Title, Strings.Task_Report_RebuildTemplates_Completed_Description);
 
                         if(_stateArgs?.State == FaceRecognitionChangeProcessorState.Error)
                             _dialogService.DispatchAlertDialog(
-                                string.Format(StringResources.Task_Report_RegenerateClustersError, _stateArgs.ErrorMessage), 
-                                StringResources.Task_Report_RebuildTemplates_Completed_Title);
+                                string.Format(Strings.Task_Report_RegenerateClustersError, _stateArgs.ErrorMessage), 
+                                Strings.Task_Report_RebuildTemplates_Completed_Title);
                         else
-                            _dialogService.DispatchSuccessDialog(StringResources.Task_Report_RebuildTemplates_Completed, StringResources.Task_Report_RebuildTemplates_Completed_Title);
+                            _dialogService.DispatchSuccessDialog(Strings.Task_Report_RebuildTemplates_Completed, Strings.Task_Report_RebuildTemplates_Completed_Title);
                     }
                     else
                     {
@@ -416,7 +416,7 @@ namespace Nordetia.Core.Services.Jobs
         {
             using (var dbContextScope = _dbContextScopeFactory.Create())
             {
-                IList<Person> personList = await _peopleService.GetQueryable().Where(p => p.IdentificationStatus == IdentificationStatus.Unconfirmed).ToListAsync();
+                IList<Person> personList = await _peopleService.GetQueryable().Where(p => p.IdentificationStatus == PersonIdentificationStatus.NotIdentified).ToListAsync();
 
                 foreach (var person in personList)
                 {

@@ -6,7 +6,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 	using System.Linq;
 	using System.Threading;
 	using System.Threading.Tasks;
-	using EntityFrameworkCore.DbContextScope;
+	using Zejji.Entity;
 	using Microsoft.EntityFrameworkCore;
 	using Nordetia.Core.Services.Api;
 	using Nordetia.Core.Services.DataStore;
@@ -14,7 +14,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 	using Nordetia.Core.Services.FileProcessing;
 	using Nordetia.Core.Services.Platform;
 	using Nordetia.Repository.Models;
-	using static App.Resources2.StringResources;
+	using static Nordetia.Core.Resources.Strings;
 
 	public partial class RegenerateClustersAndSuggestionsProcess : ServiceBase
 	{
@@ -104,6 +104,8 @@ namespace Nordetia.Core.Services.Jobs.Process
 			if (!token.IsCancellationRequested)
 			{
 				const int pageSize = 50;
+				// Every face id handed to the recognition service, watched below for id changes.
+				var submittedFaceIds = new List<string>();
 
 				// This loop polls once a second until the change processor reports Idle or Error.
 				// It has no timeout, so if no state event arrives, or the state stays Working, the
@@ -145,7 +147,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 						.GetQueryable()
 						.Include(x => x.Person)
 						.Where(x =>
-							((x.PersonId == null) || (x.Person.IdentificationStatus == (int)IdentificationStatus.Suggested)) &&
+							((x.PersonId == null) || (x.Person.IdentificationStatus == PersonIdentificationStatus.NotIdentified)) &&
 							x.Quality >= (float?)minimumSubmitFaceQuality &&
 							x.ExternalId != null &&
 							x.Deleted == false)
@@ -189,6 +191,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 							Logger.Debug($"Retrieved page [{pagedFaces.Length}] of faces");
 
 							await _faceRecognitionService.AddFaces(pagedFaces);
+							submittedFaceIds.AddRange(pagedFaces);
 							//Give them a moment
 							await Task.Delay(500);
 						}
@@ -205,7 +208,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 				{
 					people = await _peopleService
 						.GetQueryable()
-						.Where(x => x.IdentificationStatus == (int)IdentificationStatus.Identified)
+						.Where(x => x.IdentificationStatus == PersonIdentificationStatus.Identified)
 						.ToListAsync();
 					Logger.Debug($@"Found [{people.Count}] identified people");
 				}
@@ -246,6 +249,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 								var ids = faces.Select(x => x.ExternalId).Distinct().ToArray();
 
 								await _faceRecognitionService.AddFaces(ids);
+								submittedFaceIds.AddRange(ids);
 
 								// A person without a name still has their faces submitted, but no
 								// subject is assigned.
@@ -269,7 +273,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 				_faceRecognitionService.ChangeProcessorStateChanged += OnStateChanged;
 				try
 				{
-					_faceRecognitionService.MonitorForFaceIdChanges();
+					_faceRecognitionService.MonitorForFaceIdChanges(submittedFaceIds.Distinct().ToArray());
 					await Task.Delay(500);
 					await Task.Run(TaskMonitor);
 				}
@@ -316,7 +320,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 			{
 				var people = await _peopleService
 					.GetQueryable()
-					.Where(x => x.IdentificationStatus == (int)IdentificationStatus.Suggested)
+					.Where(x => x.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
 					.ToListAsync();
 				foreach (var person in people)
 				{

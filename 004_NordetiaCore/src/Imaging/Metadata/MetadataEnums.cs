@@ -1,0 +1,25 @@
+namespace Nordetia.Core.Imaging.Metadata
+{
+    /// <summary>
+    /// Enumerations shared by the metadata readers and writers.
+    /// </summary>
+    public static class MetadataEnums
+    {
+        /// <summary>
+        /// The EXIF orientation tag. Each value is the number EXIF stores (1 to 8), so a cast to or
+        /// from int reads or writes the tag; Unknown (0) means the tag is absent.
+        /// </summary>
+        public enum Orientations
+        {
+            Unknown = 0,
+            TopLeft = 1,
+            TopRight = 2,
+            BottomRight = 3,
+            BottomLeft = 4,
+            LeftTop = 5,
+            RightTop = 6,
+            RightBottom = 7,
+            LeftBottom = 8
+        }
+    }
+}
