@@ -62,7 +62,7 @@ namespace Nordetia.ViewModels
 			Nordetia.Core.Services.Licensing.LicenseType licenseType = licenseManagerService.GetLicenseType();
 			// Full, Lite and Free licenses show the licensee email, and every other license type
 			// falls through to the evaluation wording with an expiry date.
-			if (licenseType == Nordetia.Core.Services.Licensing.LicenseType.FullLicense || licenseType == Nordetia.Core.Services.Licensing.LicenseType.LiteLicense || licenseType == Nordetia.Core.Services.Licensing.LicenseType.FreeLicense)
+			if (licenseType == Nordetia.Core.Services.Licensing.LicenseType.Full || licenseType == Nordetia.Core.Services.Licensing.LicenseType.Lite || licenseType == Nordetia.Core.Services.Licensing.LicenseType.Free)
 			{
 				LicenseType = string.Format(global::Nordetia.ViewModels.Resources.Strings.About_LicensedTo, licenseManagerService.GetLicenseeEmail());
 			}

@@ -112,8 +112,8 @@ namespace Nordetia.ViewModels
             Mvx.IoCProvider.RegisterType<Core.Services.IApplicationUpgradeService, Core.Services.ApplicationUpgradeService>();
             // Detection and recognition APIs are singletons, while the FaceDetectionService that
             // wraps them is created fresh on every resolve.
-            Mvx.IoCProvider.LazyConstructAndRegisterSingleton<Core.Services.Api.IFaceDetectionApi, ARFaceLocate.Services.FaceDetectionApi>();
-            Mvx.IoCProvider.LazyConstructAndRegisterSingleton<Core.Services.Api.IFaceRecognitionApi, ARFaceLocate.Services.FaceRecognitionApi>();
+            Mvx.IoCProvider.LazyConstructAndRegisterSingleton<Core.Services.Api.IFaceDetectionApi, Nordetia.NorriNex.Services.FaceDetectionApi>();
+            Mvx.IoCProvider.LazyConstructAndRegisterSingleton<Core.Services.Api.IFaceRecognitionApi, Nordetia.NorriNex.Services.FaceRecognitionApi>();
             Mvx.IoCProvider.LazyConstructAndRegisterSingleton<Core.Services.ILocationApi, Core.Services.LocationApi>();
 
             Mvx.IoCProvider.RegisterType<Core.Services.Api.IInstallationRecordApi, Core.Services.Api.InstallationRecordApi>();

@@ -3,7 +3,6 @@ using MvvmCross;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Repository.Models;
-using Nordetia.ViewModels.Commands;
 
 namespace Nordetia.ViewModels
 {

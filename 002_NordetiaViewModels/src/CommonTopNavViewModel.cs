@@ -70,7 +70,7 @@ namespace Nordetia.ViewModels
 
             // Unidentified faces ("all") are not identified to a person, not deleted, and not saved for later
             allUnidentifiedFacesCollectionView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, f => 
-                f.IdentificationStatus == PersonIdentificationStatus.Unidentified && 
+                f.IdentificationStatus == PersonIdentificationStatus.NotIdentified && 
                 !f.SuggestionId.HasValue && 
                 f.Deleted == false && 
                 !f.SavedForLater);
@@ -78,7 +78,7 @@ namespace Nordetia.ViewModels
 
             // Saved for Later faces are not identified to a person, not deleted, and have isSavedForLater = true
             savedForLaterFacesCollectionView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, f =>
-                f.IdentificationStatus == PersonIdentificationStatus.Unidentified && 
+                f.IdentificationStatus == PersonIdentificationStatus.NotIdentified && 
                 !f.SuggestionId.HasValue && 
                 f.Deleted == false &&
                 f.SavedForLater);

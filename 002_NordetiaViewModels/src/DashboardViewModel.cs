@@ -400,7 +400,7 @@ namespace Nordetia.ViewModels
 			get { return this.isBackgroundWorkPaused || this.ongoingActionInProgress || this.progressiveActionInProgress; }
 		}
 
-		public bool IsAddLibraryFeatureSupported { get => licenseManagerService.IsFeatureSupported(SupportedFeature.AddFolder); }
+		public bool IsAddLibraryFeatureSupported { get => licenseManagerService.IsFeatureSupported(SupportedFeature.AddLibrary); }
 
 		#endregion
 
@@ -1210,7 +1210,7 @@ namespace Nordetia.ViewModels
 
 					switch (this.licenseManagerService.GetLicenseType())
 					{
-						case LicenseType.Eval:
+						case LicenseType.Evaluation:
 							// Inform + buy option
 							await dialogService.ShowLicenseExpiryReminderDialog(new LicenseExpiryReminderViewModelParameters()
 							{
@@ -1219,8 +1219,7 @@ namespace Nordetia.ViewModels
 							});
 							break;
 
-						case LicenseType.Monthly:
-						case LicenseType.Permanent:
+						case LicenseType.Full:
 							// There might be an updated license available on the server...
 							if (await CheckForLicenseUpdate())
 							{
@@ -1337,7 +1336,7 @@ namespace Nordetia.ViewModels
 						// reaches the caller's catch in EnsureLicense.
 						var licenseBytes = Convert.FromBase64String(result.FileContentBase64);
 
-						licenseTestResult = await licensingUtils.LoadAndVerifyLicense(licenseBytes, LicenseType.Monthly);
+						licenseTestResult = await licensingUtils.LoadAndVerifyLicense(licenseBytes, LicenseType.Full, false);
 					}
 					else
 					{
@@ -1361,7 +1360,7 @@ namespace Nordetia.ViewModels
 			// Only manually identified people are exported. The query is deferred and is evaluated
 			// both by Count and by Select.
 			IEnumerable<KeyValuePair<long, TrackedPerson>> peopleWithFaces = 
-				NordetiaDataProvider.People.Where(p => p.Value.IdentificationStatus == PersonIdentificationStatus.IdentifiedManually);
+				NordetiaDataProvider.People.Where(p => p.Value.IdentificationStatus == PersonIdentificationStatus.Identified);
 
 			// No face is identified. No need to export
 			if (peopleWithFaces.Count() == 0)
@@ -1383,7 +1382,7 @@ namespace Nordetia.ViewModels
 
 			PersonNameFormat nameFormat = nameFormatResult == DialogResult.Yes
 				? PersonNameFormat.LastNameFirst
-				: PersonNameFormat.NameAsIs;
+				: PersonNameFormat.AsIs;
 
 			string destFolder = this.photoExportService.ChooseDestinationFolder();
 
@@ -1490,7 +1489,7 @@ namespace Nordetia.ViewModels
 			// Counts faces as saved for later only when they are unknown, have no suggestion, are
 			// not deleted and are flagged. If there are none, an information dialog is shown
 			// instead of navigating.
-			bool hasSavedForLater = NordetiaDataProvider.Faces.Values.Any(f => f.IdentificationStatus == PersonIdentificationStatus.Unknown && 
+			bool hasSavedForLater = NordetiaDataProvider.Faces.Values.Any(f => f.IdentificationStatus == PersonIdentificationStatus.NotIdentified && 
 													   f.SuggestionId == null && 
 													   !f.Deleted && 
 													   f.SavedForLater);
@@ -1660,7 +1659,7 @@ namespace Nordetia.ViewModels
 				// billing portal. Nothing opens when no valid licence is available.
 				switch (licenseType)
 				{
-					case LicenseType.Eval:
+					case LicenseType.Evaluation:
 					case LicenseType.Lite:
 						{
 							this.platformServices.LaunchExternalUrl("https://photo-app.example/plans");

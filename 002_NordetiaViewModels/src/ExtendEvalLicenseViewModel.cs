@@ -117,7 +117,7 @@ namespace Nordetia.ViewModels
 					ErrorMessageText = onboardingApi.GetFailureMessageText(evalLicenseResponse);
 					await RaisePropertyChanged("ErrorMessageTextVisible");
 				}
-				else if (await licensingUtils.LoadAndVerifyLicense(evalLicenseResponse.GetFileContent(), Nordetia.Core.Services.Licensing.LicenseType.FreeLicense, true))
+				else if (await licensingUtils.LoadAndVerifyLicense(evalLicenseResponse.GetFileContent(), Nordetia.Core.Services.Licensing.LicenseType.Free, true))
 				{
 					await navigationService.Close((IMvxViewModel)this, default(System.Threading.CancellationToken));
 				}

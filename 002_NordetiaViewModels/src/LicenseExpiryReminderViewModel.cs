@@ -114,7 +114,7 @@ namespace Nordetia.ViewModels
 		{
 			// A link of type License opens the plans web page, and every other link type opens the
 			// in-app license screen.
-			if (parameters.LinkDestinaton == LicenseExpiryReminderLinkDestinaton.License)
+			if (parameters.LinkDestinaton == LicenseExpiryReminderLinkDestinaton.LicenseDialog)
 			{
 				platformServices.LaunchExternalUrl("https://product.example/plans");
 			}

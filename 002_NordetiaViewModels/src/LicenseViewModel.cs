@@ -48,7 +48,7 @@ namespace Nordetia.ViewModels
 		/// <summary>
 		/// Every license type except Full is offered a purchase.
 		/// </summary>
-		public bool DisplayPurchaseLicenseAction => licenseManagerService.GetLicenseType() != Nordetia.Core.Services.Licensing.LicenseType.FullLicense;
+		public bool DisplayPurchaseLicenseAction => licenseManagerService.GetLicenseType() != Nordetia.Core.Services.Licensing.LicenseType.Full;
 
 		public bool DisplayExtendEvalLicenseAction
 		{
@@ -258,11 +258,11 @@ namespace Nordetia.ViewModels
 					return global::Nordetia.ViewModels.Resources.Strings.LicenseType_ExtendedEval;
 				}
 				return global::Nordetia.ViewModels.Resources.Strings.LicenceType_Eval;
-			case Nordetia.Core.Services.Licensing.LicenseType.FullLicense:
+			case Nordetia.Core.Services.Licensing.LicenseType.Full:
 				return global::Nordetia.ViewModels.Resources.Strings.LicenseType_Full;
-			case Nordetia.Core.Services.Licensing.LicenseType.LiteLicense:
+			case Nordetia.Core.Services.Licensing.LicenseType.Lite:
 				return global::Nordetia.ViewModels.Resources.Strings.LicenseType_Lite;
-			case Nordetia.Core.Services.Licensing.LicenseType.FreeLicense:
+			case Nordetia.Core.Services.Licensing.LicenseType.Free:
 				return global::Nordetia.ViewModels.Resources.Strings.LicenseType_Free;
 			default:
 				return global::Nordetia.ViewModels.Resources.Strings.LicenseType_Unknown;

@@ -5,7 +5,6 @@ using NLog;
 using Nordetia.Core.Collections;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.DataStore;
-using Nordetia.Core.Services.FileSystem;
 using Nordetia.Repository.Models;
 
 namespace Nordetia.ViewModels

@@ -1,8 +1,6 @@
-using Nordetia.Core.Exceptions;
 using Nordetia.Core.Models;
 using Nordetia.Core.Collections;
 using Nordetia.Core.Services.DataStore;
-using Nordetia.Core.Services.FileSystem;
 using Nordetia.Repository.Models;
 
 namespace Nordetia.ViewModels

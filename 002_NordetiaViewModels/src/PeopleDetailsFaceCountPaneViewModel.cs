@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Nordetia.Core.Collections;
 using Nordetia.Core.Commands;
-using Nordetia.Core.Controllers.Exceptions;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Platform;

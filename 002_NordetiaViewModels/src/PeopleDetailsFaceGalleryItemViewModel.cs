@@ -9,8 +9,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Nordetia.Core.Controllers;
-using Nordetia.Core.Controllers.Exceptions;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Licensing;
@@ -266,7 +264,7 @@ namespace Nordetia.ViewModels
         {
             if (face.Source == FaceSource.Manual)
                 return false;
-            else if (face.Source == FaceSource.External && string.IsNullOrEmpty(face.ExternalId))
+            else if (face.Source == FaceSource.ImportedFace && string.IsNullOrEmpty(face.ExternalId))
                 return false;
 
             return face.IsSuitableForRecognition(settingsService.GetSettings().MinimumSubmitFaceQualityScore);
@@ -329,7 +327,7 @@ namespace Nordetia.ViewModels
             parent.ToggleFaceSelection(this);
         }
 
-        protected override async Task NegatoryAction() => await parent.DisassociateSelectedFaces(this);
+        protected override async Task NegatoryAction() => await parent.DisassociateFaceAsync(this);
 
         protected override void RangeSelect()
         {
@@ -348,7 +346,7 @@ namespace Nordetia.ViewModels
 
         protected override async Task DeleteFacesAction() => await parent.DeleteFaces(this);
 
-        protected async Task SetAsMainFace() => await parent.ChangeThumbnail(this);
+        protected async Task SetAsMainFace() => await parent.ChangePersonThumbnailAsync(this);
 
         protected override async Task RegenerateFaceThumbnailsAction() => await parent.RegenerateFaceThumbnails(this);
 

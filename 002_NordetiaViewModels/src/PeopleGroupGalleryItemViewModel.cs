@@ -144,11 +144,11 @@ namespace Nordetia.ViewModels
             InitialForegroundBrush = PersonGroupPalette.UseLightForeground(group?.ColorIndex ?? 0)
                 ? System.Windows.Media.Brushes.White : System.Windows.Media.Brushes.Black;
 
-            List<GroupColorOption> options = new List<GroupColorOption>(PersonGroupPalette.Count);
+            List<GroupColorOption> options = new List<GroupColorOption>(PersonGroupPalette.Size);
             // The stored index is normalized before comparing, so an out-of-range value still
             // marks one swatch as current.
             int current = PersonGroupPalette.Normalize(group?.ColorIndex ?? 0);
-            for (int colorIndex = 0; colorIndex < PersonGroupPalette.Count; colorIndex++)
+            for (int colorIndex = 0; colorIndex < PersonGroupPalette.Size; colorIndex++)
                 options.Add(new GroupColorOption(colorIndex, CreateBrush(colorIndex), colorIndex == current));
             ColorOptions = options;
         }

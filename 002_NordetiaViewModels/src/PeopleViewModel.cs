@@ -12,13 +12,14 @@ using System.Threading.Tasks;
 using Nordetia.Core.Collections;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Commands.Entity;
+using Nordetia.Core.Commands.People;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Core.Utility;
 using Nordetia.Core.Services.Export;
 using Nordetia.Core.Services.Licensing;
-using Nordetia.Core.Services.Logging;
 using Nordetia.Repository.Models;
 using Nordetia.ViewModels.Resources;
 
@@ -623,7 +624,7 @@ namespace Nordetia.ViewModels
 
             // Swaps in the provider's current instance so the member ids used by the filter are up
             // to date. If the group is gone, the filter is cleared.
-            if (NordetiaDataProvider.Groups.Contains(selectedGroup.Id))
+            if (NordetiaDataProvider.Groups.ContainsKey(selectedGroup.Id))
                 selectedGroup = NordetiaDataProvider.Groups[selectedGroup.Id];
             else
                 selectedGroup = null;
@@ -867,7 +868,7 @@ namespace Nordetia.ViewModels
             }
             var nameFormatResult = dialogService.ConfirmDialogYesNo(Strings.Export_ThumbnailsNameFormat_Prompt + "\n\n" + Strings.Export_ThumbnailsNameFormat_AsIs + " (No)\n" + Strings.Export_ThumbnailsNameFormat_LastNameFirst + " (Yes)", Strings.Export_ThumbnailsNameFormat_Title);
             if (nameFormatResult == DialogResult.Cancel) return;
-            var nameFormat = nameFormatResult == DialogResult.Yes ? PersonNameFormat.LastFirst : PersonNameFormat.AsIs;
+            var nameFormat = nameFormatResult == DialogResult.Yes ? PersonNameFormat.LastNameFirst : PersonNameFormat.AsIs;
 
             var destFolder = photoExportService.ChooseDestinationFolder();
             if (string.IsNullOrEmpty(destFolder))
@@ -898,7 +899,7 @@ namespace Nordetia.ViewModels
             }
             var nameFormatResult = dialogService.ConfirmDialogYesNo(Strings.Export_ThumbnailsNameFormat_Prompt + "\n\n" + Strings.Export_ThumbnailsNameFormat_AsIs + " (No)\n" + Strings.Export_ThumbnailsNameFormat_LastNameFirst + " (Yes)", Strings.Export_ThumbnailsNameFormat_Title);
             if (nameFormatResult == DialogResult.Cancel) return;
-            var nameFormat = nameFormatResult == DialogResult.Yes ? PersonNameFormat.LastFirst : PersonNameFormat.AsIs;
+            var nameFormat = nameFormatResult == DialogResult.Yes ? PersonNameFormat.LastNameFirst : PersonNameFormat.AsIs;
 
             var destFolder = photoExportService.ChooseDestinationFolder();
             if (string.IsNullOrEmpty(destFolder))
@@ -1148,7 +1149,7 @@ namespace Nordetia.ViewModels
             if (selectedGroup != null && selectedGroup.Id == item.Group.Id)
                 SelectedGroup = null;
             else
-                SelectedGroup = NordetiaDataProvider.Groups.Contains(item.Group.Id)
+                SelectedGroup = NordetiaDataProvider.Groups.ContainsKey(item.Group.Id)
                     ? NordetiaDataProvider.Groups[item.Group.Id]
                     : item.Group;
         }
@@ -1838,7 +1839,7 @@ namespace Nordetia.ViewModels
         {
             if (selectedIndex < 0) return;
             // Stores the sort index as a string under the key shared with GetPeopleSortOption.
-            platformRegistryService.WriteString(RegistryLocation.RenmeLio, PEOPLE_LIST_SORT_OPTION, selectedIndex.ToString());
+            platformRegistryService.WriteString(RegistryLocation.CurrentUser, PEOPLE_LIST_SORT_OPTION, selectedIndex.ToString());
         }
 
         public SortCategory GetPeopleSortOption()
@@ -1848,11 +1849,11 @@ namespace Nordetia.ViewModels
             // final indexing throws.
             var selectedIndex = SortCategories != null && SortCategories.Count > 1 ? 1 : 0; // Default to Sort by Popularity.
             var result = selectedIndex;
-            if (platformRegistryService.KeyExists(RegistryLocation.RenmeLio, PEOPLE_LIST_SORT_OPTION))
+            if (platformRegistryService.KeyExists(RegistryLocation.CurrentUser, PEOPLE_LIST_SORT_OPTION))
             {
                 // A stored value that doesn't parse or is out of range is replaced by the default
                 // and written back.
-                if (!int.TryParse(platformRegistryService.ReadString(RegistryLocation.RenmeLio, PEOPLE_LIST_SORT_OPTION), out result)
+                if (!int.TryParse(platformRegistryService.ReadString(RegistryLocation.CurrentUser, PEOPLE_LIST_SORT_OPTION), out result)
                     || result < 0 || SortCategories == null || result >= SortCategories.Count)
                 {
                     result = selectedIndex;

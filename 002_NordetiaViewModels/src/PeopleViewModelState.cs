@@ -3,7 +3,6 @@ using Nordetia.Core;
 using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Repository.Models;
-using Nordetia.ViewModels.Types.People;
 
 namespace Nordetia.ViewModels
 {

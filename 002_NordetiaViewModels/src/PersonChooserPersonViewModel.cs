@@ -73,7 +73,7 @@ namespace Nordetia.ViewModels
 
 			DisplayInitial = string.IsNullOrWhiteSpace(group.Name) ? "?" : char.ToUpperInvariant(group.Name.Trim()[0]).ToString();
 			var rgb = PersonGroupPalette.GetRgb(group.ColorIndex);
-			var brush = new SolidColorBrush(Color.FromRgb(rgb.R, rgb.G, rgb.B));
+			var brush = new SolidColorBrush(Color.FromRgb(rgb.r, rgb.g, rgb.b));
 			// Frozen so the brush can be shared and read from threads other than the one that
 			// created it.
 			brush.Freeze();

@@ -8,6 +8,7 @@ using NLog;
 using Nordetia.Core;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Commands.People;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Licensing;

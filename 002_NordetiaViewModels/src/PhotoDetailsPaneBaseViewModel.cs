@@ -2,10 +2,10 @@ using MvvmCross.Commands;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using NLog;
+using System.IO;
 using Nordetia.Core;
 using Nordetia.Core.Collections;
 using Nordetia.Core.Imaging;
-using Nordetia.Core.Messages;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Entities;
@@ -456,7 +456,7 @@ public class PhotoDetailsPaneBaseViewModel : NordetiaViewModel<PhotoDetailsPaneP
             {
                 RaisePropertyChanged(nameof(ImageDescription));
             }
-            if (sections.HasFlag(MetadataSections.Date))
+            if (sections.HasFlag(MetadataSections.DateTimeTaken))
             {
                 RaisePropertyChanged(nameof(CreatedDate));
             }

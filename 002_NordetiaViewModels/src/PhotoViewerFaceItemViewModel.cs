@@ -3,14 +3,12 @@ using MvvmCross.Commands;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Repository.Models;
-using NORDETIA.Common;
 using NLog;
 using Nordetia.Core.Services.Licensing;
 using System.Threading.Tasks;
 using Nordetia.Core.Services.DataStore;
 using System.Linq;
 using MvvmCross.Plugin.Messenger;
-using Nordetia.Core.Messages.PlainMessages;
 
 namespace Nordetia.ViewModels
 {

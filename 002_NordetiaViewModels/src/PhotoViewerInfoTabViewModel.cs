@@ -123,7 +123,7 @@ namespace Nordetia.ViewModels
         public string EditAllPhotosText => string.Format(Strings.PhotoViewer_InfoTab_EditAllPhotos_Label, Parent?.ImagesCount ?? images.Count);
 
         public string TaggingNPhototsText => string.Format(Strings.PhotoViewer_InfoTab_TagNPhotos_Label, Parent?.ImagesCount ?? images.Count);
-        public bool ShowTimePicker => ImageDatePrecision == DatePrecision.Full;
+        public bool ShowTimePicker => ImageDatePrecision == DatePrecision.FullDateTime;
 
         public string DateTimeLabelText
         {
@@ -393,7 +393,7 @@ namespace Nordetia.ViewModels
             }
         }
 
-        private DatePrecision imageDatePrecision = DatePrecision.Full;
+        private DatePrecision imageDatePrecision = DatePrecision.FullDateTime;
         public DatePrecision ImageDatePrecision
         {
             get { return imageDatePrecision; }
@@ -442,7 +442,7 @@ namespace Nordetia.ViewModels
                     // With one affected image, or at Full precision, every image gets the new
                     // value with forceAll set. For several images at YearOnly or DateOnly
                     // precision it is passed as false.
-                    bool forceAll = affected.Count == 1 || ImageDatePrecision == DatePrecision.Full;
+                    bool forceAll = affected.Count == 1 || ImageDatePrecision == DatePrecision.FullDateTime;
                     // Snap to the precision granularity so Year-only shows Jan 1 (not Jan 1 00:00:00)
                     var normalized = NormalizeDateForPrecision(value, ImageDatePrecision);
                     imageDateField = normalized;
@@ -453,7 +453,7 @@ namespace Nordetia.ViewModels
                         // An image whose date is cleared also loses its precision (null), so an
                         // unset date never keeps a stale precision.
                         image.ImageDatePrecision = imageDateField.HasValue ? ImageDatePrecision : (DatePrecision?)null;
-                        Parent.NotifyMetadataChanged(image, MetadataSections.ImageDate);
+                        Parent.NotifyMetadataChanged(image, MetadataSections.DateTimeTaken);
                     });
 
                     // The save is posted rather than awaited, so it runs after the baseline below
@@ -548,7 +548,7 @@ namespace Nordetia.ViewModels
                     }
                     else if (text.Contains(" "))
                     {
-                        ImageDatePrecision = DatePrecision.Full;
+                        ImageDatePrecision = DatePrecision.FullDateTime;
                     }
                     else
                     {
@@ -894,9 +894,9 @@ namespace Nordetia.ViewModels
 
                 // DistinctBy keeps one row per keyword, and the dictionary is keyed by the link
                 // row's Id, not the keyword Id.
-                effectiveKeywords = NordetiaDataProvider.ImageKeywords
+                effectiveKeywords = Enumerable.DistinctBy(NordetiaDataProvider.ImageKeywords
                     .Where(ik => ik.Value.NordetiaImageId == anyImage.Id && commonIds.Contains(ik.Value.KeywordId))
-                    .Select(ik => ik.Value).DistinctBy(i => i.KeywordId).ToDictionary(k => k.Id);
+                    .Select(ik => ik.Value), i => i.KeywordId).ToDictionary(k => k.Id);
             }
             else if (ActiveImage != null)
                 effectiveKeywords = NordetiaDataProvider.ImageKeywords
@@ -2451,7 +2451,7 @@ namespace Nordetia.ViewModels
                 //Create and execute a ChangeLocationTitleCommand
                 var changeLocationTitleCommand = new ChangeLocationTitleCommand(titleToSave, AffectedImageIds);
                 await CommandManager.Execute(changeLocationTitleCommand);
-                NotifyPresenters(Repository.Enums.MetadataSections.LocationTitle);
+                NotifyPresenters(Repository.Enums.MetadataSections.GeoCoords);
             }
         }
         #endregion
@@ -2878,16 +2878,16 @@ namespace Nordetia.ViewModels
             if (EditAllMode || BatchTaggingMode)
             {
                 if (images.Count == 0)
-                    return DatePrecision.Full;
+                    return DatePrecision.FullDateTime;
 
-                var first = images.First().ImageDatePrecision ?? DatePrecision.Full;
+                var first = images.First().ImageDatePrecision ?? DatePrecision.FullDateTime;
                 // Mixed precisions, and images without a precision, fall back to Full.
-                return images.Skip(1).Any(i => (i.ImageDatePrecision ?? DatePrecision.Full) != first)
-                    ? DatePrecision.Full
+                return images.Skip(1).Any(i => (i.ImageDatePrecision ?? DatePrecision.FullDateTime) != first)
+                    ? DatePrecision.FullDateTime
                     : first;
             }
 
-            return ActiveImage?.ImageDatePrecision ?? DatePrecision.Full;
+            return ActiveImage?.ImageDatePrecision ?? DatePrecision.FullDateTime;
         }
 
         /// <summary>
@@ -2899,7 +2899,7 @@ namespace Nordetia.ViewModels
 
             var effectiveDate = GetEffectiveImageDate();
             var effectivePrecision = GetEffectiveImageDatePrecision();
-            if (effectiveDate.HasValue && effectivePrecision == DatePrecision.Full)
+            if (effectiveDate.HasValue && effectivePrecision == DatePrecision.FullDateTime)
             {
                 // A stored Full precision is inferred again from the value. A full timestamp at
                 // exactly midnight therefore shows as DateOnly, and one at midnight on 1 January
@@ -3032,7 +3032,7 @@ namespace Nordetia.ViewModels
                 return DatePrecision.DateOnly;
             }
 
-            return DatePrecision.Full;
+            return DatePrecision.FullDateTime;
         }
 
         private static string FormatDateForPrompt(DateTime value)

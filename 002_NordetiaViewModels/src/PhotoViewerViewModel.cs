@@ -28,7 +28,6 @@ namespace Nordetia.ViewModels
     using Nordetia.ViewModels.PhotoViewer;
     using System.Windows.Input;
     using Nordetia.Core.Resources;
-    using Nordetia.Core.Extensions;
     using Nordetia.Core.Services.Licensing;
     using Nordetia.Core.Services.Platform;
     using Nordetia.Core.Commands;
@@ -248,7 +247,7 @@ namespace Nordetia.ViewModels
             {
                 if (rotateImageLeftCommand == null)
                 {
-                    rotateImageLeftCommand = new MvxCommand(async () => await RotateImage(RotationDirection.Left));
+                    rotateImageLeftCommand = new MvxCommand(async () => await RotateImage(RotationDirection.CCW90));
                 }
                 return rotateImageLeftCommand;
             }
@@ -261,7 +260,7 @@ namespace Nordetia.ViewModels
             {
                 if (rotateImageRightCommand == null)
                 {
-                    rotateImageRightCommand = new MvxCommand(async () => await RotateImage(RotationDirection.Right));
+                    rotateImageRightCommand = new MvxCommand(async () => await RotateImage(RotationDirection.CW90));
                 }
                 return rotateImageRightCommand;
             }
@@ -332,7 +331,7 @@ namespace Nordetia.ViewModels
         /// <summary>
         /// Both the license feature and the user's export setting must allow metadata writing.
         /// </summary>
-        public bool WriteMetadataItemEnabled => licenseManagerService.IsFeatureSupported(SupportedFeature.MetadataWriting) && settingsService.GetSettings().ExportImageMetadata;
+        public bool WriteMetadataItemEnabled => licenseManagerService.IsFeatureSupported(SupportedFeature.ExportMetadata) && settingsService.GetSettings().ExportImageMetadata;
 
         private ImageFile selectedImageFile;
         private string filePath;
@@ -685,11 +684,11 @@ namespace Nordetia.ViewModels
         {
             switch (e)
             {
-                case CommandProcessingStatus.Busy:
+                case CommandProcessingStatus.Started:
                     IsCommandBeingProcessed = true;
                     break;
 
-                case CommandProcessingStatus.NotBusy:
+                case CommandProcessingStatus.Complete:
                 default:
                     IsCommandBeingProcessed = false;
                     break;
@@ -985,7 +984,7 @@ namespace Nordetia.ViewModels
                 entityChangeTracker.AddModifiedFace(dbFace);
                 // Marks the regions section dirty so the changed box is later written to file
                 // metadata. NordetiaImageId.Value throws if the face has no image.
-                entityChangeTracker.AddImageWithDirtyMetadata(dbFace.NordetiaImageId.Value, MetadataSections.Regions);
+                entityChangeTracker.AddImageWithDirtyMetadata(dbFace.NordetiaImageId.Value, MetadataSections.FaceRegions);
                 await dbContext.SaveChangesAsync();
             }
 
@@ -1192,7 +1191,7 @@ namespace Nordetia.ViewModels
 
                     // Version + 1
                     selectedNordetiaImage.MetadataVersion = selectedNordetiaImage.MetadataVersion + 1;
-                    selectedNordetiaImage.DirtyMetadataSections = MetadataSections.Mask;
+                    selectedNordetiaImage.DirtyMetadataSections = MetadataSections.All;
 
                     nordetiaImageService.Update(selectedNordetiaImage);
                     await dbContextScope.SaveChangesAsync();

@@ -87,7 +87,7 @@ public class RegistrationCodeViewModel : MvxViewModel<RegistrationCodeViewModelP
     private bool ValidateRegistrationCodeForm()
     {
         bool valid = true;
-        if (string.IsNullOrWhiteSpace(EmailAddress) || !IsValidEmailAddress(EmailAddress))
+        if (string.IsNullOrWhiteSpace(EmailAddress) || !EmailAddress.IsValidEmailAddress())
         {
             ShowEmailAddressError();
             valid = false;
@@ -145,9 +145,9 @@ public class RegistrationCodeViewModel : MvxViewModel<RegistrationCodeViewModelP
                 ShowGenericError();
                 return;
             }
-            // The completion action runs only if the licence verifies as Paid; when verification
+            // The completion action runs only if the licence verifies as Full; when verification
             // fails, no error is shown here.
-            if (await licensingUtils.LoadAndVerifyLicense(Convert.FromBase64String(result.FileContentBase64), Paid))
+            if (await licensingUtils.LoadAndVerifyLicense(Convert.FromBase64String(result.FileContentBase64), Full, false))
             {
                 completionAction();
             }

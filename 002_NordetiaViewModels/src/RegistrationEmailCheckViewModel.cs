@@ -4,7 +4,6 @@ using MvvmCross.ViewModels;
 using NLog;
 using System;
 using System.Threading.Tasks;
-using Nordetia.Common;
 using Nordetia.Core.Services.Platform;
 
 namespace Nordetia.ViewModels

@@ -5,7 +5,6 @@ using System;
 using System.Threading.Tasks;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Common;
 using MvvmCross.Navigation;
 
 

@@ -1,9 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Net.Http;
 using MvvmCross.Commands;
-using Nordetia.Core.Exceptions;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Licensing;
@@ -322,7 +322,7 @@ public class ReportAProblemViewModel : NordetiaViewModel
 
         var dialogResult = dialogService.FilePickerDialog(options);
 
-        if (dialogResult.DialogResult != DialogResult.Ok)
+        if (dialogResult.DialogResult != DialogResult.OK)
             return;
 
         // Multi-select results come in SelectedPaths; a single pick may only set SelectedPath, so

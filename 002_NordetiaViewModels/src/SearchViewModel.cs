@@ -219,9 +219,9 @@ namespace Nordetia.ViewModels
         public MvxCommand SlideshowAllCommand => slideshowAllCommand ?? (slideshowAllCommand = new MvxCommand(async () => await SlideshowAllAsync()));
         public MvxCommand OpenSelectedInNordetiaViewerCommand => openSelectedInNordetiaViewerCommand ?? (openSelectedInNordetiaViewerCommand = new MvxCommand(async () => await OpenSelectedInNordetiaViewerAction()));
         public MvxCommand RotateImageLeftCommand =>
-            rotateImageLeftCommand ?? (rotateImageLeftCommand = new MvxCommand(async () => await RotateSelectedImages(RotationDirection.left)));
+            rotateImageLeftCommand ?? (rotateImageLeftCommand = new MvxCommand(async () => await RotateSelectedImages(RotationDirection.CCW90)));
         public MvxCommand RotateImageRightCommand =>
-            rotateImageRightCommand ?? (rotateImageRightCommand = new MvxCommand(async () => await RotateSelectedImages(RotationDirection.right)));
+            rotateImageRightCommand ?? (rotateImageRightCommand = new MvxCommand(async () => await RotateSelectedImages(RotationDirection.CW90)));
         public bool OneOrMoreAreSelected => SelectedItems != null && SelectedItems.Any();
 
         public bool AnySearchResults => searchResultsViewModel?.ActiveSearchResults?.Any() ?? false;
@@ -263,7 +263,7 @@ namespace Nordetia.ViewModels
             this.platformServices = platformServices;
             // Raw thumbnails are shown only when the licence supports them, so the default of true
             // is overridden before any binding reads it.
-            showRaw = licenseManagerService.IsFeatureSupported(SupportedFeature.ViewingRawFileThumbnails);
+            showRaw = licenseManagerService.IsFeatureSupported(SupportedFeature.ScanRAWFiles);
         }
 
         private bool _isInitialized = false;
@@ -399,7 +399,7 @@ namespace Nordetia.ViewModels
             }
 
             // Only people marked as identified appear in the people list, which is sorted by name.
-            allIdentifiedPeopleView = new EntityCollectionView<TrackedPerson>(NordetiaDataProvider.People, p => p.IdentificationStatus == Repository.Models.PersonIdentificationStatus.identified);
+            allIdentifiedPeopleView = new EntityCollectionView<TrackedPerson>(NordetiaDataProvider.People, p => p.IdentificationStatus == Repository.Models.PersonIdentificationStatus.Identified);
             allIdentifiedPeopleView.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
             allIdentifiedPeopleView.CollectionChanged += AllIdentifiedPeopleView_CollectionChanged;
                        
@@ -752,19 +752,19 @@ namespace Nordetia.ViewModels
                     var supportedExtensions = new List<ImageFileType>();
 
                     if (KeepJpeg)
-                        supportedExtensions.Add(ImageFileType.jpeg);
+                        supportedExtensions.Add(ImageFileType.Jpeg);
 
                     if (KeepPng)
-                        supportedExtensions.Add(ImageFileType.png);
+                        supportedExtensions.Add(ImageFileType.Png);
 
                     if (KeepTiff)
-                        supportedExtensions.Add(ImageFileType.tiff);
+                        supportedExtensions.Add(ImageFileType.Tiff);
 
                     if (KeepHeic)
-                        supportedExtensions.Add(ImageFileType.heic);
+                        supportedExtensions.Add(ImageFileType.Heic);
 
                     if (KeepRaw)
-                        supportedExtensions.Add(ImageFileType.raw);
+                        supportedExtensions.Add(ImageFileType.Raw);
 
                     // The people and group filters are passed as the live observable collections,
                     // not copies. Changes made to them while a search runs are visible to the
@@ -885,7 +885,7 @@ namespace Nordetia.ViewModels
                         // Clearing the source here means CancelExistingSearches does nothing until
                         // the next search creates a new one.
                         this.searchCancelTokenSource = null;
-                        this.applicationManagerService.RaiseCommandProcessingStatusChanged(this, CommandProcessingStatus.Completed);
+                        this.applicationManagerService.RaiseCommandProcessingStatusChanged(this, CommandProcessingStatus.Complete);
                     });
                 }
 
@@ -1193,7 +1193,7 @@ namespace Nordetia.ViewModels
             finally
             {
                 ProcessingSearchRequest = false;
-                applicationManagerService.RaiseCommandProcessingStatusChanged(this, CommandProcessingStatus.Completed);
+                applicationManagerService.RaiseCommandProcessingStatusChanged(this, CommandProcessingStatus.Complete);
             }
         }
 
@@ -1271,7 +1271,7 @@ namespace Nordetia.ViewModels
             finally
             {
                 ProcessingSearchRequest = false;
-                applicationManagerService.RaiseCommandProcessingStatusChanged(this, CommandProcessingStatus.Completed);
+                applicationManagerService.RaiseCommandProcessingStatusChanged(this, CommandProcessingStatus.Complete);
             }
         }
 

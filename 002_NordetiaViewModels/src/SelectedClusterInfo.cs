@@ -56,7 +56,7 @@ namespace Nordetia.ViewModels
         /// <summary>
         /// Change the selected item
         /// </summary>
-        public void Update(int index, long trackedItemId, long? nextCluster, long? prevCluster)
+        public void Update(int index, long trackedItemId, long? nextCluster = null, long? prevCluster = null)
         {
             // The operation flags and neighbour indexes are left as they were.
             Index = index;

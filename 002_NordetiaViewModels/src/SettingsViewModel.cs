@@ -128,7 +128,7 @@ namespace Nordetia.ViewModels
         /// <summary>
         /// Read-only flag indicating whether metadata export is supported by the license edition.
         /// </summary>
-        public bool IsMetadataExportSupported => licenseManagerService.IsFeatureSupported(SupportedFeature.MetadataExport);
+        public bool IsMetadataExportSupported => licenseManagerService.IsFeatureSupported(SupportedFeature.ExportMetadata);
 
         /// <summary>
         /// Counts the whole list on every read. Used for UI enablement.
@@ -484,7 +484,7 @@ namespace Nordetia.ViewModels
                     forceRescan,
                     JobPriority.High,
                     faceScanMode,
-                    isManual: true);
+                    isUserInitiated: true);
 
                 logger.Info(
                     $"Enqueued {(forceRescan ? "force rescan" : "scan for changes")} " +
@@ -555,7 +555,7 @@ namespace Nordetia.ViewModels
                     IEnumerable<ImageFile> imageFiles = nordetiaImageService.GetNordetiaImageFilesInFolder(
                         selectedLibrary.Library.Id,
                         relativeFolderPath,
-                        subFolders: true);
+                        includeSubFolders: true);
 
                     foreach (ImageFile imageFile in imageFiles)
                     {
@@ -714,7 +714,7 @@ namespace Nordetia.ViewModels
         #region New (2.0) settings
 
         /// <summary>
-        /// Checkbox toggle - true maps to FaceScanMode.ExistingFacesOnly; false (unchecked) maps to FaceScanMode.AllFaces.
+        /// Checkbox toggle - true maps to FaceScanMode.ExistingFacesOnly; false (unchecked) maps to FaceScanMode.AddNewFaces.
         /// Persisted as Settings.DefaultFaceScanMode.
         /// </summary>
         public bool UseExistingFacesOnlyScanMode
@@ -727,7 +727,7 @@ namespace Nordetia.ViewModels
             {
                 // Unchecking always selects AllFaces, even when the stored mode was some third
                 // value.
-                int newMode = value ? (int)FaceScanMode.ExistingFacesOnly : (int)FaceScanMode.AllFaces;
+                int newMode = value ? (int)FaceScanMode.ExistingFacesOnly : (int)FaceScanMode.AddNewFaces;
                 if (settings.DefaultFaceScanMode != newMode)
                 {
                     settings.DefaultFaceScanMode = newMode;
@@ -792,8 +792,8 @@ namespace Nordetia.ViewModels
             {
                 // The theme choice goes to the registry, not to Settings, and the getter reads it
                 // back through platformServices.
-                if (value) { platformRegistryService.WriteString(RegistryLocation.HKEY_CURRENT_USER, SELECTED_THEME_MODE_REGKEY, "Dark"); }
-                else { platformRegistryService.WriteString(RegistryLocation.HKEY_CURRENT_USER, SELECTED_THEME_MODE_REGKEY, "Light"); }
+                if (value) { platformRegistryService.WriteString(RegistryLocation.CurrentUser, SELECTED_THEME_MODE_REGKEY, "Dark"); }
+                else { platformRegistryService.WriteString(RegistryLocation.CurrentUser, SELECTED_THEME_MODE_REGKEY, "Light"); }
                 RaisePropertyChanged(nameof(SetDarkMode));
                 platformServices.ApplyPreferredThemeMode();
             }
@@ -1248,7 +1248,7 @@ namespace Nordetia.ViewModels
                 using (DbContextScopeFactory.CreateReadOnly())
                 {
                     scheduleDate = scheduledEventsService.GetQueryable()
-                        .Where(s => s.EventType == ScheduledEventType.CloudCatalogSnapshot && s.Active)
+                        .Where(s => s.EventType == ScheduledEventType.CloudCatalogBackup && s.Active)
                         .Select(s => s.TriggerOnDate)
                         .FirstOrDefault();
                 }
@@ -1270,7 +1270,7 @@ namespace Nordetia.ViewModels
                 using (IDbContextScope dbContextScope = DbContextScopeFactory.Create())
                 {
                     var scheduledEvent = scheduledEventsService.GetQueryable()
-                        .FirstOrDefault(s => s.EventType == ScheduledEventType.CloudCatalogSnapshot);
+                        .FirstOrDefault(s => s.EventType == ScheduledEventType.CloudCatalogBackup);
                     if (scheduledEvent == null)
                         return;   // no weekly event to reschedule
                     // Uses local time with its time-of-day part, so the due moment is seven days
@@ -1357,7 +1357,7 @@ namespace Nordetia.ViewModels
                 using (DbContextScopeFactory.CreateReadOnly())
                 {
                     nextRunDate = scheduledEventsService.GetQueryable()
-                        .Where(s => s.EventType == ScheduledEventType.CloudCatalogSnapshot && s.Active)
+                        .Where(s => s.EventType == ScheduledEventType.CloudCatalogBackup && s.Active)
                         .Select(s => s.TriggerOnDate)
                         .FirstOrDefault();
                 }
@@ -1573,7 +1573,7 @@ namespace Nordetia.ViewModels
                         FaceScanMode faceScanMode = (FaceScanMode)this.settingsService.GetSettings().DefaultFaceScanMode;
                         // The final argument marks the scan as manual, matching the isManual flag
                         // used in RunLibraryScanJob.
-                        jobQueue.EnqueueFolderScan(addedLibrary.Id, addedLibrary.Path, false, JobPriority.Medium, faceScanMode,true);
+                        jobQueue.EnqueueFolderScan(addedLibrary.Id, addedLibrary.Path, false, JobPriority.Normal, faceScanMode,true);
                         
                         // We need to ensure that a periodic scheduled scanning of the library is present
                         jobScheduler.CheckScheduleLibraryJob(addedLibrary, DateTime.Now);

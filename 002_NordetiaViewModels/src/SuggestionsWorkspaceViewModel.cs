@@ -14,9 +14,9 @@ using Nordetia.Core;
 using Nordetia.Core.Collections;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Commands.People;
 using Nordetia.Core.Commands.Special;
 using Nordetia.Core.Commands.Suggestions;
-using Nordetia.Core.Extensions;
 using Nordetia.Core.Messaging;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
@@ -1017,7 +1017,7 @@ namespace Nordetia.ViewModels
 
             if (currentPersonSuggestionsViewWindow is not null)
             {
-                foreach (var suggestion in currentPersonSuggestionsViewWindow)
+                foreach (TrackedSuggestion suggestion in currentPersonSuggestionsViewWindow)
                 {
                     if (suggestion is null)
                     {
@@ -1448,7 +1448,7 @@ namespace Nordetia.ViewModels
                     if (dbSuggestion is not null)
                     {
                         suggestionService.Delete(dbSuggestion);
-                        SqliteBusyRetry.Run(() => dbContext.SaveChanges(), logger: logger);
+                        SqliteBusyRetry.Run(() => dbContext.SaveChanges(), logger: logger, operationName: "CleanupOrphanedSuggestion SaveChanges");
                     }
                 }
             }
@@ -1464,13 +1464,13 @@ namespace Nordetia.ViewModels
                 // lock. The count never goes below zero.
                 lock (NordetiaDataProvider.Locker)
                 {
-                    if (NordetiaDataProvider.Suggestions.Contains(suggestion.Id))
+                    if (NordetiaDataProvider.Suggestions.ContainsKey(suggestion.Id))
                     {
                         NordetiaDataProvider.Suggestions.DoRemove(items => new KeyValuePair<long, TrackedSuggestion>(suggestion.Id, items[suggestion.Id]));
                     }
 
                     // Decrement the person's suggestion count
-                    if (NordetiaDataProvider.People.Contains(suggestion.PersonId))
+                    if (NordetiaDataProvider.People.ContainsKey(suggestion.PersonId))
                     {
                         var person = NordetiaDataProvider.People[suggestion.PersonId];
                         if (person.SuggestionsCount > 0) person.SuggestionsCount--;

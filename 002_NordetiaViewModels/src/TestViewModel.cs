@@ -181,7 +181,7 @@ namespace Nordetia.ViewModels
             using (IDbContextScope dbContextScope = DbContextScopeFactory.Create())
             {
                 var licenceExpiryCheckEvent = scheduledEventsService.GetQueryable()
-                    .Where(s => s.EventType == ScheduledEventType.LicenceExpiryCheck)
+                    .Where(s => s.EventType == ScheduledEventType.LicenseValidityCheck)
                     .ToList();
 
                 licenceExpiryCheckEvent.ForEach(e => scheduledEventsService.Delete(e));
@@ -201,7 +201,7 @@ namespace Nordetia.ViewModels
                 // Only the first matching event is reused; any extra licence-expiry events stay
                 // untouched.
                 var se = scheduledEventsService.GetQueryable()
-                    .Where(s => s.EventType == ScheduledEventType.LicenceExpiryCheck)
+                    .Where(s => s.EventType == ScheduledEventType.LicenseValidityCheck)
                     .FirstOrDefault();
 
                 if (se == null)
@@ -212,7 +212,7 @@ namespace Nordetia.ViewModels
                     {
                         Active = true,
                         CreatedOn = DateTime.Now,
-                        EventType = ScheduledEventType.LicenceExpiryCheck,
+                        EventType = ScheduledEventType.LicenseValidityCheck,
                         TriggerOnDate = DateTime.Now.AddSeconds(-1)
                     };
 

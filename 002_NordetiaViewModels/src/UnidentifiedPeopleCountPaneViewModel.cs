@@ -1,5 +1,4 @@
 using MvvmCross.Commands;
-using MvvmCross.Logging;
 using System;
 using System.Collections.Specialized;
 using System.Threading.Tasks;
@@ -70,15 +69,15 @@ namespace Nordetia.ViewModels
             {
                 // People count here only with more than one face; a single face appears under the
                 // lone-faces view instead.
-                unidentifiedPeopleView = new EntityCollectionView<TrackedPerson>(NordetiaDataProvider.People, p => p.IdentificationStatus == PersonIdentificationStatus.Unknown && p.FacesCount > 1);
+                unidentifiedPeopleView = new EntityCollectionView<TrackedPerson>(NordetiaDataProvider.People, p => p.IdentificationStatus == PersonIdentificationStatus.NotIdentified && p.FacesCount > 1);
                 unidentifiedPeopleView.CollectionChanged += CollectionView_CollectionChanged;
 
-                unidentifiedLoneFacesView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, f => f.IdentificationStatus == PersonIdentificationStatus.Unknown && f.NumFacesInCluster == 1 && f.SuggestionId is null && !f.Deleted && !f.SavedForLater);
+                unidentifiedLoneFacesView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, f => f.IdentificationStatus == PersonIdentificationStatus.NotIdentified && f.NumFacesInCluster == 1 && f.SuggestionId is null && !f.Deleted && !f.SavedForLater);
                 unidentifiedLoneFacesView.CollectionChanged += CollectionView_CollectionChanged;
 
                 // Matches the same filter as the lone-faces view except for SavedForLater, so the
                 // two views never share a face.
-                unidentifiedSavedForLaterFacesView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, f => f.IdentificationStatus == PersonIdentificationStatus.Unknown && f.NumFacesInCluster == 1 && f.SuggestionId is null && !f.Deleted && f.SavedForLater);
+                unidentifiedSavedForLaterFacesView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, f => f.IdentificationStatus == PersonIdentificationStatus.NotIdentified && f.NumFacesInCluster == 1 && f.SuggestionId is null && !f.Deleted && f.SavedForLater);
                 unidentifiedSavedForLaterFacesView.CollectionChanged += CollectionView_CollectionChanged;
 
                 // A separate view of all UNIDENTIFIED faces so we can update the global unidentified faces count on the "Identified People" button
@@ -182,7 +181,7 @@ namespace Nordetia.ViewModels
             // Unlike the views above, this filter ignores cluster size and SavedForLater, so
             // clustered and saved faces also count toward the global total.
             allUnidentifiedFacesView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, f =>
-            f.IdentificationStatus == PersonIdentificationStatus.Unknown && f.SuggestionId is null && !f.Deleted);
+            f.IdentificationStatus == PersonIdentificationStatus.NotIdentified && f.SuggestionId is null && !f.Deleted);
 
             allUnidentifiedFacesView.CollectionChanged += AllUnidentifiedFacesView_CollectionChanged;
         }

@@ -17,23 +17,12 @@ using System.Threading.Channels;
 using System.Web;
 using System.Windows;
 using Nordetia.Core.Collections;
-using Nordetia.Core.Lifecycle;
 using Nordetia.Core.Messaging;
-using Nordetia.Core.Messaging.PersonList;
-using Nordetia.Core.Messaging.Reports;
 using Nordetia.Core.Models;
-using Nordetia.Core.Models.Reports;
-using Nordetia.Core.Models.Ui;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Core.Services.Entities.PersonList;
-using Nordetia.Core.Services.Entities.Ui;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Core.Services.Platform.ComputerVision;
-using Nordetia.Core.Tagger;
 using Nordetia.Core.Utility;
-using Nordetia.Core.Utility.Constants;
-using Nordetia.Core.Utility.Constants.Ui;
 using Nordetia.Repository.Models;
 using Nordetia.ViewModels.Resources;
 using Nordetia.ViewModels.Unidentified;
@@ -598,7 +587,7 @@ namespace Nordetia.ViewModels
             // A cluster is listed only when its person is still unknown, has an external cluster
             // id and has more than one face. People with a single face are not shown as clusters.
             unidentifiedClustersView = new EntityCollectionView<TrackedPerson>(NordetiaDataProvider.People,
-                p => p.IdentificationStatus == PersonIdentificationStatus.Unknown
+                p => p.IdentificationStatus == PersonIdentificationStatus.NotIdentified
                 && !string.IsNullOrEmpty(p.ExternalClusterId)
                 && p.FacesCount > 1
             );

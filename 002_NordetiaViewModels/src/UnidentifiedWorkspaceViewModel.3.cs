@@ -5,19 +5,15 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using MvvmCross;
-using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using NLog;
 using Nordetia.Core;
 using Nordetia.Core.Collections;
-using Nordetia.Core.Exceptions;
-using Nordetia.Core.FaceDetection;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Repository.Models;
-using Nordetia.ViewModels.Config.Views;
 using Nordetia.ViewModels.Unidentified;
 using Nordetia.ViewModels.Unidentified.Interfaces;
 
@@ -318,7 +314,7 @@ namespace Nordetia.ViewModels
             // Lone faces are unknown, unsuggested, not deleted and not saved for later.
             // NumFacesInCluster == 1 keeps out faces that belong to a cluster.
             unidentifiedFacesWithoutClusterView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, (f) =>
-                f.IdentificationStatus == PersonIdentificationStatus.UNKNOWN &&
+                f.IdentificationStatus == PersonIdentificationStatus.NotIdentified &&
                 f.SuggestionId == null &&
                 f.Deleted == false &&
                 f.SavedForLater == false &&
@@ -577,7 +573,7 @@ namespace Nordetia.ViewModels
             // Saved-for-later faces carry no cluster-size filter, so clustered and lone faces are
             // both included.
             unidentifiedSavedForLaterFacesView = new EntityCollectionView<TrackedFace>(NordetiaDataProvider.Faces, (f) =>
-                f.IdentificationStatus == PersonIdentificationStatus.UNKNOWN &&
+                f.IdentificationStatus == PersonIdentificationStatus.NotIdentified &&
                 f.SuggestionId == null &&
                 f.Deleted == false &&
                 f.SavedForLater

@@ -547,7 +547,7 @@ namespace Nordetia.ViewModels
             }
         }
 
-        private async Task RegenerateFaceThumbnails(UnidentifiedFaceViewModel sourceFaceViewModel=null)
+        public async Task RegenerateFaceThumbnails(UnidentifiedFaceViewModel sourceFaceViewModel=null)
         {
             // The face that was clicked is added to any selection already made, and all selected
             // faces are regenerated together.

@@ -7,7 +7,6 @@ using Nordetia.Core.Collections;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services;
 using Nordetia.Repository;
-using Nordetia.ViewModels.Identified;
 using Nordetia.ViewModels.PhotoDetails;
 using Nordetia.ViewModels.Unidentified;
 using Nordetia.ViewModels.Unidentified.Interfaces;
@@ -21,7 +20,7 @@ public partial class UnidentifiedWorkspaceViewModel : WorkspaceViewModel, IUnide
 	/// prev/next neighbours and refreshes every bound control. Saving for later is re-enabled here
 	/// and turned off again only in the saved-for-later branch.
 	/// </summary>
-	private async Task UpdateNavigationOnPersonIdentification()
+	private async Task UpdateDisplayedPerson()
 	{
 		CanSaveForLater = true;
 		cachedUnidentifiedItemViewModels.Clear();

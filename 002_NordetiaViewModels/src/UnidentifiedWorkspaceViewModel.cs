@@ -7,7 +7,6 @@ using System.Web;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using Nordetia.Core.Collections;
-using Nordetia.Core.Data;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Licensing;
@@ -815,7 +814,7 @@ namespace Nordetia.ViewModels
 
         public MvvmCross.Commands.MvxCommand MarkSelectedFacesAsDeletedCommand
         {
-            get => markSelectedFacesAsDeletedCommand ?? (markSelectedFacesAsDeletedCommand = new MvvmCross.Commands.MvxCommand(() => DeleteFaces()));
+            get => markSelectedFacesAsDeletedCommand ?? (markSelectedFacesAsDeletedCommand = new MvvmCross.Commands.MvxCommand(() => DeleteFaces(null)));
         }
         private MvvmCross.Commands.MvxCommand markSelectedFacesAsDeletedCommand;
 
@@ -827,7 +826,7 @@ namespace Nordetia.ViewModels
 
         public MvvmCross.Commands.MvxCommand MarkSelectedFacesAsSavedForLaterCommand 
         {
-            get => markSelectedFacesAsSavedForLaterCommand ?? (markSelectedFacesAsSavedForLaterCommand = new MvvmCross.Commands.MvxCommand(() => SaveFacesForLater()));
+            get => markSelectedFacesAsSavedForLaterCommand ?? (markSelectedFacesAsSavedForLaterCommand = new MvvmCross.Commands.MvxCommand(() => SaveFacesForLater(null)));
         }
         MvvmCross.Commands.MvxCommand markSelectedFacesAsSavedForLaterCommand;
 
@@ -897,7 +896,7 @@ namespace Nordetia.ViewModels
 
         public MvvmCross.Commands.MvxCommand ClearSelectionsCommand
         {
-            get => clearSelectionsCommand ?? (clearSelectionsCommand = new MvvmCross.Commands.MvxCommand(() => ReplaceSelections()));
+            get => clearSelectionsCommand ?? (clearSelectionsCommand = new MvvmCross.Commands.MvxCommand(() => ReplaceSelections(null)));
         }
         private MvvmCross.Commands.MvxCommand clearSelectionsCommand;
 

@@ -77,7 +77,7 @@ public class UserInfoViewModel : MvxViewModel<UserInfoViewModelParams>
     private bool ValidateUserRegistrationForm()
     {
         bool valid = true;
-        if (string.IsNullOrWhiteSpace(EmailAddress) || !IsValidEmailAddress(EmailAddress))
+        if (string.IsNullOrWhiteSpace(EmailAddress) || !EmailAddress.IsValidEmailAddress())
         {
             ShowEmailAddressError();
             valid = false;
@@ -119,7 +119,7 @@ public class UserInfoViewModel : MvxViewModel<UserInfoViewModelParams>
             {
                 // The license is verified as Evaluation, and completion runs only when
                 // verification succeeds.
-                if (await licensingUtils.LoadAndVerifyLicense(result.GetFileContent(), Evaluation))
+                if (await licensingUtils.LoadAndVerifyLicense(result.GetFileContent(), Evaluation, false))
                 {
                     completionAction?.Invoke();
                 }

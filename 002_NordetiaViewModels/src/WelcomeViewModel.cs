@@ -9,7 +9,6 @@ using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using Nordetia.Core.Configurations;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
@@ -185,7 +184,7 @@ namespace Nordetia.ViewModels
                     // this method.
                     byte[] fileContent = System.IO.File.ReadAllBytes(dialogResult.SelectedPath);
 
-                    if (await licensingUtils.LoadAndVerifyLicense(fileContent, LicenseType.FILE, false))
+                    if (await licensingUtils.LoadAndVerifyLicense(fileContent, LicenseType.None, false))
                     {
                         NotifyLicenseChanged();
                     }

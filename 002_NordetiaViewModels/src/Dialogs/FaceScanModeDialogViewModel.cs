@@ -14,7 +14,7 @@ namespace Nordetia.ViewModels.Dialogs
     {
         private FaceScanMode selectedScanMode;
 
-        public FaceScanModeDialogViewModel(FaceScanMode defaultMode = FaceScanMode.AddMissingFaces)
+        public FaceScanModeDialogViewModel(FaceScanMode defaultMode = FaceScanMode.AddNewFaces)
         {
             SelectedScanMode = defaultMode;
             OkCommand = new MvxCommand(OnOk);
@@ -29,13 +29,13 @@ namespace Nordetia.ViewModels.Dialogs
 
         public bool IsAddNewFacesSelected
         {
-            get => SelectedScanMode == FaceScanMode.AddMissingFaces;
+            get => SelectedScanMode == FaceScanMode.AddNewFaces;
             set
             {
                 // Setting false is ignored: a mode is left only by selecting the other one.
                 if (value)
                 {
-                    SelectedScanMode = FaceScanMode.AddMissingFaces;
+                    SelectedScanMode = FaceScanMode.AddNewFaces;
                     // Both flags are derived from SelectedScanMode, so both are raised to keep the
                     // pair consistent.
                     RaisePropertyChanged(() => IsAddNewFacesSelected);
@@ -46,12 +46,12 @@ namespace Nordetia.ViewModels.Dialogs
 
         public bool IsExistingFacesOnlySelected
         {
-            get => SelectedScanMode == FaceScanMode.UseExistingFacesOnly;
+            get => SelectedScanMode == FaceScanMode.ExistingFacesOnly;
             set
             {
                 if (value)
                 {
-                    SelectedScanMode = FaceScanMode.UseExistingFacesOnly;
+                    SelectedScanMode = FaceScanMode.ExistingFacesOnly;
                     RaisePropertyChanged(() => IsAddNewFacesSelected);
                     RaisePropertyChanged(() => IsExistingFacesOnlySelected);
                 }

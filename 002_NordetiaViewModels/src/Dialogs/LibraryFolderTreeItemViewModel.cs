@@ -168,18 +168,18 @@ public class LibraryFolderTreeItemViewModel : MvxViewModel
             ScanRule newRule = fileTypeRuleService.Create(folder, ImageFileType.BMP, true);
             parent.AddCreatedRule(newRule);
 
-            newRule = fileTypeRuleService.Create(folder, ImageFileType.GIF, true);
+            newRule = fileTypeRuleService.Create(folder, ImageFileType.Gif, true);
             parent.AddCreatedRule(newRule);
 
-            newRule = fileTypeRuleService.Create(folder, ImageFileType.JPEG, true);
+            newRule = fileTypeRuleService.Create(folder, ImageFileType.Jpeg, true);
             parent.AddCreatedRule(newRule);
 
-            newRule = fileTypeRuleService.Create(folder, ImageFileType.PNG, true);
+            newRule = fileTypeRuleService.Create(folder, ImageFileType.Png, true);
             parent.AddCreatedRule(newRule);
 
             if(licenseManager.IsFeatureSupported(SupportedFeature.WebpImage))
             {
-                newRule = fileTypeRuleService.Create(folder, ImageFileType.WEBP, true);
+                newRule = fileTypeRuleService.Create(folder, ImageFileType.Webp, true);
                 parent.AddCreatedRule(newRule);
             }
         }

@@ -141,7 +141,7 @@ namespace Nordetia.ViewModels.Dialogs {
                         var rootFolder = folders.FirstOrDefault();
                         Folders = new ObservableCollection<LibraryFolderTreeItemViewModel>
                         {
-                            new LibraryFolderTreeItemViewModel(this, rootFolder, libraryFolderService, namePatternRuleService, fileTypeRuleService, autoExpand: true)
+                            new LibraryFolderTreeItemViewModel(this, rootFolder, libraryFolderService, namePatternRuleService, fileTypeRuleService, includeChildren: true)
                         };
                         InvokeOnMainThread(async () => {
                             try {
@@ -209,7 +209,7 @@ namespace Nordetia.ViewModels.Dialogs {
                 if(Folders == null) {
                     Folders = new ObservableCollection<LibraryFolderTreeItemViewModel>
                     {
-                        new LibraryFolderTreeItemViewModel(this, msg.LibraryFolder, libraryFolderService, namePatternRuleService, fileTypeRuleService, autoExpand: false)
+                        new LibraryFolderTreeItemViewModel(this, msg.LibraryFolder, libraryFolderService, namePatternRuleService, fileTypeRuleService, includeChildren: false)
                     };
                     await RaisePropertyChanged(nameof(Folders));
                     await RaisePropertyChanged(() => SelectedItem);
@@ -220,10 +220,10 @@ namespace Nordetia.ViewModels.Dialogs {
                         var parent = FindParentFolder(Folders.LastOrDefault(), msg.LibraryFolder);
                         if(parent != null) {
                             lastKnownParentFolderItem = parent;
-                            parent.Children.Add(new LibraryFolderTreeItemViewModel(this, msg.LibraryFolder, libraryFolderService, namePatternRuleService, fileTypeRuleService, autoExpand: false));
+                            parent.Children.Add(new LibraryFolderTreeItemViewModel(this, msg.LibraryFolder, libraryFolderService, namePatternRuleService, fileTypeRuleService, includeChildren: false));
                         }
                     } else {
-                        lastKnownParentFolderItem.Children.Add(new LibraryFolderTreeItemViewModel(this, msg.LibraryFolder, libraryFolderService, namePatternRuleService, fileTypeRuleService, autoExpand: false));
+                        lastKnownParentFolderItem.Children.Add(new LibraryFolderTreeItemViewModel(this, msg.LibraryFolder, libraryFolderService, namePatternRuleService, fileTypeRuleService, includeChildren: false));
                     }
                 }
             }
@@ -250,7 +250,7 @@ namespace Nordetia.ViewModels.Dialogs {
             // The dialog closes with Ok even when saving fails; the failure is only reported by
             // the alert.
             SaveChanges();
-            navigationService.Close(this, DialogResult.Ok);
+            navigationService.Close(this, DialogResult.OK);
         }
 
         internal static void RequestDeferScan() {
@@ -267,7 +267,7 @@ namespace Nordetia.ViewModels.Dialogs {
                 if (!deferScanRequested) {
                     // The stored setting is cast straight to FaceScanMode.
                     var scanMode = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
-                    jobQueue.EnqueueFolderScan(Library.Id, Library.Path, false, JobPriority.High, scanMode, forceRescan: true);
+                    jobQueue.EnqueueFolderScan(Library.Id, Library.Path, forceRescanFolder: true, JobPriority.High, scanMode);
                 }
                 navigationService.Close(this, DialogResult.OkScan);
             }

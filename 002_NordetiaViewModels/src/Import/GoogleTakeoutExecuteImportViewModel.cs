@@ -4,8 +4,6 @@ using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Import;
 using Nordetia.Core.Services.Jobs;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Core.Services.Settings;
-using Nordetia.Repository.Interfaces;
 
 namespace Nordetia.ViewModels.Import
 {

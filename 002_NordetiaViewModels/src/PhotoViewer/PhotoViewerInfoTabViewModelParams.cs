@@ -5,8 +5,6 @@ using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Imaging;
 using Nordetia.Core.Services.Jobs;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Core.Services.Settings;
-using Nordetia.Repository.Interfaces;
 using Nordetia.Repository.Models;
 
 namespace Nordetia.ViewModels.PhotoViewer

@@ -1283,6 +1283,12 @@ namespace Nordetia.ViewModels.Resources {
             }
         }
         
+        public static string PersonEditName_MaxPeopleReached {
+            get {
+                return ResourceManager.GetString("PersonEditName_MaxPeopleReached", resourceCulture);
+            }
+        }
+        
         public static string PhotoViewer_DuplicatePhotosHeader {
             get {
                 return ResourceManager.GetString("PhotoViewer_DuplicatePhotosHeader", resourceCulture);

@@ -7,14 +7,12 @@ using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using Nordetia.Repository.Models;
 using Nordetia.Repository;
-using MvvmCross.Logging;
 using MvvmCross;
 using Nordetia.Core;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Commands.Special;
 using System.Threading.Tasks;
-using Nordetia.Core.Services.Processors;
 
 namespace Nordetia.ViewModels.Search;
 
@@ -94,7 +92,7 @@ public class SearchResultItem(SearchViewModel parent, ImageFile imageFile, int d
             // Only people with Named status are listed; faces that are not yet named are left out
             // of the text.
             people = string.Join(DELIMITER, peopleInImage
-                .Where(p => p.IdentificationStatus == PersonIdentificationStatus.Named)
+                .Where(p => p.IdentificationStatus == PersonIdentificationStatus.Identified)
                 .Select(p => p.Name).ToList());
             // The view first binds to an empty string, so it has to be told once the real value is
             // ready.
@@ -122,8 +120,8 @@ public class SearchResultItem(SearchViewModel parent, ImageFile imageFile, int d
     public DateTime? LastScannedDate => imageFile.LastScannedDate;
     public MvxCommand FilePathLeftClickCommand => filePathLeftClickCommand ??= new MvxCommand(() => FilePathLeftClick());
     public MvxCommand OpenNordetiaViewerCommand => openNordetiaViewerCommand ??= new MvxCommand(async () => await OpenInNordetiaViewerAction());
-    public MvxCommand RotateLeftCommand => rotateLeftCommand ??= new MvxCommand(async () => await parent.RotateImage(RotationDirection.Left, this));
-    public MvxCommand RotateRightCommand => rotateRightCommand ??= new MvxCommand(async () => await parent.RotateImage(RotationDirection.Right, this));
+    public MvxCommand RotateLeftCommand => rotateLeftCommand ??= new MvxCommand(async () => await parent.RotateImage(RotationDirection.CCW90, this));
+    public MvxCommand RotateRightCommand => rotateRightCommand ??= new MvxCommand(async () => await parent.RotateImage(RotationDirection.CW90, this));
 
     private MvxCommand filePathLeftClickCommand;
     private MvxCommand openNordetiaViewerCommand;

@@ -9,8 +9,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Nordetia.Repository.Models;
 using Nordetia.Repository;
-using MvvmCross.Logging;
-using Nordetia.Core.Services.Processors;
 using System.Threading.Tasks;
 
 namespace Nordetia.ViewModels.Search;

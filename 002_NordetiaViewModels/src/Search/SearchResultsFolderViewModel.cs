@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections.Generic;
 using MvvmCross.ViewModels;
 using NLog;
-using MvvmCross.Logging;
 using Nordetia.Core;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Platform;

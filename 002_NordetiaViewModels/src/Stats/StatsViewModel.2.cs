@@ -15,9 +15,7 @@ using System.Windows;
 using MvvmCross.Commands;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
-using MvvmCross.Localization;
 using NLog;
-using Nordetia.Core.Messages;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Platform;
@@ -75,7 +73,7 @@ namespace Nordetia.ViewModels.Stats
             };
 
             FilePickerDialogResult folderPickerResult = dialogService.FolderPickerDialog(options);
-            if (folderPickerResult.DialogResult != PickFolderDialogResult.Ok)
+            if (folderPickerResult.DialogResult != DialogResult.OK)
             {
                 logger.Info("ExportDataQualityReport cancelled by user.");
                 return;
@@ -298,7 +296,7 @@ namespace Nordetia.ViewModels.Stats
         private async Task RefreshMetadataWriteFailureExportDetailsAsync()
         {
             MetadataWriteFailureQueryResult metadataFailures =
-                await QueryMetadataWriteFailuresAsync(CancellationToken.None);
+                await GetImagesWithWriteFailedAsync(CancellationToken.None);
 
             foreach (DataQualityItem item in DataQualityItems)
             {
@@ -360,7 +358,7 @@ namespace Nordetia.ViewModels.Stats
 
                 sb.Append(WebUtility.HtmlEncode(value.Substring(lastIndex, match.Index - lastIndex)));
 
-                string? fileUri = TagThatPhotoUri.CreateViewUri(path) ?? ToFileUri(path);
+                string? fileUri = ToFileUri(path);
                 if (fileUri != null)
                 {
                     sb.Append("<a class=\"file-link\" href=\"");
@@ -432,7 +430,7 @@ namespace Nordetia.ViewModels.Stats
                 return "all sections";
 
             var labels = new List<string>();
-            if (sections.HasFlag(MetadataSections.People))
+            if (sections.HasFlag(MetadataSections.FaceRegions))
                 labels.Add("faces");
             if (sections.HasFlag(MetadataSections.Keywords))
                 labels.Add("keywords");
@@ -444,9 +442,9 @@ namespace Nordetia.ViewModels.Stats
                 labels.Add("author");
             if (sections.HasFlag(MetadataSections.Copyright))
                 labels.Add("copyright");
-            if (sections.HasFlag(MetadataSections.Date))
+            if (sections.HasFlag(MetadataSections.DateTimeTaken))
                 labels.Add("date");
-            if (sections.HasFlag(MetadataSections.Geocoordinates))
+            if (sections.HasFlag(MetadataSections.GeoCoords))
                 labels.Add("location");
             if (sections.HasFlag(MetadataSections.Orientation))
                 labels.Add("orientation");

@@ -16,12 +16,7 @@ using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Imaging;
 using Nordetia.Core.Services.Jobs;
-using Nordetia.Core.Services.SearchIndexes.UniqueTerms;
-using Nordetia.Core.Tasks.Base;
 using Nordetia.Repository.Models;
-using Nordetia.ViewModels.LibraryModels;
-using Nordetia.ViewModels.Messages;
-using Nordetia.ViewModels.Thumbnails;
 
 namespace Nordetia.ViewModels.Stats
 {
@@ -329,7 +324,7 @@ namespace Nordetia.ViewModels.Stats
                         logger.Info("Cleared {0} leftover FileMissing metadata write failure flag(s) during data quality refresh.", clearedLegacyRows);
                     }
 
-                    var result = await QueryMetadataWriteFailuresAsync(cancellationToken);
+                    var result = await GetImagesWithWriteFailedAsync(cancellationToken);
 
                     // The count is the number of detail lines returned, so it matches the list
                     // shown and exported.
@@ -355,7 +350,7 @@ namespace Nordetia.ViewModels.Stats
                     await ReportDataQualityCheck(Resources.Strings.DataQuality_MetadataSidecarFallback, cancellationToken);
                     // The count again comes from the number of detail lines, so it agrees with the
                     // exported list.
-                    var result = await QueryMetadataSidecarFallbacksAsync(cancellationToken);
+                    var result = await GetImagesWithSidecarFallbackAsync(cancellationToken);
 
                     MetadataSidecarFallbackCount = result.Details.Count;
                     sidecarFallbackNames.AddRange(result.Details);

@@ -13,12 +13,9 @@ using Microsoft.EntityFrameworkCore;
 using Nordetia.Core;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Entity;
 using Nordetia.Repository;
 using Nordetia.Repository.Enums;
 using Nordetia.Repository.Models;
-using Nordetia.Repository.Repositories;
-using Nordetia.ViewModels.Core.Workspaces;
 using Nordetia.ViewModels.Resources;
 using Action = System.Action;
 
@@ -40,7 +37,7 @@ namespace Nordetia.ViewModels.Stats
                 var result = await imageService.GetQueryable()
                     .AsNoTracking()
                     .Where(t => t.MetadataSidecarFallback &&
-                                t.Status == ImageStatus.Normal)
+                                t.Status == NordetiaImageStatus.Normal)
                     .SelectMany(t => t.ImageFiles.DefaultIfEmpty(), (t, f) => new
                     {
                         t.Id,
@@ -93,7 +90,7 @@ namespace Nordetia.ViewModels.Stats
                 var result = await imageService.GetQueryable()
                     .AsNoTracking()
                     .Where(t => t.MetadataWriteFailed &&
-                                t.Status == ImageStatus.Normal)
+                                t.Status == NordetiaImageStatus.Normal)
                     .OrderByDescending(t => t.MetadataWriteFailedOn)
                     .SelectMany(t => t.ImageFiles.DefaultIfEmpty(), (t, f) => new
                     {

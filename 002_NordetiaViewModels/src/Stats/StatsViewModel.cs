@@ -11,20 +11,10 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using Nordetia.Core.Data;
-using Nordetia.Core.Models.Entities;
-using Nordetia.Utilities;
-using Nordetia.Utilities.Extensions;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Core.Services.Entities.Tagging;
-using Nordetia.Repository.Models.Tagging;
-using Nordetia.Core.Services.Entities.Jobs;
-using Nordetia.Core.Services.Imaging.Interfaces;
 using Nordetia.Core.Services.Imaging;
 using Nordetia.Core.Services.Import;
 using Nordetia.Core.Services.Jobs;
-using Nordetia.Core.Services.Naming;
-using Nordetia.ViewModels.Persons;
 
 namespace Nordetia.ViewModels.Stats
 {
@@ -260,13 +250,13 @@ namespace Nordetia.ViewModels.Stats
                 using var _ = DbContextScopeFactory.CreateReadOnly();
                 var images = imageService.GetQueryable()
                     .Where(t => batchIds.Contains(t.Id))
-                    .Select(t => new { t.Id, t.LibraryId, t.RelativePath })
+                    .SelectMany(t => t.ImageFiles, (t, f) => new { t.Id, f.LibraryId, RelativePath = f.Path })
                     .ToList();
                 foreach (var image in images)
                 {
                     // A missing relative path stores null. Callers drop such entries through the
                     // IsNullOrWhiteSpace filter.
-                    result[image.Id] = ToAbsoluteImagePath(image.LibraryId, image.RelativePath);
+                    result.TryAdd(image.Id, ToAbsoluteImagePath(image.LibraryId, image.RelativePath));
                 }
             }
 
@@ -403,7 +393,7 @@ namespace Nordetia.ViewModels.Stats
                     // Loads the ids of every Normal-status image into memory, so faces on images
                     // in any other status are left out of the pairing.
                     normalImageIds = new HashSet<long>(imageService.GetQueryable()
-                        .Where(t => t.Status == ImageStatus.Normal)
+                        .Where(t => t.Status == NordetiaImageStatus.Normal)
                         .Select(t => t.Id));
                 }
 

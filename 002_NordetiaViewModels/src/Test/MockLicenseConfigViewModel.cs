@@ -20,7 +20,7 @@ namespace Nordetia.ViewModels.Test
         /// <summary>
         /// Fixed list of choices shown for the license type.
         /// </summary>
-        public List<LicenseType> LicenseTypes { get; } = [LicenseType.Trial, LicenseType.Legacy, LicenseType.Basic, LicenseType.Premium];
+        public List<LicenseType> LicenseTypes { get; } = [LicenseType.Evaluation, LicenseType.Full, LicenseType.Lite, LicenseType.Free];
 
         public string LicenseeEmail
         {

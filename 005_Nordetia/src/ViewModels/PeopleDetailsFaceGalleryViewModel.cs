@@ -12,9 +12,7 @@ using SelectionIndexing;
 using Nordetia.Core.Collections;
 using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Commands.Special;
-using Nordetia.Core.Constants;
 using Nordetia.Core.Models;
-using Nordetia.Core.Models.Messages;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Export;
 using Nordetia.Core.Services.Licensing;
@@ -22,7 +20,6 @@ using Nordetia.Core.Services.Platform;
 using Nordetia.Core.Utility;
 using Nordetia.Repository.Models;
 using Nordetia.ViewModels.Resources;
-using Nordetia.ViewModels.Utilities;
 
 #endregion using
 
@@ -566,10 +563,10 @@ namespace Nordetia.ViewModels
                 // The thumbnail face is sorted first, and then faces go from newest photo to
                 // oldest. The date sort is added second, so it only orders faces within each
                 // group.
-                facesView.SortDescriptions.Add(new SortDescription(TrackedFaceSearchHandler.SortByPersonThumbnail, ListSortDirection.Descending));
+                facesView.SortDescriptions.Add(new SortDescription { Direction = ListSortDirection.Descending, PropertyValueProvider = o => Person?.ThumbnailId != null && ((TrackedFace)o).ThumbnailId == Person.ThumbnailId });
             }
 
-            this.facesView.SortDescriptions.Add(new SortDescription(TrackedFaceSearchHandler.SortByPhotoCreatedDate, ListSortDirection.Descending));
+            ImageDateLookup.ApplyNewestFirst(this.facesView, NordetiaImageService, DbContextScopeFactory, face => face.NordetiaImageId);
 
             if (Logger.IsTraceEnabled)
                 Logger.Trace("SetFaceView() - done");
@@ -734,7 +731,7 @@ namespace Nordetia.ViewModels
             // null, which a using statement allows.
             using (var scope = loadThumbnails ? DbContextScopeFactory.CreateReadOnly() : null)
             {
-                foreach (var face in this.facesViewWindow)
+                foreach (TrackedFace face in this.facesViewWindow)
                 {
                     var viewModel = this.GetPeopleDetailsFaceGalleryItemViewModelFor(face);
 
@@ -1453,6 +1450,50 @@ namespace Nordetia.ViewModels
             var changePersonThumbnailCommand = new ChangePersonThumbnailCommand(this.Person.Id, ((PeopleDetailsFaceGalleryItemViewModel)face).Face.ThumbnailId.Value);
 
             await CommandManager.Execute(changePersonThumbnailCommand);
+        }
+
+        /// <summary>
+        /// Tells the user that the face cannot be tagged as a favourite for face recognition.
+        /// </summary>
+        internal void ShowFaceNotEligibleMessage()
+        {
+            DialogService.AlertDialog(Strings.FaceGalleryItem_NotEligibleMessage);
+        }
+
+        /// <summary>
+        /// The number of the person's faces, not deleted, that are tagged for face recognition.
+        /// </summary>
+        internal int GetSuggestionCandidateCount()
+        {
+            if (this.Person == null) return 0;
+            return NordetiaDataProvider.Faces.Values.Count(f => f.PersonId == this.Person.Id && !f.Deleted && f.SuggestionCandidate);
+        }
+
+        /// <summary>
+        /// Turns a detected face into a manual one, then opens it for editing.
+        /// </summary>
+        internal async Task ConvertFaceToManual(PeopleDetailsFaceGalleryItemViewModel faceItemViewModel)
+        {
+            if (faceItemViewModel?.Face == null) return;
+
+            var command = new ConvertFaceToManualCommand(new[] { faceItemViewModel.Face.Id });
+            if (await CommandManager.Execute(command))
+            {
+                await EditManualFace(faceItemViewModel);
+            }
+        }
+
+        /// <summary>
+        /// Manual faces are edited in the photo viewer, so the face becomes the only selection and its
+        /// photo is opened there.
+        /// </summary>
+        internal Task EditManualFace(PeopleDetailsFaceGalleryItemViewModel faceItemViewModel)
+        {
+            if (faceItemViewModel?.Face == null) return Task.CompletedTask;
+
+            ReplaceSelectedFaces(faceItemViewModel);
+            DisplaySelectedInPhotoViewer();
+            return Task.CompletedTask;
         }
 
         /// <summary>

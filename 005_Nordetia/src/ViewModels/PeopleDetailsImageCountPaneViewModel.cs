@@ -2,7 +2,6 @@ using Nordetia.Core.Services.Entities;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
-using Telerik.Windows.Controls;
 using System.Threading.Tasks;
 using NLog;
 

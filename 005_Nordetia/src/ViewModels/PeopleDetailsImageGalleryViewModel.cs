@@ -10,7 +10,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Nordetia.Core.Models;
-using EntityFrameworkCore.DbContextScope;
+using Zejji.Entity;
 using Nordetia.Core.Collections;
 using Nordetia.Core.Utility;
 using static System.Linq.Enumerable;
@@ -299,6 +299,55 @@ namespace Nordetia.ViewModels
 					PhotoDetailsPaneViewModel.UpdateDisplayedImages(imagesToAddToPhotoDetails);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Opens the export dialog on the photos selected in the gallery.
+		/// </summary>
+		public async Task ExportSelectedPhotosAsync()
+		{
+			if (_totalItemCount < 1)
+			{
+				_dialogService.AlertDialog(Strings.PeopleDetails_Export_NoImages);
+			}
+			else if (_selectedImages.Count < 1)
+			{
+				_dialogService.AlertDialog(Strings.PeopleDetails_Export_NoSelectedItems);
+			}
+			else
+			{
+				var parameters = new ImageExportDialogViewModelParameters()
+				{
+					ImageIds = _selectedImages.Select(i => i.ImageFile.Id).ToArray()
+				};
+				await NavigationService.Navigate<ImageExportDialogViewModelParameters>(typeof(ImageExportDialogViewModel), parameters);
+			}
+		}
+
+		/// <summary>
+		/// Opens the export dialog on every photo of the person, one file per photo as in the gallery.
+		/// </summary>
+		public async Task ExportAllPhotosAsync()
+		{
+			long[] imageFileIds;
+			using (var scope = DbContextScopeFactory.CreateReadOnly())
+			{
+				var nordetiaImages = await _nordetiaImageService.GetNordetiaImagesForPerson(Parameter.Id);
+				imageFileIds = nordetiaImages
+					.Select(i => i.ImageFiles.Select(f => (long?)f.Id).FirstOrDefault())
+					.Where(id => id.HasValue)
+					.Select(id => id.Value)
+					.ToArray();
+			}
+
+			if (imageFileIds.Length < 1)
+			{
+				_dialogService.AlertDialog(Strings.PeopleDetails_Export_NoImages);
+				return;
+			}
+
+			var parameters = new ImageExportDialogViewModelParameters() { ImageIds = imageFileIds };
+			await NavigationService.Navigate<ImageExportDialogViewModelParameters>(typeof(ImageExportDialogViewModel), parameters);
 		}
 
 		private ICollection<SortCategory> GetSortCategories()

@@ -207,14 +207,29 @@ namespace Nordetia.ViewModels
         private bool _isMarkedForAlternativePerson;
 
         /// <summary>
-        /// True when any of the four marks is set. Each mark's setter raises this property's
+        /// Gets or sets whether this is marked to be saved for later.
+        /// </summary>
+        public bool IsMarkedForSavingForLater
+        {
+            get => _isMarkedForSavingForLater;
+            internal set
+            {
+                SetProperty(ref _isMarkedForSavingForLater, value);
+                RaisePropertyChanged(nameof(IsResponseProvided));
+            }
+        }
+        private bool _isMarkedForSavingForLater;
+
+        /// <summary>
+        /// True when any of the five marks is set. Each mark's setter raises this property's
         /// change, because it is computed and never notified by itself.
         /// </summary>
         public bool IsResponseProvided =>
             IsMarkedForRejection ||
             IsMarkedForAcceptance ||
             IsMarkedForDeletion ||
-            IsMarkedForAlternativePerson;
+            IsMarkedForAlternativePerson ||
+            IsMarkedForSavingForLater;
 
         /// <summary>
         /// The thumbnail size setting is read once here. Changing the setting later does not resize
@@ -277,20 +292,18 @@ namespace Nordetia.ViewModels
         /// </summary>
         protected override Task DeleteFacesAction()
         {
-            _parent.MarkAllForDeletion(this);
+            _parent.DeleteSelectedFaces(this);
             return Task.CompletedTask;
         }
 
         protected override async Task RegenerateFaceThumbnailsAction()
         {
-            // This override applies the suggestion through the workspace rather than regenerating
-            // thumbnails.
-            await _parent.ApplySuggestionAsync(this);
+            await _parent.RegenerateFaceThumbnails(this);
         }
 
         protected override void ToggleSelection()
         {
-            _parent.ToggleSuggestionSelection(this);
+            _parent.ToggleSelection(this);
         }
 
         protected override void RangeSelect()
@@ -304,7 +317,7 @@ namespace Nordetia.ViewModels
         /// </summary>
         protected override Task NegatoryAction()
         {
-            _parent.MarkAllForRejection(this);
+            _parent.RejectSelectedSuggestions(this);
             return Task.CompletedTask;
         }
 
@@ -315,12 +328,12 @@ namespace Nordetia.ViewModels
 
         protected override void Confirm()
         {
-            _parent.MarkAllForAcceptance(this);
+            _parent.ConfirmSuggestion(this);
         }
 
         protected override void ReplaceSelections()
         {
-            _parent.SelectOnly(this);
+            _parent.ReplaceSelectedSuggestions(this);
         }
 
         /// <summary>
@@ -328,12 +341,13 @@ namespace Nordetia.ViewModels
         /// set, so unchanged flags raise no extra IsResponseProvided notifications. Calling this on
         /// an item with no marks only clears NewPersonName.
         /// </summary>
-        internal void ClearResponses()
+        internal void ClearPreviousIntent()
         {
             if (IsMarkedForAcceptance) IsMarkedForAcceptance = false;
             if (IsMarkedForDeletion) IsMarkedForDeletion = false;
             if (IsMarkedForAlternativePerson) IsMarkedForAlternativePerson = false;
             if (IsMarkedForRejection) IsMarkedForRejection = false;
+            if (IsMarkedForSavingForLater) IsMarkedForSavingForLater = false;
             NewPersonName = null;
         }
 

@@ -92,14 +92,14 @@ namespace Nordetia.ViewModels
         {
             IsVisible = parent.SuggestionViewModels.Count > 0 && !parent.IsDisplayingGreaterThanPeopleLimitMessage;
 
-            IsDisplayingLoneSuggestions = IsVisible && parent.IsDisplayingPeopleWithSingleSuggestion;
+            IsDisplayingLoneSuggestions = IsVisible && parent.IsLoneMode;
             // Both flags are false when the pane is hidden, so at most one mode is ever shown.
-            IsDisplayingClusteredSuggestions = IsVisible && !parent.IsDisplayingPeopleWithSingleSuggestion;
+            IsDisplayingClusteredSuggestions = IsVisible && !parent.IsLoneMode;
 
-            TotalCount = parent.GetTotalCount();
-            DisplayCount = parent.GetSuggestionCount();
-            StartIndex = parent.GetFirstItemNumber();
-            EndIndex = parent.GetLastItemNumber();
+            TotalCount = parent.GetContextualTotalSuggestionsCount();
+            DisplayCount = parent.GetDisplayedSuggestionPeopleCount();
+            StartIndex = parent.GetContextualDisplayStartIndex();
+            EndIndex = parent.GetContextualDisplayEndIndex();
 
             // Work is synchronous; a completed task satisfies the base signature.
             return System.Threading.Tasks.Task.FromResult(0);

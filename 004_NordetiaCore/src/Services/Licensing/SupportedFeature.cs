@@ -24,6 +24,10 @@ namespace Nordetia.Core.Services.Licensing
         /// <summary>
         /// Scanning RAW files.
         /// </summary>
-        ScanRAWFiles
+        ScanRAWFiles,
+        /// <summary>
+        /// Scanning WebP files.
+        /// </summary>
+        WebpImage
     }
 }

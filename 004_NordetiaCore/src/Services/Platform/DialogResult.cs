@@ -23,6 +23,11 @@ namespace Nordetia.Core.Services.Platform
         /// <summary>
         /// User cancelled the dialog.
         /// </summary>
-        Cancel
+        Cancel,
+
+        /// <summary>
+        /// User clicked OK and asked for a scan.
+        /// </summary>
+        OkScan
     }
 }

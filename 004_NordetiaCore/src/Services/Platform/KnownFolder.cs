@@ -17,5 +17,9 @@ namespace Nordetia.Core.Services.Platform
         /// Pictures folder.
         /// </summary>
         MyPictures,
+        /// <summary>
+        /// Documents folder.
+        /// </summary>
+        Documents,
     }
 }

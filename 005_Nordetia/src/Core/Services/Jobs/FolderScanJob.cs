@@ -11,8 +11,10 @@ using Nordetia.Core.Resources;
 using Zejji.Entity;
 using Microsoft.EntityFrameworkCore;
 using MvvmCross;
+using MvvmCross.Plugin.Messenger;
 using NLog;
 using Nordetia.Core.Imaging;
+using Nordetia.Core.Messaging;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
@@ -94,10 +96,14 @@ namespace Nordetia.Core.Services.Jobs
         {
             _faceScanMode = faceScanMode;
             _recursive = recursive;
+            _isUserInitiated = isUserInitiated;
         }
 
         private FaceScanMode _faceScanMode = FaceScanMode.AddNewFaces;
         private bool _recursive = true;
+        private bool _isUserInitiated;
+        private bool _hasIssues;
+        private int? _dirtyMetadataImagesCountBefore;
 
         // Dependencies
         private readonly Zejji.Entity.IDbContextScopeFactory _dbContextScopeFactory = Mvx.IoCProvider.Resolve<Zejji.Entity.IDbContextScopeFactory>();
@@ -112,7 +118,36 @@ namespace Nordetia.Core.Services.Jobs
         private readonly IFaceDetectionService _faceDetectionService = Mvx.IoCProvider.Resolve<IFaceDetectionService>();
         private readonly IDialogService _dialogService = Mvx.IoCProvider.Resolve<IDialogService>();
 
+        /// <summary>
+        /// Runs the scan and, unless it was cancelled (the job is then run again), publishes
+        /// FolderScanCompletedMessage. A user-initiated scan holds dirty-metadata exports back
+        /// until the post-scan prompt, which ends the deferral.
+        /// </summary>
         public async Task Execute(CancellationToken token)
+        {
+            if (_isUserInitiated)
+                Mvx.IoCProvider.Resolve<IJobQueue>().BeginDeferDirtyMetadataExports();
+            _dirtyMetadataImagesCountBefore ??= await _imageService.GetMetadataDirtyImagesCount();
+            try
+            {
+                await ScanAsync(token);
+            }
+            catch (Exception)
+            {
+                _hasIssues = true;
+                throw;
+            }
+            finally
+            {
+                if (!token.IsCancellationRequested)
+                {
+                    int newDirtyMetadataImagesCount = Math.Max(0, await _imageService.GetMetadataDirtyImagesCount() - _dirtyMetadataImagesCountBefore.Value);
+                    Mvx.IoCProvider.Resolve<IMvxMessenger>().Publish(new FolderScanCompletedMessage(this, LibraryId, Path, _hasIssues, newDirtyMetadataImagesCount, _isUserInitiated));
+                }
+            }
+        }
+
+        private async Task ScanAsync(CancellationToken token)
         {
             _logger.Debug("Scanning folder: {0}", Path);
             // A missing root folder raises an alert and throws instead of removing images, since
@@ -600,6 +635,7 @@ namespace Nordetia.Core.Services.Jobs
                                 return;
                             }
                             _logger.Error(ex, "File error: {0}", fileTarget);
+                            _hasIssues = true;
                         }
                     }
 
@@ -676,12 +712,14 @@ namespace Nordetia.Core.Services.Jobs
                     catch (Exception ex)
                     {
                         _logger.Error(ex, "Error receiving directories for folder: {0}", adjustedPath);
+                        _hasIssues = true;
                     }
                 }
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error scanning folder");
+                _hasIssues = true;
             }
         }
         
