@@ -392,6 +392,18 @@ namespace Nordetia.ViewModels
 
         public bool AtLeastOneIntendedSuggestionAction => suggestionsWithIntendedActions.Count > 0;
 
+        public string CurrentNameFilter
+        {
+            get => WorkspaceState.FilterText;
+            set
+            {
+                // The rebuild runs only when the value actually changes, so setting the same
+                // filter again does nothing.
+                if (WorkspaceState.FilterText != value)
+                    OnNameFilterChanged(value);
+            }
+        }
+
         #endregion Properties
 
         #region Commands
@@ -471,6 +483,8 @@ namespace Nordetia.ViewModels
         public MvxCommand DisplayPlansCommand => displayPlansCommand ??= new MvxCommand(() => platformServices.LaunchExternalUrl("https://www.product.example/plans"));
 
         public MvxCommand AutoAssignFromMetadataCommand => autoAssignFromMetadataCommand ??= new MvxCommand(async () => await AutoAssignFromMetadata());
+        public MvxCommand SetFilterCommand => setFilterCommand ??= new MvxCommand(() => PromptForNameFilter());
+        public MvxCommand ClearFilterCommand => clearFilterCommand ??= new MvxCommand(() => CurrentNameFilter = null);
         #endregion Commands
 
         #region Private Commands
@@ -500,6 +514,8 @@ namespace Nordetia.ViewModels
         private MvxCommand displayPlansCommand;
         private MvxCommand autoAssignFromMetadataCommand;
         private MvxCommand markRemainingSuggestionsAsSavedForLaterCommand;
+        private MvxCommand setFilterCommand;
+        private MvxCommand clearFilterCommand;
 
         #endregion Private Commands
 
@@ -762,6 +778,8 @@ namespace Nordetia.ViewModels
 
             isInitialized = false;
             isLoneMode = false;
+            // The filter text is cleared so the next visit starts unfiltered.
+            WorkspaceState.FilterText = null;
 
             originalClusterSizes.Clear();
             selectedClusterInfo.Clear();
@@ -1553,9 +1571,9 @@ namespace Nordetia.ViewModels
                 DisplayedPersonThumbnail = null;
 
                 // The lone group is every suggestion whose person currently has exactly one
-                // suggestion.
+                // suggestion and matches the name filter.
                 SetupSuggestionsEntityView(s =>
-                    NordetiaDataProvider.People.TryGetValue(s.PersonId, out var p) && p.SuggestionsCount == 1);
+                    NordetiaDataProvider.People.TryGetValue(s.PersonId, out var p) && p.SuggestionsCount == 1 && MatchesNameFilter(p));
             }
             else
             {
@@ -2015,7 +2033,7 @@ namespace Nordetia.ViewModels
                 return false;
 
             // Only named people count, and only those with exactly one suggestion.
-            return NordetiaDataProvider.People.Values.Any(p => p.SuggestionsCount == 1 && !string.IsNullOrEmpty(p.Name));
+            return NordetiaDataProvider.People.Values.Any(p => p.SuggestionsCount == 1 && !string.IsNullOrEmpty(p.Name) && MatchesNameFilter(p));
         }
 
         private int GetOriginalClusterSize(TrackedPerson person)
@@ -2050,9 +2068,9 @@ namespace Nordetia.ViewModels
         }
 
         /// <summary>
-        /// Display order of the multi-face clusters: named people with more than one current
-        /// suggestion, by snapshot size descending, then by name. A person who falls to one
-        /// suggestion leaves this list.
+        /// Display order of the multi-face clusters: named people matching the name filter with
+        /// more than one current suggestion, by snapshot size descending, then by name. A person
+        /// who falls to one suggestion leaves this list.
         /// </summary>
         private List<TrackedPerson> GetOrderedMultiSuggestionPeople()
         {
@@ -2060,10 +2078,57 @@ namespace Nordetia.ViewModels
                 return new List<TrackedPerson>();
 
             return NordetiaDataProvider.People.Values
-                .Where(p => p.SuggestionsCount > 1 && !string.IsNullOrEmpty(p.Name))
+                .Where(p => p.SuggestionsCount > 1 && !string.IsNullOrEmpty(p.Name) && MatchesNameFilter(p))
                 .OrderByDescending(GetOriginalClusterSize)
                 .ThenBy(p => p.Name)
                 .ToList();
+        }
+
+        /// <summary>
+        /// Unnamed people never match a filter; the name test is a case-insensitive substring
+        /// match. With no filter every person matches.
+        /// </summary>
+        private bool MatchesNameFilter(TrackedPerson person)
+            => string.IsNullOrWhiteSpace(CurrentNameFilter)
+               || (person.Name?.IndexOf(CurrentNameFilter, StringComparison.OrdinalIgnoreCase) ?? -1) >= 0;
+
+        private void PromptForNameFilter()
+        {
+            string newFilter = dialogService.ShowInputDialog(Strings.Suggested_FilterPromptMessage, Strings.Suggested_FilterPromptTitle, CurrentNameFilter ?? "");
+            // A null result is treated as the dialog being cancelled, so the filter stays as it
+            // was. An empty string still replaces the filter.
+            if (newFilter != null)
+            {
+                CurrentNameFilter = newFilter;
+            }
+        }
+
+        /// <summary>
+        /// Pending marks are offered for commit first, as on any navigation; Cancel keeps the old
+        /// filter. Only the multi-suggestion clusters track a selected person, so the first
+        /// matching person is shown; with none, the view falls back to the lone group.
+        /// </summary>
+        private async void OnNameFilterChanged(string newFilter)
+        {
+            if (!await PromptToApplyIntendedActions())
+                return;
+
+            WorkspaceState.FilterText = newFilter;
+            await RaisePropertyChanged(nameof(CurrentNameFilter));
+
+            if (!isLoneMode)
+            {
+                EnsureClusterSizeSnapshot();
+                var people = GetOrderedMultiSuggestionPeople();
+                if (people.Count > 0)
+                    DisplayedPerson = people[0];
+                else
+                    isLoneMode = true;
+            }
+
+            displayedPageNumber = 0;
+            await RaisePropertyChanged(nameof(IsLoneMode));
+            await UpdateDisplayedPerson();
         }
 
         /// <summary>

@@ -1871,6 +1871,18 @@ namespace Nordetia.ViewModels.Resources {
             }
         }
         
+        public static string Suggested_FilterPromptMessage {
+            get {
+                return ResourceManager.GetString("Suggested_FilterPromptMessage", resourceCulture);
+            }
+        }
+        
+        public static string Suggested_FilterPromptTitle {
+            get {
+                return ResourceManager.GetString("Suggested_FilterPromptTitle", resourceCulture);
+            }
+        }
+        
         public static string Suggested_Navigate_ExistingIntendedAction_Body {
             get {
                 return ResourceManager.GetString("Suggested_Navigate_ExistingIntendedAction_Body", resourceCulture);

@@ -49,7 +49,7 @@ namespace Bootstrap2 {
             // Archives once the file passes 4,096,000 bytes, numbering archives in sequence and
             // keeping at most 10, so about 45 MB at most counting the live file.
             var fileLoggingTarget = new NLog.Targets.FileTarget(StringTable.StringTable.GetResourceString(88168)) {
-                FileName = StringTable.StringTable.GetResourceString(88180) + PlatformServices.UniqueApplicationName + StringTable.StringTable.GetResourceString(88274), Layout = StringTable.StringTable.GetResourceString(87700), ArchiveAboveSize = 4096000, ArchiveNumbering = NLog.Targets.ArchiveNumberingMode.Sequence, MaxArchiveFiles = 10, ConcurrentWrites = true
+                FileName = StringTable.StringTable.GetResourceString(88180) + PlatformServices.UniqueApplicationName + StringTable.StringTable.GetResourceString(88274), Layout = StringTable.StringTable.GetResourceString(87700), ArchiveAboveSize = 4096000, MaxArchiveFiles = 10
             };
             return fileLoggingTarget;
         }

@@ -3,7 +3,7 @@ using System.Threading;
 using NLog;
 
 namespace FileScanHandlers {
-    using EntityFrameworkCore.DbContextScope;
+    using Zejji.Entity;
 
     using Nordetia.Windows.Ipc;
 
@@ -15,7 +15,7 @@ namespace FileScanHandlers {
     /// </summary>
     internal class FileScanPipeHandler: PipeHandlers.Base.PipeHandlerBase {
         private static ILogger Logger = LogManager.GetCurrentClassLogger();
-        public override string CommandName() => StringTable.StringTable.GetResourceString(670);
+        public override string CommandName => StringTable.StringTable.GetResourceString(670);
 
         public override PipeMessage HandleMessage(PipeMessage message) {
             Logger.Debug(StringTable.StringTable.GetResourceString(87220));

@@ -13,7 +13,7 @@ namespace FolderScanHandlers {
     /// </summary>
     internal class FolderScanPipeHandler: PipeHandlers.Base.PipeHandlerBase {
         private static ILogger Logger = LogManager.GetCurrentClassLogger();
-        public override string CommandName() => StringTable.StringTable.GetResourceString(564);
+        public override string CommandName => StringTable.StringTable.GetResourceString(564);
 
         public override PipeMessage HandleMessage(PipeMessage message) {
             Logger.Debug(StringTable.StringTable.GetResourceString(87094));

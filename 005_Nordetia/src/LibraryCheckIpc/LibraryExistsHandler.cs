@@ -12,9 +12,9 @@ internal class LibraryExistsHandler : PipeHandlerBase
 {
 	private static readonly ILogger Logger;
 
-	public override string CommandName()
+	public override string CommandName
 	{
-		return "COPY_TO_CLIPBOARD";
+		get { return PipeMessage.MSG_ID_LIBRARY_QUERY; }
 	}
 
 	/// <summary>
@@ -26,15 +26,15 @@ internal class LibraryExistsHandler : PipeHandlerBase
 		string[] filePaths = message.Payload.Split(new char[1] { '|' });
 		if (filePaths == null || filePaths.Length == 0 || filePaths.Length > 1)
 		{
-			return PipeMessage.CreatePipeMessage("ERROR", "Did not receive any file paths");
+			return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, "Did not receive any file paths");
 		}
 		// A path that lies inside a library is refused, and a path outside every library gets the
-		// "empty" text below. Both replies use the "ERROR" type.
+		// "empty" text below. Both replies use the response type.
 		if (MvvmCross.Mvx.IoCProvider.Resolve<ILibraryService>().FindLibraryFromPath(filePaths[0]) != null)
 		{
-			return PipeMessage.CreatePipeMessage("ERROR", $"{"Input file"} is contained inside a Library. You must copy the file elsewhere before attempting to copy it to the Clipboard.");
+			return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, $"{"Input file"} is contained inside a Library. You must copy the file elsewhere before attempting to copy it to the Clipboard.");
 		}
-		return PipeMessage.CreatePipeMessage("ERROR", $"{"Input file"} is empty. If you meant to send multiple file paths, make sure to delimit them with the character {'|'}. Example: {"C:/Folder/Path/FileName.jpng|C:/Folder/Path/FileName2.jpng"}");
+		return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, $"{"Input file"} is empty. If you meant to send multiple file paths, make sure to delimit them with the character {'|'}. Example: {"C:/Folder/Path/FileName.jpng|C:/Folder/Path/FileName2.jpng"}");
 	}
 
 	static LibraryExistsHandler()

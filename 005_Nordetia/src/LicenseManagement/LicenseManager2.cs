@@ -31,6 +31,13 @@ namespace LicenseManagement
 		private bool cancelledLicense = false;
 		private bool constraintAndOnTheLimit = false;
 		private bool noConstraintOrOnTheLimit = false;
+
+		public LicenseManager2(IPlatformServices platformServices, IPeopleService peopleService, IMvxMessenger messenger) : base(nameof(LicenseManager2))
+		{
+			this.platformServices = platformServices;
+			this.peopleService = peopleService;
+			this.messenger = messenger;
+		}
 		
 
 		public string LicenseId

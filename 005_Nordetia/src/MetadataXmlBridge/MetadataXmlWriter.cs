@@ -207,12 +207,21 @@ namespace MetadataXmlBridge
                 return value;
             }
 
+            // "&" goes first, so the entities added below are not escaped a second time.
+            value = value.Replace("&", "&amp;");
             value = value.Replace("<", "&lt;");
             value = value.Replace("\"", "&quot;");
             value = value.Replace(">", "&gt;");
-            value = value.Replace("&", "&amp;");
 
             return value;
+        }
+
+        /// <summary>
+        /// A keyword as it goes into an XMP keyword list: escaped like the region names.
+        /// </summary>
+        public static string FormatKeyword(string keyword)
+        {
+            return EncodeSpecialChars(keyword);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

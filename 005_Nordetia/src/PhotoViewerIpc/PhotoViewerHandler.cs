@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EntityFrameworkCore.DbContextScope;
+using Zejji.Entity;
 using MvvmCross;
 using NLog;
 using PipeHandlers.Base;
@@ -20,9 +20,9 @@ internal class PhotoViewerHandler : PipeHandlerBase
 {
     private static readonly ILogger Logger;
 
-    public override string CommandName()
+    public override string CommandName
     {
-        return "SHOW_PHOTO_VIEWER";
+        get { return PipeMessage.MSG_ID_VIEW_PHOTO; }
     }
 
     public override PipeMessage HandleMessage(PipeMessage message)
@@ -44,13 +44,13 @@ internal class PhotoViewerHandler : PipeHandlerBase
         // empty-first-entry check below can reject the input.
         if (filePaths == null || filePaths.Length == 0)
         {
-            return PipeMessage.CreatePipeMessage("ERROR", "Did not receive any file paths");
+            return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, "Did not receive any file paths");
         }
         // An empty payload, or one emptied by the filtering above, splits into a single empty
         // string and is reported here.
         if (string.IsNullOrEmpty(filePaths[0]))
         {
-            return PipeMessage.CreatePipeMessage("ERROR", string.Format("{0} is empty. Multiple file paths should be delimited with the character {1}. Example: {2}", new object[]
+            return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, string.Format("{0} is empty. Multiple file paths should be delimited with the character {1}. Example: {2}", new object[]
             {
                     "Photos to view",
                     '|',
@@ -102,13 +102,13 @@ internal class PhotoViewerHandler : PipeHandlerBase
             // The pipe is served on a background thread, so the viewer navigation is posted to the
             // WPF dispatcher, and the reply is sent without waiting for the viewer to open.
             Application.Current.Dispatcher.BeginInvoke(new Action(viewerContext.OpenViewer));
-            // Success is also sent with the "ERROR" message type, and only the text tells it
+            // Success is sent with the same response type as the errors, and only the text tells it
             // apart.
-            return PipeMessage.CreatePipeMessage("ERROR", "Photo Viewer opened.");
+            return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, "Photo Viewer opened.");
         }
         // This is reached when every path was skipped, and the reply is the same as for an empty
         // payload.
-        return PipeMessage.CreatePipeMessage("ERROR", string.Format("{0} is empty. Multiple file paths should be delimited with the character {1}. Example: {2}", new object[]
+        return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, string.Format("{0} is empty. Multiple file paths should be delimited with the character {1}. Example: {2}", new object[]
         {
                 "Photos to view",
                 '|',

@@ -5,9 +5,9 @@ namespace PipeHandlers
 	internal class FolderHandler : PipeHandlerBase
 	{
 		private static NLog.ILogger logger;
-		public override string CommandName()
+		public override string CommandName
 		{
-			return StringTable.StringTable.GetResourceString(738);
+			get { return StringTable.StringTable.GetResourceString(738); }
 		}
 
 		/// <summary>

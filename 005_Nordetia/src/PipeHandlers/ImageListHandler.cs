@@ -8,9 +8,9 @@ namespace PipeHandlers
 	internal class ImageListHandler : PipeHandlerBase
 	{
 		private static NLog.ILogger logger;
-		public override string CommandName()
+		public override string CommandName
 		{
-			return StringTable.StringTable.GetResourceString(524);
+			get { return StringTable.StringTable.GetResourceString(524); }
 		}
 
 		/// <summary>

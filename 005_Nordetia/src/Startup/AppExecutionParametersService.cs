@@ -11,7 +11,7 @@ namespace Startup
         public AppExecutionParametersService(
             
             IPlatformRegistryService platformRegistryService
-            )
+            ) : base(nameof(AppExecutionParametersService))
         {
             _platformRegistryService = platformRegistryService;
         }
@@ -91,6 +91,7 @@ namespace Startup
 
         public string DetCvApiUrl { get; set; }
         public string RecPcaApiUrl { get; set; }
+        public string PendingPhotoViewerFile { get; set; }
 
         /// <summary>
         /// Writes to the current user, while CampaignParameters reads from the local machine, so

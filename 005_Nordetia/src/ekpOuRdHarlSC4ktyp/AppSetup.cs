@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using EntityFrameworkCore.DbContextScope;
+using Zejji.Entity;
 using LicenseManagement;
 using MvvmCross;
 using MvvmCross.IoC;

@@ -12,6 +12,11 @@ namespace Nordetia.Core.Services.Platform
     /// </summary>
     public class InstallCampaignParameters
     {
+        public const string CampaignKeyName = "Campaign";
+        public const string SourceKeyName = "Source";
+        public const string PubIdKeyName = "PubId";
+        public const string TemplateIdKeyName = "TemplateId";
+
         public string Campaign { get; set; } 
         public string Source { get; set; } 
         public string PubId { get; set; } 

@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using EntityFrameworkCore.DbContextScope;
+using Zejji.Entity;
 using MvvmCross;
 using Nordetia.Windows.Ipc;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using EntityFrameworkCore.DbContextScope;
+using Zejji.Entity;
 using MvvmCross;
 using NLog;
 using PipeHandlers.Base;

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using EntityFrameworkCore.DbContextScope;
+using Zejji.Entity;
 using MvvmCross;
 using NLog;
 using PipeHandlers.Base;
@@ -74,7 +74,7 @@ namespace PipeHandlers.SearchNavigation
 				// library.
 				searchViewModelParameters.SearchFolder = paths[0];
 				navigationService.NavigateToWorkspace<SearchViewModelParameters>(typeof(SearchViewModel), searchViewModelParameters, null);
-				((App)Application.Current).ActivateMainWindow();
+				((Nordetia.Windows.Tray.App)Application.Current).ActivateMainWindow();
 			}
 
 			public string[] paths;

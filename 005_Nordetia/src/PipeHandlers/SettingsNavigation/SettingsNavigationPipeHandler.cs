@@ -53,7 +53,7 @@ namespace PipeHandlers.SettingsNavigation
 				// Waits for navigation to finish before raising the main window; this blocks the
 				// UI thread until then.
 				navigationService.NavigateToWorkspace(typeof(SettingsViewModel), null).Wait();
-				((App)Application.Current).ActivateMainWindow();
+				((Nordetia.Windows.Tray.App)Application.Current).ActivateMainWindow();
 			}
 
 			public INordetiaNavigationService navigationService;

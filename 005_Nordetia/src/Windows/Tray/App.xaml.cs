@@ -81,7 +81,7 @@ namespace Nordetia.Windows.Tray
 
                 if (args != null && args.Length > 0)
                 {
-                    ArgumentsService argsParser = new ArgumentsService(args);
+                    ExecutionParameters argsParser = new ExecutionParameters(args);
 
                     // These fields are copied onto the App before Run and are read later in
                     // ApplicationInitialized and OnActivated.
@@ -139,7 +139,7 @@ namespace Nordetia.Windows.Tray
             if (args != null && args.Count > 0)
             {
                 var arguments = args.ToArray();
-                var argsService = new ArgumentsService(arguments);
+                var argsService = new ExecutionParameters(arguments);
 
                 // When a later instance forwards a third value, it is opened in the photo viewer
                 // and the main window stays as it is.
@@ -213,7 +213,7 @@ namespace Nordetia.Windows.Tray
 
             // The class handler is registered on every Window, so the hotkeys work in any window
             // of the app, not just the main one. It acts on key-up.
-            EventManager.RegisterClassHandler(typeof(Window), PreviewKeyUpEvent, new KeyEventHandler(OnPreviewDashboardHotkeys));
+            EventManager.RegisterClassHandler(typeof(Window), Keyboard.PreviewKeyUpEvent, new KeyEventHandler(OnPreviewDashboardHotkeys));
         }
 
         protected override void OnActivated(EventArgs e)

@@ -9,8 +9,11 @@ using MvvmCross;
 using MvvmCross.Platforms.Wpf.Presenters;
 using MvvmCross.Platforms.Wpf.Presenters.Attributes;
 using MvvmCross.Platforms.Wpf.Views;
+using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using MvvmCross.Views;
+using Nordetia.Core.Messaging;
+using Nordetia.ViewModels;
 
 namespace Nordetia.Windows.Tray.Infrastructure
 {
@@ -31,6 +34,13 @@ namespace Nordetia.Windows.Tray.Infrastructure
             // Holds the view type mapped to the request's view model type, not the view model
             // type.
             Type viewModel = GetView(request);
+
+            // NordetiaNavigationService.OpenPeopleInSeparateWindowAsync asks for People in a window of
+            // its own instead of the CurrentWorkspace region.
+            if (NordetiaNavigationService.RequestPeopleWindowPresentation && request.ViewModelType == typeof(PeopleViewModel))
+            {
+                return ShowPeopleWindow(Mvx.IoCProvider.Resolve<IMvxWpfViewLoader>().CreateView(request));
+            }
 
             if (viewModel.HasRegionAttribute())
             {
@@ -73,6 +83,26 @@ namespace Nordetia.Windows.Tray.Infrastructure
             }
 
             return base.ShowWindow(element, attribute, request);
+        }
+
+        /// <summary>
+        /// The People window tells the top nav bars it is open (PeopleWindowStatusMessage) and comes to
+        /// the front when asked (PeopleWindowActivateMessage) until it is closed.
+        /// </summary>
+        private Task<bool> ShowPeopleWindow(FrameworkElement view)
+        {
+            IMvxMessenger messenger = Mvx.IoCProvider.Resolve<IMvxMessenger>();
+            Window window = new Window { Content = view, DataContext = view.DataContext, Title = Nordetia.ViewModels.Resources.Strings.NavMenu_People };
+            MvxSubscriptionToken activateToken = messenger.SubscribeOnMainThread<PeopleWindowActivateMessage>(message => window.Activate());
+            window.Closed += (sender, e) =>
+            {
+                activateToken.Dispose();
+                (view.DataContext as IMvxViewModel)?.ViewDestroy();
+                messenger.Publish(new PeopleWindowStatusMessage(this, false));
+            };
+            window.Show();
+            messenger.Publish(new PeopleWindowStatusMessage(this, true));
+            return Task.FromResult(true);
         }
 
         private static Type GetView(MvxViewModelRequest request)

@@ -91,7 +91,7 @@ public class PipeServer : MvxMainThreadDispatchingObject, IPipeServer
         {
             // With a maximum of one instance, a second client must wait until Disconnect frees the
             // pipe.
-            _pipeServer = new NamedPipeServerStream("Nordetia.Windows.Tray.Services.IPServer", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+            _pipeServer = new NamedPipeServerStream(PipeMessage.NAMED_PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
             while (true)
             {
                 try
@@ -111,14 +111,14 @@ public class PipeServer : MvxMainThreadDispatchingObject, IPipeServer
                         try
                         {
                             PipeMessage response = ProcessMessage(pipeMessage);
-                            // If the handler throws, the client still gets a generic "Invalid
-                            // message" reply instead of a hang.
+                            // If the handler throws, the client still gets an E_INVALID_MESSAGE
+                            // reply instead of a hang.
                             messageBroker.WriteMessage(response);
                         }
                         catch (Exception e)
                         {
                             Logger.Error(e, "error handling message");
-                            messageBroker.WriteMessage(PipeMessage.CreatePipeMessage("ERROR", "Invalid message"));
+                            messageBroker.WriteMessage(PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, Nordetia.Windows.Ipc.ErrorCodes.E_INVALID_MESSAGE));
                         }
                     }
                     // Disconnecting lets the same server stream accept the next client on the next
@@ -141,6 +141,9 @@ public class PipeServer : MvxMainThreadDispatchingObject, IPipeServer
                 catch (Exception e2)
                 {
                     Logger.Error(e2, "Caught error in try-loop");
+                    // A malformed message throws before Disconnect above; the pipe is freed here so
+                    // the next client can connect.
+                    if (_pipeServer.IsConnected) _pipeServer.Disconnect();
                 }
             }
         }
@@ -217,47 +220,46 @@ public class PipeServer : MvxMainThreadDispatchingObject, IPipeServer
         PipeHandlerBase handler = null;
         switch (message.MessageType)
         {
-            case "COPY_TO_CLIPBOARD":
+            case PipeMessage.MSG_ID_LIBRARY_QUERY:
                 handler = new LibraryCheckIpc.LibraryExistsHandler();
                 break;
-            case "COPY_TO_LIBRARY":
+            case PipeMessage.MSG_ID_SCAN_IMG:
                 handler = new FileScanHandlers.FileScanPipeHandler();
                 break;
-            case "EXPORT_TO_GOOGLE_PHOTOS":
+            case PipeMessage.MSG_ID_WRITE_METADATA:
                 handler = new PipeHandlers.MetadataRefresh.MetadataRefreshPipeHandler();
                 break;
-            case "HIDE_CONSOLE":
-                // This command has no handler, so it falls through to the end with handler still
-                // null.
-                Logger.Info("Received `{message}` ...");
-                break;
-            case "SHOW_PHOTO_VIEWER":
+            case PipeMessage.MSG_ID_HELLO:
+                // This command has no handler: it only tells the sender that the tray is running.
+                Logger.Info("Received `{message}` ...", message.MessageType);
+                return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, Nordetia.Windows.Ipc.ErrorCodes.S_OK);
+            case PipeMessage.MSG_ID_VIEW_PHOTO:
                 handler = new PhotoViewerIpc.PhotoViewerHandler();
                 break;
-            case "SHOW_VIDEO_VIEWER":
-                handler = new YbxDVjjrZnxevic9KC.ImageListHandler();
+            case PipeMessage.MSG_ID_BATCH_TAG:
+                handler = new PipeHandlers.ImageListHandler();
                 break;
-            case "SHOW_VIEWER":
+            case PipeMessage.MSG_ID_SCAN_FOLDER:
                 handler = new FolderScanHandlers.FolderScanPipeHandler();
                 break;
-            case "STACK_PINNED_NOTES":
+            case PipeMessage.MSG_ID_MANAGE_LIBS:
                 handler = new PipeHandlers.SettingsNavigation.SettingsNavigationPipeHandler();
                 break;
-            case "STACK_UNPINNED_NOTES":
+            case PipeMessage.MSG_ID_SEARCH_FOLDER:
                 handler = new PipeHandlers.SearchNavigation.SearchNavigationPipeHandler();
                 break;
-            case "SYSTEM_LOCK":
-                handler = new i9HUtJZnGnEcV3VhDa.FolderHandler();
+            case PipeMessage.MSG_ID_FEATURE_SUPPORT_QUERY:
+                handler = new PipeHandlers.FolderHandler();
                 break;
-            case "SYSTEM_SHUTDOWN":
+            case PipeMessage.MSG_ID_FORCE_SCAN_FOLDER:
                 handler = new PipeHandlers.FolderScan.FolderScanPipeHandler();
                 break;
-            case "SYSTEM_RESTART":
+            case PipeMessage.MSG_ID_WRITE_METADATA_FOLDER:
                 handler = new PipeHandlers.FolderMetadata.FolderMetadataPipeHandler();
                 break;
             default:
                 Logger.Error("Unsupported IPC message `{message}`", message.MessageType);
-                return PipeMessage.CreatePipeMessage("ERROR", "Invalid message");
+                return PipeMessage.CreatePipeMessage(PipeMessage.MSG_ID_RESPONSE, Nordetia.Windows.Ipc.ErrorCodes.E_INVALID_MESSAGE);
         }
         // The handler is chosen only by MessageType, and a new instance is created for every
         // message.

@@ -1,16 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using MsgBox;
 using Nordetia.ApplicationServices;
+using Nordetia.Core;
 using Nordetia.Core.Services.Platform;
+using Nordetia.Repository.Enums;
+using Nordetia.Repository.Models;
 using Nordetia.Windows.Tray.Properties;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using MvvmCross;
 using MvvmCross.ViewModels;
 using Nordetia.ViewModels;
 using Nordetia.Windows.Tray.View.Suggestions;
+using FaceScanStrings = Nordetia.ViewModels.Resources.Strings;
 
 namespace Nordetia.Windows.Tray.Services
 {
@@ -299,12 +304,12 @@ namespace Nordetia.Windows.Tray.Services
 
 		public DialogResult ConfirmDialogYesNo(string message, string title, DialogIconType iconType)
 		{
-			// Question is the fallback, so any icon type other than None or Warning also shows the
-			// question icon.
+			// Question is the fallback, so any icon type other than Question or Warning also shows
+			// the question icon.
 			MsgBoxImage iconToSet = MsgBoxImage.Question;
 			switch (iconType)
 			{
-				case DialogIconType.None:
+				case DialogIconType.Question:
 					iconToSet = MsgBoxImage.Question;
 					break;
 				case DialogIconType.Warning:
@@ -400,6 +405,48 @@ namespace Nordetia.Windows.Tray.Services
 			}));
 
 			return Task.CompletedTask;
+		}
+
+		public FaceScanMode? PromptForFaceScanMode(FaceScanMode defaultMode = FaceScanMode.AddNewFaces)
+		{
+			// Yes adds new faces, No scans existing faces only, Cancel (or closing) gives null.
+			string message = string.Format("{0}\n\n{1}: {2}\n{3}: {4}",
+				FaceScanStrings.FaceScanMode_Question,
+				FaceScanStrings.FaceScanMode_AddNewFaces_Title, FaceScanStrings.FaceScanMode_AddNewFaces_Description,
+				FaceScanStrings.FaceScanMode_ExistingOnly_Title, FaceScanStrings.FaceScanMode_ExistingOnly_Description);
+			MsgBoxResult defaultResult = defaultMode == FaceScanMode.ExistingFacesOnly ? MsgBoxResult.No : MsgBoxResult.Yes;
+			switch (_msgBoxService.Show(message, FaceScanStrings.FaceScanMode_DialogTitle, MsgBoxButtons.YesNoCancel, MsgBoxImage.Question, defaultResult))
+			{
+				case MsgBoxResult.Yes:
+					return FaceScanMode.AddNewFaces;
+				case MsgBoxResult.No:
+					return FaceScanMode.ExistingFacesOnly;
+				default:
+					return null;
+			}
+		}
+
+		public string PromptForLibraryFolder(Library library, string title)
+		{
+			return PromptForLibraryFolder(new List<Library> { library }, title);
+		}
+
+		public string PromptForLibraryFolder(IList<Library> libraries, string title)
+		{
+			// The picker opens in the first library; a folder outside every given library counts
+			// as no valid selection.
+			var options = new FolderPickerDialogOptions
+			{
+				Title = title,
+				InitialDirectory = libraries.FirstOrDefault()?.Path
+			};
+			FilePickerDialogResult result = FolderPickerDialog(options);
+			if (result.DialogResult != DialogResult.OK || string.IsNullOrEmpty(result.SelectedPath))
+			{
+				return null;
+			}
+			bool insideLibrary = libraries.Any(library => library != null && IOUtilities.IsSubPathOf(result.SelectedPath, library.Path));
+			return insideLibrary ? result.SelectedPath : null;
 		}
 
 		public string ShowInputDialog(string message, string title, string defaultValue = "")

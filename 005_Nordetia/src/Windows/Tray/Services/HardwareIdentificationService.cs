@@ -4,7 +4,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
 using System.Net;
 
-using MvvmCross.Logging;
 
 using Nordetia.Core;
 using Nordetia.Core.Services.Platform;

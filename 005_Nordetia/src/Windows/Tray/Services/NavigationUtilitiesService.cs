@@ -2,10 +2,9 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
-using EntityFrameworkCore.DbContextScope;
+using Zejji.Entity;
 
 using MvvmCross;
-using MvvmCross.Logging;
 using MvvmCross.Navigation;
 
 using Nordetia.Core.Services;
@@ -18,6 +17,10 @@ namespace Nordetia.Windows.Tray.Services
 {
     public class NavigationUtilitiesService : DataAwareServiceBase, INavigationUtilitiesService
     {
+        public NavigationUtilitiesService(IDbContextScopeFactory dbContextScopeFactory) : base(dbContextScopeFactory, nameof(NavigationUtilitiesService))
+        {
+        }
+
         public async Task DisplayImageFileInPhotoViewer(string filePath)
         {
             Logger.Debug($"\nDisplayImageFileInPhotoViewer ------------------- filePath:{filePath}");

@@ -17,12 +17,8 @@ using Nordetia.Core.Services;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Windows.Tray.Ipc;
 using Nordetia.ViewModels;
-using FontAwesome.WPF;
-using Nordetia.Core.Utilities;
-using Nordetia.Resources;
+using PFqQJUGkFvg0qKPbmR;
 using Application = System.Windows.Application;
-using Xamarin.Essentials;
-using AppTheme = Xamarin.Essentials.AppTheme;
 
 namespace Nordetia.Windows.Tray.Services
 {
@@ -60,6 +56,19 @@ namespace Nordetia.Windows.Tray.Services
         }
 
         private string _localDataFolder;
+
+        public PlatformServices(IPipeServer pipeServer) : base(nameof(PlatformServices))
+        {
+            _pipeServer = pipeServer;
+            // PlatformMaps builds its code-page encodings on first use; on .NET they need the
+            // code-pages provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            // The per-user data folder (catalogue, licence, logs of the SDK) is named after the
+            // application and created on first start.
+            _localDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UniqueApplicationName);
+            Directory.CreateDirectory(_localDataFolder);
+        }
+
         public string LocalDataFolder
         {
             get
@@ -325,6 +334,11 @@ namespace Nordetia.Windows.Tray.Services
                 return AppTheme.Dark;
             }
             return AppTheme.Light;
+        }
+
+        public string GetClipboardText()
+        {
+            return Clipboard.ContainsText() ? Clipboard.GetText() : string.Empty;
         }
 
         public Task NavigateToWorkspace(string workspaceName)

@@ -3,9 +3,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using MvvmCross.Plugin.Messenger;
-using Nordetia.Core.Messages;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Windows.Tray.Views.Windows;
 
 namespace Nordetia.Windows.Tray.Services
 {

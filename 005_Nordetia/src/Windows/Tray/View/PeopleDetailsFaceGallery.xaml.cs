@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Nordetia.Core.Services.Entities;
 using Nordetia.ViewModels;
-using Nordetia.ViewModels.Messages;
 using Nordetia.Windows.Tray.Services;
 using MvvmCross;
 using MvvmCross.Platforms.Wpf.Views;

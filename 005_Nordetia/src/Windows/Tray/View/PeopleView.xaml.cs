@@ -16,7 +16,7 @@ namespace Nordetia.Windows.Tray.View
     /// Interaction logic for PeopleView.xaml
     /// </summary>
     [MvxViewFor(typeof(PeopleViewModel))]
-    [MvxRegion(nameof(App.CurrentWorkspace))]
+    [MvxRegion(nameof(DashboardView.CurrentWorkspace))]
     [MvxContentPresentation(StackNavigation = false)]
     public partial class PeopleView : MvxWpfView
     {

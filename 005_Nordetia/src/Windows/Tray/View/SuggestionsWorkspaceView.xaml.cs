@@ -19,7 +19,7 @@ namespace Nordetia.Windows.Tray.View
     /// Interaction logic for SuggestionsWorkspaceView.xaml
     /// </summary>
     [MvxViewFor(typeof(SuggestionsWorkspaceViewModel))]
-    [MvxRegion(nameof(App.CurrentWorkspace))]
+    [MvxRegion(nameof(DashboardView.CurrentWorkspace))]
     [MvxContentPresentation(StackNavigation = false)]
     public partial class SuggestionsWorkspaceView : MvxWpfView
     {

@@ -25,6 +25,11 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 		#endregion Members
 
+		public ExifToolService(IPlatformServices platformServices) : base(nameof(ExifToolService))
+		{
+			_platformServices = platformServices;
+		}
+
 		#region IMetadataRepairService
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

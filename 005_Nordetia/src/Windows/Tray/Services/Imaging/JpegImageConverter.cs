@@ -34,6 +34,18 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			return File.Exists(outFilePath);
 		}
+
+		/// <summary>
+		/// A proxy is stale when it is missing or older than its source image.
+		/// </summary>
+		public bool IsProxyConversionStale(string imageFilePath, string proxyFilePath)
+		{
+			if (!File.Exists(proxyFilePath))
+			{
+				return true;
+			}
+			return File.GetLastWriteTimeUtc(imageFilePath) > File.GetLastWriteTimeUtc(proxyFilePath);
+		}
 		#endregion IJpegImageConverter Implementations
 	}
 }

@@ -6,11 +6,12 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Nordetia.Core;
-using Nordetia.Core.Extensions;
+using ImageMetadata = Nordetia.Core.Models.ImageMetadata;
 using Nordetia.Core.Imaging;
 using Nordetia.Core.Imaging.Metadata;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Imaging;
+using Nordetia.Repository.Models;
 using Nordetia.Windows.Tray.Services.Imaging.Metadata;
 
 namespace Nordetia.Windows.Tray.Services.Imaging;
@@ -22,6 +23,10 @@ namespace Nordetia.Windows.Tray.Services.Imaging;
 public class WindowsImageMetadataReader : ImageMetadataReaderBase
 {
 	private static readonly ILogger _logger;
+
+	public WindowsImageMetadataReader(IImageFileUtilities imageFileUtilities) : base(imageFileUtilities, nameof(WindowsImageMetadataReader))
+	{
+	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private BitmapFrame GetBitmapFrameFromFileStream(FileStream fs)

@@ -12,7 +12,6 @@ using Chilkat;
 using MetadataXmlBridge;
 
 using Nordetia.Core.Commands.Special;
-using Nordetia.Core.Constants;
 using Nordetia.Core.Imaging.Metadata;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Imaging;
@@ -47,7 +46,17 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		private ISettingsService _settingsService;
 		private RotationDirection _rotationDirection = RotationDirection.None;
 		private IIfdMetadataWriterService _exifSession;
+		private string _locationTitle;
+		private string _author;
+		private string _copyright;
 		#endregion
+
+		public WindowsImageMetadataWriter(IImageFileUtilities imageFileUtilities, ISettingsService settingsService, IIfdMetadataWriterService exifSession)
+			: base(imageFileUtilities, nameof(WindowsImageMetadataWriter))
+		{
+			_settingsService = settingsService;
+			_exifSession = exifSession;
+		}
 		#region Private Methods
 
 		BitmapEncoder GetImageFileTypeEncoder(TS imageType)
@@ -634,6 +643,33 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			_metaDataToUpdate |= MetadataSections.Description;
 		}
 
+		/// <summary>
+		/// Kept with the location data; no commit here writes a location title.
+		/// </summary>
+		public override void UpdateLocationTitle(string locationTitle)
+		{
+			_locationTitle = locationTitle;
+		}
+
+		/// <summary>
+		/// Marks the Author section; no commit here writes it, as the EXIF session has no author
+		/// field and the XMP update writes none.
+		/// </summary>
+		public override void UpdateAuthor(string author)
+		{
+			_author = author;
+			_metaDataToUpdate |= MetadataSections.Author;
+		}
+
+		/// <summary>
+		/// Marks the Copyright section; like the author, no commit here writes it.
+		/// </summary>
+		public override void UpdateCopyright(string copyright)
+		{
+			_copyright = copyright;
+			_metaDataToUpdate |= MetadataSections.Copyright;
+		}
+
 		public override void UpdateOrientation(MetadataEnums.Orientations orientation)
 		{
 			_orientation = orientation;
@@ -676,7 +712,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			// Get the image file type
 			var fileType = ImageFileUtilities.GetImageFileType(imageFilePath);
-			if (fileType == TS.None)
+			if (fileType == TS.Unsupported)
 			{
 				throw new InvalidOperationException("The current file type is not supported");
 			}

@@ -16,8 +16,6 @@ public static class XmpNordetiaQueries
     [MethodImpl(MethodImplOptions.NoInlining)]
     static XmpNordetiaQueries()
     {
-        // Runs before any resource-string lookup in this constructor.
-        Bootstrap.Bootstrapper.Initialize();
         QueryNamespace = StringTable.StringTable.GetResourceString(66010);
         // Built from QueryNamespace, and QueryStructWithXmp is built from this value, so these
         // three assignments must stay in this order.

@@ -1,0 +1,23 @@
+using MvvmCross.Platforms.Wpf.Presenters.Attributes;
+using MvvmCross.Platforms.Wpf.Views;
+using MvvmCross.ViewModels;
+using Nordetia.ViewModels;
+using Nordetia.Windows.Tray.Infrastructure;
+
+namespace Nordetia.Windows.Tray.View
+{
+    /// <summary>
+    /// The top nav bar for CommonTopNavViewModel, shown in the dashboard's TopNavRegion. It replaces the
+    /// region's content on every workspace switch.
+    /// </summary>
+    [MvxContentPresentation(StackNavigation = false)]
+    [MvxRegion("TopNavRegion")]
+    [MvxViewFor(typeof(CommonTopNavViewModel))]
+    public partial class CommonTopNavView : MvxWpfView
+    {
+        public CommonTopNavView()
+        {
+            InitializeComponent();
+        }
+    }
+}

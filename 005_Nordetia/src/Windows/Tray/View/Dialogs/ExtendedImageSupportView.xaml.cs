@@ -1,0 +1,20 @@
+using MvvmCross.Platforms.Wpf.Presenters.Attributes;
+using MvvmCross.Platforms.Wpf.Views;
+using MvvmCross.ViewModels;
+
+namespace Nordetia.Windows.Tray.View.Dialogs
+{
+    [MvxWindowPresentation(Modal = true)]
+    [MvxViewFor(typeof(Nordetia.ViewModels.ExtendedImageSupportViewModel))]
+    public partial class ExtendedImageSupportView : MvxWindow
+    {
+        /// <summary>
+        /// Modal window for ExtendedImageSupportViewModel. MvvmCross creates it for that view model
+        /// and blocks the owner until it closes.
+        /// </summary>
+        public ExtendedImageSupportView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using MvvmCross.Platforms.Wpf.Presenters.Attributes;
+using MvvmCross.Platforms.Wpf.Views;
+using MvvmCross.ViewModels;
+
+namespace Nordetia.Windows.Tray.View.Dialogs
+{
+    [MvxWindowPresentation(Modal = true)]
+    [MvxViewFor(typeof(Nordetia.ViewModels.Dialogs.LibraryPathMigrationViewModel))]
+    public partial class LibraryPathMigrationView : MvxWindow
+    {
+        /// <summary>
+        /// Modal window for LibraryPathMigrationViewModel. MvvmCross creates it for that view model
+        /// and blocks the owner until it closes.
+        /// </summary>
+        public LibraryPathMigrationView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using MvvmCross.Platforms.Wpf.Presenters.Attributes;
+using MvvmCross.Platforms.Wpf.Views;
+using MvvmCross.ViewModels;
+
+namespace Nordetia.Windows.Tray.View.Dialogs
+{
+    [MvxWindowPresentation(Modal = true)]
+    [MvxViewFor(typeof(Nordetia.ViewModels.ReportAProblemViewModel))]
+    public partial class ReportAProblemView : MvxWindow
+    {
+        /// <summary>
+        /// Modal window for ReportAProblemViewModel. MvvmCross creates it for that view model
+        /// and blocks the owner until it closes.
+        /// </summary>
+        public ReportAProblemView()
+        {
+            InitializeComponent();
+        }
+    }
+}
