@@ -93,7 +93,7 @@ namespace Nordetia.Core
 
         public static string NormalizePath(string path)
         {
-            return path.Replace('/', '\\');
+            return path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
         }
 
         public static bool LooksLikeDos8Dot3Path(string path)

@@ -145,7 +145,7 @@ public class DataBackupAndRestoreService : ServiceBase, IDataBackupAndRestoreSer
 
     /// <summary>
     /// Valid only if the archive has a manifest and an entry, matched by file name alone, for every
-    /// current data file except the skipped settings, model and API user files. Any exception
+    /// current data file except the skipped settings, model, API user and SQLite side files. Any exception
     /// counts as invalid.
     /// </summary>
     public bool ArchiveIsValid(string archivePath)
@@ -176,6 +176,9 @@ public class DataBackupAndRestoreService : ServiceBase, IDataBackupAndRestoreSer
 
                     if (fileName.EndsWith("%40tagthatphoto%2ecom.db"))
                         continue; // Skip API user db, this will exist after StartupManager has run
+
+                    if (fileName.EndsWith("-wal") || fileName.EndsWith("-shm") || fileName.EndsWith("-journal"))
+                        continue; // Skip SQLite side files, which exist only while connections are open
 
                     if (!zf.Entries.Any(e => e.Name == fileName))
                         return false;

@@ -264,9 +264,9 @@ public class ImageFileService : GenericEntityService<ImageFile, NordetiaDataCont
             }
             else
             {
-                // The trailing backslash keeps "Photos\2020" from also matching "Photos\2020-old";
+                // The trailing separator keeps "Photos\2020" from also matching "Photos\2020-old";
                 // both sides are lower-cased to ignore case.
-                var relativePrefix = relativePath.WithEnding("\\").ToLower();
+                var relativePrefix = relativePath.WithEnding(Path.DirectorySeparatorChar.ToString()).ToLower();
                 predicate = predicate.Or(i => i.LibraryId == libraryId && i.Path != null && i.Path.ToLower().StartsWith(relativePrefix));
             }
         }

@@ -57,7 +57,7 @@ namespace Nordetia.Core.Services.Entities
                 if (string.IsNullOrEmpty(relative))
                     return GetLibraryRootFolder(library, createIfDoesNotExist);
 
-                return GetFolderByRelativePath(library, relative, createIfDoesNotExist);
+                return GetFolderByRelativePath(GetLibraryRootFolder(library, false) ?? library, relative, createIfDoesNotExist);
             }
 
             return null;
@@ -245,7 +245,7 @@ namespace Nordetia.Core.Services.Entities
                 {
                     Name = name,
                     IsIncluded = isIncluded,
-                    LibraryId = library?.Id ?? folder?.LibraryId
+                    LibraryId = folder == null ? library?.Id : null
                 };
 
                 // A saved parent is linked by id. An unsaved parent is linked through the
@@ -259,7 +259,7 @@ namespace Nordetia.Core.Services.Entities
                 // collections below.
                 ctx.SaveChanges();
                 folderDB.Parent = folder;
-                folderDB.Library = library;
+                folderDB.Library = folder == null ? library : null;
 
                 // Only top-level folders are added to library.Folders. Child folders go into their
                 // parent's Folders, so the cached tree matches the lookups.

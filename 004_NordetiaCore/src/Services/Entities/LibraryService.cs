@@ -181,7 +181,6 @@ namespace Nordetia.Core.Services.Entities
                                                   .Include(f => f.FileTypeRules)) // pre-load the childen rules to build MetaInfo during 'GetFilesFromFolderStructureDeep()'
             {
                 childFolder.Parent = folder;
-                childFolder.Library = folder.Library;
                 // Guards against duplicates when the context has already fixed up the relationship
                 // and placed the child in folder.Folders.
                 if (!folder.Folders.Contains(childFolder))

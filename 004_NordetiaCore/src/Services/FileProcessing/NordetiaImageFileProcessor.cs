@@ -450,14 +450,16 @@ namespace Nordetia.Core.Services.FileProcessing
 
 				await CreateEntitiesFromReconciliationMatches (nordetiaImage, reconcilationResult);
 
-                // Keywords and location are imported only for a new image (Version 1).
-                // Re-importing an existing image leaves its keywords and address as they are.
+                // Keywords, description and location are imported only for a new image (Version 1).
+                // Re-importing an existing image leaves its keywords, description and address as they are.
                 if (nordetiaImage.Version == 1)
                 {
                     //process keywords, etc
                     if (importableImage.Tags != null && importableImage.Tags.Any())
                         await ReconcileKeywordEntitiesFromMetadata(nordetiaImage, ImageFileModificationType.None, importableImage.Tags, entityChangeTracker);
                     await ReconcileLocationMetadata(nordetiaImage, ImageFileModificationType.None, importableImage.GpsPosition, importableImage.AddressOfLocationShown);
+                    if (!string.IsNullOrWhiteSpace(importableImage.Description))
+                        nordetiaImage.Description = importableImage.Description;
                 }
 
                 // picture has been processed

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net.Mail;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -13,39 +12,29 @@ namespace Nordetia.Core.Utility
         /// </summary>
         public static void Save(this MailMessage message, string filename, bool addUnsentHeader = true)
         {
-            using (var filestrm = File.Open(filename, FileMode.Create))
+            // SmtpClient writes the message as one .eml file into an empty temporary pickup folder;
+            // that file is then copied to filename.
+            var tempDir = Directory.CreateTempSubdirectory().FullName;
+            try
             {
-                // An X-Unsent header makes mail clients open the file as a draft for sending
-                // instead of as a received message.
-                if (addUnsentHeader)
+                using (var client = new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = tempDir })
+                    client.Send(message);
+                using (var filestrm = File.Open(filename, FileMode.Create))
                 {
-                    var unsentHeader = new BinaryWriter(filestrm);
-                    // The BinaryWriter is never flushed or disposed; it writes straight into
-                    // filestrm before the message body.
-                    unsentHeader.Write(Encoding.UTF8.GetBytes("X-Unsent: 1" + System.Environment.NewLine));
+                    // An X-Unsent header makes mail clients open the file as a draft for sending
+                    // instead of as a received message.
+                    if (addUnsentHeader)
+                    {
+                        var unsentHeader = Encoding.UTF8.GetBytes("X-Unsent: 1" + System.Environment.NewLine);
+                        filestrm.Write(unsentHeader, 0, unsentHeader.Length);
+                    }
+                    using (var eml = File.OpenRead(Directory.GetFiles(tempDir)[0]))
+                        eml.CopyTo(filestrm);
                 }
-                // MailWriter and MailMessage.Send are non-public framework members reached by
-                // reflection; their signatures have to match this runtime or the lookups return
-                // null.
-                var mailWriterType = typeof(SmtpClient).Assembly.GetType("System.Net.Mail.MailWriter");
-                var mailWriterCtor = mailWriterType.GetConstructor(
-                    BindingFlags.NonPublic | BindingFlags.Instance,
-                    null,
-                    new[] { typeof(Stream) },
-                    null
-                    );
-                var mailWriter = mailWriterCtor.Invoke(new object[] { filestrm });
-                var sendMethod = typeof(MailMessage).GetMethod(
-                    "Send",
-                    BindingFlags.NonPublic | BindingFlags.Instance
-                    );
-                // The three arguments are the writer and two bool flags passed as true.
-                sendMethod.Invoke(message, BindingFlags.NonPublic | BindingFlags.Instance, null,
-                    new[] { mailWriter, true, true }, null);
-                // Close must run before the using block disposes the stream, or buffered content
-                // is not written.
-                var closeMethod = mailWriter.GetType().GetMethod("Close", BindingFlags.NonPublic | BindingFlags.Instance);
-                closeMethod.Invoke(mailWriter, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { }, null);
+            }
+            finally
+            {
+                Directory.Delete(tempDir, true);
             }
         }
 

@@ -233,11 +233,12 @@ namespace Nordetia.Windows.Tray.Services
 
         public List<string> GetDataFilesList()
         {
-            // Lists the side files of the two data stores, such as -wal, -shm and -journal, plus
+            // Lists the two data stores and their side files (-wal, -shm and -journal), plus
             // at most one backup; nothing is deleted here.
             List<string> FilesToDelete = new List<string>()
             {
-                Path.Combine(_localDataFolder, $"{ResClient.GetResourceString("TRAY_DATA_FILE_NAME")}--shm"),
+                Path.Combine(_localDataFolder, ResClient.GetResourceString("CORE_DATA_FILE_NAME")),
+                Path.Combine(_localDataFolder, ResClient.GetResourceString("TRAY_DATA_FILE_NAME")),
                 Path.Combine(_localDataFolder, $"{ResClient.GetResourceString("TRAY_DATA_FILE_NAME")}-journal"),
                 Path.Combine(_localDataFolder, $"{ResClient.GetResourceString("TRAY_DATA_FILE_NAME")}-shm"),
                 Path.Combine(_localDataFolder, $"{ResClient.GetResourceString("TRAY_DATA_FILE_NAME")}-wal"),

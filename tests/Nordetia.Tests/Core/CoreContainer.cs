@@ -1,0 +1,731 @@
+// Test helper: fills the MvvmCross stand-in's container the way Nordetia.ViewModels.App.Initialize and
+// ekpOuRdHarlSC4ktyp.AppSetup.InitializeLastChance do, over a catalogue in a temp folder; platform services that only
+// the WPF app implements get the small test doubles at the bottom of this file.
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Text;
+using MvvmCross;
+using MvvmCross.IoC;
+using MvvmCross.Navigation;
+using MvvmCross.Plugin.Messenger;
+using MvvmCross.ViewModels;
+using Nordetia.Core.Commands;
+using Nordetia.Core.Commands.Special;
+using Nordetia.Core.Imaging.Metadata;
+using Nordetia.Core.Models;
+using Nordetia.Core.Services;
+using Nordetia.Core.Services.App;
+using Nordetia.Core.Services.Imaging;
+using Nordetia.Core.Services.Licensing;
+using Nordetia.Core.Services.Platform;
+using Nordetia.Repository;
+using Nordetia.Repository.Enums;
+using Nordetia.Repository.Models;
+using Xunit;
+using Zejji.Entity;
+using ImageAttributes = Nordetia.Core.Services.Imaging.ImageAttributes;
+using NC = Nordetia.Core;
+
+namespace Nordetia.Tests.Core;
+
+/// <summary>Tests that use the static container run one at a time: put them in this collection.</summary>
+[CollectionDefinition(CoreContainer.Collection, DisableParallelization = true)]
+public class CoreContainerCollection
+{
+}
+
+/// <summary>
+/// One test's container: every registration made anew (so singletons from an earlier test are gone), the catalogue in
+/// <see cref="DataFolder"/>, migrated and seeded by the app's own ApplicationManagerService.InitializeDatabase.
+/// </summary>
+public sealed class CoreContainer : IDisposable
+{
+    public const string Collection = "Core container";
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("nordetia-core").FullName;
+    public string DataFolder => Path.Combine(Root, "data");
+    /// <summary>Where tests put their photos (not created: add a library under it).</summary>
+    public string Photos => Path.Combine(Root, "photos");
+
+    public TestPlatformServices Platform { get; }
+    public TestDialogService Dialogs { get; } = new TestDialogService();
+    public TestAppExecutionParameters ExecutionParameters { get; } = new TestAppExecutionParameters();
+    public TestLicenseManager Licence { get; } = new TestLicenseManager();
+    public TestUserNotificationService Notifications { get; } = new TestUserNotificationService();
+    /// <summary>Every IImageMetadataWriter the container built for this test, in order (RegisterType: one per resolve).</summary>
+    public List<RecordingImageMetadataWriter> MetadataWriters => RecordingImageMetadataWriter.Built;
+
+    public IMvxIoCProvider Ioc => Mvx.IoCProvider;
+
+    /// <summary>The service types App.Initialize registers (as copied into <see cref="RegisterApp"/>), in order.</summary>
+    public IReadOnlyList<Type> AppRegistrations { get; }
+
+    /// <param name="initializeDatabase">false leaves the catalogue files uncreated.</param>
+    public CoreContainer(bool initializeDatabase = true)
+    {
+        Directory.CreateDirectory(DataFolder);
+        Platform = new TestPlatformServices(DataFolder);
+        RegisterFramework();
+        var recording = new RecordingIoc(Mvx.IoCProvider);
+        RegisterApp(recording);
+        AppRegistrations = recording.Registered;
+        RegisterPlatform();
+        if (initializeDatabase)
+            Resolve<IApplicationManagerService>().InitializeDatabase();
+    }
+
+    public T Resolve<T>() where T : class => Mvx.IoCProvider.Resolve<T>();
+
+    public IDbContextScopeFactory Scopes => Resolve<IDbContextScopeFactory>();
+
+    /// <summary>Runs a read on the catalogue in a read-only scope.</summary>
+    public T Read<T>(Func<NordetiaDataContext, T> read)
+    {
+        using var scope = Scopes.CreateReadOnly(DbContextScopeOption.ForceCreateNew);
+        return read(scope.DbContexts.Get<NordetiaDataContext>());
+    }
+
+    /// <summary>What MvxSetup.Initialize registers before the app's Initialize.</summary>
+    static void RegisterFramework()
+    {
+        var ioc = Mvx.IoCProvider;
+        ioc.LazyConstructAndRegisterSingleton<IMvxMessenger, MvxMessengerHub>();
+        ioc.LazyConstructAndRegisterSingleton<IMvxViewModelLoader, MvxViewModelLoader>();
+        ioc.LazyConstructAndRegisterSingleton<IMvxNavigationService, MvxNavigationService>();
+    }
+
+    /// <summary>Nordetia.ViewModels.App.Initialize, lines and lifetimes as there, less the ViewModels' own navigation service.</summary>
+    static void RegisterApp(IMvxIoCProvider ioc)
+    {
+        ioc.RegisterSingleton<IMvxMessenger>(() => new MvxMessengerHub());
+        ioc.RegisterSingleton<IDbContextFactory>(new DbContextFactory());
+        ioc.LazyConstructAndRegisterSingleton<IDbContextScopeFactory, DbContextScopeFactory>();
+        ioc.LazyConstructAndRegisterSingleton<IAmbientDbContextLocator, AmbientDbContextLocator>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.DataStore.INordetiaDataProviderService, NC.Services.DataStore.NordetiaDataProvider>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IKeywordService, NC.Services.Entities.KeywordService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ILibraryService, NC.Services.Entities.LibraryService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IFileTypeRuleService, NC.Services.Entities.FileTypeRuleService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.INamePatternRuleService, NC.Services.Entities.NamePatternRuleService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ILibraryFolderService, NC.Services.Entities.LibraryFolderService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ILibraryService, NC.Services.Entities.LibraryService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ILibraryPathMigrationService, NC.Services.Entities.LibraryPathMigrationService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.INordetiaImageService, NC.Services.Entities.NordetiaImageService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IImageFileService, NC.Services.Entities.ImageFileService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.INordetiaImageKeywordService, NC.Services.Entities.NordetiaImageKeywordService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IScheduledJobService, NC.Services.Entities.ScheduledJobService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IThumbnailService, NC.Services.Entities.ThumbnailService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IPeopleService, NC.Services.Entities.PeopleService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IPersonGroupService, NC.Services.Entities.PersonGroupService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ISettingsService, NC.Services.Entities.SettingsService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IFaceService, NC.Services.Entities.FaceService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ISuggestionService, NC.Services.Entities.SuggestionService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IArApiConfigService, NC.Services.Entities.ArApiConfigService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IRecentlyUsedPeopleService, NC.Services.Entities.RecentlyUsedPeopleService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IPopularPeopleService, NC.Services.Entities.PopularPeopleService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IUpgradeSettingsService, NC.Services.Entities.UpgradeSettingsService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.Interfaces.IFaceTemplateService, NC.Services.Entities.FaceTemplateService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IScheduledEventsService, NC.Services.Entities.ScheduledEventsService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Jobs.IJobScheduler, NC.Services.Jobs.JobScheduler>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Jobs.IJobQueue, NC.Services.Jobs.JobQueue>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Jobs.IBackgroundJobManagerService, NC.Services.Jobs.BackgroundJobManager>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.ILibraryMonitorService, NC.Services.LibraryMonitorService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.IImageFileManagerService, NC.Services.ImageFileManagerService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Jobs.ITaskReportingService, NC.Services.Jobs.TaskReportingService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.FileProcessing.ILockedFilesList, NC.Services.FileProcessing.LockedFilesList>();
+        ioc.RegisterType<NC.Services.FileProcessing.INordetiaImageFileProcessor, NC.Services.FileProcessing.NordetiaImageFileProcessor>();
+        ioc.RegisterType<NC.Services.FileProcessing.INordetiaImageMetadataWriter, NC.Services.FileProcessing.NordetiaImageMetadataWriter>();
+        ioc.RegisterType<NC.Services.IFaceReconciliationService, NC.Services.FaceReconciliationService>();
+        ioc.RegisterType<NC.Services.Import.IJalroliaExportService, NC.Services.Import.JalroliaExportService>();
+        ioc.RegisterType<NC.Services.FileProcessing.IEntityChangeTracker, NC.Services.FileProcessing.EntityChangeTracker>();
+        ioc.RegisterType<NC.Services.Export.IPhotoExportService, NC.Services.Export.PhotoExportService>();
+        ioc.RegisterType<NC.Services.Export.IPhotoHtmlReportService, NC.Services.Export.PhotoHtmlReportService>();
+        ioc.RegisterType<NC.Services.Export.IPhotoHtmlSlideshowService, NC.Services.Export.PhotoHtmlSlideshowService>();
+        ioc.RegisterType<ICommandManagerService, CommandManager>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.IApplicationManagerService, NC.Services.ApplicationManagerService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Platform.IFaceLocateSdkManager, NC.Services.Platform.FaceLocateSdkManager>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Sdk.ISdkConfigHandlerService, NC.Services.Sdk.SdkConfigHandlerService>();
+        ioc.RegisterType<NC.Services.IApplicationUpgradeService, NC.Services.ApplicationUpgradeService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Api.IFaceDetectionApi, Nordetia.NorriNex.Services.FaceDetectionApi>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Api.IFaceRecognitionApi, Nordetia.NorriNex.Services.FaceRecognitionApi>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.ILocationApi, NC.Services.LocationApi>();
+        ioc.RegisterType<NC.Services.Api.IInstallationRecordApi, NC.Services.Api.InstallationRecordApi>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Api.IUpdateApi, NC.Services.Api.UpdateApi>();
+        ioc.RegisterType<NC.Services.Api.IFaceDetectionService, NC.Services.Api.FaceDetectionService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.Services.Api.IFaceRecognitionService, NC.Services.Api.FaceRecognitionService>();
+        ioc.RegisterType<NC.Services.Api.ILicenseActivationApi, NC.Services.Api.LicenseActivationApi>();
+        ioc.RegisterType<NC.Services.Api.IOnboardingApi, NC.Services.Api.OnboardingApi>();
+        ioc.RegisterType<NC.Services.Api.ISupportTicketApi, NC.Services.Api.SupportTicketApi>();
+        ioc.RegisterType<NC.Services.IDiagnosticPackageService, NC.Services.DiagnosticPackageService>();
+        ioc.RegisterType<NC.Services.ICloudCatalogBackupService, NC.Services.CloudCatalogBackupService>();
+        ioc.RegisterType<NC.Services.ISupportRequestService, NC.Services.SupportRequestService>();
+        ioc.RegisterType<NC.Services.DataStore.IDataBackupAndRestoreService, NC.Services.DataStore.DataBackupAndRestoreService>();
+        ioc.RegisterType<NC.Services.Licensing.LicensingUtils>();
+        ioc.RegisterType<NC.Services.ISystemSettingsService, NC.Services.SystemSettingsService>();
+        ioc.LazyConstructAndRegisterSingleton<NC.ScheduledEvents.IScheduledEventHandlerFactory, NC.ScheduledEvents.ScheduledEventHandlerFactory>();
+        ioc.RegisterType<NC.Services.Imaging.IImageFileUtilities, NC.Services.Imaging.ImageFileUtilities>();
+        ioc.RegisterType<NC.Services.Jobs.Process.RegenerateClustersAndSuggestionsProcess>();
+        ioc.RegisterType<NC.Services.Jobs.Process.FixMismatchedFaceTemplatesProcess>();
+    }
+
+    /// <summary>AppSetup.InitializeLastChance, with test doubles where the app registers its WPF/Windows classes.</summary>
+    void RegisterPlatform()
+    {
+        var ioc = Mvx.IoCProvider;
+        ioc.RegisterType<IImageMetadataReader, TestImageMetadataReader>();
+        RecordingImageMetadataWriter.Built.Clear();
+        ioc.RegisterType<IImageMetadataWriter, RecordingImageMetadataWriter>();
+        ioc.RegisterType<IJpegImageConverter, TestJpegImageConverter>();
+        ioc.RegisterType<IMetadataRepairService, TestMetadataRepairService>();
+        ioc.RegisterType<IHardwareIdentificationService, TestHardwareIdentificationService>();
+        ioc.RegisterType<IPlatformRegistryService, TestPlatformRegistryService>();
+        ioc.LazyConstructAndRegisterSingleton<IDirectoryEnumeratorService, TestDirectoryEnumerator>();
+        ioc.RegisterSingleton<IDialogService>(Dialogs);
+        ioc.RegisterSingleton<INavigationUtilitiesService>(new TestNavigationUtilities());
+        ioc.RegisterSingleton<IAppExecutionParametersService>(ExecutionParameters);
+        ioc.RegisterSingleton<IPlatformServices>(Platform);
+        ((DbContextFactory)Resolve<IDbContextFactory>()).DbFolderPath = Platform.LocalDataFolder;
+        ioc.RegisterSingleton<ILicenseManagerService>(Licence);
+        ioc.RegisterType<ISubscriptionActivationService, MockSubscriptionActivationService>();
+        ioc.RegisterSingleton<IUpdateService>(new TestUpdateService());
+        ioc.RegisterSingleton<IUserNotificationService>(Notifications);
+    }
+
+    /// <summary>The face SDK stand-in (stubs/FaceSdkServer, both roles on one port) once <see cref="StartApp"/> started it.</summary>
+    public Nordetia.Tests.Servers.StandInServer FaceSdk { get; private set; }
+
+    /// <summary>FolderScanCompletedMessages seen since <see cref="StartApp"/>.</summary>
+    public List<NC.Messaging.FolderScanCompletedMessage> ScansCompleted { get; } = new List<NC.Messaging.FolderScanCompletedMessage>();
+    MvxSubscriptionToken scanCompleted;
+
+    /// <summary>
+    /// The dashboard's start-up after InitializeDatabase (DashboardViewModel): data store, then required services (face
+    /// API configuration, libraries, monitors), with the launch URLs of both face APIs pointed at the FaceSdkServer
+    /// stand-in. The SDK processes themselves (FaceLocateSdkManager) are not started: the stand-in takes their place.
+    /// </summary>
+    public async Task StartApp()
+    {
+        FaceSdk = Nordetia.Tests.Servers.StandInServer.Start("FaceSdkServer");
+        ExecutionParameters.DetCvApiUrl = FaceSdk.Url;
+        ExecutionParameters.RecPcaApiUrl = FaceSdk.Url;
+        // What DashboardViewModel.OnFolderScanCompleted does when the user declines the post-scan metadata prompt.
+        scanCompleted = Resolve<IMvxMessenger>().SubscribeOnMainThread<NC.Messaging.FolderScanCompletedMessage>(m =>
+        {
+            lock (ScansCompleted) ScansCompleted.Add(m);
+            Resolve<NC.Services.Jobs.IJobQueue>().EndDeferDirtyMetadataExports(false);
+        }, MvxReference.Strong);
+        var app = Resolve<IApplicationManagerService>();
+        await app.InitializeDataStore();
+        await app.StartupRequiredServices();
+    }
+
+    /// <summary>Starts the background job manager if needed and waits until the queue is empty and no job runs.</summary>
+    public async Task RunJobs(int timeoutSeconds = 60)
+    {
+        var manager = Resolve<NC.Services.Jobs.IBackgroundJobManagerService>();
+        var queue = Resolve<NC.Services.Jobs.IJobQueue>();
+        manager.Start();
+        var until = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        int idle = 0;
+        while (idle < 3)
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException($"jobs still running: {queue.Count()} queued, current {manager.CurrentlyExecutingJob}");
+            await Task.Delay(200);
+            idle = queue.Count() == 0 && !manager.IsExecutingJob() ? idle + 1 : 0;
+        }
+    }
+
+    /// <summary>
+    /// Adds a library on a folder under <see cref="Photos"/> and runs its first scan, as SettingsViewModel.AddLibrary
+    /// does after the scan rules dialog (needs <see cref="StartApp"/> first).
+    /// </summary>
+    public async Task<Library> AddAndScanLibrary(string folder)
+    {
+        var library = await Resolve<NC.Services.Entities.ILibraryService>().AddLibrary(Path.Combine(Photos, folder));
+        Resolve<NC.Services.Jobs.IJobQueue>().EnqueueFolderScan(library.Id, library.Path, false, NC.Services.Jobs.JobPriority.Normal, FaceScanMode.AddNewFaces, true);
+        await RunJobs();
+        return library;
+    }
+
+    /// <summary>Polls <paramref name="condition"/> every 100 ms; false if it did not hold within the time.</summary>
+    public static async Task<bool> WaitUntil(Func<bool> condition, int timeoutSeconds = 20)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(timeoutSeconds); DateTime.UtcNow < until; await Task.Delay(100))
+            if (condition()) return true;
+        return condition();
+    }
+
+    public void Dispose()
+    {
+        try { Resolve<NC.Services.Jobs.IBackgroundJobManagerService>().Stop().Wait(TimeSpan.FromSeconds(10)); } catch (Exception) { }
+        FaceSdk?.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+
+    // ---- input files --------------------------------------------------------------------------------------------
+
+    /// <summary>
+    /// Writes a real JPEG (System.Drawing) at <paramref name="path"/> (made absolute under <see cref="Photos"/>) with an
+    /// EXIF block holding the values given (libgdiplus cannot set property items, so the APP1 segment is written here).
+    /// </summary>
+    /// <param name="faces">Skin-coloured ellipses the face SDK stand-in detects; pattern 0 has two eyes and a mouth,
+    /// pattern 1 a bar and a nose (the stand-in tells the two apart when recognising).</param>
+    public string Jpeg(string path, int width = 320, int height = 240, DateTime? taken = null, int orientation = 0,
+        string title = null, string description = null, string author = null, string copyright = null, Color? colour = null,
+        params (int X, int Y, int W, int H, int Pattern)[] faces)
+    {
+        path = Path.Combine(Photos, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        using var bitmap = new Bitmap(width, height);
+        using (var g = Graphics.FromImage(bitmap))
+        {
+            g.Clear(colour ?? Color.FromArgb(40, 90, 160));
+            using var skin = new SolidBrush(Color.FromArgb(224, 172, 140));
+            using var dark = new SolidBrush(Color.FromArgb(40, 30, 30));
+            foreach (var (x, y, w, h, pattern) in faces)
+            {
+                g.FillEllipse(skin, x, y, w, h);
+                if (pattern == 0)
+                {
+                    g.FillEllipse(dark, x + w / 4 - w / 12, y + h / 3, w / 6, h / 10);
+                    g.FillEllipse(dark, x + 3 * w / 4 - w / 12, y + h / 3, w / 6, h / 10);
+                    g.FillRectangle(dark, x + w / 3, y + 2 * h / 3, w / 3, h / 14);
+                }
+                else
+                {
+                    g.FillRectangle(dark, x + w / 5, y + h / 4, 3 * w / 5, h / 12);
+                    g.FillEllipse(dark, x + w / 2 - w / 10, y + h / 2, w / 5, h / 4);
+                }
+            }
+        }
+        using var jpeg = new MemoryStream();
+        bitmap.Save(jpeg, ImageFormat.Jpeg);
+        var tags = new List<(int Tag, object Value)>();
+        if (description != null) tags.Add((Exif.ImageDescription, description));
+        if (orientation != 0) tags.Add((Exif.Orientation, (ushort)orientation));
+        if (author != null) tags.Add((Exif.Artist, author));
+        if (copyright != null) tags.Add((Exif.Copyright, copyright));
+        if (title != null) tags.Add((Exif.XPTitle, Encoding.Unicode.GetBytes(title + "\0")));
+        if (taken != null) tags.Add((Exif.DateTimeOriginal, taken.Value.ToString("yyyy:MM:dd HH:mm:ss")));
+        File.WriteAllBytes(path, Exif.Insert(jpeg.ToArray(), tags));
+        return path;
+    }
+}
+
+/// <summary>Passes registrations on to the container and notes each registered type.</summary>
+sealed class RecordingIoc : IMvxIoCProvider
+{
+    readonly IMvxIoCProvider inner;
+    public List<Type> Registered { get; } = new List<Type>();
+    public RecordingIoc(IMvxIoCProvider inner) => this.inner = inner;
+
+    public void RegisterSingleton<TInterface>(TInterface theObject) where TInterface : class { Registered.Add(typeof(TInterface)); inner.RegisterSingleton(theObject); }
+    public void RegisterSingleton<TInterface>(Func<TInterface> theConstructor) where TInterface : class { Registered.Add(typeof(TInterface)); inner.RegisterSingleton(theConstructor); }
+    public void LazyConstructAndRegisterSingleton<TInterface, TType>() where TInterface : class where TType : class, TInterface { Registered.Add(typeof(TInterface)); inner.LazyConstructAndRegisterSingleton<TInterface, TType>(); }
+    public void RegisterType<TFrom, TTo>() where TFrom : class where TTo : class, TFrom { Registered.Add(typeof(TFrom)); inner.RegisterType<TFrom, TTo>(); }
+    public void RegisterType<TType>() where TType : class { Registered.Add(typeof(TType)); inner.RegisterType<TType>(); }
+    public T Resolve<T>() where T : class => inner.Resolve<T>();
+    public bool TryResolve<T>(out T resolved) where T : class => inner.TryResolve(out resolved);
+    public object IoCConstruct(Type type) => inner.IoCConstruct(type);
+}
+
+/// <summary>A minimal EXIF (TIFF little-endian) block: IFD0 and the Exif sub-IFD, ASCII, SHORT and BYTE values.</summary>
+public static class Exif
+{
+    public const int ImageDescription = 0x010E, Orientation = 0x0112, Artist = 0x013B, Copyright = 0x8298,
+        ExifIfd = 0x8769, DateTimeOriginal = 0x9003, XPTitle = 0x9C9B, XPKeywords = 0x9C9E;
+
+    public static byte[] Insert(byte[] jpeg, List<(int Tag, object Value)> tags)
+    {
+        var ifd0 = tags.Where(t => t.Tag != DateTimeOriginal).OrderBy(t => t.Tag).ToList();
+        var sub = tags.Where(t => t.Tag == DateTimeOriginal).ToList();
+        if (sub.Count > 0) ifd0.Add((ExifIfd, 0u));
+        ifd0 = ifd0.OrderBy(t => t.Tag).ToList();
+        var tiff = new List<byte>();
+        void U16(int v) { tiff.Add((byte)v); tiff.Add((byte)(v >> 8)); }
+        void U32(long v) { U16((int)(v & 0xffff)); U16((int)(v >> 16)); }
+        int IfdSize(int n) => 2 + 12 * n + 4;
+        static byte[] Bytes(object v) => v switch { string s => Encoding.ASCII.GetBytes(s + "\0"), byte[] b => b, _ => null };
+        int ifd0Data = 8 + IfdSize(ifd0.Count);
+        int ifd0DataLength = ifd0.Sum(t => Bytes(t.Value) is { Length: > 4 } b ? b.Length + (b.Length & 1) : 0);
+        int subAt = ifd0Data + ifd0DataLength;
+        tiff.AddRange("II"u8.ToArray()); U16(42); U32(8);
+        void WriteIfd(List<(int Tag, object Value)> entries, int dataAt)
+        {
+            var data = new List<byte>();
+            U16(entries.Count);
+            foreach (var (tag, value) in entries)
+            {
+                U16(tag);
+                if (tag == ExifIfd) { U16(4); U32(1); U32(subAt); continue; }
+                if (value is ushort s) { U16(3); U32(1); U16(s); U16(0); continue; }
+                var b = Bytes(value);
+                U16(value is string ? 2 : 1); U32(b.Length);
+                if (b.Length <= 4) { tiff.AddRange(b); for (int i = b.Length; i < 4; i++) tiff.Add(0); continue; }
+                U32(dataAt + data.Count);
+                data.AddRange(b);
+                if ((b.Length & 1) == 1) data.Add(0);
+            }
+            U32(0);
+            tiff.AddRange(data);
+        }
+        WriteIfd(ifd0, ifd0Data);
+        if (sub.Count > 0) WriteIfd(sub, subAt + IfdSize(sub.Count));
+        int length = 2 + 6 + tiff.Count;
+        var app1 = new List<byte> { 0xFF, 0xE1, (byte)(length >> 8), (byte)length };
+        app1.AddRange("Exif\0\0"u8.ToArray());
+        app1.AddRange(tiff);
+        return jpeg.Take(2).Concat(app1).Concat(jpeg.Skip(2)).ToArray();
+    }
+
+    /// <summary>Reads back IFD0 and the Exif sub-IFD of a JPEG's APP1 segment: tag to string, ushort or byte[].</summary>
+    public static Dictionary<int, object> Read(string path)
+    {
+        var result = new Dictionary<int, object>();
+        var bytes = File.ReadAllBytes(path);
+        for (int at = 2; at + 4 < bytes.Length && bytes[at] == 0xFF;)
+        {
+            int marker = bytes[at + 1], length = (bytes[at + 2] << 8) | bytes[at + 3];
+            if (marker == 0xDA) break;
+            if (marker == 0xE1 && Encoding.ASCII.GetString(bytes, at + 4, 4) == "Exif")
+            {
+                var tiff = bytes.AsSpan(at + 10, length - 8).ToArray();
+                if (tiff[0] != (byte)'I') return result;
+                int U16(int o) => tiff[o] | (tiff[o + 1] << 8);
+                int U32(int o) => U16(o) | (U16(o + 2) << 16);
+                void ReadIfd(int offset)
+                {
+                    for (int i = 0, n = U16(offset); i < n; i++)
+                    {
+                        int e = offset + 2 + 12 * i, tag = U16(e), type = U16(e + 2), count = U32(e + 4);
+                        if (tag == ExifIfd) { ReadIfd(U32(e + 8)); continue; }
+                        if (type == 3) { result[tag] = (ushort)U16(e + 8); continue; }
+                        int data = count <= 4 ? e + 8 : U32(e + 8);
+                        var value = tiff.AsSpan(data, count).ToArray();
+                        result[tag] = type == 2 ? Encoding.ASCII.GetString(value).TrimEnd('\0') : value;
+                    }
+                }
+                ReadIfd(U32(4));
+                return result;
+            }
+            at += 2 + length;
+        }
+        return result;
+    }
+}
+
+// ---- test doubles for the platform services the WPF app registers in AppSetup ---------------------------------------
+
+/// <summary>Stands in for WindowsImageMetadataReader: size through System.Drawing, EXIF through <see cref="Exif"/>.</summary>
+public class TestImageMetadataReader : ImageMetadataReaderBase
+{
+    public TestImageMetadataReader(IImageFileUtilities imageFileUtilities) : base(imageFileUtilities, "TestImageMetadataReader")
+    {
+    }
+
+    public override ImageAttributes ReadImageAttributes()
+    {
+        using var image = Image.FromFile(FilePath);
+        var exif = Exif.Read(FilePath);
+        return new ImageAttributes
+        {
+            FileType = ImageFileUtilities.GetImageFileType(FilePath),
+            Width = image.Width,
+            Height = image.Height,
+            FileSize = new FileInfo(FilePath).Length,
+            DateTaken = DateTaken(exif),
+            Orientation = exif.TryGetValue(Exif.Orientation, out var o) ? (MetadataEnums.Orientations)(ushort)o : default,
+        };
+    }
+
+    public override ImageIfdMetadata LoadIfdMetadata()
+    {
+        var exif = Exif.Read(FilePath);
+        using var image = Image.FromFile(FilePath);
+        return new ImageIfdMetadata
+        {
+            ImageWidth = image.Width,
+            ImageHeight = image.Height,
+            DateTaken = DateTaken(exif),
+            Title = exif.TryGetValue(Exif.XPTitle, out var t) ? Encoding.Unicode.GetString((byte[])t).TrimEnd('\0') : null,
+            Description = exif.GetValueOrDefault(Exif.ImageDescription) as string,
+            Author = exif.GetValueOrDefault(Exif.Artist) as string,
+            Copyright = exif.GetValueOrDefault(Exif.Copyright) as string,
+            Tags = exif.TryGetValue(Exif.XPKeywords, out var k) ? Encoding.Unicode.GetString((byte[])k).TrimEnd('\0').Split(';', StringSplitOptions.RemoveEmptyEntries).ToList() : new List<string>(),
+        };
+    }
+
+    public override ImageMetadata LoadAllMetadata()
+    {
+        var ifd = LoadIfdMetadata();
+        var exif = Exif.Read(FilePath);
+        return new ImageMetadata
+        {
+            DateTaken = ifd.DateTaken,
+            Title = ifd.Title,
+            Description = ifd.Description,
+            Author = ifd.Author,
+            Copyright = ifd.Copyright,
+            Tags = new TagList(ifd.Tags.ToArray()),
+            AddressOfLocationShown = new Address(),
+            ExifOrientation = exif.TryGetValue(Exif.Orientation, out var o) ? (ushort)o : 1,
+        };
+    }
+
+    static DateTime? DateTaken(Dictionary<int, object> exif) =>
+        exif.GetValueOrDefault(Exif.DateTimeOriginal) is string s
+            && DateTime.TryParseExact(s, "yyyy:MM:dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out var d) ? d : null;
+}
+
+/// <summary>Stands in for WindowsImageMetadataWriter: records what it is given and each commit; writes nothing.</summary>
+public class RecordingImageMetadataWriter : IImageMetadataWriter
+{
+    public string[] Keywords; public DateTime? DateTimeTaken; public bool DateTimeTakenSet;
+    public string Title, Description, Author, Copyright, LocationTitle;
+    public MwgRegions FaceRegions; public GpsPosition Location; public Address Address;
+    public MetadataEnums.Orientations? Orientation; public RotationDirection? Rotation;
+    /// <summary>"Exif path", "Xmp path" or "Sidecar path", in order.</summary>
+    public List<string> Commits { get; } = new List<string>();
+    public static List<RecordingImageMetadataWriter> Built { get; } = new List<RecordingImageMetadataWriter>();
+
+    public RecordingImageMetadataWriter() { lock (Built) Built.Add(this); }
+
+    public void UpdateKeywords(string[] keywords) => Keywords = keywords;
+    public void UpdateDateTimeTaken(DateTime? dateTimeTaken) { DateTimeTaken = dateTimeTaken; DateTimeTakenSet = true; }
+    public void UpdateTitle(string title) => Title = title;
+    public void UpdateDescription(string description) => Description = description;
+    public void UpdateAuthor(string author) => Author = author;
+    public void UpdateCopyright(string copyright) => Copyright = copyright;
+    public bool CommitXMPInPlace(string imageFilePath, bool hadExifMetadataChanges, DateTime metadataDate) { Commits.Add("Xmp " + imageFilePath); return true; }
+    public bool CommitXmpSidecar(string sidecarFilePath, bool hadExifMetadataChanges, DateTime metadataDate) { Commits.Add("Sidecar " + sidecarFilePath); return true; }
+    public bool CommitExif(string imageFilePath, out bool changesApplied) { Commits.Add("Exif " + imageFilePath); changesApplied = true; return true; }
+    public void UpdateFaceRegions(MwgRegions regions) => FaceRegions = regions;
+    public void UpdateGpsLocation(GpsPosition location, Address address) { Location = location; Address = address; }
+    public void UpdateLocationTitle(string locationTitle) => LocationTitle = locationTitle;
+    public void UpdateOrientation(MetadataEnums.Orientations orientation) => Orientation = orientation;
+    public void UpdateRotationDirection(RotationDirection rotationDirection) => Rotation = rotationDirection;
+}
+
+/// <summary>Stands in for the app's JpegImageConverter (WPF): only JPEG input, copied.</summary>
+public class TestJpegImageConverter : IJpegImageConverter
+{
+    public bool ConvertToJpegImage(string imageFilePath, string outFilePath, int jpegQuality)
+    {
+        using var image = Image.FromFile(imageFilePath);
+        image.Save(outFilePath, ImageFormat.Jpeg);
+        return true;
+    }
+
+    public bool IsProxyConversionStale(string imageFilePath, string proxyFilePath) =>
+        !File.Exists(proxyFilePath) || File.GetLastWriteTimeUtc(proxyFilePath) < File.GetLastWriteTimeUtc(imageFilePath);
+}
+
+/// <summary>Stands in for ExifToolService (no exiftool here): never repairs.</summary>
+public class TestMetadataRepairService : IMetadataRepairService
+{
+    public bool AttemptMetadataRepair(string imageFilePath) => false;
+}
+
+/// <summary>Stands in for FastDirectoryEnumerator (Win32 FindFirstFile) with System.IO.</summary>
+public class TestDirectoryEnumerator : IDirectoryEnumeratorService
+{
+    public IEnumerable<FileData> EnumerateFiles(string path) => EnumerateFiles(path, "*");
+    public IEnumerable<FileData> EnumerateFiles(string path, string searchPattern) => EnumerateFiles(path, searchPattern, SearchOption.TopDirectoryOnly);
+    public IEnumerable<FileData> EnumerateFiles(string path, string searchPattern, SearchOption searchOption) =>
+        Directory.EnumerateFiles(path, searchPattern, searchOption).Select(f => new FileInfo(f))
+            .Select(f => new FileData { Name = f.Name, Path = f.FullName, LastWriteTime = f.LastWriteTime, LastWriteTimeUtc = f.LastWriteTimeUtc });
+    public FileData[] GetFiles(string path, string searchPattern, SearchOption searchOption) => EnumerateFiles(path, searchPattern, searchOption).ToArray();
+}
+
+/// <summary>Stands in for the app's PlatformServices: folders under the test's temp folder, no shell.</summary>
+public class TestPlatformServices : IPlatformServices
+{
+    public TestPlatformServices(string localDataFolder) => LocalDataFolder = localDataFolder;
+    public string LocalDataFolder { get; }
+    public string SdkFolder => Path.Combine(LocalDataFolder, "sdk");
+    public List<string> Launched { get; } = new List<string>();
+    public bool InstalledFlag { get; set; }
+    public string GetKnownFolderPath(KnownFolder knownFolder) => Directory.CreateDirectory(Path.Combine(LocalDataFolder, "known", knownFolder.ToString())).FullName;
+    public void StartPlatformServices() { }
+    public void StopPlatformServices() { }
+    public void PreventSleep() { }
+    public void RestoreSleep() { }
+    public void ExitApplication(bool withMsgBox = true) { }
+    public void ActivateMainWindow() { }
+    public Task NavigateToWorkspace(string workspaceName) { Launched.Add("workspace " + workspaceName); return Task.CompletedTask; }
+    public void RestartSelf() { }
+    public bool IsMainApplicationWindowActivated() => false;
+    public void StartExternalProcess(string processName, string args) => Launched.Add(processName + " " + args);
+    public void LaunchFileExplorerWithFile(string fileName) => Launched.Add(fileName);
+    public void LaunchFileExplorerWithFolder(string folderName) => Launched.Add(folderName);
+    public void LaunchExternalUrl(string url) => Launched.Add(url);
+    public Version GetApplicationVersion() => new Version(1, 0, 0, 0);
+    public int GetApplicationBuildNumber() => 0;
+    public bool AppInstalledFlagExists() => InstalledFlag;
+    public void SetAppInstalledFlag() => InstalledFlag = true;
+    public string GetOSFriendlyName() => "Linux (test)";
+    /// <summary>As the app's PlatformServices: both databases and their side files, plus the first backup found.</summary>
+    public List<string> GetDataFilesList() =>
+        new[] { DbContextFactory.NORDETIA_DB_NAME, DbContextFactory.NORDETIA_THUMBS_DB_NAME }
+            .SelectMany(db => new[] { db, db + "-journal", db + "-shm", db + "-wal" })
+            .Select(f => Path.Combine(LocalDataFolder, f)).Concat(Directory.GetFiles(LocalDataFolder, "*.bak").Take(1)).ToList();
+    public Encoding GetShellCharacterEncoding() => Encoding.UTF8;
+    public string GetClipboardText() => "";
+    public AppTheme GetPreferredAppThemeMode() => AppTheme.Light;
+    public void ApplyPreferredThemeMode() { }
+}
+
+/// <summary>Stands in for the app's DialogService: records every message; confirmations answer <see cref="Answer"/>.</summary>
+public class TestDialogService : IDialogService
+{
+    public List<string> Shown { get; } = new List<string>();
+    public DialogResult Answer { get; set; } = DialogResult.Yes;
+    public string PickedPath { get; set; }
+
+    DialogResult Ask(string message) { Shown.Add(message); return Answer; }
+    public void AlertDialog(string message) => Shown.Add(message);
+    public void AlertDialog(string message, string title) => Shown.Add(message);
+    public void InformationDialog(string message, string title) => Shown.Add(message);
+    public void ErrorDialog(string message, string title) => Shown.Add(message);
+    public void DispatchAlertDialog(string message) => Shown.Add(message);
+    public void DispatchAlertDialog(string message, string title) => Shown.Add(message);
+    public void DispatchAlertDialog(string message, string title, string helpLink, string helpLinkTitle, string helpLinkLabel, Func<object, bool> linkClickHandlerFunc = null) => Shown.Add(message);
+    public void DispatchSuccessDialog(string message) => Shown.Add(message);
+    public void DispatchSuccessDialog(string message, string title) => Shown.Add(message);
+    public DialogResult ConfirmDialogYesNo(string message) => Ask(message);
+    public DialogResult ConfirmDialogYesNo(string message, string title) => Ask(message);
+    public DialogResult ConfirmDialogYesNo(string message, string title, DialogIconType iconType) => Ask(message);
+    public DialogResult ConfirmDialogOkCancel(string message) => Ask(message);
+    public DialogResult ConfirmDialogOkCancel(string message, string title) => Ask(message);
+    public DialogResult ConfirmDialogYesNoCancel(string message, string title) => Ask(message);
+    public DialogResult ConfirmDialogYesNoCancel(string message, string title, string helpLink, string helpLinkTitle, string helpLinkLabel) => Ask(message);
+    public void ConfirmDialogYesNo(string message, string title, Action<DialogResult> clickHandler) => clickHandler(Ask(message));
+    public void ExceptionDialog(Exception ex, string message) => Shown.Add(message + ": " + ex.Message);
+    public void ExceptionDialog(Exception ex, string message, string title) => Shown.Add(message + ": " + ex.Message);
+    public FilePickerDialogResult FolderPickerDialog(FolderPickerDialogOptions options) => Picked();
+    public FilePickerDialogResult FilePickerDialog(FilePickerDialogOptions options) => Picked();
+    public Task ShowLicenseExpiryReminderDialog(LicenseExpiryReminderViewModelParameters parameters) { Shown.Add("licence expiry reminder"); return Task.CompletedTask; }
+    public Task ShowLicenseDialog() { Shown.Add("licence dialog"); return Task.CompletedTask; }
+    public string ShowInputDialog(string message, string title, string defaultValue = "") { Shown.Add(message); return defaultValue; }
+    public FaceScanMode? PromptForFaceScanMode(FaceScanMode defaultMode = FaceScanMode.AddNewFaces) => defaultMode;
+    public string PromptForLibraryFolder(Library library, string title) => PickedPath;
+    public string PromptForLibraryFolder(IList<Library> libraries, string title) => PickedPath;
+
+    FilePickerDialogResult Picked() => PickedPath == null
+        ? new FilePickerDialogResult { DialogResult = DialogResult.Cancel }
+        : new FilePickerDialogResult { DialogResult = DialogResult.OK, SelectedPath = PickedPath, SelectedPaths = { PickedPath } };
+}
+
+/// <summary>Stands in for AppExecutionParametersService (launch arguments): the face SDK URLs are set by tests.</summary>
+public class TestAppExecutionParameters : IAppExecutionParametersService
+{
+    public InstallCampaignParameters CampaignParameters { get; } = new InstallCampaignParameters();
+    public string DetCvApiUrl { get; set; }
+    public string RecPcaApiUrl { get; set; }
+    public string PendingPhotoViewerFile { get; set; }
+    public bool? RunOnStartup { get; private set; }
+    public void SetCampaignTag(string campaignTag) => CampaignParameters.Campaign = campaignTag;
+    public void SetRunOnStartup(bool runOnStartup) => RunOnStartup = runOnStartup;
+}
+
+/// <summary>
+/// Stands in for the app's LicenseManager2 (a WPF-app class, not reachable from here) in the jobs that only read the
+/// licence state: by default unlicensed as LicenseManager2 reports with no licence (type None, not valid, no expiry, no
+/// feature); a test that needs a licence grants it itself (<see cref="Grant"/>) or sets another state.
+/// </summary>
+public class TestLicenseManager : ILicenseManagerService
+{
+    public bool Valid { get; set; }
+    public bool Expired { get; set; }
+    public LicenseType Type { get; set; } = LicenseType.None;
+    public DateTime? Expiry { get; set; }
+    public uint MaxPeople { get; set; } = uint.MaxValue;
+
+    /// <summary>A valid licence of <paramref name="type"/>, expiring in a year, with no people-count limit.</summary>
+    public void Grant(LicenseType type) => (Valid, Type, Expiry) = (true, type, DateTime.Today.AddYears(1));
+
+    public void ReplaceLicense(string newLicenseFilePath) { }
+    public void ReplaceLicense(byte[] newLicenseContent) { }
+    public void LoadLicense() { }
+    public void LoadLicense(byte[] licenseContent) { }
+    public void LoadLicense(string filePath) { }
+    public string GetLicenseFilePath() => null;
+    public int WarningMaxPCCReachedVisibility() => 0;
+    public bool IsPCCWarningMsgOn() => false;
+    public bool IsPCCLimitReached() => PeopleInCache >= MaxPeople;
+    public bool HasPeopleCountConstraintAndOnTheLimit() => HasPeopleCountConstraint() && IsPCCLimitReached();
+    public bool HasNotPeopleCountConstraintOrIsOnTheLimit() => !HasPeopleCountConstraint() || IsPCCLimitReached();
+    public void UpdatePeopleCountConstraint() { }
+    public void UpdateUIForPCC() { }
+    public int AmountOfIdPeople() => (int)PeopleInCache;
+    public bool MaxPCCReached() => IsPCCLimitReached();
+    public bool HasPeopleCountConstraint() => MaxPeople != uint.MaxValue;
+    public uint PeopleInCache { get; set; }
+    public uint MaxIdPeopleAllowed => MaxPeople;
+    public string PCCLicense => null;
+    public bool CancelledLicense { get; set; }
+    public bool IsValidLicenseAvailable() => Valid;
+    public bool IsLicenseExpired() => Expired;
+    public LicenseType GetLicenseType() => Type;
+    public bool IsExtendedEvaluationLicense() => false;
+    public DateTime? GetLicenseExpiryDate() => Expiry;
+    public int GetDaysUntilExpiry() => Expiry == null ? -1 : (int)(Expiry.Value - DateTime.Today).TotalDays;
+    public string GetLicenseeEmail() => null;
+    public string SubscriptionId { get; set; }
+    public string GetSubscriptionId() => SubscriptionId;
+    public string LicenseId => null;
+    public LicenseEnvironment GetLicenseEnvironment() => LicenseEnvironment.Development;
+    public bool IsFeatureSupported(SupportedFeature supportedFeature) => Valid && !Expired;
+}
+
+/// <summary>Stands in for the app's HardwareIdentificationService (WMI).</summary>
+public class TestHardwareIdentificationService : IHardwareIdentificationService
+{
+    public HardwareIdentity GetHardwareIdentity() => new HardwareIdentity { CpuId = "cpu", BiosId = "bios", DiscId = "disc", MotherboardId = "board", MacId = "mac", OperatingSystemVersion = "test", IpAddress = IpAddress };
+    public string IpAddress => "127.0.0.1";
+}
+
+/// <summary>Stands in for the Windows registry: values kept in memory.</summary>
+public class TestPlatformRegistryService : IPlatformRegistryService
+{
+    static readonly Dictionary<string, string> Values = new Dictionary<string, string>();
+    public void WriteString(RegistryLocation location, string key, string value) { lock (Values) Values[location + "\\" + key] = value; }
+    public string ReadString(RegistryLocation location, string key) { lock (Values) return Values.GetValueOrDefault(location + "\\" + key); }
+    public bool KeyExists(RegistryLocation location, string key) { lock (Values) return Values.ContainsKey(location + "\\" + key); }
+}
+
+public class TestNavigationUtilities : INavigationUtilitiesService
+{
+    public Task DisplayImageFileInPhotoViewer(string filePath) => Task.CompletedTask;
+}
+
+/// <summary>Stands in for the app's UpdateService: no update.</summary>
+public class TestUpdateService : IUpdateService
+{
+    public Task<bool?> IsUpdateAvailable() => Task.FromResult<bool?>(false);
+    public Task<string> GetLatestInstallerUrl() => Task.FromResult<string>(null);
+}
+
+/// <summary>
+/// Follows the app's UpdateService (WPF project): asks IUpdateApi with the licence's subscription id until it has an
+/// answer, then compares the published build id with the app's build number (unknown while there is no answer).
+/// </summary>
+public class UpdateServiceOverApi(NC.Services.Api.IUpdateApi updateApi, IPlatformServices platformServices, ILicenseManagerService licence) : IUpdateService
+{
+    NC.Services.Api.TusCheckForClientUpdateResponse latest;
+    async Task Poll() => latest ??= await updateApi.CheckForClientUpdates(licence.GetSubscriptionId());
+    public async Task<string> GetLatestInstallerUrl() { await Poll(); return latest?.Url; }
+    public async Task<bool?> IsUpdateAvailable()
+    {
+        await Poll();
+        return latest?.LatestVersionId > 0 ? latest.LatestVersionId > platformServices.GetApplicationBuildNumber() : null;
+    }
+}
+
+/// <summary>Stands in for the app's tray notifications: records them.</summary>
+public class TestUserNotificationService : IUserNotificationService
+{
+    public List<string> Shown { get; } = new List<string>();
+    public void ShowNotification(string title, string text) => Shown.Add(title + ": " + text);
+    public void ShowNotification(string title, string text, Func<Task> clickHandler) => Shown.Add(title + ": " + text);
+}

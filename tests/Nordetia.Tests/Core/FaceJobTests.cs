@@ -1,0 +1,63 @@
+using Microsoft.EntityFrameworkCore;
+using Nordetia.Core.Commands;
+using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Services.Api;
+using Nordetia.Core.Services.Entities;
+using Nordetia.Repository.Models;
+using Xunit;
+
+namespace Nordetia.Tests.Core;
+
+/// <summary>
+/// A started app (face APIs on the FaceSdkServer stand-in) with one library: ann1/ann2 show the same face (pattern 0),
+/// sub/bob.jpg another (pattern 1), all found by the first scan.
+/// </summary>
+public sealed class FaceLibrary : IDisposable
+{
+    public CoreContainer App { get; } = new CoreContainer();
+    public Face Ann1, Ann2, Bob;
+
+    public static async Task<FaceLibrary> Create()
+    {
+        var l = new FaceLibrary();
+        l.App.Jpeg("faces/ann1.jpg", 800, 600, faces: (100, 100, 160, 200, 0));
+        l.App.Jpeg("faces/ann2.jpg", 800, 600, faces: (420, 220, 180, 225, 0));
+        l.App.Jpeg("faces/sub/bob.jpg", 800, 600, faces: (300, 150, 200, 250, 1));
+        await l.App.StartApp();
+        await l.App.AddAndScanLibrary("faces");
+        var faces = l.Faces();
+        Face Of(string file) => faces.Single(f => f.NordetiaImage.ImageFiles.Single().Name == file);
+        (l.Ann1, l.Ann2, l.Bob) = (Of("ann1.jpg"), Of("ann2.jpg"), Of("bob.jpg"));
+        return l;
+    }
+
+    public List<Face> Faces() => App.Read(db => db.Faces.Include(f => f.NordetiaImage).ThenInclude(i => i.ImageFiles)
+        .Include(f => f.Person).Include(f => f.Suggestion).ThenInclude(s => s.Person).OrderBy(f => f.Id).ToList());
+
+    public Face Face(long id) => Faces().SingleOrDefault(f => f.Id == id);
+
+    public void Dispose() => App.Dispose();
+}
+
+[Collection(CoreContainer.Collection)]
+public class FaceJobTests
+{
+    [Fact]
+    public async Task Faces_are_detected_stored_with_recognition_ids_and_a_named_face_brings_a_suggestion_for_its_match()
+    {
+        using var l = await FaceLibrary.Create();
+        Assert.Equal(3, l.Faces().Count);
+        Assert.All(l.Faces(), f => Assert.False(string.IsNullOrEmpty(f.ExternalId)));
+        Assert.All(l.Faces(), f => Assert.NotNull(f.ThumbnailId));
+        Assert.InRange(l.Ann2.X, 470, 530);
+
+        // Naming a face (as the unidentified workspace does) sets its subject on the recognition server, which then
+        // suspects the same person in the matching face: the recognition service turns that into a suggestion.
+        var commands = l.App.Resolve<ICommandManagerService>();
+        Assert.True(await commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id }, "Ann")));
+        Assert.True(await CoreContainer.WaitUntil(() => l.Face(l.Ann2.Id).Suggestion != null),
+            "no suggestion for the matching face; recognition state " + l.App.Resolve<IFaceRecognitionService>().ChangeProcessorState);
+        Assert.Equal("Ann", l.Face(l.Ann2.Id).Suggestion.Person.Name);
+        Assert.Null(l.Face(l.Bob.Id).Suggestion);
+    }
+}

@@ -1,0 +1,115 @@
+// Job 12: licensing through Core's own licensing code. The licence manager the app registers (LicenseManager2, in the
+// WPF app project) cannot be referenced here; with no licence file it reports LicenseType.None, no valid licence and
+// no expiry date (its licence store verifies no file without the publisher's key), and that is the state the
+// container's licence double is given. Requests go to the licence server stand-in, which refuses everything.
+using System.Resources;
+using Nordetia.Core.Services.Api;
+using Nordetia.Core.Services.Entities;
+using Nordetia.Core.Services.Jobs;
+using Nordetia.Core.Services.Licensing;
+using Nordetia.Core.Services.Platform;
+using Nordetia.Repository;
+using Nordetia.Repository.Models;
+using Nordetia.Tests.Servers;
+using Xunit;
+
+namespace Nordetia.Tests.Core;
+
+[Collection(CoreContainer.Collection)]
+public class LicensingJobTests
+{
+    static readonly ResourceManager Strings = new ResourceManager("Nordetia.Core.Resources.Strings", typeof(LicensingUtils).Assembly);
+
+    static void NoLicence(CoreContainer c) => (c.Licence.Valid, c.Licence.Type, c.Licence.Expiry) = (false, LicenseType.None, null);
+
+    [Fact]
+    public async Task Activation_and_licence_requests_are_refused_and_nothing_unverified_is_loaded()
+    {
+        using var server = StandInServer.Start("VendorApiServer");
+        using var c = new CoreContainer();
+        NoLicence(c);
+
+        // SubscriptionActivationService.ActivateSubscription stores an activation only when an id comes back.
+        var activation = await new RedirectedLicenseActivationApi(server.Url, c.Licence, c.Resolve<IHardwareIdentificationService>()).ActivateLicense();
+        Assert.Null(activation?.ActivationId);
+
+        // UserInfoViewModel.RequestAnonymousLicense and RegistrationCodeViewModel: no licence is issued.
+        var onboarding = new RedirectedOnboardingApi(server.Url, c.ExecutionParameters);
+        var evaluation = await onboarding.GetAnonymousEvaluationLicense();
+        Assert.False(evaluation.LicenseIssuedSuccessfully());
+        Assert.Equal(Strings.GetString("OnboardingApi_Eval_Failure"), onboarding.GetFailureMessageText(evaluation));
+        var file = await onboarding.GetLicenseFile("someone@mail.example", "ABCD-1234");
+        Assert.False(file.RequestIsValid || file.CodeIsValid || file.ActiveLicense);
+
+        // Licence content that does not verify is refused: the stored licence is reloaded, nothing replaced.
+        var accepted = await c.Resolve<LicensingUtils>().LoadAndVerifyLicense("{\"properties\":{}}"u8.ToArray(), LicenseType.Evaluation, false);
+        Assert.False(accepted);
+        Assert.Equal(Strings.GetString("ChooseLicense_InvalidLicense"), Assert.Single(c.Dialogs.Shown));
+    }
+
+    [Fact]
+    public async Task Without_a_licence_file_maintenance_jobs_are_not_started()
+    {
+        using var c = new CoreContainer();
+        NoLicence(c);
+        var folder = Directory.CreateDirectory(Path.Combine(c.Root, "takeout")).FullName;
+        var libraries = c.Resolve<ILibraryService>();
+        await libraries.Initialize();
+        var library = await libraries.AddLibrary(folder);
+        var scheduler = c.Resolve<IJobScheduler>();
+        await scheduler.CreateGoogleTakeoutImportJob(library);
+        await scheduler.CreateJalroliaImportJob(library);
+        Assert.True(scheduler.CheckScheduleLibraryJob(library, DateTime.Now.AddMinutes(-1)));
+        await scheduler.CreateSystemMaintenanceJob();
+
+        scheduler.ScheduleJobs();
+
+        var queue = c.Resolve<IJobQueue>();
+        var queued = new List<IJob>();
+        for (IJob next; (next = queue.Dequeue(JobPriority.Normal)) != null;) queued.Add(next);
+        Assert.Equal(new[] { "SystemMaintenanceJob" }, queued.Select(j => j.GetType().Name));
+    }
+
+    [Fact]
+    public async Task Evaluation_expiry_reminders_fall_due_as_the_days_left_run_out_each_shown_once()
+    {
+        using var c = new CoreContainer();
+        (c.Licence.Valid, c.Licence.Type) = (true, LicenseType.Evaluation);
+        var events = c.Resolve<IScheduledEventsService>();
+        await events.SetupFirstRunEvents();
+        var check = c.Read(db => db.ScheduledEvents.Single(e => e.EventType == ScheduledEventType.LicenseValidityCheck));
+        // First check five minutes after the first run.
+        Assert.InRange(check.TriggerOnDate.Value, DateTime.Now.AddMinutes(4), DateTime.Now.AddMinutes(6));
+        var job = await c.Resolve<IJobScheduler>().CreateScheduledEventsJob();
+
+        async Task<ScheduledEvent> CheckWithDaysLeft(int days)
+        {
+            c.Licence.Expiry = DateTime.Today.AddDays(days);
+            var current = c.Read(db => db.ScheduledEvents.Find(check.Id));
+            await events.UpdateScheduledEventResult(check.Id, DateTime.Now, true, DateTime.Now.AddMinutes(-1), current.EventData);
+            await ScheduledEventsJobTests.RunDue(c, job);
+            var after = c.Read(db => db.ScheduledEvents.Find(check.Id));
+            Assert.True(after.Active);
+            Assert.Equal(DateTime.Today.AddDays(1).AddHours(11), after.TriggerOnDate); // each check: tomorrow at 11:00
+            return after;
+        }
+
+        await CheckWithDaysLeft(20);
+        Assert.Empty(c.Notifications.Shown);
+        Assert.Contains("\"TenDayReminderShown\":true", (await CheckWithDaysLeft(9)).EventData);
+        Assert.Single(c.Notifications.Shown);
+        await CheckWithDaysLeft(7);
+        Assert.Single(c.Notifications.Shown);
+        await CheckWithDaysLeft(5);
+        Assert.Equal(2, c.Notifications.Shown.Count);
+        Assert.Contains("\"TwentyDayExpiredReminderShown\":true", (await CheckWithDaysLeft(-1)).EventData);
+        await CheckWithDaysLeft(-2);
+        Assert.Equal(3, c.Notifications.Shown.Count);
+
+        // A licence that is not an evaluation needs no reminders: the check switches itself off.
+        (c.Licence.Type, c.Licence.Expiry) = (LicenseType.Full, DateTime.Today.AddDays(3));
+        await events.UpdateScheduledEventResult(check.Id, DateTime.Now, true, DateTime.Now.AddMinutes(-1));
+        await ScheduledEventsJobTests.RunDue(c, job);
+        Assert.False(c.Read(db => db.ScheduledEvents.Find(check.Id)).Active);
+    }
+}

@@ -1,0 +1,153 @@
+using Microsoft.EntityFrameworkCore;
+using Nordetia.Core.Commands;
+using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Commands.Special;
+using Nordetia.Core.Imaging.Metadata;
+using Nordetia.Core.Models;
+using Nordetia.Core.Services.Entities;
+using Nordetia.Core.Services.FileProcessing;
+using Nordetia.Core.Services.Licensing;
+using Nordetia.Repository.Enums;
+using Nordetia.Repository.Models;
+using Xunit;
+
+namespace Nordetia.Tests.Core;
+
+/// <summary>Jobs 5-8: photo details, batch tagging, search and metadata write-back, on the scanned face library.</summary>
+[Collection(CoreContainer.Collection)]
+public class PhotoJobTests
+{
+    static NordetiaImage Image(FaceLibrary l, long id) => l.App.Read(db => db.NordetiaImages
+        .Include(i => i.NordetiaImageKeywords).ThenInclude(k => k.Keyword).Single(i => i.Id == id));
+
+    static string[] Keywords(FaceLibrary l, long id) => Image(l, id).NordetiaImageKeywords.Select(k => k.Keyword.Text).OrderBy(t => t).ToArray();
+
+    [Fact]
+    public async Task Photo_details_are_changed_on_the_image_and_undone_and_rotation_goes_to_the_file_writer()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        var id = l.Ann1.NordetiaImageId.Value;
+        var ids = new List<long> { id };
+        var date = new DateTime(1999, 12, 31, 23, 59, 0);
+
+        // As the photo viewer's info tab runs them.
+        foreach (var command in new IUndoableCommand[]
+        {
+            new ChangeImageTitleCommand("Title", ids), new ChangeImageDescriptionCommand("Description", ids),
+            new ChangeImageDateCommand(date, DatePrecision.FullDateTime, ids), new ChangeImageAuthorCommand("Author", ids),
+            new ChangeImageCopyrightCommand("(c) Author", ids), new AssociateLocationToImageCommand(ids, null, null, "Norway", "Oslo", "Oslo", "Karl Johans gate 1"),
+            new AssociateKeywordToImageCommand("beach", ids),
+        })
+            Assert.True(await commands.Execute(command), command.GetType().Name);
+
+        var image = Image(l, id);
+        Assert.Equal(("Title", "Description", date, "Author", "(c) Author"), (image.Title, image.Description, image.ImageDate, image.Author, image.Copyright));
+        Assert.Equal(("Norway", "Oslo", "Karl Johans gate 1"), (image.AddressCountry, image.AddressCity, image.AddressLine));
+        Assert.Equal(new[] { "beach" }, Keywords(l, id));
+        // Each change marked its metadata section for write-back.
+        Assert.True(image.DirtyMetadataSections.HasFlag(MetadataSections.Title) && image.DirtyMetadataSections.HasFlag(MetadataSections.Keywords));
+
+        // Ctrl+Z on the keyword.
+        Assert.True(await commands.Undo());
+        Assert.Empty(Keywords(l, id));
+
+        // Rotation writes the new orientation through the registered IImageMetadataWriter into the image file
+        // (RotateImageCommand.GetAdjustedOrientation: clockwise from TopLeft gives LeftBottom).
+        Assert.True(await commands.Execute(new RotateImageCommand(new[] { id }, RotationDirection.CW90)));
+        Assert.Equal(MetadataEnums.Orientations.LeftBottom, (MetadataEnums.Orientations)Image(l, id).ExifOrientation);
+        var writer = Assert.Single(l.App.MetadataWriters, w => w.Rotation != null);
+        Assert.Equal(RotationDirection.CW90, writer.Rotation);
+        Assert.Equal("Exif " + Path.Combine(l.App.Photos, "faces", "ann1.jpg"), Assert.Single(writer.Commits));
+    }
+
+    [Fact]
+    public async Task Batch_tagging_adds_a_keyword_to_several_images_and_removes_it_from_them()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        var ids = new List<long> { l.Ann1.NordetiaImageId.Value, l.Bob.NordetiaImageId.Value };
+
+        Assert.True(await commands.Execute(new AssociateKeywordToImageCommand("holiday", ids)));
+        Assert.True(await commands.Execute(new AssociateKeywordToImageCommand("holiday", ids)));
+        Assert.All(ids, id => Assert.Equal(new[] { "holiday" }, Keywords(l, id)));
+        Assert.Empty(Keywords(l, l.Ann2.NordetiaImageId.Value));
+
+        var keyword = l.App.Read(db => db.Keywords.Single(k => k.Text == "holiday"));
+        Assert.True(await commands.Execute(new DisassociateKeywordFromImageCommand(keyword.Id, ids)));
+        Assert.All(ids, id => Assert.Empty(Keywords(l, id)));
+        Assert.True(await commands.Undo());
+        Assert.All(ids, id => Assert.Equal(new[] { "holiday" }, Keywords(l, id)));
+    }
+
+    [Fact]
+    public async Task Search_finds_images_by_person_keyword_and_folder()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        Assert.True(await commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id, l.Ann2.Id }, "Ann")));
+        Assert.True(await commands.Execute(new AssociateKeywordToImageCommand("beach", new List<long> { l.Ann2.NordetiaImageId.Value, l.Bob.NordetiaImageId.Value })));
+
+        // The search workspace's criteria after "reset filters" (SearchViewModel), with one filter set each time.
+        async Task<string[]> Search(Action<ImageFileSearchCriteria> filter)
+        {
+            var criteria = new ImageFileSearchCriteria
+            {
+                IncludedPeopleNames = new List<string>(), ExcludedPeopleNames = new List<string>(), IncludedGroupNames = new List<string>(),
+                ExcludedGroupNames = new List<string>(), IncludedKeywords = new List<string>(), ExcludedKeywords = new List<string>(),
+                FileNameFilter = "", MetadataFilter = "", LocationFilter = "",
+                IncludedImageFileTypes = new[] { ImageFileType.Jpeg, ImageFileType.Png, ImageFileType.Tiff, ImageFileType.Heic, ImageFileType.Raw },
+            };
+            filter(criteria);
+            using var scope = l.App.Scopes.Create();
+            var found = await l.App.Resolve<IImageFileService>().GetWithSearchCriteria(criteria);
+            return found.Select(f => f.Name).OrderBy(n => n).ToArray();
+        }
+
+        Assert.Equal(new[] { "ann1.jpg", "ann2.jpg" }, await Search(c => c.IncludedPeopleNames = new[] { "Ann" }));
+        Assert.Equal(new[] { "ann2.jpg", "bob.jpg" }, await Search(c => c.IncludedKeywords = new[] { "beach" }));
+        Assert.Equal(new[] { "ann2.jpg" }, await Search(c => { c.IncludedKeywords = new[] { "beach" }; c.IncludedPeopleNames = new[] { "Ann" }; }));
+        Assert.Equal(new[] { "ann1.jpg" }, await Search(c => { c.IncludedPeopleNames = new[] { "Ann" }; c.ExcludedKeywords = new[] { "beach" }; }));
+        Assert.Equal(new[] { "bob.jpg" }, await Search(c => c.BaseDirectory = Path.Combine(l.App.Photos, "faces", "sub")));
+    }
+
+    [Fact]
+    public async Task Changed_details_are_written_back_through_the_registered_image_metadata_writer()
+    {
+        using var l = await FaceLibrary.Create();
+        l.App.Licence.Grant(LicenseType.Full);
+        var settings = l.App.Resolve<ISettingsService>();
+        var s = settings.GetSettings();
+        s.ExportImageMetadata = true;
+        await settings.UpdateSettings(s);
+        var commands = l.App.Resolve<ICommandManagerService>();
+        var ids = new List<long> { l.Bob.NordetiaImageId.Value };
+        Assert.True(await commands.Execute(new ChangeImageTitleCommand("Bob at work", ids)));
+        Assert.True(await commands.Execute(new AssociateKeywordToImageCommand("work", ids)));
+        Assert.True(await commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob")));
+
+        // Publishing the changes queued UpdateDirtyImagesMetadataJob; the background job manager runs it.
+        await l.App.RunJobs();
+        var path = Path.Combine(l.App.Photos, "faces", "sub", "bob.jpg");
+        var writer = l.App.MetadataWriters.Last(w => w.Commits.Count > 0);
+        Assert.Equal("Bob at work", writer.Title);
+        Assert.Contains("work", writer.Keywords);
+        Assert.Contains(writer.Commits, c => c.EndsWith(path));
+        Assert.Equal(MetadataSections.None, l.App.Read(db => db.NordetiaImages.Single(i => i.Id == ids[0]).DirtyMetadataSections));
+
+        // Switched off in the settings, nothing is written.
+        s.ExportImageMetadata = false;
+        await settings.UpdateSettings(s);
+        int writers = l.App.MetadataWriters.Count(w => w.Commits.Count > 0);
+        Assert.True(await commands.Execute(new ChangeImageTitleCommand("Bob again", ids)));
+        await l.App.RunJobs();
+        Assert.Equal(writers, l.App.MetadataWriters.Count(w => w.Commits.Count > 0));
+
+        // Nor without a licence that has the ExportMetadata feature (NordetiaImageMetadataWriter).
+        s.ExportImageMetadata = true;
+        await settings.UpdateSettings(s);
+        l.App.Licence.Valid = false;
+        Assert.False(await l.App.Resolve<INordetiaImageMetadataWriter>().ConditionallyWriteImageMetadata(ids[0]));
+        Assert.Equal(writers, l.App.MetadataWriters.Count(w => w.Commits.Count > 0));
+    }
+}
