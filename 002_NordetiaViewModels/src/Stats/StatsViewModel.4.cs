@@ -318,7 +318,7 @@ namespace Nordetia.ViewModels.Stats
                     await ReportDataQualityCheck(Resources.Strings.DataQuality_MetadataWriteFailures, cancellationToken);
 
                     // Drop leftover FileMissing flags before querying the remaining failures.
-                    var clearedLegacyRows = await ClearLegacyFileMissingMetadataWriteFailuresAsync(cancellationToken);
+                    var clearedLegacyRows = await RepairFileMissingMetadataWriteFailuresAsync(cancellationToken);
                     if (clearedLegacyRows > 0)
                     {
                         logger.Info("Cleared {0} leftover FileMissing metadata write failure flag(s) during data quality refresh.", clearedLegacyRows);

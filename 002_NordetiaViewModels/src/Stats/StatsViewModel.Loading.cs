@@ -189,34 +189,74 @@ namespace Nordetia.ViewModels.Stats
         }
 
         /// <summary>
-        /// Images still flagged as failed because their file was missing are recorded the way the
-        /// metadata writer now records a missing file: no failure flag, category FileMissing and
-        /// the message kept. Returns the number of images cleared.
+        /// From the left-out piece StatsViewModel.3.cs. NordetiaImageStatus has no Error status, so
+        /// every image flagged as failed is looked at; the captions section is Description here.
         /// </summary>
-        private async Task<int> ClearLegacyFileMissingMetadataWriteFailuresAsync(CancellationToken cancellationToken)
+        private async Task<int> RepairFileMissingMetadataWriteFailuresAsync(CancellationToken cancellationToken)
         {
             using var scope = DbContextScopeFactory.Create();
-            var legacyFailures = (await imageService.GetQueryable()
-                    .Where(t => t.MetadataWriteFailed)
-                    .ToListAsync(cancellationToken))
+
+            var failures = await imageService.GetQueryable()
+                .Where(t => t.MetadataWriteFailed)
+                .Select(t => new
+                {
+                    t.Id,
+                    t.MetadataWriteFailureCategory,
+                    t.MetadataWriteFailureMessage
+                })
+                .ToListAsync(cancellationToken);
+
+            var repairedFileMissingFailures = failures
                 .Where(t => NordetiaImageMetadataWriter.LooksLikeFileMissingWriteFailure(
-                    t.MetadataWriteFailureCategory, t.MetadataWriteFailureMessage))
+                    t.MetadataWriteFailureCategory,
+                    t.MetadataWriteFailureMessage))
+                .Select(t => t.Id)
+                .Distinct()
                 .ToList();
 
-            foreach (var image in legacyFailures)
+            if (repairedFileMissingFailures.Count == 0)
+                return 0;
+
+            var repairedCount = 0;
+
+            foreach (var imageId in repairedFileMissingFailures)
             {
-                image.MetadataWriteFailed = false;
-                image.MetadataWriteFailedOn = null;
-                image.MetadataWriteFailedSections = MetadataSections.None;
-                image.MetadataWriteFailureSourceLastWriteTimeUtc = null;
-                image.MetadataWriteFailureCategory = NordetiaImageMetadataWriter.FileMissingFailureCategory;
-                imageService.Update(image);
+                var image = await imageService.FindAsync(imageId);
+                if (image is { MetadataWriteFailed: true })
+                {
+                    var failedSections = image.MetadataWriteFailedSections;
+                    // A failure with no recorded sections still marks title, face regions and captions
+                    // dirty, so all three are written again.
+                    if (failedSections == MetadataSections.None)
+                        failedSections = MetadataSections.Title | MetadataSections.FaceRegions | MetadataSections.Description;
+
+                    image.MetadataWriteFailed = false;
+                    image.MetadataWriteFailedOn = null;
+                    image.MetadataWriteFailedSections = MetadataSections.None;
+                    image.MetadataWriteFailureSourceLastWriteTimeUtc = null;
+                    // The failure flag is cleared but the category and message are kept, so the
+                    // history of the file-missing failure stays visible.
+                    image.MetadataWriteFailureCategory = "FileMissing";
+                    image.MetadataWriteFailureMessage = string.IsNullOrWhiteSpace(image.MetadataWriteFailureMessage)
+                        ? "File not found"
+                        : image.MetadataWriteFailureMessage;
+                    image.DirtyMetadataSections = failedSections;
+                    // Bumping the version, together with the dirty sections, lets the image be picked
+                    // up for a new metadata write.
+                    image.MetadataVersion++;
+                    imageService.Update(image);
+                    repairedCount++;
+                }
             }
 
-            if (legacyFailures.Count > 0)
-                await scope.SaveChangesAsync(cancellationToken);
+            if (repairedCount > 0)
+            {
+                // Nothing is saved when no image qualified, for example when every row had been
+                // cleared between the query and FindAsync.
+                await scope.SaveChangesAsync();
+            }
 
-            return legacyFailures.Count;
+            return repairedCount;
         }
     }
 }

@@ -256,7 +256,11 @@ public sealed class CoreContainer : IDisposable
 
     public void Dispose()
     {
-        try { Resolve<NC.Services.Jobs.IBackgroundJobManagerService>().Stop().Wait(TimeSpan.FromSeconds(10)); } catch (Exception) { }
+        // Shut the app down as App.OnExit does (ApplicationManagerService.ShutdownApplication: job manager, recognition change
+        // monitor, face API), the library watchers first so that deleting the folders below enqueues no scan: nothing of
+        // this test's app may go on acting on the next test's catalogue or container.
+        try { Resolve<NC.Services.ILibraryMonitorService>().StopMonitoringAllLibraries(); } catch (Exception) { }
+        try { Resolve<IApplicationManagerService>().ShutdownApplication().Wait(TimeSpan.FromSeconds(20)); } catch (Exception) { }
         FaceSdk?.Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
