@@ -1,0 +1,122 @@
+using Nordetia.Core.Commands;
+using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Commands.Entity;
+using Nordetia.Core.Commands.Suggestions;
+using Nordetia.Core.Services.Api;
+using Xunit;
+
+namespace Nordetia.Tests.Core;
+
+/// <summary>The people and unidentified-face commands as the view models run them, each through CommandManager with Ctrl+Z/Y.</summary>
+[Collection(CoreContainer.Collection)]
+public class PeopleJobTests
+{
+    /// <summary>Executes, undoes and redoes a command; <paramref name="check"/> runs after each with done = true/false/true.</summary>
+    static async Task ExecuteUndoRedo(ICommandManagerService commands, IUndoableCommand command, Action<bool> check)
+    {
+        // As the view models do, a command is only offered while the manager is not busy.
+        Assert.True(await CoreContainer.WaitUntil(() => !commands.IsBusy));
+        Assert.True(await Step(() => commands.Execute(command)));
+        await Settled(() => check(true));
+        Assert.True(await Step(commands.Undo));
+        await Settled(() => check(false));
+        Assert.True(await Step(commands.Redo));
+        await Settled(() => check(true));
+    }
+
+    /// <summary>
+    /// Runs a step (execute, undo, redo), then waits as the app's own face jobs do (RegenerateClustersAndSuggestionsProcess,
+    /// UpgradeFaceTemplatesJob) until the recognition service's change monitor, woken by the step, is Idle or Error again:
+    /// the monitor applies the server's answer unsynchronised with the command manager, so a next step taken meanwhile
+    /// races it. A step that hands the monitor nothing leaves it asleep; one still Working after 3 s is waiting on a server
+    /// with no change to report.
+    /// </summary>
+    static async Task<bool> Step(Func<Task<bool>> step)
+    {
+        var recognition = MvvmCross.Mvx.IoCProvider.Resolve<IFaceRecognitionService>();
+        var woken = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var answered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        void Changed(object sender, FaceRecognitionChangeProcessorStateArgs e)
+        {
+            if (e.State == FaceRecognitionChangeProcessorState.Working) woken.TrySetResult();
+            else if (woken.Task.IsCompleted) answered.TrySetResult();
+        }
+        recognition.ChangeProcessorStateChanged += Changed;
+        try
+        {
+            var done = await step();
+            if (await Task.WhenAny(woken.Task, Task.Delay(500)) == woken.Task)
+                await Task.WhenAny(answered.Task, Task.Delay(3000));
+            return done;
+        }
+        finally { recognition.ChangeProcessorStateChanged -= Changed; }
+    }
+
+    /// <summary>
+    /// The check as it stands once the recognition service has processed the server's answer to the command (its change
+    /// monitor runs in the background and may still apply the previous step's changes): retried for up to 10 s.
+    /// </summary>
+    static async Task Settled(Action check)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(10); ; await Task.Delay(200))
+        {
+            try { check(); return; }
+            catch (Xunit.Sdk.XunitException) when (DateTime.UtcNow < until) { }
+        }
+    }
+
+    /// <summary>
+    /// For commands whose CanUndo is false (they commit to the recognition server at once): Ctrl+Z leaves the change,
+    /// clears the history and tells the user.
+    /// </summary>
+    static async Task ExecuteFinal(CoreContainer app, ICommandManagerService commands, IUndoableCommand command, Action check)
+    {
+        Assert.True(await Step(() => commands.Execute(command)));
+        check();
+        int alerts = app.Dialogs.Shown.Count;
+        await commands.Undo();
+        check();
+        Assert.False(commands.CanUndo);
+        Assert.Equal(alerts + 1, app.Dialogs.Shown.Count);
+    }
+
+    [Fact]
+    public async Task Name_rename_merge_and_accept_a_suggestion_each_undone_and_redone()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+
+        // The suggestion comes first: the recognition service's change monitor answers each step in the background,
+        // and a suggestion made while Ann is being undone and redone may name a person that is gone by then.
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id }, "Ann"))));
+        var ann = l.Face(l.Ann1.Id).Person;
+        Assert.True(await CoreContainer.WaitUntil(() => l.Face(l.Ann2.Id).Suggestion?.PersonId == ann.Id));
+        var suggestion = l.Face(l.Ann2.Id).Suggestion;
+        await ExecuteFinal(l.App, commands, new RespondToSuggestionsCommand(new[] { suggestion.Id }, new long[0], new long[0], new long[0], new Dictionary<string, IList<long>>()),
+            () => Assert.Equal((long?)ann.Id, l.Face(l.Ann2.Id).PersonId));
+
+        await ExecuteUndoRedo(commands, new ChangePersonNameCommand(ann.Id, "Ann Lee"),
+            done => Assert.Equal(done ? "Ann Lee" : "Ann", l.Face(l.Ann1.Id).Person.Name));
+
+        await ExecuteUndoRedo(commands, new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob"),
+            done => Assert.Equal(done ? "Bob" : null, l.Face(l.Bob.Id).Person?.Name));
+        var bob = l.Face(l.Bob.Id).Person;
+        await ExecuteUndoRedo(commands, new MergePeopleCommand(new[] { bob.Id }, ann.Id),
+            done => Assert.Equal(done ? ann.Id : bob.Id, l.Face(l.Bob.Id).PersonId));
+        Assert.DoesNotContain(l.App.Read(db => db.People.Select(p => p.Name).ToList()), n => n == "Bob");
+    }
+
+    [Fact]
+    public async Task Delete_faces_is_undone_and_redone_and_save_for_later_marks_unidentified_faces()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+
+        await ExecuteUndoRedo(commands, new DeleteFacesCommand(new[] { l.Bob.Id }),
+            done => Assert.Equal(done, l.Face(l.Bob.Id)?.Deleted ?? true));
+
+        // Save for later through the unidentified workspace's respond command.
+        await ExecuteFinal(l.App, commands, new RespondToUnidentifiedFacesCommand(new long[0], new[] { l.Ann1.Id, l.Ann2.Id }, new Dictionary<string, IList<long>>()),
+            () => Assert.True(l.Face(l.Ann1.Id).SavedForLater && l.Face(l.Ann2.Id).SavedForLater));
+    }
+}
