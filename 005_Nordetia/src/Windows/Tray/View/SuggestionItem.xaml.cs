@@ -1,6 +1,8 @@
 using MvvmCross.Platforms.Wpf.Views;
 using System;
+using System.ComponentModel;
 using System.Windows;
+using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Nordetia.ViewModels;
 
@@ -11,6 +13,31 @@ namespace Nordetia.Windows.Tray.View
 		public SuggestionItem()
 		{
 			InitializeComponent();
+			DataContextChanged += OnDataContextChanged;
+		}
+
+		private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		{
+			if (e.OldValue is SuggestionItemViewModel oldViewModel)
+			{
+				oldViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+			}
+			if (e.NewValue is SuggestionItemViewModel newViewModel)
+			{
+				newViewModel.PropertyChanged += OnViewModelPropertyChanged;
+			}
+		}
+
+		/// <summary>
+		/// The workspace's commit marks the items with an intended action as processing; the
+		/// commit storyboard then begins, and its completion runs CommitCommand.
+		/// </summary>
+		private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
+		{
+			if (e.PropertyName == nameof(SuggestionItemViewModel.IsProcessingAction) && ((SuggestionItemViewModel)sender).IsProcessingAction)
+			{
+				((Storyboard)Resources["CommitStoryboard"]).Begin(this);
+			}
 		}
 
 		protected override void OnInitialized(EventArgs e)
