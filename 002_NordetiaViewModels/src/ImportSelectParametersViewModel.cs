@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using MvvmCross.Commands;
+using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Entities;
@@ -24,10 +25,11 @@ namespace Nordetia.ViewModels
 
     /// <summary>
     /// Dialog view model that registers the chosen archive as a library, schedules its import job
-    /// and starts watching it.
+    /// and starts watching it, then closes.
     /// </summary>
     public class ImportSelectParametersViewModel : MvxViewModel
     {
+        private readonly IMvxNavigationService navigationService;
         private readonly IDialogService dialogService;
         private readonly IScheduledJobService scheduledJobService;
         private readonly IJobScheduler jobScheduler;
@@ -99,9 +101,10 @@ namespace Nordetia.ViewModels
             }
         }
 
-        public ImportSelectParametersViewModel(IDialogService dialogService, IJobScheduler jobScheduler, IScheduledJobService scheduledJobService, ILibraryService libraryService, ILibraryMonitorService libraryMonitorService)
+        public ImportSelectParametersViewModel(IMvxNavigationService navigationService, IDialogService dialogService, IJobScheduler jobScheduler, IScheduledJobService scheduledJobService, ILibraryService libraryService, ILibraryMonitorService libraryMonitorService)
         {
             SelectedSourceType = ImportSourceType.GoogleTakeout;
+            this.navigationService = navigationService;
             this.dialogService = dialogService;
             this.jobScheduler = jobScheduler;
             this.scheduledJobService = scheduledJobService;
@@ -157,6 +160,8 @@ namespace Nordetia.ViewModels
 
             //When all's added, kick-off the library monitoring service.
             libraryMonitorService.StartMonitoringLibrary(addedLibrary);
+
+            await navigationService.Close(this);
         }
     }
 }
