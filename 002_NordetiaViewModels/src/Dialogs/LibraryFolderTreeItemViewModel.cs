@@ -145,6 +145,7 @@ public class LibraryFolderTreeItemViewModel : MvxViewModel
         }
         folder.FileTypeRules.Clear();
         folder.FileTypeRules = new List<FileTypeRule>();
+        FileTypeRules = new List<FileTypeRuleViewModel>();
 
         RaisePropertyChanged(nameof(FileTypeRules));
         RaisePropertyChanged(nameof(HasRules));
