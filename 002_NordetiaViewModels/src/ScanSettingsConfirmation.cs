@@ -4,12 +4,12 @@ using Nordetia.ViewModels.Resources;
 
 namespace Nordetia.ViewModels
 {
-    // create class helper to generate dialog messge with specific content and return the results of the dialog(YES or NO)
+    // create class helper to generate dialog messge with specific content and return the results of the dialog(OK or Cancel)
     internal static class ScanSettingsConfirmation
     {
         /// <summary>
         /// Shows the current default scan settings in one confirmation dialog and returns true only
-        /// when the result is DialogResult.Yes.
+        /// when the result is DialogResult.OK.
         /// </summary>
         public static bool Confirm(IDialogService dialogService, ISettingsService settingsService)
         {
@@ -29,8 +29,8 @@ namespace Nordetia.ViewModels
             );
             var diagMessage = dialogService.ConfirmDialogOkCancel(message, Strings.ScanSettingsConfirm_Title);
 
-            // Any result other than Yes, such as closing the dialog, counts as a refusal.
-            return (diagMessage == DialogResult.Yes);
+            // Any result other than OK, such as closing the dialog, counts as a refusal.
+            return (diagMessage == DialogResult.OK);
         }
     }
 }

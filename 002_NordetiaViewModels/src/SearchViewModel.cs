@@ -1380,7 +1380,7 @@ namespace Nordetia.ViewModels
 
         internal async Task<IEnumerable<Repository.Models.Person>> GetPeopleInImageAsync(long nordetiaImageId)
         {
-            var faces = await faceService.GetFacesByNordetiaImage(nordetiaImageId);
+            var faces = await faceService.GetFacesByNordetiaImage(nordetiaImageId, includePeople: true);
             // Faces without an assigned person are skipped.
             return faces.Where(f => f.PersonId.HasValue).Select(f => f.Person);
         }

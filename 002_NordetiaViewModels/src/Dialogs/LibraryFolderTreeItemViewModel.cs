@@ -27,6 +27,8 @@ public class LibraryFolderTreeItemViewModel : MvxViewModel
         get => folder.Id;
     }
 
+    internal LibraryFolder Folder => folder;
+
     /// <summary>
     /// This is the label of the toggle action, so it names the opposite of the current state.
     /// </summary>

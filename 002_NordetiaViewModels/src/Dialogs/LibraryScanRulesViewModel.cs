@@ -230,11 +230,12 @@ namespace Nordetia.ViewModels.Dialogs {
         }
 
         /// <summary>
-        /// Depth-first search for the item whose Id equals the child's ParentId; returns null when
-        /// none matches.
+        /// Depth-first search for the item whose Id equals the child's ParentId, or, for folders
+        /// not saved yet (first crawl), whose folder is the child's Parent; returns null when none
+        /// matches.
         /// </summary>
         private LibraryFolderTreeItemViewModel FindParentFolder(LibraryFolderTreeItemViewModel current, LibraryFolder child) {
-            if(current.Id == child.ParentId) {
+            if(current.Id == child.ParentId || current.Folder == child.Parent) {
                 return current;
             }
             foreach(var item in current.Children) {

@@ -5,6 +5,7 @@ using System.Collections.Immutable;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 
 namespace Nordetia.Core.Collections
 {
@@ -15,12 +16,17 @@ namespace Nordetia.Core.Collections
     /// raises Reset.
     /// The Do* methods take a function of the current snapshot, so the pair to add, set or remove
     /// is worked out under the same lock that applies it.
+    /// The events are raised on the synchronization context current when the dictionary was
+    /// created (the UI thread in the app, where the data provider is made), and the change waits
+    /// until they have run, so each handler sees the dictionary as its event describes it; with no
+    /// context (tests) they are raised inline on the changing thread.
     /// </summary>
     public class ObservableImmutableDictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadOnlyDictionary<TKey, TValue>,
         INotifyCollectionChanged, INotifyPropertyChanged
     {
         private readonly object syncRoot = new object();
         private ImmutableDictionary<TKey, TValue> items;
+        private readonly SynchronizationContext synchronizationContext = SynchronizationContext.Current;
 
         public event NotifyCollectionChangedEventHandler CollectionChanged;
         public event PropertyChangedEventHandler PropertyChanged;
@@ -245,6 +251,18 @@ namespace Nordetia.Core.Collections
         }
 
         protected virtual void OnChanged(NotifyCollectionChangedEventArgs args)
+        {
+            if (synchronizationContext != null)
+            {
+                synchronizationContext.Send(_ => RaiseChanged(args), null);
+            }
+            else
+            {
+                RaiseChanged(args);
+            }
+        }
+
+        private void RaiseChanged(NotifyCollectionChangedEventArgs args)
         {
             CollectionChanged?.Invoke(this, args);
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Count)));
