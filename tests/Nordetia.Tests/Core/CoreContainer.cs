@@ -1,6 +1,7 @@
-// Test helper: fills the MvvmCross stand-in's container the way Nordetia.ViewModels.App.Initialize and
-// ekpOuRdHarlSC4ktyp.AppSetup.InitializeLastChance do, over a catalogue in a temp folder; platform services that only
-// the WPF app implements get the small test doubles at the bottom of this file.
+// Test helper: fills the MvvmCross stand-in's container the way the app does: the real Nordetia.ViewModels.App.Initialize,
+// then ekpOuRdHarlSC4ktyp.AppSetup.InitializeLastChance's registrations with the app's own classes wherever they run
+// without WPF; what needs WPF or Windows gets the small test doubles at the bottom of this file. The app's data folder
+// (PlatformServices: LocalApplicationData, which is $XDG_DATA_HOME on Linux) is the test's temp folder.
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Text;
@@ -9,8 +10,6 @@ using MvvmCross.IoC;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
-using Nordetia.Core.Commands;
-using Nordetia.Core.Commands.Special;
 using Nordetia.Core.Imaging.Metadata;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services;
@@ -21,6 +20,9 @@ using Nordetia.Core.Services.Platform;
 using Nordetia.Repository;
 using Nordetia.Repository.Enums;
 using Nordetia.Repository.Models;
+using Nordetia.Windows.Tray.Ipc;
+using Nordetia.Windows.Tray.Services;
+using Nordetia.Windows.Tray.Services.Imaging;
 using Xunit;
 using Zejji.Entity;
 using ImageAttributes = Nordetia.Core.Services.Imaging.ImageAttributes;
@@ -36,45 +38,55 @@ public class CoreContainerCollection
 
 /// <summary>
 /// One test's container: every registration made anew (so singletons from an earlier test are gone), the catalogue in
-/// <see cref="DataFolder"/>, migrated and seeded by the app's own ApplicationManagerService.InitializeDatabase.
+/// <see cref="DataFolder"/>, migrated and seeded by the app's own ApplicationManagerService.InitializeDatabase. Services
+/// come from <see cref="Resolve{T}"/>, view models from <see cref="ViewModel{T}"/> as MvvmCross navigation builds them.
 /// </summary>
 public sealed class CoreContainer : IDisposable
 {
     public const string Collection = "Core container";
+    static readonly string SystemPath = Environment.GetEnvironmentVariable("PATH");
 
     public string Root { get; } = Directory.CreateTempSubdirectory("nordetia-core").FullName;
-    public string DataFolder => Path.Combine(Root, "data");
+    /// <summary>The app's data folder (PlatformServices.LocalDataFolder): catalogue, logs, support message.</summary>
+    public string DataFolder => Resolve<IPlatformServices>().LocalDataFolder;
     /// <summary>Where tests put their photos (not created: add a library under it).</summary>
     public string Photos => Path.Combine(Root, "photos");
+    /// <summary>What the app gave the desktop to open (PlatformServices.LaunchExternalUrl, StartExternalProcess), in order.</summary>
+    public string[] Opened => File.Exists(OpenedList) ? File.ReadAllLines(OpenedList) : [];
+    string OpenedList => Path.Combine(Root, "opened.txt");
 
-    public TestPlatformServices Platform { get; }
     public TestDialogService Dialogs { get; } = new TestDialogService();
-    public TestAppExecutionParameters ExecutionParameters { get; } = new TestAppExecutionParameters();
-    public TestLicenseManager Licence { get; } = new TestLicenseManager();
     public TestUserNotificationService Notifications { get; } = new TestUserNotificationService();
-    /// <summary>Every IImageMetadataWriter the container built for this test, in order (RegisterType: one per resolve).</summary>
-    public List<RecordingImageMetadataWriter> MetadataWriters => RecordingImageMetadataWriter.Built;
+    /// <summary>The licence double when the test granted itself a licence; otherwise null and the app's LicenseManager2 is registered.</summary>
+    public TestLicenseManager Licence { get; }
 
     public IMvxIoCProvider Ioc => Mvx.IoCProvider;
 
-    /// <summary>The service types App.Initialize registers (as copied into <see cref="RegisterApp"/>), in order.</summary>
-    public IReadOnlyList<Type> AppRegistrations { get; }
-
-    /// <param name="initializeDatabase">false leaves the catalogue files uncreated.</param>
-    public CoreContainer(bool initializeDatabase = true)
+    /// <param name="licence">A licence the test grants itself through the licence double; null keeps the app's own licence manager.</param>
+    public CoreContainer(LicenseType? licence = null)
     {
-        Directory.CreateDirectory(DataFolder);
-        Platform = new TestPlatformServices(DataFolder);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+        // On Linux, Process.Start hands a URL or document to the desktop's opener (xdg-open): here one that notes it.
+        var bin = Directory.CreateDirectory(Path.Combine(Root, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{OpenedList}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + SystemPath);
+        Licence = licence == null ? null : new TestLicenseManager(licence.Value);
         RegisterFramework();
-        var recording = new RecordingIoc(Mvx.IoCProvider);
-        RegisterApp(recording);
-        AppRegistrations = recording.Registered;
+        new Nordetia.ViewModels.App().Initialize();
         RegisterPlatform();
-        if (initializeDatabase)
-            Resolve<IApplicationManagerService>().InitializeDatabase();
+        Resolve<IApplicationManagerService>().InitializeDatabase();
     }
 
     public T Resolve<T>() where T : class => Mvx.IoCProvider.Resolve<T>();
+
+    /// <summary>A view model as MvvmCross navigation loads it: built with constructor injection, then Prepare and Initialize.</summary>
+    public T ViewModel<T>() where T : IMvxViewModel =>
+        (T)Resolve<IMvxViewModelLoader>().LoadViewModel(new MvxViewModelRequest(typeof(T)), null);
+
+    /// <summary>The same for a view model that takes a navigation parameter.</summary>
+    public T ViewModel<T, TParameter>(TParameter parameter) where T : IMvxViewModel<TParameter> =>
+        (T)Resolve<IMvxViewModelLoader>().LoadViewModel(new MvxViewModelRequest(typeof(T)), parameter, null);
 
     public IDbContextScopeFactory Scopes => Resolve<IDbContextScopeFactory>();
 
@@ -94,104 +106,46 @@ public sealed class CoreContainer : IDisposable
         ioc.LazyConstructAndRegisterSingleton<IMvxNavigationService, MvxNavigationService>();
     }
 
-    /// <summary>Nordetia.ViewModels.App.Initialize, lines and lifetimes as there, less the ViewModels' own navigation service.</summary>
-    static void RegisterApp(IMvxIoCProvider ioc)
-    {
-        ioc.RegisterSingleton<IMvxMessenger>(() => new MvxMessengerHub());
-        ioc.RegisterSingleton<IDbContextFactory>(new DbContextFactory());
-        ioc.LazyConstructAndRegisterSingleton<IDbContextScopeFactory, DbContextScopeFactory>();
-        ioc.LazyConstructAndRegisterSingleton<IAmbientDbContextLocator, AmbientDbContextLocator>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.DataStore.INordetiaDataProviderService, NC.Services.DataStore.NordetiaDataProvider>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IKeywordService, NC.Services.Entities.KeywordService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ILibraryService, NC.Services.Entities.LibraryService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IFileTypeRuleService, NC.Services.Entities.FileTypeRuleService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.INamePatternRuleService, NC.Services.Entities.NamePatternRuleService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ILibraryFolderService, NC.Services.Entities.LibraryFolderService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ILibraryService, NC.Services.Entities.LibraryService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ILibraryPathMigrationService, NC.Services.Entities.LibraryPathMigrationService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.INordetiaImageService, NC.Services.Entities.NordetiaImageService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IImageFileService, NC.Services.Entities.ImageFileService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.INordetiaImageKeywordService, NC.Services.Entities.NordetiaImageKeywordService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IScheduledJobService, NC.Services.Entities.ScheduledJobService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IThumbnailService, NC.Services.Entities.ThumbnailService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IPeopleService, NC.Services.Entities.PeopleService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IPersonGroupService, NC.Services.Entities.PersonGroupService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ISettingsService, NC.Services.Entities.SettingsService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IFaceService, NC.Services.Entities.FaceService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.ISuggestionService, NC.Services.Entities.SuggestionService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IArApiConfigService, NC.Services.Entities.ArApiConfigService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IRecentlyUsedPeopleService, NC.Services.Entities.RecentlyUsedPeopleService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IPopularPeopleService, NC.Services.Entities.PopularPeopleService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IUpgradeSettingsService, NC.Services.Entities.UpgradeSettingsService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.Interfaces.IFaceTemplateService, NC.Services.Entities.FaceTemplateService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Entities.IScheduledEventsService, NC.Services.Entities.ScheduledEventsService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Jobs.IJobScheduler, NC.Services.Jobs.JobScheduler>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Jobs.IJobQueue, NC.Services.Jobs.JobQueue>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Jobs.IBackgroundJobManagerService, NC.Services.Jobs.BackgroundJobManager>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.ILibraryMonitorService, NC.Services.LibraryMonitorService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.IImageFileManagerService, NC.Services.ImageFileManagerService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Jobs.ITaskReportingService, NC.Services.Jobs.TaskReportingService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.FileProcessing.ILockedFilesList, NC.Services.FileProcessing.LockedFilesList>();
-        ioc.RegisterType<NC.Services.FileProcessing.INordetiaImageFileProcessor, NC.Services.FileProcessing.NordetiaImageFileProcessor>();
-        ioc.RegisterType<NC.Services.FileProcessing.INordetiaImageMetadataWriter, NC.Services.FileProcessing.NordetiaImageMetadataWriter>();
-        ioc.RegisterType<NC.Services.IFaceReconciliationService, NC.Services.FaceReconciliationService>();
-        ioc.RegisterType<NC.Services.Import.IJalroliaExportService, NC.Services.Import.JalroliaExportService>();
-        ioc.RegisterType<NC.Services.FileProcessing.IEntityChangeTracker, NC.Services.FileProcessing.EntityChangeTracker>();
-        ioc.RegisterType<NC.Services.Export.IPhotoExportService, NC.Services.Export.PhotoExportService>();
-        ioc.RegisterType<NC.Services.Export.IPhotoHtmlReportService, NC.Services.Export.PhotoHtmlReportService>();
-        ioc.RegisterType<NC.Services.Export.IPhotoHtmlSlideshowService, NC.Services.Export.PhotoHtmlSlideshowService>();
-        ioc.RegisterType<ICommandManagerService, CommandManager>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.IApplicationManagerService, NC.Services.ApplicationManagerService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Platform.IFaceLocateSdkManager, NC.Services.Platform.FaceLocateSdkManager>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Sdk.ISdkConfigHandlerService, NC.Services.Sdk.SdkConfigHandlerService>();
-        ioc.RegisterType<NC.Services.IApplicationUpgradeService, NC.Services.ApplicationUpgradeService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Api.IFaceDetectionApi, Nordetia.NorriNex.Services.FaceDetectionApi>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Api.IFaceRecognitionApi, Nordetia.NorriNex.Services.FaceRecognitionApi>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.ILocationApi, NC.Services.LocationApi>();
-        ioc.RegisterType<NC.Services.Api.IInstallationRecordApi, NC.Services.Api.InstallationRecordApi>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Api.IUpdateApi, NC.Services.Api.UpdateApi>();
-        ioc.RegisterType<NC.Services.Api.IFaceDetectionService, NC.Services.Api.FaceDetectionService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.Services.Api.IFaceRecognitionService, NC.Services.Api.FaceRecognitionService>();
-        ioc.RegisterType<NC.Services.Api.ILicenseActivationApi, NC.Services.Api.LicenseActivationApi>();
-        ioc.RegisterType<NC.Services.Api.IOnboardingApi, NC.Services.Api.OnboardingApi>();
-        ioc.RegisterType<NC.Services.Api.ISupportTicketApi, NC.Services.Api.SupportTicketApi>();
-        ioc.RegisterType<NC.Services.IDiagnosticPackageService, NC.Services.DiagnosticPackageService>();
-        ioc.RegisterType<NC.Services.ICloudCatalogBackupService, NC.Services.CloudCatalogBackupService>();
-        ioc.RegisterType<NC.Services.ISupportRequestService, NC.Services.SupportRequestService>();
-        ioc.RegisterType<NC.Services.DataStore.IDataBackupAndRestoreService, NC.Services.DataStore.DataBackupAndRestoreService>();
-        ioc.RegisterType<NC.Services.Licensing.LicensingUtils>();
-        ioc.RegisterType<NC.Services.ISystemSettingsService, NC.Services.SystemSettingsService>();
-        ioc.LazyConstructAndRegisterSingleton<NC.ScheduledEvents.IScheduledEventHandlerFactory, NC.ScheduledEvents.ScheduledEventHandlerFactory>();
-        ioc.RegisterType<NC.Services.Imaging.IImageFileUtilities, NC.Services.Imaging.ImageFileUtilities>();
-        ioc.RegisterType<NC.Services.Jobs.Process.RegenerateClustersAndSuggestionsProcess>();
-        ioc.RegisterType<NC.Services.Jobs.Process.FixMismatchedFaceTemplatesProcess>();
-    }
-
-    /// <summary>AppSetup.InitializeLastChance, with test doubles where the app registers its WPF/Windows classes.</summary>
+    /// <summary>
+    /// AppSetup.InitializeLastChance line by line: the app's own class, or a test double where the class needs WPF or
+    /// Windows (image reader and JPEG converter: WPF imaging; hardware id: WMI; registry; directory enumerator: Win32;
+    /// dialogs and tray notifications: WPF windows; two members of PlatformServices), or the licence double a test
+    /// granted itself. IWorkspaceViewStateManagerService (WPF grid columns) is left out.
+    /// </summary>
     void RegisterPlatform()
     {
         var ioc = Mvx.IoCProvider;
         ioc.RegisterType<IImageMetadataReader, TestImageMetadataReader>();
-        RecordingImageMetadataWriter.Built.Clear();
-        ioc.RegisterType<IImageMetadataWriter, RecordingImageMetadataWriter>();
+        ioc.RegisterType<IImageMetadataWriter, WindowsImageMetadataWriter>();
         ioc.RegisterType<IJpegImageConverter, TestJpegImageConverter>();
-        ioc.RegisterType<IMetadataRepairService, TestMetadataRepairService>();
+        ioc.RegisterType<IMetadataRepairService, ExifToolService>();
+        ioc.RegisterType<IIfdMetadataWriterService, ExifToolService>();
         ioc.RegisterType<IHardwareIdentificationService, TestHardwareIdentificationService>();
         ioc.RegisterType<IPlatformRegistryService, TestPlatformRegistryService>();
         ioc.LazyConstructAndRegisterSingleton<IDirectoryEnumeratorService, TestDirectoryEnumerator>();
         ioc.RegisterSingleton<IDialogService>(Dialogs);
-        ioc.RegisterSingleton<INavigationUtilitiesService>(new TestNavigationUtilities());
-        ioc.RegisterSingleton<IAppExecutionParametersService>(ExecutionParameters);
-        ioc.RegisterSingleton<IPlatformServices>(Platform);
-        ((DbContextFactory)Resolve<IDbContextFactory>()).DbFolderPath = Platform.LocalDataFolder;
-        ioc.RegisterSingleton<ILicenseManagerService>(Licence);
-        ioc.RegisterType<ISubscriptionActivationService, MockSubscriptionActivationService>();
-        ioc.RegisterSingleton<IUpdateService>(new TestUpdateService());
+        ioc.LazyConstructAndRegisterSingleton<INavigationUtilitiesService, NavigationUtilitiesService>();
+        LazySingleton<IAppExecutionParametersService>("Startup.AppExecutionParametersService");
+        ioc.LazyConstructAndRegisterSingleton<IPlatformServices, TestPlatformServices>();
+        ioc.LazyConstructAndRegisterSingleton<IPipeServer, PipeServer>();
+        ((DbContextFactory)Resolve<IDbContextFactory>()).DbFolderPath = Resolve<IPlatformServices>().LocalDataFolder;
+        if (Licence != null)
+            ioc.RegisterSingleton<ILicenseManagerService>(Licence);
+        else
+            LazySingleton<ILicenseManagerService>("LicenseManagement.LicenseManager2");
+        ioc.RegisterType<ISubscriptionActivationService, SubscriptionActivationService>();
+        ioc.RegisterType<IUpdateService, UpdateService>();
         ioc.RegisterSingleton<IUserNotificationService>(Notifications);
     }
 
+    /// <summary>LazyConstructAndRegisterSingleton of one of the app's internal classes, by its full name.</summary>
+    static void LazySingleton<TInterface>(string className) where TInterface : class =>
+        typeof(IMvxIoCProvider).GetMethod(nameof(IMvxIoCProvider.LazyConstructAndRegisterSingleton))
+            .MakeGenericMethod(typeof(TInterface), typeof(PlatformServices).Assembly.GetType(className, true))
+            .Invoke(Mvx.IoCProvider, null);
+
     /// <summary>The face SDK stand-in (stubs/FaceSdkServer, both roles on one port) once <see cref="StartApp"/> started it.</summary>
-    public Nordetia.Tests.Servers.StandInServer FaceSdk { get; private set; }
+    public StandInServer FaceSdk { get; private set; }
 
     /// <summary>FolderScanCompletedMessages seen since <see cref="StartApp"/>.</summary>
     public List<NC.Messaging.FolderScanCompletedMessage> ScansCompleted { get; } = new List<NC.Messaging.FolderScanCompletedMessage>();
@@ -204,9 +158,10 @@ public sealed class CoreContainer : IDisposable
     /// </summary>
     public async Task StartApp()
     {
-        FaceSdk = Nordetia.Tests.Servers.StandInServer.Start("FaceSdkServer");
-        ExecutionParameters.DetCvApiUrl = FaceSdk.Url;
-        ExecutionParameters.RecPcaApiUrl = FaceSdk.Url;
+        FaceSdk = StandInServer.Start("FaceSdkServer");
+        var parameters = Resolve<IAppExecutionParametersService>();
+        parameters.DetCvApiUrl = FaceSdk.Url;
+        parameters.RecPcaApiUrl = FaceSdk.Url;
         // What DashboardViewModel.OnFolderScanCompleted does when the user declines the post-scan metadata prompt.
         scanCompleted = Resolve<IMvxMessenger>().SubscribeOnMainThread<NC.Messaging.FolderScanCompletedMessage>(m =>
         {
@@ -314,23 +269,6 @@ public sealed class CoreContainer : IDisposable
         File.WriteAllBytes(path, Exif.Insert(jpeg.ToArray(), tags));
         return path;
     }
-}
-
-/// <summary>Passes registrations on to the container and notes each registered type.</summary>
-sealed class RecordingIoc : IMvxIoCProvider
-{
-    readonly IMvxIoCProvider inner;
-    public List<Type> Registered { get; } = new List<Type>();
-    public RecordingIoc(IMvxIoCProvider inner) => this.inner = inner;
-
-    public void RegisterSingleton<TInterface>(TInterface theObject) where TInterface : class { Registered.Add(typeof(TInterface)); inner.RegisterSingleton(theObject); }
-    public void RegisterSingleton<TInterface>(Func<TInterface> theConstructor) where TInterface : class { Registered.Add(typeof(TInterface)); inner.RegisterSingleton(theConstructor); }
-    public void LazyConstructAndRegisterSingleton<TInterface, TType>() where TInterface : class where TType : class, TInterface { Registered.Add(typeof(TInterface)); inner.LazyConstructAndRegisterSingleton<TInterface, TType>(); }
-    public void RegisterType<TFrom, TTo>() where TFrom : class where TTo : class, TFrom { Registered.Add(typeof(TFrom)); inner.RegisterType<TFrom, TTo>(); }
-    public void RegisterType<TType>() where TType : class { Registered.Add(typeof(TType)); inner.RegisterType<TType>(); }
-    public T Resolve<T>() where T : class => inner.Resolve<T>();
-    public bool TryResolve<T>(out T resolved) where T : class => inner.TryResolve(out resolved);
-    public object IoCConstruct(Type type) => inner.IoCConstruct(type);
 }
 
 /// <summary>A minimal EXIF (TIFF little-endian) block: IFD0 and the Exif sub-IFD, ASCII, SHORT and BYTE values.</summary>
@@ -481,35 +419,6 @@ public class TestImageMetadataReader : ImageMetadataReaderBase
             && DateTime.TryParseExact(s, "yyyy:MM:dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out var d) ? d : null;
 }
 
-/// <summary>Stands in for WindowsImageMetadataWriter: records what it is given and each commit; writes nothing.</summary>
-public class RecordingImageMetadataWriter : IImageMetadataWriter
-{
-    public string[] Keywords; public DateTime? DateTimeTaken; public bool DateTimeTakenSet;
-    public string Title, Description, Author, Copyright, LocationTitle;
-    public MwgRegions FaceRegions; public GpsPosition Location; public Address Address;
-    public MetadataEnums.Orientations? Orientation; public RotationDirection? Rotation;
-    /// <summary>"Exif path", "Xmp path" or "Sidecar path", in order.</summary>
-    public List<string> Commits { get; } = new List<string>();
-    public static List<RecordingImageMetadataWriter> Built { get; } = new List<RecordingImageMetadataWriter>();
-
-    public RecordingImageMetadataWriter() { lock (Built) Built.Add(this); }
-
-    public void UpdateKeywords(string[] keywords) => Keywords = keywords;
-    public void UpdateDateTimeTaken(DateTime? dateTimeTaken) { DateTimeTaken = dateTimeTaken; DateTimeTakenSet = true; }
-    public void UpdateTitle(string title) => Title = title;
-    public void UpdateDescription(string description) => Description = description;
-    public void UpdateAuthor(string author) => Author = author;
-    public void UpdateCopyright(string copyright) => Copyright = copyright;
-    public bool CommitXMPInPlace(string imageFilePath, bool hadExifMetadataChanges, DateTime metadataDate) { Commits.Add("Xmp " + imageFilePath); return true; }
-    public bool CommitXmpSidecar(string sidecarFilePath, bool hadExifMetadataChanges, DateTime metadataDate) { Commits.Add("Sidecar " + sidecarFilePath); return true; }
-    public bool CommitExif(string imageFilePath, out bool changesApplied) { Commits.Add("Exif " + imageFilePath); changesApplied = true; return true; }
-    public void UpdateFaceRegions(MwgRegions regions) => FaceRegions = regions;
-    public void UpdateGpsLocation(GpsPosition location, Address address) { Location = location; Address = address; }
-    public void UpdateLocationTitle(string locationTitle) => LocationTitle = locationTitle;
-    public void UpdateOrientation(MetadataEnums.Orientations orientation) => Orientation = orientation;
-    public void UpdateRotationDirection(RotationDirection rotationDirection) => Rotation = rotationDirection;
-}
-
 /// <summary>Stands in for the app's JpegImageConverter (WPF): only JPEG input, copied.</summary>
 public class TestJpegImageConverter : IJpegImageConverter
 {
@@ -524,12 +433,6 @@ public class TestJpegImageConverter : IJpegImageConverter
         !File.Exists(proxyFilePath) || File.GetLastWriteTimeUtc(proxyFilePath) < File.GetLastWriteTimeUtc(imageFilePath);
 }
 
-/// <summary>Stands in for ExifToolService (no exiftool here): never repairs.</summary>
-public class TestMetadataRepairService : IMetadataRepairService
-{
-    public bool AttemptMetadataRepair(string imageFilePath) => false;
-}
-
 /// <summary>Stands in for FastDirectoryEnumerator (Win32 FindFirstFile) with System.IO.</summary>
 public class TestDirectoryEnumerator : IDirectoryEnumeratorService
 {
@@ -541,42 +444,14 @@ public class TestDirectoryEnumerator : IDirectoryEnumeratorService
     public FileData[] GetFiles(string path, string searchPattern, SearchOption searchOption) => EnumerateFiles(path, searchPattern, searchOption).ToArray();
 }
 
-/// <summary>Stands in for the app's PlatformServices: folders under the test's temp folder, no shell.</summary>
-public class TestPlatformServices : IPlatformServices
+/// <summary>
+/// The app's PlatformServices less its two members that need Windows: whether the WPF main window is active (there is none
+/// here, as when the app sits in the tray) and the shell's character encoding (WMI; UTF-8 here).
+/// </summary>
+public class TestPlatformServices(IPipeServer pipeServer) : PlatformServices(pipeServer), IPlatformServices
 {
-    public TestPlatformServices(string localDataFolder) => LocalDataFolder = localDataFolder;
-    public string LocalDataFolder { get; }
-    public string SdkFolder => Path.Combine(LocalDataFolder, "sdk");
-    public List<string> Launched { get; } = new List<string>();
-    public bool InstalledFlag { get; set; }
-    public string GetKnownFolderPath(KnownFolder knownFolder) => Directory.CreateDirectory(Path.Combine(LocalDataFolder, "known", knownFolder.ToString())).FullName;
-    public void StartPlatformServices() { }
-    public void StopPlatformServices() { }
-    public void PreventSleep() { }
-    public void RestoreSleep() { }
-    public void ExitApplication(bool withMsgBox = true) { }
-    public void ActivateMainWindow() { }
-    public Task NavigateToWorkspace(string workspaceName) { Launched.Add("workspace " + workspaceName); return Task.CompletedTask; }
-    public void RestartSelf() { }
-    public bool IsMainApplicationWindowActivated() => false;
-    public void StartExternalProcess(string processName, string args) => Launched.Add(processName + " " + args);
-    public void LaunchFileExplorerWithFile(string fileName) => Launched.Add(fileName);
-    public void LaunchFileExplorerWithFolder(string folderName) => Launched.Add(folderName);
-    public void LaunchExternalUrl(string url) => Launched.Add(url);
-    public Version GetApplicationVersion() => new Version(1, 0, 0, 0);
-    public int GetApplicationBuildNumber() => 0;
-    public bool AppInstalledFlagExists() => InstalledFlag;
-    public void SetAppInstalledFlag() => InstalledFlag = true;
-    public string GetOSFriendlyName() => "Linux (test)";
-    /// <summary>As the app's PlatformServices: both databases and their side files, plus the first backup found.</summary>
-    public List<string> GetDataFilesList() =>
-        new[] { DbContextFactory.NORDETIA_DB_NAME, DbContextFactory.NORDETIA_THUMBS_DB_NAME }
-            .SelectMany(db => new[] { db, db + "-journal", db + "-shm", db + "-wal" })
-            .Select(f => Path.Combine(LocalDataFolder, f)).Concat(Directory.GetFiles(LocalDataFolder, "*.bak").Take(1)).ToList();
-    public Encoding GetShellCharacterEncoding() => Encoding.UTF8;
-    public string GetClipboardText() => "";
-    public AppTheme GetPreferredAppThemeMode() => AppTheme.Light;
-    public void ApplyPreferredThemeMode() { }
+    bool IPlatformServices.IsMainApplicationWindowActivated() => false;
+    Encoding IPlatformServices.GetShellCharacterEncoding() => Encoding.UTF8;
 }
 
 /// <summary>Stands in for the app's DialogService: records every message; confirmations answer <see cref="Answer"/>.</summary>
@@ -620,33 +495,19 @@ public class TestDialogService : IDialogService
         : new FilePickerDialogResult { DialogResult = DialogResult.OK, SelectedPath = PickedPath, SelectedPaths = { PickedPath } };
 }
 
-/// <summary>Stands in for AppExecutionParametersService (launch arguments): the face SDK URLs are set by tests.</summary>
-public class TestAppExecutionParameters : IAppExecutionParametersService
-{
-    public InstallCampaignParameters CampaignParameters { get; } = new InstallCampaignParameters();
-    public string DetCvApiUrl { get; set; }
-    public string RecPcaApiUrl { get; set; }
-    public string PendingPhotoViewerFile { get; set; }
-    public bool? RunOnStartup { get; private set; }
-    public void SetCampaignTag(string campaignTag) => CampaignParameters.Campaign = campaignTag;
-    public void SetRunOnStartup(bool runOnStartup) => RunOnStartup = runOnStartup;
-}
-
 /// <summary>
-/// Stands in for the app's LicenseManager2 (a WPF-app class, not reachable from here) in the jobs that only read the
-/// licence state: by default unlicensed as LicenseManager2 reports with no licence (type None, not valid, no expiry, no
-/// feature); a test that needs a licence grants it itself (<see cref="Grant"/>) or sets another state.
+/// Stands in for the app's LicenseManager2 only in a test that grants itself a licence (no licence file verifies without
+/// the publisher's key, so LicenseManager2 grants none): a valid licence of the type given, expiring in a year, with no
+/// people-count limit; the test may change its state afterwards.
 /// </summary>
 public class TestLicenseManager : ILicenseManagerService
 {
-    public bool Valid { get; set; }
-    public bool Expired { get; set; }
-    public LicenseType Type { get; set; } = LicenseType.None;
-    public DateTime? Expiry { get; set; }
-    public uint MaxPeople { get; set; } = uint.MaxValue;
+    public bool Valid { get; set; } = true;
+    public LicenseType Type { get; set; }
+    public DateTime? Expiry { get; set; } = DateTime.Today.AddYears(1);
+    public string SubscriptionId { get; set; }
 
-    /// <summary>A valid licence of <paramref name="type"/>, expiring in a year, with no people-count limit.</summary>
-    public void Grant(LicenseType type) => (Valid, Type, Expiry) = (true, type, DateTime.Today.AddYears(1));
+    public TestLicenseManager(LicenseType type) => Type = type;
 
     public void ReplaceLicense(string newLicenseFilePath) { }
     public void ReplaceLicense(byte[] newLicenseContent) { }
@@ -656,30 +517,29 @@ public class TestLicenseManager : ILicenseManagerService
     public string GetLicenseFilePath() => null;
     public int WarningMaxPCCReachedVisibility() => 0;
     public bool IsPCCWarningMsgOn() => false;
-    public bool IsPCCLimitReached() => PeopleInCache >= MaxPeople;
-    public bool HasPeopleCountConstraintAndOnTheLimit() => HasPeopleCountConstraint() && IsPCCLimitReached();
-    public bool HasNotPeopleCountConstraintOrIsOnTheLimit() => !HasPeopleCountConstraint() || IsPCCLimitReached();
+    public bool IsPCCLimitReached() => false;
+    public bool HasPeopleCountConstraintAndOnTheLimit() => false;
+    public bool HasNotPeopleCountConstraintOrIsOnTheLimit() => true;
     public void UpdatePeopleCountConstraint() { }
     public void UpdateUIForPCC() { }
-    public int AmountOfIdPeople() => (int)PeopleInCache;
-    public bool MaxPCCReached() => IsPCCLimitReached();
-    public bool HasPeopleCountConstraint() => MaxPeople != uint.MaxValue;
+    public int AmountOfIdPeople() => 0;
+    public bool MaxPCCReached() => false;
+    public bool HasPeopleCountConstraint() => false;
     public uint PeopleInCache { get; set; }
-    public uint MaxIdPeopleAllowed => MaxPeople;
+    public uint MaxIdPeopleAllowed => uint.MaxValue;
     public string PCCLicense => null;
     public bool CancelledLicense { get; set; }
     public bool IsValidLicenseAvailable() => Valid;
-    public bool IsLicenseExpired() => Expired;
+    public bool IsLicenseExpired() => DateTime.Today > Expiry;
     public LicenseType GetLicenseType() => Type;
     public bool IsExtendedEvaluationLicense() => false;
     public DateTime? GetLicenseExpiryDate() => Expiry;
     public int GetDaysUntilExpiry() => Expiry == null ? -1 : (int)(Expiry.Value - DateTime.Today).TotalDays;
     public string GetLicenseeEmail() => null;
-    public string SubscriptionId { get; set; }
     public string GetSubscriptionId() => SubscriptionId;
     public string LicenseId => null;
     public LicenseEnvironment GetLicenseEnvironment() => LicenseEnvironment.Development;
-    public bool IsFeatureSupported(SupportedFeature supportedFeature) => Valid && !Expired;
+    public bool IsFeatureSupported(SupportedFeature supportedFeature) => Valid && !IsLicenseExpired();
 }
 
 /// <summary>Stands in for the app's HardwareIdentificationService (WMI).</summary>
@@ -696,34 +556,6 @@ public class TestPlatformRegistryService : IPlatformRegistryService
     public void WriteString(RegistryLocation location, string key, string value) { lock (Values) Values[location + "\\" + key] = value; }
     public string ReadString(RegistryLocation location, string key) { lock (Values) return Values.GetValueOrDefault(location + "\\" + key); }
     public bool KeyExists(RegistryLocation location, string key) { lock (Values) return Values.ContainsKey(location + "\\" + key); }
-}
-
-public class TestNavigationUtilities : INavigationUtilitiesService
-{
-    public Task DisplayImageFileInPhotoViewer(string filePath) => Task.CompletedTask;
-}
-
-/// <summary>Stands in for the app's UpdateService: no update.</summary>
-public class TestUpdateService : IUpdateService
-{
-    public Task<bool?> IsUpdateAvailable() => Task.FromResult<bool?>(false);
-    public Task<string> GetLatestInstallerUrl() => Task.FromResult<string>(null);
-}
-
-/// <summary>
-/// Follows the app's UpdateService (WPF project): asks IUpdateApi with the licence's subscription id until it has an
-/// answer, then compares the published build id with the app's build number (unknown while there is no answer).
-/// </summary>
-public class UpdateServiceOverApi(NC.Services.Api.IUpdateApi updateApi, IPlatformServices platformServices, ILicenseManagerService licence) : IUpdateService
-{
-    NC.Services.Api.TusCheckForClientUpdateResponse latest;
-    async Task Poll() => latest ??= await updateApi.CheckForClientUpdates(licence.GetSubscriptionId());
-    public async Task<string> GetLatestInstallerUrl() { await Poll(); return latest?.Url; }
-    public async Task<bool?> IsUpdateAvailable()
-    {
-        await Poll();
-        return latest?.LatestVersionId > 0 ? latest.LatestVersionId > platformServices.GetApplicationBuildNumber() : null;
-    }
 }
 
 /// <summary>Stands in for the app's tray notifications: records them.</summary>

@@ -3,6 +3,7 @@ using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
+using Nordetia.Core.Services.Licensing;
 using Nordetia.Repository.Models;
 using Xunit;
 
@@ -14,12 +15,15 @@ namespace Nordetia.Tests.Core;
 /// </summary>
 public sealed class FaceLibrary : IDisposable
 {
-    public CoreContainer App { get; } = new CoreContainer();
+    public CoreContainer App { get; }
     public Face Ann1, Ann2, Bob;
 
-    public static async Task<FaceLibrary> Create()
+    FaceLibrary(LicenseType? licence) => App = new CoreContainer(licence);
+
+    /// <param name="licence">A licence the test grants itself (see <see cref="CoreContainer(LicenseType?)"/>).</param>
+    public static async Task<FaceLibrary> Create(LicenseType? licence = null)
     {
-        var l = new FaceLibrary();
+        var l = new FaceLibrary(licence);
         l.App.Jpeg("faces/ann1.jpg", 800, 600, faces: (100, 100, 160, 200, 0));
         l.App.Jpeg("faces/ann2.jpg", 800, 600, faces: (420, 220, 180, 225, 0));
         l.App.Jpeg("faces/sub/bob.jpg", 800, 600, faces: (300, 150, 200, 250, 1));

@@ -10,7 +10,6 @@ using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Jobs;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Repository.Models;
-using Nordetia.Tests.Servers;
 using Xunit;
 
 namespace Nordetia.Tests.Core;
@@ -38,8 +37,7 @@ public class ImportJobTests
     public async Task Google_takeout_import_puts_the_sidecar_metadata_on_the_catalogue_image()
     {
         using var geocoding = StandInServer.Start("GeocodingServer");
-        using var c = new CoreContainer();
-        c.Licence.Grant(LicenseType.Full);
+        using var c = new CoreContainer(LicenseType.Full);
         c.Ioc.RegisterSingleton<ILocationApi>(new RedirectedLocationApi(geocoding.Url));
         var photo = c.Jpeg("takeout/Takeout/Google Photos/Summer 2021/beach.jpg", 640, 480);
         File.WriteAllText(photo + ".supplemental-metadata.json", """
@@ -68,8 +66,7 @@ public class ImportJobTests
     [Fact]
     public async Task Jalrolia_import_names_the_faces_its_person_database_tags()
     {
-        using var c = new CoreContainer();
-        c.Licence.Grant(LicenseType.Full);
+        using var c = new CoreContainer(LicenseType.Full);
         var folder = Path.Combine(c.Photos, "jalrolia");
         c.Jpeg("jalrolia/ann.jpg", 800, 600, faces: (100, 100, 160, 200, 0));
         c.Jpeg("jalrolia/sub/bob.jpg", 800, 600, colour: System.Drawing.Color.DarkSlateGray, faces: (300, 150, 200, 250, 1));

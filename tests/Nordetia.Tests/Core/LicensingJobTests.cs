@@ -1,7 +1,6 @@
-// Job 12: licensing through Core's own licensing code. The licence manager the app registers (LicenseManager2, in the
-// WPF app project) cannot be referenced here; with no licence file it reports LicenseType.None, no valid licence and
-// no expiry date (its licence store verifies no file without the publisher's key), and that is the state the
-// container's licence double is given. Requests go to the licence server stand-in, which refuses everything.
+// Job 12: licensing through the app's own licence manager (LicenseManager2: its licence store verifies no file without
+// the publisher's key, so it reports LicenseType.None, no valid licence and no expiry date) and activation service.
+// Requests go to the licence server stand-in, which refuses everything.
 using System.Resources;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
@@ -10,7 +9,6 @@ using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
-using Nordetia.Tests.Servers;
 using Xunit;
 
 namespace Nordetia.Tests.Core;
@@ -20,21 +18,21 @@ public class LicensingJobTests
 {
     static readonly ResourceManager Strings = new ResourceManager("Nordetia.Core.Resources.Strings", typeof(LicensingUtils).Assembly);
 
-    static void NoLicence(CoreContainer c) => (c.Licence.Valid, c.Licence.Type, c.Licence.Expiry) = (false, LicenseType.None, null);
-
     [Fact]
     public async Task Activation_and_licence_requests_are_refused_and_nothing_unverified_is_loaded()
     {
         using var server = StandInServer.Start("VendorApiServer");
         using var c = new CoreContainer();
-        NoLicence(c);
+        var licence = c.Resolve<ILicenseManagerService>();
+        c.Ioc.RegisterSingleton<ILicenseActivationApi>(new RedirectedLicenseActivationApi(server.Url, licence, c.Resolve<IHardwareIdentificationService>()));
 
         // SubscriptionActivationService.ActivateSubscription stores an activation only when an id comes back.
-        var activation = await new RedirectedLicenseActivationApi(server.Url, c.Licence, c.Resolve<IHardwareIdentificationService>()).ActivateLicense();
-        Assert.Null(activation?.ActivationId);
+        var activation = c.Resolve<ISubscriptionActivationService>();
+        Assert.Null(await activation.ActivateSubscription());
+        Assert.False(activation.SubscriptionIsActivated());
 
         // UserInfoViewModel.RequestAnonymousLicense and RegistrationCodeViewModel: no licence is issued.
-        var onboarding = new RedirectedOnboardingApi(server.Url, c.ExecutionParameters);
+        var onboarding = new RedirectedOnboardingApi(server.Url, c.Resolve<IAppExecutionParametersService>());
         var evaluation = await onboarding.GetAnonymousEvaluationLicense();
         Assert.False(evaluation.LicenseIssuedSuccessfully());
         Assert.Equal(Strings.GetString("OnboardingApi_Eval_Failure"), onboarding.GetFailureMessageText(evaluation));
@@ -42,16 +40,17 @@ public class LicensingJobTests
         Assert.False(file.RequestIsValid || file.CodeIsValid || file.ActiveLicense);
 
         // Licence content that does not verify is refused: the stored licence is reloaded, nothing replaced.
-        var accepted = await c.Resolve<LicensingUtils>().LoadAndVerifyLicense("{\"properties\":{}}"u8.ToArray(), LicenseType.Evaluation, false);
-        Assert.False(accepted);
+        var content = "{\"properties\":{},\"signature\":\"AAAA\"}"u8.ToArray();
+        Assert.False(await c.Resolve<LicensingUtils>().LoadAndVerifyLicense(content, LicenseType.Evaluation, false));
         Assert.Equal(Strings.GetString("ChooseLicense_InvalidLicense"), Assert.Single(c.Dialogs.Shown));
+        Assert.False(licence.IsValidLicenseAvailable());
+        Assert.False(File.Exists(licence.GetLicenseFilePath()));
     }
 
     [Fact]
     public async Task Without_a_licence_file_maintenance_jobs_are_not_started()
     {
         using var c = new CoreContainer();
-        NoLicence(c);
         var folder = Directory.CreateDirectory(Path.Combine(c.Root, "takeout")).FullName;
         var libraries = c.Resolve<ILibraryService>();
         await libraries.Initialize();
@@ -73,8 +72,7 @@ public class LicensingJobTests
     [Fact]
     public async Task Evaluation_expiry_reminders_fall_due_as_the_days_left_run_out_each_shown_once()
     {
-        using var c = new CoreContainer();
-        (c.Licence.Valid, c.Licence.Type) = (true, LicenseType.Evaluation);
+        using var c = new CoreContainer(LicenseType.Evaluation);
         var events = c.Resolve<IScheduledEventsService>();
         await events.SetupFirstRunEvents();
         var check = c.Read(db => db.ScheduledEvents.Single(e => e.EventType == ScheduledEventType.LicenseValidityCheck));

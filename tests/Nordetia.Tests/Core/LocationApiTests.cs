@@ -1,7 +1,6 @@
 // The geocoding client ILocationApi (LocationApi: the photo viewer's address search and reverse lookup, and the file
 // processor's lookup of GPS positions) against the geocoding stand-in.
 using Nordetia.Core.Services;
-using Nordetia.Tests.Servers;
 using Xunit;
 
 namespace Nordetia.Tests.Core;

@@ -1,3 +1,4 @@
+using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
@@ -52,13 +53,11 @@ public class PhotoJobTests
         Assert.True(await commands.Undo());
         Assert.Empty(Keywords(l, id));
 
-        // Rotation writes the new orientation through the registered IImageMetadataWriter into the image file
+        // Rotation writes the new orientation through the registered IImageMetadataWriter into the image file's EXIF
         // (RotateImageCommand.GetAdjustedOrientation: clockwise from TopLeft gives LeftBottom).
         Assert.True(await commands.Execute(new RotateImageCommand(new[] { id }, RotationDirection.CW90)));
         Assert.Equal(MetadataEnums.Orientations.LeftBottom, (MetadataEnums.Orientations)Image(l, id).ExifOrientation);
-        var writer = Assert.Single(l.App.MetadataWriters, w => w.Rotation != null);
-        Assert.Equal(RotationDirection.CW90, writer.Rotation);
-        Assert.Equal("Exif " + Path.Combine(l.App.Photos, "faces", "ann1.jpg"), Assert.Single(writer.Commits));
+        Assert.Equal((ushort)MetadataEnums.Orientations.LeftBottom, Exif.Read(Path.Combine(l.App.Photos, "faces", "ann1.jpg"))[Exif.Orientation]);
     }
 
     [Fact]
@@ -112,10 +111,9 @@ public class PhotoJobTests
     }
 
     [Fact]
-    public async Task Changed_details_are_written_back_through_the_registered_image_metadata_writer()
+    public async Task Changed_details_are_written_back_into_the_file_through_the_registered_image_metadata_writer()
     {
-        using var l = await FaceLibrary.Create();
-        l.App.Licence.Grant(LicenseType.Full);
+        using var l = await FaceLibrary.Create(LicenseType.Full);
         var settings = l.App.Resolve<ISettingsService>();
         var s = settings.GetSettings();
         s.ExportImageMetadata = true;
@@ -129,25 +127,23 @@ public class PhotoJobTests
         // Publishing the changes queued UpdateDirtyImagesMetadataJob; the background job manager runs it.
         await l.App.RunJobs();
         var path = Path.Combine(l.App.Photos, "faces", "sub", "bob.jpg");
-        var writer = l.App.MetadataWriters.Last(w => w.Commits.Count > 0);
-        Assert.Equal("Bob at work", writer.Title);
-        Assert.Contains("work", writer.Keywords);
-        Assert.Contains(writer.Commits, c => c.EndsWith(path));
-        Assert.Equal(MetadataSections.None, l.App.Read(db => db.NordetiaImages.Single(i => i.Id == ids[0]).DirtyMetadataSections));
+        var image = l.App.Read(db => db.NordetiaImages.Single(i => i.Id == ids[0]));
+        Assert.Equal((MetadataSections.None, null), (image.DirtyMetadataSections, image.MetadataWriteFailureMessage));
+        var written = File.ReadAllText(path, Encoding.Latin1);
+        Assert.Contains("Bob at work", written);
 
         // Switched off in the settings, nothing is written.
         s.ExportImageMetadata = false;
         await settings.UpdateSettings(s);
-        int writers = l.App.MetadataWriters.Count(w => w.Commits.Count > 0);
         Assert.True(await commands.Execute(new ChangeImageTitleCommand("Bob again", ids)));
         await l.App.RunJobs();
-        Assert.Equal(writers, l.App.MetadataWriters.Count(w => w.Commits.Count > 0));
+        Assert.Equal(written, File.ReadAllText(path, Encoding.Latin1));
 
         // Nor without a licence that has the ExportMetadata feature (NordetiaImageMetadataWriter).
         s.ExportImageMetadata = true;
         await settings.UpdateSettings(s);
         l.App.Licence.Valid = false;
         Assert.False(await l.App.Resolve<INordetiaImageMetadataWriter>().ConditionallyWriteImageMetadata(ids[0]));
-        Assert.Equal(writers, l.App.MetadataWriters.Count(w => w.Commits.Count > 0));
+        Assert.Equal(written, File.ReadAllText(path, Encoding.Latin1));
     }
 }

@@ -5,7 +5,6 @@ using Nordetia.Core.Services;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
-using Nordetia.Tests.Servers;
 
 namespace Nordetia.Tests.Core;
 

@@ -9,7 +9,6 @@ using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
-using Nordetia.Tests.Servers;
 using Xunit;
 
 namespace Nordetia.Tests.Core;
@@ -51,9 +50,7 @@ public class ScheduledEventsJobTests
     [Fact]
     public async Task Due_first_run_events_reach_their_handlers_and_are_rescheduled_as_each_computes()
     {
-        using var c = new CoreContainer();
-        // The licence state LicenseManager2 computes with no licence file: not valid, type None, no expiry.
-        (c.Licence.Valid, c.Licence.Type, c.Licence.Expiry) = (false, LicenseType.None, null);
+        using var c = new CoreContainer(); // LicenseManager2 with no licence file: not valid, type None, no expiry
         c.Resolve<ISystemSettingsService>().SetLastSystemBackupParameters(c.Root, DateTime.Now.AddDays(-40));
         c.Resolve<ISystemSettingsService>().SetCloudCatalogBackupEnabled(false);
         Assert.Equal(4, (await MakeFirstRunEventsDue(c)).Count);
@@ -75,8 +72,7 @@ public class ScheduledEventsJobTests
     [Fact]
     public async Task Backup_reminder_waits_for_a_recent_backup_and_retries_after_a_failure()
     {
-        using var c = new CoreContainer();
-        c.Licence.Grant(LicenseType.Full);
+        using var c = new CoreContainer(LicenseType.Full);
         var system = c.Resolve<ISystemSettingsService>();
         var lastBackup = DateTime.Today.AddDays(-3).AddHours(9);
         system.SetLastSystemBackupParameters(c.Root, lastBackup);
@@ -106,18 +102,19 @@ public class ScheduledEventsJobTests
     public async Task Update_check_offers_the_newer_build_the_update_server_publishes()
     {
         using var server = StandInServer.Start("VendorApiServer", "--latest", "3.1.1450");
-        using var c = new CoreContainer();
+        using var c = new CoreContainer(LicenseType.Full);
         c.Ioc.RegisterSingleton<IUpdateApi>(new RedirectedUpdateApi(server.Url));
-        c.Ioc.LazyConstructAndRegisterSingleton<IUpdateService, UpdateServiceOverApi>();
         c.Licence.SubscriptionId = "sub-1";
         var job = await c.Resolve<IJobScheduler>().CreateUpdateCheckJob();
         Near(DateTime.Now.AddDays(1), job.NextScheduledExecuteTime);
 
         await RunDue(c, job);
 
-        // Build 1450 is newer than the app's build (0): the user is asked, answers Yes, and the installer URL opens.
+        // Build 1450 is newer than the app's build (0: no build number on the entry assembly here): the user is asked,
+        // answers Yes, and the installer URL opens.
         Assert.Single(c.Dialogs.Shown);
-        Assert.Equal(server.Url + "/downloads/setup-3.1.1450.exe", Assert.Single(c.Platform.Launched));
+        Assert.True(await CoreContainer.WaitUntil(() => c.Opened.Length > 0));
+        Assert.Equal(server.Url + "/downloads/setup-3.1.1450.exe", Assert.Single(c.Opened));
         Near(DateTime.Now.AddDays(1), c.Read(db => db.ScheduledJobs.Find(job.Id)).NextScheduledExecuteTime);
     }
 
@@ -127,7 +124,6 @@ public class ScheduledEventsJobTests
         using var server = StandInServer.Start("VendorApiServer", "--latest", "3.1.1450");
         using var c = new CoreContainer();
         c.Ioc.RegisterSingleton<IUpdateApi>(new RedirectedUpdateApi(server.Url));
-        c.Ioc.LazyConstructAndRegisterSingleton<IUpdateService, UpdateServiceOverApi>();
         // No licence, so no subscription id: UpdateApi refuses to sign the request.
         var job = await c.Resolve<IJobScheduler>().CreateUpdateCheckJob();
 

@@ -4,7 +4,7 @@ using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Special;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Entities;
-using Nordetia.Tests.Servers;
+using Nordetia.Core.Services.Platform;
 using Xunit;
 
 namespace Nordetia.Tests.Core;
@@ -48,9 +48,12 @@ public class SettingsJobTests
         await c.Resolve<ILibraryService>().AddLibrary(c.Photos);
         Assert.True(File.Exists(Path.Combine(c.DataFolder, "nordetia.db")));
         // The running app has its face SDK processes started (App start-up: StartupSdkProcesses); the reset shuts
-        // them down. Here the SDK folder is the face SDK stand-in's build, which carries the SDK's process names.
+        // them down. The SDK folder sits next to the entry assembly (PlatformServices.SdkFolder); here it is the face SDK
+        // stand-in's build, which carries the SDK's process names.
         StandInServer.Start("FaceSdkServer").Dispose(); // builds the stand-in when needed
-        Directory.CreateSymbolicLink(c.Platform.SdkFolder, StandInServer.OutputFolder("FaceSdkServer"));
+        var sdk = c.Resolve<IPlatformServices>().SdkFolder;
+        if (!Directory.Exists(sdk))
+            Directory.CreateSymbolicLink(sdk, StandInServer.OutputFolder("FaceSdkServer"));
         await c.Resolve<IApplicationManagerService>().StartupSdkProcesses();
 
         Assert.True(await c.Resolve<ICommandManagerService>().Execute(new ResetAllDataCommand()), string.Join("; ", c.Dialogs.Shown));

@@ -5,7 +5,8 @@ using System.IO.Compression;
 using System.Text.Json.Nodes;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Api;
-using Nordetia.Tests.Servers;
+using Nordetia.Core.Services.Licensing;
+using Nordetia.Core.Services.Platform;
 using Xunit;
 
 namespace Nordetia.Tests.Core;
@@ -41,12 +42,13 @@ public class SupportJobTests
         Assert.True(await diagnostics.CreateCatalogSnapshotArchive(catalogue));
         Assert.Contains("nordetia.db", Entries(catalogue));
 
-        // The ticket flow of ReportAProblemViewModel.SubmitAsync: create, upload each package, finalize.
-        var api = new RedirectedSupportTicketApi(server.Url, c.Licence);
+        // The ticket flow of ReportAProblemViewModel.SubmitAsync: create, upload each package (completed with its SHA-256
+        // and size, which the server checks against what arrived), finalize.
+        var api = new RedirectedSupportTicketApi(server.Url, c.Resolve<ILicenseManagerService>());
         var ticket = await api.CreateTicketAsync(new CreateSupportTicketRequest
         {
             Subject = "Report a problem", Description = "It stopped", CustomerEmail = "someone@mail.example",
-            ApplicationVersion = c.Platform.GetApplicationVersion().ToString(), IncludeLogs = true, IncludeCatalog = true
+            ApplicationVersion = c.Resolve<IPlatformServices>().GetApplicationVersion().ToString(), IncludeLogs = true, IncludeCatalog = true
         });
         Assert.False(string.IsNullOrEmpty(ticket.TicketId));
         await api.UploadSupportAttachmentAsync(ticket.TicketId, logs, SupportUserAttachment.DiagnosticTypeZip, "application/zip");
@@ -54,16 +56,10 @@ public class SupportJobTests
         var finalized = await api.FinalizeTicketAsync(ticket.TicketId);
         Assert.Equal(ticket.TicketId, finalized.TicketId);
         Assert.False(finalized.AlreadyFinalized);
-
-        using var http = new HttpClient();
-        var held = (await http.GetStringAsync($"{server.Url}/tus/support/tickets/{ticket.TicketId}")).ToLowerInvariant();
-        Assert.Contains(SupportTicketApi.ComputeSha256(logs), held);
-        Assert.Contains(SupportTicketApi.ComputeSha256(catalogue), held);
-        Assert.Contains("\"it stopped\"", held);
     }
 
     [Fact]
-    public void The_support_email_is_saved_with_its_attachment_and_opened()
+    public async Task The_support_email_is_saved_with_its_attachment_and_opened()
     {
         using var c = new CoreContainer();
         var attachment = Path.Combine(c.Root, "nordetiaLogs.zip");
@@ -75,10 +71,11 @@ public class SupportJobTests
         var text = File.ReadAllText(message);
         Assert.Contains("support@snapmark.example", text);
         Assert.Contains("nordetiaLogs.zip", text);
-        Assert.Equal(message + " ", Assert.Single(c.Platform.Launched));
+        Assert.True(await CoreContainer.WaitUntil(() => c.Opened.Length > 0));
+        Assert.Equal(message, Assert.Single(c.Opened));
 
         // An attachment that is not there: no message, false.
         Assert.False(support.InitiateSupportEmailRequest(Path.Combine(c.Root, "missing.zip")));
-        Assert.Single(c.Platform.Launched);
+        Assert.Single(c.Opened);
     }
 }

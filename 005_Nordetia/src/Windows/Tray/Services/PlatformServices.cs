@@ -135,7 +135,7 @@ namespace Nordetia.Windows.Tray.Services
 
         public void StartExternalProcess(string processName, string args)
         {
-            Process.Start(processName, args);
+            Process.Start(new ProcessStartInfo(processName, args) { UseShellExecute = true });
         }
 
         public void LaunchFileExplorerWithFile(string filePath)
@@ -162,7 +162,7 @@ namespace Nordetia.Windows.Tray.Services
 
         public void LaunchExternalUrl(string url)
         {
-            Process.Start(url);
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
 
         public string GetKnownFolderPath(KnownFolder knownFolder)

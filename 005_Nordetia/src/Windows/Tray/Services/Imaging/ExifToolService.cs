@@ -204,7 +204,8 @@ namespace Nordetia.Windows.Tray.Services.Imaging
             Logger.Debug("Setting orientation: " + orientation + "...");
 
 			LogAccessVerifier();
-			_stringBuilder.Append(@"-orientation=""" + (int)orientation + @""" ");
+			// "#": the number itself, not matched against exiftool's orientation names.
+			_stringBuilder.Append(@"-orientation#=""" + (int)orientation + @""" ");
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
-namespace Nordetia.Tests.Servers
+namespace Nordetia.Tests.Core
 {
     public sealed class StandInServer : IDisposable
     {
