@@ -172,7 +172,6 @@ namespace StandIns.FaceSdk
                         {
                             distribution = user.Faces.Values.GroupBy(f => f.Version).OrderBy(g => g.Key).Select(g => new[] { g.Key, g.Count() }).ToArray(),
                             faces = target.HasValue ? user.Faces.Values.Where(f => f.Version == target.Value).Select(f => f.Id).ToArray() : null,
-                            missing = user.Faces.Values.Count(f => f.Template == null),
                         });
 
                     default:

@@ -3,7 +3,7 @@
 // GeocodingServer [--urls http://127.0.0.1:PORT] [--port PORT]
 // There is no map data: a place is the grid cell the coordinates fall in. Reverse lookup names the cells around the
 // point (1/1000 degree "Block", whole-degree "Cell", ten-degree "Region", hemisphere "country"); search reads
-// "lat, lon" or a cell name back to its coordinates, and places any other text at a point made from its hash.
+// "lat, lon" or a cell name back to its coordinates, and finds no place for any other text.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -55,10 +55,7 @@ IEnumerable<(double Lat, double Lon)> Search(string q)
         double lat = double.Parse(cell.Groups[2].Value, inv) * (cell.Groups[3].Value.ToUpperInvariant() == "S" ? -1 : 1);
         double lon = double.Parse(cell.Groups[4].Value, inv) * (cell.Groups[5].Value.ToUpperInvariant() == "W" ? -1 : 1);
         yield return (lat + Math.Sign(lat == 0 ? 1 : lat) * size / 2, lon + Math.Sign(lon == 0 ? 1 : lon) * size / 2);
-        yield break;
     }
-    var hash = SHA256.HashData(Encoding.UTF8.GetBytes(q.ToLowerInvariant()));
-    yield return (-60 + 130.0 * BitConverter.ToUInt32(hash, 0) / uint.MaxValue, -180 + 360.0 * BitConverter.ToUInt32(hash, 4) / uint.MaxValue);
 }
 
 Dictionary<string, object> Place(double lat, double lon, string query, bool addressDetails)

@@ -2,7 +2,7 @@
 //
 // VendorApiServer [--urls http://127.0.0.1:PORT] [--port PORT] [--latest VERSION]
 // --latest is the client version this server publishes (e.g. 3.1.1450; the last number is the build id the app
-// compares); without it the server publishes the version the request carries, so no update is offered.
+// compares); without it the server publishes the version the request's User-Agent carries, so no update is offered.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -54,8 +54,6 @@ Response Route(Request request)
     var support = Regex.Match(path, "^/tus/support/tickets(?:/([^/]+)(?:/(attachments)(?:/([^/]+)/complete)?|/(finalize))?)?$");
     if (support.Success)
     {
-        if (request.Method == "GET" && support.Groups[1].Success && !support.Groups[2].Success && !support.Groups[4].Success)
-            return tickets.TryGetValue(support.Groups[1].Value, out var shown) ? Response.Json(shown.Describe()) : Response.Error(404, "unknown ticket");
         if (request.Method != "POST") return Response.Error(405, "POST expected");
         if (!request.Headers.AllKeys.Contains("Authorization")) return Response.Error(401, "Authorization header required");
         if (!support.Groups[1].Success) return CreateTicket(request);
@@ -70,22 +68,16 @@ Response Route(Request request)
 Response LatestVersion(Request request)
 {
     if (string.IsNullOrEmpty(request.Headers["Authorization"])) return Response.Error(401, "Authorization header required");
-    // The version the client carries: the tnt-api-client-version header, a version query value, or User-Agent product/VERSION.
-    var carried = request.Headers["tnt-api-client-version"] ?? request.Query["version"]
-        ?? Regex.Match(request.Headers["User-Agent"] ?? "", @"/(\d+(?:\.\d+)*)").Groups[1].Value;
+    // The version the client carries: User-Agent product/VERSION.
+    var carried = Regex.Match(request.Headers["User-Agent"] ?? "", @"/(\d+(?:\.\d+)*)").Groups[1].Value;
     var published = latest ?? (string.IsNullOrEmpty(carried) ? "1.0" : carried);
     int.TryParse(published.Split('.').Last(), out var build);
-    bool? newer = Version.TryParse(Pad(published), out var p) && Version.TryParse(Pad(carried), out var c) ? p > c : null;
     return Response.Json(new Dictionary<string, object>
     {
         ["latestVersion"] = published,
         ["latestVersionId"] = build,
         ["url"] = $"{request.BaseUrl}/downloads/setup-{published}.exe",
-        ["clientVersion"] = carried,
-        ["newerThanClient"] = newer,
     });
-
-    static string Pad(string v) => v != null && Regex.IsMatch(v, @"^\d+$") ? v + ".0" : v;
 }
 
 Response CreateTicket(Request request)
@@ -97,7 +89,7 @@ Response CreateTicket(Request request)
     // The ticket id is made from the ticket: the start of its SHA-256; a second identical ticket gets a numbered id.
     var id = "T" + Ticket.Hash(request.Body).Substring(0, 16);
     var unique = id;
-    for (int n = 2; !tickets.TryAdd(unique, new Ticket(unique, request.BodyText)); n++) unique = id + "-" + n;
+    for (int n = 2; !tickets.TryAdd(unique, new Ticket(unique)); n++) unique = id + "-" + n;
     return Response.Json(new { ticketId = unique });
 }
 
@@ -112,17 +104,16 @@ sealed class Ticket
 {
     sealed class Attachment
     {
-        public string Id, Filename, ContentType, DiagnosticType, Sha256;
+        public string Sha256;
         public long Size;
         public byte[] Data;
-        public bool Completed;
     }
 
-    readonly string id, body;
+    readonly string id;
     readonly ConcurrentDictionary<string, Attachment> attachments = new();
     bool finalized;
 
-    public Ticket(string id, string body) { this.id = id; this.body = body; }
+    public Ticket(string id) { this.id = id; }
 
     public static string Hash(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
@@ -134,11 +125,7 @@ sealed class Ticket
         if (finalized) return Response.Error(409, "ticket already finalized");
         // Attachment id made from the ticket and the attachment's description.
         var attachmentId = "A" + Hash(Encoding.UTF8.GetBytes(id + "\n" + request.BodyText)).Substring(0, 16) + "-" + (attachments.Count + 1);
-        attachments[attachmentId] = new Attachment
-        {
-            Id = attachmentId, Filename = filename, Size = (long?)json["size"] ?? -1,
-            ContentType = StandInHost.String(json["contentType"]), DiagnosticType = StandInHost.String(json["diagnosticType"]),
-        };
+        attachments[attachmentId] = new Attachment { Size = (long?)json["size"] ?? -1 };
         return Response.Json(new
         {
             attachmentId,
@@ -163,7 +150,6 @@ sealed class Ticket
         var sha = StandInHost.String(request.Json?["sha256"]);
         if (!string.Equals(sha, a.Sha256, StringComparison.OrdinalIgnoreCase) || ((long?)request.Json?["size"] ?? -1) != a.Data.Length)
             return Response.Error(400, "sha256/size do not match the uploaded file");
-        a.Completed = true;
         return Response.Json(new { attachmentId, sha256 = a.Sha256 });
     }
 
@@ -174,12 +160,4 @@ sealed class Ticket
         // This stand-in sends no mail.
         return Response.Json(new { ticketId = id, emailsSent = false, alreadyFinalized = already });
     }
-
-    public object Describe() => new
-    {
-        ticketId = id,
-        ticket = System.Text.Json.Nodes.JsonNode.Parse(body),
-        finalized,
-        attachments = attachments.Values.Select(a => new { a.Id, a.Filename, a.ContentType, a.DiagnosticType, a.Size, a.Sha256, a.Completed }).ToArray(),
-    };
 }
