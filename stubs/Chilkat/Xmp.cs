@@ -283,8 +283,9 @@ namespace Chilkat
         }
 
         /// <summary>
-        /// Writes the property as an array, replacing any earlier value. The array is an rdf:Seq
-        /// or rdf:Alt when arrType names one, else an rdf:Bag.
+        /// Adds the values to the array property: an earlier array keeps its items and gets the
+        /// values it lacks (RemoveArray clears it). The array is an rdf:Seq or rdf:Alt when arrType
+        /// names one, else an rdf:Bag.
         /// </summary>
         public bool AddArray(Xml xml, string propName, string arrType, StringArray values)
         {
@@ -295,6 +296,9 @@ namespace Chilkat
                 LastErrorText = "The XMP has no rdf:RDF.";
                 return false;
             }
+            StringArray earlier = GetArray(xml, name) ?? new StringArray();
+            var items = Enumerable.Range(0, earlier.Count).Select(earlier.GetString)
+                .Concat(Enumerable.Range(0, values.Count).Select(values.GetString)).Distinct().ToList();
             RemoveProperty(xml, name);
             string containerTag = arrType != null && arrType.IndexOf("Seq", StringComparison.OrdinalIgnoreCase) >= 0 ? "rdf:Seq"
                 : arrType != null && arrType.IndexOf("Alt", StringComparison.OrdinalIgnoreCase) >= 0 ? "rdf:Alt"
@@ -302,9 +306,9 @@ namespace Chilkat
             var element = new Xml.Node { Tag = name };
             var container = new Xml.Node { Tag = containerTag };
             element.Add(container);
-            for (int i = 0; i < values.Count; i++)
+            foreach (string value in items)
             {
-                var item = new Xml.Node { Tag = "rdf:li", Content = values.GetString(i) };
+                var item = new Xml.Node { Tag = "rdf:li", Content = value };
                 if (containerTag == "rdf:Alt")
                 {
                     item.Attributes.Add(new KeyValuePair<string, string>("xml:lang", "x-default"));

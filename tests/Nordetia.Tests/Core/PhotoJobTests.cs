@@ -131,6 +131,8 @@ public class PhotoJobTests
         Assert.Equal((MetadataSections.None, null), (image.DirtyMetadataSections, image.MetadataWriteFailureMessage));
         var written = File.ReadAllText(path, Encoding.Latin1);
         Assert.Contains("Bob at work", written);
+        // The keyword is in the file's keyword list, which the face regions' names are added to.
+        Assert.Contains("<rdf:li>work</rdf:li>", written);
 
         // Switched off in the settings, nothing is written.
         s.ExportImageMetadata = false;
