@@ -2,13 +2,17 @@
 // then ekpOuRdHarlSC4ktyp.AppSetup.InitializeLastChance's registrations with the app's own classes wherever they run
 // without WPF; what needs WPF or Windows gets the small test doubles at the bottom of this file. The app's data folder
 // (PlatformServices: LocalApplicationData, which is $XDG_DATA_HOME on Linux) is the test's temp folder.
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using MvvmCross;
+using MvvmCross.Base;
 using MvvmCross.IoC;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
+using MvvmCross.Presenters;
 using MvvmCross.ViewModels;
 using Nordetia.Core.Imaging.Metadata;
 using Nordetia.Core.Models;
@@ -57,13 +61,16 @@ public sealed class CoreContainer : IDisposable
 
     public TestDialogService Dialogs { get; } = new TestDialogService();
     public TestUserNotificationService Notifications { get; } = new TestUserNotificationService();
+    public TestViewPresenter Views { get; } = new TestViewPresenter();
     /// <summary>The licence double when the test granted itself a licence; otherwise null and the app's LicenseManager2 is registered.</summary>
     public TestLicenseManager Licence { get; }
 
     public IMvxIoCProvider Ioc => Mvx.IoCProvider;
 
     /// <param name="licence">A licence the test grants itself through the licence double; null keeps the app's own licence manager.</param>
-    public CoreContainer(LicenseType? licence = null)
+    /// <param name="ui">The app's UI thread, for tests of view models that rely on it: the data provider is made on it and
+    /// MvvmCross's main-thread actions run there. Null runs those actions inline on the calling thread.</param>
+    public CoreContainer(LicenseType? licence = null, TestUiThread ui = null)
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
         // On Linux, Process.Start hands a URL or document to the desktop's opener (xdg-open): here one that notes it.
@@ -72,10 +79,19 @@ public sealed class CoreContainer : IDisposable
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + SystemPath);
         Licence = licence == null ? null : new TestLicenseManager(licence.Value);
-        RegisterFramework();
+        RegisterFramework(ui);
         new Nordetia.ViewModels.App().Initialize();
         RegisterPlatform();
-        Resolve<IApplicationManagerService>().InitializeDatabase();
+        // The data provider's collections (made with ApplicationManagerService) raise their events on the context current
+        // when they are made: the UI thread's, or with none inline (xUnit's test context would swallow what a handler throws).
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try
+        {
+            if (ui == null) Resolve<IApplicationManagerService>().InitializeDatabase();
+            else ui.Invoke(() => Resolve<IApplicationManagerService>().InitializeDatabase());
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
     }
 
     public T Resolve<T>() where T : class => Mvx.IoCProvider.Resolve<T>();
@@ -97,10 +113,12 @@ public sealed class CoreContainer : IDisposable
         return read(scope.DbContexts.Get<NordetiaDataContext>());
     }
 
-    /// <summary>What MvxSetup.Initialize registers before the app's Initialize.</summary>
-    static void RegisterFramework()
+    /// <summary>What MvxSetup.Initialize registers before the app's Initialize (the WPF presenter and dispatcher: test doubles).</summary>
+    void RegisterFramework(TestUiThread ui)
     {
         var ioc = Mvx.IoCProvider;
+        ioc.RegisterSingleton<IMvxViewPresenter>(Views);
+        ioc.RegisterSingleton<IMvxMainThreadAsyncDispatcher>(ui ?? (IMvxMainThreadAsyncDispatcher)new InlineDispatcher());
         ioc.LazyConstructAndRegisterSingleton<IMvxMessenger, MvxMessengerHub>();
         ioc.LazyConstructAndRegisterSingleton<IMvxViewModelLoader, MvxViewModelLoader>();
         ioc.LazyConstructAndRegisterSingleton<IMvxNavigationService, MvxNavigationService>();
@@ -136,6 +154,11 @@ public sealed class CoreContainer : IDisposable
         ioc.RegisterType<ISubscriptionActivationService, SubscriptionActivationService>();
         ioc.RegisterType<IUpdateService, UpdateService>();
         ioc.RegisterSingleton<IUserNotificationService>(Notifications);
+    }
+
+    sealed class InlineDispatcher : IMvxMainThreadAsyncDispatcher
+    {
+        public Task ExecuteOnMainThreadAsync(Action action) { action(); return Task.CompletedTask; }
     }
 
     /// <summary>LazyConstructAndRegisterSingleton of one of the app's internal classes, by its full name.</summary>
@@ -556,6 +579,115 @@ public class TestPlatformRegistryService : IPlatformRegistryService
     public void WriteString(RegistryLocation location, string key, string value) { lock (Values) Values[location + "\\" + key] = value; }
     public string ReadString(RegistryLocation location, string key) { lock (Values) return Values.GetValueOrDefault(location + "\\" + key); }
     public bool KeyExists(RegistryLocation location, string key) { lock (Values) return Values.ContainsKey(location + "\\" + key); }
+}
+
+/// <summary>
+/// Stands in for the WPF presenter (MvxWpfViewPresenter): keeps the view models shown, in order, and passes on the view
+/// lifecycle as their views do when loaded (ViewAppearing, ViewAppeared) and closed (ViewDisappearing, ViewDisappeared,
+/// ViewDestroy).
+/// </summary>
+public class TestViewPresenter : IMvxViewPresenter
+{
+    readonly List<IMvxViewModel> shown = new List<IMvxViewModel>();
+
+    /// <summary>The last view model of type T shown and not closed, or null.</summary>
+    public T Showing<T>() where T : class { lock (shown) return shown.OfType<T>().LastOrDefault(); }
+
+    public Task<bool> Show(MvxViewModelRequest request)
+    {
+        var viewModel = request.ViewModelInstance;
+        lock (shown) shown.Add(viewModel);
+        viewModel.ViewAppearing();
+        viewModel.ViewAppeared();
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> Close(IMvxViewModel viewModel)
+    {
+        lock (shown)
+            if (!shown.Remove(viewModel)) return Task.FromResult(false);
+        viewModel.ViewDisappearing();
+        viewModel.ViewDisappeared();
+        viewModel.ViewDestroy();
+        return Task.FromResult(true);
+    }
+}
+
+/// <summary>
+/// Stands in for WPF's UI thread (its Dispatcher, the DispatcherSynchronizationContext current on it, and MvvmCross's
+/// main-thread dispatcher over it): one thread that runs what is posted or sent to it in order. Send waits and passes on
+/// the exception, as Dispatcher.Invoke does; what throws in a posted callback goes to <see cref="Errors"/> (the app's
+/// unhandled-exception handler).
+/// </summary>
+public sealed class TestUiThread : SynchronizationContext, IMvxMainThreadAsyncDispatcher, IDisposable
+{
+    readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+    readonly Thread thread;
+    public List<Exception> Errors { get; } = new List<Exception>();
+
+    public TestUiThread()
+    {
+        thread = new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var action in queue.GetConsumingEnumerable()) action();
+        }) { IsBackground = true, Name = "UI" };
+        thread.Start();
+    }
+
+    public override SynchronizationContext CreateCopy() => this;
+
+    public override void Post(SendOrPostCallback d, object state) => queue.Add(() =>
+    {
+        try { d(state); }
+        catch (Exception e) { lock (Errors) Errors.Add(e); }
+    });
+
+    public override void Send(SendOrPostCallback d, object state)
+    {
+        if (Thread.CurrentThread == thread) { d(state); return; }
+        ExceptionDispatchInfo error = null;
+        using var done = new ManualResetEventSlim();
+        queue.Add(() =>
+        {
+            try { d(state); }
+            catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        error?.Throw();
+    }
+
+    public void Invoke(Action action) => Send(_ => action(), null);
+
+    public T Invoke<T>(Func<T> function)
+    {
+        T result = default;
+        Send(_ => result = function(), null);
+        return result;
+    }
+
+    /// <summary>Runs an async function on this thread, as a UI event handler would; the task ends when it does.</summary>
+    public Task Run(Func<Task> function)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Post(async _ =>
+        {
+            try { await function(); done.SetResult(); }
+            catch (Exception e) { done.SetException(e); }
+        }, null);
+        return done.Task;
+    }
+
+    /// <summary>MvxWpfMainThreadDispatcher: inline on this thread, posted from any other.</summary>
+    public Task ExecuteOnMainThreadAsync(Action action)
+    {
+        if (Thread.CurrentThread != thread) return Run(() => { action(); return Task.CompletedTask; });
+        action();
+        return Task.CompletedTask;
+    }
+
+    public void Dispose() => queue.CompleteAdding();
 }
 
 /// <summary>Stands in for the app's tray notifications: records them.</summary>

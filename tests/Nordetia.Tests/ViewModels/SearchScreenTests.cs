@@ -1,0 +1,28 @@
+using Nordetia.Core.Commands;
+using Nordetia.Core.Commands.Common;
+using Nordetia.Tests.Core;
+using Nordetia.ViewModels;
+using Nordetia.ViewModels.Search;
+using Xunit;
+
+namespace Nordetia.Tests.ViewModels;
+
+[Collection(CoreContainer.Collection)]
+public class SearchScreenTests
+{
+    [Fact]
+    public async Task Search_lists_its_result_items_with_the_people_in_them()
+    {
+        using var l = await FaceLibrary.Create();
+        Assert.True(await l.App.Resolve<ICommandManagerService>().Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id }, "Ann")));
+
+        // The top bar's search icon, then Search with no filter.
+        await l.App.Resolve<INordetiaNavigationService>().NavigateToWorkspace(typeof(SearchViewModel), new SearchViewModelParameters());
+        var search = l.App.Views.Showing<SearchViewModel>();
+        search.SearchCommand.Execute();
+        Assert.True(await CoreContainer.WaitUntil(() => !search.ProcessingSearchRequest));
+
+        var results = l.App.Views.Showing<SearchResultsBaseViewModel>().SearchResults;
+        Assert.Equal(new[] { "ann1.jpg: Ann", "ann2.jpg: ", "bob.jpg: " }, results.Select(r => r.FileName + ": " + r.People));
+    }
+}

@@ -1,0 +1,67 @@
+using Nordetia.Core.Services.DataStore;
+using Nordetia.Tests.Core;
+using Nordetia.ViewModels;
+using Xunit;
+
+namespace Nordetia.Tests.ViewModels;
+
+[Collection(CoreContainer.Collection)]
+public class UnidentifiedWorkspaceTests
+{
+    [Fact]
+    public async Task Naming_saving_for_later_and_deleting_faces_commit_and_the_data_provider_keeps_the_catalogues_people_and_suggestions()
+    {
+        // The app on its UI thread, where the data provider is made and the workspace's handlers run.
+        using var ui = new TestUiThread();
+        using var app = new CoreContainer(ui: ui);
+        for (int i = 0; i < 5; i++)
+            app.Jpeg($"faces/ann{i}.jpg", 800, 600, faces: (100 + 50 * i, 100, 160, 200, 0));
+        await app.StartApp();
+        await app.AddAndScanLibrary("faces");
+        var provider = app.Resolve<INordetiaDataProviderService>();
+        // The recognition server's clusters reach the data provider after the scan. A face whose cluster the server reports
+        // before the scan has stored the face's recognition id stays out of it (FaceRecognitionService skips unknown ids).
+        Assert.True(await CoreContainer.WaitUntil(() => provider.People.Values.Any(p => p.FacesCount >= 4)));
+        await ui.Run(() => app.Resolve<INordetiaNavigationService>().NavigateToWorkspace(typeof(UnidentifiedWorkspaceViewModel)));
+        var workspace = app.Views.Showing<UnidentifiedWorkspaceViewModel>();
+        Assert.True(await CoreContainer.WaitUntil(() => ui.Invoke(() => workspace.UnidentifiedFaceViewModels.Count) >= 4));
+        var faces = ui.Invoke(() => workspace.UnidentifiedFaceViewModels.ToList());
+
+        // Click, Ctrl+click and Ctrl+N, a new name; then "Save for later" and delete on two others, and Commit.
+        ui.Invoke(() =>
+        {
+            faces[0].ReplaceSelectionsCommand.Execute();
+            faces[1].ToggleSelectionCommand.Execute();
+            workspace.DisplayPersonChooser();
+            workspace.PersonChooserPane.PersonName = "Ann";
+            workspace.PersonChooserPane.AssignCommand.Execute();
+        });
+        Assert.True(await CoreContainer.WaitUntil(() => ui.Invoke(() => faces[1].IsMarkedForAssignment)));
+        ui.Invoke(() =>
+        {
+            faces[2].SaveForLaterCommand.Execute();
+            faces[3].DeleteFacesCommand.Execute();
+            workspace.BeginCommitIntendedActionsCommand.Execute();
+        });
+        // What each face's view runs when its commit animation ends.
+        await ui.Run(workspace.CommitIntendedActions);
+
+        Assert.Empty(app.Dialogs.Shown);
+        Assert.Empty(ui.Errors);
+        var stored = app.Read(db => db.Faces.Select(f => new { f.Id, Person = f.Person.Name, f.SavedForLater, f.Deleted }).ToList());
+        var marked = faces.Take(4).Select(f => stored.Single(s => s.Id == f.Face.Id)).ToList();
+        Assert.Equal(new[] { "Ann", "Ann", null, null }, marked.Select(f => f.Person));
+        Assert.True(marked[2].SavedForLater && marked[3].Deleted);
+        var left = stored.Except(marked).Single();
+
+        // The recognition server then suggests Ann for the face left; the data provider follows the catalogue.
+        Assert.True(await CoreContainer.WaitUntil(() => app.Read(db => db.Suggestions.Any(s => s.FaceId == left.Id))));
+        string Catalogue() => string.Join("; ", app.Read(db => db.People.OrderBy(p => p.Id)
+            .Select(p => $"{p.Id} {p.Name}: {p.Suggestions.Count} suggested").ToList()));
+        string Provider() => string.Join("; ", provider.People.Values.OrderBy(p => p.Id)
+            .Select(p => $"{p.Id} {p.Name}: {p.SuggestionsCount} suggested"));
+        await CoreContainer.WaitUntil(() => Provider() == Catalogue() && provider.Suggestions.Count == app.Read(db => db.Suggestions.Count()));
+        Assert.Equal(Catalogue(), Provider());
+        Assert.Equal(app.Read(db => db.Suggestions.Count()), provider.Suggestions.Count);
+    }
+}
