@@ -75,8 +75,12 @@ public class PhotoJobTests
         var keyword = l.App.Read(db => db.Keywords.Single(k => k.Text == "holiday"));
         Assert.True(await commands.Execute(new DisassociateKeywordFromImageCommand(keyword.Id, ids)));
         Assert.All(ids, id => Assert.Empty(Keywords(l, id)));
+        // The keyword no image uses is what the start's orphaned-keyword cleanup (CleanupOrphanedKeywordsJob) removes.
+        var keywords = l.App.Resolve<IKeywordService>();
+        Assert.Equal(new[] { "holiday" }, (await keywords.FindOrphaned()).Select(k => k.Text));
         Assert.True(await commands.Undo());
         Assert.All(ids, id => Assert.Equal(new[] { "holiday" }, Keywords(l, id)));
+        Assert.Empty(await keywords.FindOrphaned());
     }
 
     [Fact]

@@ -59,7 +59,7 @@ namespace Nordetia.Core.Services.Entities
                     .Where(k => !db.NordetiaImages
                         .SelectMany(i => i.NordetiaImageKeywords)
                         .Select(ik => ik.Keyword.Text)
-                        .Any(kt => string.Equals(kt, k.Text, StringComparison.OrdinalIgnoreCase)))
+                        .Any(kt => kt.ToLower() == k.Text.ToLower()))
                     .ToListAsync();
             });
         }
