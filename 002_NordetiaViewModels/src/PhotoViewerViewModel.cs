@@ -526,7 +526,7 @@ namespace Nordetia.ViewModels
                 : new List<NordetiaImage>();
 
 			var photoViewerInfoTabViewModelParams = new PhotoViewerInfoTabViewModelParams(this, Parameter.EditAllMode, false, imagesForInfoTab);
-			photoViewerInfoTab = mvxViewModelLoader.LoadViewModel(MvxViewModelRequest.GetDefaultRequest(typeof(PhotoViewerInfoTabViewModel)), photoViewerInfoTabViewModelParams, null) as PhotoViewerInfoTabViewModel;
+			PhotoViewerInfoTab = mvxViewModelLoader.LoadViewModel(MvxViewModelRequest.GetDefaultRequest(typeof(PhotoViewerInfoTabViewModel)), photoViewerInfoTabViewModelParams, null) as PhotoViewerInfoTabViewModel;
 
             // Initialize current image display params
             await UpdateDisplayedImageAsync();
