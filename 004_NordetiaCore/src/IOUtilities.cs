@@ -4,11 +4,18 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using Microsoft.VisualBasic.FileIO;
 using Nordetia.Core.Imaging;
 using Nordetia.Core.Services.Platform;
 
 namespace Nordetia.Core
 {
+    public enum DeletionMethod
+    {
+        Permanent = 0,
+        RecycleBin = 1
+    }
+
     public static partial class IOUtilities
     {
         public enum SidecarNamingMode
@@ -245,6 +252,25 @@ namespace Nordetia.Core
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Deletes the file for good, or sends it to the recycle bin. Returns false when that fails.
+        /// </summary>
+        public static bool DeleteFile(string filePath, DeletionMethod deletionMethod)
+        {
+            if (deletionMethod == DeletionMethod.Permanent)
+                return DeleteFile(filePath);
+
+            try
+            {
+                FileSystem.DeleteFile(filePath, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         public static string GetFileSizeBytesReadable(string filePath)

@@ -1,9 +1,14 @@
 using Microsoft.EntityFrameworkCore;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Services;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
+using Nordetia.Core.Services.Jobs;
+using Nordetia.Core.Services.Jobs.Process;
 using Nordetia.Core.Services.Licensing;
+using Nordetia.Core.Services.Platform;
+using Nordetia.Repository;
 using Nordetia.Repository.Models;
 using Xunit;
 
@@ -63,5 +68,22 @@ public class FaceJobTests
             "no suggestion for the matching face; recognition state " + l.App.Resolve<IFaceRecognitionService>().ChangeProcessorState);
         Assert.Equal("Ann", l.Face(l.Ann2.Id).Suggestion.Person.Name);
         Assert.Null(l.Face(l.Bob.Id).Suggestion);
+    }
+
+    [Fact]
+    public async Task Regenerating_clusters_and_suggestions_leaves_the_catalogue_in_place()
+    {
+        using var l = await FaceLibrary.Create();
+        // The process restarts the SDK processes (FaceLocateSdkManager): started from the stand-in's build, as in
+        // SettingsJobTests.Reset_all_data_deletes_the_catalogue_files.
+        var sdk = l.App.Resolve<IPlatformServices>().SdkFolder;
+        if (!Directory.Exists(sdk))
+            Directory.CreateSymbolicLink(sdk, StandInServer.OutputFolder("FaceSdkServer"));
+        await l.App.Resolve<IApplicationManagerService>().StartupSdkProcesses();
+        // What RegenerateClustersAndSuggestionsJob (the settings screen's regenerate command) runs after the template fix.
+        await l.App.Resolve<RegenerateClustersAndSuggestionsProcess>().Execute(l.App.Resolve<ITaskReportingService>().GetTaskId(), CancellationToken.None);
+        Assert.True(File.Exists(Path.Combine(l.App.DataFolder, DbContextFactory.NORDETIA_DB_NAME)));
+        Assert.True(File.Exists(Path.Combine(l.App.DataFolder, DbContextFactory.NORDETIA_THUMBS_DB_NAME)));
+        Assert.Equal(3, l.Faces().Count);
     }
 }

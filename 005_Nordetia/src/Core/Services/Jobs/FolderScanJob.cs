@@ -769,7 +769,7 @@ namespace Nordetia.Core.Services.Jobs
                 if (!File.Exists(rootFilePath))
                 {
                     _logger.Info("Deleting file: {0}", file.Path);
-                    IOUtilities.DeleteFile(file.Path, 5);
+                    IOUtilities.DeleteFile(file.Path, DeletionMethod.RecycleBin);
                 }
                 else
                 {
@@ -795,7 +795,7 @@ namespace Nordetia.Core.Services.Jobs
                 if (timeSinceLastRun.TotalSeconds > 10 && timeSinceLastRun.TotalDays < 30)
                 {
                     _logger.Info("Deleting file: {0}", file.Path);
-                    IOUtilities.DeleteFile(file.Path, 5);
+                    IOUtilities.DeleteFile(file.Path, DeletionMethod.RecycleBin);
                 }
             }
         }

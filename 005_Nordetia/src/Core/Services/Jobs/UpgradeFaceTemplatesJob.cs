@@ -61,7 +61,9 @@ namespace Nordetia.Core.Services.Jobs
                     {
                         SettingsService.FaceNetTemplateGenExe,
                         SettingsService.OpenFaceTemplateGenExe,                            
-                        SettingsService.LibfaceDetectExe
+                        SettingsService.LibfaceDetectExe,
+                        Nordetia.Repository.DbContextFactory.NORDETIA_DB_NAME,
+                        Nordetia.Repository.DbContextFactory.NORDETIA_THUMBS_DB_NAME
                     };
 
                     // Empty job data means this is a first run rather than a resume, so the
@@ -78,9 +80,9 @@ namespace Nordetia.Core.Services.Jobs
                             _faceLocateSdkManager.ShutdownServices();
                         });
 
-                        // Every data file is deleted except the executables named in validFiles.
-                        // The match is on the file name alone, so a listed executable is kept
-                        // wherever it sits in the list.
+                        // Every data file is deleted except the executables and the two databases
+                        // named in validFiles. The match is on the file name alone, so a listed
+                        // file is kept wherever it sits in the list.
                         _platformServices.GetDataFilesList().ForEach(file =>
                         {
                             var fileName = Path.GetFileName(file);

@@ -38,8 +38,8 @@ namespace Nordetia.Core.Services.Jobs.Process
 
 		public async Task Execute(int taskId, CancellationToken token)
 		{
-			// These are the data provider snapshot files that get regenerated. Any other file in
-			// the data files list is deleted before the sdk is restarted.
+			// These are the data provider snapshot files that get regenerated, and the two
+			// databases. Any other file in the data files list is deleted before the sdk is restarted.
 			var existingFileNames = new List<string>
 				{
 					_dataProviderStorableFile,
@@ -48,7 +48,9 @@ namespace Nordetia.Core.Services.Jobs.Process
 					_currentIndividualsFile,
 					_previousImagesFile,
 					_previousIndividualsFile,
-					_metaFilesCsv
+					_metaFilesCsv,
+					Nordetia.Repository.DbContextFactory.NORDETIA_DB_NAME,
+					Nordetia.Repository.DbContextFactory.NORDETIA_THUMBS_DB_NAME
 				};
 
 			void DeleteRedundantDataProviderFiles(string filePath)
