@@ -125,9 +125,9 @@ namespace Nordetia.ViewModels
                     // Confirm step 0
                     var processedFolderPath = DestinationFolderPath?.Trim();
 
-                    // This tests the backing field, not the trimmed value. A null field is caught
-                    // earlier, because the getter then returns the caption, which is not empty.
-                    if (string.IsNullOrEmpty(processedFolderPath) || destinationFolderPath.Equals(Resources.Strings.ImageExport_SelectButton_Text))
+                    // While no folder is chosen the getter returns the caption, so the trimmed value
+                    // is compared against it.
+                    if (string.IsNullOrEmpty(processedFolderPath) || processedFolderPath.Equals(Resources.Strings.ImageExport_SelectButton_Text))
                     {
                         ValidationErrorText = Resources.Strings.ImageExport_FolderPath_Required;
                     }

@@ -159,9 +159,9 @@ namespace Nordetia.ViewModels
 			case 0:
 			{
 				string processedFilePath = DestinationFolderPath?.Trim();
-				// The placeholder caption is compared against the raw field, because the property
-				// would already have replaced null with the caption.
-				if (string.IsNullOrEmpty(processedFilePath) || destinationFolderPath.Equals(global::Nordetia.ViewModels.Resources.Strings.ImageExport_SelectButton_Text))
+				// The property returns the placeholder caption while no folder is chosen, so the
+				// trimmed value is compared against that caption.
+				if (string.IsNullOrEmpty(processedFilePath) || processedFilePath.Equals(global::Nordetia.ViewModels.Resources.Strings.ImageExport_SelectButton_Text))
 				{
 					ValidationErrorText = global::Nordetia.ViewModels.Resources.Strings.ImageExport_FolderPath_Required;
 				}
@@ -212,7 +212,7 @@ namespace Nordetia.ViewModels
 				InitialDirectory = ((destinationFolderPath != null && Directory.Exists(destinationFolderPath)) ? destinationFolderPath : null)
 			};
 			FilePickerDialogResult filePickerDialogResult = dialogService.FolderPickerDialog(folderPickerDialogOptions);
-			if (filePickerDialogResult.DialogResult == Nordetia.Core.Services.Platform.DialogResult.Yes)
+			if (filePickerDialogResult.DialogResult == Nordetia.Core.Services.Platform.DialogResult.OK)
 			{
 				ValidationErrorText = string.Empty;
 				DestinationFolderPath = filePickerDialogResult.SelectedPath;

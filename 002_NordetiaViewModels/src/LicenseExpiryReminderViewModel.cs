@@ -112,9 +112,9 @@ namespace Nordetia.ViewModels
 
 		private async Task LinkClicked()
 		{
-			// A link of type License opens the plans web page, and every other link type opens the
-			// in-app license screen.
-			if (parameters.LinkDestinaton == LicenseExpiryReminderLinkDestinaton.LicenseDialog)
+			// A link of type TagThatPhotoWebsite opens the product web page, and every other link
+			// type opens the in-app license screen.
+			if (parameters.LinkDestinaton == LicenseExpiryReminderLinkDestinaton.TagThatPhotoWebsite)
 			{
 				platformServices.LaunchExternalUrl("https://product.example/plans");
 			}
