@@ -5,13 +5,16 @@ namespace xIrKBM7pxDVuoxMCC3B
 {
     /// <summary>
     /// The licence provider on the application class, asked by LicenseManager.Validate at start.
-    /// It grants a licence only when the licence file store holds a verified licence; otherwise it
-    /// gives none and Validate refuses the start. It makes no key and reads the store each time.
+    /// It first loads the stored licence file into the licence file store, as the licence manager
+    /// does (LicenseManager2.LoadLicense, at GetLicenseFilePath; a missing file loads nothing), then
+    /// grants a licence only when the store holds a verified licence; otherwise it gives none and
+    /// Validate refuses the start. It makes no key.
     /// </summary>
     internal class LicenseValidator : LicenseProvider
     {
         public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
         {
+            new LicenseManagement.LicenseManager2(new Nordetia.Windows.Tray.Services.PlatformServices(null), null, null).LoadLicense();
             return LicenseFileStore.LicenseFileStore.IsLicenseValid() ? new StoreLicense() : null;
         }
 

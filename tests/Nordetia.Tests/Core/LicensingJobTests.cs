@@ -1,6 +1,7 @@
 // Job 12: licensing through the app's own licence manager (LicenseManager2: its licence store verifies no file without
 // the publisher's key, so it reports LicenseType.None, no valid licence and no expiry date) and activation service.
 // Requests go to the licence server stand-in, which refuses everything.
+using System.ComponentModel;
 using System.Resources;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
@@ -9,6 +10,7 @@ using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Repository;
 using Nordetia.Repository.Models;
+using Nordetia.Windows.Tray.Services;
 using Xunit;
 
 namespace Nordetia.Tests.Core;
@@ -45,6 +47,13 @@ public class LicensingJobTests
         Assert.Equal(Strings.GetString("ChooseLicense_InvalidLicense"), Assert.Single(c.Dialogs.Shown));
         Assert.False(licence.IsValidLicenseAvailable());
         Assert.False(File.Exists(licence.GetLicenseFilePath()));
+
+        // App.Main's licence check (LicenseValidator) loads the stored licence file first, and still refuses it unverified.
+        File.WriteAllText(licence.GetLicenseFilePath(), "{\"properties\":{\"stored\":\"at start\"},\"signature\":\"AAAA\"}");
+        var validator = (LicenseProvider)Activator.CreateInstance(typeof(PlatformServices).Assembly.GetType("xIrKBM7pxDVuoxMCC3B.LicenseValidator", true), true);
+        Assert.Null(validator.GetLicense(LicenseManager.CurrentContext, typeof(object), null, false));
+        var store = typeof(PlatformServices).Assembly.GetType("LicenseFileStore.LicenseFileStore", true);
+        Assert.Equal("at start", ((Dictionary<string, object>)store.GetMethod("GetLicenseProperties").Invoke(null, null))["stored"]);
     }
 
     [Fact]
