@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Commands.Special;
-using Nordetia.Core.Imaging.Metadata;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
@@ -53,11 +52,14 @@ public class PhotoJobTests
         Assert.True(await commands.Undo());
         Assert.Empty(Keywords(l, id));
 
-        // Rotation writes the new orientation through the registered IImageMetadataWriter into the image file's EXIF
-        // (RotateImageCommand.GetAdjustedOrientation: clockwise from TopLeft gives LeftBottom).
-        Assert.True(await commands.Execute(new RotateImageCommand(new[] { id }, RotationDirection.CW90)));
-        Assert.Equal(MetadataEnums.Orientations.LeftBottom, (MetadataEnums.Orientations)Image(l, id).ExifOrientation);
-        Assert.Equal((ushort)MetadataEnums.Orientations.LeftBottom, Exif.Read(Path.Combine(l.App.Photos, "faces", "ann1.jpg"))[Exif.Orientation]);
+        // Rotation writes the new orientation through the registered IImageMetadataWriter into the image file's EXIF:
+        // one right turn is EXIF 6 (90° clockwise), two are 3 (180°).
+        foreach (var expected in new[] { 6, 3 })
+        {
+            Assert.True(await commands.Execute(new RotateImageCommand(new[] { id }, RotationDirection.CW90)));
+            Assert.Equal(expected, Image(l, id).ExifOrientation);
+            Assert.Equal((ushort)expected, Exif.Read(Path.Combine(l.App.Photos, "faces", "ann1.jpg"))[Exif.Orientation]);
+        }
     }
 
     [Fact]
@@ -127,6 +129,10 @@ public class PhotoJobTests
         Assert.True(await commands.Execute(new ChangeImageTitleCommand("Bob at work", ids)));
         Assert.True(await commands.Execute(new AssociateKeywordToImageCommand("work", ids)));
         Assert.True(await commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob")));
+        Assert.True(await commands.Execute(new ChangeImageDateCommand(new DateTime(2021, 7, 4, 10, 30, 0), DatePrecision.FullDateTime, ids)));
+        Assert.True(await commands.Execute(new ChangeImageAuthorCommand("Bob", ids)));
+        Assert.True(await commands.Execute(new ChangeImageCopyrightCommand("(c) Bob", ids)));
+        Assert.True(await commands.Execute(new AssociateLocationToImageCommand(ids, 59.91, 10.75, "Norway", "Viken", "Oslo", "Karl Johans gate 1")));
 
         // Publishing the changes queued UpdateDirtyImagesMetadataJob; the background job manager runs it.
         await l.App.RunJobs();
@@ -137,6 +143,13 @@ public class PhotoJobTests
         Assert.Contains("Bob at work", written);
         // The keyword is in the file's keyword list, which the face regions' names are added to.
         Assert.Contains("<rdf:li>work</rdf:li>", written);
+        // What the ExifTool step (ExifToolService) wrote, read back by exiftool.
+        using var exiftool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("exiftool.exe", $"-j -n \"{path}\"") { RedirectStandardOutput = true });
+        var tags = System.Text.Json.JsonDocument.Parse(exiftool.StandardOutput.ReadToEnd()).RootElement[0];
+        string[] Tags(params string[] names) => names.Select(n => tags.TryGetProperty(n, out var v) ? v.ToString() : null).ToArray();
+        Assert.Equal(new[] { "2021:07:04 10:30:00", "Bob", "(c) Bob" }, Tags("DateTimeOriginal", "Artist", "Copyright"));
+        Assert.Equal(new[] { "Norway", "Viken", "Oslo", "Karl Johans gate 1" },
+            Tags("LocationCreatedCountryName", "LocationCreatedProvinceState", "LocationCreatedCity", "LocationCreatedSublocation"));
 
         // Switched off in the settings, nothing is written.
         s.ExportImageMetadata = false;

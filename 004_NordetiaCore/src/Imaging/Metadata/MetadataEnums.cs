@@ -7,19 +7,20 @@ namespace Nordetia.Core.Imaging.Metadata
     {
         /// <summary>
         /// The EXIF orientation tag. Each value is the number EXIF stores (1 to 8), so a cast to or
-        /// from int reads or writes the tag; Unknown (0) means the tag is absent.
+        /// from int reads or writes the tag; Unknown (0) means the tag is absent. The names follow
+        /// RotateImageCommand's quarter-turn cycles, so 3, 4, 6 and 8 are named otherwise than in ExifOrientation.
         /// </summary>
         public enum Orientations
         {
             Unknown = 0,
             TopLeft = 1,
             TopRight = 2,
-            BottomRight = 3,
-            BottomLeft = 4,
+            BottomRight = 4,
+            BottomLeft = 3,
             LeftTop = 5,
-            RightTop = 6,
+            RightTop = 8,
             RightBottom = 7,
-            LeftBottom = 8
+            LeftBottom = 6
         }
     }
 }

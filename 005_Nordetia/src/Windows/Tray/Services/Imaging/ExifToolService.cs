@@ -1,6 +1,7 @@
 using NLog;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -76,12 +77,13 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			}
 			else
 			{
-				_stringBuilder.Append(String.Format("-DateTimeOriginal=\"{0}\" ", dateTimeTaken));
-				_stringBuilder.Append(String.Format("-ModifyDate=\"{0}\" ", dateTimeTaken));
-				_stringBuilder.Append(String.Format("-MetadataDate=\"{0}\" ", dateTimeTaken));
-				_stringBuilder.Append(String.Format("-xmp-photoshop:DateCreated=\"{0}\" ", dateTimeTaken));
-				_stringBuilder.Append(String.Format("-CreateDate=\"{0}\" ", dateTimeTaken));
-				_stringBuilder.Append(String.Format("-DateTimeDigitized=\"{0}\" ", dateTimeTaken));
+				string date = dateTimeTaken.Value.ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
+				_stringBuilder.Append(String.Format("-DateTimeOriginal=\"{0}\" ", date));
+				_stringBuilder.Append(String.Format("-ModifyDate=\"{0}\" ", date));
+				_stringBuilder.Append(String.Format("-MetadataDate=\"{0}\" ", date));
+				_stringBuilder.Append(String.Format("-xmp-photoshop:DateCreated=\"{0}\" ", date));
+				_stringBuilder.Append(String.Format("-CreateDate=\"{0}\" ", date));
+				_stringBuilder.Append(String.Format("-DateTimeDigitized=\"{0}\" ", date));
 			}
 			_verifyCharacterEncoding = true;
 		}
@@ -131,44 +133,44 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				//city
 				if (!String.IsNullOrWhiteSpace(address.City))
 				{
-					_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedCity=""" + EscapeString(address.City.Left(32)) + @""" ");
+					_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedCity=""" + EscapeString(address.City.Left(32)) + @""" ");
 				}
 				else
 				{
-					_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedCity= ");
+					_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedCity= ");
 				}
 				
-				//countrycode
+				//countryname
 				if (!String.IsNullOrWhiteSpace(address.Country))
 				{
-					_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedCountryCode=""" + EscapeString(address.Country.Left(64)) + @""" ");
+					_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedCountryName=""" + EscapeString(address.Country.Left(64)) + @""" ");
 				}
 				else
 				{
-					_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedCountryCode= ");
+					_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedCountryName= ");
 				}
-				//countryname
+				//provincestate
 				if (!String.IsNullOrWhiteSpace(address.Region))
 				{
-					_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedCountryName=""" + EscapeString(address.Region.Left(32)) + @""" ");
+					_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedProvinceState=""" + EscapeString(address.Region.Left(32)) + @""" ");
 				}
 				else
 				{
-					_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedCountryName= ");
+					_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedProvinceState= ");
 				}
-				//worldregion
+				//sublocation
 				if (!String.IsNullOrWhiteSpace(address.AddressLine))
 				{
-					_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedWorldRegion=""" + EscapeString(address.AddressLine.Left(32)) + @""" ");
+					_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedSublocation=""" + EscapeString(address.AddressLine.Left(32)) + @""" ");
 				}
 				else
 				{
-					_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedWorldRegion= ");
+					_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedSublocation= ");
 				}
 			}
 			else
 			{
-				_stringBuilder.Append(@"-XMP-iptcCore:LocationCreatedCity= -XMP-iptcCore:LocationCreatedCountryCode= -XMP-iptcCore:LocationCreatedCountryName= -XMP-iptcCore:LocationCreatedWorldRegion= ");
+				_stringBuilder.Append(@"-XMP-iptcExt:LocationCreatedCity= -XMP-iptcExt:LocationCreatedCountryName= -XMP-iptcExt:LocationCreatedProvinceState= -XMP-iptcExt:LocationCreatedSublocation= ");
 			}
 			_verifyCharacterEncoding = true;
 		}
@@ -216,6 +218,24 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			LogAccessVerifier();
 			title = EscapeString(title);
 			_stringBuilder.Append(@"-title=""" + title + @""" ");
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetAuthor(string author)
+		{
+            Logger.Debug("Setting author: " + author + "...");
+
+			LogAccessVerifier();
+			_stringBuilder.Append(@"-Artist=""" + EscapeString(author) + @""" ");
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetCopyright(string copyright)
+		{
+            Logger.Debug("Setting copyright: " + copyright + "...");
+
+			LogAccessVerifier();
+			_stringBuilder.Append(@"-Copyright=""" + EscapeString(copyright) + @""" ");
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

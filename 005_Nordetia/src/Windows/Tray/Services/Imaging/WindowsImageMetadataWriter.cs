@@ -652,8 +652,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		}
 
 		/// <summary>
-		/// Marks the Author section; no commit here writes it, as the EXIF session has no author
-		/// field and the XMP update writes none.
+		/// Marks the Author section; CommitExif writes it as the EXIF artist (the XMP update writes none).
 		/// </summary>
 		public override void UpdateAuthor(string author)
 		{
@@ -662,7 +661,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		}
 
 		/// <summary>
-		/// Marks the Copyright section; like the author, no commit here writes it.
+		/// Marks the Copyright section; like the author, CommitExif writes it (EXIF copyright).
 		/// </summary>
 		public override void UpdateCopyright(string copyright)
 		{
@@ -767,6 +766,21 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				&& (_metaDataToUpdate & MetadataSections.Description) == MetadataSections.Description)
 			{
 				WriteDescription();
+				changesApplied = true;
+			}
+
+			// The session's interface has no author or copyright setter; ExifToolService, its only implementation, has them.
+			if (settings.ExportAuthor.Value
+				&& (_metaDataToUpdate & MetadataSections.Author) == MetadataSections.Author)
+			{
+				((ExifToolService)_exifSession).SetAuthor(_author);
+				changesApplied = true;
+			}
+
+			if (settings.ExportCopyright.Value
+				&& (_metaDataToUpdate & MetadataSections.Copyright) == MetadataSections.Copyright)
+			{
+				((ExifToolService)_exifSession).SetCopyright(_copyright);
 				changesApplied = true;
 			}
 
