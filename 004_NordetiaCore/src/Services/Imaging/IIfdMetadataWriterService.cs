@@ -31,6 +31,8 @@ namespace Nordetia.Core.Services.Imaging
         // Implementations decide how to route each call (RIFF metadata chunk write vs. IFD write).
 
         void SetTitle(string title);
+        void SetAuthor(string author);
+        void SetCopyright(string copyright);
         /// <summary>
         /// Each setter routes to a RIFF metadata chunk or an IFD tag depending on the opened
         /// source; none of them touch disk until CommitToImage.

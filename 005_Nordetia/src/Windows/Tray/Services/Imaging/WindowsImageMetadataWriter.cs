@@ -769,18 +769,17 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				changesApplied = true;
 			}
 
-			// The session's interface has no author or copyright setter; ExifToolService, its only implementation, has them.
 			if (settings.ExportAuthor.Value
 				&& (_metaDataToUpdate & MetadataSections.Author) == MetadataSections.Author)
 			{
-				((ExifToolService)_exifSession).SetAuthor(_author);
+				_exifSession.SetAuthor(_author);
 				changesApplied = true;
 			}
 
 			if (settings.ExportCopyright.Value
 				&& (_metaDataToUpdate & MetadataSections.Copyright) == MetadataSections.Copyright)
 			{
-				((ExifToolService)_exifSession).SetCopyright(_copyright);
+				_exifSession.SetCopyright(_copyright);
 				changesApplied = true;
 			}
 
