@@ -132,7 +132,7 @@ public class PhotoJobTests
         Assert.True(await commands.Execute(new ChangeImageDateCommand(new DateTime(2021, 7, 4, 10, 30, 0), DatePrecision.FullDateTime, ids)));
         Assert.True(await commands.Execute(new ChangeImageAuthorCommand("Bob", ids)));
         Assert.True(await commands.Execute(new ChangeImageCopyrightCommand("(c) Bob", ids)));
-        Assert.True(await commands.Execute(new AssociateLocationToImageCommand(ids, 59.91, 10.75, "Norway", "Viken", "Oslo", "Karl Johans gate 1")));
+        Assert.True(await commands.Execute(new AssociateLocationToImageCommand(ids, null, null, "Norway", "Viken", "Oslo", "Karl Johans gate 1")));
 
         // Publishing the changes queued UpdateDirtyImagesMetadataJob; the background job manager runs it.
         await l.App.RunJobs();

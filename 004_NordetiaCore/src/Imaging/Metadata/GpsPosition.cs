@@ -2,7 +2,7 @@ namespace Nordetia.Core.Imaging.Metadata
 {
     /// <summary>
     /// A GPS position: latitude, longitude and, when known, altitude in metres. A position made
-    /// with the parameterless constructor has no coordinates and is not a valid coordinate, so
+    /// with the parameterless constructor has NaN coordinates and is not a valid coordinate, so
     /// writers clear the GPS fields for it.
     /// </summary>
     public class GpsPosition
@@ -18,6 +18,7 @@ namespace Nordetia.Core.Imaging.Metadata
         }
 
         public GpsPosition()
+            : this(double.NaN, double.NaN)
         {
         }
 
