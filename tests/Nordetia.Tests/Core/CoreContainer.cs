@@ -127,7 +127,7 @@ public sealed class CoreContainer : IDisposable
     /// <summary>
     /// AppSetup.InitializeLastChance line by line: the app's own class, or a test double where the class needs WPF or
     /// Windows (image reader and JPEG converter: WPF imaging; hardware id: WMI; registry; directory enumerator: Win32;
-    /// dialogs and tray notifications: WPF windows; two members of PlatformServices), or the licence double a test
+    /// dialogs and tray notifications: WPF windows; members of PlatformServices), or the licence double a test
     /// granted itself. IWorkspaceViewStateManagerService (WPF grid columns) is left out.
     /// </summary>
     void RegisterPlatform()
@@ -468,13 +468,16 @@ public class TestDirectoryEnumerator : IDirectoryEnumeratorService
 }
 
 /// <summary>
-/// The app's PlatformServices less its two members that need Windows: whether the WPF main window is active (there is none
-/// here, as when the app sits in the tray) and the shell's character encoding (WMI; UTF-8 here).
+/// The app's PlatformServices less its members that need Windows: whether the WPF main window is active (there is none
+/// here, as when the app sits in the tray), the shell's character encoding (WMI; UTF-8 here) and keeping the machine awake
+/// (kernel32; nothing here).
 /// </summary>
 public class TestPlatformServices(IPipeServer pipeServer) : PlatformServices(pipeServer), IPlatformServices
 {
     bool IPlatformServices.IsMainApplicationWindowActivated() => false;
     Encoding IPlatformServices.GetShellCharacterEncoding() => Encoding.UTF8;
+    void IPlatformServices.PreventSleep() { }
+    void IPlatformServices.RestoreSleep() { }
 }
 
 /// <summary>Stands in for the app's DialogService: records every message; confirmations answer <see cref="Answer"/>.</summary>

@@ -71,19 +71,39 @@ public class FaceJobTests
     }
 
     [Fact]
-    public async Task Regenerating_clusters_and_suggestions_leaves_the_catalogue_in_place()
+    public async Task Upgrading_face_templates_and_regenerating_clusters_redo_the_faces_and_leave_the_catalogue_in_place()
     {
         using var l = await FaceLibrary.Create();
-        // The process restarts the SDK processes (FaceLocateSdkManager): started from the stand-in's build, as in
+        // Both restart the SDK processes (FaceLocateSdkManager): started from the stand-in's build, as in
         // SettingsJobTests.Reset_all_data_deletes_the_catalogue_files.
         var sdk = l.App.Resolve<IPlatformServices>().SdkFolder;
         if (!Directory.Exists(sdk))
             Directory.CreateSymbolicLink(sdk, StandInServer.OutputFolder("FaceSdkServer"));
         await l.App.Resolve<IApplicationManagerService>().StartupSdkProcesses();
+        void CatalogueKept()
+        {
+            Assert.True(File.Exists(Path.Combine(l.App.DataFolder, DbContextFactory.NORDETIA_DB_NAME)));
+            Assert.True(File.Exists(Path.Combine(l.App.DataFolder, DbContextFactory.NORDETIA_THUMBS_DB_NAME)));
+            Assert.Equal(3, l.Faces().Count);
+        }
+
+        // The settings screen's upgrade command: marks the key Scheduled and schedules UpgradeFaceTemplatesJob, which
+        // clears every face's recognition id and rescans the library, so each face gets a new one.
+        var before = l.Faces().Select(f => f.ExternalId).ToList();
+        const string key = ApplicationUpgradeService.UPGRADE_FACE_TEMPLATES_SDK_V24_MAY2023;
+        await l.App.Resolve<IApplicationUpgradeService>().CheckUpgradeFaceTemplates(key);
+        Assert.True(await CoreContainer.WaitUntil(() => l.Faces().All(f => f.ExternalId != null && !before.Contains(f.ExternalId))));
+        CatalogueKept();
+        // The job then re-adds the faces to recognition and waits for the change processor to go idle. The stand-in
+        // reports them at once, before the job listens: re-adding them once it listens ends the wait.
+        string Upgrade() => l.App.Read(db => db.UpgradeSettings.Find(key)).Value;
+        for (var until = DateTime.UtcNow.AddSeconds(30); Upgrade() != "COMPLETED" && DateTime.UtcNow < until; await Task.Delay(1000))
+            await l.App.Resolve<IFaceRecognitionService>().AddFaces(l.Faces().Select(f => f.ExternalId).ToArray());
+        Assert.Equal("COMPLETED", Upgrade());
+        await l.App.RunJobs();
+
         // What RegenerateClustersAndSuggestionsJob (the settings screen's regenerate command) runs after the template fix.
         await l.App.Resolve<RegenerateClustersAndSuggestionsProcess>().Execute(l.App.Resolve<ITaskReportingService>().GetTaskId(), CancellationToken.None);
-        Assert.True(File.Exists(Path.Combine(l.App.DataFolder, DbContextFactory.NORDETIA_DB_NAME)));
-        Assert.True(File.Exists(Path.Combine(l.App.DataFolder, DbContextFactory.NORDETIA_THUMBS_DB_NAME)));
-        Assert.Equal(3, l.Faces().Count);
+        CatalogueKept();
     }
 }

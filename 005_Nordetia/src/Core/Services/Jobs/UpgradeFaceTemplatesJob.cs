@@ -440,8 +440,8 @@ namespace Nordetia.Core.Services.Jobs
         }
 
         /// <summary>
-        /// With no stored setting the method returns true. Otherwise the result depends only on
-        /// whether the stored value equals "COMPLETED".
+        /// With no stored setting the method returns true. Otherwise the upgrade is needed until
+        /// the stored value is "COMPLETED", which this job writes when it finishes.
         /// </summary>
         private async Task<bool> IsUpgradeNeeded(string upgradeService)
         {
@@ -450,7 +450,7 @@ namespace Nordetia.Core.Services.Jobs
                 var setting = await _upgradeSettingsService.FindAsync(upgradeService);
                 if (setting != null)
                 {
-                    return setting.Value == "COMPLETED";
+                    return setting.Value != "COMPLETED";
                 }
             }
 
