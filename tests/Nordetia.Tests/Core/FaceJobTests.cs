@@ -97,9 +97,9 @@ public class FaceJobTests
         // The job then re-adds the faces to recognition and waits for the change processor to go idle. The stand-in
         // reports them at once, before the job listens: re-adding them once it listens ends the wait.
         string Upgrade() => l.App.Read(db => db.UpgradeSettings.Find(key)).Value;
-        for (var until = DateTime.UtcNow.AddSeconds(30); Upgrade() != "COMPLETED" && DateTime.UtcNow < until; await Task.Delay(1000))
+        for (var until = DateTime.UtcNow.AddSeconds(30); Upgrade() != "Completed" && DateTime.UtcNow < until; await Task.Delay(1000))
             await l.App.Resolve<IFaceRecognitionService>().AddFaces(l.Faces().Select(f => f.ExternalId).ToArray());
-        Assert.Equal("COMPLETED", Upgrade());
+        Assert.Equal("Completed", Upgrade());
         await l.App.RunJobs();
 
         // What RegenerateClustersAndSuggestionsJob (the settings screen's regenerate command) runs after the template fix.

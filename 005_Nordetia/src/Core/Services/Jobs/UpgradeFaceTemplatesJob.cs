@@ -441,7 +441,7 @@ namespace Nordetia.Core.Services.Jobs
 
         /// <summary>
         /// With no stored setting the method returns true. Otherwise the upgrade is needed until
-        /// the stored value is "COMPLETED", which this job writes when it finishes.
+        /// the stored value is "Completed", which this job writes when it finishes.
         /// </summary>
         private async Task<bool> IsUpgradeNeeded(string upgradeService)
         {
@@ -450,7 +450,7 @@ namespace Nordetia.Core.Services.Jobs
                 var setting = await _upgradeSettingsService.FindAsync(upgradeService);
                 if (setting != null)
                 {
-                    return setting.Value != "COMPLETED";
+                    return setting.Value != "Completed";
                 }
             }
 
@@ -471,7 +471,7 @@ namespace Nordetia.Core.Services.Jobs
                     setting = new UpgradeSetting
                     {
                         Key = upgradeService,
-                        Value = "COMPLETED",
+                        Value = "Completed",
                         BuildNumber = _platformServices.GetApplicationBuildNumber()
                     };
 
@@ -479,7 +479,7 @@ namespace Nordetia.Core.Services.Jobs
                 }
                 else
                 {
-                    setting.Value = "COMPLETED";
+                    setting.Value = "Completed";
                     _upgradeSettingsService.Update(setting);
                 }
 
