@@ -14,7 +14,7 @@ public class UnidentifiedWorkspaceTests
         // The app on its UI thread, where the data provider is made and the workspace's handlers run.
         using var ui = new TestUiThread();
         using var app = new CoreContainer(ui: ui);
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < 6; i++)
             app.Jpeg($"faces/ann{i}.jpg", 800, 600, faces: (100 + 50 * i, 100, 160, 200, 0));
         await app.StartApp();
         await app.AddAndScanLibrary("faces");
@@ -52,10 +52,10 @@ public class UnidentifiedWorkspaceTests
         var marked = faces.Take(4).Select(f => stored.Single(s => s.Id == f.Face.Id)).ToList();
         Assert.Equal(new[] { "Ann", "Ann", null, null }, marked.Select(f => f.Person));
         Assert.True(marked[2].SavedForLater && marked[3].Deleted);
-        var left = stored.Except(marked).Single();
+        var left = stored.Except(marked).ToList();
 
-        // The recognition server then suggests Ann for the face left; the data provider follows the catalogue.
-        Assert.True(await CoreContainer.WaitUntil(() => app.Read(db => db.Suggestions.Any(s => s.FaceId == left.Id))));
+        // The recognition server then suggests Ann for the two faces left; the data provider follows the catalogue.
+        Assert.True(await CoreContainer.WaitUntil(() => left.All(l => app.Read(db => db.Suggestions.Any(s => s.FaceId == l.Id)))));
         string Catalogue() => string.Join("; ", app.Read(db => db.People.OrderBy(p => p.Id)
             .Select(p => $"{p.Id} {p.Name}: {p.Suggestions.Count} suggested").ToList()));
         string Provider() => string.Join("; ", provider.People.Values.OrderBy(p => p.Id)
@@ -63,5 +63,10 @@ public class UnidentifiedWorkspaceTests
         await CoreContainer.WaitUntil(() => Provider() == Catalogue() && provider.Suggestions.Count == app.Read(db => db.Suggestions.Count()));
         Assert.Equal(Catalogue(), Provider());
         Assert.Equal(app.Read(db => db.Suggestions.Count()), provider.Suggestions.Count);
+        // Each face's person too: a face the suggestion takes out of its cluster leaves the cluster in the data provider.
+        string CatalogueFaces() => string.Join("; ", app.Read(db => db.Faces.OrderBy(f => f.Id).Select(f => $"{f.Id}: {f.PersonId}").ToList()));
+        string ProviderFaces() => string.Join("; ", provider.Faces.Values.OrderBy(f => f.Id).Select(f => $"{f.Id}: {f.PersonId}"));
+        await CoreContainer.WaitUntil(() => ProviderFaces() == CatalogueFaces());
+        Assert.Equal(CatalogueFaces(), ProviderFaces());
     }
 }

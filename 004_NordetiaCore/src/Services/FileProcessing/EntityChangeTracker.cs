@@ -154,10 +154,10 @@ namespace Nordetia.Core.Services.FileProcessing
         public void AddModifiedFace(Face face)
         {
             // Null faces and faces without a stored Id (zero or negative) are ignored. For a given
-            // Id, the first instance registered is the one published.
+            // Id, the last instance registered is the one published.
             if (face == null || face.Id <= 0) return;
 
-            if (!modifiedFaces.ContainsKey(face.Id)) modifiedFaces.Add(face.Id, face);
+            modifiedFaces[face.Id] = face;
         }
 
         public void AddSavedForLaterFaces(IEnumerable<long> faceIds)
