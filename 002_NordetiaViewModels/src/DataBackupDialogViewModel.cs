@@ -155,6 +155,7 @@ namespace Nordetia.ViewModels
                                 // Shut down all FaceLocate SDK services
                                 faceLocateSdkManager.ShutdownServices();
 
+                                bool backupSucceeded = false;
                                 try
                                 {
                                     // The backup path and time are recorded before the archive is
@@ -165,6 +166,12 @@ namespace Nordetia.ViewModels
                                     {
                                         await dataBackupAndRestoreService.CreateDataBackupArchive(processedFolderPath, "TagThatPhotoBackup");
                                     });
+                                    backupSucceeded = true;
+                                }
+                                catch (Exception ex)
+                                {
+                                    logger.Error(ex, "OkAsync : Data backup archive creation failed");
+                                    ValidationErrorText = ex.Message;
                                 }
                                 finally
                                 {
@@ -175,10 +182,9 @@ namespace Nordetia.ViewModels
                                     await Task.Delay(1000);
                                     faceLocateSdkManager.StartMonitoringServices();
                                     CanClose = true;
-                                    // This runs in the finally block, so a failed backup still
-                                    // reaches the confirmation step. The exception then propagates
-                                    // from OkAsync.
-                                    StepNumber = 2;
+                                    // A failed backup returns to the folder selection step with
+                                    // the error shown, instead of reaching the confirmation step.
+                                    StepNumber = backupSucceeded ? 2 : 0;
                                 }
                             }
                         }
