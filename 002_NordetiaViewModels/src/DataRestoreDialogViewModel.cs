@@ -171,7 +171,7 @@ namespace Nordetia.ViewModels
                             finally
                             {
                                 // Background jobs are never unpaused on either outcome. The app is
-                                // either restarted at step 2 or closed at step 3.
+                                // restarted after either step 2 or step 3.
                                 await Task.Delay(1000);
                             }
                         }
@@ -190,6 +190,8 @@ namespace Nordetia.ViewModels
                     // Restore completed with errors
                     CanClose = true;
                     await navigationService.Close(this);
+                    // The application was shut down before the restore, so the process restarts.
+                    platformServices.RestartSelf();
                     break;
 
                 default:
