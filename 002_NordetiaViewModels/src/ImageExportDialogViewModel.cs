@@ -170,13 +170,23 @@ namespace Nordetia.ViewModels
 					StepNumber = 1;
 					CanClose = false;
 					cancellationTokenSource = new CancellationTokenSource();
-					// The task is started without being awaited. An exception or cancellation
-					// inside it skips setting step 2, so the dialog then stays at step 1.
+					// The task is started without being awaited. An exception inside it is logged
+					// and shown, and the dialog returns to step 0.
 					Task.Run((Func<Task>)async delegate
 					{
-						await photoExportService.ExportPhotos(processedFilePath, imageFileIds, cancellationTokenSource.Token);
-						CanClose = true;
-						StepNumber = 2;
+						try
+						{
+							await photoExportService.ExportPhotos(processedFilePath, imageFileIds, cancellationTokenSource.Token);
+							CanClose = true;
+							StepNumber = 2;
+						}
+						catch (Exception ex)
+						{
+							logger.Error(ex, "OkAsync : export failed");
+							ValidationErrorText = ex.Message;
+							CanClose = true;
+							StepNumber = 0;
+						}
 					}, cancellationTokenSource.Token);
 				}
 				break;
