@@ -65,9 +65,9 @@ namespace Nordetia.ViewModels
                 {
                     logger.Debug($"Set LiveFolderMonitoring: {value}");
                     Library.LiveFolderMonitoring = value;
-                    // The returned task is not awaited, so SaveChanges can run before UpdateAsync
+                    // The returned task is waited for, so SaveChanges runs after UpdateAsync
                     // has finished.
-                    libraryService.UpdateAsync(Library, false);
+                    libraryService.UpdateAsync(Library, false).GetAwaiter().GetResult();
                     dbScope.SaveChanges();
                 }
 
@@ -104,7 +104,7 @@ namespace Nordetia.ViewModels
                 using (var dbScope = DbContextScopeFactory.Create())
                 {
                     Library.EnableScheduledLibraryScan = value;
-                    libraryService.UpdateAsync(Library, false);
+                    libraryService.UpdateAsync(Library, false).GetAwaiter().GetResult();
                     dbScope.SaveChanges();
                 }
 
