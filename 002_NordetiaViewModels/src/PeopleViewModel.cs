@@ -325,6 +325,11 @@ namespace Nordetia.ViewModels
 
                             logger.Debug("PeopleView_CollectionChanged Adding '{0}'", person.Name);
                             var faceVM = CreatePeopleFaceGalleryItemViewModel(person);
+                            if (faceVM == null)
+                            {
+                                PopulatePeople();
+                                break;
+                            }
                             FaceGalleryItemViewModels.Insert(newIdx, faceVM);
                         }
                         break;
@@ -606,9 +611,13 @@ namespace Nordetia.ViewModels
                 // to a newer source or be null.
                 if (!cancellationTokenSource.IsCancellationRequested)
                 {
-                    ApplyPeopleFilter();
-                    CurrentPageNumber = 0;
-                    UpdateDisplayedPage();
+                    base.InvokeOnMainThread(() =>
+                    {
+                        if (cancellationTokenSource.IsCancellationRequested) return;
+                        ApplyPeopleFilter();
+                        CurrentPageNumber = 0;
+                        UpdateDisplayedPage();
+                    }, true);
                 }
             }, nameFilterCancellationTokenSource.Token);
         }
@@ -860,11 +869,11 @@ namespace Nordetia.ViewModels
 
         public async Task ExportAllFaceThumbnails(PeopleFaceGalleryItemViewModel viewModel)
         {
-            // The clicked face joins the export set without getting Selected = true. It is
-            // therefore not cleared by ClearSelections, which only unflags items it clears.
+            // The clicked face joins the export set and is marked selected, so it is shown as
+            // selected and cleared by ClearSelections like any other selected face.
             if (!viewModel.Selected)
             {
-                selectedPeople.Add(viewModel);
+                AddToSelections(viewModel);
             }
             var nameFormatResult = dialogService.ConfirmDialogYesNo(Strings.Export_ThumbnailsNameFormat_Prompt + "\n\n" + Strings.Export_ThumbnailsNameFormat_AsIs + " (No)\n" + Strings.Export_ThumbnailsNameFormat_LastNameFirst + " (Yes)", Strings.Export_ThumbnailsNameFormat_Title);
             if (nameFormatResult == DialogResult.Cancel) return;
@@ -895,7 +904,7 @@ namespace Nordetia.ViewModels
         {
             if (!viewModel.Selected)
             {
-                selectedPeople.Add(viewModel);
+                AddToSelections(viewModel);
             }
             var nameFormatResult = dialogService.ConfirmDialogYesNo(Strings.Export_ThumbnailsNameFormat_Prompt + "\n\n" + Strings.Export_ThumbnailsNameFormat_AsIs + " (No)\n" + Strings.Export_ThumbnailsNameFormat_LastNameFirst + " (Yes)", Strings.Export_ThumbnailsNameFormat_Title);
             if (nameFormatResult == DialogResult.Cancel) return;
@@ -939,6 +948,8 @@ namespace Nordetia.ViewModels
                 if (person.Selected)
                 {
                     pastStartRange = true;
+                    // A clicked face that is already selected passes both ends at once.
+                    found |= person == selectedPerson;
                 }
                 else if (person == selectedPerson)
                 {
@@ -983,7 +994,8 @@ namespace Nordetia.ViewModels
         {
             // The clicked face is always included in the deletion. It was already added, so the
             // emptiness check below never returns.
-            if (!selectedPeople.Contains(viewModel))
+            bool addedForDeletion = !selectedPeople.Contains(viewModel);
+            if (addedForDeletion)
                 selectedPeople.Add(viewModel);
 
             if (!selectedPeople.Any()) return;
@@ -994,7 +1006,12 @@ namespace Nordetia.ViewModels
 
             var result = dialogService.ConfirmDialogYesNoCancel(message, Strings.DeletePeople_ConfirmTitle);
             if (result == DialogResult.Cancel)
+            {
+                // A face added only for this deletion leaves the selection set again.
+                if (addedForDeletion)
+                    selectedPeople.Remove(viewModel);
                 return;
+            }
 
             bool deleteFromImage = result == DialogResult.Yes;
             var idList = selectedPeople.Select(vm => vm.Person.Id).ToArray();
