@@ -281,6 +281,8 @@ public class PhotoDetailsPaneBaseViewModel : NordetiaViewModel<PhotoDetailsPaneP
             {
                 // With several images no single display path applies; images without any file are
                 // skipped.
+                Image = null;
+                FilePaths.Clear();
                 DisplayImageFilePath = null;
                 IsImageRequiredAndNotAccessible = false;
                 var imageHolders = new MvxObservableCollection<PhotoDetailsPaneItemViewModel>();
@@ -314,6 +316,7 @@ public class PhotoDetailsPaneBaseViewModel : NordetiaViewModel<PhotoDetailsPaneP
         Image = null;
         FilePaths.Clear();
         ImageFaces.Clear();
+        DisplayImageFilePath = null;
         IsImageRequiredAndNotAccessible = false;
 
         RaisePropertyChanged(nameof(MoreThanOneImageSelected));
@@ -442,9 +445,9 @@ public class PhotoDetailsPaneBaseViewModel : NordetiaViewModel<PhotoDetailsPaneP
 
     internal void NotifyMetadataChanged(NordetiaImage image, MetadataSections sections)
     {
-        // Throws if no image is shown. On an Id match, the new instance replaces the field without
+        // Does nothing if no image is shown. On an Id match, the new instance replaces the field without
         // going through the setter, so the faces view is kept.
-        if (image.Id == this.image.Id)
+        if (this.image != null && image.Id == this.image.Id)
         {
             this.image = image;
 
