@@ -245,6 +245,16 @@ namespace Nordetia.ViewModels
 
             ClearFacesCollectionView();
             Faces.Clear();
+            _isInitialized = false;
+        }
+
+        public override void ViewAppearing()
+        {
+            base.ViewAppearing();
+            if (!_isInitialized)
+            {
+                _ = Initialize();
+            }
         }
 
         /// <summary>
