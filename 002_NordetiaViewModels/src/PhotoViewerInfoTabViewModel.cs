@@ -107,9 +107,9 @@ namespace Nordetia.ViewModels
             set
             {
                 editAllMode = value;
-                // Every assignment, including the one in Prepare, reloads all fields and labels
-                // synchronously from images.
-                UpdateFieldsAndLabels().Wait();
+                // Every assignment, including the one in Prepare, starts a reload of all fields and
+                // labels from images.
+                _ = UpdateFieldsAndLabels();
             }
         }
         /// <summary>
@@ -762,10 +762,10 @@ namespace Nordetia.ViewModels
         /// </summary>
         public async void SetEditAllMode()
         {
-            // Loading first lets the refresh triggered by the EditAllMode setter see the whole set
-            // of images.
+            // Loading first lets the refresh below see the whole set of images. The field is set
+            // rather than the property, whose setter would start a second refresh alongside it.
             await EnsureAllImagesLoadedAsync();
-            EditAllMode = true;
+            editAllMode = true;
             await UpdateFieldsAndLabels();
         }
 
@@ -774,7 +774,7 @@ namespace Nordetia.ViewModels
         /// </summary>
         public async void SetEditSingleMode()
         {
-            EditAllMode = false;
+            editAllMode = false;
             await UpdateFieldsAndLabels();
         }
 
@@ -1120,7 +1120,7 @@ namespace Nordetia.ViewModels
 
                 if (!cancellationTokenSource.IsCancellationRequested)
                 {
-                    await UpdateFilteredKeywordInternal();
+                    InvokeOnMainThread(async () => await UpdateFilteredKeywordInternal());
                 }
 
                 cancellationTokenSource = null;
@@ -1782,6 +1782,7 @@ namespace Nordetia.ViewModels
         {
             bool latEmpty = string.IsNullOrWhiteSpace(GpsLatitudeField);
             bool lonEmpty = string.IsNullOrWhiteSpace(GpsLongitudeField);
+            bool keepEachImageGps = latEmpty && lonEmpty && (EditAllMode || BatchTaggingMode);
 
             if (ActiveImage == null && !(EditAllMode || BatchTaggingMode))
                 return;
@@ -1801,11 +1802,12 @@ namespace Nordetia.ViewModels
             double? latitude = null;
             double? longitude = null;
 
-            // With both GPS boxes empty, the reference image's coordinates are kept rather than
-            // cleared. With one box empty, the parse below fails and shows the alert.
+            // With both GPS boxes empty, the existing coordinates are kept rather than cleared;
+            // in multi mode each image keeps its own. With one box empty, the parse below fails
+            // and shows the alert.
             if (latEmpty && lonEmpty)
             {
-                if (reference?.GpsLatLocation.HasValue == true && reference.GpsLonLocation.HasValue)
+                if (!keepEachImageGps && reference?.GpsLatLocation.HasValue == true && reference.GpsLonLocation.HasValue)
                 {
                     latitude = reference.GpsLatLocation.Value;
                     longitude = reference.GpsLonLocation.Value;
@@ -1853,12 +1855,32 @@ namespace Nordetia.ViewModels
                 city,
                 addressLine);
 
-            await CommandManager.Execute(associateLocationToImageCommand);
+            if (keepEachImageGps)
+            {
+                foreach (var image in AffectedImages)
+                {
+                    await CommandManager.Execute(new AssociateLocationToImageCommand(
+                        new List<long> { image.Id },
+                        image.GpsLatLocation,
+                        image.GpsLonLocation,
+                        country,
+                        region,
+                        city,
+                        addressLine));
+                }
+            }
+            else
+            {
+                await CommandManager.Execute(associateLocationToImageCommand);
+            }
 
             foreach (var image in AffectedImages)
             {
-                image.GpsLatLocation = latitude;
-                image.GpsLonLocation = longitude;
+                if (!keepEachImageGps)
+                {
+                    image.GpsLatLocation = latitude;
+                    image.GpsLonLocation = longitude;
+                }
                 image.AddressCountry = country;
                 image.AddressRegion = region;
                 image.AddressCity = city;
