@@ -97,6 +97,9 @@ public class FolderTreeItemViewModel : MvxViewModel
 
     private void OpenFolderInFileExplorer()
     {
+        if (folder == null)
+            return;
+
         var platformService = Mvx.IoCProvider.Resolve<IPlatformServices>();
 
         // launch Explorer like Windows Search results
