@@ -331,6 +331,8 @@ namespace Nordetia.ViewModels
                     KeepJpeg = WorkspaceState.KeepJpeg;
                     KeepPng = WorkspaceState.KeepPng;
                     KeepTiff = WorkspaceState.KeepTiff;
+                    KeepHeic = WorkspaceState.KeepHeic;
+                    KeepRaw = WorkspaceState.KeepRaw;
                     IncludePhotosWithZeroFaces = WorkspaceState.IncludePhotosWithZeroFaces;
                     IncludeAllSelectedPeople = WorkspaceState.IncludeAllSelectedPeople;
                     IncludePhotosWithOnlyPeople = WorkspaceState.IncludePhotosWithOnlyPeople;
@@ -738,6 +740,7 @@ namespace Nordetia.ViewModels
             // The source is created on the calling thread before Task.Run, so a cancel issued
             // right after this method returns reaches the new search.
             searchCancelTokenSource = new CancellationTokenSource();
+            var cancelTokenSource = searchCancelTokenSource;
             // Set after ClearResults so the results view already shows an empty list when it
             // enters the executing state.
             ProcessingSearchRequest = true;
@@ -798,15 +801,14 @@ namespace Nordetia.ViewModels
                             .OrderBy(i => i.Name)
                             .ThenBy(i => i.Path);
 
-                        // The token is read from the field at this point. UpdateFilters replaces
-                        // the field when a new search starts, and the finally block sets it to
-                        // null. A later read could therefore see another search's source or null.
-                        var query = await t.ToListAsync(searchCancelTokenSource.Token);
+                        // The token comes from this search's own source, captured before the task
+                        // started, so a later search replacing the field does not affect it.
+                        var query = await t.ToListAsync(cancelTokenSource.Token);
 
                         // Throws if a cancellation arrived after the query finished. The catch
                         // below then clears the results on the UI thread, so a cancelled search
                         // never pushes a stale list to the view.
-                        searchCancelTokenSource.Token.ThrowIfCancellationRequested();
+                        cancelTokenSource.Token.ThrowIfCancellationRequested();
 
                         // Deduplicate by NordetiaImageId: multiple ImageFile rows can share the same NordetiaImageId
                         // (JPEG + RAW, exact duplicates, etc.). The photo is what matters for the search results.
@@ -877,14 +879,17 @@ namespace Nordetia.ViewModels
                 finally
                 {
                     // Reset runs on the main thread whatever the outcome (success, cancellation or
-                    // error), so the busy flag and the Completed status always pair with the
-                    // Started status raised before the task.
+                    // error), so the Completed status always pairs with the Started status raised
+                    // before the task. The busy flag is reset only by the latest search.
                     InvokeOnMainThread(() =>
                     {
-                        this.ProcessingSearchRequest = false;
-                        // Clearing the source here means CancelExistingSearches does nothing until
-                        // the next search creates a new one.
-                        this.searchCancelTokenSource = null;
+                        if (this.searchCancelTokenSource == cancelTokenSource)
+                        {
+                            this.ProcessingSearchRequest = false;
+                            // Clearing the source here means CancelExistingSearches does nothing until
+                            // the next search creates a new one.
+                            this.searchCancelTokenSource = null;
+                        }
                         this.applicationManagerService.RaiseCommandProcessingStatusChanged(this, CommandProcessingStatus.Complete);
                     });
                 }
