@@ -202,10 +202,9 @@ public partial class StatsViewModel : WorkspaceViewModel<object, StatsViewModelS
                             if (!loadedImageFiles.TryGetValue(face.NordetiaImageId.Value, out var imageData))
                                 continue;
                             // Skips faces with empty, negative or out-of-bounds regions before
-                            // cropping. Both Right and Bottom are compared against the thumbnail
-                            // width, so a face is kept only if its bottom edge also fits within
-                            // that width.
-                            if (face.Coordinates.IsEmpty || face.Coordinates.X < 0 || face.Coordinates.Y < 0 || face.Coordinates.Right > imageData.Width || face.Coordinates.Bottom > imageData.Width)
+                            // cropping. Right is compared against the thumbnail width and Bottom
+                            // against the thumbnail height.
+                            if (face.Coordinates.IsEmpty || face.Coordinates.X < 0 || face.Coordinates.Y < 0 || face.Coordinates.Right > imageData.Width || face.Coordinates.Bottom > imageData.Thumbnail.Height)
                                 continue;
                             var thumbnail = thumbnailService.ExtractFaceThumbnail(imageData.Thumbnail, face.Coordinates, imageData.Width);
                             token.ThrowIfCancellationRequested();
