@@ -816,7 +816,7 @@ namespace Nordetia.ViewModels
 
         private void LibraryService_LibraryAdded(object sender, EventArgs e)
         {
-            IsNavigateToSettingsPromptDisplayed = libraryService.GetLibraries().Count <= 1;
+            IsNavigateToSettingsPromptDisplayed = libraryService.GetLibraries().Count < 1;
         }
 
         private void SetupSuggestionsEntityView(Predicate<TrackedSuggestion> filter)
@@ -1513,7 +1513,7 @@ namespace Nordetia.ViewModels
                 await RaisePropertyChanged(nameof(IsPersonNavArrowsEnabled));
 
                 // One prompt at a time. The arrows stay disabled until the finally block has run.
-                semaphoreSlim.Wait();
+                await semaphoreSlim.WaitAsync();
 
                 try
                 {
@@ -1715,7 +1715,7 @@ namespace Nordetia.ViewModels
         {
             // The range is anchored on the last single selection. Ctrl-free range selection
             // without one does nothing.
-            if (lastSelectedSuggestionItem is null)
+            if (lastSelectedSuggestionItem is null || !SuggestionViewModels.Contains(lastSelectedSuggestionItem))
                 return; // should never happen, but just in case we'll be safe
 
             bool foundLast = false;
@@ -1726,7 +1726,7 @@ namespace Nordetia.ViewModels
                 {
                     foundCurrent = true;
                 }
-                else if (vm == lastSelectedSuggestionItem)
+                if (vm == lastSelectedSuggestionItem)
                 {
                     foundLast = true;
                 }
@@ -2543,9 +2543,8 @@ namespace Nordetia.ViewModels
                 {
                     var nordetiaImage = await nordetiaImageService.GetNordetiaImageFiles(suggestionVM.Suggestion.NordetiaImageId);
                     var imageFile = nordetiaImage.ImageFiles.FirstOrDefault();
-                    if (imageFile is not null)
+                    if (imageFile is not null && selectedFaceIds.TryAdd(imageFile.NordetiaImageId, suggestionVM.Suggestion.FaceId))
                     {
-                        selectedFaceIds.Add(imageFile.NordetiaImageId, suggestionVM.Suggestion.FaceId);
                         imageFiles.Add(nordetiaImage.ImageFiles.FirstOrDefault());
                     }
                 }
