@@ -523,7 +523,7 @@ namespace Nordetia.ViewModels
         {
             // Without an anchor from an earlier click there is no range, so shift-click does
             // nothing.
-            if (lastSelectedFaceItem == null)
+            if (lastSelectedFaceItem == null || !UnidentifiedFaceViewModels.Contains(lastSelectedFaceItem))
             {
                 return;
             }
@@ -539,7 +539,7 @@ namespace Nordetia.ViewModels
                 {
                     lastClickedItemReached = true;
                 }
-                else if (wvm == lastSelectedFaceItem)
+                if (wvm == lastSelectedFaceItem)
                 {
                     incrementer = true;
                 }
@@ -629,11 +629,16 @@ namespace Nordetia.ViewModels
 
         #region IPhotoDetailsPaneParent Implementation
 
+        private int photoDetailsPaneUpdateCount;
+
         /// <summary>
         /// Updates the list of images selected and their photo detail images.
         /// </summary>
         private async Task UpdateImagesInPhotoDetailsPaneAsync()
         {
+            // Calls are not awaited and can overlap; a call overtaken by a later one leaves the
+            // pane to it, so an older selection never replaces a newer one.
+            int updateNumber = ++photoDetailsPaneUpdateCount;
             // A set is used so several faces from the same photo show that photo once.
             ISet<NordetiaImage> imagesToDisplay = new HashSet<NordetiaImage>();
             // update the images being displayed in the photo details pane to those associated with this face
@@ -643,7 +648,7 @@ namespace Nordetia.ViewModels
             // Image files are loaded inside one read-only scope for all selected faces.
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                foreach (var faceViewModel in SelectedFaces)
+                foreach (var faceViewModel in SelectedFaces.ToList())
                 {
                     long? nordetiaImageId = faceViewModel.Face.NordetiaImageId;
                     // Counted before the image check, so a face without an image still counts
@@ -657,6 +662,7 @@ namespace Nordetia.ViewModels
                         lastSelectedTrackedFaceIterated = faceViewModel.Face;
                     }
                 }
+                if (updateNumber != photoDetailsPaneUpdateCount) return;
                 PhotoDetailsPane?.UpdateDisplayedImages(imagesToDisplay);
             }
 
