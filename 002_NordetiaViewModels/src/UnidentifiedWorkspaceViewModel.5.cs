@@ -340,7 +340,7 @@ namespace Nordetia.ViewModels
                             // 1. ClusterOpRemove operation corresponding to the Current Index
                             // 2. Actual deletions of isolated faces corresponding to the Current Index
 
-                            if (!selectedClusterInfo.IsItemOperationRemove && selectedClusterInfo?.NextIndex != null && !selectedClusterInfo.IsItemAssigned)
+                            if (!selectedClusterInfo.IsItemOperationRemove && selectedClusterInfo?.NextIndex != null)
                             {
                                 selectedClusterInfo.Update(selectedClusterInfo.NextIndex.Value,
                                     unidentifiedClustersView[selectedClusterInfo.NextIndex.Value].Id);
