@@ -268,11 +268,17 @@ namespace Nordetia.ViewModels
                 facesWithIntendedActions.Where(vm => vm.IsMarkedForSavingForLater).Select(vm => vm.Face.Id).ToArray(),
                 personAssignedSuggestionsDictionary);
             
-            // The queue is cleared before the command runs, so if Execute throws, the marks are
-            // gone from the queue even though nothing was applied.
+            // The queue is cleared before the command runs, so marks made meanwhile stay queued.
+            // Execute reports a failure by returning false; the cleared marks then go back into
+            // the queue.
+            var queuedFaces = facesWithIntendedActions.ToList();
             facesWithIntendedActions.Clear();
 
-            await CommandManager.Execute(respondToUnidentifiedFacesCommand);
+            if (!await CommandManager.Execute(respondToUnidentifiedFacesCommand))
+            {
+                facesWithIntendedActions.UnionWith(queuedFaces);
+                return;
+            }
             // if we get here, we know that the change has been applied successfully.
 
             ClearSelectedFaces();
@@ -303,9 +309,9 @@ namespace Nordetia.ViewModels
                 IsPersonNavArrowsEnabled = false;
                 await RaisePropertyChanged(() => IsPersonNavArrowsEnabled);
 
-                // The prompt and any commit it starts run one at a time. This is a blocking Wait
-                // on the calling thread, not an await.
-                semaphoreSlim.Wait();
+                // The prompt and any commit it starts run one at a time. The wait is awaited, so
+                // the calling thread is not blocked.
+                await semaphoreSlim.WaitAsync();
                 try
                 {
                     var navigateAndCommitDialogResult = dialogService.ConfirmDialogYesNoCancel(Strings.Suggested_Navigate_ExistingIntendedAction_Body, Strings.Suggested_Navigate_ExistingIntendedAction_Title);
