@@ -9,7 +9,7 @@ namespace Nordetia.Repository.Migrations
         {
             // Marking the column non-nullable with a default lets existing Settings rows gain it
             // without holding null.
-            migrationBuilder.AddColumn<bool>(
+            migrationBuilder.AddColumn<int>(
                 name: "FaceThumbnailWidthSetting",
                 table: "Settings",
                 nullable: false,
