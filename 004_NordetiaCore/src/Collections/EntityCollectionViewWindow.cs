@@ -67,7 +67,7 @@ namespace Nordetia.Core.Collections
             {
                 // The window shrinks when the source ends before the page does. For example, with
                 // startIndex 20, limit 10 and 25 source items, Count is 5.
-                return Math.Min(GetEndIndex(), collectionView.Count) - startIndex;
+                return Math.Max(0, Math.Min(GetEndIndex(), collectionView.Count) - startIndex);
             }
         }
 
@@ -208,16 +208,16 @@ namespace Nordetia.Core.Collections
                     // so that only those visible in the current windows is shown
                     // removal indexes are added to a separate collection
                     // Handle out-of-window addition safely
-                    if(startIndex < 0 || startIndex >= collectionView.Count)
+                    if(startIndex < 0 || startIndex + itemsToAdd.Count >= collectionView.Count)
                     {
                         logger.Warn("AddItems encountered invalid startIndex {0} for collection count {1}. Resetting window.", startIndex, collectionView.Count);
                         NotifyCollectionReset();
                         return;
                     }
                     // An insertion before the window shifts every visible item one place to the
-                    // right. The item that now sits at startIndex enters the page at local 0. It
-                    // is read from the source after the insertion has already happened.
-                    itemsToAdd.Add(new Tuple<object, int>(collectionView[startIndex], 0));
+                    // right. Each such insertion brings one more item into the page, read in order
+                    // from startIndex. It is read from the source after the insertion has already happened.
+                    itemsToAdd.Add(new Tuple<object, int>(collectionView[startIndex + itemsToAdd.Count], 0));
                 }
                 else
                 {
@@ -228,10 +228,12 @@ namespace Nordetia.Core.Collections
 
                 // collection can be smaller than the window
                 // no need to ignore it
-                if (GetEndIndex() < collectionView.Count)
+                // The items pushed out of the page now follow the end index, or the inserted
+                // batch when it reaches past the window.
+                if (Math.Max(GetEndIndex(), sourceEndIndex + 1) + itemsToRemove.Count < collectionView.Count)
                 {
                     if(logger.IsTraceEnabled)logger.Trace("removing tail item at index {0}", GetEndIndex());
-                    itemsToRemove.Add(new Tuple<object, int>(collectionView[GetEndIndex()], limit));
+                    itemsToRemove.Add(new Tuple<object, int>(collectionView[Math.Max(GetEndIndex(), sourceEndIndex + 1) + itemsToRemove.Count], limit));
                 }
             }
 
@@ -310,10 +312,10 @@ namespace Nordetia.Core.Collections
                         NotifyCollectionReset();
                         return;
                     }
-                    // A removal before the window shifts the page one place to the left. The first
-                    // visible slot is reported as removed at local 0, using the item now at
-                    // startIndex in the source.
-                    itemsToRemove.Add(new Tuple<object, int>(collectionView[startIndex], 0));
+                    // A removal before the window shifts the page one place to the left. The item
+                    // that left the front of the page, now just before startIndex in the source,
+                    // is reported as removed.
+                    itemsToRemove.Add(new Tuple<object, int>(collectionView[startIndex - Math.Min(oldItems.Count, startIndex - oldStartingIndex) + itemsToRemove.Count], 0));
                 }
                 else
                 {
@@ -332,12 +334,12 @@ namespace Nordetia.Core.Collections
                 if (endIdx < collectionView.Count)
                 {
                     if(logger.IsTraceEnabled)logger.Trace("Appending item to fill last index at {0}", GetEndIndex());
-                    int tailIndex = GetEndIndex() - 1;
+                    int tailIndex = GetEndIndex() - Math.Min(oldItems.Count, GetEndIndex() - oldStartingIndex) + itemsToAdd.Count;
                     // A source shorter than the window has no item at the tail position, so
                     // nothing is appended.
                     if (tailIndex >= 0 && tailIndex < collectionView.Count)
                     {
-                        itemsToAdd.Add(new Tuple<object, int>(collectionView[GetEndIndex() - 1], limit - 1));
+                        itemsToAdd.Add(new Tuple<object, int>(collectionView[tailIndex], limit - 1));
                     }
                 }
             }
@@ -469,7 +471,7 @@ namespace Nordetia.Core.Collections
             // returns false.
             for (int i = startIndex; i < GetEndIndex() && i < collectionView.Count; i++)
             {
-                if (collectionView[i].Equals(value))
+                if (object.Equals(collectionView[i], value))
                     return true;
             }
             return false;
@@ -569,7 +571,7 @@ namespace Nordetia.Core.Collections
             for (int i = startIndex; i < GetEndIndex() && i < collectionView.Count; i++)
             {
                 // A match is returned as a window-local index, not as a source index.
-                if (collectionView[i].Equals(value))
+                if (object.Equals(collectionView[i], value))
                     return SourceIndexToLocalIndex(i);
             }
             return -1;
