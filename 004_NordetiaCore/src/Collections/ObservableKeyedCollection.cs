@@ -289,8 +289,9 @@ namespace Nordetia.Core.Collections
             }
             finally
             {
-                // Cleared every time so the next batch starts counting from zero.
-                suppressedEventCount = 0;
+                // Cleared when the outermost batch ends so the next batch starts counting from zero.
+                if (suppressEvents <= 0)
+                    suppressedEventCount = 0;
             }
         }
 
