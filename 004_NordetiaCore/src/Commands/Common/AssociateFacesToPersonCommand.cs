@@ -188,6 +188,8 @@ namespace Nordetia.Core.Commands.Common
                             if (person == null || string.IsNullOrEmpty(person.Name))
                                 await FaceRecognitionService.ResetSubject(new string[] { trackedFace.ExternalId });
                         }
+                        else
+                            await FaceRecognitionService.ResetSubject(new string[] { trackedFace.ExternalId });
                     }
                 }
                 AddExternalFacesToMonitorList(apiTrackedFaces.Select(f => f.ExternalId).ToArray());
