@@ -114,6 +114,7 @@ namespace Nordetia.Core.Commands.Common
 
 			using (var dbContext = DbContextScopeFactory.Create())
 			{
+				int removedRelations = 0;
 				foreach (var trackedImageKeywordRelation in trackedImageKeywordRelations)
 				{                    
 					// The relation's own id, not an image id, is used for the lookup.
@@ -122,12 +123,15 @@ namespace Nordetia.Core.Commands.Common
                     NordetiaImageKeyword imageKeywordRelation = await nordetiaImageKeywordService.FindAsync(imageId);
 					entityChangeTracker.DeleteImageKeyword(imageKeywordRelation);
 					await nordetiaImageKeywordService.DeleteAsync(imageKeywordRelation, false);
+					removedRelations++;
 					entityChangeTracker.AddImageWithDirtyMetadata(trackedImageKeywordRelation.NordetiaImageId, Repository.Enums.MetadataSections.Keywords);
 
-					// Counts links still in the query before the save; at one or fewer the keyword
-					// itself is deleted along with its last link.
-					var existingKeywordRelations = nordetiaImageKeywordService.GetQueryable().Where(ik => ik.Keyword.Text == keyword).ToList();
-					if (existingKeywordRelations.Count() <= 1)
+					// Counts links still in the query before the save, which include those removed
+					// above; when no other link remains the keyword itself is deleted along with its
+					// last link.
+					long relationKeywordId = imageKeywordRelation.KeywordId;
+					var existingKeywordRelations = nordetiaImageKeywordService.GetQueryable().Where(ik => ik.KeywordId == relationKeywordId).ToList();
+					if (existingKeywordRelations.Count() <= removedRelations)
 					{
 						Keyword keywordToAssociate = await keywordService.FindAsync(imageKeywordRelation.KeywordId);
 						entityChangeTracker.DeleteKeyword(keywordToAssociate);
