@@ -11,8 +11,7 @@ namespace Nordetia.Core.Commands.Common
 {
     /// <summary>
     /// Sets one location on a set of images inside a single database scope. Undo later reads
-    /// PreviousLocations, which has an entry only for images that already had some location when
-    /// Execute ran.
+    /// PreviousLocations, which has an entry for each image found when Execute ran.
     /// </summary>
     public class AssociateLocationToImageCommand : BaseUndoableImagingCommand
     {
@@ -64,14 +63,17 @@ namespace Nordetia.Core.Commands.Common
                     if (image != null)
                     {
                         // A single coordinate or any non-blank address field is enough to count as
-                        // an existing location. An image with none of these gets no entry for
-                        // Undo.
+                        // an existing location. An image with none of these gets an empty entry so
+                        // Undo clears it.
                         if (image.GpsLatLocation != null || image.GpsLonLocation != null || !string.IsNullOrWhiteSpace(image.AddressCountry) ||
                             !string.IsNullOrWhiteSpace(image.AddressRegion) || !string.IsNullOrWhiteSpace(image.AddressCity) || !string.IsNullOrWhiteSpace(image.AddressLine))
                         {
-                            /* NOTE: Only add the previous location if there was one. */
                             LocationDetails previousLocation = new LocationDetails(image);
                             PreviousLocations.Add(imageId, previousLocation);
+                        }
+                        else
+                        {
+                            PreviousLocations.Add(imageId, new LocationDetails(image));
                         }
 
                         image.AddressCountry = location.Country;
@@ -99,6 +101,7 @@ namespace Nordetia.Core.Commands.Common
 
         public override Task Redo()
         {
+            PreviousLocations.Clear();
             return Execute();
         }
 
