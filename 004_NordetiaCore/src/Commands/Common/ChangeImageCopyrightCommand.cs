@@ -47,6 +47,7 @@ namespace Nordetia.Core.Commands.Common
 
             using (var dbContext = DbContextScopeFactory.Create())
             {
+                previousCopyrights.Clear();
                 foreach (long imageId in imageIds)
                 {
                     NordetiaImage image = await nordetiaImageService.FindAsync(imageId);
