@@ -85,9 +85,20 @@ public class ChangePersonThumbnailCommand : UndoableCommand
     public override async Task Undo()
     {
         var entityChangeTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
-        // Undo goes through UpdateThumbnail outside a write scope, then reads the person back in a
-        // read-only scope to publish it.
-        await peopleService.UpdateThumbnail(personId, previousThumbnailId.Value);
+        // Undo goes through UpdateThumbnail outside a write scope (or clears the thumbnail in a write
+        // scope when there was none), then reads the person back in a read-only scope to publish it.
+        if (previousThumbnailId.HasValue)
+            await peopleService.UpdateThumbnail(personId, previousThumbnailId.Value);
+        else
+        {
+            using (var dbContext = DbContextScopeFactory.Create())
+            {
+                var personToRestore = await peopleService.FindAsync(personId);
+                personToRestore.ThumbnailId = previousThumbnailId;
+                await peopleService.UpdateAsync(personToRestore);
+                await dbContext.SaveChangesAsync();
+            }
+        }
         using (var dbContextScope = DbContextScopeFactory.CreateReadOnly())
         {
             var person = await peopleService.FindAsync(personId);
