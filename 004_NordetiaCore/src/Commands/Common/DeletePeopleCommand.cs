@@ -220,7 +220,7 @@ namespace Nordetia.Core.Commands.Common {
                     // Every PersonId in the affected faces belongs to a deleted person, because
                     // the faces were collected per deleted person.
                     TrackedPerson originalPerson = peopleToDelete.Where(p => p.Id == personId).FirstOrDefault();
-                    TrackedFace[] trackedFaces = affectedFaces.Where(f => f.PersonId != null && f.PersonId == personId).ToArray();
+                    TrackedFace[] trackedFaces = apiTrackedFaces.Where(f => f.PersonId != null && f.PersonId == personId).ToArray();
                     string[] personFaceIds = trackedFaces.Select(f => f.ExternalId).ToArray();
                     // Only faces that meet the suggestion quality threshold get their subject
                     // restored. All of the person's faces are still monitored.
