@@ -13,7 +13,7 @@ namespace Nordetia.Core.Commands.Common
 	/// </summary>
 	public class DeletePersonGroupCommand : UndoableCommand
 	{
-		private readonly long groupId;
+		private long groupId;
 		private PersonGroup? snapshot;
 
 		public DeletePersonGroupCommand(long groupId)
@@ -81,7 +81,8 @@ namespace Nordetia.Core.Commands.Common
 			using (IDbContextScope scope = DbContextScopeFactory.Create())
 			{
 				// The restored group gets a new Id from the database; the snapshot Id is not
-				// reused, so anything holding the old Id will not find it.
+				// reused. The command keeps the new Id for Redo, but anything else holding the old
+				// Id will not find it.
 				var restored = new PersonGroup
 				{
 					Name = snapshot.Name,
@@ -93,6 +94,7 @@ namespace Nordetia.Core.Commands.Common
 				// This first save is needed so restored.Id is assigned before members are added
 				// under it.
 				await scope.SaveChangesAsync();
+				groupId = restored.Id;
 
 				// Restore group memberships
 				if (snapshot.Members != null && snapshot.Members.Count > 0)
