@@ -10,8 +10,8 @@ using Nordetia.Core.Services.FileProcessing;
 namespace Nordetia.Core.Commands.Common
 {
 	/// <summary>
-	/// Removes one keyword from a set of images; the keyword itself is deleted when no more than
-	/// one image still uses it.
+	/// Removes one keyword from a set of images; the keyword itself is deleted when no image
+	/// still uses it.
 	/// </summary>
 	public class DisassociateKeywordFromImageCommand : BaseUndoableImagingCommand
 	{
@@ -70,8 +70,8 @@ namespace Nordetia.Core.Commands.Common
 				// Cleanup unused Keywords
 				var imagesAssociatedToKeyword = await nordetiaImageKeywordService.GetImagesAssociatedWithKeyword(keywordId);
 				// The count is taken before the save, so it may still include the relations
-				// removed above; a count of zero or one deletes the keyword.
-				if (imagesAssociatedToKeyword.Count <= 1)
+				// removed above; the keyword is deleted when no other relation remains.
+				if (imagesAssociatedToKeyword.Count <= affectedImageIds.Count)
 				{
 					var keywordToRemove = await keywordService.FindAsync(keywordId);
 					// The text is kept so Undo can recreate the keyword; the recreated one gets a
@@ -128,6 +128,7 @@ namespace Nordetia.Core.Commands.Common
 				}
 				// Propagate DB context changes
 				await dbContext.SaveChangesAsync();
+				keywordId = keywordToAssociate.Id;
 			}
 
 			// Propagate EntityChangeTracker changes
