@@ -134,12 +134,12 @@ public class RespondToUnidentifiedFacesCommand : UndoableCommand
 
                 if (person == null)
                 {
-                    // Only the first face supplies the new person's thumbnail. If that face has no
-                    // thumbnail, the whole command returns before anything is saved, and earlier
-                    // changes in the scope are dropped.
+                    // Only the first face supplies the new person's thumbnail. If that face is
+                    // missing or has no thumbnail, the whole command returns before anything is
+                    // saved, and earlier changes in the scope are dropped.
                     long faceId = personAssignedFacesDictionary[personName].FirstOrDefault();
-                    Face associatedFace = await faceService.FindAsync(faceId);
-                    if (associatedFace.ThumbnailId is not null)
+                    Face? associatedFace = await faceService.FindAsync(faceId);
+                    if (associatedFace?.ThumbnailId is not null)
                     {
                         person = peopleService.CreateNewIdentifiedPerson(personName, (long)associatedFace.ThumbnailId);
                     }
@@ -159,7 +159,12 @@ public class RespondToUnidentifiedFacesCommand : UndoableCommand
 
                 foreach (var faceId in personAssignedFacesDictionary[personName])
                 {       
-                    Face face = await faceService.FindAsync(faceId);
+                    Face? face = await faceService.FindAsync(faceId);
+                    if (face == null)
+                    {
+                        logger.Warn("!! Warning !! FaceId: {0} was requested for assignment but was not found in the local db", faceId);
+                        continue;
+                    }
                     if (face.PersonId.HasValue)
                         await ClearExistingPerson(entityChangeTracker, peopleService, face.PersonId.Value);
 
