@@ -65,6 +65,7 @@ namespace Nordetia.Core.Commands.Special
                 DbContextFactory dbFactory = Mvx.IoCProvider.Resolve<IDbContextFactory>() as DbContextFactory;
                 string nordetiaThumbsDbFilePath = Path.Combine(dbFactory.DbFolderPath, "ttpthumbs.db");
                 string backupThumbsDbFilePath = Path.Combine(dbFactory.DbFolderPath, "ttpthumbs.db.bak");
+                Dictionary<long, Action<Face>> faceRestores = new Dictionary<long, Action<Face>>();
                 try
                 {
                     // delete preexisting backup if one exists
@@ -122,8 +123,8 @@ namespace Nordetia.Core.Commands.Special
                     while (bContinue)
                     {
                         // Each page gets its own tracker and scope, so changes are saved and
-                        // published page by page. A failure midway leaves the earlier pages
-                        // committed.
+                        // published page by page. After a failure midway the catch block sets the
+                        // faces of the earlier, committed pages back.
                         IEntityChangeTracker entityChangeTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
                         using (IDbContextScope dbContextScope = DbContextScopeFactory.Create())
                         {
@@ -146,6 +147,8 @@ namespace Nordetia.Core.Commands.Special
                                     Thumbnail thumbnail = thumbnailService.GenerateScaledFaceThumbnail(face.NordetiaImage, face.NordetiaImage.ImageFiles.First(), face);
                                     await thumbnailService.SaveThumbnail(thumbnail);
 
+                                    var originalThumbnailId = face.ThumbnailId;
+                                    faceRestores[face.Id] = f => f.ThumbnailId = originalThumbnailId;
                                     face.ThumbnailId = thumbnail.Id;
                                     faceService.Update(face);
                                     entityChangeTracker.AddModifiedFace(face);
@@ -186,8 +189,24 @@ namespace Nordetia.Core.Commands.Special
                     // restore backup
                     try
                     {
-                        // Restores only the thumbnail file. Face and person rows already saved
-                        // with new thumbnail ids are not rolled back.
+                        // Face rows already saved with new thumbnail ids are set back to their
+                        // previous ids before the thumbnail file is restored.
+                        using (IDbContextScope revertScope = DbContextScopeFactory.Create())
+                        {
+                            IEntityChangeTracker revertTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
+                            foreach (KeyValuePair<long, Action<Face>> restore in faceRestores)
+                            {
+                                Face face = faceService.Find(restore.Key);
+                                if (face == null)
+                                    continue;
+                                restore.Value(face);
+                                faceService.Update(face);
+                                revertTracker.AddModifiedFace(face);
+                            }
+                            await revertScope.SaveChangesAsync();
+                            await revertTracker.PublishChangesToDataProvider();
+                        }
+
                         IOUtilities.DeleteFile(nordetiaThumbsDbFilePath);
                         File.Copy(backupThumbsDbFilePath, nordetiaThumbsDbFilePath);
                         IOUtilities.DeleteFile(backupThumbsDbFilePath);
