@@ -50,11 +50,14 @@ namespace Nordetia.Core.Commands.Special
 				List<string> filesToDelete = this.platformServices.GetDataFilesList();
 
 				// Copy all files to a temp folder before deleting
-				DirectoryInfo tempLocation = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nordetia_temp"));
+				string tempFolder = Path.Combine(Path.GetTempPath(), "nordetia_temp");
+				if (Directory.Exists(tempFolder))
+					Directory.Delete(tempFolder, true);
+				DirectoryInfo tempLocation = Directory.CreateDirectory(tempFolder);
 				foreach (string file in filesToDelete)
 				{
 					if (File.Exists(file))
-						File.Copy(file, Path.Combine(tempLocation.FullName, Path.GetFileName(file)));
+						File.Copy(file, Path.Combine(tempLocation.FullName, filesToDelete.IndexOf(file) + "_" + Path.GetFileName(file)));
 				}
 
 				try
@@ -87,10 +90,10 @@ namespace Nordetia.Core.Commands.Special
 						{
 							logger.Info("Restoring '{0}'", file);
 
-							string tempCopy = Path.Combine(tempLocation.FullName, Path.GetFileName(file));
+							string tempCopy = Path.Combine(tempLocation.FullName, filesToDelete.IndexOf(file) + "_" + Path.GetFileName(file));
 
 							if (File.Exists(tempCopy))
-								File.Copy(Path.Combine(tempLocation.FullName, Path.GetFileName(file)), file);
+								File.Copy(tempCopy, file);
 						}
 					}
 
