@@ -111,6 +111,11 @@ namespace Nordetia.Core.Commands.Suggestions
 
                     Face associatedFace = await faceService.FindAsync(suggestion.FaceId);
                     Person person = await peopleService.FindAsync(suggestion.PersonId);
+                    if (person == null)
+                    {
+                        logger.Warn("Unable to load Person with Id {0}", suggestion.PersonId);
+                        continue;
+                    }
 
                     // removing person from face if it already has a person, but a different one
                     long? dummyPersonId = associatedFace.PersonId;
@@ -163,6 +168,11 @@ namespace Nordetia.Core.Commands.Suggestions
                     await faceService.UpdateAsync(face, immediateCommit: false);
 
                     Person person = await peopleService.FindAsync(suggestion.PersonId);
+                    if (person == null)
+                    {
+                        logger.Warn("Unable to load Person with Id {0}", suggestion.PersonId);
+                        continue;
+                    }
                     entityChangeTracker.AddModifiedPerson(person);
 
                     // also tell cloud API centre track suggestion -> add face rejection
@@ -207,10 +217,15 @@ namespace Nordetia.Core.Commands.Suggestions
                     entityChangeTracker.AddModifiedFace(associatedFace);
 
                     Person person = await peopleService.FindAsync(suggestion.PersonId);
-                    entityChangeTracker.AddModifiedPerson(person);
+                    if (person != null)
+                    {
+                        entityChangeTracker.AddModifiedPerson(person);
 
-                    // also tell cloud API centre track suggestion -> add face rejection
-                    AddRejectedExternalFace(person.Name, associatedFace.ExternalId);
+                        // also tell cloud API centre track suggestion -> add face rejection
+                        AddRejectedExternalFace(person.Name, associatedFace.ExternalId);
+                    }
+                    else
+                        logger.Warn("Unable to load Person with Id {0}", suggestion.PersonId);
 
                     // only if we have an external face id, do we want to delete (otherwise theres nothing to delete)
                     if (!string.IsNullOrEmpty(associatedFace.ExternalId))
@@ -250,6 +265,11 @@ namespace Nordetia.Core.Commands.Suggestions
                     entityChangeTracker.AddModifiedFace(associatedFace);
 
                     Person person = await peopleService.FindAsync(suggestion.PersonId);
+                    if (person == null)
+                    {
+                        logger.Warn("Unable to load Person with Id {0}", suggestion.PersonId);
+                        continue;
+                    }
                     entityChangeTracker.AddModifiedPerson(person);
 
                     // also tell cloud API centre track suggestion -> add face rejection
