@@ -444,7 +444,7 @@ namespace Nordetia.Core
 
         public static string SanitizeFolderName(string folderName)
         {
-            return string.Concat(folderName.Split(Path.GetInvalidPathChars()));
+            return string.Concat(folderName.Split(Path.GetInvalidFileNameChars()));
         }
 
     }
