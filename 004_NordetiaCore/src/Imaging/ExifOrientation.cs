@@ -20,11 +20,11 @@ namespace Nordetia.Core.Imaging
         public static readonly ExifOrientation TopRight = new ExifOrientation("TopRight", 2, RotateFlipType.RotateNoneFlipX, 0, false); // mirrored 
         public static readonly ExifOrientation BottomRight = new ExifOrientation("BottomRight", 3, RotateFlipType.Rotate180FlipNone, 180, false);
         public static readonly ExifOrientation BottomLeft = new ExifOrientation("BottomLeft", 4, RotateFlipType.Rotate180FlipX, 180, false); // mirrored 
-        public static readonly ExifOrientation LeftTop = new ExifOrientation("LeftTop", 5, RotateFlipType.Rotate90FlipX, 90, false);
-        public static readonly ExifOrientation RightTop = new ExifOrientation("RightTop", 6, RotateFlipType.Rotate90FlipNone, 90, false);
-        public static readonly ExifOrientation RightBottom = new ExifOrientation("RightBottom", 7, RotateFlipType.Rotate270FlipX, 270, false); // mirrored 
+        public static readonly ExifOrientation LeftTop = new ExifOrientation("LeftTop", 5, RotateFlipType.Rotate90FlipX, 90, true);
+        public static readonly ExifOrientation RightTop = new ExifOrientation("RightTop", 6, RotateFlipType.Rotate90FlipNone, 90, true);
+        public static readonly ExifOrientation RightBottom = new ExifOrientation("RightBottom", 7, RotateFlipType.Rotate270FlipX, 270, true); // mirrored 
         /// <summary>
-        /// This is the only instance whose ImageDimensionsAreInverted flag is set to true.
+        /// Ordinals 5 to 8 are the instances whose ImageDimensionsAreInverted flag is set to true.
         /// </summary>
         public static readonly ExifOrientation LeftBottom = new ExifOrientation("LeftBottom", 8, RotateFlipType.Rotate270FlipNone, 270, imageDimensionsAreInverted: true);
 
