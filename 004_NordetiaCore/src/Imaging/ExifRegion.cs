@@ -149,8 +149,8 @@ namespace Nordetia.Core.Imaging
 			//width and height flipped because image was rotated
 			Height = (int)(_region.Height * _parentHeight);
 			Width = (int)(_region.Width * _parentWidth);
-			// In this case, half the width is subtracted from Left rather than added to it.
-			X = (int)((_region.Left - _region.Width / 2) * _parentHeight);
+			// In this case, half the width is added to Left, giving the horizontal centre.
+			X = (int)((_region.Left + _region.Width / 2) * _parentHeight);
 			Y = (int)(((1-_region.Top) - _region.Height / 2) * _parentWidth);
 		}
 
@@ -179,8 +179,8 @@ namespace Nordetia.Core.Imaging
 			Height = (int)(_region.Width * _parentHeight);
 			Width = (int)(_region.Height * _parentWidth);
 
-			// Half the width is subtracted from Left here, without mirroring the axis.
-			X = (int)((_region.Left - _region.Width / 2) * _parentHeight);
+			// Half the width is added to Left here, without mirroring the axis.
+			X = (int)((_region.Left + _region.Width / 2) * _parentHeight);
 
 			Y = (int)(((1-_region.Top) - _region.Height / 2) * _parentWidth);
 		}
