@@ -28,6 +28,8 @@ namespace Nordetia.Core.Imaging
 			// Anything after the end-of-image marker is cut off first, so data appended to a file
 			// does not change the hash.
 			var jpegData = TruncateAtJpegEoi( imageBytes );
+			if ( jpegData == null || jpegData.Length == 0 )
+				return null;
 			var fragments = CreateJpegFragments( jpegData );
 			// fragments is never null here; this check only guards against an empty list.
 			if ( fragments == null || fragments.Count <= 0 )
