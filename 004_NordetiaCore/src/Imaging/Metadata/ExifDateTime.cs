@@ -88,7 +88,7 @@ public class ExifDateTime
     /// Returns string representation of the underlying DateTime
     /// </summary>
     /// <returns>String representation</returns>
-    public string ToString()
+    public override string ToString()
     {
         // Uses the current culture's format, not the EXIF form.
         return dateTime.ToString();
