@@ -84,6 +84,10 @@ public static class JalroliaModelExtensions
     public static List<JalroliaPersonData> ReadJalroliaPersonDataList(this XmlReader reader)
     {
         var jalroliaPersonDataList = new List<JalroliaPersonData>();
+        if (reader.IsEmptyElement)
+        {
+            return jalroliaPersonDataList;
+        }
         
         while (reader.Read())
         {
@@ -116,7 +120,7 @@ public static class JalroliaModelExtensions
         var jalroliaPersonData = new JalroliaPersonData();
         while (reader.Read())
         {
-            if (reader.NodeType == XmlNodeType.Element)
+            while (reader.NodeType == XmlNodeType.Element && reader.Name is "Name" or "X" or "Y" or "W" or "H")
             {
                 switch (reader.Name)
                 {
@@ -155,6 +159,15 @@ public static class JalroliaModelExtensions
         var jalroliaFileData = new JalroliaFileData();
         while (reader.Read())
         {
+            // Reading Path or ImageId leaves the reader on the next node, which in non-indented
+            // XML is already the next element, so it is looked at before Read() moves on.
+            while (reader.NodeType == XmlNodeType.Element && reader.Name is "Path" or "ImageId")
+            {
+                if (reader.Name == "Path")
+                    jalroliaFileData.Path = reader.ReadElementContentAsString();
+                else
+                    jalroliaFileData.ImageId = reader.ReadElementContentAsString();
+            }
             if (reader.NodeType == XmlNodeType.Element)
             {
                 switch (reader.Name)
@@ -165,15 +178,9 @@ public static class JalroliaModelExtensions
                     case "PersonDataCollection":
                         jalroliaFileData.PersonDataCollection = reader.ReadJalroliaPersonDataList();
                         break;
-                    case "Path":
-                        jalroliaFileData.Path = reader.ReadElementContentAsString();
-                        break;
-                    case "ImageId":
-                        jalroliaFileData.ImageId = reader.ReadElementContentAsString();
-                        break;
                 }
             }
-            else if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "FileData")
+            if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "FileData")
             {
                 break;
             }
