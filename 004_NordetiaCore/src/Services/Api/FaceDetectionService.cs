@@ -77,12 +77,17 @@ namespace Nordetia.Core.Services.Api
 
         public async Task<ImageFaceDetectionResult[]> GetCompletedJobs()
         {
+            return await GetCompletedJobs(null);
+        }
+
+        private async Task<ImageFaceDetectionResult[]> GetCompletedJobs(string onlyHandle)
+        {
             var detectionResults = new List<ImageFaceDetectionResult>();
             string[] jobHandles;
             // Handles are copied under the lock so the detector call runs without holding it. Jobs
             // enqueued while that call is awaited are not polled until the next call.
             lock (locker)
-                jobHandles = pendingJobs.Select(p => p.JobHandle).ToArray();
+                jobHandles = pendingJobs.Where(p => onlyHandle == null || p.JobHandle == onlyHandle).Select(p => p.JobHandle).ToArray();
 
             var jobStatusResponses = await faceDetectionApi.GetJobStatus(jobHandles.ToArray());
             if (jobStatusResponses.Any())
@@ -93,7 +98,7 @@ namespace Nordetia.Core.Services.Api
                     {
                         // Any status other than "pending" ends the job and removes it from the
                         // queue, so a non-done status is still returned once as a result.
-                        if (jobStatusResponse.Status != "pending")
+                        if (jobStatusResponse.Status != "pending" && (onlyHandle == null || jobStatusResponse.Handle == onlyHandle))
                         {
                             // A concurrent poll may already have removed this handle, and the
                             // detector may report handles this instance never queued. Either way
@@ -148,13 +153,15 @@ namespace Nordetia.Core.Services.Api
         public async Task<ImageFaceDetectionResult> DetectFacesInImage(NordetiaImage nordetiaImage, ImageFile imageFile)
         {
             // The image file is passed as the job state, so it comes back on the result.
-            await EnqueueImageForDetection(nordetiaImage, imageFile);
-            var jobResults = await GetCompletedJobs();
-            // Polls every 200 ms until some finished job is returned. There is no timeout.
+            var pendingJob = await EnqueueImageForDetection(nordetiaImage, imageFile);
+            if (pendingJob == null)
+                return null;
+            var jobResults = await GetCompletedJobs(pendingJob.JobHandle);
+            // Polls every 200 ms until this image's job is returned. There is no timeout.
             while (!jobResults.Any())
             {
                 await Task.Delay(200);
-                jobResults = await GetCompletedJobs();
+                jobResults = await GetCompletedJobs(pendingJob.JobHandle);
             }
 
             return jobResults[0];
