@@ -253,9 +253,7 @@ namespace Nordetia.Core.Services
                 if (!NordetiaDataProvider.Faces.Any())
                 {
                     Logger.Info("IsFaceTemplateUpgradeNeeded(" + versionKey + ") - No libraries, no settings upgrade required");
-                    // UpdateSetting is async void and is not awaited, so the Completed row may not
-                    // be saved yet when this method returns.
-                    UpdateSetting(versionKey, Status.Completed.ToString());
+                    await UpdateSettingAsync(versionKey, Status.Completed.ToString());
                     lowLevelConfigModel = sdkConfigHandlerService.ReadFile();
                     var actualVersion = lowLevelConfigModel.Detection.DefaultTemplateVersion;
                     if (actualVersion < LATEST_UPGRADE_FACE_TEMPLATES_SDK_VERSION)
@@ -285,7 +283,7 @@ namespace Nordetia.Core.Services
         /// </summary>
         public async Task<bool> CheckUpgradeFaceTemplates(string versionKey)
         {
-            UpdateSetting(versionKey, Status.Scheduled.ToString());
+            await UpdateSettingAsync(versionKey, Status.Scheduled.ToString());
 
             var bgJobManagerService = Mvx.IoCProvider.Resolve<IBackgroundJobManagerService>();
 
@@ -329,7 +327,7 @@ namespace Nordetia.Core.Services
             var checkSetting = await this.upgradeSettingsService.GetUpgradeSettingWithKey(ApplicationUpgradeService.FIX_MISMATCHED_FACE_TEMPLATES_MAY2024);
             if (checkSetting == null)
             {
-                UpdateSetting(ApplicationUpgradeService.FIX_MISMATCHED_FACE_TEMPLATES_MAY2024, Status.Scheduled.ToString());
+                await UpdateSettingAsync(ApplicationUpgradeService.FIX_MISMATCHED_FACE_TEMPLATES_MAY2024, Status.Scheduled.ToString());
             }
             else if (checkSetting.Value == Status.Completed.ToString())
             {
@@ -341,7 +339,7 @@ namespace Nordetia.Core.Services
             if (templateDistribution.Distribution.Count() == 0)
             {
                 Logger.Info("CheckMultipleFaceTemplatesDetected() - No faces in database, marking as completed");
-                UpdateSetting(ApplicationUpgradeService.FIX_MISMATCHED_FACE_TEMPLATES_MAY2024, Status.Completed.ToString());
+                await UpdateSettingAsync(ApplicationUpgradeService.FIX_MISMATCHED_FACE_TEMPLATES_MAY2024, Status.Completed.ToString());
                 return ;
             }
 
@@ -356,7 +354,7 @@ namespace Nordetia.Core.Services
             if (totalFacesToProcess == 0)
             {
                 Logger.Info("CheckMultipleFaceTemplatesDetected() - All faces on same template version, marking as completed");
-                UpdateSetting(ApplicationUpgradeService.FIX_MISMATCHED_FACE_TEMPLATES_MAY2024, Status.Completed.ToString());
+                await UpdateSettingAsync(ApplicationUpgradeService.FIX_MISMATCHED_FACE_TEMPLATES_MAY2024, Status.Completed.ToString());
                 return;
             }
 
@@ -401,11 +399,11 @@ namespace Nordetia.Core.Services
                 if (!NordetiaDataProvider.Faces.Any())
                 {
                     Logger.Info("CheckUpdateSavedForLaterPersonId() - No libraries, no update required");
-                    UpdateSetting(ApplicationUpgradeService.UPDATE_SAVEFORLATER_PERSONID_OCT2023, Status.Completed.ToString());
+                    await UpdateSettingAsync(ApplicationUpgradeService.UPDATE_SAVEFORLATER_PERSONID_OCT2023, Status.Completed.ToString());
                     return;
                 }
                 Logger.Debug("Starting CheckUpdateSavedForLaterPersonId() Scheduling process..");
-                UpdateSetting(ApplicationUpgradeService.UPDATE_SAVEFORLATER_PERSONID_OCT2023, Status.Scheduled.ToString());
+                await UpdateSettingAsync(ApplicationUpgradeService.UPDATE_SAVEFORLATER_PERSONID_OCT2023, Status.Scheduled.ToString());
                 var bgJobManagerService = Mvx.IoCProvider.Resolve<IBackgroundJobManagerService>();
 
                 // Unlike the template paths, this does not wait for IsStopped before scheduling
@@ -453,6 +451,11 @@ namespace Nordetia.Core.Services
         /// refreshes BuildNumber either way.
         /// </summary>
         private async void UpdateSetting(string key, string status)
+        {
+            await UpdateSettingAsync(key, status);
+        }
+
+        private async Task UpdateSettingAsync(string key, string status)
         {
             using (var contextScope = DbContextScopeFactory.Create())
             {
