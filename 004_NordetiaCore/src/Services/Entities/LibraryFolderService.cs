@@ -42,9 +42,10 @@ namespace Nordetia.Core.Services.Entities
                 var libPath = IOUtilities.GetLongPathIfAvailable(RemoveTrailingPathSeparator(library));
                 var p = IOUtilities.GetLongPathIfAvailable(path);
 
-                // This is a plain prefix test, so "C:\Lib2\x" also matches a library at "C:\Lib",
-                // giving relative path "2\x".
-                if(p.StartsWith(libPath, StringComparison.OrdinalIgnoreCase) == false)
+                // The path must start with the library path and then end or go on with a separator,
+                // so "C:\Lib2\x" does not match a library at "C:\Lib".
+                if(p.StartsWith(libPath, StringComparison.OrdinalIgnoreCase) == false
+                    || (p.Length > libPath.Length && p[libPath.Length] != Path.DirectorySeparatorChar && p[libPath.Length] != Path.AltDirectorySeparatorChar))
                     return null; 
 
                 // With library "C:\Lib" and path "C:\Lib\a\b", the relative path is "a\b". An
