@@ -77,13 +77,18 @@ namespace Nordetia.Core.Services.Entities
 
         /// <summary>
         /// Refreshes one cached entry from the database; if the library no longer exists,
-        /// FindAsync's result replaces the cached entry rather than removing it.
+        /// the cached entry is removed.
         /// </summary>
         public async Task SetDirty(long libraryId)
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
                 var library = await FindAsync(libraryId);
+                if (library == null)
+                {
+                    libraryPaths.Remove(libraryId);
+                    return;
+                }
                 // The indexer adds the id when it is not cached yet, so this also works for a
                 // library missing from the cache.
                 libraryPaths[libraryId] = library;
