@@ -57,31 +57,31 @@ namespace Nordetia.Core.Services.Entities
             return trackedEntity;
         }
 
-        public Task<NordetiaImageKeyword> GetByIds(long nordetiaImageId, long keywordId)
+        public async Task<NordetiaImageKeyword> GetByIds(long nordetiaImageId, long keywordId)
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                return GetQueryable().Where(r => 
+                return await GetQueryable().Where(r => 
                     r.NordetiaImageId == nordetiaImageId && r.KeywordId == keywordId).FirstOrDefaultAsync();
             }
         }
 
-        public Task<List<NordetiaImageKeyword>> GetByNordetiaImage(long nordetiaImageId)
+        public async Task<List<NordetiaImageKeyword>> GetByNordetiaImage(long nordetiaImageId)
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
                 // The Keyword navigation is included so that callers can read the keyword of each
                 // link without loading it separately.
-                return GetQueryable().Include(r => r.Keyword).Where(r => 
+                return await GetQueryable().Include(r => r.Keyword).Where(r => 
                     r.NordetiaImageId == nordetiaImageId).ToListAsync();
             }
         }
 
-        public Task<List<NordetiaImageKeyword>> GetImagesAssociatedWithKeyword(long keywordId)
+        public async Task<List<NordetiaImageKeyword>> GetImagesAssociatedWithKeyword(long keywordId)
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                return GetQueryable().Where(r => 
+                return await GetQueryable().Where(r => 
                     r.KeywordId == keywordId).ToListAsync();
             }
         }
