@@ -419,10 +419,10 @@ public NordetiaImage GetNordetiaImage(Library library, string filePath)
             return ExecuteInReadOnlyDbContextScopeAsync(async db =>
             {
                 IQueryable<ImageFile> imageFiles = GetNordetiaImageFilesInFolder(libraryId, folderPath, true);
-                return await imageFiles
-                    .Select(f => string.IsNullOrEmpty(f.Path) ? string.Empty : Path.GetDirectoryName(f.Path))
+                return (await imageFiles.Select(f => f.Path).ToListAsync())
+                    .Select(p => string.IsNullOrEmpty(p) ? string.Empty : Path.GetDirectoryName(p))
                     .Distinct()
-                    .ToListAsync();
+                    .ToList();
             });
         }
 
