@@ -23,13 +23,13 @@ namespace Nordetia.Core.Services.Entities
         {
         }
 
-        public Task<List<Person>> GetPeopleWithSuggestions(int offset, int limit)
+        public async Task<List<Person>> GetPeopleWithSuggestions(int offset, int limit)
         {
-            // The query is returned unawaited, so the read-only scope is disposed before
-            // ToListAsync finishes.
+            // The query is awaited, so the read-only scope stays open until ToListAsync
+            // finishes.
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                return GetQueryable()
+                return await GetQueryable()
                     .Include(p => p.Suggestions)
                     .Include(p => p.Faces)
                     .Where(p => p.Suggestions.Count > 0)
@@ -39,11 +39,11 @@ namespace Nordetia.Core.Services.Entities
             }
         }
 
-        public Task<List<Person>> GetPeopleWithSuggestions()
+        public async Task<List<Person>> GetPeopleWithSuggestions()
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                return GetQueryable()
+                return await GetQueryable()
                     .Include(p => p.Suggestions)
                     .Include(p => p.Faces)
                     .Where(p => p.Suggestions.Count > 0)
@@ -64,7 +64,7 @@ namespace Nordetia.Core.Services.Entities
             }
         }
 
-        public Task<List<Person>> GetPeopleByFilter(string searchText, int limit)
+        public async Task<List<Person>> GetPeopleByFilter(string searchText, int limit)
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
@@ -90,7 +90,7 @@ namespace Nordetia.Core.Services.Entities
                 {
                     predicate = predicate.And(p => p.Name.ToLower().Contains(chunk));
                 }
-                return GetQueryable().Where(predicate)
+                return await GetQueryable().Where(predicate)
                     .OrderBy(p => p.Name).Take(limit)
                     .ToListAsync();
             }
