@@ -155,6 +155,12 @@ namespace Nordetia.Core.Services.Entities
                         this.AddPerson(person.Id, person.Name);
                     }
 
+                    // The nested calls above have already written the updated list.
+                    if (transientPeopleToRemove.Count > 0)
+                    {
+                        return;
+                    }
+
                     var serializedPeople = JsonConvert.SerializeObject(peopleToPersist);
                     var filePath = this.GetFilePath();
                     File.WriteAllText(filePath, serializedPeople);
