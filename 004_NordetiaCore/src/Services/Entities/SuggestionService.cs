@@ -23,13 +23,13 @@ namespace Nordetia.Core.Services.Entities
             this.faceService = faceService;
         }
         
-        public Task<List<Suggestion>> GetAllSuggestionsForPerson(long personId)
+        public async Task<List<Suggestion>> GetAllSuggestionsForPerson(long personId)
         {
-            // The query is not awaited before the scope is disposed, so the returned task runs
-            // after the scope has ended.
+            // The query is awaited before the scope is disposed, so it completes while the
+            // scope is still active.
             using (DbContextScopeFactory.Create())
             {
-                return GetQueryable().Where(suggestion => suggestion.PersonId == personId).ToListAsync();
+                return await GetQueryable().Where(suggestion => suggestion.PersonId == personId).ToListAsync();
             }
         }
         
