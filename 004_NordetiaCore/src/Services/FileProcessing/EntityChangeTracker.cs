@@ -598,9 +598,14 @@ namespace Nordetia.Core.Services.FileProcessing
                             // update the data repository and tracked images..
                             foreach (long imageKey in modifiedImages.Keys)
                             {
-                                // Assumes the image still exists. Find returning null would fail
-                                // on the next line and abort the whole batch.
+                                // An image that no longer exists is skipped so the rest of the
+                                // batch still runs.
                                 NordetiaImage modifiedImage = nordetiaImageService.Find(imageKey);
+                                if (modifiedImage == null)
+                                {
+                                    logger.Warn("Dirty image Id {0} was not found when publishing changes; skipping metadata update.", imageKey);
+                                    continue;
+                                }
                                 // The version goes up on every publish that touches the image. New
                                 // sections are ORed onto any still pending from earlier publishes,
                                 // so nothing queued before is lost.
@@ -756,9 +761,9 @@ namespace Nordetia.Core.Services.FileProcessing
         /// cached face entries are updated, so neither keeps a link to a person about to be
         /// removed.
         /// </summary>
-        private async void CheckAndResetPersonId(long personId)
+        private void CheckAndResetPersonId(long personId)
         {
-            ICollection<Face> deletedFacesForPerson = await faceService.GetDeletedFacesByPerson(personId);
+            ICollection<Face> deletedFacesForPerson = faceService.GetDeletedFacesByPerson(personId).Result;
             if (deletedFacesForPerson.Any())
             {
                 logger.Debug($"clearing {deletedFacesForPerson.Count} deleted faces for personId {personId}");
@@ -766,7 +771,7 @@ namespace Nordetia.Core.Services.FileProcessing
                 foreach (Face face in deletedFacesForPerson)
                 {
                     face.PersonId = null;
-                    await faceService.UpdateAsync(face, false);
+                    faceService.UpdateAsync(face, false).Wait();
                 }
 
                 foreach (var updatedTrackedFace in deletedFacesForPerson.Select(f => faceService.CreateTrackedFaceEntity(f)))
