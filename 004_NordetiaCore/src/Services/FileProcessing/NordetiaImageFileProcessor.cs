@@ -682,6 +682,14 @@ namespace Nordetia.Core.Services.FileProcessing
             {
                 if (isTraceEnabled) Logger.Trace("Metadata Face with name " + metaDataFace.PersonName + " matches FaceId :" + apiFace.FaceId);
                 Face face = await CreateNewFaceEntityFromMetadata(nordetiaImage, metaDataFace);
+                if (face == null)
+                {
+                    // The metadata region has no person name, so the face is kept as a detected face.
+                    Face apiOnlyFace = await CreateOrUpdateFaceEntityFromApiDetected(nordetiaImage, apiFace, null);
+                    if (apiOnlyFace != null && submitSdkFaces && apiOnlyFace.IsSuitableForRecognition(minFaceRecognitionQuality))
+                        await faceRecognitionService.AddFaces(new string[] { apiOnlyFace.ExternalId });
+                    return;
+                }
 
                 bool coordsChangedByApi = false;
 
