@@ -137,6 +137,7 @@ namespace Nordetia.Core.Services
             }
             // An image left with no files is marked Removed and is not deleted.
             if (!nordetiaImage.ImageFiles.Any()) nordetiaImage.Status = NordetiaImageStatus.Removed;
+            if (imageFileToRemove == null) return;
 
             //Now clean up generated proxy jpeg
             var path = imageFileToRemove.GetAbsoluteFilePath(library);
@@ -1099,9 +1100,10 @@ namespace Nordetia.Core.Services
                             var newRelativePath = IOUtilities.MakeRelativePath(newFolderPath, library.Path);
                             foreach (var af in affectedImageFiles)
                             {
-                                // Every occurrence of the old relative folder text in the path is
-                                // replaced.
-                                af.Path = af.Path.Replace(oldRelativePath, newRelativePath);
+                                // The leading old relative folder text in the path is replaced.
+                                af.Path = af.Path.StartsWith(oldRelativePath, StringComparison.OrdinalIgnoreCase)
+                                    ? newRelativePath + af.Path.Substring(oldRelativePath.Length)
+                                    : af.Path.Replace(oldRelativePath, newRelativePath);
                             }
 
                             SaveChangesWithBusyRetry(dcs);
