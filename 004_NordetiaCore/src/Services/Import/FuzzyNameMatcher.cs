@@ -175,8 +175,8 @@ public static class FuzzyNameMatcher
     double similarity = 1.0 - ((double)distance / maxLength);
 
     // Bonus: check if the names share a word or a substantial word prefix
-    var parts1 = normalized1.Split(' ');
-    var parts2 = normalized2.Split(' ');
+    var parts1 = base1.Split(' ');
+    var parts2 = base2.Split(' ');
 
     foreach (var part1 in parts1)
     {
