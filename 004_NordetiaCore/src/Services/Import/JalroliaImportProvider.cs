@@ -269,7 +269,7 @@ public class JalroliaImportProvider : IImageImportProvider
     ImageImportResult result = new();
     this.Open(libraryPath);
 
-    while (MoveNextImage())
+    while (true)
     {
       try
       {
@@ -277,6 +277,10 @@ public class JalroliaImportProvider : IImageImportProvider
         {
           result.CountSuccess++;
           result.TotalImages++;
+        }
+        else
+        {
+          break;
         }
       }
       catch (Exception ex)
