@@ -397,6 +397,10 @@ namespace Nordetia.Core.Services.Jobs
                         // Execute queued jobs until the queue is empty or cancellation is requested.
                         while (true)
                         {
+                            if (stopRequested || IsPaused())
+                            {
+                                break;
+                            }
                             // The job is only peeked here. It stays queued until it finishes, so a
                             // cancelled job is run again later.
                             IJob job = jobQueue.Peek();
@@ -419,7 +423,7 @@ namespace Nordetia.Core.Services.Jobs
                                     }
                                     cts = new CancellationTokenSource();
                                 }
-                                job.Execute(cts.Token).Wait();
+                                job.Execute(cts.Token).GetAwaiter().GetResult();
                                 // A cancelled job stays in the queue. Breaking out returns to the
                                 // wait, where a pause is respected or the higher-priority job is
                                 // picked up first.
@@ -444,7 +448,7 @@ namespace Nordetia.Core.Services.Jobs
 
 
                             }
-                            catch (OperationCanceledException oce)
+                            catch (OperationCanceledException oce) when (cts.IsCancellationRequested)
                             {
                                 // Cancellation via cts.cancel() is an expected, handled flow.
                                 //See above cts.Cancel();
