@@ -143,6 +143,7 @@ namespace Nordetia.Core.Services.Jobs
 
                     if (!File.Exists(Path))
                     {
+                        fileDoesNotExist = true;
                         logger.Info("The file " + Path + " did not exist! Will clean up instead");
                     }
 
