@@ -189,9 +189,15 @@ namespace Nordetia.Core.Services.Jobs
                                     "Google Takeout Import");
 
                                 progressCounters.ItemCounter++;
-                                JobData.LastImportedIdx = progressCounters.ItemCounter;
-                                progressCounters.Job.JobData = JsonConvert.SerializeObject(JobData);
-                                await scheduledJobService.UpdateAsync(progressCounters.Job);
+                                // The index is persisted here only while no detection is pending;
+                                // otherwise it would count this item in place of an image still in
+                                // detection, which a resume would then skip.
+                                if (faceDetectionService.GetPendingJobCount() == 0)
+                                {
+                                    JobData.LastImportedIdx = progressCounters.ItemCounter;
+                                    progressCounters.Job.JobData = JsonConvert.SerializeObject(JobData);
+                                    await scheduledJobService.UpdateAsync(progressCounters.Job);
+                                }
                             }
                         }
                         importableImage = null;
@@ -225,6 +231,7 @@ namespace Nordetia.Core.Services.Jobs
             catch (System.Exception ex)
             {
                 logger.Error(ex, "Error importing Google Takeout data");
+                throw;
             }
             finally
             {
