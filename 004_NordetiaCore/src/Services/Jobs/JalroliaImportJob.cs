@@ -191,11 +191,15 @@ namespace Nordetia.Core.Services.Jobs
                                 Strings.Task_Category_Jalrolia);
 
                                 progressCounters.ItemCounter++;
-                                // The index is persisted after every completed item, so a crash
-                                // costs at most the in-flight detections.
-                                JobData.LastImportedIdx = progressCounters.ItemCounter;
-                                progressCounters.Job.JobData = JsonConvert.SerializeObject(JobData);
-                                await scheduledJobService.UpdateAsync(progressCounters.Job);
+                                // The index is persisted here only while no detection is pending;
+                                // otherwise it would count this item in place of an image still in
+                                // detection, which a resume would then skip.
+                                if (faceDetectionService.GetPendingJobCount() == 0)
+                                {
+                                    JobData.LastImportedIdx = progressCounters.ItemCounter;
+                                    progressCounters.Job.JobData = JsonConvert.SerializeObject(JobData);
+                                    await scheduledJobService.UpdateAsync(progressCounters.Job);
+                                }
                             }
 
                         }
@@ -234,6 +238,7 @@ namespace Nordetia.Core.Services.Jobs
             catch (Exception ex)
             {
                 logger.Error(ex, "Error importing jalrolia data");
+                throw;
             }
             finally
             {
