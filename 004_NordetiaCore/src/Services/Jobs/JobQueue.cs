@@ -434,12 +434,16 @@ namespace Nordetia.Core.Services.Jobs
 		{
 			if (libraryId == 0) throw new ArgumentNullException(nameof(libraryId));
 
-            // Reads the queues without taking the lock.
-            var scanJobs = this.jobQueues.SelectMany(q => q)
+            // Reads the queues under the lock.
+			List<FolderScanJob> scanJobs;
+			lock (locker)
+			{
+				scanJobs = this.jobQueues.SelectMany(q => q)
 						.Where(j => j is FolderScanJob)
 						.Select(j => (FolderScanJob)j)
 						.Where(j => j.LibraryId == libraryId)
 						.ToList();
+			}
 
 			if (scanJobs.Any())
 				return true;
