@@ -145,7 +145,7 @@ namespace Nordetia.Core.Services.Jobs.Process
             // settings are still aligned above even in that case.
             if (distributionsToProcess.Count == 0)
             {
-                logger.Info($"Execute::There is only one distribution: v{templateDistribution.Distribution.First().First()}. Nothing else to do");
+                logger.Info($"Execute::There is only one distribution: v{targetTemplateVersion}. Nothing else to do");
             }
             else
             {
@@ -225,7 +225,7 @@ namespace Nordetia.Core.Services.Jobs.Process
                             }
                             
                             //Get The first accessible File from the NordetiaImage
-                            foreach (var imgf in nordetiaImage.ImageFiles)
+                            foreach (var imgf in nordetiaImage?.ImageFiles ?? Enumerable.Empty<Repository.Models.ImageFile>())
                             {
                                 // The first file present on disk is used, and any later files are
                                 // ignored.
@@ -236,7 +236,7 @@ namespace Nordetia.Core.Services.Jobs.Process
                                 }
                             }
 
-                            if (imageFile is null)
+                            if (imageFile is null && nordetiaImage != null && nordetiaImage.ImageFiles.Any())
                             {
                                 // Without a readable file the image's faces cannot be rebuilt, so
                                 // they are deleted.
@@ -246,7 +246,7 @@ namespace Nordetia.Core.Services.Jobs.Process
                                     faceService.Delete(face);
                                 }
                             }
-                            else
+                            else if (imageFile != null)
                             {
                                 logger.Debug($"Processing faces for file '{imageFile.GetAbsoluteFilePath()}'");
 
@@ -280,9 +280,9 @@ namespace Nordetia.Core.Services.Jobs.Process
                 } //Try
                 catch (Exception ex)
                 {
-                    // A failure on one image is logged and the loop goes on with the list as it
-                    // stands.
+                    // A failure on one image is logged, its id is dropped and the loop goes on.
                     logger.Error(ex, "Unexpected error processing image");
+                    facesToProcess.Remove(faceId);
                 }
                 // Cleared so the next pass does not reuse this image or file.
                 nordetiaImage = null;
