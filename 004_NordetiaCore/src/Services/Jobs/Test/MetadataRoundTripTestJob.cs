@@ -119,6 +119,13 @@ namespace Nordetia.Core.Services.Jobs.Test
                 bool? originalExportMWGFaceRegions = settings.ExportMWGFaceRegions;
                 bool? originalExportMicrosoftFaceRegions = settings.ExportMicrosoftFaceRegions;
                 bool? originalExportIPTCFaceRegions = settings.ExportIPTCFaceRegions;
+                var originalExportKeywords = settings.ExportKeywords;
+                var originalExportGeoCoordinates = settings.ExportGeoCoordinates;
+                var originalExportDateTimeTaken = settings.ExportDateTimeTaken;
+                var originalExportTitle = settings.ExportTitle;
+                var originalExportDescription = settings.ExportDescription;
+                var originalExportAuthor = settings.ExportAuthor;
+                var originalExportCopyright = settings.ExportCopyright;
 
                 // Enable all metadata exports for testing
                 settings.ExportImageMetadata = true;
@@ -180,6 +187,13 @@ namespace Nordetia.Core.Services.Jobs.Test
                     settings.ExportMWGFaceRegions = originalExportMWGFaceRegions;
                     settings.ExportMicrosoftFaceRegions = originalExportMicrosoftFaceRegions;
                     settings.ExportIPTCFaceRegions = originalExportIPTCFaceRegions;
+                    settings.ExportKeywords = originalExportKeywords;
+                    settings.ExportGeoCoordinates = originalExportGeoCoordinates;
+                    settings.ExportDateTimeTaken = originalExportDateTimeTaken;
+                    settings.ExportTitle = originalExportTitle;
+                    settings.ExportDescription = originalExportDescription;
+                    settings.ExportAuthor = originalExportAuthor;
+                    settings.ExportCopyright = originalExportCopyright;
                     await settingsService.UpdateSettings(settings);
                 }
             }
