@@ -57,6 +57,7 @@ namespace Nordetia.Core.Services.Jobs
             // The application stays locked for the whole run; the finally block always unlocks it,
             // even on error or cancellation.
             this.applicationManagerService.LockApplication("UPDATE_SAVEFORLATER_PERSONID");
+            var updateCompleted = false;
             try
             {
                 // On an early return, the finally block still runs and rewrites the setting as
@@ -125,6 +126,7 @@ namespace Nordetia.Core.Services.Jobs
                                 }
                             }
                         }
+                        updateCompleted = true;
                     }
                     else
                     {
@@ -133,22 +135,26 @@ namespace Nordetia.Core.Services.Jobs
                 }
                 else
                 {
+                    updateCompleted = true;
                     return;
                 }
             }
             catch (Exception e)
             {
                 logger.Error(e, $"Unexpected error Updating SFL PersonId!");
-                // The error is rethrown after logging, but the finally block still marks the
-                // setting "Completed", so a failed run is not retried through this setting.
+                // The error is rethrown after logging; the setting is not marked "Completed",
+                // so a failed run is retried through this setting.
                 throw;
             }
             finally
             {
                 logger.Debug("Update Saved For Later PersonId job completed.");
-                // Runs on every exit path, including cancellation and error, before sleep and the
-                // app lock are restored.
-                await SaveUpdateSetting();
+                // The setting is saved only when the run was not cancelled and did not fail,
+                // before sleep and the app lock are restored.
+                if (updateCompleted)
+                {
+                    await SaveUpdateSetting();
+                }
 
                 this.platformServices.RestoreSleep();
                 this.applicationManagerService.UnlockApplication();
