@@ -23,9 +23,8 @@ namespace Nordetia.Core.Services.Platform
             // Stays off until StartMonitoring, so a fresh Start does not poll yet.
             this.timer.Enabled = false;
             this.timer.Elapsed += Timer_Elapsed;
-            // Lookup by process name needs the file name without extension, which holds only while
-            // filePath has none.
-            this.serviceName = Path.GetFileName(filePath);
+            // Lookup by process name needs the file name without extension.
+            this.serviceName = Path.GetFileNameWithoutExtension(filePath);
         }
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
