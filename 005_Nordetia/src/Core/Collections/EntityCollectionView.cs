@@ -412,9 +412,9 @@ namespace Nordetia.Core.Collections
 						//even if Filter is null an item from collection could not be in our view because adding to View is limited by Capacity
 						if (oldIdx >= 0)
 						{
-							// With no filter, filterMatch is false, so an item found in the view
-							// is removed here, not updated.
-							var filterMatch = Filter != null && Filter(NewItems[i]);
+							// With no filter, filterMatch is true, so an item found in the view
+							// is updated here, not removed.
+							var filterMatch = Filter == null || Filter(NewItems[i]);
 							if (filterMatch)
 							{
 								var newItem = NewItems[i];
@@ -477,6 +477,10 @@ namespace Nordetia.Core.Collections
 					// something changed.
 					if (removed.Count > 0 || newE.Count > 0 || oldE.Count > 0)
 						NotifyOfPropertyChange("Count");
+				}
+				else
+				{
+					Fill(_sourceCollection.ToImmutableDictionary());
 				}
 			}
 			else
@@ -553,7 +557,7 @@ namespace Nordetia.Core.Collections
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		bool IList.Contains(object value)
 		{
-			return _sourceCollection.Contains((int)value);
+			return (value as T) != null && Contains((T)value);
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		int IList.IndexOf(object value)
@@ -616,7 +620,8 @@ namespace Nordetia.Core.Collections
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		void ICollection.CopyTo(Array array, int index)
 		{
-			this._keys.CopyTo((int[])array, index);
+			for (var i = 0; i < _count; i++)
+				array.SetValue(this[i], index + i);
 		}
 		#endregion
 
