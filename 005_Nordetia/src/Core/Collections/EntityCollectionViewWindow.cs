@@ -124,7 +124,7 @@ namespace Nordetia.Core.Collections
             {
                 // Visible items are those from _start up to the smaller of the window end and the
                 // wrapped count, e.g. start 10, size 5, wrapped count 12 gives 2.
-                int count = Math.Min(Translate(_size), _wrappedCollectionView.Count) - _start;
+                int count = Math.Max(0, Math.Min(Translate(_size), _wrappedCollectionView.Count) - _start);
 
                 return count;
             }
@@ -321,11 +321,12 @@ namespace Nordetia.Core.Collections
                     }
 
                     // Only report a displaced tail item when one exists past the window end; if
-                    // the wrapped view is shorter, nothing falls off.
-                    if (Translate(_size) < _wrappedCollectionView.Count)
+                    // the wrapped view is shorter, nothing falls off. The displaced items follow
+                    // the window end, or the inserted block when it reaches past the window.
+                    if (Math.Max(Translate(_size), max + 1) + i < _wrappedCollectionView.Count)
                     {
-                        if (Logger.IsTraceEnabled) Logger.Trace($"Removing Last Item ({Translate(_size)})");
-                        removed.Add(new Tuple<object, int>(_wrappedCollectionView[Translate(_size)], _size));
+                        if (Logger.IsTraceEnabled) Logger.Trace($"Removing Last Item ({Math.Max(Translate(_size), max + 1) + i})");
+                        removed.Add(new Tuple<object, int>(_wrappedCollectionView[Math.Max(Translate(_size), max + 1) + i], _size));
                     }
                 }
 
@@ -448,7 +449,7 @@ namespace Nordetia.Core.Collections
                     {
                         if (Logger.IsTraceEnabled) Logger.Trace($"Inserting the Final See Item {where}");
 
-                        removed.Add(new Tuple<object, int>(_wrappedCollectionView[_start], 0));
+                        removed.Add(new Tuple<object, int>(_wrappedCollectionView[_start - Math.Min(items.Count, _start - index) + i], 0));
                     }
                     else
                     {
@@ -460,11 +461,11 @@ namespace Nordetia.Core.Collections
                     // After the removal, the item at wrapped index Translate(_size) - 1 is the one
                     // that has newly slid into the last slot; this only applies when the wrapped
                     // view still reaches that far.
-                    if (Translate(_size) <= _wrappedCollectionView.Count)
+                    if (Translate(_size) - i <= _wrappedCollectionView.Count)
                     {
-                        if (Logger.IsTraceEnabled) Logger.Trace($"Unshifting Item at Index {Translate(_size)}");
+                        if (Logger.IsTraceEnabled) Logger.Trace($"Unshifting Item at Index {Translate(_size) - 1 - i}");
 
-                        unshifted.Add(new Tuple<object, int>(_wrappedCollectionView[Translate(_size) - 1], _size - 1/* Unshifted index is one without the unshifting */));
+                        unshifted.Insert(0, new Tuple<object, int>(_wrappedCollectionView[Translate(_size) - 1 - i], _size - 1/* Unshifted index is one without the unshifting */));
                     }
                 }
 
@@ -507,6 +508,8 @@ namespace Nordetia.Core.Collections
                         )
                     );
                 }
+
+                NotifyOfPropertyChange(nameof(Count));
             }
         }
 
