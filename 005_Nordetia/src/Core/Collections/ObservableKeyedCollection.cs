@@ -226,7 +226,7 @@ namespace Nordetia.Core.Collections
 			CheckReentrancy();
 
 			// Captured before removal so the event can report which item left.
-			var removedItem = this[index];
+			var removedItem = Items[index];
 
 			base.RemoveItem(index);
 
@@ -244,7 +244,7 @@ namespace Nordetia.Core.Collections
 		{
 			CheckReentrancy();
 
-			var oldItem = this[index];
+			var oldItem = Items[index];
 
 			base.SetItem(index, item);
 
@@ -273,7 +273,7 @@ namespace Nordetia.Core.Collections
                 }
 
                 // When the batch produced no events, no refresh is raised.
-                if (suppressedChanges > 0)
+                if (NoChangesAllowed == 0 && suppressedChanges > 0)
                 {
                     OnPropertyChanged("Count");
 		            OnPropertyChanged("Item[]");
@@ -284,7 +284,8 @@ namespace Nordetia.Core.Collections
             {
                 // Cleared even when the action throws, so the next batch does not raise a Reset
                 // for changes it did not make.
-                suppressedChanges = 0;
+                if (NoChangesAllowed == 0)
+                    suppressedChanges = 0;
             }
         }
 		
