@@ -220,6 +220,13 @@ namespace Nordetia.Core.Commands
                     // The command was cancelled; we can ignore this.
                     Log.Warn(ex, "Command was cancelled by the user during execution, will not be placed onto the undo stack.");
                 }
+                catch (System.Exception ex)
+                {
+                    // The command failed to redo; try and report this back to the user.
+                    Log.Error(ex, "Command could not be redone.");
+                    InvokeOnMainThread(() => _dialog.ExceptionDialog(ex, Strings.CommandManager_ExecuteError_Title));
+                    return false;
+                }
                 finally
                 {
                     // We have now completed command execution (or we have failed and aborted).
