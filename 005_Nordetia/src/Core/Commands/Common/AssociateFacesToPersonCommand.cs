@@ -189,6 +189,8 @@ namespace Nordetia.Core.Commands.Common
                             if (personInRepo == null || string.IsNullOrEmpty(personInRepo.Name))
                                 await FaceRecognitionService.ResetSubject(new[] { face.ExternalId });
                         }
+                        else
+                            await FaceRecognitionService.ResetSubject(new[] { face.ExternalId });
                     }
                 }
 
