@@ -129,6 +129,7 @@ namespace Nordetia.Core.Commands.Common
         /// </summary>
         public override async Task Redo() 
         {
+            _createdAssociations.Clear();
             await Execute();
         }
 
@@ -140,22 +141,24 @@ namespace Nordetia.Core.Commands.Common
             // One scope for all deletions; nothing is stored until the single save after the loop.
             using (var dbContext = DbContextScopeFactory.Create())
             {
+                var removedAssociations = 0;
                 foreach (var association in _createdAssociations)
                 {
                     var associationEntity = await this._associationService.FindAsync(association.Id);
                     // The tracker is told before the delete, while the entity is still whole.
                     trackerForChangesToDatabase.DeleteImageKeyword(associationEntity);
                     await _associationService.DeleteAsync(associationEntity, false);
+                    removedAssociations++;
                     trackerForChangesToDatabase.AddImageWithDirtyMetadata(association.NordetiaImageId, Repository.Enums.MetadataSections.Keywords);
 
                     // Counts this keyword's links as the database still has them: deletes are only
-                    // marked with false and not saved until after the loop, so the link just
-                    // deleted is likely still counted. A count of one or less is taken as the
+                    // marked with false and not saved until after the loop, so the links deleted
+                    // so far are still counted. A count no larger than those is taken as the
                     // keyword having no other image.
                     ICollection<NordetiaImageKeyword> existingKeywordAssociations = _associationService.GetQueryable().Where(x => x.KeywordId == associationEntity.KeywordId).ToList();
 
                     // only remove the keyword if it's the only image that's associated with it (e.g. we're undoing the creation of the Keyword, not just an assoc)
-                    if (existingKeywordAssociations.Count <= 1)
+                    if (existingKeywordAssociations.Count <= removedAssociations)
                     {
                         var keyword = await _keywordService.FindAsync(associationEntity.KeywordId);
                         trackerForChangesToDatabase.DeleteKeyword(keyword);
