@@ -115,10 +115,23 @@ namespace Nordetia.Core.Commands.Common
             var changeTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
 
             // restore the previous thumbnail
-            await this.peopleService.UpdateThumbnail(this.personId, this.oldThumbnailId.Value);
+            if (this.oldThumbnailId.HasValue)
+            {
+                await this.peopleService.UpdateThumbnail(this.personId, this.oldThumbnailId.Value);
+            }
+            else
+            {
+                using (IDbContextScope writeScope = this.DbContextScopeFactory.Create())
+                {
+                    Person current = await this.peopleService.FindAsync(this.personId);
+                    current.ThumbnailId = null;
+                    await this.peopleService.UpdateAsync(current);
+                    await writeScope.SaveChangesAsync();
+                }
+            }
 
             // The read-only scope only reloads the restored person so the tracker publishes its
-            // current state. The update itself is done by UpdateThumbnail.
+            // current state. The update itself is done above.
             using (var scope = this.DbContextScopeFactory.CreateReadOnly())
             {
                 var personTask = this.peopleService.FindAsync(this.personId);
