@@ -48,6 +48,9 @@ namespace Nordetia.Core.Commands.Common
 
             using (var dbContextScope = DbContextScopeFactory.Create(EntityFrameworkCore.DbContextScope.DbContextScopeOption.JoinExisting))
             {
+                // Counted before any link is removed, so the result matches the saved data.
+                var associatedImages = await _nordetiaImageKeywordService.GetImagesAssociatedWithKeyword(_keywordId);
+
                 foreach (var imageId in _imageIds)
                 {
                     var association = await _nordetiaImageKeywordService.GetByIds(imageId, _keywordId);
@@ -67,10 +70,9 @@ namespace Nordetia.Core.Commands.Common
                     changeTracker.AddImageWithDirtyMetadata(imageId, MetadataSections.Keywords);
                 }
 
-                // This runs after the loop, so the count reflects the links removed above. A count
-                // of one or zero leads to the keyword being deleted.
-                var associatedImages = await _nordetiaImageKeywordService.GetImagesAssociatedWithKeyword(_keywordId);
-                if (associatedImages.Count <= 1)
+                // The links removed above are subtracted from the earlier count. When none remain
+                // the keyword is deleted.
+                if (associatedImages.Count - _deletedNordetiaImageKeywords.Count <= 0)
                 {
                     var keyword = await _keywordService.FindAsync(_keywordId);
                     // The text is kept because undo has only the id to go on, and the id no longer
@@ -144,6 +146,7 @@ namespace Nordetia.Core.Commands.Common
                 }
 
                 await dbContextScope.SaveChangesAsync();
+                _keywordId = keyword.Id;
             }
 
             await changeTracker.PublishChangesToDataProvider();
