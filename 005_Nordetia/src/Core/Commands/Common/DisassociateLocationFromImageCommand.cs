@@ -62,7 +62,7 @@ namespace Nordetia.Core.Commands.Common
 
                     //save the old location in case the user wants to undo
                     var oldLocation = new GeoLocation(picture);
-                    oldLocations.Add(imageId, oldLocation);
+                    oldLocations[imageId] = oldLocation;
 
                     //disassociate the location info from the picture
                     picture.AddressCountry = null;
