@@ -118,9 +118,9 @@ namespace Nordetia.Core.Commands.Common
                 await dbContextScope.SaveChangesAsync();
             }
 
-            // Image ids are read with .Value, so every collected face must have an image id here;
-            // duplicates collapse, so three faces in one photo count as one affected image.
-            SetAffectedImages(_affectedFaces.Select(a => a.NordetiaImageId.Value).Distinct().ToArray());
+            // Faces without an image id are skipped; duplicates collapse, so three faces in one
+            // photo count as one affected image.
+            SetAffectedImages(_affectedFaces.Where(a => a.NordetiaImageId != null).Select(a => a.NordetiaImageId.Value).Distinct().ToArray());
 
             // destinationPerson is set only inside the loop, which runs at least once because of
             // the empty check above, so it is not null here.
@@ -179,22 +179,19 @@ namespace Nordetia.Core.Commands.Common
                 var destinationPerson = await PeopleService.FindAsync(_destinationPersonId);
                 changeTracker.AddModifiedPerson(destinationPerson);
 
-                // The loop runs once per face, not per person, so a person with several faces is
-                // looked up several times; after the first pass it is found and only marked
-                // modified.
-                foreach (var p in _affectedFaces)
+                // The loop runs once per source person, so people who owned no faces are
+                // recreated as well.
+                foreach (var personId in _deletedPeople.Select(d => (long?)d.Id))
                 {
-                    if (p.PersonId != null)
+                    if (personId != null)
                     {
                         // A source person that still exists is only marked modified; a missing one
                         // is rebuilt from the snapshot taken in Execute.
-                        var sourcePerson = PeopleService.Find(p.PersonId.Value); // Retrieve the recently deleted object.
+                        var sourcePerson = PeopleService.Find(personId.Value); // Retrieve the recently deleted object.
 
                         if (sourcePerson == null)
                         {
-                            // The snapshot is assumed present; a face whose person id is not in
-                            // _deletedPeople would fail on the next line.
-                            var trackedPerson = _deletedPeople.FirstOrDefault(a => a.Id == p.PersonId.Value);
+                            var trackedPerson = _deletedPeople.FirstOrDefault(a => a.Id == personId.Value);
 
                             if (trackedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                             {
@@ -209,7 +206,7 @@ namespace Nordetia.Core.Commands.Common
 
                             // The old id is restored so the saved faces, which still hold that id,
                             // link back to this person.
-                            sourcePerson.Id = p.PersonId.Value;
+                            sourcePerson.Id = personId.Value;
 
                             await PeopleService.AddAsync(sourcePerson);
 
