@@ -146,7 +146,7 @@ namespace Nordetia.Core.Commands
                         // person does not exist => create person
                         var faceId = _personAssignedFacesDictionary[personName].FirstOrDefault();
                         var face = await faceService.FindAsync(faceId);
-                        if (face.ThumbnailId != null)
+                        if (face?.ThumbnailId != null)
                         {
                             person = peopleService.CreateNewIdentifiedPerson(personName, face.ThumbnailId.Value);
                         }
@@ -156,6 +156,7 @@ namespace Nordetia.Core.Commands
                             // Returns without saving, so every face change made earlier in this
                             // scope is discarded and nothing is published or removed from the
                             // recognition service.
+                            entityChangeTracker.ResetChanges();
                             return;
                         }
                         await peopleService.AddAsync(person);
@@ -170,6 +171,11 @@ namespace Nordetia.Core.Commands
                     foreach (var faceId in _personAssignedFacesDictionary[personName])
                     {
                         var face = await faceService.FindAsync(faceId);
+                        if (face == null)
+                        {
+                            Log.Warn("face {0} not existing", faceId);
+                            continue;
+                        }
                         if (face.PersonId.HasValue)
                         {
                             await AddPersonAndDocumentToTrackerAddPersonIdToOrphans(entityChangeTracker, peopleService, face.PersonId.Value);
