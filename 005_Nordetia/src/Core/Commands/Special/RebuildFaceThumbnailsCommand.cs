@@ -55,6 +55,8 @@ namespace Nordetia.Core.Commands.Special {
                 DbContextFactory dbContextFactory = MvvmCross.Mvx.IoCProvider.Resolve<IDbContextFactory>() as DbContextFactory;
                 var dbLocation = Path.Combine(dbContextFactory.DbFolderPath, DbContextFactory.ThumbsDatabaseFilenameHack);
                 var dbLocationOriginal = Path.Combine(dbContextFactory.DbFolderPath, DbContextFactory.ThumbsDatabaseFilename);
+                // Puts each processed face back on the thumbnail id it had before regeneration.
+                List<Action<IEntityChangeTracker>> faceThumbnailRestores = new List<Action<IEntityChangeTracker>>();
 
                 try {
                     if (File.Exists(dbLocationOriginal)) {
@@ -127,6 +129,14 @@ namespace Nordetia.Core.Commands.Special {
                                     // First() throws on an image with no files. The catch block
                                     // then restores the backup store.
                                     Thumbnail thumbnail = thumbnailService.GenerateScaledFaceThumbnail(face.NordetiaImage, face.NordetiaImage.ImageFiles.First(), face);
+                                    var restoreFaceId = face.Id;
+                                    var originalThumbnailId = face.ThumbnailId;
+                                    faceThumbnailRestores.Add(tracker => {
+                                        var restoreFace = faceService.Find(restoreFaceId);
+                                        restoreFace.ThumbnailId = originalThumbnailId;
+                                        faceService.Update(restoreFace);
+                                        tracker.AddModifiedFace(restoreFace);
+                                    });
                                     await thumbnailService.SaveThumbnail(thumbnail);
 
                                     face.ThumbnailId = thumbnail.Id;
@@ -169,6 +179,23 @@ namespace Nordetia.Core.Commands.Special {
                     IOUtilities.DeleteFile(dbLocationOriginal, 5);
                 } catch (Exception ex) {
                     logger.Error(ex, "Error while rebuilding face thumbnails");
+
+                    // Faces saved in earlier batches point at ids from the discarded store
+                    try {
+                        IEntityChangeTracker restoreTracker = MvvmCross.Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
+
+                        using (var scope = DbContextScopeFactory.Create()) {
+                            foreach (var restore in faceThumbnailRestores) {
+                                restore(restoreTracker);
+                            }
+
+                            await scope.SaveChangesAsync();
+                        }
+
+                        await restoreTracker.PublishChangesToDataProvider();
+                    } catch (Exception ex3) {
+                        logger.Error(ex3, "Error while restoring face thumbnail ids");
+                    }
 
                     // Copy the un-modified db if there is an issue
                     try {
