@@ -58,6 +58,7 @@ namespace Nordetia.Core.Commands.Special
                     const int PageSize = 10;
 
                     var page = 0;
+                    var skip = 0;
                     var changesToMake = true;
 
                     while (changesToMake)
@@ -71,11 +72,11 @@ namespace Nordetia.Core.Commands.Special
                         {
                             Logger.Debug($"reading page {page}");
 
-                            // Ordering by Id keeps Skip/Take paging stable. Page 2 covers rows 20
-                            // to 29 of the filtered set.
+                            // Ordering by Id keeps Skip/Take paging stable. Skip counts only the
+                            // faces already checked that are still in the filtered set.
                             var facesWithExternalId = await faceService.GetQueryable()
                                 .Where(f => !string.IsNullOrEmpty(f.ExternalId) && (f.Quality == null || f.Quality >= minimumQualityScore))
-                                .OrderBy(p => p.Id).Skip(page * PageSize).Take(PageSize)
+                                .OrderBy(p => p.Id).Skip(skip).Take(PageSize)
                                 .ToListAsync();
 
                             // An empty page ends the loop. This is the only normal exit.
@@ -126,6 +127,7 @@ namespace Nordetia.Core.Commands.Special
 
                                 // i.e. move onto the next page of results
                                 page++;
+                                skip += facesWithExternalId.Count(f => !string.IsNullOrEmpty(f.ExternalId));
                             }
                         }
 
