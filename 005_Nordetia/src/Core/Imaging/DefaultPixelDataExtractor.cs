@@ -23,7 +23,13 @@ namespace Nordetia.Core.Imaging
 
             byte[] image = new byte[stream.Length];
 
-            stream.Read(image, 0, image.Length);
+            stream.Position = 0;
+            int offset = 0;
+            int read;
+            while (offset < image.Length && (read = stream.Read(image, offset, image.Length - offset)) > 0)
+            {
+                offset += read;
+            }
 
             return image;
         }
