@@ -20,9 +20,9 @@ namespace Nordetia.Core.Imaging
         public static readonly ExifOrientation TopRight = new ExifOrientation("2 Flipped Vertically", 2, RotateFlipType.RotateNoneFlipX, 0, false);
         public static readonly ExifOrientation BottomRight = new ExifOrientation("3 Flipped Horizontally & Vertically", 3, RotateFlipType.Rotate180FlipNone, 180, false);
         public static readonly ExifOrientation BottomLeft = new ExifOrientation("4 Flipped Horizontally", 4, RotateFlipType.Rotate180FlipX, 180, false);
-        public static readonly ExifOrientation LeftTop = new ExifOrientation("5 Rotated Counter Clockwise & Flipped Horizontally", 5, RotateFlipType.Rotate90FlipX, 90, false);
-        public static readonly ExifOrientation RightTop = new ExifOrientation("6 Rotated Counter Clockwise (Portrait)", 6, RotateFlipType.Rotate90FlipNone, 90, false);
-        public static readonly ExifOrientation RightBottom = new ExifOrientation("7 Rotated Clockwise & Flipped Horizontally", 7, RotateFlipType.Rotate270FlipX, 270, false);
+        public static readonly ExifOrientation LeftTop = new ExifOrientation("5 Rotated Counter Clockwise & Flipped Horizontally", 5, RotateFlipType.Rotate90FlipX, 90, true);
+        public static readonly ExifOrientation RightTop = new ExifOrientation("6 Rotated Counter Clockwise (Portrait)", 6, RotateFlipType.Rotate90FlipNone, 90, true);
+        public static readonly ExifOrientation RightBottom = new ExifOrientation("7 Rotated Clockwise & Flipped Horizontally", 7, RotateFlipType.Rotate270FlipX, 270, true);
         public static readonly ExifOrientation LeftBottom = new ExifOrientation("8 Rotated Clockwise (Portrait)", 8, RotateFlipType.Rotate270FlipNone, 270, true);
         public static readonly ExifOrientation Default = TopLeft;
         /// <summary>
