@@ -255,9 +255,9 @@ namespace Nordetia.Core.Imaging
             using ( MemoryStream memoryStream = new MemoryStream( 4 * 1024 ) )
             {
                 bmp.Save( memoryStream, jpegCodec, jpegQualityEncoderParameters );
-                // GetBuffer returns the whole internal buffer, which can be longer than the
-                // written JPEG; trailing bytes past the stream length are unused.
-                return memoryStream.GetBuffer();
+                // ToArray copies only the written JPEG bytes, up to the stream length,
+                // leaving out any unused capacity of the internal buffer.
+                return memoryStream.ToArray();
             }
         }
 
