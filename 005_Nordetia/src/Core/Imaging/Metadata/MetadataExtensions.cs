@@ -29,7 +29,7 @@ namespace Nordetia.Core.Imaging.Metadata
             // Every other orientation moves the centre to the top-left, so X 0.5 and W 0.2 become
             // left 0.4.
             var mwgArea = orientation == ExifOrientation.LeftBottom
-                ? new[] { (1D - area.X + area.H/2.0D), (1D - area.Y + area.W/2.0D), area.W, area.H }
+                ? new[] { (1D - area.X - area.H/2.0D), (1D - area.Y - area.W/2.0D), area.W, area.H }
                 : new[] { (area.X - area.W / 2.0d), (area.Y - area.H / 2.0d), area.W, area.H };
 
             return mwgArea;
