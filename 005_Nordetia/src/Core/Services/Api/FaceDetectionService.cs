@@ -86,13 +86,14 @@ namespace Nordetia.Core.Services.Api
                         // and the job leaves the pending list.
                         if (r.Status != "PENDING") // Filter out the jobs that are still pending
                         {
-                            // A handle that is not in the pending list gives null here, and the
-                            // result built just below then dereferences it.
+                            // A handle that is not in the pending list gives null here; it was
+                            // already taken by another poll, so it is skipped.
                             var pendingJob = _pendingJobs.FirstOrDefault(x => x.JobHandle == r.Handle);
+                            if (pendingJob == null)
+                                continue;
                             
                             // remove from "pending list"
-                            if (pendingJob != null)
-                                _pendingJobs.Remove(pendingJob);
+                            _pendingJobs.Remove(pendingJob);
     
                             // convert to result
                             var result = ImageFaceDetectionResult.CreateFromResponse(
