@@ -18,7 +18,7 @@ namespace Nordetia.Core.Services.Api
         public void AddParameter(string parameter, object value)
         {
             // Only the second and later parameters get "&", so a=1 then b=2 gives "a=1&b=2".
-            if (_parameterAdded) { _url.Append("&"); }
+            if (_parameterAdded) { _url.Append("&"); } else { _url.Append("?"); }
 
             _url.Append(HttpUtility.UrlEncode(parameter));
             _url.Append('=');
