@@ -60,7 +60,7 @@ namespace Nordetia.Core.Services.Api
             // subscription ID; concurrent calls on the shared client can race here.
             httpClient.DefaultRequestHeaders.Authorization = 
                 new AuthenticationHeaderValue(
-                    "TntAuth", string.Format("subscriptionId={0}:{1}",
+                    "TntAuth", string.Format("{0}:{1}",
                         $"subscriptionId={subscriptionId}", credential));
 
             var response = await SendRequestAndParseResponse<TusCheckForClientUpdateResponse>(
