@@ -462,18 +462,17 @@ namespace Nordetia.Core.Services
         }
 
         /// <summary>
-        /// Adds a new row for the key rather than updating one. Because the method is async void,
-        /// callers cannot await it and carry on before the save finishes; any exception here is not
-        /// returned to them.
+        /// Adds a new row for the key rather than updating one. The save finishes before the method
+        /// returns, and any exception here is thrown to the caller.
         /// </summary>
-        private async void UpgradeApplicationSetFaceTemplateUpgradeStatus(string key, string status)
+        private void UpgradeApplicationSetFaceTemplateUpgradeStatus(string key, string status)
         {
             using (var scope = DbContextScopeFactory.Create())
             {
                 var upgradeSetting = new UpgradeSetting { Key = key, Value = status, BuildNumber = _platformServices.GetApplicationBuildNumber() };
                 _upgradeSettingsService.Add(upgradeSetting);
 
-                await scope.SaveChangesAsync();
+                scope.SaveChanges();
             }
         }
     }
