@@ -33,11 +33,17 @@ public class DataBackupAndRestoreService : ServiceBase, IDataBackupAndRestoreSer
                 throw new Exception("Backup Destination Folder not found");
             }
 
-            // The name has minute resolution, so two backups in the same minute target the same
-            // file and the earlier one is deleted.
-            var archiveName = string.Format("SalesManager_Backup_{0}.zip", DateTime.Now.ToString("yyMMdd_HHmm"));
+            // The name has minute resolution, so a counter is appended when an archive from the
+            // same minute already exists.
+            var archiveStamp = DateTime.Now.ToString("yyMMdd_HHmm");
+            var archiveName = string.Format("SalesManager_Backup_{0}.zip", archiveStamp);
 
             var fullDestinationFile = Path.Combine(destinationFolder, archiveName);
+            var archiveSuffix = 1;
+            while (File.Exists(fullDestinationFile))
+            {
+                fullDestinationFile = Path.Combine(destinationFolder, string.Format("SalesManager_Backup_{0}_{1}.zip", archiveStamp, archiveSuffix++));
+            }
             if (File.Exists(fullDestinationFile))
             {
                 // An existing file must be removed first because ZipArchiveMode.Create fails on an
