@@ -193,12 +193,12 @@ namespace Nordetia.Core.Services.Entities
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        protected Task<T> ExecuteInReadOnlyDbContextScopeAsync<T>(Func<TDbContext, Task<T>> func)
+        protected async Task<T> ExecuteInReadOnlyDbContextScopeAsync<T>(Func<TDbContext, Task<T>> func)
         {
             using (IDbContextReadOnlyScope readOnlyScope = DbContextScopeFactory.CreateReadOnly())
             {
                 TDbContext dbContext = readOnlyScope.DbContexts.Get<TDbContext>();
-                return func(dbContext);
+                return await func(dbContext);
             }
         }
     }
