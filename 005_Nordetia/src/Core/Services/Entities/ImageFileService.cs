@@ -33,7 +33,7 @@ namespace Nordetia.Core.Services.Entities
                 rows = await context.ExecuteSqlCommand(string.Format(
                         @"UPDATE ImageFile
                             SET ImageFile.Path = REPLACE(ImageFile.Path, '\', '/')
-                            WHERE ImageFile.Path LIKE '%/%';", libraryId));
+                            WHERE ImageFile.Path LIKE '%\%';", libraryId));
             });
 
             return rows;
