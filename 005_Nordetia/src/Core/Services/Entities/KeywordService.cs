@@ -16,12 +16,12 @@ namespace Nordetia.Core.Services.Entities
 			// Returns a null task rather than a task with a null result, so callers awaiting it
 			// must check for null first.
 			if (string.IsNullOrEmpty(name)) return null;
-			// Ordinal ignore-case compare, so "Beach" finds "beach"; the culture supplying the
-			// comparer does not change the ordinal rule.
-			var comparer = CultureInfo.CurrentCulture.CompareInfo.GetStringComparer(CompareOptions.OrdinalIgnoreCase);
+			// Ignore-case compare, so "Beach" finds "beach"; the
+			// name and the stored text are both upper-cased before comparing.
+			var upperName = name.ToUpperInvariant();
 			return ExecuteInReadOnlyDbContextScopeAsync(async dbc
 				=> await dbc.Keywords.FirstOrDefaultAsync(
-					k => (comparer.Compare(k.Text, name) == 0)));
+					k => (k.Text.ToUpper() == upperName)));
 		}
 		
 		/// <summary>
