@@ -28,6 +28,7 @@ namespace Nordetia.Core.Services.Entities
         {
             // Splits off the first path segment and recurses on the rest, e.g. "a\b\c" looks up
             // "a", then "b\c" inside it.
+            path = path.TrimStart(Path.DirectorySeparatorChar);
             var folderSepIndex = path.IndexOf(Path.DirectorySeparatorChar);
             var folderName = path;
             var relPath = string.Empty;
