@@ -15,13 +15,13 @@ namespace Nordetia.Core.Services.Entities
 
 
 
-        public Task<List<Suggestion>> GetAllSuggestionsForPerson(long personId)
+        public async Task<List<Suggestion>> GetAllSuggestionsForPerson(long personId)
         {
-            // The query is started inside the scope but awaited by the caller after the scope is
+            // The query is started and awaited inside the scope, before the scope is
             // disposed.
             using (DbContextScopeFactory.Create())
             {
-                return GetQueryable().
+                return await GetQueryable().
                     Where(x => x.PersonId == personId).ToListAsync();
             }
         }
