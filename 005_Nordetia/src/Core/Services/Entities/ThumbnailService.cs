@@ -266,10 +266,9 @@ namespace Nordetia.Core.Services.Entities
                     {
                         var person = await PeopleService.FindAsync(personId);
 
-                        if (person != null)
+                        if (person != null && person.ThumbnailId != null)
                         {
-                            // ThumbnailId.Value throws for a person with no thumbnail. The outer
-                            // catch then logs it and ends the whole export without the dialog. A
+                            // A person with no thumbnail is logged and skipped. A
                             // false result from ExportThumbnailFile is not checked, so the count
                             // also includes failed writes.
                             await ExportThumbnailFile(person.ThumbnailId.Value, person.Name, tmbnFolder);
@@ -277,11 +276,11 @@ namespace Nordetia.Core.Services.Entities
                         }
                         else
                         {
-                            Logger.Warn("No person found matching personId: " + personId);
+                            Logger.Warn("No person or thumbnail found matching personId: " + personId);
                         }
                     }
-                    // The count is of people attempted. A person who was not found is the only
-                    // case left out.
+                    // The count is of people attempted. A person who was not found or has no
+                    // thumbnail is left out.
                     Logger.Debug("Thumbnails Exported: " + thumbnailsExported + " of " + peopleIds.Length);
                     _dialogService.InformationDialog(string.Format(StringResources.Task_Export_Thumbnails, thumbnailsExported), StringResources.Export_Thumbnails_Title);
                 }
@@ -328,6 +327,11 @@ namespace Nordetia.Core.Services.Entities
                     foreach (long personId in peopleIds)
                     {
                         Person person = await PeopleService.FindAsync(personId);
+                        if (person == null)
+                        {
+                            Logger.Warn("No person found matching personId: " + personId);
+                            continue;
+                        }
 
                         // Create/get person thumbnail directory...
                         var tmbnFolder = CreateExportFolder(destFolder, person.Name, false);
