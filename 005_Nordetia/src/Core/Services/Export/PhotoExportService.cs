@@ -76,10 +76,9 @@ namespace Nordetia.Core.Services.Export {
 								continue;
 							}
 
-							// Only the file name is kept, so two photos with the same name from
-							// different folders land on one path, and the later one replaces the
-							// earlier.
-							var destinationPath = Path.Combine(destinationFolder, Path.GetFileName(imagePath));
+							// Only the file name is kept; when that name is already taken in the
+							// destination, a numbered free name is chosen instead.
+							var destinationPath = this.GetSafeDestinationFile(destinationFolder, Path.GetFileName(imagePath));
 							if (File.Exists(destinationPath)) {
 								Logger.Info($"Deleting existing photo file {destinationPath} for replacement");
 								// File.Copy is called without overwrite and throws if the target
