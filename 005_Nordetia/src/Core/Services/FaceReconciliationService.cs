@@ -48,8 +48,8 @@ namespace Nordetia.Core.Services
 
             apiFaceReconciliationResult.AllApiFaces = apiFaces;
 
-            // This copy is never altered. Overlap lookups run against it, so a face already
-            // blanked in the mutable list can still be returned as the best match for a later
+            // This copy is never altered. Overlap lookups run against the mutable list instead, so
+            // a face already blanked there is never returned as the best match for a later
             // face.
             var rectangleToApiResult    = apiFaces.Select(a => FaceMapping.GetFaceBounds(a)).ToList();
             // This list is parallel to apiFaces by index. Rectangle.Empty marks a face as
@@ -64,7 +64,7 @@ namespace Nordetia.Core.Services
                 // Skip already-discarded faces.
                 if (mutableApiFaceRegionList[i] == Rectangle.Empty) continue;
 
-                var intersectIndex = IndexOfMostIntersectingApiRegion(mutableApiFaceRegionList[i], rectangleToApiResult, i);
+                var intersectIndex = IndexOfMostIntersectingApiRegion(mutableApiFaceRegionList[i], mutableApiFaceRegionList, i);
 
                 if (Logger.IsTraceEnabled)
                     Logger.Trace($"i: {i} | intersectIndex: {intersectIndex}");
