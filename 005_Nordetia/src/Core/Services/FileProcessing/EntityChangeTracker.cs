@@ -718,11 +718,10 @@ namespace Nordetia.Core.Services.FileProcessing
                                     Logger.Trace("Deleting person_id {0}", person.Id);    
                                 }
 
-                                // This is async void and is not awaited. Its face updates and
-                                // store writes may run after this method returns and after the
-                                // lock is released, and any exception it throws cannot be caught
-                                // here.
-                                FanOutDeleteMatchedMoments(_person.Id);
+                                // Blocks until the face updates and store writes have finished,
+                                // while the provider lock and the scope are held; any exception
+                                // it throws surfaces here.
+                                FanOutDeleteMatchedMoments(_person.Id).Wait();
 
                                 Logger.Trace("Deleting from people table");
                                 peopleService.Delete(_person);
@@ -809,7 +808,7 @@ namespace Nordetia.Core.Services.FileProcessing
         /// Dissociates the person's deleted faces from the person and updates the tracked faces
         /// </summary>
         /// <param name="personId"></param>
-        private async void FanOutDeleteMatchedMoments(long personId)
+        private async Task FanOutDeleteMatchedMoments(long personId)
         {
             // get faces we've deleted
             var faces = await this.faceService.GetDeletedFacesByPerson(personId);
@@ -833,8 +832,8 @@ namespace Nordetia.Core.Services.FileProcessing
                 // update the tracked faces with the new values
                 foreach (var face in trackedFacesToAddBackIntoNordetiaDataProvider)
                 {
-                    // Writes to the store without taking the provider's lock. It can run after
-                    // DoPublishChangesToDataProvider has released the lock.
+                    // Writes to the store without taking the provider's lock itself; the caller
+                    // holds it while this runs.
                     this.nordetiaDataProvider.Faces.DoSetItem(i => 
                         new KeyValuePair<long, Core.Models.TrackedFace>(
                             face.Id,
