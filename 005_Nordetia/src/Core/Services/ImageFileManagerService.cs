@@ -113,8 +113,13 @@ namespace Nordetia.Core.Services
                 image.Status = NordetiaImageStatus.Removed;
             }
 
-            // Runs even when imageFile is null, so a null imageFile reaches GetAbsoluteFilePath
-            // here; callers pass the result of FindImageFileWithPath, which can be null.
+            // Callers pass the result of FindImageFileWithPath, which can be null; then there is
+            // no file path and so no proxy to remove.
+            if (imageFile == null)
+            {
+                return;
+            }
+
             var imageFilePath = imageFile.GetAbsoluteFilePath(library);
 
             // If the image file needed a proxy JPEG then try removing it.
@@ -752,11 +757,12 @@ namespace Nordetia.Core.Services
 
                             foreach (var imageFile in imageFiles)
                             {
-                                // Replace swaps every occurrence, not only the leading folder
-                                // part, so a path segment that repeats the old folder text
-                                // elsewhere is also changed. For example, with old "a" and new
-                                // "b", "a/pa/x.jpg" becomes "b/pb/x.jpg".
-                                imageFile.Path = imageFile.Path.Replace(oldRelativeFolderPath, newRelativeFolderPath);
+                                // Only the leading folder part is swapped, so a path segment that
+                                // repeats the old folder text elsewhere is left as it is.
+                                if (imageFile.Path.StartsWith(oldRelativeFolderPath, StringComparison.Ordinal))
+                                {
+                                    imageFile.Path = newRelativeFolderPath + imageFile.Path.Substring(oldRelativeFolderPath.Length);
+                                }
                             }
                             scope.SaveChanges();
                         }
