@@ -254,7 +254,7 @@ namespace Nordetia.Core.Services.Import
 
                     using (SqliteCommand cmd = conn.CreateCommand())
                     {
-                        cmd.CommandText = "SELECT PersonTableAlbumsKeyWords.Value from PersonTableAlbumsKeyWords INNER JOIN PersonTable,Images,Elements WHERE PersonTable.ID=PersonTableAlbumsKeyWords.PersonTableId AND Images.ID=Elements.thumbnailtype.ImageID AND PersonTable.ImageID=Images.ID AND Elements.fileId=@fileID ORDER BY PersonTableAlbumsKeyWords.ID";
+                        cmd.CommandText = "SELECT PersonTableAlbumsKeyWords.Value from PersonTableAlbumsKeyWords INNER JOIN PersonTable,Images,Elements WHERE PersonTable.ID=PersonTableAlbumsKeyWords.PersonTableId AND Images.ID=Elements.ImageID AND PersonTable.ImageID=Images.ID AND Elements.fileId=@fileID ORDER BY PersonTableAlbumsKeyWords.ID";
                         cmd.CommandType = System.Data.CommandType.Text;
                         // The image id is bound as a parameter rather than built into the SQL
                         // text.
