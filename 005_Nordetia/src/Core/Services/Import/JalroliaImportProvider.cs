@@ -199,11 +199,13 @@ namespace Nordetia.Core.Services.Import
 
             Open(libraryPath);
 
-            while (MoveNextImage())
+            bool hasMore = true;
+            while (hasMore)
             {
                 try
                 {
-                    if (ReadImageFast())
+                    hasMore = ReadImageFast();
+                    if (hasMore)
                     {
                         result.CountSuccess++;
                         result.TotalImages++;
