@@ -141,7 +141,7 @@ namespace Nordetia.Core.Services.Jobs
                             }
 
                             // Execute the job
-                            item.Execute(_cancellationTokenSource.Token).Wait();
+                            item.Execute(_cancellationTokenSource.Token).GetAwaiter().GetResult();
 
                             // A cancelled job is not dequeued; breaking back to the outer wait
                             // lets a higher priority job be peeked, or a pause take effect.
@@ -169,9 +169,10 @@ namespace Nordetia.Core.Services.Jobs
                                 _currentExecutingJob = null;
                             }
                         }
-                        catch (OperationCanceledException ex)
+                        catch (OperationCanceledException ex) when (_cancellationTokenSource.IsCancellationRequested)
                         {
                             Logger.Warn(ex, "An operation was canceled.");
+                            break;
                         }
                         catch (Exception ex)
                         {
