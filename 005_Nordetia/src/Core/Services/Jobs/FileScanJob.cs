@@ -163,10 +163,10 @@ namespace Nordetia.Core.Services.Jobs
             var shouldRemoveBasedOnNameConstraints = false;
             var shouldRemoveBasedOnFolderConstraints = false;
 
-            // A missing file is only logged here and does not set any removal flag, so it
-            // continues through the rule checks below.
+            // A missing file sets the removal flag, so it is removed rather than processed.
             if (!System.IO.File.Exists(Path))
             {
+                shouldRemove = true;
                 _logger.Info($"{Path} The file does not exist.  Task will be been removed.");
             }
 
