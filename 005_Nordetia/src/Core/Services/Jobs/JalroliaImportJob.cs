@@ -136,12 +136,15 @@ namespace Nordetia.Core.Services.Jobs
 									this.TaskReportingService.ReportOngoingEvent(state.taskId, string.Format(StringResources.Task_ImportJalroliaData_ProcessingFile, currentImage.Path), state.totalImages, state.processedImages + 1, StringResources.Task_Category_Jalrolia);
 									state.processedImages++;
 
-									// Progress is saved after every image, so at most one image is
-									// repeated on resume. The same saving is done in
-									// ProcessCompletedJob for detected images.
-									this.JobData.LastImportedIdx = state.processedImages;
-									state.scheduledJob.JobData = JsonConvert.SerializeObject(this.JobData);
-									await this.scheduledJobService.UpdateAsync(state.scheduledJob, true);
+									// Progress is saved here only while no detection is pending, so this
+									// image is not counted in place of one still in detection. The same
+									// saving is done in ProcessCompletedJob for detected images.
+									if (this.faceDetectionService.GetPendingJobCount() == 0)
+									{
+										this.JobData.LastImportedIdx = state.processedImages;
+										state.scheduledJob.JobData = JsonConvert.SerializeObject(this.JobData);
+										await this.scheduledJobService.UpdateAsync(state.scheduledJob, true);
+									}
 								}
 							}
 						}
@@ -176,6 +179,7 @@ namespace Nordetia.Core.Services.Jobs
 				catch (Exception ex)
 				{
 					this.logger.Error(ex, "Failed to process file");
+					throw;
 				}
 				finally
 				{
