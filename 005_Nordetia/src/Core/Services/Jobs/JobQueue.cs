@@ -250,6 +250,8 @@ namespace Nordetia.Core.Services.Jobs
             if (job == null) { throw new ArgumentNullException("job"); }
             // Jobs are matched on their exact runtime type only. Two jobs of the same type with
             // different targets are still treated as duplicates.
+            lock (queueLock)
+            {
             var jobsOfSameType = queues
                 .SelectMany(q => q)
                 .Where(j => j.GetType().Equals(job.GetType()));
@@ -261,6 +263,7 @@ namespace Nordetia.Core.Services.Jobs
             }
 
             EnqueueJob(job);
+            }
         }
 
         public bool CheckEnqueuedFolderScanJob(long libraryId)
@@ -269,11 +272,15 @@ namespace Nordetia.Core.Services.Jobs
             if (libraryId == 0) { throw new ArgumentNullException("path"); }
             //Duplicate checking. If we have a FolderScanJob in the queue for the wider folder, don't bother adding the task.
             //Same issue as the search index jobs - continuously getting in its own way.
-            var isDuplicate = queues
+            List<FolderScanJob> isDuplicate;
+            lock (queueLock)
+            {
+            isDuplicate = queues
                 .SelectMany(q => q)
                 .Where(j => j is FolderScanJob)
                 .Select(j => j as FolderScanJob)
                 .Where(j => j.LibraryId == libraryId).ToList();
+            }
             if (isDuplicate.Any())
             {
                 return true;
