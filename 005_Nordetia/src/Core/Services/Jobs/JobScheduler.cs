@@ -187,14 +187,14 @@ namespace Nordetia.Core.Services.Jobs
                             NextScheduledExecuteTime = nextScheduledExecutionTime
                         };
 
-                        // Use FireAndForget to avoid possible deadlock due to other transactions
-                        _scheduledJobService.AddAsync(scheduledJob, false);
+                        // Blocks until the add completes, as await is not allowed inside a lock statement
+                        _scheduledJobService.AddAsync(scheduledJob, false).GetAwaiter().GetResult();
 
                         newJob = true;
                     }
 
-                    // Saves within the joined scope; the add above is not awaited, so the save may
-                    // run before that add has finished.
+                    // Saves within the joined scope; the add above has completed before the save
+                    // runs.
                     scope.SaveChanges();
                 }
             }
