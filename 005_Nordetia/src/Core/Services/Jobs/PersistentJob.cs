@@ -101,10 +101,11 @@ namespace Nordetia.Core.Services.Jobs
             }
             catch (Exception e)
             {
-                // The exception is not propagated from Execute. The failure path records a next
+                // The exception is re-thrown to the caller of Execute. The failure path records a next
                 // time computed with lastAttemptWasSuccessful set to false.
                 logger.Error(e, "Failure during execution of job. Calling OnJobFailure before re-throwing...");
                 OnJobFailure(GetNextScheduledExecutionTime(false));
+                throw;
             }                
         }
 
