@@ -217,9 +217,10 @@ namespace Nordetia.Core.Services.Jobs.Process
                         {
                             _logger.Warn($"Unable to reconcile faceExternalId: {faceExternalId} because it could not be found in the database. This is most likely because it really never existed or because it has been cleaned up by auto-sync already.");
                             // The id was never queued for removal by a sibling face, so dropping
-                            // it here shifts the rest of the list down by one while i still
-                            // advances; the face that moves into slot i is skipped.
+                            // it here shifts the rest of the list down by one; i steps back so
+                            // the face that moves into slot i is still handled.
                             facesToProcess.Remove(faceExternalId);
+                            i--;
                             continue;
                         }
 
@@ -231,6 +232,7 @@ namespace Nordetia.Core.Services.Jobs.Process
                             _faceService.Delete(face);
                             await dbContextScope.SaveChangesAsync();
                             facesToProcess.Remove(faceExternalId);
+                            i--;
                             continue;
                         }
 
@@ -244,6 +246,11 @@ namespace Nordetia.Core.Services.Jobs.Process
                             // Every face on this image is handled by the single re-detection
                             // below, so their ids are dropped from the queue; the loop reads Count
                             // each pass, so the list shrinks as it runs.
+                            var removedIndex = facesToProcess.IndexOf(externalId);
+                            if (removedIndex >= 0 && removedIndex <= i)
+                            {
+                                i--;
+                            }
                             facesToProcess.Remove(externalId);
                         }
 
