@@ -182,10 +182,10 @@ namespace Nordetia.Core.Services.Jobs.Process
 							Logger.Trace($"Retrieving page [{page}] with up to [{page * pageSize}] faces");
 						}
 
-						// Pagination runs over a Distinct query with no ordering, so the database
-						// does not guarantee a stable order between pages. The loop ends only when
+						// Pagination runs over the Distinct query ordered by ExternalId, so pages
+						// keep a stable order. The loop ends only when
 						// a page comes back empty, not when totalPages is reached.
-						var pagedFaces = await faces.Skip(page * pageSize).Take(pageSize).ToArrayAsync();
+						var pagedFaces = await faces.OrderBy(x => x).Skip(page * pageSize).Take(pageSize).ToArrayAsync();
 						page++;
 
 						if (pagedFaces.Any())
