@@ -82,13 +82,14 @@ namespace Nordetia.Core.Services.Jobs
 					using (IDbContextScope dbContextScope = this._contextScopeFactory.Create(DbContextScopeOption.JoinExisting))
 					{
 						Logger.Debug(string.Format("Load faces starting from {0}.", this._mainProgress.Progress));
-						// Skip/Take is applied before orderby, so the batch is taken from the
-						// unordered query and only then sorted by Id; the offset is the count of
+						// The query is sorted by Id before Skip/Take, so each batch is taken from
+						// the ordered query; the offset is the count of
 						// faces already handled, 25 at a time.
-						List<Face> faces = await (from f in this._faceService.GetQueryable().Include((Face f) => f.NordetiaImage).ThenInclude((NordetiaImage i) => i.ImageFiles).Skip(this._mainProgress.Progress)
-							.Take(num)
+						List<Face> faces = await (from f in this._faceService.GetQueryable().Include((Face f) => f.NordetiaImage).ThenInclude((NordetiaImage i) => i.ImageFiles)
 							orderby f.Id
-							select f).ToListAsync(default(CancellationToken));
+							select f).Skip(this._mainProgress.Progress)
+							.Take(num)
+							.ToListAsync(default(CancellationToken));
 						// An empty batch means every face has been visited; this ends the loop
 						// even when no cancellation was requested.
 						if (!faces.Any<Face>())
