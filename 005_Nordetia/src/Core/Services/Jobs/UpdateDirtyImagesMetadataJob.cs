@@ -126,9 +126,9 @@ namespace Nordetia.Core.Services.Jobs
                         foreach (var nordetiaImageId in _nordetiaImageIds)
                         {
                             var image = await _nordetiaImageService.FindAsync(nordetiaImageId);
-                            // A null result from FindAsync for an unknown id would throw here and
-                            // end the job before any file is written.
-                            if (image.RequiresMetadataUpdate())
+                            // A null result from FindAsync for an unknown id is skipped, so the
+                            // remaining images are still written.
+                            if (image != null && image.RequiresMetadataUpdate())
                             {
                                 items.Add(image);
                             }
