@@ -22,12 +22,16 @@ namespace Nordetia.Core.Services.Jobs
 		{
 			logger.Debug("Entered");
 			applicationManagerService.LockApplication("UpdateSavedForLaterPersonIdJob.ExecuteRecurringJob");
+			var updateCompleted = false;
 
 			try
 			{
 				bool hasPersonIdBeenSet = await hasPersonIdSavedForLaterBeenSet();
 				if (! hasPersonIdBeenSet)
+				{
+					updateCompleted = true;
 					return;
+				}
 
 				platformServices.PreventSleep();
 				// Cancellation is checked only here; once the loop starts, every matching face is
@@ -83,6 +87,7 @@ namespace Nordetia.Core.Services.Jobs
 							}
 						}
 					}
+					updateCompleted = true;
 				}
 				else
 					logger.Info($"Requested to cancel before doing any work; aborting...");
@@ -95,11 +100,18 @@ namespace Nordetia.Core.Services.Jobs
 			finally
 			{
 				logger.Debug($"Preparing to mark this job as completed...");
-				// Runs even after an early return, a cancellation or an exception, so the setting
-				// is set to TRUE and the job never runs a second time.
-				await markUpgradedOrAddUpgradeSettingRecord();
-				platformServices.RestoreSleep();
-				applicationManagerService.UnlockApplication();
+				// The setting is set to TRUE only after an early return or a finished run, so a
+				// cancelled or failed run is done again.
+				try
+				{
+					if (updateCompleted)
+						await markUpgradedOrAddUpgradeSettingRecord();
+				}
+				finally
+				{
+					platformServices.RestoreSleep();
+					applicationManagerService.UnlockApplication();
+				}
 			}
 
 			logger.Debug("Exiting");	
