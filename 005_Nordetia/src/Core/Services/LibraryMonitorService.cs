@@ -96,6 +96,8 @@ namespace Nordetia.Core.Services
                 // Stop monitoring each folder one by one.
                 foreach (var libraryId in libraryIds)
                     StopMonitoringLibrary(libraryId);
+
+                _monitorsCreated = false;
             }
         }
 
