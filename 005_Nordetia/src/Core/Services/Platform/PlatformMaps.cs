@@ -21,8 +21,8 @@ namespace Nordetia.Core.Services.Platform
                       { "ISO-8859-8 Hebrew", Encoding.GetEncoding(1255) },
                       { "ISO-8859-6 Arabic", Encoding.GetEncoding(1256) },
                       { "ISO-8859-4 Baltic", Encoding.GetEncoding(1257) },
-                      { "ISO-8859-11 Thai", Encoding.GetEncoding(1258) },
-                      { "Windows-1252", Encoding.GetEncoding(874) },
+                      { "ISO-8859-11 Thai", Encoding.GetEncoding(874) },
+                      { "Windows-1252", Encoding.GetEncoding(1252) },
                   };
     }
 }
