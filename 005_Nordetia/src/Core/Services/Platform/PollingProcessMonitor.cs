@@ -27,8 +27,8 @@ namespace Nordetia.Core.Services.Platform
             this.processLiveTimer.Enabled = false;
             this.processLiveTimer.Elapsed += this.OnTimedEvent;
 
-            // Process names are looked up without directory, e.g. C:\x\svc.exe gives svc.exe.
-            this.processFileName = Path.GetFileName(filePath);
+            // Process names are looked up without directory or extension, e.g. C:\x\svc.exe gives svc.
+            this.processFileName = Path.GetFileNameWithoutExtension(filePath);
         }
         
         /// <summary>
