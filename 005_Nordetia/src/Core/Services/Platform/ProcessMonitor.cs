@@ -73,7 +73,7 @@ namespace Nordetia.Core.Services.Platform
             logger.Debug("-> ProcessMonitor::Start()");
             // Reuses a running instance with the same file name before launching a new one, so a
             // second copy is not started.
-            VerIDProcess = FindOrCreateProcess(Path.GetFileName(this.verIDExecutableFilePath));
+            VerIDProcess = FindOrCreateProcess(Path.GetFileNameWithoutExtension(this.verIDExecutableFilePath));
 
             // Five attempts, indexes one to five; a failed read of the main module waits 200 ms
             // before the next try.
