@@ -24,16 +24,16 @@ namespace Nordetia.Core.Services
                 return default(DateTime?);
             }
 
-            // Only the 13-character yyyyMMdd?HHmm form is accepted, with the hour starting at
-            // index 9. Any other length counts as never backed up, and a bad number makes
-            // int.Parse throw.
-            if (lastBackupDateTime.Length == 13)
+            // The 12-character yyyyMMddHHmm form and the 13-character yyyyMMdd?HHmm form are
+            // accepted, with the hour and minute in the last four characters. Any other length
+            // counts as never backed up, and a bad number makes int.Parse throw.
+            if (lastBackupDateTime.Length == 12 || lastBackupDateTime.Length == 13)
             {
                 var year = int.Parse(lastBackupDateTime.Substring(0, 4));
                 var month = int.Parse(lastBackupDateTime.Substring(4, 2));
                 var day = int.Parse(lastBackupDateTime.Substring(6, 2));
-                var hour = int.Parse(lastBackupDateTime.Substring(9, 2));
-                var minute = int.Parse(lastBackupDateTime.Substring(11, 2));
+                var hour = int.Parse(lastBackupDateTime.Substring(lastBackupDateTime.Length - 4, 2));
+                var minute = int.Parse(lastBackupDateTime.Substring(lastBackupDateTime.Length - 2, 2));
 
                 // Seconds are always zero. The DateTime has Unspecified kind, so no time zone is
                 // applied.
@@ -70,8 +70,7 @@ namespace Nordetia.Core.Services
                 {
                     _platformRegistryService.WriteString(RegistryLocation.CurrentUser, "LastBackupPath", backupPath);
                 }
-                // The 12-character value written here does not match the 13-character length the
-                // reader checks for, so the reader returns null for it.
+                // The 12-character value written here is one of the lengths the reader accepts.
                 _platformRegistryService.WriteString(RegistryLocation.CurrentUser, "LastBackupDateTime", backupDateTime.ToString("yyyyMMddHHmm"));
             }
             catch
