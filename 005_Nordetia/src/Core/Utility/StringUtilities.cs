@@ -36,6 +36,7 @@ namespace Nordetia.Core.Utility
         {
 			int pIndex = 0;
 			int sIndex = 0;
+			int startIndex = 0;
 			bool exitLoop = false;
 			if (string.IsNullOrEmpty(pattern))
 			{
@@ -99,12 +100,13 @@ namespace Nordetia.Core.Utility
 					}
 					else
 					{
-						// On a mismatch, restart the pattern at the next string position, so the
-						// match can begin anywhere.
-						if (sIndex < (testString.Length - 1))
+						// On a mismatch, restart the pattern one position after where the failed
+						// attempt began, so the match can begin anywhere.
+						if (startIndex < (testString.Length - 1))
 						{
 							pIndex = 0;
-							sIndex++;
+							startIndex++;
+							sIndex = startIndex;
 						}
 						else
 						{
