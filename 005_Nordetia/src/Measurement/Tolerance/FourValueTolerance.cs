@@ -84,7 +84,7 @@ namespace Measurement.Tolerance
             // The allowed difference is rounded to an integer, with midpoints going to even. For
             // example, stored 200 gives 10, so 209 is within range and 211 is not. Stored 10 gives
             // 0.5, which rounds to 0, so any difference at all is out of range.
-            int allowedDifference = Convert.ToInt16(storedValue * TolerancePercentage);
+            int allowedDifference = Convert.ToInt32(Math.Abs(storedValue * TolerancePercentage));
             return difference > allowedDifference;
         }
     }
