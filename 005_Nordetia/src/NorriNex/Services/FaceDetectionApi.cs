@@ -70,9 +70,7 @@ namespace Nordetia.NorriNex.Services
                 if (!response.Success)
                     RaiseApiException(response);
 
-                // A null handle with Retry false ends the loop only while success is still true.
-                // On the first pass that returns a null handle; after a retry it sends the request
-                // again.
+                // A null handle with Retry false ends the loop and returns a null handle.
                 if (response.Body.Handle == null)
                 {
                     if (response.Body.Retry)
@@ -84,6 +82,7 @@ namespace Nordetia.NorriNex.Services
                         success = false;
                         continue;
                     }
+                    success = true;
                 }
                 else
                 {
