@@ -10,7 +10,7 @@ namespace Nordetia.Repository.Migrations
         /// </summary>
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.AddColumn<bool>(
+            migrationBuilder.AddColumn<int>(
                 name: "face_thumbnail_width",
                 table: "user_settings",
                 nullable: false,
