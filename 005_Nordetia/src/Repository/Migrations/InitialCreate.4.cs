@@ -11,7 +11,7 @@ namespace Nordetia.Repository.Migrations
     /// </summary>
     [DbContext(typeof(NordetiaDataContext))]
     [Migration("20181015210408_InitialCreate")]
-    public class InitialCreate : Migration
+    public partial class InitialCreate : Migration
     {
         /// <summary>
         /// Applies the initial schema. No Down override is given, so rolling this migration back
