@@ -12,7 +12,7 @@ namespace Nordetia.Repository.Migrations
         /// column and table name comes from the string table, so a changed string entry renames the
         /// column the model expects.
         /// </summary>
-        private sealed class ColumnDefinitions
+        private sealed partial class ColumnDefinitions
         {
             internal void ConfigurePersonEntity(EntityTypeBuilder b)
             {
