@@ -16,7 +16,7 @@ namespace Nordetia.Repository.Migrations
         {
 #pragma warning disable 612, 618
             modelBuilder
-                .HasAnnotation("Relational:MaxIdentifierLength", "64");
+                .HasAnnotation("Relational:MaxIdentifierLength", 64);
 
             modelBuilder.Entity("Nordetia.Repository.Models.ArApiConfig", b =>
                 {
