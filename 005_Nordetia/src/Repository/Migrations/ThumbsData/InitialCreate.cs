@@ -25,8 +25,8 @@ namespace Nordetia.Repository.Migrations.ThumbsData
                 },
                 constraints: table =>
                 {
-                    // A null name lets the provider choose the primary key constraint name.
-                    table.PrimaryKey(null, t => t.Id);
+                    // The primary key constraint is named after the table, following the usual convention.
+                    table.PrimaryKey("PK_" + nameof(Models.Thumbnail), t => t.Id);
                 });
         }
 
