@@ -32,6 +32,7 @@ namespace SystemBackupReminders
             if (!dt.HasValue)
             {
                 Logger.Debug("No last backup date. Setting repeat in 30 days.");
+                result.SetRunAt(DateTime.Now.AddDays(30));
             }
             else if (dt.Value > DateTime.Today.AddDays(1).AddDays(-30))
             {
