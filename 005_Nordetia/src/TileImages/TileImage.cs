@@ -16,6 +16,8 @@ namespace TileImages
 
         int zoom;
 
+        int loadGeneration;
+
         int gridColumn;
         int gridRow;
 
@@ -46,17 +48,19 @@ namespace TileImages
             // The old picture is cleared first, so a recycled tile shows nothing until its new
             // bitmap arrives.
             Source = null;
-            ThreadPool.QueueUserWorkItem(LoadTile);
+            loadGeneration++;
+            ThreadPool.QueueUserWorkItem(LoadTile, new int[] { loadGeneration, tileX, tileY });
         }
 
         void LoadTile(object state)
         {
-            ImageSource tileBitmap = Nordetia.Windows.Tray.Wpf.Controls.TileGenerator.GenerateTile(zoom, tileX, tileY);
+            int[] request = (int[])state;
+            ImageSource tileBitmap = Nordetia.Windows.Tray.Wpf.Controls.TileGenerator.GenerateTile(zoom, request[1], request[2]);
             if (tileBitmap != null)
             {
                 // Source belongs to the UI thread, so the bitmap is handed over through the
                 // Dispatcher. A null bitmap leaves the tile empty.
-                Dispatcher.BeginInvoke(new Action(() => { Source = tileBitmap; }));
+                Dispatcher.BeginInvoke(new Action(() => { if (request[0] == loadGeneration) Source = tileBitmap; }));
                 return;
             }
         }
