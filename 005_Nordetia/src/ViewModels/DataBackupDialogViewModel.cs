@@ -202,13 +202,14 @@ namespace Nordetia.ViewModels
                                 await Task.Delay(1000);
                                 m_faceLocateSdkManager.StartMonitoringServices();
                                 CanClose = true;
-                                // The dialog moves to the final step before any held exception is
-                                // rethrown, so a failure still leaves the dialog closable on step
-                                // 2.
-                                StepNumber = 2;
+                                // A failed backup returns to the folder step with the error shown,
+                                // instead of reaching the confirmation step. The held exception is
+                                // then rethrown and logged by OkCommandHandler.
+                                StepNumber = deferredException is null ? 2 : 0;
 
                                 if (!(deferredException is null))
                                 {
+                                    ValidationErrorText = ((Exception)deferredException).Message;
                                     if (deferredException is Exception deferredInnerException)
                                     {
                                         // Rethrowing through ExceptionDispatchInfo keeps the
@@ -245,10 +246,19 @@ namespace Nordetia.ViewModels
 
         /// <summary>
         /// This is async void, so an exception from RunDataBackup, including cancellation or a
-        /// backup failure, is raised on the synchronization context rather than returned to the
-        /// command.
+        /// backup failure, is caught and logged here rather than returned to the command.
         /// </summary>
-        private async void OkCommandHandler() => await RunDataBackup();
+        private async void OkCommandHandler()
+        {
+            try
+            {
+                await RunDataBackup();
+            }
+            catch (Exception exception)
+            {
+                m_Logger.Error(exception, "Data backup failed.");
+            }
+        }
 
         private async void CancelCommandHandler() => await Cancel();
 
