@@ -160,6 +160,7 @@ namespace Nordetia.ViewModels.Dialogs
             _thisLibFolder.FileTypeRules.Clear();
             // After clearing, the folder is given a fresh empty list.
             _thisLibFolder.FileTypeRules = new List<FileTypeRule>();
+            FileTypeRules = new List<FileTypeRuleViewModel>();
             RaisePropertyChanged(nameof(HasFileTypeRules));
             RaisePropertyChanged(nameof(FileTypeRules));
             RaisePropertyChanged(nameof(HasRules));
@@ -270,6 +271,7 @@ namespace Nordetia.ViewModels.Dialogs
                 ruleVM.Rule.PrecedenceRank--;
 
                 _parent.AddModifiedRule(ruleVM.Rule);
+                _parent.AddModifiedRule(existingRule.Rule);
                 SortNamePatternRulesByRulePrecedence();
             }            
         }
@@ -298,6 +300,7 @@ namespace Nordetia.ViewModels.Dialogs
 
             // A new list instance is assigned rather than sorting in place.
             NamePatternRules = NamePatternRules.OrderBy(a => a.Rule.PrecedenceRank).ToList();
+            RaisePropertyChanged(nameof(NamePatternRules));
             
             RaisePropertyChanged(nameof(HasNamePatternRules));
             RaiseNamePatternRulesOrderChanged();
