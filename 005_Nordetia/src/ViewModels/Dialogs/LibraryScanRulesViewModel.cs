@@ -366,8 +366,10 @@ namespace Nordetia.ViewModels.Dialogs
 
         private void CloseCommandImpl()
         {
-            SaveChanges();
-            _navigationService.Close(this, DialogResult.OK);
+            if (SaveChanges())
+            {
+                _navigationService.Close(this, DialogResult.OK);
+            }
         }
 
         private void CloseAndScanCommandImpl()
