@@ -145,9 +145,19 @@ namespace Nordetia.ViewModels
                         // ExportPhotos completes.
                         Task.Run(async () =>
                         {
-                            await _photoExportService.ExportPhotos(filePath, _imageIds, cancellationTokenSource.Token);
-                            CanClose = true;
-                            StepNumber = 2;
+                            try
+                            {
+                                await _photoExportService.ExportPhotos(filePath, _imageIds, cancellationTokenSource.Token);
+                                CanClose = true;
+                                StepNumber = 2;
+                            }
+                            catch (Exception ex)
+                            {
+                                logger.Error(ex, "Photo export failed.");
+                                ValidationErrorText = ex.Message;
+                                CanClose = true;
+                                StepNumber = 0;
+                            }
                         }, cancellationTokenSource.Token);
                     }
                     break;
