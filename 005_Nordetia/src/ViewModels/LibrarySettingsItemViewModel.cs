@@ -51,9 +51,8 @@ namespace Nordetia.ViewModels
                 {
                     _logger.Debug($"LiveFolderMonitoring {value}");
                     Library.LiveFolderMonitoring = value;
-                    // The update task is not awaited; SaveChanges on the next line runs while it
-                    // may still be pending.
-                    _ = _libraryService.UpdateAsync(Library);
+                    // The update task completes before SaveChanges on the next line runs.
+                    Task.Run(() => _libraryService.UpdateAsync(Library)).GetAwaiter().GetResult();
                     scope.SaveChanges();
                 }
                 // Marked dirty after the scope is disposed, so the flag follows the save attempt.
@@ -90,7 +89,7 @@ namespace Nordetia.ViewModels
                 using (var scope = DbContextScopeFactory.Create())
                 {
                     Library.EnableScheduledLibraryScan = value;
-                    _ = _libraryService.UpdateAsync(Library);
+                    Task.Run(() => _libraryService.UpdateAsync(Library)).GetAwaiter().GetResult();
                     scope.SaveChanges();
                 }
                 _libraryService.SetDirty(Library.Id);
