@@ -58,6 +58,7 @@ namespace Nordetia.ViewModels
 
         private bool _IsMainFace;
         private bool _IsTaggedForFaceRecognition;
+        private bool _IsSuggestedForFaceRecognition;
         private string _SetMainFaceThumbnailTooltip;
         private string _SetFavFaceThumbnailTooltip;
 
@@ -157,7 +158,7 @@ namespace Nordetia.ViewModels
                    && (IsTaggedForFaceRecognition || _faceRepo.GetCountOfSuggestionCandidateFacesByPerson(face.PersonId) < SuggestionCandidateFacesCount);
             set
             {
-                SetProperty(ref _IsMainFace, value);
+                SetProperty(ref _IsSuggestedForFaceRecognition, value);
                 SetFavFaceThumbnailTooltip = IsTaggedForFaceRecognition ? Resources.Strings.FaceGalleryItem_IsFavFaceTooltip : Resources.Strings.FaceGalleryItem_SetFavFaceTooltip;
             }
         }
