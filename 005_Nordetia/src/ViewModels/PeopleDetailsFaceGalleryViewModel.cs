@@ -1174,8 +1174,7 @@ namespace Nordetia.ViewModels
             // The range is marked while exactly one of the two boundaries has been passed, which
             // works whichever of them comes first in the gallery. The second boundary is also
             // marked, and then the loop stops. When the clicked face is the reference face itself,
-            // only the first branch matches, so it is marked on its own and the loop continues to
-            // the end without marking anything else.
+            // both boundaries are passed at once, so it is marked on its own and the loop stops.
             bool readinessToDeselect = false;
             bool deselectionReady = false;
 
@@ -1185,6 +1184,7 @@ namespace Nordetia.ViewModels
                 if (viewModel == selectedViewModel)
                 {
                     deselectionReady = true;
+                    readinessToDeselect |= viewModel == this.lastSelectedFaceGalleryItemViewModel;
                 }
                 // If the acquired thumbnail is the reference for marking range
                 else if (viewModel == this.lastSelectedFaceGalleryItemViewModel)
