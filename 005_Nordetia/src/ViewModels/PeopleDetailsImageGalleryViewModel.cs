@@ -494,10 +494,13 @@ namespace Nordetia.ViewModels
 					}
 					// Skip and Take cut one page from the sorted set. Example: page 2 at 20 per
 					// page shows items 40 to 59, or fewer on the last page.
-					nordetiaImages = sortedNordetiaImages.OrderBy(sortKeySelector).Skip(startIndex).Take(MaxFaceDisplay).ToList();
+					var sortDirection = SelectedSortCategory.SortDescriptions.FirstOrDefault().Direction;
+					nordetiaImages = (sortDirection == ListSortDirection.Descending
+						? sortedNordetiaImages.OrderByDescending(sortKeySelector)
+						: sortedNordetiaImages.OrderBy(sortKeySelector)).Skip(startIndex).Take(MaxFaceDisplay).ToList();
 				}
 
-				_imageGalleryItemViewModels.Clear();
+				InvokeOnMainThread(() => _imageGalleryItemViewModels.Clear());
 				foreach (var nordetiaImage in nordetiaImages)
 				{
 					if (cancellationToken.IsCancellationRequested)
@@ -511,7 +514,7 @@ namespace Nordetia.ViewModels
 						: ProcessNordetiaImageWithId(nordetiaImage, false);
 					// A null result means the image has no file, and it is left out of the
 					// gallery.
-					if (viewModel != null)
+					if (viewModel != null && !cancellationToken.IsCancellationRequested)
 					{
 						await onAssociateItemViewCommandReceived(viewModel);
 					}
@@ -589,6 +592,10 @@ namespace Nordetia.ViewModels
 				ImageGalleryItemViewModels.Add(itemViewModel);
 				if (itemViewModel.Selected)
 				{
+					foreach (var staleItem in _selectedImages.Where(x => x.ImageFile.Id == itemViewModel.ImageFile.Id).ToList())
+					{
+						_selectedImages.Remove(staleItem);
+					}
 					_selectedImages.Add(itemViewModel);
 				}
 				_imageCountPaneViewModel.UpdateCount();
@@ -667,6 +674,8 @@ namespace Nordetia.ViewModels
 					if (imageViewModel == itemViewModel)
 					{
 						hasConcluded = true;
+						// A click on the anchor itself passes both ends at once.
+						hasBegun |= imageViewModel == lastHighlightedItem;
 					}
 					else if (imageViewModel == lastHighlightedItem)
 					{
