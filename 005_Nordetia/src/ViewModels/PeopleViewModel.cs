@@ -652,7 +652,7 @@ namespace Nordetia.ViewModels
 			// field and cancels only the source this call created.
 			CancellationTokenSource cancellation = new CancellationTokenSource();
 			_filterCancellation = cancellation;
-			Task.Run(async () =>
+			((Func<Task>)(async () =>
 			{
 				await Task.Delay(750);
 				// A filter made only of whitespace counts as empty, so it shows all identified
@@ -665,7 +665,7 @@ namespace Nordetia.ViewModels
 					CurrentPageNumber = 0;
 					RefreshPage();
 				}
-			}, _filterCancellation.Token);
+			}))();
 		}
 
 		/// <summary>
@@ -804,9 +804,10 @@ namespace Nordetia.ViewModels
 		/// </summary>
 		public async Task ExportAllFaceThumbnails(PeopleFaceGalleryItemViewModel viewModel)
 		{
+			HashSet<PeopleFaceGalleryItemViewModel> exportPeople = new HashSet<PeopleFaceGalleryItemViewModel>(_selectedPeople);
 			if (!viewModel.Selected)
 			{
-				_selectedPeople.Add(viewModel);
+				exportPeople.Add(viewModel);
 			}
 			string destinationFolder = _photoExportService.ChooseDestinationFolder();
 			// Cancelling the folder choice exports nothing. Export errors are logged and not
@@ -818,7 +819,7 @@ namespace Nordetia.ViewModels
 			}
 			try
 			{
-				ExportFaceThumbnailsCommand exportCommand = new ExportFaceThumbnailsCommand(null, string.Empty, destinationFolder, _selectedPeople.Select(item => item.Person.Id).ToArray());
+				ExportFaceThumbnailsCommand exportCommand = new ExportFaceThumbnailsCommand(null, string.Empty, destinationFolder, exportPeople.Select(item => item.Person.Id).ToArray());
 				await CommandManager.Execute(exportCommand);
 			}
 			catch (Exception ex)
@@ -829,9 +830,10 @@ namespace Nordetia.ViewModels
 
 		public async Task ExportFaceIdentifyingThumbnails(PeopleFaceGalleryItemViewModel viewModel)
 		{
+			HashSet<PeopleFaceGalleryItemViewModel> exportPeople = new HashSet<PeopleFaceGalleryItemViewModel>(_selectedPeople);
 			if (!viewModel.Selected)
 			{
-				_selectedPeople.Add(viewModel);
+				exportPeople.Add(viewModel);
 			}
 			string destinationFolder = _photoExportService.ChooseDestinationFolder();
 			if (string.IsNullOrEmpty(destinationFolder))
@@ -841,7 +843,7 @@ namespace Nordetia.ViewModels
 			}
 			try
 			{
-				ExportFaceIdentifyingThumbnailsCommand exportCommand = new ExportFaceIdentifyingThumbnailsCommand(_selectedPeople.Select(item => item.Person.Id).ToArray(), destinationFolder);
+				ExportFaceIdentifyingThumbnailsCommand exportCommand = new ExportFaceIdentifyingThumbnailsCommand(exportPeople.Select(item => item.Person.Id).ToArray(), destinationFolder);
 				await CommandManager.Execute(exportCommand);
 			}
 			catch (Exception ex)
@@ -867,6 +869,8 @@ namespace Nordetia.ViewModels
 				if (item.Selected)
 				{
 					reachedSelection = true;
+					// A target that is already selected passes both bounds at once.
+					reachedTarget |= ReferenceEquals(item, selectedViewModel);
 				}
 				else if (ReferenceEquals(item, selectedViewModel))
 				{
@@ -900,7 +904,8 @@ namespace Nordetia.ViewModels
 		/// </summary>
 		internal void DeleteSelectedPeople(PeopleFaceGalleryItemViewModel viewModel)
 		{
-			if (!_selectedPeople.Contains(viewModel))
+			bool addedForDeletion = !_selectedPeople.Contains(viewModel);
+			if (addedForDeletion)
 			{
 				_selectedPeople.Add(viewModel);
 			}
@@ -916,6 +921,10 @@ namespace Nordetia.ViewModels
 			DialogResult result = _dialogService.ConfirmDialogYesNoCancel(message, Resources.Strings.DeletePeople_ConfirmTitle);
 			if (result == DialogResult.Cancel)
 			{
+				if (addedForDeletion)
+				{
+					_selectedPeople.Remove(viewModel);
+				}
 				return;
 			}
 			bool deleteMetadata = result == DialogResult.Yes;
