@@ -280,6 +280,8 @@ namespace Nordetia.ViewModels
                 }
                 else
                 {
+                    Image = null;
+                    FilePaths.Clear();
                     DisplayImageFilePath = null;
                     IsImageRequiredAndNotAccessible = false;
                     var newItems = new MvxObservableCollection<PhotoDetailsPaneItemViewModel>();
@@ -320,6 +322,7 @@ namespace Nordetia.ViewModels
             Image = null;
             FilePaths.Clear();
             ImageFaces.Clear();
+            DisplayImageFilePath = null;
             IsImageRequiredAndNotAccessible = false;
 
             RaisePropertyChanged(() => MoreThanOneImageSelected);
@@ -438,7 +441,7 @@ namespace Nordetia.ViewModels
 
         internal void OnImageMetadataUpdated(NordetiaImage image, MetadataSections sections)
         {
-            if (image.Id == _image.Id)
+            if (_image != null && image.Id == _image.Id)
             {
                 // The updated instance replaces the field directly, bypassing the setter, so faces
                 // and file paths are not rebuilt.
