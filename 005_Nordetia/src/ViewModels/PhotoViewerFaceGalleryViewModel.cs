@@ -35,6 +35,7 @@ namespace Nordetia.ViewModels
         private readonly ILogger _logger = LogManager.GetCurrentClassLogger();
         private bool _isInitializing = false;
         private EntityCollectionView<TrackedFace> _associatedFacesCollectionView;
+        private int _regenerationVersion = 0;
         
         private PhotoViewerViewModel _parentViewModel;
         private PersonChooserViewModel _personChooserPane;
@@ -119,8 +120,8 @@ namespace Nordetia.ViewModels
         public override async Task Initialize()
         {
             // The flag stops a second Initialize from building another view while one is in place.
-            // Only UpdateImageFile clears it, so a new image is loaded only through
-            // UpdateImageFile followed by Initialize.
+            // UpdateImageFile and ViewDisappearing clear it, so the next Initialize builds the
+            // view again.
             if (!_isInitializing)
             {
                 _isInitializing = true;
@@ -196,6 +197,7 @@ namespace Nordetia.ViewModels
         {
             if (_associatedFacesCollectionView != null)
             {
+                int version = ++_regenerationVersion;
                 Faces.Clear();
 
                 using (var scope = DbContextScopeFactory.CreateReadOnly())
@@ -224,6 +226,12 @@ namespace Nordetia.ViewModels
                             person = _peopleService.CreateTrackedPersonEntity(personEntity);
                         }
 
+                        // A newer rebuild has started, so this one stops adding items.
+                        if (version != _regenerationVersion)
+                        {
+                            return;
+                        }
+
                         var faceItemViewModel = new PhotoViewerFaceItemViewModel(face, thumbnail, person, this);
                         Faces.Add(faceItemViewModel);
                     }
@@ -231,7 +239,7 @@ namespace Nordetia.ViewModels
 
                 // The "add face" tile is always appended after the real faces. It is added only
                 // when a parent exists, because its command opens the parent's detached top nav.
-                if (ParentViewModel != null)
+                if (ParentViewModel != null && version == _regenerationVersion)
                 {
                     Faces.Add(new CommonAddFaceItemViewModel(new MvxCommand(() => ParentViewModel.ShowDetachedTopNav())));
                 }
@@ -260,6 +268,16 @@ namespace Nordetia.ViewModels
             
             // Clear local collections.
             _faces.Clear();
+            _isInitializing = false;
+        }
+
+        public override void ViewAppearing()
+        {
+            base.ViewAppearing();
+            if (!_isInitializing)
+            {
+                _ = Initialize();
+            }
         }
 
         private void ReleaseAssociatedFacesCollectionView()
