@@ -32,9 +32,8 @@ namespace Nordetia.ViewModels
 
           foreach (var item in e.NewItems)
           {
-            // Items that are not tracked keyword rows, or whose Keyword is null, are skipped by
-            // this pattern match.
-            if (item is TrackedNordetiaImageKeyword tTik && tTik.Keyword is Keyword keyword)
+            // Items that are not tracked keyword rows are skipped by this pattern match.
+            if (item is TrackedNordetiaImageKeyword tTik)
             {
               // ATTN:
               // When this collection is updated sometimes the Keyword is null. Can try to refresh and see if associated Keyword is updated.
@@ -57,7 +56,7 @@ namespace Nordetia.ViewModels
                   });
                 }
               }
-              else if (tTik.IsAssociated)
+              else if (tTik.IsAssociated && tTik.Keyword is Keyword keyword)
               {
                 logger.Trace($"keyword != null | isAssociated ({tTik.IsAssociated})");
 
@@ -156,9 +155,9 @@ namespace Nordetia.ViewModels
       {
         logger.Trace("Entered");
 
-        if (AssociatedKeywordsField.FirstOrDefault(x => x.Model.Tag == tag) is PhotoViewerKeywordViewModel keywordViewModel)
+        if (AvailableKeywordsField.FirstOrDefault(x => x.Model.Tag == tag) is PhotoViewerKeywordViewModel keywordViewModel)
         {
-          await DeassociateKeywordAsync(keywordViewModel);
+          await AssignKeywordAsync(keywordViewModel);
         }
       }
       finally
@@ -437,6 +436,7 @@ namespace Nordetia.ViewModels
             target.GpsLonLocation = source.GpsLonLocation;
             target.Title = source.Title;
             target.Description = source.Description;
+            target.ImageDate = source.ImageDate;
 
             // This block is batch tagging. If we are dealing with "Associated Keywords" that are also marked as "batch",
             // then we want those keywords to be associated with the target image.
