@@ -57,11 +57,11 @@ namespace Nordetia.ViewModels
 							TrackedNordetiaImageKeyword tag = (TrackedNordetiaImageKeyword) e.NewItems[i];
 							using (var dbContextScope = DbContextScopeFactory.CreateReadOnly())
 							{
-								// Blocks on .Result inside the read-only scope, so the lookup
+								// Awaits the lookup inside the read-only scope, so the lookup
 								// finishes before the scope is disposed. Each new item goes at its
 								// offset from NewStartingIndex, e.g. two items from index 3 land
 								// at 3 and 4.
-								var associatedKeywordViewModel = CreateImageKeywordViewModelAsync(tag, true).Result;
+								var associatedKeywordViewModel = await CreateImageKeywordViewModelAsync(tag, true);
 								AssociatedKeywords.Insert(i + e.NewStartingIndex, associatedKeywordViewModel);
 							}
 						}
