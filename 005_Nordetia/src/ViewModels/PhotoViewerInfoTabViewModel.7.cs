@@ -66,9 +66,10 @@ namespace Nordetia.ViewModels
 		        
 		        // The formatted location is read back from the store, so the search field shows
 		        // what was saved rather than the raw selection.
+		        if(GetSelectedImage() != null)
 		        using (var context = DbContextScopeFactory.CreateReadOnly())
 		        {
-			        // GetSelectedImage is not null-checked here, unlike above.
+			        // GetSelectedImage is null-checked here, as above.
 			        NordetiaImage image = await imageService.FindAsync(GetSelectedImage().Id);
 			        LocationSearchField = image.ToFormattedLocation();
 		        }
