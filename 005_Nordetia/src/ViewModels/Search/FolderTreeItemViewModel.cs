@@ -114,8 +114,10 @@ namespace Nordetia.ViewModels.Search
 
         void OpenInFileExplorer()
         {
+            // Nodes made with the text constructor have no folder, so there is nothing to open.
+            if (_folder == null)
+                return;
             var service = Mvx.IoCProvider.Resolve<IPlatformServices>();
-            // Throws if this node was made with the text constructor, since _folder is then null.
             service.LaunchFileExplorerWithFolder(_folder.Path);
         }
 
