@@ -65,7 +65,7 @@ namespace Nordetia.ViewModels.Search
         public ICollection<FolderTreeItemViewModel> Folders
         {
             get => folders;
-            private set => folders = value;
+            private set => SetProperty(ref folders, value, nameof(Folders));
         }
 
         #endregion
@@ -163,6 +163,10 @@ namespace Nordetia.ViewModels.Search
                     {
                         _dialogService.ExceptionDialog(e, Strings.Error_SearchingImages);
                     }, true);
+                }
+                finally
+                {
+                    IsExecutingSearch = false;
                 }
             }
 
