@@ -251,8 +251,8 @@ namespace Nordetia.ViewModels
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void OnLibraryAdded(object sender, EventArgs e)
         {
-            // The settings prompt stays shown while there is at most one library.
-            IsNavigateToSettingsPromptDisplayed = libraryService.GetLibraries().Count <= 1;
+            // The settings prompt stays shown only while there is no library.
+            IsNavigateToSettingsPromptDisplayed = libraryService.GetLibraries().Count < 1;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -465,6 +465,7 @@ namespace Nordetia.ViewModels
                 {
                     CreatePeopleView();
                 }
+                CreatePeopleWindow();
                 RaisePropertyChanged(nameof(PeopleWithOneSuggestionViewWindow));
             }
             else
