@@ -417,8 +417,8 @@ namespace Nordetia.ViewModels
             bool anchorFound = false;
             bool faceFound = false;
 
-            // Without an anchor there is no range to select, so nothing changes.
-            if (_lastSelectedSuggestion != null)
+            // Without an anchor in the list there is no range to select, so nothing changes.
+            if (_lastSelectedSuggestion != null && SuggestionViewModels.Contains(_lastSelectedSuggestion))
             {
                 foreach (var viewModel in SuggestionViewModels)
                 {
@@ -426,7 +426,7 @@ namespace Nordetia.ViewModels
                     {
                         faceFound = true;
                     }
-                    else if (viewModel == _lastSelectedSuggestion)
+                    if (viewModel == _lastSelectedSuggestion)
                     {
                         anchorFound = true;
                     }
