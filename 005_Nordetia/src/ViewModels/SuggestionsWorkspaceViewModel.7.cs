@@ -289,11 +289,11 @@ namespace Nordetia.ViewModels
 
 					// Suggestions whose image has no file are left out of both the list and the
 					// face map.
-					if (imageFile != null)
+					if (imageFile != null && selectedFaceIds.TryAdd(imageFile.NordetiaImageId, currentSuggestion.Suggestion.FaceId))
 					{
 						// The face id is keyed by image id so the viewer can highlight the
-						// suggested face on each photo.
-						selectedFaceIds.Add(imageFile.NordetiaImageId, currentSuggestion.Suggestion.FaceId);
+						// suggested face on each photo; a second suggestion on the same photo
+						// adds neither.
 						imageFiles.Add(nordetiaImage.ImageFiles.FirstOrDefault());
 					}
 				}
