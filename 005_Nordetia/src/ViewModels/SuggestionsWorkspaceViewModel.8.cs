@@ -49,9 +49,9 @@ namespace Nordetia.ViewModels
             // another person while the pending choices are undecided.
             this.IsPersonNavArrowsEnabled = false;
             await this.RaisePropertyChanged(() => this.IsPersonNavArrowsEnabled);
-            // Blocking wait on updateLock, taken after the await above; the finally block always
-            // releases it, including on the Cancel return.
-            this.updateLock.Wait();
+            // Awaited wait on updateLock, taken after the await above, so the calling thread is not
+            // blocked; the finally block always releases it, including on the Cancel return.
+            await this.updateLock.WaitAsync();
 
             try
             {
