@@ -39,9 +39,9 @@ namespace Nordetia.ViewModels
 				IsPersonNavArrowsEnabled = false;
 				await this.RaisePropertyChanged(() => IsPersonNavArrowsEnabled);
 
-				// Synchronous Wait blocks the calling thread until no other holder of loadLock is
-				// active, so apply or discard cannot interleave with it.
-				this.loadLock.Wait();
+				// The awaited wait holds off until no other holder of loadLock is active, so apply
+				// or discard cannot interleave with it, without blocking the calling thread.
+				await this.loadLock.WaitAsync();
 				try
 				{
 					DialogResult userAnswer = this.dialogService.ConfirmDialogYesNoCancel(Strings.Suggested_Navigate_ExistingIntendedAction_Body, Strings.Suggested_Navigate_ExistingIntendedAction_Title);
