@@ -58,8 +58,8 @@ namespace Nordetia.ViewModels.Search
 
             if (AnySearchResults)
             {
-                // This blocks the empty-result message while the tree is being built, but it is
-                // never set back to false here.
+                // This blocks the empty-result message while the tree is being built; the finally
+                // block sets it back to false.
                 IsExecutingSearch = true;
 
                 var folderTreeItems = new List<FolderTreeItemViewModel>();
@@ -113,6 +113,10 @@ namespace Nordetia.ViewModels.Search
                     {
                         dialogService.ExceptionDialog(ex, "Unexpected error generating folder view search result list");
                     });
+                }
+                finally
+                {
+                    IsExecutingSearch = false;
                 }
             }
 
