@@ -390,11 +390,11 @@ namespace Nordetia.ViewModels
                         IsBaseDirectorySet = true;
                     }
 
-                    // The HEIC and RAW flags are not restored from state and keep their
-                    // constructor values.
                     KeepJpeg = WorkspaceState.KeepJpeg;
                     KeepPng = WorkspaceState.KeepPng;
                     KeepTiff = WorkspaceState.KeepTiff;
+                    KeepHeic = WorkspaceState.KeepHeic;
+                    KeepRaw = WorkspaceState.KeepRaw;
                     IncludePhotosWithZeroFaces = WorkspaceState.IncludePhotosWithZeroFaces;
                     IncludePhotosWithOnlyPeople = WorkspaceState.IncludePhotosWithOnlyPeople;
                     IncludePhotosWithUntaggedFaces = WorkspaceState.IncludePhotosWithUntaggedFaces;
@@ -664,6 +664,7 @@ namespace Nordetia.ViewModels
             _searchCountPaneViewModel.UpdateCount(0, 0);
 
             _cancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = _cancellationTokenSource;
 
             ProcessingSearchRequest = true;
 
@@ -733,19 +734,19 @@ namespace Nordetia.ViewModels
 
                     // The full match count is taken before the Take limit. The count pane can then
                     // show, for example, 40000 found against 25000 loaded.
-                    var filesFoundCount = await imageFiles.CountAsync(_cancellationTokenSource.Token);
+                    var filesFoundCount = await imageFiles.CountAsync(cancellationTokenSource.Token);
 
                     // Cancellation is checked between the two queries so a newer search is not
                     // overwritten by this one's results.
-                    _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                    cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                     imageFiles = imageFiles.OrderBy(a => a.Name);
 
                     // At most 25000 rows are loaded, sorted by name, so a broad search cannot load
                     // the whole library into memory.
-                    var results = await imageFiles.Take(25000).ToListAsync(_cancellationTokenSource.Token);
+                    var results = await imageFiles.Take(25000).ToListAsync(cancellationTokenSource.Token);
 
-                    _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                    cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                     _searchResults = results.Select(ImageFileToSearchResultItem).ToList();
 
@@ -772,13 +773,16 @@ namespace Nordetia.ViewModels
                 }
                 finally
                 {
-                    // Every exit path runs this block, so the busy flag and the processing status
-                    // are always reset. It also nulls the token source. A newer search may already
-                    // have replaced that source, and this block will null the newer one as well.
+                    // Every exit path runs this block, so the processing status is always reset.
+                    // The busy flag and the token source are reset only by the latest search, so
+                    // a newer search keeps its own.
                     InvokeOnMainThread(() =>
                     {
-                        ProcessingSearchRequest = false;
-                        _cancellationTokenSource = null;
+                        if (_cancellationTokenSource == cancellationTokenSource)
+                        {
+                            ProcessingSearchRequest = false;
+                            _cancellationTokenSource = null;
+                        }
                         _applicationManagerService.RaiseCommandProcessingStatusChanged(this,
                             CommandProcessingStatus.Complete);
                     });
