@@ -54,8 +54,7 @@ namespace Nordetia.ViewModels
 					if (selectedClusterInfo.IsItemAssigned)
 					{
 						if (!selectedClusterInfo.IsItemOperationRemove &&
-							selectedClusterInfo.NextIndex != null &&
-							!selectedClusterInfo.IsItemAssigned
+							selectedClusterInfo.NextIndex != null
 							)
 						{
 							selectedClusterInfo.Update(selectedClusterInfo.NextIndex.Value, clusterViews[selectedClusterInfo.NextIndex.Value].Id, null, null);
