@@ -357,8 +357,8 @@ namespace Nordetia.ViewModels
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShiftRangeSelect(UnidentifiedFaceViewModel faceViewModel)
         {
-            // Without an anchor there is no range, so nothing changes.
-            if (activeFace == null)
+            // Without an anchor in the list there is no range, so nothing changes.
+            if (activeFace == null || !UnidentifiedFaceViewModels.Contains(activeFace))
             {
                 return;
             }
@@ -371,7 +371,7 @@ namespace Nordetia.ViewModels
                 {
                     end = true;
                 }
-                else if (item == activeFace)
+                if (item == activeFace)
                 {
                     start = true; 
                 }
