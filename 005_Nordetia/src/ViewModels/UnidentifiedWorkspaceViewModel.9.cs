@@ -68,10 +68,16 @@ Thumbnail thumb = null;
 
             var command = new RespondToUnidentifiedFacesCommand(this.excludedFaces.Where(x => x.IsMarkedForDeletion).Select(x => x.Face.Id).ToArray(), this.excludedFaces.Where(x => x.IsMarkedForSavingForLater).Select(x => x.Face.Id).ToArray(), dictionary);
             // The pending decisions are cleared before the command runs; they are already captured
-            // in the command's arrays and dictionary.
+            // in the command's arrays and dictionary. Execute reports a failure by returning false;
+            // the decisions then go back into the queue.
+            var pendingFaces = this.excludedFaces.ToList();
             this.excludedFaces.Clear();
 
-            await this.CommandManager.Execute(command);
+            if (!await this.CommandManager.Execute(command))
+            {
+                this.excludedFaces.UnionWith(pendingFaces);
+                return;
+            }
 
             // The selection, details pane and transient people are reset only after the command
             // has finished.
