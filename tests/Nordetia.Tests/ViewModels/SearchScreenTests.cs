@@ -25,4 +25,20 @@ public class SearchScreenTests
         var results = l.App.Views.Showing<SearchResultsBaseViewModel>().SearchResults;
         Assert.Equal(new[] { "ann1.jpg: Ann", "ann2.jpg: ", "bob.jpg: " }, results.Select(r => r.FileName + ": " + r.People));
     }
+
+    [Fact]
+    public async Task Unchecked_HEIC_and_RAW_stay_unchecked_when_the_search_screen_is_opened_again()
+    {
+        using var l = await FaceLibrary.Create();
+        await l.App.Resolve<INordetiaNavigationService>().NavigateToWorkspace(typeof(SearchViewModel), new SearchViewModelParameters());
+        var search = l.App.Views.Showing<SearchViewModel>();
+        search.KeepHeic = false;
+        search.KeepRaw = false;
+        search.SearchCommand.Execute();
+        Assert.True(await CoreContainer.WaitUntil(() => !search.ProcessingSearchRequest));
+
+        var reopened = l.App.ViewModel<SearchViewModel, SearchViewModelParameters>(new SearchViewModelParameters());
+        Assert.False(reopened.KeepHeic);
+        Assert.False(reopened.KeepRaw);
+    }
 }
