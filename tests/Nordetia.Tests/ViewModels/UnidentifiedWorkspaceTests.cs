@@ -69,4 +69,29 @@ public class UnidentifiedWorkspaceTests
         await CoreContainer.WaitUntil(() => ProviderFaces() == CatalogueFaces());
         Assert.Equal(CatalogueFaces(), ProviderFaces());
     }
+
+    [Fact]
+    public async Task Shift_clicking_the_face_just_clicked_selects_only_that_face()
+    {
+        using var ui = new TestUiThread();
+        using var app = new CoreContainer(ui: ui);
+        for (int i = 0; i < 4; i++)
+            app.Jpeg($"faces/ann{i}.jpg", 800, 600, faces: (100 + 50 * i, 100, 160, 200, 0));
+        await app.StartApp();
+        await app.AddAndScanLibrary("faces");
+        await ui.Run(() => app.Resolve<INordetiaNavigationService>().NavigateToWorkspace(typeof(UnidentifiedWorkspaceViewModel)));
+        var workspace = app.Views.Showing<UnidentifiedWorkspaceViewModel>();
+        Assert.True(await CoreContainer.WaitUntil(() => ui.Invoke(() => workspace.UnidentifiedFaceViewModels.Count) >= 3));
+        var faces = ui.Invoke(() => workspace.UnidentifiedFaceViewModels.ToList());
+
+        // Click the second face, then Shift+click the same face.
+        ui.Invoke(() =>
+        {
+            faces[1].ReplaceSelectionsCommand.Execute();
+            faces[1].RangeSelectCommand.Execute();
+        });
+
+        Assert.Equal(1, ui.Invoke(() => workspace.SelectedFacesCount));
+        Assert.Empty(ui.Errors);
+    }
 }
