@@ -34,9 +34,6 @@ public class FaceReconciliationService:ServiceBase, IFaceReconciliationService
 		
 		result.AllApiFaces = apiFaces;
 		
-		// comparativeRecs is never blanked out, so a face that was already excluded can still be
-		// the best fit of a later face and can cause that face to be excluded.
-		var comparativeRecs = apiFaces.Select(a => a.ToRectangle()).ToList();
 		var candidateRecs = apiFaces.Select(a => a.ToRectangle()).ToList();
 		
 		if (Logger.IsTraceEnabled)
@@ -54,7 +51,9 @@ public class FaceReconciliationService:ServiceBase, IFaceReconciliationService
 				continue;
 			}
 			
-			var bestFitIndex = IndexOfBestFit(candidateRecs[i], comparativeRecs, i);
+			// Matched against candidateRecs, so a face already blanked out there is never the best
+			// fit of a later face.
+			var bestFitIndex = IndexOfBestFit(candidateRecs[i], candidateRecs, i);
 			
 			if (Logger.IsTraceEnabled)
 			{
