@@ -277,6 +277,11 @@ namespace Nordetia.Core.Services.Entities
                     foreach (var sourcePersonId in peopleIds)
                     {
                         var sourcePerson = await GetPeopleService().FindAsync(sourcePersonId);
+                        if (sourcePerson == null)
+                        {
+                            Logger.Warn($"Unable to load record person for person with Id {sourcePersonId}");
+                            continue;
+                        }
 
                         //Create a folder to export the thumbnails to. This is a subfolder of the selected file path
                         var thumbnailFolder = CreateThumbnailFolder(destFolder, sourcePerson.Name, false, nameFormat);
@@ -396,17 +401,16 @@ namespace Nordetia.Core.Services.Entities
                     foreach (var sourcePersonId in peopleIds)
                     {
                         var sourcePerson = await GetPeopleService().FindAsync(sourcePersonId);
-                        if (sourcePerson != null)
+                        // A person with no thumbnail is logged and skipped like a missing one.
+                        if (sourcePerson != null && sourcePerson.ThumbnailId != null)
                         {
-                            // This assumes the person has a ThumbnailId; .Value throws when it is
-                            // null.
                             await WriteThumbnailToFile(sourcePerson.ThumbnailId.Value, sourcePerson.Name, identifyingThumbnailFolder, counter, paddingWidth, false, nameFormat);
                             faceIdsCount++;
                             counter++;
                         }
                         else
                         {
-                            Logger.Warn($"Unable to load record person for person with Id {sourcePersonId}");
+                            Logger.Warn($"Unable to load record person or thumbnail for person with Id {sourcePersonId}");
                         }
                     }
 
