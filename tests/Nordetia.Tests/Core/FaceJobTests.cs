@@ -106,4 +106,17 @@ public class FaceJobTests
         await l.App.Resolve<RegenerateClustersAndSuggestionsProcess>().Execute(l.App.Resolve<ITaskReportingService>().GetTaskId(), CancellationToken.None);
         CatalogueKept();
     }
+
+    [Fact]
+    public void Overlapping_detections_keep_a_face_whose_only_overlap_was_already_dropped()
+    {
+        // 100 px boxes 40 px apart: each overlaps its neighbour by 60 %, the outer two each other by 20 %.
+        FaceDetectionResult Detected(int cx, float quality) =>
+            new FaceDetectionResult { FaceId = "f" + cx, Quality = quality, Box = new Box { Cx = cx, Cy = 50, Width = 100, Height = 100 } };
+        var faces = new[] { Detected(50, 0.9f), Detected(90, 0.8f), Detected(130, 0.7f) };
+
+        var result = new FaceReconciliationService().ReconcileApiFaces(new NordetiaImage(), faces);
+        Assert.Equal(new[] { faces[0], faces[2] }, result.DesiredApiFaces);
+        Assert.Equal(new[] { faces[1] }, result.ExcludedApiFaces);
+    }
 }
