@@ -95,4 +95,22 @@ public class ExportJobTests
         await export.ExportPhotos(cancelled, ids, new CancellationToken(true));
         Assert.Empty(Directory.GetFiles(cancelled));
     }
+
+    [Fact]
+    public async Task Thumbnail_exports_skip_a_person_without_thumbnail_or_gone_and_still_report()
+    {
+        using var c = new CoreContainer();
+        var person = new Person { Name = "Ann" }; // named, but no face chosen as her thumbnail yet
+        using (var scope = c.Scopes.Create())
+        {
+            scope.DbContexts.Get<NordetiaDataContext>().People.Add(person);
+            scope.SaveChanges();
+        }
+        var destination = Directory.CreateDirectory(Path.Combine(c.Root, "out")).FullName;
+        var thumbnails = c.Resolve<IThumbnailService>();
+
+        await thumbnails.ExportFaceIdentifyingThumbnails(new[] { person.Id }, destination);
+        await thumbnails.ExportFaceThumbnails(new[] { 999L, person.Id }, destination);
+        Assert.Equal(2, c.Dialogs.Shown.Count); // each export ends with its summary
+    }
 }
