@@ -200,6 +200,8 @@ namespace Nordetia.ViewModels
                 case 3:
                     CanClose = true;
                     await _navigationService.Close(this);
+                    // The application was shut down before the restore, so the process restarts.
+                    _platformServices.RestartSelf();
                     break;
                 
                 // Step 1 lands here. While the restore runs, IsOkButtonEnabled is false, so OK can
@@ -212,8 +214,8 @@ namespace Nordetia.ViewModels
 
         /// <summary>
         /// On success it moves to step 2, where OK restarts the program. On any exception it shows
-        /// the message and moves to step 3, where OK only closes the dialog. Either way the dialog
-        /// never remains at step 1 once the restore ends.
+        /// the message and moves to step 3, where OK closes the dialog and restarts as well. Either
+        /// way the dialog never remains at step 1 once the restore ends.
         /// </summary>
         private async Task RestoreArchive(string archiveFilePath)
         {
