@@ -248,10 +248,10 @@ namespace Nordetia.ViewModels.Dialogs {
         }
 
         private void CloseWindow() {
-            // The dialog closes with Ok even when saving fails; the failure is only reported by
-            // the alert.
-            SaveChanges();
-            navigationService.Close(this, DialogResult.OK);
+            // The dialog stays open if saving failed, so the user can retry or cancel.
+            if(SaveChanges()) {
+                navigationService.Close(this, DialogResult.OK);
+            }
         }
 
         internal static void RequestDeferScan() {
