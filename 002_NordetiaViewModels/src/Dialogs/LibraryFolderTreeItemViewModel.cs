@@ -244,8 +244,9 @@ public class LibraryFolderTreeItemViewModel : MvxViewModel
             existingRule.Rule.PrecedenceRank++;
             ruleVM.Rule.PrecedenceRank--;
 
-            // Only the moved rule is recorded here, not the neighbour whose rank also changed.
+            // Both the moved rule and the neighbour whose rank also changed are recorded.
             parent.AddModifiedRule(ruleVM.Rule);
+            parent.AddModifiedRule(existingRule.Rule);
             SortNamePatternRulesByRank();
         }
     }
