@@ -31,6 +31,22 @@ public class ExportAndBackupDialogTests
     }
 
     [Fact]
+    public async Task Export_dialog_shows_the_error_on_the_folder_step_when_the_export_fails()
+    {
+        using var app = new CoreContainer();
+        await app.Resolve<ILibraryService>().Initialize();
+        var dialog = app.ViewModel<ImageExportDialogViewModel, ImageExportDialogViewModelParameters>(new() { ImageIds = [] });
+        app.Dialogs.PickedPath = Directory.CreateDirectory(Path.Combine(app.Root, "out")).FullName;
+        dialog.ChooseDestinationFolderCommand.Execute();
+        Directory.Delete(app.Dialogs.PickedPath); // the folder is gone by the time OK is pressed
+
+        dialog.OkCommand.Execute();
+
+        Assert.True(await CoreContainer.WaitUntil(() => dialog.StepNumber == 0 && !string.IsNullOrEmpty(dialog.ValidationErrorText)), "step " + dialog.StepNumber);
+        Assert.True(dialog.IsOkButtonEnabled && dialog.IsCancelButtonEnabled);
+    }
+
+    [Fact]
     public void OK_before_a_folder_is_chosen_asks_for_one_in_the_export_and_backup_dialogs()
     {
         using var app = new CoreContainer();
