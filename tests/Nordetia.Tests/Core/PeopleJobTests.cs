@@ -3,6 +3,8 @@ using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Commands.Entity;
 using Nordetia.Core.Commands.Suggestions;
 using Nordetia.Core.Services.Api;
+using Nordetia.Core.Services.Platform;
+using Nordetia.ViewModels;
 using Xunit;
 
 namespace Nordetia.Tests.Core;
@@ -118,5 +120,29 @@ public class PeopleJobTests
         // Save for later through the unidentified workspace's respond command.
         await ExecuteFinal(l.App, commands, new RespondToUnidentifiedFacesCommand(new long[0], new[] { l.Ann1.Id, l.Ann2.Id }, new Dictionary<string, IList<long>>()),
             () => Assert.True(l.Face(l.Ann1.Id).SavedForLater && l.Face(l.Ann2.Id).SavedForLater));
+    }
+
+    [Fact]
+    public async Task Delete_cancelled_on_an_unselected_person_leaves_them_out_of_the_next_delete_on_the_people_screen()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id }, "Ann"))));
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob"))));
+        await l.App.Resolve<INordetiaNavigationService>().NavigateToWorkspace(typeof(PeopleViewModel));
+        var screen = l.App.Views.Showing<PeopleViewModel>();
+        Assert.True(await CoreContainer.WaitUntil(() => screen.FaceGalleryItemViewModels.Count == 2));
+        var tiles = screen.FaceGalleryItemViewModels.Cast<PeopleFaceGalleryItemViewModel>().ToList();
+        var (ann, bob) = (tiles.Single(t => t.Person.Name == "Ann"), tiles.Single(t => t.Person.Name == "Bob"));
+
+        // Delete from Bob's menu while nothing is selected, cancelled; then Ann is Ctrl+clicked and deleted.
+        l.App.Dialogs.Answer = DialogResult.Cancel;
+        bob.DeleteFacesCommand.Execute();
+        ann.ToggleSelectionCommand.Execute();
+        l.App.Dialogs.Answer = DialogResult.No;
+        ann.DeleteFacesCommand.Execute();
+
+        Assert.True(await CoreContainer.WaitUntil(() => !commands.IsBusy && l.Face(l.Ann1.Id).PersonId == null));
+        Assert.Equal("Bob", l.Face(l.Bob.Id).Person?.Name);
     }
 }
