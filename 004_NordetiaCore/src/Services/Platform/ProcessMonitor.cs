@@ -52,7 +52,7 @@ namespace Nordetia.Core.Services.Platform
         public void Start()
         {
             logger.Debug("start() begin");
-            process = FindOrCreateProcess(Path.GetFileName(filePath));
+            process = FindOrCreateProcess(Path.GetFileNameWithoutExtension(filePath));
             // Up to 5 tries, with 200 ms before each and another 200 ms after a failure. A process
             // that never exposes its module costs about 2 seconds (5 × 400 ms), and Start still
             // returns normally.
