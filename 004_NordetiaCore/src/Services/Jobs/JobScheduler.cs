@@ -171,9 +171,9 @@ namespace Nordetia.Core.Services.Jobs
 							NextScheduledExecuteTime = nextScheduledExecutionTime
 						};
 
-						// The task is not awaited, and the row is saved by dbScope.SaveChanges
-						// below rather than by AddAsync.
-						scheduledJobService.AddAsync(scheduledJobItem, false);
+						// Waited on because await is not allowed inside a lock; the row is saved by
+						// dbScope.SaveChanges below rather than by AddAsync.
+						scheduledJobService.AddAsync(scheduledJobItem, false).GetAwaiter().GetResult();
 						scheduledJob = true;
 					}
 
