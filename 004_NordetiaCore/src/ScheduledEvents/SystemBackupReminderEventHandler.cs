@@ -37,10 +37,11 @@ namespace Nordetia.Core.ScheduledEvents
             var result = new ScheduledEventExecutionResult();
             DateTime? lastBackup = systemSettingsService.GetLastSystemBackupDateTime();
 
-            // With no recorded backup nothing is shown and NextTriggeredOn stays null.
+            // With no recorded backup nothing is shown and the reminder comes back in 30 days.
             if (!lastBackup.HasValue)
             {
                 logger.Debug($"System Backup reminder: Last Backup time was not set or valid");
+                result.NextTriggeredOn = DateTime.Now.AddDays(30);
             }
             else
             {
