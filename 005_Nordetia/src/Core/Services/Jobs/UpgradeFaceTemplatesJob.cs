@@ -211,7 +211,7 @@ namespace Nordetia.Core.Services.Jobs
                                 // Pages of 50 are taken by offset. For example, page 2 skips 100
                                 // ids and takes the next 50. The loop ends on the first empty
                                 // page, and each batch is followed by a 500 ms pause.
-                                var batch = await externalIds.Skip(page * 50).Take(50).ToArrayAsync();
+                                var batch = await externalIds.OrderBy(x => x).Skip(page * 50).Take(50).ToArrayAsync();
                                 if (!batch.Any())
                                     break;
 
