@@ -106,4 +106,52 @@ public class LibraryJobTests : IDisposable
         await app.RunJobs();
         Assert.Equal(3, app.Read(db => db.NordetiaImages.Count()));
     }
+
+    [Fact]
+    public async Task A_queued_file_scan_of_a_file_deleted_since_removes_it_from_the_catalogue()
+    {
+        app.Jpeg("lib/a.jpg");
+        app.Jpeg("lib/b.jpg");
+        await app.StartApp();
+        var library = await app.AddAndScanLibrary("lib");
+        Assert.Equal(2, app.Read(db => db.ImageFiles.Count()));
+
+        // The scan is queued while a screen holds the job manager paused; the file goes before it runs.
+        var manager = app.Resolve<IBackgroundJobManagerService>();
+        manager.Pause(true);
+        var a = Path.Combine(library.Path, "a.jpg");
+        Assert.True(app.Resolve<IJobQueue>().EnqueueFileScan(library.Id, a, true));
+        File.Delete(a);
+        manager.Pause(false);
+        await app.RunJobs();
+        Assert.Equal(new[] { "b.jpg" }, app.Read(db => db.ImageFiles.Select(f => f.Name).ToList()));
+    }
+
+    /// <summary>A long job that honours its token by throwing, as a job awaiting Task.Delay(…, token) does.</summary>
+    class WaitingJob : IJob
+    {
+        public int Runs;
+        public JobPriority Priority => JobPriority.Normal;
+
+        public async Task Execute(CancellationToken token)
+        {
+            if (Interlocked.Increment(ref Runs) == 1) await Task.Delay(Timeout.Infinite, token);
+        }
+    }
+
+    [Fact]
+    public async Task A_job_cancelled_by_a_pause_runs_again_on_resume()
+    {
+        var manager = app.Resolve<IBackgroundJobManagerService>();
+        var job = new WaitingJob();
+        app.Resolve<IJobQueue>().EnqueueJob(job);
+        manager.Start();
+        Assert.True(await CoreContainer.WaitUntil(() => job.Runs == 1));
+        manager.Pause(true);
+        await Task.Delay(1000);
+        Assert.Equal(1, job.Runs);
+        manager.Pause(false);
+        await app.RunJobs();
+        Assert.Equal(2, job.Runs);
+    }
 }
