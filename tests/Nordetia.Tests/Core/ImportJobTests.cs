@@ -95,4 +95,18 @@ public class ImportJobTests
         Assert.False(File.Exists(Path.Combine(folder, "Jalrolia Data", "library.xml")));
         Assert.Empty(c.Read(db => db.ScheduledJobs.Where(j => j.JobType == JobType.JalroliaImport).ToList()));
     }
+
+    [Fact]
+    public async Task A_failed_Jalrolia_import_keeps_its_job_to_run_again()
+    {
+        using var c = new CoreContainer(LicenseType.Full);
+        c.Jpeg("jalrolia/ann.jpg");
+        await c.StartApp();
+
+        // Without the legacy viewer's person database no export file can be made, so the import fails.
+        await Import(c, Path.Combine(c.Photos, "jalrolia"), jalrolia: true);
+
+        var job = Assert.Single(c.Read(db => db.ScheduledJobs.Where(j => j.JobType == JobType.JalroliaImport).ToList()));
+        Assert.NotNull(job.NextScheduledExecuteTime);
+    }
 }
