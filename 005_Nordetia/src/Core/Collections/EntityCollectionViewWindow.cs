@@ -312,7 +312,7 @@ namespace Nordetia.Core.Collections
                     else if (where < 0)
                     {
                         if (Logger.IsTraceEnabled) Logger.Trace($"Inserting the Final See Item {where}");
-                        added.Add(new Tuple<object, int>(_wrappedCollectionView[_start], 0));
+                        added.Add(new Tuple<object, int>(_wrappedCollectionView[_start + added.Count], 0));
                     }
                     else
                     {
