@@ -220,9 +220,9 @@ namespace Nordetia.Core.Imaging
             // Width by the parent width.
             this.Height = (int)(this._region.Height * _parentHeight);
             this.Width = (int)(this._region.Width * _parentWidth);
-            // X is Left minus half the width, not plus. Left 0.3 and Width 0.1 give 0.25 × parent
-            // height.
-            this.X = (int)((this._region.Left - (this._region.Width / 2d)) * _parentHeight);
+            // X is Left plus half the width, the horizontal centre. Left 0.3 and Width 0.1 give
+            // 0.35 × parent height.
+            this.X = (int)((this._region.Left + (this._region.Width / 2d)) * _parentHeight);
             this.Y = (int)((1 - this._region.Top - (this._region.Height / 2d)) * _parentWidth);
         }
 
@@ -239,7 +239,7 @@ namespace Nordetia.Core.Imaging
             // Height.
             this.Height = (int)(this._region.Width * _parentHeight);
             this.Width = (int)(this._region.Height * _parentWidth);
-            this.X = (int)((this._region.Left - (this._region.Width / 2d)) * _parentHeight);
+            this.X = (int)((this._region.Left + (this._region.Width / 2d)) * _parentHeight);
             this.Y = (int)((1 - this._region.Top - (this._region.Height / 2d)) * _parentWidth);
         }
 
