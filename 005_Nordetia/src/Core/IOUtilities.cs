@@ -251,9 +251,9 @@ namespace Nordetia.Core
 
         public static string SanitizeFolderName(string folderName)
         {
-            // Unlike file names, folder names keep surrounding whitespace and only path-invalid
-            // characters are removed.
-            return string.Concat(folderName.Split(Path.GetInvalidPathChars()));
+            // Unlike file names, folder names keep surrounding whitespace; the characters invalid
+            // in a file name are removed.
+            return string.Concat(folderName.Split(Path.GetInvalidFileNameChars()));
         }
     }
 }
