@@ -239,7 +239,7 @@ namespace Nordetia.Core.Collections
         {
             CheckReentrancy();
             // Captured before removal because the Remove event must carry the removed item.
-            T removedItem = this[index];
+            T removedItem = Items[index];
 
             base.RemoveItem(index);
 
@@ -253,7 +253,7 @@ namespace Nordetia.Core.Collections
             CheckReentrancy();
             // Captured before the slot is overwritten so the Replace event can report the old
             // item.
-            T originalItem = this[index];
+            T originalItem = Items[index];
             base.SetItem(index, item);
 
             // Count is not raised here because a replacement keeps the size unchanged.
