@@ -133,7 +133,9 @@ namespace Nordetia.Core.Models
 
             while (reader.Read())
             {
-                if (reader.NodeType == XmlNodeType.Element)
+                // Reading a value leaves the reader on the next node, which in non-indented XML is
+                // already the next value element, so it is looked at before Read() moves on.
+                while (reader.NodeType == XmlNodeType.Element && reader.Name is "name" or "x" or "y" or "w" or "h")
                 {
                     switch (reader.Name)
                     {
@@ -181,6 +183,15 @@ namespace Nordetia.Core.Models
 
             while (reader.Read())
             {
+                // Same as for a person's values: the element after path or image_id is looked at
+                // before Read() moves on.
+                while (reader.NodeType == XmlNodeType.Element && reader.Name is "path" or "image_id")
+                {
+                    if (reader.Name == "path")
+                        fileData.Path = reader.ReadElementContentAsString();
+                    else
+                        fileData.ImageId = reader.ReadElementContentAsString();
+                }
                 if (reader.NodeType == XmlNodeType.Element)
                 {
                     switch (reader.Name)
@@ -193,17 +204,9 @@ namespace Nordetia.Core.Models
                             fileData.PersonDataCollection = reader.ReadJalroliaPersonDataList();
 
                             break;
-                        case "path":
-                            fileData.Path = reader.ReadElementContentAsString();
-
-                            break;
-                        case "image_id":
-                            fileData.ImageId = reader.ReadElementContentAsString();
-
-                            break;
                     }
                 }
-                else if (reader.NodeType == XmlNodeType.EndElement)
+                if (reader.NodeType == XmlNodeType.EndElement)
                 {
                     // "FileData" = Root of the sidecar XML file.
                     if (reader.Name == "FileData")
