@@ -21,17 +21,21 @@ namespace Nordetia.Core.Imaging
             }
 
             var fileBytes = new Byte[stream.Length];
-            // One Read call is assumed to fill the whole array; the stream must support Length and
-            // be positioned at its start.
-            stream.Read( fileBytes, 0, fileBytes.Length );
+            // The stream must support Length; it is read from its start until the array is full.
+            stream.Position = 0;
+            stream.ReadExactly( fileBytes );
             return GetPixelBytes( fileBytes );
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Byte[] GetPixelBytes( Byte[] imageBytes )
         {
-            // An empty array is never passed here from the stream path; indexing bytes[0] below
-            // would throw on it.
+            // An empty array gives null, as the stream path does; indexing bytes[0] below would
+            // throw on it.
+            if ( imageBytes == null || imageBytes.Length == 0 )
+            {
+                return null;
+            }
             var segmentList = splitBytes( imageBytes );
             if ( segmentList == null || !(segmentList.Count>0) )
             {

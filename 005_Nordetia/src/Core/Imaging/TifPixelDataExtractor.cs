@@ -15,10 +15,11 @@ namespace Nordetia.Core.Imaging
 
         public byte[] GetPixelBytes(Stream stream)
         {
-            // Needs a seekable stream with a known Length; a single Read may return fewer bytes
-            // than requested.
+            // Needs a seekable stream with a known Length; it is read from its start until the
+            // buffer is full.
             var bytes = new byte[stream.Length];
-            stream.Read(bytes, 0, bytes.Length);
+            stream.Position = 0;
+            stream.ReadExactly(bytes);
             return bytes;
         }
     }
