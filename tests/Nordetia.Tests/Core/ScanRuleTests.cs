@@ -39,6 +39,10 @@ public class ScanRuleTests
         var include = new ScanRuleSet(new List<ScanRule> { Rule("*.jpg", ScanRuleTargetType.Files, ScanRuleEffect.Include, NamePatternPatternType.Matching) });
         Assert.True(include.TestFileName("a.jpg"));
         Assert.False(include.HasFileNameExclusions);
+
+        // A pattern without stars is found anywhere in the name, also after a partial match ("000") fails.
+        var numbered = new ScanRuleSet(new List<ScanRule> { Rule("001", ScanRuleTargetType.Files, ScanRuleEffect.Exclude, NamePatternPatternType.Matching) });
+        Assert.False(numbered.TestFileName("IMG_0001.jpg"));
     }
 }
 
