@@ -71,6 +71,23 @@ public class FaceJobTests
     }
 
     [Fact]
+    public async Task A_single_image_detection_returns_its_own_image_while_a_queued_job_waits()
+    {
+        using var l = await FaceLibrary.Create();
+        var detection = l.App.Resolve<IFaceDetectionService>();
+        // An import job's image waits in the detection queue while a file scan detects one image (FileScanJob).
+        using (l.App.Scopes.Create())
+            await detection.EnqueueImageForDetection(await l.App.Resolve<INordetiaImageService>().GetNordetiaImageFiles(l.Bob.NordetiaImageId.Value), "import");
+        var result = await detection.DetectFacesInImage(l.Ann1.NordetiaImageId.Value);
+        Assert.Equal(l.Ann1.NordetiaImageId, result.NordetiaImage.Id);
+        // The queued job's result is left for the import job.
+        var queued = await detection.GetCompletedJobs();
+        for (var i = 0; i < 100 && queued.Length == 0; i++, queued = await detection.GetCompletedJobs())
+            await Task.Delay(200);
+        Assert.Equal("import", Assert.Single(queued).State);
+    }
+
+    [Fact]
     public async Task Upgrading_face_templates_and_regenerating_clusters_redo_the_faces_and_leave_the_catalogue_in_place()
     {
         using var l = await FaceLibrary.Create();
