@@ -46,6 +46,8 @@ public class LibraryJobTests : IDisposable
         var loaded = libraries.GetLibraryDeepLoad(library.Id);
         var sub = folders.GetFolderByAbsolutePath(loaded, Path.Combine(library.Path, "sub"));
         Assert.Equal("sub", sub.Name);
+        // A sibling folder whose name begins with the library's name is not inside the library.
+        Assert.Null(folders.GetFolderByAbsolutePath(loaded, library.Path + "sub"));
         // Rules set on the root reach the sub-folder.
         var rules = folders.GetScanRules(sub);
         Assert.True(rules.TestFileType(ImageFileType.Jpeg));
@@ -105,6 +107,8 @@ public class LibraryJobTests : IDisposable
         app.Resolve<IJobQueue>().EnqueueFolderScan(library.Id, library.Path, false);
         await app.RunJobs();
         Assert.Equal(3, app.Read(db => db.NordetiaImages.Count()));
+        // The folders holding catalogued images, each once, as the scan reads them back to notice a folder deleted since.
+        Assert.Equal(new[] { "", "sub" }, (await app.Resolve<INordetiaImageService>().LoadDistinctChildFoldersOfImages(library.Id, "")).OrderBy(f => f));
     }
 
     [Fact]
