@@ -105,10 +105,8 @@ namespace Nordetia.Core.Services.Jobs
                 // index.
                 while (itemCounter < JobData.LastImportedIdx)
                 {
-                    if (!provider.MoveNextImage())
+                    if (!provider.ReadImageFast())
                         break;
-
-                    provider.ReadImageFast();
                     ++itemCounter;
                 }
 
@@ -122,7 +120,7 @@ namespace Nordetia.Core.Services.Jobs
                 var nordetiaImagesToProcess = new Dictionary<long, NordetiaImage>();
                 // Each image is handled in its own try block, so one failure is logged and the
                 // loop moves on to the next image.
-                while (provider.MoveNextImage())
+                while (true)
                 {
                     try
                     {
@@ -202,6 +200,10 @@ namespace Nordetia.Core.Services.Jobs
                                 }
                             }
 
+                        }
+                        else
+                        {
+                            break;
                         }
                         importableImage = null;
                     }

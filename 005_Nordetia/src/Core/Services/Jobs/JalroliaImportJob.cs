@@ -59,9 +59,8 @@ namespace Nordetia.Core.Services.Jobs
 					// processedImages starts at the saved index. If the export now holds fewer
 					// images, i stops at the real count.
 					int i = 0;
-					for (; i < this.JobData.LastImportedIdx && provider.MoveNextImage(); i++)
+					for (; i < this.JobData.LastImportedIdx && provider.ReadImageFast(); i++)
 					{
-						provider.ReadImageFast();
 					}
 
 					if (token.IsCancellationRequested)
@@ -75,7 +74,7 @@ namespace Nordetia.Core.Services.Jobs
 					// It is a dictionary of the images that are included in the current batch of detections.
 					Dictionary<long, NordetiaImage> nordetiaImages = new Dictionary<long, NordetiaImage>();
 
-					while (provider.MoveNextImage())
+					while (true)
 					{
 						try
 						{
@@ -146,6 +145,10 @@ namespace Nordetia.Core.Services.Jobs
 										await this.scheduledJobService.UpdateAsync(state.scheduledJob, true);
 									}
 								}
+							}
+							else
+							{
+								break;
 							}
 						}
 						catch (Exception ex)
