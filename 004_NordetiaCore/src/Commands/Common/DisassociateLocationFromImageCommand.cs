@@ -57,9 +57,7 @@ namespace Nordetia.Core.Commands.Common
 
 					// Create a snapshot of the previous location
 					var previousLocation = new LocationDetails(nordetiaImage);
-					// Add throws on a repeated image id, including one already captured by an
-					// earlier run, since Redo does not clear this dictionary.
-					this.previousLocations.Add(imageId, previousLocation);
+					this.previousLocations[imageId] = previousLocation;
 
 					// Remove the location of the image
 					nordetiaImage.AddressCountry = null;
