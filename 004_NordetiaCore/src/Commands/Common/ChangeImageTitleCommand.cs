@@ -46,6 +46,7 @@ namespace Nordetia.Core.Commands.Common
         public override async Task Execute()
         {
             logger.Debug("Execute() Begin");
+            previousTitles.Clear();
 
             var entityChangeTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
 
