@@ -44,6 +44,7 @@ namespace Nordetia.Core.Commands.Common
         public override async Task Execute()
         {
             logger.Debug("Execute() Begin");
+            previousDescriptions.Clear();
 
             var entityChangeTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
 
