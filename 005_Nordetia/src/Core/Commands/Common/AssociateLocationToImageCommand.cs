@@ -24,8 +24,7 @@ namespace Nordetia.Core.Commands.Common
         List<long> ImageIds = new List<long>();
         GeoLocation location;                       // passed location
         /// <summary>
-        /// Keyed by image id, holding the position an image had before Execute. Images that had no
-        /// latitude and longitude are not recorded here.
+        /// Keyed by image id, holding the position an image had before Execute, located or not.
         /// </summary>
         Dictionary<long, GeoLocation> ExifLocations = new Dictionary<long, GeoLocation>();
 
@@ -83,14 +82,10 @@ namespace Nordetia.Core.Commands.Common
 
                     if (image != null)
                     {
-                        // Save exif for undo
-                        if (image.GpsLatLocation != null && image.GpsLonLocation != null)
-                        {
-                            // The old position is captured only when both coordinates are set,
-                            // before they are overwritten.
-                            var undo = new GeoLocation(image);
-                            ExifLocations.Add(imageId, undo);
-                        }
+                        // Save exif for undo; an image without a position gets an entry too, so
+                        // Undo clears the new one.
+                        var undo = new GeoLocation(image);
+                        ExifLocations[imageId] = undo;
 
                         // Set new location
                         image.AddressCountry = location.GetStreet();
@@ -129,8 +124,7 @@ namespace Nordetia.Core.Commands.Common
             var trackerService = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
             using (var dbContextScope = DbContextScopeFactory.Create())
             {
-                // Only images recorded during Execute are revisited. Images that had no earlier
-                // position keep the new one.
+                // Only images recorded during Execute are revisited.
                 foreach (var image in ExifLocations)
                 {
                     var id = image.Key;
