@@ -47,6 +47,7 @@ namespace Nordetia.Core.Commands.Common
         public override async Task Execute()
         {
             Logger.Debug(TaskActions.APPLYING, NordetiaActions.CHANGE_TITLE);
+            imageTitles.Clear();
             var fileChangeTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
 
             using (var dbContext = DbContextScopeFactory.Create())
