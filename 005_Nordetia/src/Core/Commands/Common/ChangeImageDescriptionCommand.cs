@@ -37,6 +37,7 @@ namespace Nordetia.Core.Commands.Common
         public override async Task Execute()
         {
             _logger.Debug($"{nameof(ChangeImageDescriptionCommand)} {nameof(Execute)}");
+            _originalDescriptions.Clear();
 
             var changeTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
 
