@@ -77,6 +77,7 @@ namespace Nordetia.Core.Commands.Common
 		public override async Task Execute()
 		{
 			Logger.Debug("ChangeImageDateCommand: Execute started.");
+			this._oldDates.Clear();
 
 			var entityChangeTracker = Mvx.IoCProvider.Resolve<IEntityChangeTracker>();
 
