@@ -103,6 +103,11 @@ namespace Nordetia.Core.Commands.Suggestions
                     RecordFaceRegionMetadataChangeIfNecessary(entityChangeTracker, faceSuggested.NordetiaImageId);
                     
                     Person personAssigned = await peopleService.FindAsync(acceptedSuggestion.PersonId);
+                    if (personAssigned == null)
+                    {
+                        Logger.Warn("Person id {0} not found in database.", acceptedSuggestion.PersonId);
+                        continue;
+                    }
                     entityChangeTracker.AddModifiedPerson(personAssigned);
                     AcceptSuggestion(personAssigned.Name, faceSuggested.ExternalId);
                     existingPersonNames.Add(faceSuggested.ExternalId);
@@ -128,6 +133,11 @@ namespace Nordetia.Core.Commands.Suggestions
                     await facesService.UpdateAsync(faceRejected);
 
                     Person personRejecting = await peopleService.FindAsync(rejectedSuggestion.PersonId);
+                    if (personRejecting == null)
+                    {
+                        Logger.Warn("Person id {0} not found in database.", rejectedSuggestion.PersonId);
+                        continue;
+                    }
                     entityChangeTracker.AddModifiedPerson(personRejecting);
                     RejectSuggestion(personRejecting.Name, faceRejected.ExternalId);
                     existingPersonNames.Add(faceRejected.ExternalId);
@@ -159,10 +169,13 @@ namespace Nordetia.Core.Commands.Suggestions
                     entityChangeTracker.AddModifiedFace(face);
 
                     Person personWithSuggestions = await peopleService.FindAsync(deletedSuggestion.PersonId);
-                    // Each deleted suggestion's person is looked up again here, so a null PersonId
-                    // or a person no longer in the database fails at this point.
-                    existingPersonIdsFromTransaction.Add(personWithSuggestions.Id);
-                    RejectSuggestion(personWithSuggestions.Name, face.ExternalId);
+                    // Each deleted suggestion's person is looked up again here; a person no longer
+                    // in the database is skipped, but the face is still removed below.
+                    if (personWithSuggestions != null)
+                    {
+                        existingPersonIdsFromTransaction.Add(personWithSuggestions.Id);
+                        RejectSuggestion(personWithSuggestions.Name, face.ExternalId);
+                    }
                     if (!String.IsNullOrEmpty(face.ExternalId))
                     {
                         externalFaceIdsToDelete.Add(face.ExternalId);
