@@ -214,7 +214,7 @@ namespace Nordetia.Core.Commands.Common
 				foreach (var personId in personIds)
 				{
 					var person = deletedPeople.FirstOrDefault(p => p.Id == personId);
-					var personAffectedFaces = affectedFaces.Where(af => af.PersonId.HasValue && af.PersonId.Value == personId).ToArray();
+					var personAffectedFaces = trackedFaces.Where(af => af.PersonId.HasValue && af.PersonId.Value == personId).ToArray();
 					var faceExternalIds = personAffectedFaces.Select(tf => tf.ExternalId).ToArray();
 					// Only faces above the configured quality score are registered for
 					// recognition. All of the person's faces are still monitored.
