@@ -71,13 +71,16 @@ namespace Nordetia.Core.Commands.Special
             {
                 // Copy all database files to Temp folder
                 var files = _platformServices.GetDataFilesList();
-                var tempFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "TangentTimePro"));
+                var tempFolderPath = Path.Combine(Path.GetTempPath(), "TangentTimePro");
+                if (Directory.Exists(tempFolderPath))
+                    Directory.Delete(tempFolderPath, true);
+                var tempFolder = Directory.CreateDirectory(tempFolderPath);
 
                 foreach (var file in files)
                 {
                     // Listed files that do not exist are skipped and get no backup.
                     if (File.Exists(file))
-                        File.Copy(file, Path.Combine(tempFolder.FullName, Path.GetFileName(file)));
+                        File.Copy(file, Path.Combine(tempFolder.FullName, files.IndexOf(file) + "_" + Path.GetFileName(file)));
                 }
 
                 // Remove Data file
@@ -107,11 +110,11 @@ namespace Nordetia.Core.Commands.Special
                         {
                             _logger.Info("Restore '{0}' from temp", file);
 
-                            var tempFile = Path.Combine(tempFolder.FullName, Path.GetFileName(file));
+                            var tempFile = Path.Combine(tempFolder.FullName, files.IndexOf(file) + "_" + Path.GetFileName(file));
                             // A file that did not exist before the reset has no backup, so it
                             // stays absent.
                             if (File.Exists(tempFile))
-                                File.Copy(Path.Combine(tempFolder.FullName, Path.GetFileName(file)), file);
+                                File.Copy(tempFile, file);
                         }
                     }
 
