@@ -132,7 +132,7 @@ namespace Nordetia.Core.Commands.Entity
             }
 
             // Mark the images of all faces as edited to ensure metadata gets updated
-            SetAffectedImages(affectedFaces.Select(f => (long)f.NordetiaImageId).Distinct().ToArray());
+            SetAffectedImages(affectedFaces.Where(f => f.NordetiaImageId != null).Select(f => (long)f.NordetiaImageId).Distinct().ToArray());
 
             // Update the most recently used people to put the target person at the top of the list
             recentlyUsedPeopleService.AddPerson(destinationPerson.Id, destinationPerson.Name);
@@ -175,19 +175,19 @@ namespace Nordetia.Core.Commands.Entity
                 var destinationPerson = await PeopleService.FindAsync(destinationPersonId);
                 entityChangeTracker.AddModifiedPerson(destinationPerson);
 
-                foreach (var trackedFace in affectedFaces) 
+                // Walks the source people, not their faces, so people who owned no faces are
+                // recreated as well.
+                foreach (var personId in affectedSourcePeople.Select(p => (long?)p.Id))
                 {
-                    if (trackedFace.PersonId.HasValue)
+                    if (personId.HasValue)
                     {
                         // Undo the merge
-                        var person = PeopleService.Find((long)trackedFace.PersonId);
+                        var person = PeopleService.Find((long)personId);
 
                         // If the person has been deleted, restore it
                         if (person == null)
                         {
-                            // Only source people are snapshotted, so this lookup covers faces
-                            // whose owner was one of the merged people.
-                            var originalPerson = affectedSourcePeople.FirstOrDefault(p => p.Id == trackedFace.PersonId.Value);
+                            var originalPerson = affectedSourcePeople.FirstOrDefault(p => p.Id == personId.Value);
 
                             if (originalPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                             {
@@ -199,7 +199,7 @@ namespace Nordetia.Core.Commands.Entity
                             }
 
                             //Make sure the restored person maintains the same Id
-                            person.Id = trackedFace.PersonId.Value;
+                            person.Id = personId.Value;
 
                             await PeopleService.AddAsync(person, immediateCommit: false);
                             entityChangeTracker.AddNewPerson(person);
