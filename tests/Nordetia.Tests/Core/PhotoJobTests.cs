@@ -77,12 +77,21 @@ public class PhotoJobTests
         var keyword = l.App.Read(db => db.Keywords.Single(k => k.Text == "holiday"));
         Assert.True(await commands.Execute(new DisassociateKeywordFromImageCommand(keyword.Id, ids)));
         Assert.All(ids, id => Assert.Empty(Keywords(l, id)));
-        // The keyword no image uses is what the start's orphaned-keyword cleanup (CleanupOrphanedKeywordsJob) removes.
+        // The keyword no image uses any more is deleted with its last links, so no orphan is left behind.
         var keywords = l.App.Resolve<IKeywordService>();
-        Assert.Equal(new[] { "holiday" }, (await keywords.FindOrphaned()).Select(k => k.Text));
+        Assert.Empty(await keywords.FindOrphaned());
         Assert.True(await commands.Undo());
         Assert.All(ids, id => Assert.Equal(new[] { "holiday" }, Keywords(l, id)));
         Assert.Empty(await keywords.FindOrphaned());
+        // Ctrl+Y removes it again from the keyword that Undo made anew.
+        Assert.True(await commands.Redo());
+        Assert.All(ids, id => Assert.Empty(Keywords(l, id)));
+
+        // Removing a keyword from a selection that includes an image without it leaves it on the image that has it.
+        Assert.True(await commands.Execute(new AssociateKeywordToImageCommand("work", new List<long> { ids[0] })));
+        var work = l.App.Read(db => db.Keywords.Single(k => k.Text == "work"));
+        Assert.True(await commands.Execute(new DisassociateKeywordFromImageCommand(work.Id, new List<long> { ids[1] })));
+        Assert.Equal(new[] { "work" }, Keywords(l, ids[0]));
     }
 
     [Fact]
