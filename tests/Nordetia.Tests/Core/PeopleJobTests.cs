@@ -109,6 +109,19 @@ public class PeopleJobTests
     }
 
     [Fact]
+    public async Task Deleting_a_group_is_undone_and_redone()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        Assert.True(await commands.Execute(new CreatePersonGroupCommand("Family")));
+        var family = l.App.Read(db => db.PersonGroups.Single(g => g.Name == "Family")).Id;
+
+        // Undo brings the group back under a new id; Redo deletes that one.
+        await ExecuteUndoRedo(commands, new DeletePersonGroupCommand(family),
+            done => Assert.Equal(!done, l.App.Read(db => db.PersonGroups.Any(g => g.Name == "Family"))));
+    }
+
+    [Fact]
     public async Task Delete_faces_is_undone_and_redone_and_save_for_later_marks_unidentified_faces()
     {
         using var l = await FaceLibrary.Create();
