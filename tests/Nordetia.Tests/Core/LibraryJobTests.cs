@@ -46,6 +46,8 @@ public class LibraryJobTests : IDisposable
         var loaded = libraries.GetLibraryDeepLoad(library.Id);
         var sub = folders.GetFolderByAbsolutePath(loaded, Path.Combine(library.Path, "sub"));
         Assert.Equal("sub", sub.Name);
+        // A sibling folder whose name begins with the library's name is not inside the library.
+        Assert.Null(folders.GetFolderByAbsolutePath(loaded, library.Path + "sub"));
         // Rules set on the root reach the sub-folder.
         var rules = folders.GetScanRules(sub);
         Assert.True(rules.TestFileType(ImageFileType.Jpeg));
@@ -105,5 +107,55 @@ public class LibraryJobTests : IDisposable
         app.Resolve<IJobQueue>().EnqueueFolderScan(library.Id, library.Path, false);
         await app.RunJobs();
         Assert.Equal(3, app.Read(db => db.NordetiaImages.Count()));
+        // The folders holding catalogued images, each once, as the scan reads them back to notice a folder deleted since.
+        Assert.Equal(new[] { "", "sub" }, (await app.Resolve<INordetiaImageService>().LoadDistinctChildFoldersOfImages(library.Id, "")).OrderBy(f => f));
+    }
+
+    [Fact]
+    public async Task A_queued_file_scan_of_a_file_deleted_since_removes_it_from_the_catalogue()
+    {
+        app.Jpeg("lib/a.jpg");
+        app.Jpeg("lib/b.jpg");
+        await app.StartApp();
+        var library = await app.AddAndScanLibrary("lib");
+        Assert.Equal(2, app.Read(db => db.ImageFiles.Count()));
+
+        // The scan is queued while a screen holds the job manager paused; the file goes before it runs.
+        var manager = app.Resolve<IBackgroundJobManagerService>();
+        manager.Pause(true);
+        var a = Path.Combine(library.Path, "a.jpg");
+        Assert.True(app.Resolve<IJobQueue>().EnqueueFileScan(library.Id, a, true));
+        File.Delete(a);
+        manager.Pause(false);
+        await app.RunJobs();
+        Assert.Equal(new[] { "b.jpg" }, app.Read(db => db.ImageFiles.Select(f => f.Name).ToList()));
+    }
+
+    /// <summary>A long job that honours its token by throwing, as a job awaiting Task.Delay(…, token) does.</summary>
+    class WaitingJob : IJob
+    {
+        public int Runs;
+        public JobPriority Priority => JobPriority.Normal;
+
+        public async Task Execute(CancellationToken token)
+        {
+            if (Interlocked.Increment(ref Runs) == 1) await Task.Delay(Timeout.Infinite, token);
+        }
+    }
+
+    [Fact]
+    public async Task A_job_cancelled_by_a_pause_runs_again_on_resume()
+    {
+        var manager = app.Resolve<IBackgroundJobManagerService>();
+        var job = new WaitingJob();
+        app.Resolve<IJobQueue>().EnqueueJob(job);
+        manager.Start();
+        Assert.True(await CoreContainer.WaitUntil(() => job.Runs == 1));
+        manager.Pause(true);
+        await Task.Delay(1000);
+        Assert.Equal(1, job.Runs);
+        manager.Pause(false);
+        await app.RunJobs();
+        Assert.Equal(2, job.Runs);
     }
 }

@@ -105,10 +105,8 @@ namespace Nordetia.Core.Services.Jobs
                 // index.
                 while (itemCounter < JobData.LastImportedIdx)
                 {
-                    if (!provider.MoveNextImage())
+                    if (!provider.ReadImageFast())
                         break;
-
-                    provider.ReadImageFast();
                     ++itemCounter;
                 }
 
@@ -122,7 +120,7 @@ namespace Nordetia.Core.Services.Jobs
                 var nordetiaImagesToProcess = new Dictionary<long, NordetiaImage>();
                 // Each image is handled in its own try block, so one failure is logged and the
                 // loop moves on to the next image.
-                while (provider.MoveNextImage())
+                while (true)
                 {
                     try
                     {
@@ -191,13 +189,21 @@ namespace Nordetia.Core.Services.Jobs
                                 Strings.Task_Category_Jalrolia);
 
                                 progressCounters.ItemCounter++;
-                                // The index is persisted after every completed item, so a crash
-                                // costs at most the in-flight detections.
-                                JobData.LastImportedIdx = progressCounters.ItemCounter;
-                                progressCounters.Job.JobData = JsonConvert.SerializeObject(JobData);
-                                await scheduledJobService.UpdateAsync(progressCounters.Job);
+                                // The index is persisted here only while no detection is pending;
+                                // otherwise it would count this item in place of an image still in
+                                // detection, which a resume would then skip.
+                                if (faceDetectionService.GetPendingJobCount() == 0)
+                                {
+                                    JobData.LastImportedIdx = progressCounters.ItemCounter;
+                                    progressCounters.Job.JobData = JsonConvert.SerializeObject(JobData);
+                                    await scheduledJobService.UpdateAsync(progressCounters.Job);
+                                }
                             }
 
+                        }
+                        else
+                        {
+                            break;
                         }
                         importableImage = null;
                     }
@@ -234,6 +240,7 @@ namespace Nordetia.Core.Services.Jobs
             catch (Exception ex)
             {
                 logger.Error(ex, "Error importing jalrolia data");
+                throw;
             }
             finally
             {

@@ -59,9 +59,8 @@ namespace Nordetia.Core.Services.Jobs
 					// processedImages starts at the saved index. If the export now holds fewer
 					// images, i stops at the real count.
 					int i = 0;
-					for (; i < this.JobData.LastImportedIdx && provider.MoveNextImage(); i++)
+					for (; i < this.JobData.LastImportedIdx && provider.ReadImageFast(); i++)
 					{
-						provider.ReadImageFast();
 					}
 
 					if (token.IsCancellationRequested)
@@ -75,7 +74,7 @@ namespace Nordetia.Core.Services.Jobs
 					// It is a dictionary of the images that are included in the current batch of detections.
 					Dictionary<long, NordetiaImage> nordetiaImages = new Dictionary<long, NordetiaImage>();
 
-					while (provider.MoveNextImage())
+					while (true)
 					{
 						try
 						{
@@ -136,13 +135,20 @@ namespace Nordetia.Core.Services.Jobs
 									this.TaskReportingService.ReportOngoingEvent(state.taskId, string.Format(StringResources.Task_ImportJalroliaData_ProcessingFile, currentImage.Path), state.totalImages, state.processedImages + 1, StringResources.Task_Category_Jalrolia);
 									state.processedImages++;
 
-									// Progress is saved after every image, so at most one image is
-									// repeated on resume. The same saving is done in
-									// ProcessCompletedJob for detected images.
-									this.JobData.LastImportedIdx = state.processedImages;
-									state.scheduledJob.JobData = JsonConvert.SerializeObject(this.JobData);
-									await this.scheduledJobService.UpdateAsync(state.scheduledJob, true);
+									// Progress is saved here only while no detection is pending, so this
+									// image is not counted in place of one still in detection. The same
+									// saving is done in ProcessCompletedJob for detected images.
+									if (this.faceDetectionService.GetPendingJobCount() == 0)
+									{
+										this.JobData.LastImportedIdx = state.processedImages;
+										state.scheduledJob.JobData = JsonConvert.SerializeObject(this.JobData);
+										await this.scheduledJobService.UpdateAsync(state.scheduledJob, true);
+									}
 								}
+							}
+							else
+							{
+								break;
 							}
 						}
 						catch (Exception ex)
@@ -176,6 +182,7 @@ namespace Nordetia.Core.Services.Jobs
 				catch (Exception ex)
 				{
 					this.logger.Error(ex, "Failed to process file");
+					throw;
 				}
 				finally
 				{
