@@ -119,13 +119,15 @@ namespace Nordetia.ViewModels
 
                         if (matchingPersonSuggestion != null)
                         {
+                            if (peopleViewModelsBySuggestionId.ContainsKey(matchingPersonSuggestion.Id))
+                                continue;
                             var personWithSingleSuggestionVM = this.GetOrCreateSuggestionItem(matchingPersonSuggestion);
                             // In this mode the item is labelled with the person's name rather than
                             // its usual suggestion text.
                             personWithSingleSuggestionVM.SuggestedPersonName = person.Name;
                             this.SuggestionViewModels.Add(personWithSingleSuggestionVM);
-                            // Dictionary.Add throws on a duplicate key, so two people resolving to
-                            // the same suggestion would stop the rebuild here.
+                            // Dictionary.Add throws on a duplicate key, so a suggestion already
+                            // shown for an earlier person is skipped above.
                             peopleViewModelsBySuggestionId.Add(matchingPersonSuggestion.Id, personWithSingleSuggestionVM);
                         }
                         else
