@@ -128,7 +128,11 @@ namespace Nordetia.ViewModels
                             // the selection is compared against the original positions.
                             for (int i = e.OldStartingIndex + e.OldItems.Count - 1; i >= e.OldStartingIndex; i--)
                             {
-                                if (i <= selectedClusterInfo.Index)
+                                if (i < selectedClusterInfo.Index)
+                                {
+                                    selectedClusterInfo.Index--;
+                                }
+                                else if (i == selectedClusterInfo.Index)
                                 {
                                     var end = 0;
 
