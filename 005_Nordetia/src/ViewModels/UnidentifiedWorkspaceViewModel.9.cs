@@ -86,7 +86,7 @@ Thumbnail thumb = null;
             this.PhotoDetailsPane.Clear();
             this.recentlyUsedPeopleService.ClearTransientPeople();
 
-            await this.RaisePropertyChanged("Data counts");
+            await this.RaisePropertyChanged(string.Empty);
 
             // While saved-for-later faces are shown, they cannot be saved for later again, so the
             // option is turned off.
