@@ -83,9 +83,9 @@ namespace Nordetia.Windows.Ipc
 
 		public override string ToString()
 		{
-			return string.Format("{0}{1}{2}{3}{4}",
-				(char) (3),
-				(char) (2), MessageType, Payload, (char)(4));
+			return string.Format("{0}{1}{2}{1}{3}{1}{4}",
+				(char) (2),
+				(char) (3), MessageType, Payload, (char)(4));
 		}
 
 		public static PipeMessage CreatePipeMessage(string messageType, string payload)
