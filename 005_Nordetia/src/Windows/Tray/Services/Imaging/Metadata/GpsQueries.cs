@@ -20,14 +20,14 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
 		public static readonly MetdataQuery<string, string> LongitudeRef = new MetdataQuery<string, string>("/app1/ifd/gps/subifd:0x0003");
 		public static readonly MetdataQuery<ulong[], GpsCoordinate> Longitude = new MetdataQuery<ulong[], GpsCoordinate>("/app1/ifd/gps/subifd:0x0004");
 		public static readonly MetdataQuery<string, string> AltitudeRef = new MetdataQuery<string, string>("/app1/ifd/gps/subifd:0x0005");
-		public static readonly MetdataQuery<long, double> Altitude = new MetdataQuery<long, double>("/app1/ifd/gps/subifd:0x0006");
+		public static readonly MetdataQuery<ulong, double> Altitude = new MetdataQuery<ulong, double>("/app1/ifd/gps/subifd:0x0006");
 		public static readonly MetdataQuery<ulong[], DateTime> TimeStamp = new MetdataQuery<ulong[], DateTime>("/app1/ifd/gps/subifd:0x0007");
 		public static readonly MetdataQuery<string, string> Satellites = new MetdataQuery<string, string>("/app1/ifd/gps/subifd:0x0008");
 		public static readonly MetdataQuery<string, string> Status = new MetdataQuery<string, string>("/app1/ifd/gps/subifd:0x0009");
 		public static readonly MetdataQuery<int, GpsPosition.Dimensions> MeasureMode = new MetdataQuery<int, GpsPosition.Dimensions>("/app1/ifd/gps/subifd:0x000A");
 		public static readonly MetdataQuery<string, string> DOP = new MetdataQuery<string, string>("/app1/ifd/gps/subifd:0x000B");
 		public static readonly MetdataQuery<string, string> SpeedRef = new MetdataQuery<string, string>("/app1/ifd/gps/subifd:0x000C");
-		public static readonly MetdataQuery<short, double> Speed = new MetdataQuery<short, double>("/app1/ifd/gps/subifd:0x000D");
+		public static readonly MetdataQuery<ulong, double> Speed = new MetdataQuery<ulong, double>("/app1/ifd/gps/subifd:0x000D");
 		public static readonly MetdataQuery<string, string> TrackRef = new MetdataQuery<string, string>("/app1/ifd/gps/subifd:0x000E");
 		public static readonly MetdataQuery<short, double> Track = new MetdataQuery<short, double>("/app1/ifd/gps/subifd:0x000F");
 		public static readonly MetdataQuery<string, string> ImgDirectionRef = new MetdataQuery<string, string>("/app1/ifd/gps/subifd:0x0010");
