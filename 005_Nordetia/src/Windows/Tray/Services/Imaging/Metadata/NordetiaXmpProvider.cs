@@ -237,7 +237,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                                     for (int i = 0; i < numListItems; ++i)
                                     {
                                         regionListRoot.I = i;
-                                        Xml regionListItemRoot = regionListRoot.FindChild(@"rdf:li");
+                                        Xml regionListItemRoot = regionListRoot.GetNthChildWithTag(@"rdf:li", i);
                                         if (regionListItemRoot == null)
                                         {
                                             regionListItemRoot = regionListRoot.FindChild("List_li");
@@ -415,7 +415,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                             // Only the first rdf:li under LocationShown is read; any further
                             // locations are ignored.
                             locElm.I = 0;
-                            var addressLocElm = locElm.FindChild(@"rdf:li");
+                            var addressLocElm = locElm.FindChild(@"rdf:li") ?? locElm.FindChild(@"rdf:Bag")?.FindChild(@"rdf:li");
                             if (addressLocElm != null)
                             {
                                 result.Country = addressLocElm.GetChildContent(@"Iptc4xmpExt:CountryName");
@@ -574,12 +574,12 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                     var microsoftArea = reg.Area.ToMicrosoftFaceRectangle(regions.Orientation);
 
                     // Trailing zeros are trimmed from each number, for example "0.2500" becomes
-                    // "0.25". A whole number such as "10" would also lose its zero and become "1",
-                    // and "0" would become an empty string.
-                    var microsoftAreaString = microsoftArea[0].ToString(enUsNumSep).TrimEnd('0') + @";" +
-                                              microsoftArea[1].ToString(enUsNumSep).TrimEnd('0') + @";" +
-                                              microsoftArea[2].ToString(enUsNumSep).TrimEnd('0') + @";" +
-                                              microsoftArea[3].ToString(enUsNumSep).TrimEnd('0');
+                    // "0.25". Only digits after the decimal point are trimmed, so whole numbers
+                    // such as "10" and "0" stay as they are.
+                    var microsoftAreaString = TrimFractionZeros(microsoftArea[0].ToString(enUsNumSep)) + @";" +
+                                              TrimFractionZeros(microsoftArea[1].ToString(enUsNumSep)) + @";" +
+                                              TrimFractionZeros(microsoftArea[2].ToString(enUsNumSep)) + @";" +
+                                              TrimFractionZeros(microsoftArea[3].ToString(enUsNumSep));
 
                     Xml areaNode = rdfLi.FindOrAddNewChild(@"MPReg:Rectangle");
                     areaNode.Content = microsoftAreaString;
@@ -685,20 +685,21 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             // remove emptpy rdf
             PruneDescriptionNodesWithContent(rootRdfDescription, new[] { @"dc:description" });
 
-            var rootRdfNs = "rdf";
+            var rootRdfNs = "dc";
             // The lookup returns the alias bound to the Dublin Core namespace, so the new element
             // is tagged with the prefix the document already uses. If no description declares the
-            // namespace, the alias stays "rdf" and a new description node binds "xmlns:rdf" to the
+            // namespace, the alias stays "dc" and a new description node binds "xmlns:dc" to the
             // Dublin Core namespace.
             var rootRdfDesNode = FindRdfDescriptionNodeMatchingNamespace(rootRdfDescription, NS_DCPURL, ref rootRdfNs);
             if (rootRdfDesNode == null)
             {
-                // A newly created description node is not attached to the document here, so the
-                // title or description written into it is not added to xml.
+                // A newly created description node is attached to the rdf:RDF node, so the
+                // description written into it is added to xml.
                 rootRdfDesNode = new Xml();
                 rootRdfDesNode.Tag = @"rdf:Description";
                 rootRdfDesNode.AddAttribute(@"rdf:about", @"");
                 rootRdfDesNode.AddAttribute("xmlns:" + rootRdfNs, NS_DCPURL);
+                rootRdfDescription.AddChildTree(rootRdfDesNode);
             }
             var rdfDesElmRoot = new Xml();
             // The element is built from the alias found above, for example "dc:description" when
@@ -723,7 +724,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             // remove emptpy rdf
             PruneDescriptionNodesWithContent(rootRdfDescription, new[] { @"dc:title" });
 
-            var rootRdfNs = "rdf";
+            var rootRdfNs = "dc";
             var rootRdfDesNode = FindRdfDescriptionNodeMatchingNamespace(rootRdfDescription, NS_DCPURL, ref rootRdfNs);
             if (rootRdfDesNode == null)
             {
@@ -731,6 +732,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                 rootRdfDesNode.Tag = @"rdf:Description";
                 rootRdfDesNode.AddAttribute(@"rdf:about", @"");
                 rootRdfDesNode.AddAttribute("xmlns:" + rootRdfNs, NS_DCPURL);
+                rootRdfDescription.AddChildTree(rootRdfDesNode);
             }
             var rdfDesElmRoot = new Xml();
             rdfDesElmRoot.Tag = $"{rootRdfNs}:title";
@@ -771,7 +773,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
 
                         Logger.Trace(@"Number chdildren in set to '{0}'", rdfDesNode.NumChildren);
                         // working emty tags
-                        if (rdfDesNode.NumChildren <= 0)
+                        if (rdfDesNode.NumChildren <= 0 && !HasPropertyAttributes(rdfDesNode))
                         {
                             removedDescriptions.Add(i);
                             // Once a node is marked, the remaining names are not checked, so each
@@ -882,7 +884,8 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             }
             try
             {
-                using (Xml rdfRoot = FindRdfRootNodeOrDefault(xml))
+                Xml rdfRoot = FindRdfRootNodeOrDefault(xml);
+                using (object.ReferenceEquals(rdfRoot, xml) ? null : rdfRoot)
                 {
                     int num = rdfRoot.NumChildrenHavingTag(@"rdf:Description");
                     if (Logger.IsTraceEnabled)
@@ -984,7 +987,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                     var splitNsName = name.Split(new[] { ':' });
                     if (splitNsName.Length == 2)
                     {
-                        test = (splitNsName[1] == attributeName);
+                        test = (splitNsName[1] == attributeName.Substring(attributeName.IndexOf(':') + 1));
                     }
                 }
 
@@ -995,6 +998,34 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Trims trailing zeros after the decimal point only.
+        /// </summary>
+        private static string TrimFractionZeros(string s)
+        {
+            if (s.IndexOf('.') < 0 || s.IndexOfAny(new[] { 'E', 'e' }) >= 0)
+            {
+                return s;
+            }
+            return s.TrimEnd('0').TrimEnd('.');
+        }
+
+        /// <summary>
+        /// True if the node holds attributes other than rdf:about and namespace declarations.
+        /// </summary>
+        private static bool HasPropertyAttributes(Xml node)
+        {
+            for (int a = 0; a < node.NumAttributes; a++)
+            {
+                var name = node.GetAttributeName(a);
+                if (name != @"rdf:about" && name != @"xmlns" && !name.StartsWith(@"xmlns:"))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>
