@@ -130,6 +130,9 @@ namespace Nordetia.Windows.Tray.Services.Imaging
         /// </summary>
         public string ReadCreatorTool()
         {
+            if (!isInitialized)
+                return null;
+
             return xmp.GetSimpleStr(rootNode, "xmp:CreatorTool");
         }
 
@@ -320,7 +323,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                                         // Der Abstand von dieser Grenze bis zum Text im Bild.
                                         double x = ParseDouble(GetAnyAttribute(areaNode, "stArea:x"));
                                         double y = ParseDouble(GetAnyAttribute(areaNode, "stArea:y"));
-                                        region.Area = new MwgArea(height, width, x, y, unit);
+                                        region.Area = new MwgArea(width, height, x, y, unit);
 
                                         mwgRegions.RegionList.Add(region);
                                         areaNode.Dispose();
@@ -377,10 +380,10 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                                             double x = ParseDouble(areaNode.FindChild(nodeLevel + "stArea:x").Content);
                                             double y = ParseDouble(areaNode.FindChild(nodeLevel + "stArea:y").Content);
 
-                                            // Without stArea:d the area is taken as pixel
+                                            // Without stArea:unit the area is taken as pixel
                                             // coordinates.
                                             string type = "pixel";
-                                            Xml detaNode = areaNode.FindChild(nodeLevel + "stArea:d");
+                                            Xml detaNode = areaNode.FindChild(nodeLevel + "stArea:unit");
                                             if (detaNode != null)
                                             {
                                                 type = detaNode.Content;
