@@ -91,10 +91,10 @@ public class WindowsImageMetadataReader : ImageMetadataReaderBase
 			if (File.Exists(text))
 			{
 				ImageXmpMetadata imageXmpMetadata = LoadSidecarXmpMetadata(text);
-				// Sidecar values overwrite the embedded and EXIF ones even when they are null. A
-				// sidecar without a date therefore clears DateTaken.
+				// The sidecar metadata date overwrites the embedded one even when it is null.
+				// DateTaken keeps the EXIF value and falls back to the sidecar one.
 				result.MetadataDate = imageXmpMetadata.MetadataDate;
-				result.DateTaken = imageXmpMetadata.DateTaken;
+				result.DateTaken = Coalesce(result.DateTaken, imageXmpMetadata.DateTaken);
 			}
 		}
 		return result;
