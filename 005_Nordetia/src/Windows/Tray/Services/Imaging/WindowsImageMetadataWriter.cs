@@ -163,7 +163,12 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				if (File.Exists(sidecarFilePath))
 				{
 					xml = new Chilkat.Xml();
-					xml.LoadXmlFile(sidecarFilePath);
+					if (!xml.LoadXmlFile(sidecarFilePath))
+					{
+						Logger.Warn("Invalid Xmp Load Status: {0} ", sidecarFilePath);
+						xml.Dispose();
+						return false;
+					}
 				}
 				else
 				{
@@ -562,16 +567,16 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			bitmapImage.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
 			bitmapImage.EndInit();
 
-			// RotateTransform angles are clockwise, so CCW90 needs 90 here and CW90 needs 270. Any
+			// RotateTransform angles are clockwise, so CCW90 needs 270 here and CW90 needs 90. Any
 			// other direction leaves the angle at 0, which re-encodes the image unrotated.
 			double rotationAngle = 0.0;
 			switch (_rotationDirection)
 			{
 				case RotationDirection.CCW90:
-					rotationAngle = 90.0;
+					rotationAngle = 270.0;
 					break;
 				case RotationDirection.CW90:
-					rotationAngle = 270;
+					rotationAngle = 90;
 					break;
 			}
 
