@@ -187,8 +187,9 @@ public partial class TokenizedSuggestionTextBox : UserControl
                 e.OriginalSource as DependencyObject);
 
         // Clicked item is null, when clicked on scrollbars
-        if (clickedItem is ListBoxItem)
+        if (clickedItem is ListBoxItem listBoxItem)
         {
+            SuggestedTokenList.SelectedItem = listBoxItem.Content;
             AddToken();
         }
     }
