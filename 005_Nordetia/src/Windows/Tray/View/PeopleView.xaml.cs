@@ -186,7 +186,7 @@ namespace Nordetia.Windows.Tray.View
             {
                 this.NextPageIcon.Command?.Execute(null);
             }
-            else if (this.PreviousPageIcon.IsVisible)
+            else if (e.Delta < 0 && this.PreviousPageIcon.IsVisible)
             {
                 this.PreviousPageIcon.Command?.Execute(null);
             }
