@@ -135,14 +135,14 @@ namespace Nordetia.Windows.Tray.View
                     viewModel.ScreenSizeChanged = false;
 
                     // A gallery narrower than 1100, or an image panel at its cap, left-aligns the
-                    // name and gives it the gallery width minus 500 (1000 gives 500). Otherwise
+                    // name and gives it the gallery width minus 500, not below 0 (1000 gives 500). Otherwise
                     // the name is centred with the gallery width minus 980 (1400 gives 420).
                     // MaxWidth is only set in the left-aligned case.
                     if (this.ItemGalleryContainerWidth.ActualWidth < 1100
                         || this.ImagePanel.ActualWidth == this.ImagePanel.MaxWidth)
                     {
                         this.WrpSuggestedPersonName.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-                        this.IsThisPersonNameText.Width = this.ItemGalleryContainerWidth.ActualWidth - 500;
+                        this.IsThisPersonNameText.Width = Math.Max(0, this.ItemGalleryContainerWidth.ActualWidth - 500);
                         this.IsThisPersonNameText.MaxWidth = this.IsThisPersonNameText.Width;
                     }
                     else
