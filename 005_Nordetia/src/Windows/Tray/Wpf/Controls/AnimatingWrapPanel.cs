@@ -105,15 +105,15 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
 					{
 						// On first placement a zero-length animation puts the child in place at
 						// once, so it does not slide in from the corner.
-						translateTransform.BeginAnimation(TranslateTransform.XProperty, CreateDoubleAnimation(x, x, TimeSpan.FromMilliseconds(0)), HandoffBehavior.Compose);
-						translateTransform.BeginAnimation(TranslateTransform.YProperty, CreateDoubleAnimation(y, y, TimeSpan.FromMilliseconds(0)), HandoffBehavior.Compose);
+						translateTransform.BeginAnimation(TranslateTransform.XProperty, CreateDoubleAnimation(x, x, TimeSpan.FromMilliseconds(0)), HandoffBehavior.SnapshotAndReplace);
+						translateTransform.BeginAnimation(TranslateTransform.YProperty, CreateDoubleAnimation(y, y, TimeSpan.FromMilliseconds(0)), HandoffBehavior.SnapshotAndReplace);
 						_newElements.Add(child);
 					}
 					else
 					{
 						// Later moves ease from the current offset to the new one over 650 ms.
-						translateTransform.BeginAnimation(TranslateTransform.XProperty, AnimateDoubleAnimation(x, TimeSpan.FromMilliseconds(650)), HandoffBehavior.Compose);
-						translateTransform.BeginAnimation(TranslateTransform.YProperty, AnimateDoubleAnimation(y, TimeSpan.FromMilliseconds(650)), HandoffBehavior.Compose);
+						translateTransform.BeginAnimation(TranslateTransform.XProperty, AnimateDoubleAnimation(x, TimeSpan.FromMilliseconds(650)), HandoffBehavior.SnapshotAndReplace);
+						translateTransform.BeginAnimation(TranslateTransform.YProperty, AnimateDoubleAnimation(y, TimeSpan.FromMilliseconds(650)), HandoffBehavior.SnapshotAndReplace);
 					}
 				}
 				else
