@@ -19,6 +19,11 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
         private bool _willHandleLoad = false;
 
         /// <summary>
+        /// Canvas whose SizeChanged is handled; detached on unload and attached again on load.
+        /// </summary>
+        private Canvas _canvas;
+
+        /// <summary>
         /// Canvas size from the previous resize; a width of zero means there is no baseline yet, so
         /// the next resize only records the size.
         /// </summary>
@@ -131,6 +136,11 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
         private void ContentSelector_Loaded(object sender, RoutedEventArgs e)
         {
             Console.WriteLine("Loaded");
+            if (_canvas != null)
+            {
+                _canvas.SizeChanged -= OnCanvas_SizeChanged;
+                _canvas.SizeChanged += OnCanvas_SizeChanged;
+            }
 
             double width = InitialSize.Width;
             double height = InitialSize.Height;
@@ -162,6 +172,10 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
         private void ContentSelector_Unloaded(object sender, RoutedEventArgs e)
         {
             Console.WriteLine("Unloaded");
+            if (_canvas != null)
+            {
+                _canvas.SizeChanged -= OnCanvas_SizeChanged;
+            }
         }
 
         /// <summary>
@@ -176,6 +190,7 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
             if (canvas != null && _willHandleLoad == false)
             {
                 canvas.SizeChanged += OnCanvas_SizeChanged;
+                _canvas = canvas;
                 _willHandleLoad = true;
 
                 Binding binding = new Binding(nameof(BitmapSource))
