@@ -170,6 +170,10 @@ namespace Nordetia.Windows.Tray.Wpf.Controls {
 								newLeft = oldLeft + horizontalChange;
 								newWidth = contentSelector.Width - horizontalChange;
 								newHeight = newWidth * (1 / ratio);
+								if(oldTop + newHeight > parentCanvas.ActualHeight) {
+									newHeight = parentCanvas.ActualHeight - oldTop;
+									newWidth = newHeight * ratio;
+								}
 								break;
 							case HorizontalAlignment.Right:
 
