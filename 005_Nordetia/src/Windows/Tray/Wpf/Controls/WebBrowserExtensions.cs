@@ -33,7 +33,8 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
             WebBrowser wb = d as WebBrowser;
             if (wb != null)
             {
-                wb.NavigateToString(e.NewValue as string);
+                string html = e.NewValue as string;
+                wb.NavigateToString(string.IsNullOrEmpty(html) ? " " : html);
             }
         }
     }
