@@ -24,11 +24,11 @@ namespace Nordetia.Windows.Tray.Wpf.Converters
             double zoomOutValue = 1.0;
             bool scale = false;
 
-            // Three values are read once the first is set: values[1] is the zoom as double and
-            // values[2] the scale flag as bool.
+            // Once the first is set, values[1] is read as the zoom (double) and values[2], when
+            // passed, as the scale flag (bool).
             if (value[0] != DependencyProperty.UnsetValue)
             {
-                scale = (bool)value[2];
+                scale = value.Length > 2 && (bool)value[2];
                 zoomOutValue = (double)value[1];
             }
 
