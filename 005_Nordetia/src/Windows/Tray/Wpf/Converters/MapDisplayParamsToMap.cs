@@ -29,16 +29,16 @@ namespace Nordetia.Windows.Tray.Wpf.Converters
                 // CodeBase is a file URI, so backslashes are turned into forward slashes and a
                 // trailing slash is added to form the base path for the page.
                 String assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase).Replace('\\', '/') + '/';
-                // Numbers are written with the current culture, so the page receives a comma
-                // instead of '.' wherever that is the decimal separator.
+                // Numbers are written with the invariant culture, so the page always receives '.'
+                // as the decimal separator.
                 return html
                     .Replace("#{basePath}", assemblyPath)
-                    .Replace("#{longitude}", mapDisplayComponents.Longitude.ToString())
-                    .Replace("#{latitude}", mapDisplayComponents.Latitude.ToString())
-                    .Replace("#{boundingBoxLat1}", mapDisplayComponents.BoundingBoxLat1.ToString())
-                    .Replace("#{boundingBoxLat2}", mapDisplayComponents.BoundingBoxLat2.ToString())
-                    .Replace("#{boundingBoxLon1}", mapDisplayComponents.BoundingBoxLon1.ToString())
-                    .Replace("#{boundingBoxLon2}", mapDisplayComponents.BoundingBoxLon2.ToString());
+                    .Replace("#{longitude}", mapDisplayComponents.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .Replace("#{latitude}", mapDisplayComponents.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .Replace("#{boundingBoxLat1}", mapDisplayComponents.BoundingBoxLat1.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .Replace("#{boundingBoxLat2}", mapDisplayComponents.BoundingBoxLat2.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .Replace("#{boundingBoxLon1}", mapDisplayComponents.BoundingBoxLon1.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .Replace("#{boundingBoxLon2}", mapDisplayComponents.BoundingBoxLon2.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
             // Without map data a web address string is returned instead of page HTML.
             return "http://www.google.com";
