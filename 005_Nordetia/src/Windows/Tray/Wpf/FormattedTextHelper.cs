@@ -51,8 +51,9 @@ namespace Nordetia.Windows.Tray.Wpf
             var paragraph = obj as Paragraph;
             if (paragraph != null)
             {
-                // Inlines are added, never cleared, so each change of the property appends to
-                // whatever the paragraph already shows.
+                // Inlines are cleared first, so each change of the property replaces whatever
+                // the paragraph already shows.
+                paragraph.Inlines.Clear();
                 paragraph.Inlines.Add(GetInlineElementsFromString(html));
             }
         }
@@ -93,6 +94,8 @@ namespace Nordetia.Windows.Tray.Wpf
                         case "<u>":
                             return new Underline(GetInlineElementsFromString(text));
                         case "<br>":
+                        case "<br/>":
+                        case "<br />":
                             return new LineBreak();
                         default:
                             return new Run(part);
@@ -121,10 +124,10 @@ namespace Nordetia.Windows.Tray.Wpf
         {
             tag = null;
             end = -1;
-            // Only the first "<" and the first ">" are used, so the tag found is always the
-            // earliest one in the string.
+            // Only the first "<" and the first ">" after it are used, so the tag found is always
+            // the earliest one in the string.
             start = s.IndexOf("<");
-            int tmp = s.IndexOf(">");
+            int tmp = s.IndexOf(">", Math.Max(start, 0));
 
             if (start < 0)
             {
@@ -137,7 +140,7 @@ namespace Nordetia.Windows.Tray.Wpf
             tag = s.Substring(start, tmp - start + 1);
             // A self-closing tag such as "<br/>" has no closing partner and ends right after
             // itself.
-            if (tag.EndsWith("/>"))
+            if (tag.EndsWith("/>") || tag == "<br>")
             {
                 end = start + tag.Length;
                 return true;
