@@ -191,7 +191,7 @@ namespace Nordetia.ViewModels
 			{
 				// Only reached when the walk stayed inside groups without stepping. It hands off
 				// to saved or lone faces once the last group is hit.
-				if (savedForLaterFaces?.Count > 0 && IsDisplayingLoneFaces)
+				if (savedForLaterFaces?.Count > 0 && !(loneFaces?.Count > 0))
 				{
 					IsDisplayingSavedForLaterFaces = true;
 				}
@@ -256,9 +256,8 @@ namespace Nordetia.ViewModels
 
 			if (IsDisplayingLoneFaces)
 			{
-				// Also taken when there are no groups but the saved list is empty. The index then
-				// becomes -1 before indexing the list.
-				if (clusterViews.Count > 0 || savedForLaterFaces?.Count == 0)
+				// Taken only when groups are present. The index then moves to the last group.
+				if (clusterViews.Count > 0)
 				{
 					selectedClusterInfo.Index = clusterViews.Count - 1;
 					selectedClusterInfo.TrackedItemId = clusterViews[selectedClusterInfo.Index.Value].Id;
@@ -370,7 +369,8 @@ namespace Nordetia.ViewModels
 				{
 					IsDisplayingSavedForLaterFaces = true;
 				}
-				IsDisplayingLoneFaces = false;
+				if (clusterViews?.Count > 0 || savedForLaterFaces?.Count > 0)
+					IsDisplayingLoneFaces = false;
 
 				if (!isDisplayingSavedForLaterFaces && clusterViews.Count > 0)
 				{
