@@ -148,7 +148,11 @@ namespace Nordetia.ViewModels
                                 // Update the ViewModelIndex to reflect the new ContextVM location
                                 for (int i = e.OldStartingIndex + e.OldItems.Count - 1; i >= e.OldStartingIndex; i--)
                                 {
-                                    if (i <= selectedClusterInfo.Index)
+                                    if (i < selectedClusterInfo.Index)
+                                    {
+                                        selectedClusterInfo.Index--;
+                                    }
+                                    else if (i == selectedClusterInfo.Index)
                                     {
                                         int newIndex = 0;
                                         // newIndex is the cluster that now sits where the removal
