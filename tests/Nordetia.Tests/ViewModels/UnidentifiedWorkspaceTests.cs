@@ -1,3 +1,5 @@
+using Nordetia.Core.Commands;
+using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Services.DataStore;
 using Nordetia.Tests.Core;
 using Nordetia.ViewModels;
@@ -92,6 +94,44 @@ public class UnidentifiedWorkspaceTests
         });
 
         Assert.Equal(1, ui.Invoke(() => workspace.SelectedFacesCount));
+        Assert.Empty(ui.Errors);
+    }
+
+    [Fact]
+    public async Task A_cluster_before_the_shown_one_leaving_the_list_leaves_the_shown_cluster_and_its_marks_in_place()
+    {
+        using var ui = new TestUiThread();
+        using var app = new CoreContainer(ui: ui);
+        for (int i = 0; i < 3; i++)
+            app.Jpeg($"faces/ann{i}.jpg", 800, 600, faces: (100 + 50 * i, 100, 160, 200, 0));
+        for (int i = 0; i < 2; i++)
+            app.Jpeg($"faces/bob{i}.jpg", 800, 600, faces: (100 + 50 * i, 100, 160, 200, 1));
+        await app.StartApp();
+        await app.AddAndScanLibrary("faces");
+        var provider = app.Resolve<INordetiaDataProviderService>();
+        // Ann's cluster (three faces) is listed first, Bob's (two) second.
+        Assert.True(await CoreContainer.WaitUntil(() => provider.People.Values.Any(p => p.FacesCount == 3) && provider.People.Values.Any(p => p.FacesCount == 2)));
+        await ui.Run(() => app.Resolve<INordetiaNavigationService>().NavigateToWorkspace(typeof(UnidentifiedWorkspaceViewModel)));
+        var workspace = app.Views.Showing<UnidentifiedWorkspaceViewModel>();
+        Assert.True(await CoreContainer.WaitUntil(() => ui.Invoke(() => workspace.UnidentifiedFaceViewModels.Count) == 3));
+
+        // Next person: Bob's cluster, where one face is marked "Save for later" and not yet committed.
+        ui.Invoke(() => workspace.DisplayNextPersonCommand.Execute());
+        Assert.True(await CoreContainer.WaitUntil(() => ui.Invoke(() => workspace.UnidentifiedFaceViewModels.Count) == 2));
+        var bob = ui.Invoke(() => workspace.UnidentifiedFaceViewModels.ToList());
+        ui.Invoke(() => bob[0].SaveForLaterCommand.Execute());
+
+        // Two of Ann's faces are named elsewhere (the person chooser's command), so her cluster leaves the list.
+        var annCluster = provider.People.Values.Single(p => p.FacesCount == 3).Id;
+        var named = provider.Faces.Values.Where(f => f.PersonId == annCluster).Select(f => f.Id).Take(2).ToArray();
+        await ui.Run(() => app.Resolve<ICommandManagerService>().Execute(new AssociateFacesToPersonCommand(named, "Ann")));
+        Assert.True(await CoreContainer.WaitUntil(() => ui.Invoke(() => workspace.TotalClustersCount) == 1));
+        await ui.Run(() => Task.CompletedTask);
+
+        // Bob's cluster stays on screen with its mark: nothing moves on or asks to commit.
+        Assert.Empty(app.Dialogs.Shown);
+        Assert.Equal(bob, ui.Invoke(() => workspace.UnidentifiedFaceViewModels.ToList()));
+        Assert.True(ui.Invoke(() => bob[0].IsMarkedForSavingForLater));
         Assert.Empty(ui.Errors);
     }
 }
