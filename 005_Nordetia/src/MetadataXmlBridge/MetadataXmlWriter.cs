@@ -45,7 +45,7 @@ namespace MetadataXmlBridge
 
                         // Once the description is empty, the remaining tags cannot be in it, so
                         // the search stops and the index is recorded only once.
-                        if (child.NumChildren <= 0)
+                        if (child.NumChildren <= 0 && !HasPropertyAttributes(child))
                         {
                             removeList.Add(i);
                             break;
@@ -69,6 +69,22 @@ namespace MetadataXmlBridge
             }
 
             return removeList.Count;
+        }
+
+        /// <summary>
+        /// True if the node holds attributes other than rdf:about and namespace declarations.
+        /// </summary>
+        private static bool HasPropertyAttributes(Chilkat.Xml node)
+        {
+            for (int a = 0; a < node.NumAttributes; a++)
+            {
+                string name = node.GetAttributeName(a);
+                if (name != "rdf:about" && name != "xmlns" && !name.StartsWith("xmlns:"))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -143,7 +159,8 @@ namespace MetadataXmlBridge
 
             try
             {
-                using (var xmp = ResolveRootNode(root))
+                var xmp = ResolveRootNode(root);
+                using (ReferenceEquals(xmp, root) ? null : xmp)
                 {
                     int rCount = xmp.NumChildrenHavingTag("rdf:Description");
 
@@ -368,10 +385,10 @@ namespace MetadataXmlBridge
                     // stored.
                     double[] regionArea = region.Area.ToMicrosoftFaceRectangle(regions.Orientation);
 
-                    string regRectangle = regionArea[0].ToString(numberFormat).TrimEnd('0') + ", "
-                                        + regionArea[1].ToString(numberFormat).TrimEnd('0') + ", "
-                                        + regionArea[2].ToString(numberFormat).TrimEnd('0') + ", "
-                                        + regionArea[3].ToString(numberFormat).TrimEnd('0');
+                    string regRectangle = regionArea[0].ToString(numberFormat) + ", "
+                                        + regionArea[1].ToString(numberFormat) + ", "
+                                        + regionArea[2].ToString(numberFormat) + ", "
+                                        + regionArea[3].ToString(numberFormat);
 
                     msRegLi.FindOrAddNewChild("MPRI:Rectangle").Content = regRectangle;
                     msRegLi.FindOrAddNewChild("MPRI:PersonDisplayName").Content = EncodeSpecialChars(region.Name);
