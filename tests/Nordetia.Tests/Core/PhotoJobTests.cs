@@ -1,14 +1,17 @@
 using System.Text;
+using Chilkat;
 using Microsoft.EntityFrameworkCore;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Commands.Special;
+using Nordetia.Core.Imaging.Metadata;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Repository.Enums;
 using Nordetia.Repository.Models;
+using Nordetia.Windows.Tray.Services.Imaging.Metadata;
 using Xunit;
 
 namespace Nordetia.Tests.Core;
@@ -173,5 +176,53 @@ public class PhotoJobTests
         l.App.Licence.Valid = false;
         Assert.False(await l.App.Resolve<INordetiaImageMetadataWriter>().ConditionallyWriteImageMetadata(ids[0]));
         Assert.Equal(written, File.ReadAllText(path, Encoding.Latin1));
+    }
+
+    /// <summary>An XMP packet as x:xmpmeta/rdf:RDF holding the given rdf:Description nodes.</summary>
+    static Xml Packet(string descriptions)
+    {
+        var xml = new Xml();
+        Assert.True(xml.LoadXml("<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">"
+            + descriptions + "</rdf:RDF></x:xmpmeta>"));
+        return xml;
+    }
+
+    [Fact]
+    public void Title_description_and_face_rectangles_written_by_the_xmp_provider_stay_whole_in_the_packet()
+    {
+        var xmp = new Xmp();
+        // A packet without a Dublin Core description: the title goes into a new one, bound to the dc namespace.
+        var noDc = Packet("<rdf:Description rdf:about=\"\" xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\" xmp:Rating=\"3\" />");
+        NordetiaXmpProvider.WriteTitle(noDc, "Beach");
+        Assert.Equal(("Beach", "3"), (xmp.GetSimpleStr(noDc, "dc:title"), xmp.GetSimpleStr(noDc, "xmp:Rating")));
+        Assert.Contains($"xmlns:dc=\"{NordetiaXmpProvider.NS_DCPURL}\"", noDc.GetXml());
+
+        // Replacing the description keeps the properties its node holds as attributes.
+        var withDc = Packet("<rdf:Description rdf:about=\"\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\" xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\" xmp:Rating=\"3\">"
+            + "<dc:description><rdf:Alt><rdf:li xml:lang=\"x-default\">Old</rdf:li></rdf:Alt></dc:description></rdf:Description>");
+        NordetiaXmpProvider.WriteDescription(withDc, "A day at the beach");
+        Assert.Equal(("A day at the beach", "3"), (xmp.GetSimpleStr(withDc, "dc:description"), xmp.GetSimpleStr(withDc, "xmp:Rating")));
+
+        // A face at the top left edge has left and top 0, written as "0".
+        var regions = new MwgRegions();
+        regions.RegionList.Add(new MwgRegion { Name = "Ann", Type = "Face", Area = new MwgArea(0.2, 0.5, 0.1, 0.25, "normalized") });
+        Assert.Equal("0;0;0.2;0.5", NordetiaXmpProvider.CreateMicrosoftPhotoRegionsTree(regions).GetChildContent("MP:RegionInfo|MPRI:Regions|rdf:Bag|rdf:li|MPReg:Rectangle"));
+    }
+
+    [Fact]
+    public void The_location_the_xmp_provider_writes_into_a_photo_is_read_back()
+    {
+        using var c = new CoreContainer();
+        var path = c.Jpeg("location.jpg");
+        var xmp = new Xmp();
+        Assert.True(xmp.LoadAppFile(path));
+        var packet = Packet($"<rdf:Description rdf:about=\"\" xmlns:Iptc4xmpExt=\"{NordetiaXmpProvider.NS_IPTC4XMPEXT}\" />");
+        packet.FindChild("rdf:RDF|rdf:Description").AddChildTree(NordetiaXmpProvider.CreateXmpIptcExtLocationXml(
+            new Address { Country = "Norway", Region = "Viken", City = "Oslo", AddressLine = "Karl Johans gate 1" }, "Iptc4xmpExt", "LocationShown"));
+        Assert.True(xmp.Append(packet) && xmp.SaveAppFile(path));
+
+        using var provider = new NordetiaXmpProvider(path);
+        var address = provider.ReadIptcExtAddressShown();
+        Assert.Equal(("Norway", "Viken", "Oslo", "Karl Johans gate 1"), (address.Country, address.Region, address.City, address.AddressLine));
     }
 }
