@@ -392,7 +392,7 @@ namespace Nordetia.Windows.Tray.View
                         // This scheme doesn't take into account the existence of other photos not in the suggestions gallery, but that's okay.
                         this.NextPersonCarouselIcon.Command?.Execute(null);
                     }
-                    else if (this.PreviousPersonCarouselIcon.IsVisible)
+                    else if (e.Delta < 0 && this.PreviousPersonCarouselIcon.IsVisible)
                     {
                         // This scheme doesn't take into account the existence of other photos not in the suggestions gallery, but that's okay.
                         this.PreviousPersonCarouselIcon.Command?.Execute(null);
