@@ -529,7 +529,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                     // Only names with exactly one colon are split. Others are compared only in
                     // full.
                     if (nodeParts.Length == 2)
-                        found = nodeParts[1] == attr;
+                        found = nodeParts[1] == attr.Substring(attr.IndexOf(':') + 1);
                 }
 
                 if (found)
