@@ -295,9 +295,9 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                             {
                                 regionList.I = i;
                                 // MWG-Regionen mit und ohne Description Parent ist wieder ein Murks
-                                Xml currentRegionList = regionList.FindChild("mwg-rs:RegionList");
+                                Xml currentRegionList = regionList.FindChild("mwg-rs:RegionList[i]");
                                 if (currentRegionList == null)
-                                    currentRegionList = regionList.FindChild("rdf:Description|mwg-rs:RegionList");
+                                    currentRegionList = regionList.FindChild("rdf:Description|mwg-rs:RegionList[i]");
 
                                 if (currentRegionList != null)
                                 {
@@ -339,7 +339,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                                     Logger.Info("Nothing to to with {0} node.", i);
                                     // Bei Canon Bildern sind die Daten noch einmal anders hinterlegt, hier kein
                                     // RegionList Element unterhalb der Regions
-                                    currentRegionList = regionList.FindChild("mwg-rs:Region");
+                                    currentRegionList = regionList.FindChild("mwg-rs:Region[i]");
                                     if (currentRegionList != null)
                                     {
                                         MwgRegion region = new MwgRegion();
