@@ -481,7 +481,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                     Xml iptcNode = descriptionNode.FindChild("Iptc4xmpExt:LocationShown");
                     if (iptcNode != null) {
                         iptcNode.I = 0;
-                        Xml locationNode = iptcNode.FindChild("rdf:Description");
+                        Xml locationNode = iptcNode.FindChild("rdf:Description") ?? iptcNode.FindChild("rdf:Bag|rdf:li");
                         if (locationNode != null) {
                             result.Country = locationNode.GetChildContent("Iptc4xmpExt:CountryName");
                             result.City = locationNode.GetChildContent("Iptc4xmpExt:City");
