@@ -268,10 +268,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                                                 double w = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:w"), CultureInfo.InvariantCulture);
                                                 double h = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:h"), CultureInfo.InvariantCulture);
 
-                                                // MwgArea takes y before x, so the order of the
-                                                // arguments differs from the order the values are
-                                                // read.
-                                                region.Area = new MwgArea(y, x, w, h, unit);
+                                                region.Area = new MwgArea(w, h, x, y, unit);
 
                                                 // add to region container
                                                 regionContainer.RegionList.Add(region);
@@ -312,7 +309,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                                                         unitXml.Dispose();
                                                     }
 
-                                                    region.Area = new MwgArea(y, x, w, h, unit);
+                                                    region.Area = new MwgArea(w, h, x, y, unit);
 
                                                     // add to region container
                                                     regionContainer.RegionList.Add(region);
