@@ -130,6 +130,9 @@ namespace Nordetia.Windows.Tray.Services.Imaging
         /// </summary>
         public string ReadCreatorTool()
         {
+            if (!isInitialized)
+                return null;
+
             return xmp.GetSimpleStr(rootNode, "xmp:CreatorTool");
         }
 
@@ -292,9 +295,9 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                             {
                                 regionList.I = i;
                                 // MWG-Regionen mit und ohne Description Parent ist wieder ein Murks
-                                Xml currentRegionList = regionList.FindChild("mwg-rs:RegionList");
+                                Xml currentRegionList = regionList.FindChild("mwg-rs:RegionList[i]");
                                 if (currentRegionList == null)
-                                    currentRegionList = regionList.FindChild("rdf:Description|mwg-rs:RegionList");
+                                    currentRegionList = regionList.FindChild("rdf:Description|mwg-rs:RegionList[i]");
 
                                 if (currentRegionList != null)
                                 {
@@ -320,7 +323,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                                         // Der Abstand von dieser Grenze bis zum Text im Bild.
                                         double x = ParseDouble(GetAnyAttribute(areaNode, "stArea:x"));
                                         double y = ParseDouble(GetAnyAttribute(areaNode, "stArea:y"));
-                                        region.Area = new MwgArea(height, width, x, y, unit);
+                                        region.Area = new MwgArea(width, height, x, y, unit);
 
                                         mwgRegions.RegionList.Add(region);
                                         areaNode.Dispose();
@@ -336,7 +339,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                                     Logger.Info("Nothing to to with {0} node.", i);
                                     // Bei Canon Bildern sind die Daten noch einmal anders hinterlegt, hier kein
                                     // RegionList Element unterhalb der Regions
-                                    currentRegionList = regionList.FindChild("mwg-rs:Region");
+                                    currentRegionList = regionList.FindChild("mwg-rs:Region[i]");
                                     if (currentRegionList != null)
                                     {
                                         MwgRegion region = new MwgRegion();
@@ -377,10 +380,10 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                                             double x = ParseDouble(areaNode.FindChild(nodeLevel + "stArea:x").Content);
                                             double y = ParseDouble(areaNode.FindChild(nodeLevel + "stArea:y").Content);
 
-                                            // Without stArea:d the area is taken as pixel
+                                            // Without stArea:unit the area is taken as pixel
                                             // coordinates.
                                             string type = "pixel";
-                                            Xml detaNode = areaNode.FindChild(nodeLevel + "stArea:d");
+                                            Xml detaNode = areaNode.FindChild(nodeLevel + "stArea:unit");
                                             if (detaNode != null)
                                             {
                                                 type = detaNode.Content;
@@ -478,7 +481,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                     Xml iptcNode = descriptionNode.FindChild("Iptc4xmpExt:LocationShown");
                     if (iptcNode != null) {
                         iptcNode.I = 0;
-                        Xml locationNode = iptcNode.FindChild("rdf:Description");
+                        Xml locationNode = iptcNode.FindChild("rdf:Description") ?? iptcNode.FindChild("rdf:Bag|rdf:li");
                         if (locationNode != null) {
                             result.Country = locationNode.GetChildContent("Iptc4xmpExt:CountryName");
                             result.City = locationNode.GetChildContent("Iptc4xmpExt:City");
@@ -526,7 +529,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                     // Only names with exactly one colon are split. Others are compared only in
                     // full.
                     if (nodeParts.Length == 2)
-                        found = nodeParts[1] == attr;
+                        found = nodeParts[1] == attr.Substring(attr.IndexOf(':') + 1);
                 }
 
                 if (found)
