@@ -214,7 +214,7 @@ namespace Nordetia.ViewModels
                 PersonChooserPane.DeleteRequested += OnPersonChooserDeleteRequested;
             }
 
-            wapkQ1QuFXL.UpdatePopularPeopleList();
+            popularPeopleService.UpdatePopularPeopleList();
             // Resetting on every display clears whatever the pane held from its last use.
             PersonChooserPane.ResetState();
             PersonChooserVisible = true;
