@@ -401,7 +401,7 @@ namespace Nordetia.ViewModels
 
         private void MoveSelectionDown() => MoveSelection(FaceSelectionDirection.Down);
 
-        private void OpenHelpUrl() => myOksTOffKM.LaunchExternalUrl("https://help.example/suggestions");
+        private void OpenHelpUrl() => _platformServices.LaunchExternalUrl("https://help.example/suggestions");
 
         private void RequestClearFilter() => ClearFilter();
 
