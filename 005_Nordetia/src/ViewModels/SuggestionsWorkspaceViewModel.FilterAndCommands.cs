@@ -310,7 +310,7 @@ namespace Nordetia.ViewModels
         {
             // The single-suggestion list counts people, the other list counts its own items; a
             // null list counts as zero.
-            return IsDisplayingPeopleWithSingleSuggestion ? _peopleView.Count : (h4Oksl9JG2g == null ? 0 : h4Oksl9JG2g.Count);
+            return IsDisplayingPeopleWithSingleSuggestion ? _peopleView.Count : (_suggestionsCollectionView == null ? 0 : _suggestionsCollectionView.Count);
         }
 
         private Task BeginProcessingActions()

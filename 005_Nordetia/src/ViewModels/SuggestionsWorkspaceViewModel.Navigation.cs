@@ -52,7 +52,7 @@ namespace Nordetia.ViewModels
                 if(selectedClusterInfo.Index < peopleView.Count - 1) 
 				{   
                     // With tracked suggestions still present, the next group is always taken.
-                    if(_trackedSuggestions.Count > 0) 
+                    if(_suggestionsCollectionView.Count > 0) 
 					{
                         selectedClusterInfo.Index ++;
 
@@ -249,13 +249,13 @@ namespace Nordetia.ViewModels
             // tracked suggestion would remain. With a window of 10, answering 5 drops it (5 >= 10
             // / 2); with 6 tracked and 5 answered the difference is 1, so it stays.
             if (originalCount >= previousTrackedCount / 2 &&
-                _trackedSuggestions?.Count - originalCount != 1)
+                _suggestionsCollectionView?.Count - originalCount != 1)
             {
                 DisposeSuggestionsWindow();
 
                 wasRemoved = true;
                 // All tracked suggestions were answered, so the reload below is skipped.
-                isLastRemoved = originalCount >= _trackedSuggestions?.Count;
+                isLastRemoved = originalCount >= _suggestionsCollectionView?.Count;
             }
 
             await CommandManager.Execute(respondCommand);

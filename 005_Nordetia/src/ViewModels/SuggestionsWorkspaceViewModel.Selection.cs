@@ -183,10 +183,10 @@ namespace Nordetia.ViewModels
         private void ResetCollections()
         {
             DisposeSuggestionsWindow();
-            if (_suggestionViews != null)
+            if (_suggestionsCollectionView != null)
             {
-                _suggestionViews.Dispose();
-                _suggestionViews = null;
+                _suggestionsCollectionView.Dispose();
+                _suggestionsCollectionView = null;
             }
             _personSuggestionCounts.Clear();
         }

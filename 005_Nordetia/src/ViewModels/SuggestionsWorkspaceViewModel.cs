@@ -49,7 +49,7 @@ namespace Nordetia.ViewModels
         private bool navigateToSettingsPrompt;
         private bool singleSuggestionMode;
         private EntityCollectionView<TrackedPerson> peopleView;
-        private EntityCollectionView<TrackedSuggestion> _peopleWithoutIdInDb;
+        private EntityCollectionView<TrackedSuggestion> _suggestionsCollectionView;
         private EntityCollectionViewWindow<TrackedSuggestion> _suggestionsViewWindow;
         private EntityCollectionView<TrackedPerson> _peopleView;
         private EntityCollectionViewWindow<TrackedPerson> _peopleViewWindow;
@@ -281,7 +281,7 @@ namespace Nordetia.ViewModels
             {
                 // The null-conditional counts make this false while a view is unassigned, because
                 // a null count never compares greater than the limit.
-                return isActive && ((IsDisplayingPeopleWithSingleSuggestion && _peopleView?.Count > MaxSuggestionDisplay) || _peopleWithoutIdInDb?.Count > MaxSuggestionDisplay);
+                return isActive && ((IsDisplayingPeopleWithSingleSuggestion && _peopleView?.Count > MaxSuggestionDisplay) || _suggestionsCollectionView?.Count > MaxSuggestionDisplay);
             }
         }
 
@@ -318,7 +318,7 @@ namespace Nordetia.ViewModels
         {
             get
             {
-                return isActive && !IsDisplayingPeopleWithSingleSuggestion && _peopleWithoutIdInDb != null && _peopleWithoutIdInDb.Count <= 0 
+                return isActive && !IsDisplayingPeopleWithSingleSuggestion && _suggestionsCollectionView != null && _suggestionsCollectionView.Count <= 0 
                     && !IsDisplayingDefaultEmptyMessage && !IsEmptyFacesMessageDisplayed;
             }
         }
