@@ -55,7 +55,7 @@ namespace Nordetia.ViewModels
 
             try
             {
-                DialogResult dialogResult = this.dialogService.ConfirmDialogYesNoCancel(Strings.Suggested_Navigate_ExistingIntendedAction_Body, Strings.Suggested_Navigate_ExistingIntendedAction_Title);
+                DialogResult dialogResult = this._dialogService.ConfirmDialogYesNoCancel(Strings.Suggested_Navigate_ExistingIntendedAction_Body, Strings.Suggested_Navigate_ExistingIntendedAction_Title);
 
                 switch(dialogResult)
                 {

@@ -38,7 +38,7 @@ namespace Nordetia.ViewModels
         /// </summary>
         private readonly SemaphoreSlim updateLock = new SemaphoreSlim(1, 1);
         private SuggestionsPeopleCountPaneViewModel peopleCountPane;
-        private IDialogService _platform;
+        private IDialogService _dialogService;
         private readonly IPlatformServices _platformServices;
         private IFaceService _faceService;
         private INordetiaImageService _nordetiaImageService;
