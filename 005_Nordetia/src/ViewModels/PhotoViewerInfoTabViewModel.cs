@@ -182,7 +182,7 @@ public partial class PhotoViewerInfoTabViewModel : NordetiaViewModel<PhotoViewer
             var commonExisting = GetImages().Select(GetKeywordIdsForImage).Intersect().ToList();
 
             // because this is multi-image related, we still only require a NordetiaImageKeyword without any evaluation, as all have the same exisiting tags
-            pseudoAssociatedKeywords = NordetiaDataProvider.ImageKeywords.Where(p => commonExisting.Any(q => q == p.Value.St_SK_Id))
+            pseudoAssociatedKeywords = NordetiaDataProvider.ImageKeywords.Where(p => commonExisting.Any(q => q == p.Value.KeywordId))
                                                                     .Select(p => p.Value)
                                                                     .DistinctBy(p => p.Id)
                                                                     .ToDictionary(p => p.Id, p => p);
