@@ -50,18 +50,18 @@ namespace Nordetia.ViewModels
 
         public string Title
         {
-            get => Title1;
+            get => title;
             set
             {
                 // Notifies bindings only when the title changes.
-                if (Title1 != value)
+                if (title != value)
                 {
-                    Title1 = value;
+                    title = value;
                     RaisePropertyChanged(() => Title);
                 }
             }
         }
-        private string Title1;
+        private string title;
 
         #endregion
 
