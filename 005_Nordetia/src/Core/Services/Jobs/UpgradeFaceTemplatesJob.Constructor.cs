@@ -10,8 +10,8 @@ using Zejji.Entity;
 namespace Nordetia.Core.Services.Jobs
 {
     /// <summary>
-    /// The constructor the job scheduler calls with the scheduled job's id; the services the other
-    /// piece of this class uses come from the IoC container, as in the other persistent jobs.
+    /// The constructor the job scheduler calls with the scheduled job's id; the services the job
+    /// uses come from the IoC container, as in the other persistent jobs.
     /// </summary>
     public partial class UpgradeFaceTemplatesJob
     {

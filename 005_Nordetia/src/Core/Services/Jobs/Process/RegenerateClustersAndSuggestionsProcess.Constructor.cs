@@ -9,7 +9,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 
 	/// <summary>
 	/// The constructor and the names of the recognition data provider's snapshot files, which
-	/// Execute keeps when it clears the data files; written from the uses in the other piece.
+	/// Execute keeps when it clears the data files; written from their uses in Execute.
 	/// </summary>
 	public partial class RegenerateClustersAndSuggestionsProcess
 	{
