@@ -159,15 +159,15 @@ namespace Nordetia.Core.Services.Jobs
                             }
                         }
 
-                        var job2 = new FolderScanJob(libraryId, libraryPath, isRerunJob, Priority, detectOnly, prevProgress);
+                        var folderScanJob = new FolderScanJob(libraryId, libraryPath, isRerunJob, Priority, detectOnly, prevProgress);
                         try
                         {
                             // The handler is attached only for the duration of this scan and
                             // always detached in finally. A failure in one library is logged and
                             // the loop moves on to the next library.
-                            job2.FolderScanCompleted += ScanFolderCompleted;
+                            folderScanJob.FolderScanCompleted += ScanFolderCompleted;
                             logger.Trace(TypeName  + " Scanning for new Files: " + libraryPath);
-                            await job2.Execute(token);
+                            await folderScanJob.Execute(token);
                         }
                         catch (Exception ex)
                         {
@@ -175,7 +175,7 @@ namespace Nordetia.Core.Services.Jobs
                         }
                         finally
                         {
-                            job2.FolderScanCompleted -= ScanFolderCompleted;
+                            folderScanJob.FolderScanCompleted -= ScanFolderCompleted;
                         }
                     }
 

@@ -137,7 +137,6 @@ namespace Nordetia.Core.Services.Jobs.Process
 				Logger.Debug($@"Starting to regenerate suggestions");
 
 				var settings = _settingsService.GetSettings();
-				var minimumSuggestionFaceQualityScore = settings.MinimumSuggestionFaceQualityScore;
 				var minimumSubmitFaceQuality = settings.MinimumSubmitFaceQualityScore;
 
 				using (_dbContextScopeFactory.CreateReadOnly())
@@ -150,7 +149,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 						.Include(x => x.Person)
 						.Where(x =>
 							((x.PersonId == null) || (x.Person.IdentificationStatus == PersonIdentificationStatus.NotIdentified)) &&
-							x.Quality >= (float?)minimumSubmitFaceQuality &&
+							x.Quality >= minimumSubmitFaceQuality &&
 							x.ExternalId != null &&
 							x.Deleted == false)
 						.Select(x => x.ExternalId)
@@ -215,7 +214,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 					Logger.Debug($@"Found [{people.Count}] identified people");
 				}
 
-				var count2 = 0;
+				var submittedPersonCount = 0;
 				foreach (var person in people)
 				{
 					List<Face> faces;
@@ -227,7 +226,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 							.Where(x =>
 								x.PersonId == person.Id &&
 								x.ExternalId != null &&
-								x.Quality >= (float?)minimumSubmitFaceQuality &&
+								x.Quality >= minimumSubmitFaceQuality &&
 								x.SuggestionCandidate == true &&
 								x.Deleted == false)
 							.OrderByDescending(x => x.NordetiaImage.ImageDate.Value.Year)
@@ -243,10 +242,10 @@ namespace Nordetia.Core.Services.Jobs.Process
 						{
 							try
 							{
-								// count2 is pre-incremented, so the progress counts only people
-								// who had qualifying faces. It can therefore end below
+								// submittedPersonCount is pre-incremented, so the progress counts only
+								// people who had qualifying faces. It can therefore end below
 								// people.Count.
-								_taskReportingService.ReportOngoingEvent(taskId, string.Format(Task_Report_FacesToUpgradeTemplate, person.Name), people.Count, ++count2, Task_Category_Maintenance);
+								_taskReportingService.ReportOngoingEvent(taskId, string.Format(Task_Report_FacesToUpgradeTemplate, person.Name), people.Count, ++submittedPersonCount, Task_Category_Maintenance);
 
 								var ids = faces.Select(x => x.ExternalId).Distinct().ToArray();
 
