@@ -56,7 +56,7 @@ namespace Nordetia.Core.Utility
                 // Each entry is the CRC of one byte value after 8 shift-and-xor steps.
                 for (uint i = 0; i < table.Length; ++i)
                 {
-                    temp = (uint)i;
+                    temp = i;
                     for (int j = 8; j > 0; --j)
                     {
                         if ((temp & 1) == 1)

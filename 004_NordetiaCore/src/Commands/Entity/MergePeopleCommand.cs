@@ -195,7 +195,7 @@ namespace Nordetia.Core.Commands.Entity
                             }
                             else
                             {
-                                person = (Person)PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId.Value);
+                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId.Value);
                             }
 
                             //Make sure the restored person maintains the same Id

@@ -193,7 +193,7 @@ namespace Nordetia.Core.Services.Entities
                     // Assumes the referenced person row exists.
                     tf.IdentificationStatus = p.IdentificationStatus;
 
-                    tf.NumFacesInCluster = (int)db.Faces.Count(f => f.PersonId == p.Id && !f.Deleted && !f.SavedForLater);
+                    tf.NumFacesInCluster = db.Faces.Count(f => f.PersonId == p.Id && !f.Deleted && !f.SavedForLater);
                 }
                 else
                 {

@@ -63,7 +63,7 @@ namespace Nordetia.Core.Services.Entities
             
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                var db = (NordetiaDataContext)GetAmbientDbContext();
+                var db = GetAmbientDbContext();
                 
                 
                 // Loads every suggestion with a named person, together with the image's keywords,

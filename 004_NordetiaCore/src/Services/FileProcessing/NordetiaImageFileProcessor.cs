@@ -153,9 +153,9 @@ namespace Nordetia.Core.Services.FileProcessing
 
                     if (imageFaceDetectionResult.JobStatus == JobStatus.Done)
                     {
-                        // The `as` cast yields null when Faces is not an array. In that case
-                        // reconciliation runs as if the detection job had produced no faces.
-                        apiFaces = imageFaceDetectionResult.Faces as FaceDetectionResult[];
+                        // A null Faces makes reconciliation run as if the detection job had
+                        // produced no faces.
+                        apiFaces = imageFaceDetectionResult.Faces;
                     }
 
                     ApiFaceReconciliationResult apiFaceReconciliationResult = faceReconciliationService.ReconcileApiFaces(nordetiaImage, apiFaces);
