@@ -166,9 +166,7 @@ namespace Nordetia.Core
             areaHeight = Math.Max(0.0, Math.Min(1.0, areaHeight));
 
             var area = new Imaging.Metadata.MwgArea(areaWidth, areaHeight, centerX, centerY, "normalized");
-            var mwgRegion = new Imaging.Metadata.MwgRegion() { Area = area, Name = name, Type = "Face" };
-
-            return mwgRegion;
+            return new Imaging.Metadata.MwgRegion() { Area = area, Name = name, Type = "Face" };
         }
 
         public static bool IsSupportedFileType(this ImageFileType imageFileType)

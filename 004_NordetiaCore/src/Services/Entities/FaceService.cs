@@ -101,9 +101,7 @@ namespace Nordetia.Core.Services.Entities
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                List<Face> faces = await GetQueryable().Where(f => f.PersonId == personId).ToListAsync();
-
-                return faces;
+                return await GetQueryable().Where(f => f.PersonId == personId).ToListAsync();
             }
         }
 
@@ -111,9 +109,7 @@ namespace Nordetia.Core.Services.Entities
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                List<Face> faces = await GetQueryable().Where(f => f.PersonId == personId && f.Deleted == true).ToListAsync();
-
-                return faces;
+                return await GetQueryable().Where(f => f.PersonId == personId && f.Deleted == true).ToListAsync();
             }
         }
 
@@ -121,9 +117,7 @@ namespace Nordetia.Core.Services.Entities
         {
             using (DbContextScopeFactory.CreateReadOnly())
             {
-                List<Face> faces = await GetQueryable().Where(f => f.PersonId == personId && f.NordetiaImageId == imageId && f.Deleted == false).ToListAsync();
-
-                return faces;
+                return await GetQueryable().Where(f => f.PersonId == personId && f.NordetiaImageId == imageId && f.Deleted == false).ToListAsync();
             }
 
         }

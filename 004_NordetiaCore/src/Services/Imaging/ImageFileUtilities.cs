@@ -322,8 +322,7 @@ namespace Nordetia.Core.Services.Imaging
         {
             // Reverses GetProxyJpegFileName: ".a.nef.nordetia-jpeg" becomes "a.nef". This assumes
             // a name starting with a dot; an empty name would make Substring throw.
-            string fileName = Path.GetFileNameWithoutExtension(proxyFilePath).Substring(1);
-            return fileName;
+            return Path.GetFileNameWithoutExtension(proxyFilePath).Substring(1);
         }
 
         #endregion

@@ -274,9 +274,7 @@ namespace Nordetia.Core.Services.Sdk
       string json = File.ReadAllText(filePath);
 
       // Deserialization returns null for empty or "null" JSON, and callers do not check for it.
-      LowLevelConfigModel model = JsonConvert.DeserializeObject<LowLevelConfigModel>(json);
-
-      return model;
+      return JsonConvert.DeserializeObject<LowLevelConfigModel>(json);
 
     }
 
