@@ -71,7 +71,7 @@ namespace Nordetia.Core.Commands.Entity
             {
                 
                 // Fold the absorbed people's group memberships into the target before the people
-                // themselves are deleted, so no membership row is left dangling (#399).
+                // themselves are deleted, so no membership row is left dangling.
                 await personGroupService.TransferMembershipsAsync(sourcePeopleIds, destinationPersonId);
 
                 // Get the people with faces that need updating

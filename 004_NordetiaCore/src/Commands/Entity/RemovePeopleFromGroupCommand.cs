@@ -9,7 +9,7 @@ namespace Nordetia.Core.Commands.Entity
     /// <summary>
     /// Removes a set of people from a person group. The partner command to
     /// <see cref="AddPeopleToGroupCommand"/> and undoable as a unit: undoing it
-    /// re-attaches the people it removed (#393).
+    /// re-attaches the people it removed.
     /// </summary>
     public class RemovePeopleFromGroupCommand : UndoableCommand
     {

@@ -13,7 +13,7 @@ using Zejji.Entity;
 namespace Nordetia.Core.Commands.Entity
 {
     /// <summary>
-    /// Renames a person group. The rename is undoable as a unit (#374): besides the group's name,
+    /// Renames a person group. The rename is undoable as a unit: besides the group's name,
     /// any self-created participants still carrying the outgoing group name in their auto name are
     /// renamed in step — e.g. "Family-1" becomes "Team-1" — so they keep following it.
     ///
