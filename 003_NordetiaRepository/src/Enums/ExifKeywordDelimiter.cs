@@ -46,7 +46,7 @@ namespace Nordetia.Repository.Enums
 		/// Unknown ordinals and unknown or null strings never throw; they turn into Default
 		/// (Semicolon).
 		/// </summary>
-		public static implicit operator ExifKeywordDelimiter(int orientationOrdinal) => GetByOrdinal(orientationOrdinal);
+		public static implicit operator ExifKeywordDelimiter(int ordinal) => GetByOrdinal(ordinal);
 		public static implicit operator ExifKeywordDelimiter(string value) => GetByValue(value);
 		/// <summary>
 		/// This throws NullReferenceException when the delimiter is null.

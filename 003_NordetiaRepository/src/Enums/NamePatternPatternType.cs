@@ -34,14 +34,14 @@ namespace Nordetia.Repository.Enums
 		public override string ToString() => Name;
 		public override int GetHashCode() => Ordinal;
 		public override bool Equals(object obj) => (obj as NamePatternPatternType)?.Ordinal == Ordinal;
-		public static implicit operator int(NamePatternPatternType orientation) => orientation.Ordinal;
-		public static implicit operator long(NamePatternPatternType orientation) => orientation.Ordinal;
-		public static implicit operator NamePatternPatternType(int orientationOrdinal) => GetByOrdinal(orientationOrdinal);
+		public static implicit operator int(NamePatternPatternType value) => value.Ordinal;
+		public static implicit operator long(NamePatternPatternType value) => value.Ordinal;
+		public static implicit operator NamePatternPatternType(int ordinal) => GetByOrdinal(ordinal);
 		/// <summary>
 		/// The long is cast to int without a check. A value outside the int range wraps, is not
 		/// found, and gives Default.
 		/// </summary>
-		public static implicit operator NamePatternPatternType(long orientationOrdinal) => GetByOrdinal((int) orientationOrdinal);
+		public static implicit operator NamePatternPatternType(long ordinal) => GetByOrdinal((int) ordinal);
 
 		/// <summary>
 		/// Any ordinal not listed, including 0, gives Matching instead of throwing.

@@ -34,15 +34,15 @@ namespace Nordetia.Repository.Enums
 		/// <summary>
 		/// These conversions throw on a null instance, because they read Ordinal directly.
 		/// </summary>
-		public static implicit operator int(ScanRuleEffect orientation) => orientation.Ordinal;
-		public static implicit operator long(ScanRuleEffect orientation) => orientation.Ordinal;
+		public static implicit operator int(ScanRuleEffect value) => value.Ordinal;
+		public static implicit operator long(ScanRuleEffect value) => value.Ordinal;
 		public override int GetHashCode() => Ordinal;
 		public override bool Equals(object obj) => (obj as ScanRuleEffect)?.Ordinal == Ordinal;
-		public static implicit operator ScanRuleEffect(int orientationOrdinal) => GetByOrdinal(orientationOrdinal);
+		public static implicit operator ScanRuleEffect(int ordinal) => GetByOrdinal(ordinal);
 		/// <summary>
 		/// The narrowing cast is unchecked. Out-of-range longs wrap and then fall back to Default.
 		/// </summary>
-		public static implicit operator ScanRuleEffect(long orientationOrdinal) => GetByOrdinal((int) orientationOrdinal);
+		public static implicit operator ScanRuleEffect(long ordinal) => GetByOrdinal((int) ordinal);
 
 		public static ScanRuleEffect GetByOrdinal(int ordinal) => byOrdinal.ContainsKey(ordinal) ? byOrdinal[ordinal] : Default;
 	}

@@ -39,13 +39,13 @@ namespace Nordetia.Repository.Enums
 		public override string ToString() => Name;
 		public override int GetHashCode() => Ordinal;
 		public override bool Equals(object obj) => (obj as ScanRulePropagation)?.Ordinal == Ordinal;
-		public static implicit operator int(ScanRulePropagation orientation) => orientation.Ordinal;
-		public static implicit operator long(ScanRulePropagation orientation) => orientation.Ordinal;
-		public static implicit operator ScanRulePropagation(int orientationOrdinal) => GetByOrdinal(orientationOrdinal);
+		public static implicit operator int(ScanRulePropagation value) => value.Ordinal;
+		public static implicit operator long(ScanRulePropagation value) => value.Ordinal;
+		public static implicit operator ScanRulePropagation(int ordinal) => GetByOrdinal(ordinal);
 		/// <summary>
 		/// The cast is unchecked, so out-of-range values wrap, are not found, and give Default.
 		/// </summary>
-		public static implicit operator ScanRulePropagation(long orientationOrdinal) => GetByOrdinal((int) orientationOrdinal);
+		public static implicit operator ScanRulePropagation(long ordinal) => GetByOrdinal((int) ordinal);
 
 		public static ScanRulePropagation GetByOrdinal(int ordinal) => byOrdinal.ContainsKey(ordinal) ? byOrdinal[ordinal] : Default;
 	}

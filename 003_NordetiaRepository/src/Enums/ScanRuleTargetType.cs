@@ -36,10 +36,10 @@ namespace Nordetia.Repository.Enums
 		/// <summary>
 		/// These throw on a null instance.
 		/// </summary>
-		public static implicit operator int(ScanRuleTargetType orientation) => orientation.Ordinal;
-		public static implicit operator long(ScanRuleTargetType orientation) => orientation.Ordinal;
-		public static implicit operator ScanRuleTargetType(int orientationOrdinal) => GetByOrdinal(orientationOrdinal);
-		public static implicit operator ScanRuleTargetType(long orientationOrdinal) => GetByOrdinal((int) orientationOrdinal);
+		public static implicit operator int(ScanRuleTargetType value) => value.Ordinal;
+		public static implicit operator long(ScanRuleTargetType value) => value.Ordinal;
+		public static implicit operator ScanRuleTargetType(int ordinal) => GetByOrdinal(ordinal);
+		public static implicit operator ScanRuleTargetType(long ordinal) => GetByOrdinal((int) ordinal);
 
 		/// <summary>
 		/// Static fields initialise in the order written, so this map is filled only after Folders
