@@ -387,8 +387,8 @@ namespace Nordetia.Core.Services
                 return;
               }
 
-              FaceScanMode faceScanMode2 = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
-              jobQueue.EnqueueFolderScan(e.LibraryId, e.Path, false, JobPriority.Normal, faceScanMode2);
+              FaceScanMode newFolderScanMode = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
+              jobQueue.EnqueueFolderScan(e.LibraryId, e.Path, false, JobPriority.Normal, newFolderScanMode);
               break;
           }
         }
@@ -404,8 +404,8 @@ namespace Nordetia.Core.Services
               // Trigger file scan for changed files
               if (renameOperationResult != null && renameOperationResult.NordetiaImage != null && renameOperationResult.NordetiaImage.RequiresProcessing())
               {
-                FaceScanMode scanMode3 = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
-                jobQueue.EnqueueFileScan(renameOperationResult, false, JobPriority.High, scanMode3);
+                FaceScanMode faceScanMode = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
+                jobQueue.EnqueueFileScan(renameOperationResult, false, JobPriority.High, faceScanMode);
               }
 
               // Cleanup removed files
@@ -454,8 +454,8 @@ namespace Nordetia.Core.Services
               if (createdOperationResult != null)
               {
                 // Trigger file scan
-                FaceScanMode scanMode3 = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
-                jobQueue.EnqueueFileScan(createdOperationResult, false, JobPriority.High, scanMode3);
+                FaceScanMode faceScanMode = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
+                jobQueue.EnqueueFileScan(createdOperationResult, false, JobPriority.High, faceScanMode);
 
                 // Cleanup removed files
                 if (createdOperationResult.RemovedNordetiaImage != null) jobQueue.EnqueueJob(new FileCleanupJob(createdOperationResult.RemovedNordetiaImage));
@@ -475,8 +475,8 @@ namespace Nordetia.Core.Services
                 // Trigger file scan
                 if (shouldEnqueue)
                 {
-                  FaceScanMode scanMode3 = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
-                  jobQueue.EnqueueFileScan(fileModifiedOperationResult, false, JobPriority.High, scanMode3);
+                  FaceScanMode faceScanMode = (FaceScanMode)settingsService.GetSettings().DefaultFaceScanMode;
+                  jobQueue.EnqueueFileScan(fileModifiedOperationResult, false, JobPriority.High, faceScanMode);
                 }
 
                 // Cleanup removed files
