@@ -56,7 +56,7 @@ namespace Nordetia.Core.Services
         internal TaskReportProgress Advance(int min, int max, int current, DateTime now)
         {
             // Work on a copy of the sample data so we don't change the queue the calling instance is exposing to subscribers
-            Queue<double> samples2 = new Queue<double>(this.samples);
+            Queue<double> samplesCopy = new Queue<double>(this.samples);
             // Elapsed time is measured from Started, which each new snapshot sets to now. Each
             // sample therefore covers only the interval since the previous report.
             double elapsed = (now - this.Started).TotalSeconds;
@@ -71,22 +71,22 @@ namespace Nordetia.Core.Services
 
                 // Sanity check the sample, since we won't store it
                 if (perImage <= MaxSecondsPerImage)
-                    AddSamples(samples2, perImage, delta);
+                    AddSamples(samplesCopy, perImage, delta);
             }
 
-            double? movingAverage = samples2.Count <= 0 ? (double?) null : samples2.Average();
+            double? movingAverage = samplesCopy.Count <= 0 ? (double?) null : samplesCopy.Average();
 
             int? estimatedTimeRemainingSeconds = null;
             int itemsRemaining = max - current;
             // No estimate is given until 50 samples exist or while nothing remains. With an
             // average of 1.5 s and 40 items left, the estimate is 60 s.
-            if (samples2.Count >= MinimumSamples && movingAverage != null && itemsRemaining > 0)
+            if (samplesCopy.Count >= MinimumSamples && movingAverage != null && itemsRemaining > 0)
             {
                 estimatedTimeRemainingSeconds = (int) (Math.Round(movingAverage.Value*(itemsRemaining)));
             }
 
 
-            return new TaskReportProgress(min, max, current, now, samples2, movingAverage, estimatedTimeRemainingSeconds);
+            return new TaskReportProgress(min, max, current, now, samplesCopy, movingAverage, estimatedTimeRemainingSeconds);
         }
 
         private static void AddSamples(Queue<double> samples, double perImage, int count)
