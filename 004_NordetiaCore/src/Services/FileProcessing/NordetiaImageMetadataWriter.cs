@@ -617,8 +617,8 @@ namespace Nordetia.Core.Services.FileProcessing
                         // This has to be checked before the commit, because the commit itself
                         // creates the file.
                         var sidecarPreexisted = File.Exists(sidecarPath);
-                        var write2 = metadataWriter.CommitXmpSidecar(sidecarPath, exifChanged, metadataDate);
-                        if (write2)
+                        var sidecarWritten = metadataWriter.CommitXmpSidecar(sidecarPath, exifChanged, metadataDate);
+                        if (sidecarWritten)
                         {
                             // One successful target is enough to count the pass as written. When
                             // the only failure was a MakerNotes problem in the embedded JPEG
