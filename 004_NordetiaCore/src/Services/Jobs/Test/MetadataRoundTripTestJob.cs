@@ -702,10 +702,10 @@ namespace Nordetia.Core.Services.Jobs.Test
                     }
 
                     var expectedNamesSet = new HashSet<string>(expectedFaces.Select(f => f.PersonName));
-                    var actualNamesSet2 = new HashSet<string>(displayNames);
-                    if (!expectedNamesSet.SetEquals(actualNamesSet2))
+                    var actualNamesSet = new HashSet<string>(displayNames);
+                    if (!expectedNamesSet.SetEquals(actualNamesSet))
                     {
-                        result.Errors.Add($"Microsoft MP RegionPersonDisplayName mismatch. Expected: [{string.Join(", ", expectedNamesSet)}]; Actual: [{string.Join(", ", actualNamesSet2)}]");
+                        result.Errors.Add($"Microsoft MP RegionPersonDisplayName mismatch. Expected: [{string.Join(", ", expectedNamesSet)}]; Actual: [{string.Join(", ", actualNamesSet)}]");
                     }
                 }
             }
