@@ -206,7 +206,7 @@ namespace Nordetia.Core.Imaging
 					var current = lengths.Count - 1;
 					// Check if we have reached a jpeg marker
 					//      target marker follows directly 0xff to form 0xffTT
-					//      target markers: see IsJPegtargeMarker method.
+					//      target markers: see IsJpegTargetMarker method.
 					if ( lastWas0xff && IsJpegTargetMarker( *bytePtr ) )
 					{
 						// Subtract 0xff that indicated jpeg marker
