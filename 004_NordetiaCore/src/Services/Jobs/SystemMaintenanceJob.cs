@@ -32,14 +32,14 @@ namespace Nordetia.Core.Services.Jobs
 		public override Task ExecuteRecurringJob(ScheduledJob job, CancellationToken token)
 		{
 			logger.Debug("SystemMaintenanceJob::ExecuteRecurringJob() Begin");
-			// Despite the name, this is the cutoff 14 days before today's midnight. Files last
+			// The cutoff is 14 days before today's midnight. Files last
 			// written before it are deleted.
-			var twoWeeksFromNow = DateTime.Today.AddDays(-14);
+			var twoWeeksAgo = DateTime.Today.AddDays(-14);
 			// Only the top directory is searched, so files in subfolders are never removed.
 			var logFilesToDelete = directoryEnumerator.EnumerateFiles(platformServices.LocalDataFolder, "fb-recpca*.log", SearchOption.TopDirectoryOnly);
 			foreach (var fileData in logFilesToDelete)
 			{
-				if (fileData.LastWriteTime < twoWeeksFromNow)
+				if (fileData.LastWriteTime < twoWeeksAgo)
 				{
 					logger.Debug("Deleting log file {0}", fileData.Path);
 					// The second argument, 5, is passed through unchanged to
@@ -50,7 +50,7 @@ namespace Nordetia.Core.Services.Jobs
 			logFilesToDelete = directoryEnumerator.EnumerateFiles(platformServices.LocalDataFolder, "fb-detcv*.log", SearchOption.TopDirectoryOnly);
 			foreach (var fileData in logFilesToDelete)
 			{
-				if (fileData.LastWriteTime < twoWeeksFromNow)
+				if (fileData.LastWriteTime < twoWeeksAgo)
 				{
 					logger.Debug("Deleting log file {0}", fileData.Path);
 					IOUtilities.DeleteFile(fileData.Path, 5);
@@ -59,7 +59,7 @@ namespace Nordetia.Core.Services.Jobs
 			logFilesToDelete = directoryEnumerator.EnumerateFiles(platformServices.LocalDataFolder, "TagThatPhotoBackup_*.bak", SearchOption.TopDirectoryOnly);
 			foreach (var fileData in logFilesToDelete)
 			{
-				if (fileData.LastWriteTime < twoWeeksFromNow)
+				if (fileData.LastWriteTime < twoWeeksAgo)
 				{
 					logger.Debug("Deleting file {0}", fileData.Path);
 					IOUtilities.DeleteFile(fileData.Path, 5);
