@@ -284,11 +284,10 @@ namespace Nordetia.Core.Services
         {
             try
             {
-                // This holds the extension, not the file name. Excluded extensions are dropped
-                // before any other check.
-                string filenameOnly = System.IO.Path.GetExtension(args.FullPath);
-                if (!string.IsNullOrEmpty(filenameOnly) &&
-                    ImageUtils.EXCLUDED_EXT.Contains(filenameOnly.ToLowerInvariant()))
+                // Excluded extensions are dropped before any other check.
+                string extension = System.IO.Path.GetExtension(args.FullPath);
+                if (!string.IsNullOrEmpty(extension) &&
+                    ImageUtils.EXCLUDED_EXT.Contains(extension.ToLowerInvariant()))
                 {
                     return;
                 }
