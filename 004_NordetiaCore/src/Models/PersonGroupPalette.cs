@@ -61,8 +61,8 @@ namespace Nordetia.Core.Models
         /// </summary>
         public static (byte r, byte g, byte b) GetRgb(int index)
         {
-            var settings = GetHex(index).TrimStart('#');
-            return (Convert.ToByte(settings.Substring(0, 2), 16), Convert.ToByte(settings.Substring(2, 2), 16), Convert.ToByte(settings.Substring(4, 2), 16));
+            var hex = GetHex(index).TrimStart('#');
+            return (Convert.ToByte(hex.Substring(0, 2), 16), Convert.ToByte(hex.Substring(2, 2), 16), Convert.ToByte(hex.Substring(4, 2), 16));
         }
 
         /// <summary>
