@@ -40,11 +40,11 @@ namespace Nordetia.ViewModels
 			this.licenseManagerService = licenseManagerService;
 			this.platformServices = platformServices;
 			this.faceLocateSdkManager = faceLocateSdkManager;
-			LoadWebsiteCommand = (ICommand)new MvxCommand((Action)delegate
+			LoadWebsiteCommand = new MvxCommand(delegate
 			{
 				LoadNordetiaWebsite();
 			});
-			LoadMegWebsiteCommand = (ICommand)new MvxCommand((Action)delegate
+			LoadMegWebsiteCommand = new MvxCommand(delegate
 			{
 				LoadMegWebsite();
 			});

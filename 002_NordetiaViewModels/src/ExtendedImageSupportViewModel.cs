@@ -88,17 +88,16 @@ namespace Nordetia.ViewModels
 			get
 			{
 				IMvxCommand result;
-				if ((object)closeCommand != null)
+				if (closeCommand != null)
 				{
 					result = closeCommand;
 				}
 				else
 				{
-					MvxCommand val = new MvxCommand((Action)delegate
+					result = (closeCommand = new MvxCommand(delegate
 					{
-						NavigationService.Close((IMvxViewModel)this, default(CancellationToken));
-					});
-					result = (closeCommand = (IMvxCommand)(object)val);
+						NavigationService.Close(this);
+					}));
 				}
 				return result;
 			}
@@ -133,7 +132,7 @@ namespace Nordetia.ViewModels
 				IsBusy = true;
 				// The copy and decode run in the background, and Initialize returns right away
 				// with IsBusy left true until the work ends.
-				Task.Run((Action)delegate
+				Task.Run(delegate
 				{
 					try
 					{
@@ -185,7 +184,7 @@ namespace Nordetia.ViewModels
 			string rawImagePath = CopyAndDecodeImage(Path.Combine(text, "sample.raw"), Path.Combine(localDataFolder, "sample.raw"));
 			string heicImagePath = CopyAndDecodeImage(Path.Combine(text, "sample.heic"), Path.Combine(localDataFolder, "sample.heic"));
 			// The paths are set on the UI thread because bound views observe them.
-			InvokeOnMainThread((Action)delegate
+			InvokeOnMainThread(delegate
 			{
 				RawImage.ImagePath = rawImagePath;
 				HeicImage.ImagePath = heicImagePath;

@@ -121,17 +121,17 @@ namespace Nordetia.ViewModels
 
 		public string ExportSummaryText => string.Format(global::Nordetia.ViewModels.Resources.Strings.ImportData_Execute_Summary, imageFileIds.Length);
 
-		public MvxCommand OkCommand => okCommand ?? (okCommand = new MvxCommand((Action)async delegate
+		public MvxCommand OkCommand => okCommand ?? (okCommand = new MvxCommand(async delegate
 		{
 			await OkAsync();
 		}));
 
-		public MvxCommand CancelCommand => cancelCommand ?? (cancelCommand = new MvxCommand((Action)async delegate
+		public MvxCommand CancelCommand => cancelCommand ?? (cancelCommand = new MvxCommand(async delegate
 		{
 			await Cancel();
 		}));
 
-		public MvxCommand ChooseDestinationFolderCommand => chooseDestinationFolderCommand ?? (chooseDestinationFolderCommand = new MvxCommand((Action)async delegate
+		public MvxCommand ChooseDestinationFolderCommand => chooseDestinationFolderCommand ?? (chooseDestinationFolderCommand = new MvxCommand(async delegate
 		{
 			await ChooseDestinationFolder();
 		}));
@@ -149,7 +149,7 @@ namespace Nordetia.ViewModels
 			// Cancels any export that is still running before the dialog closes.
 			cancellationTokenSource?.Cancel();
 			CanClose = true;
-			await navigationService.Close((IMvxViewModel)this, default(CancellationToken));
+			await navigationService.Close(this);
 		}
 
 		private async Task OkAsync()
@@ -172,7 +172,7 @@ namespace Nordetia.ViewModels
 					cancellationTokenSource = new CancellationTokenSource();
 					// The task is started without being awaited. An exception inside it is logged
 					// and shown, and the dialog returns to step 0.
-					Task.Run((Func<Task>)async delegate
+					Task.Run(async delegate
 					{
 						try
 						{
@@ -192,7 +192,7 @@ namespace Nordetia.ViewModels
 				break;
 			}
 			case 2:
-				await navigationService.Close((IMvxViewModel)this, default(CancellationToken));
+				await navigationService.Close(this);
 				break;
 			// Step 1 should never reach this, because IsOkButtonEnabled disables OK during the
 			// export.
