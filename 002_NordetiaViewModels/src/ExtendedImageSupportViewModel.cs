@@ -138,8 +138,8 @@ namespace Nordetia.ViewModels
 					{
 						try
 						{
-							RawImage.ImageFileName = "sample.raw";
-							HeicImage.ImageFileName = "sample.heic";
+							RawImage.ImageFileName = RAW_FILENAME;
+							HeicImage.ImageFileName = HEIC_FILENAME;
 							SetupSourceImages();
 						}
 						catch
@@ -165,8 +165,8 @@ namespace Nordetia.ViewModels
 			try
 			{
 				string localDataFolder = platformServices.LocalDataFolder;
-				CleanupImage(Path.Combine(localDataFolder, "sample.heic"));
-				CleanupImage(Path.Combine(localDataFolder, "sample.raw"));
+				CleanupImage(Path.Combine(localDataFolder, HEIC_FILENAME));
+				CleanupImage(Path.Combine(localDataFolder, RAW_FILENAME));
 				// The sleep blocks the calling thread for one second after the deletes.
 				Thread.Sleep(1000);
 			}
@@ -179,10 +179,10 @@ namespace Nordetia.ViewModels
 
 		private void SetupSourceImages()
 		{
-			string text = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Resources/RawHeic");
+			string samplesFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Resources/RawHeic");
 			string localDataFolder = platformServices.LocalDataFolder;
-			string rawImagePath = CopyAndDecodeImage(Path.Combine(text, "sample.raw"), Path.Combine(localDataFolder, "sample.raw"));
-			string heicImagePath = CopyAndDecodeImage(Path.Combine(text, "sample.heic"), Path.Combine(localDataFolder, "sample.heic"));
+			string rawImagePath = CopyAndDecodeImage(Path.Combine(samplesFolder, RAW_FILENAME), Path.Combine(localDataFolder, RAW_FILENAME));
+			string heicImagePath = CopyAndDecodeImage(Path.Combine(samplesFolder, HEIC_FILENAME), Path.Combine(localDataFolder, HEIC_FILENAME));
 			// The paths are set on the UI thread because bound views observe them.
 			InvokeOnMainThread(delegate
 			{
