@@ -7,6 +7,7 @@ using MvvmCross.Commands;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using NLog;
+using Nordetia.Core;
 using Nordetia.Core.Services.Export;
 using Nordetia.Core.Services.Platform;
 using Nordetia.ViewModels.Resources;
@@ -158,10 +159,10 @@ namespace Nordetia.ViewModels
 			{
 			case 0:
 			{
-				string processedFilePath = DestinationFolderPath?.Trim();
+				string trimmedFolderPath = DestinationFolderPath?.Trim();
 				// The property returns the placeholder caption while no folder is chosen, so the
 				// trimmed value is compared against that caption.
-				if (string.IsNullOrEmpty(processedFilePath) || processedFilePath.Equals(global::Nordetia.ViewModels.Resources.Strings.ImageExport_SelectButton_Text))
+				if (string.IsNullOrEmpty(trimmedFolderPath) || trimmedFolderPath.Equals(global::Nordetia.ViewModels.Resources.Strings.ImageExport_SelectButton_Text))
 				{
 					ValidationErrorText = global::Nordetia.ViewModels.Resources.Strings.ImageExport_FolderPath_Required;
 				}
@@ -176,7 +177,7 @@ namespace Nordetia.ViewModels
 					{
 						try
 						{
-							await photoExportService.ExportPhotos(processedFilePath, imageFileIds, cancellationTokenSource.Token);
+							await photoExportService.ExportPhotos(trimmedFolderPath, imageFileIds, cancellationTokenSource.Token);
 							CanClose = true;
 							StepNumber = 2;
 						}
@@ -226,8 +227,8 @@ namespace Nordetia.ViewModels
 			{
 				ValidationErrorText = string.Empty;
 				DestinationFolderPath = filePickerDialogResult.SelectedPath;
-				string text = DestinationFolderPath.Trim();
-				int exportCheckResult = photoExportService.CanExportToDestination(text);
+				string trimmedFolderPath = DestinationFolderPath.Trim();
+				int exportCheckResult = photoExportService.CanExportToDestination(trimmedFolderPath);
 				isValidFolderPath = false;
 				// Only 0 marks the folder as usable. The two listed codes show specific messages,
 				// and any other code leaves export disabled with no message.
@@ -237,10 +238,10 @@ namespace Nordetia.ViewModels
 					CanStartExport = true;
 					isValidFolderPath = true;
 					break;
-				case 131088:
+				case ErrorCodes.ERR_EXPORT_INVALID_PATH:
 					ValidationErrorText = global::Nordetia.ViewModels.Resources.Strings.ImageExport_InvalidDirectoryPath;
 					break;
-				case 131090:
+				case ErrorCodes.ERR_EXPORT_PATH_IS_LIBRARY:
 					ValidationErrorText = global::Nordetia.ViewModels.Resources.Strings.ImageExport_LibraryPathSelected_Error;
 					break;
 				}
