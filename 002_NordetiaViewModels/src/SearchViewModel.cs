@@ -94,9 +94,9 @@ namespace Nordetia.ViewModels
         /// </summary>
         private bool keepTiff = true;
         /// <summary>
-        /// Whether to include Hiec files in the search.
+        /// Whether to include HEIC files in the search.
         /// </summary>
-        private bool keepHiec = true;
+        private bool keepHeic = true;
         /// <summary>
         /// Whether to include raw files in the search.
         /// </summary>
@@ -122,7 +122,7 @@ namespace Nordetia.ViewModels
         public bool KeepJpeg { get => keepJpeg; set => SetProperty(ref keepJpeg, value); }
         public bool KeepPng { get => keepPng; set => SetProperty(ref keepPng, value); }
         public bool KeepTiff { get => keepTiff; set => SetProperty(ref keepTiff, value); }
-        public bool KeepHeic { get => keepHiec; set => SetProperty(ref keepHiec, value); }
+        public bool KeepHeic { get => keepHeic; set => SetProperty(ref keepHeic, value); }
         public bool KeepRaw { get => keepRaw; set => SetProperty(ref keepRaw, value); }
         public bool ShowRaw { get => showRaw; set => SetProperty(ref showRaw, value); }
         public DateTime? StartDate { get => startDate; set => SetProperty(ref startDate, value); }
