@@ -796,14 +796,14 @@ namespace Nordetia.ViewModels
 
                     using (var dbScope = DbContextScopeFactory.Create(DbContextScopeOption.JoinExisting))
                     {
-                        var include = await imageFileService.GetWithSearchCriteria(latestUsedFileSearchCriteria);
-                        var t  = include
+                        var matchingFilesQuery = await imageFileService.GetWithSearchCriteria(latestUsedFileSearchCriteria);
+                        var orderedFilesQuery = matchingFilesQuery
                             .OrderBy(i => i.Name)
                             .ThenBy(i => i.Path);
 
                         // The token comes from this search's own source, captured before the task
                         // started, so a later search replacing the field does not affect it.
-                        var query = await t.ToListAsync(cancelTokenSource.Token);
+                        var matchingFiles = await orderedFilesQuery.ToListAsync(cancelTokenSource.Token);
 
                         // Throws if a cancellation arrived after the query finished. The catch
                         // below then clears the results on the UI thread, so a cancelled search
@@ -812,7 +812,7 @@ namespace Nordetia.ViewModels
 
                         // Deduplicate by NordetiaImageId: multiple ImageFile rows can share the same NordetiaImageId
                         // (JPEG + RAW, exact duplicates, etc.). The photo is what matters for the search results.
-                        var groupResults = query
+                        var groupResults = matchingFiles
                             .GroupBy(i => i.NordetiaImageId)
                             .Select(g => 
                             {
