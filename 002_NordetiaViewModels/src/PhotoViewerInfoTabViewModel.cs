@@ -122,7 +122,7 @@ namespace Nordetia.ViewModels
 
         public string EditAllPhotosText => string.Format(Strings.PhotoViewer_InfoTab_EditAllPhotos_Label, Parent?.ImagesCount ?? images.Count);
 
-        public string TaggingNPhototsText => string.Format(Strings.PhotoViewer_InfoTab_TagNPhotos_Label, Parent?.ImagesCount ?? images.Count);
+        public string TaggingNPhotosText => string.Format(Strings.PhotoViewer_InfoTab_TagNPhotos_Label, Parent?.ImagesCount ?? images.Count);
         public bool ShowTimePicker => ImageDatePrecision == DatePrecision.FullDateTime;
 
         public string DateTimeLabelText
@@ -1315,7 +1315,7 @@ namespace Nordetia.ViewModels
         /// Triggered by the PhotoViewerKeywordViewModel fird when clicked (i.e. !Selected && clicked)
         /// </summary>
         /// <param name="viewModel"></param>
-        internal async Task DisassociateKeywordTriggerred(PhotoViewerKeywordViewModel viewModel)
+        internal async Task DisassociateKeywordTriggered(PhotoViewerKeywordViewModel viewModel)
         {
             await DisassociateKeyword(viewModel.Keyword);
         }

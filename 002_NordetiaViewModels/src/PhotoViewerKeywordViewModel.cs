@@ -28,7 +28,7 @@ namespace Nordetia.ViewModels
         /// </summary>
         protected override async Task Negatory_Action()
         {
-            await parent.DisassociateKeywordTriggerred(this);
+            await parent.DisassociateKeywordTriggered(this);
         }
     }
 }
