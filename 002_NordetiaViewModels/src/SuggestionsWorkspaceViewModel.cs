@@ -250,7 +250,7 @@ namespace Nordetia.ViewModels
         /// <summary>
         /// Admits one commit prompt at a time.
         /// </summary>
-        private readonly SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim commitPromptSemaphore = new SemaphoreSlim(1, 1);
 
         // --- Selection and Pagination Properties ---
         private SelectedClusterInfo selectedClusterInfo = new SelectedClusterInfo();
@@ -1513,7 +1513,7 @@ namespace Nordetia.ViewModels
                 await RaisePropertyChanged(nameof(IsPersonNavArrowsEnabled));
 
                 // One prompt at a time. The arrows stay disabled until the finally block has run.
-                await semaphoreSlim.WaitAsync();
+                await commitPromptSemaphore.WaitAsync();
 
                 try
                 {
@@ -1545,7 +1545,7 @@ namespace Nordetia.ViewModels
                 }
                 finally
                 {
-                    semaphoreSlim.Release();
+                    commitPromptSemaphore.Release();
                     IsPersonNavArrowsEnabled = true;
                     await RaisePropertyChanged(nameof(IsPersonNavArrowsEnabled));
                 }
