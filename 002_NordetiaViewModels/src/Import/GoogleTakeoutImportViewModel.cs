@@ -1,5 +1,6 @@
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
+using Nordetia.Core;
 using Nordetia.Core.Services.Import;
 using Nordetia.Core.Services.Jobs;
 using Nordetia.Core.Services.Platform;
@@ -111,13 +112,13 @@ namespace Nordetia.ViewModels.Import
                 {
                     switch (canImportLibraryResult)
                     {
-                        case 65555:
+                        case ErrorCodes.ERR_INVALID_GOOGLE_TAKEOUT_ARCHIVE:
                             ValidationError = Resources.Strings.ImportData_Invalid_Library_NotGoogleTakeout_Archive;
                             break;
-                        case 65552:
+                        case ErrorCodes.ERR_INVALID_LIBRARY_PATH:
                             ValidationError = Resources.Strings.ImportData_Invalid_Library;
                             break;
-                        case 65541:
+                        case ErrorCodes.ERR_FOLDER_NOT_EXIST:
                             ValidationError = "The selected folder does not exist.";
                             break;
                         default:

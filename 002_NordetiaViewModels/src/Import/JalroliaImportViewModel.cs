@@ -1,5 +1,6 @@
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
+using Nordetia.Core;
 using Nordetia.Core.Services.Import;
 using Nordetia.Core.Services.Jobs;
 using Nordetia.Core.Services.Platform;
@@ -122,13 +123,13 @@ namespace Nordetia.ViewModels.Import
                     // message while CanProceed stays false.
                     switch (result)
                     {
-                        case 65553:
+                        case ErrorCodes.ERR_INVALID_JALROLIA_LIBRARY_PATH:
                             ValidationError = Resources.Strings.ImportData_Invalid_Library_NotJalrolia_Library;
                             break;
-                        case 65554:
+                        case ErrorCodes.ERR_INVALID_JALROLIA_NO_EXPORT_FILE:
                             ValidationError = Resources.Strings.ImportData_Invalid_Library_Jalrolia_NoExportFile;
                             break;
-                        case 65552:
+                        case ErrorCodes.ERR_INVALID_LIBRARY_PATH:
                             ValidationError = Resources.Strings.ImportData_Invalid_Library;
                             break;
                     }
