@@ -1551,17 +1551,17 @@ namespace Nordetia.ViewModels
 
                     // Schedule the first scan for this library: offer a Jalrolia import if
                     // eligible, otherwise enqueue the standard full-library scan.
-                    bool doFbImport = false;
+                    bool doJalroliaImport = false;
                     if (isEligibleForJalroliaImport)
                     {
                         DialogResult dialogResult = dialogService.ConfirmDialogYesNo(
                             Strings.Settings_AddLibrary_ImportJalrolia_Confirm_Message,
                             Strings.Settings_AddLibrary_ImportJalrolia_Confirm_Title);
                         if (dialogResult == DialogResult.Yes)
-                            doFbImport = true;
+                            doJalroliaImport = true;
                     }
 
-                    if (doFbImport)
+                    if (doJalroliaImport)
                     {
                         // The Jalrolia import replaces the initial folder scan. In this branch
                         // no periodic scan check is made here.
@@ -1757,9 +1757,9 @@ namespace Nordetia.ViewModels
             // The remainder is always below 60, so this branch always runs and adds 60 -
             // remainder. An exact multiple of 60 therefore gains a full extra minute: 1800 s
             // becomes 1860 s, shown as "31m".
-            double temp = seconds % 60.0;
-            if (temp < 60)
-                seconds = seconds + (60.0 - temp);
+            double partialMinuteSeconds = seconds % 60.0;
+            if (partialMinuteSeconds < 60)
+                seconds = seconds + (60.0 - partialMinuteSeconds);
 
             TimeSpan t = TimeSpan.FromSeconds(seconds);
             // Days and hours are shown only when non-zero; minutes are always shown. Example:
