@@ -264,12 +264,12 @@ namespace Nordetia.ViewModels
         /// </summary>
         private Type ResolveDefaultMainWorkspaceWhenPeopleIsSeparate()
         {
-            var data = MvvmCross.Mvx.IoCProvider.Resolve<Nordetia.Core.Services.DataStore.INordetiaDataProviderService>();
-            if (data.Suggestions.Count > 0)
+            var dataProvider = MvvmCross.Mvx.IoCProvider.Resolve<Nordetia.Core.Services.DataStore.INordetiaDataProviderService>();
+            if (dataProvider.Suggestions.Count > 0)
                 return typeof(SuggestionsPersonPickerViewModel);
 
             // Deleted faces and faces saved for later are not counted as pending work.
-            var hasUnidentified = data.Faces.Values.Any(f =>
+            var hasUnidentified = dataProvider.Faces.Values.Any(f =>
                 f.IdentificationStatus == PersonIdentificationStatus.NotIdentified
                 && !f.Deleted
                 && !f.SavedForLater);

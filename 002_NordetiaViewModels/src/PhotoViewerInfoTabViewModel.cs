@@ -878,7 +878,7 @@ namespace Nordetia.ViewModels
             if (BatchTaggingMode || EditAllMode)
             {
                 var affectedImages = AffectedImages;
-                var afffectedImageIds = AffectedImageIds;
+                var affectedImageIds = AffectedImageIds;
                 // First() throws when no images are affected, so this branch needs at least one
                 // image.
                 var anyImage = affectedImages.First();
