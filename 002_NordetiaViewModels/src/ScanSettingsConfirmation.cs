@@ -20,17 +20,17 @@ namespace Nordetia.ViewModels
             var scanMode = settings.DefaultFaceScanMode == 1 ? Strings.ScanSettingsConfirm_FacesExisting : Strings.ScanSettingsConfirm_FacesAddAll;
             // Formats the throttling factor against a fixed scale of 10 for the speed text.
             var speedDescription = string.Format(Strings.ScanSettingsConfirm_Speed, settings.CpuThrottlingFactor, 10);
-            var minimimFaceSizeDescription = string.Format(Strings.Settings_MinFaceWidthPixelsFormat, settings.MinFaceWidthSetting);
+            var minimumFaceSizeDescription = string.Format(Strings.Settings_MinFaceWidthPixelsFormat, settings.MinFaceWidthSetting);
 
             var message = string.Format(Strings.ScanSettingsConfirm_Message,
                 scanMode,
                 speedDescription,
-                minimimFaceSizeDescription
+                minimumFaceSizeDescription
             );
-            var diagMessage = dialogService.ConfirmDialogOkCancel(message, Strings.ScanSettingsConfirm_Title);
+            var dialogResult = dialogService.ConfirmDialogOkCancel(message, Strings.ScanSettingsConfirm_Title);
 
             // Any result other than OK, such as closing the dialog, counts as a refusal.
-            return (diagMessage == DialogResult.OK);
+            return (dialogResult == DialogResult.OK);
         }
     }
 }
