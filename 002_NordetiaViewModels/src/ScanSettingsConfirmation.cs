@@ -1,5 +1,6 @@
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.Platform;
+using Nordetia.Repository.Enums;
 using Nordetia.ViewModels.Resources;
 
 namespace Nordetia.ViewModels
@@ -17,7 +18,7 @@ namespace Nordetia.ViewModels
 
             // Only mode 1 reads as scanning existing faces; any other value is described as adding
             // all.
-            var scanMode = settings.DefaultFaceScanMode == 1 ? Strings.ScanSettingsConfirm_FacesExisting : Strings.ScanSettingsConfirm_FacesAddAll;
+            var scanMode = settings.DefaultFaceScanMode == (int)FaceScanMode.ExistingFacesOnly ? Strings.ScanSettingsConfirm_FacesExisting : Strings.ScanSettingsConfirm_FacesAddAll;
             // Formats the throttling factor against a fixed scale of 10 for the speed text.
             var speedDescription = string.Format(Strings.ScanSettingsConfirm_Speed, settings.CpuThrottlingFactor, 10);
             var minimumFaceSizeDescription = string.Format(Strings.Settings_MinFaceWidthPixelsFormat, settings.MinFaceWidthSetting);
