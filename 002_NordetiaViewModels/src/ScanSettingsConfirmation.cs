@@ -20,7 +20,7 @@ namespace Nordetia.ViewModels
             // all.
             var scanMode = settings.DefaultFaceScanMode == (int)FaceScanMode.ExistingFacesOnly ? Strings.ScanSettingsConfirm_FacesExisting : Strings.ScanSettingsConfirm_FacesAddAll;
             // Formats the throttling factor against a fixed scale of 10 for the speed text.
-            var speedDescription = string.Format(Strings.ScanSettingsConfirm_Speed, settings.CpuThrottlingFactor, 10);
+            var speedDescription = string.Format(Strings.ScanSettingsConfirm_Speed, settings.CpuThrottlingFactor, SettingsViewModel.CpuMax);
             var minimumFaceSizeDescription = string.Format(Strings.Settings_MinFaceWidthPixelsFormat, settings.MinFaceWidthSetting);
 
             var message = string.Format(Strings.ScanSettingsConfirm_Message,
