@@ -88,17 +88,16 @@ namespace Nordetia.ViewModels
 			get
 			{
 				IMvxCommand result;
-				if ((object)closeCommand != null)
+				if (closeCommand != null)
 				{
 					result = closeCommand;
 				}
 				else
 				{
-					MvxCommand val = new MvxCommand((Action)delegate
+					result = (closeCommand = new MvxCommand(delegate
 					{
-						NavigationService.Close((IMvxViewModel)this, default(CancellationToken));
-					});
-					result = (closeCommand = (IMvxCommand)(object)val);
+						NavigationService.Close(this);
+					}));
 				}
 				return result;
 			}
@@ -133,14 +132,14 @@ namespace Nordetia.ViewModels
 				IsBusy = true;
 				// The copy and decode run in the background, and Initialize returns right away
 				// with IsBusy left true until the work ends.
-				Task.Run((Action)delegate
+				Task.Run(delegate
 				{
 					try
 					{
 						try
 						{
-							RawImage.ImageFileName = "sample.raw";
-							HeicImage.ImageFileName = "sample.heic";
+							RawImage.ImageFileName = RAW_FILENAME;
+							HeicImage.ImageFileName = HEIC_FILENAME;
 							SetupSourceImages();
 						}
 						catch
@@ -166,8 +165,8 @@ namespace Nordetia.ViewModels
 			try
 			{
 				string localDataFolder = platformServices.LocalDataFolder;
-				CleanupImage(Path.Combine(localDataFolder, "sample.heic"));
-				CleanupImage(Path.Combine(localDataFolder, "sample.raw"));
+				CleanupImage(Path.Combine(localDataFolder, HEIC_FILENAME));
+				CleanupImage(Path.Combine(localDataFolder, RAW_FILENAME));
 				// The sleep blocks the calling thread for one second after the deletes.
 				Thread.Sleep(1000);
 			}
@@ -180,12 +179,12 @@ namespace Nordetia.ViewModels
 
 		private void SetupSourceImages()
 		{
-			string text = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Resources/RawHeic");
+			string samplesFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Resources/RawHeic");
 			string localDataFolder = platformServices.LocalDataFolder;
-			string rawImagePath = CopyAndDecodeImage(Path.Combine(text, "sample.raw"), Path.Combine(localDataFolder, "sample.raw"));
-			string heicImagePath = CopyAndDecodeImage(Path.Combine(text, "sample.heic"), Path.Combine(localDataFolder, "sample.heic"));
+			string rawImagePath = CopyAndDecodeImage(Path.Combine(samplesFolder, RAW_FILENAME), Path.Combine(localDataFolder, RAW_FILENAME));
+			string heicImagePath = CopyAndDecodeImage(Path.Combine(samplesFolder, HEIC_FILENAME), Path.Combine(localDataFolder, HEIC_FILENAME));
 			// The paths are set on the UI thread because bound views observe them.
-			InvokeOnMainThread((Action)delegate
+			InvokeOnMainThread(delegate
 			{
 				RawImage.ImagePath = rawImagePath;
 				HeicImage.ImagePath = heicImagePath;

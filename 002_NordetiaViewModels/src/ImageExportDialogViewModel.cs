@@ -7,6 +7,7 @@ using MvvmCross.Commands;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using NLog;
+using Nordetia.Core;
 using Nordetia.Core.Services.Export;
 using Nordetia.Core.Services.Platform;
 using Nordetia.ViewModels.Resources;
@@ -121,17 +122,17 @@ namespace Nordetia.ViewModels
 
 		public string ExportSummaryText => string.Format(global::Nordetia.ViewModels.Resources.Strings.ImportData_Execute_Summary, imageFileIds.Length);
 
-		public MvxCommand OkCommand => okCommand ?? (okCommand = new MvxCommand((Action)async delegate
+		public MvxCommand OkCommand => okCommand ?? (okCommand = new MvxCommand(async delegate
 		{
 			await OkAsync();
 		}));
 
-		public MvxCommand CancelCommand => cancelCommand ?? (cancelCommand = new MvxCommand((Action)async delegate
+		public MvxCommand CancelCommand => cancelCommand ?? (cancelCommand = new MvxCommand(async delegate
 		{
 			await Cancel();
 		}));
 
-		public MvxCommand ChooseDestinationFolderCommand => chooseDestinationFolderCommand ?? (chooseDestinationFolderCommand = new MvxCommand((Action)async delegate
+		public MvxCommand ChooseDestinationFolderCommand => chooseDestinationFolderCommand ?? (chooseDestinationFolderCommand = new MvxCommand(async delegate
 		{
 			await ChooseDestinationFolder();
 		}));
@@ -149,7 +150,7 @@ namespace Nordetia.ViewModels
 			// Cancels any export that is still running before the dialog closes.
 			cancellationTokenSource?.Cancel();
 			CanClose = true;
-			await navigationService.Close((IMvxViewModel)this, default(CancellationToken));
+			await navigationService.Close(this);
 		}
 
 		private async Task OkAsync()
@@ -158,10 +159,10 @@ namespace Nordetia.ViewModels
 			{
 			case 0:
 			{
-				string processedFilePath = DestinationFolderPath?.Trim();
+				string trimmedFolderPath = DestinationFolderPath?.Trim();
 				// The property returns the placeholder caption while no folder is chosen, so the
 				// trimmed value is compared against that caption.
-				if (string.IsNullOrEmpty(processedFilePath) || processedFilePath.Equals(global::Nordetia.ViewModels.Resources.Strings.ImageExport_SelectButton_Text))
+				if (string.IsNullOrEmpty(trimmedFolderPath) || trimmedFolderPath.Equals(global::Nordetia.ViewModels.Resources.Strings.ImageExport_SelectButton_Text))
 				{
 					ValidationErrorText = global::Nordetia.ViewModels.Resources.Strings.ImageExport_FolderPath_Required;
 				}
@@ -172,11 +173,11 @@ namespace Nordetia.ViewModels
 					cancellationTokenSource = new CancellationTokenSource();
 					// The task is started without being awaited. An exception inside it is logged
 					// and shown, and the dialog returns to step 0.
-					Task.Run((Func<Task>)async delegate
+					Task.Run(async delegate
 					{
 						try
 						{
-							await photoExportService.ExportPhotos(processedFilePath, imageFileIds, cancellationTokenSource.Token);
+							await photoExportService.ExportPhotos(trimmedFolderPath, imageFileIds, cancellationTokenSource.Token);
 							CanClose = true;
 							StepNumber = 2;
 						}
@@ -192,7 +193,7 @@ namespace Nordetia.ViewModels
 				break;
 			}
 			case 2:
-				await navigationService.Close((IMvxViewModel)this, default(CancellationToken));
+				await navigationService.Close(this);
 				break;
 			// Step 1 should never reach this, because IsOkButtonEnabled disables OK during the
 			// export.
@@ -226,8 +227,8 @@ namespace Nordetia.ViewModels
 			{
 				ValidationErrorText = string.Empty;
 				DestinationFolderPath = filePickerDialogResult.SelectedPath;
-				string text = DestinationFolderPath.Trim();
-				int exportCheckResult = photoExportService.CanExportToDestination(text);
+				string trimmedFolderPath = DestinationFolderPath.Trim();
+				int exportCheckResult = photoExportService.CanExportToDestination(trimmedFolderPath);
 				isValidFolderPath = false;
 				// Only 0 marks the folder as usable. The two listed codes show specific messages,
 				// and any other code leaves export disabled with no message.
@@ -237,10 +238,10 @@ namespace Nordetia.ViewModels
 					CanStartExport = true;
 					isValidFolderPath = true;
 					break;
-				case 131088:
+				case ErrorCodes.ERR_EXPORT_INVALID_PATH:
 					ValidationErrorText = global::Nordetia.ViewModels.Resources.Strings.ImageExport_InvalidDirectoryPath;
 					break;
-				case 131090:
+				case ErrorCodes.ERR_EXPORT_PATH_IS_LIBRARY:
 					ValidationErrorText = global::Nordetia.ViewModels.Resources.Strings.ImageExport_LibraryPathSelected_Error;
 					break;
 				}
