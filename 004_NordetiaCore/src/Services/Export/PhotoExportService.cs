@@ -46,7 +46,7 @@ namespace Nordetia.Core.Services.Export
             // A null, empty or missing folder is rejected before any catalog lookup is made.
             if (string.IsNullOrEmpty(destinationFolder) || !Directory.Exists(destinationFolder))
             {
-                return 131088;
+                return ErrorCodes.ERR_EXPORT_INVALID_PATH;
             }
             
             // A match here means the folder already belongs to a catalog library; copying into it
@@ -55,7 +55,7 @@ namespace Nordetia.Core.Services.Export
 
             if (existingLibrary != null)
             {
-                return 131090;
+                return ErrorCodes.ERR_EXPORT_PATH_IS_LIBRARY;
             }
 
             // Zero is the only value that allows an export; ExportPhotos checks for exactly this.

@@ -66,7 +66,7 @@ public class GoogleTakeoutImportProvider : IImageImportProvider
     {
       // Check for Google Takeout structure: should contain JSON files and image files
       if (!IsValidGoogleTakeoutArchive(libraryPath))
-        returnValue = 0x00010013;
+        returnValue = ErrorCodes.ERR_INVALID_GOOGLE_TAKEOUT_ARCHIVE;
     }
 
     logger.Debug("CanImportLibrary() => {0}", returnValue);

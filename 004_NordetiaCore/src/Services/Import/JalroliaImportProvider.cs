@@ -52,19 +52,19 @@ public class JalroliaImportProvider : IImageImportProvider
     int returnValue = 0;
 
     if (!Directory.Exists(libraryPath))
-      returnValue = 0x00010005;
+      returnValue = ErrorCodes.ERR_FOLDER_NOT_EXIST;
 
     if (returnValue == 0)
     {
       bool result = libraryService.PathIsValidLibrary(libraryPath);
       if (!result)
-        returnValue = 0x00010010;
+        returnValue = ErrorCodes.ERR_INVALID_LIBRARY_PATH;
     }
 
     if (returnValue == 0)
     {
       if (!Directory.Exists(GetPathToJalroliaDataFolder(libraryPath)))
-        returnValue = 0x00010011;
+        returnValue = ErrorCodes.ERR_INVALID_JALROLIA_LIBRARY_PATH;
     }
 
     this.logger.Debug("CanImportLibrary() => {0}", returnValue);
