@@ -225,7 +225,7 @@ namespace Nordetia.Core.Services.Jobs
 
                 // Capture a list of the sub-folders for this folder on the library
                 List<string> previouslyKnownSubFolders = new List<string>();
-                using (IDbContextReadOnlyScope dbContextScopse = _dbContextScopeFactory.CreateReadOnly())
+                using (IDbContextReadOnlyScope dbContextScope = _dbContextScopeFactory.CreateReadOnly())
                 {
                     // Sub-folder names come from paths of stored images, relative to the library
                     // root.
