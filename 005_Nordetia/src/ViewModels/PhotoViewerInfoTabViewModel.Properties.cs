@@ -121,9 +121,9 @@ public partial class PhotoViewerInfoTabViewModel : NordetiaViewModel<PhotoViewer
 
     private MvxCommand selectLocationCommand;
 
-    private MvxCommand tagCommand;
+    private MvxCommand toggleGeocoordinatesDisplayCommand;
 
-    private MvxCommand removeCommand;
+    private MvxCommand clearLocationFilterCommand;
 
     [SpecialName]
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -255,7 +255,7 @@ public partial class PhotoViewerInfoTabViewModel : NordetiaViewModel<PhotoViewer
         }
     }
 
-    public string TaggingNPhototsText
+    public string TaggingNPhotosText
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         get

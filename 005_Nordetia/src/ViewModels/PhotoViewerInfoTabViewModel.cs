@@ -24,11 +24,11 @@ namespace Nordetia.ViewModels;
 
 public partial class PhotoViewerInfoTabViewModel : NordetiaViewModel<PhotoViewer.PhotoViewerInfoTabViewModelParams>
 {
-    public MvxCommand ToggleGeocoordinatesDisplayCommand => tagCommand ?? (tagCommand = new MvxCommand(ResetEditState));
+    public MvxCommand ToggleGeocoordinatesDisplayCommand => toggleGeocoordinatesDisplayCommand ?? (toggleGeocoordinatesDisplayCommand = new MvxCommand(ResetEditState));
 
     #region Display Commands
 
-    public MvxCommand ClearLocationFilterCommand => removeCommand ?? (removeCommand = new MvxCommand(LoadKeywordsAsync));
+    public MvxCommand ClearLocationFilterCommand => clearLocationFilterCommand ?? (clearLocationFilterCommand = new MvxCommand(LoadKeywordsAsync));
 
     #endregion
 
