@@ -86,9 +86,9 @@ namespace Nordetia.Repository.Enums
             return result;
         }
 
-        public static implicit operator ExifKeywordDelimiter(int orientationOrdinal)
+        public static implicit operator ExifKeywordDelimiter(int ordinal)
         {
-            var result = GetByOrdinal(orientationOrdinal);
+            var result = GetByOrdinal(ordinal);
             return result;
         }
 

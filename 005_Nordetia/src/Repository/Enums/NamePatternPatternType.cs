@@ -76,21 +76,21 @@ namespace Nordetia.Repository.Enums
         /// The int and long conversions let the type stand in for a numeric column value; a null
         /// operand throws.
         /// </summary>
-        public static implicit operator int(NamePatternPatternType orientation)
+        public static implicit operator int(NamePatternPatternType value)
         {
-            var result = orientation.Ordinal;
+            var result = value.Ordinal;
             return result;
         }
 
-        public static implicit operator long(NamePatternPatternType orientation)
+        public static implicit operator long(NamePatternPatternType value)
         {
-            var result = orientation.Ordinal;
+            var result = value.Ordinal;
             return result;
         }
 
-        public static implicit operator NamePatternPatternType(int orientationOrdinal)
+        public static implicit operator NamePatternPatternType(int ordinal)
         {
-            var result = GetByOrdinal(orientationOrdinal);
+            var result = GetByOrdinal(ordinal);
             return result;
         }
 
@@ -98,9 +98,9 @@ namespace Nordetia.Repository.Enums
         /// The cast to int is unchecked: a long outside the int range wraps, for example 4294967297
         /// becomes 1 and gives Matching.
         /// </summary>
-        public static implicit operator NamePatternPatternType(long orientationOrdinal)
+        public static implicit operator NamePatternPatternType(long ordinal)
         {
-            var result = GetByOrdinal((int)orientationOrdinal);
+            var result = GetByOrdinal((int)ordinal);
             return result;
         }
 

@@ -102,19 +102,19 @@ namespace Nordetia.Repository.Enums
         ///     Returns the ordinal number of this pseudo enum.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator int(ScanRuleEffect orientation)
+        public static implicit operator int(ScanRuleEffect value)
         {
             // Throws on a null reference because the ordinal is read without a check.
-            return orientation.Ordinal;
+            return value.Ordinal;
         }
 
         /// <summary>
         ///     Returns the ordinal number of this pseudo enum.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator long(ScanRuleEffect orientation)
+        public static implicit operator long(ScanRuleEffect value)
         {
-            return orientation.Ordinal;
+            return value.Ordinal;
         }
 
         /// <summary>
@@ -147,29 +147,29 @@ namespace Nordetia.Repository.Enums
         /// <summary>
         ///     Returns the pseudo enum from the passed in ordinal.
         /// </summary>
-        /// <param name="orientationOrdinal">This pseudo enum's ordinal.</param>
+        /// <param name="ordinal">This pseudo enum's ordinal.</param>
         /// <returns>The pseudo enum that was identified by the ordinal</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator ScanRuleEffect(int orientationOrdinal)
+        public static implicit operator ScanRuleEffect(int ordinal)
         {
-            var orientation = GetByOrdinal(orientationOrdinal);
+            var value = GetByOrdinal(ordinal);
 
-            return orientation;
+            return value;
         }
 
         /// <summary>
         ///     Returns the pseudo enum from the passed in ordinal.
         /// </summary>
-        /// <param name="orientationOrdinal">This pseudo enum's ordinal.</param>
+        /// <param name="ordinal">This pseudo enum's ordinal.</param>
         /// <returns>The pseudo enum that was identified by the ordinal</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator ScanRuleEffect(long orientationOrdinal)
+        public static implicit operator ScanRuleEffect(long ordinal)
         {
             // Values outside the int range wrap on the cast, so 4294967298 becomes 2 and maps to
             // Include instead of falling back to the default.
-            var orientation = GetByOrdinal((int) orientationOrdinal);
+            var value = GetByOrdinal((int) ordinal);
 
-            return orientation;
+            return value;
         }
 
         /// <summary>

@@ -136,34 +136,34 @@ namespace Nordetia.Repository.Enums
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator int(ScanRulePropagation orientation)
+        public static implicit operator int(ScanRulePropagation value)
         {
             // Throws on a null reference; there is no null check before reading the ordinal.
-            return orientation.Ordinal;
+            return value.Ordinal;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator long(ScanRulePropagation orientation)
+        public static implicit operator long(ScanRulePropagation value)
         {
-            return orientation.Ordinal;
+            return value.Ordinal;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator ScanRulePropagation(int orientationOrdinal)
+        public static implicit operator ScanRulePropagation(int ordinal)
         {
-            var orientation = GetByOrdinal(orientationOrdinal);
+            var value = GetByOrdinal(ordinal);
 
-            return orientation;
+            return value;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator ScanRulePropagation(long orientationOrdinal)
+        public static implicit operator ScanRulePropagation(long ordinal)
         {
             // Values past the int range wrap on the cast, so 4294967299 becomes 3 and maps to
             // ThisFolderAndSubFolders.
-            var orientation = GetByOrdinal((int) orientationOrdinal);
+            var value = GetByOrdinal((int) ordinal);
 
-            return orientation;
+            return value;
         }
 
         /// <summary>

@@ -118,33 +118,33 @@ namespace Nordetia.Repository.Enums
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator int(ScanRuleTargetType orientation)
+        public static implicit operator int(ScanRuleTargetType value)
         {
             // Throws on a null reference because there is no null check.
-            return orientation.Ordinal;
+            return value.Ordinal;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator long(ScanRuleTargetType orientation)
+        public static implicit operator long(ScanRuleTargetType value)
         {
-            return orientation.Ordinal;
+            return value.Ordinal;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator ScanRuleTargetType(int orientationOrdinal)
+        public static implicit operator ScanRuleTargetType(int ordinal)
         {
-            var orientation = GetByOrdinal(orientationOrdinal);
+            var value = GetByOrdinal(ordinal);
 
-            return orientation;
+            return value;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator ScanRuleTargetType(long orientationOrdinal)
+        public static implicit operator ScanRuleTargetType(long ordinal)
         {
             // Values past the int range wrap, so 4294967298 becomes 2 and maps to Files.
-            var orientation = GetByOrdinal((int) orientationOrdinal);
+            var value = GetByOrdinal((int) ordinal);
 
-            return orientation;
+            return value;
         }
 
         /// <summary>
