@@ -97,16 +97,16 @@ namespace Nordetia.Core.Collections
 			switch (args.Action)
 			{
 				case NotifyCollectionChangedAction.Add:
-					var nIEnumerable = ((IEnumerable)args.NewItems).Cast<KeyValuePair<long,T>>();
+					var nIEnumerable = args.NewItems.Cast<KeyValuePair<long,T>>();
 					HandleAddedItems(nIEnumerable.Select(e => e.Value).ToList(), args.NewStartingIndex);
 					break;
 				case NotifyCollectionChangedAction.Remove:
-					var oIEnumerable = ((IEnumerable)args.OldItems).Cast<KeyValuePair<long,T>>();
+					var oIEnumerable = args.OldItems.Cast<KeyValuePair<long,T>>();
 					HandleRemovedItems(args.OldStartingIndex, oIEnumerable.Select(e => e.Value).ToList());
 					break;
 				case NotifyCollectionChangedAction.Replace:
-					var OldItems = ((IEnumerable)args.OldItems).Cast<KeyValuePair<long,T>>().Select(e => e.Value).ToList();
-					var NewItems = ((IEnumerable)args.NewItems).Cast<KeyValuePair<long,T>>().Select(e => e.Value).ToList();
+					var OldItems = args.OldItems.Cast<KeyValuePair<long,T>>().Select(e => e.Value).ToList();
+					var NewItems = args.NewItems.Cast<KeyValuePair<long,T>>().Select(e => e.Value).ToList();
 					HandleReplacedItems(OldItems, NewItems, args.OldStartingIndex);
 					break;
 				case NotifyCollectionChangedAction.Move:
