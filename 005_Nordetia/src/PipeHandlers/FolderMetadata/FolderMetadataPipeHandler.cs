@@ -29,36 +29,36 @@ namespace PipeHandlers.FolderMetadata
 		{
 			FolderMetadataPipeHandler.Logger.Debug(StringTable.StringTable.GetResourceString(87094));
 			// Exactly one folder path is accepted; a payload containing '|' is rejected.
-			string[] array = pipeMessage.Payload.Split(new char[] { '|' });
-			if (array == null || array.Length != 1)
+			string[] parts = pipeMessage.Payload.Split(new char[] { '|' });
+			if (parts == null || parts.Length != 1)
 			{
 				return PipeMessage.CreatePipeMessage(StringTable.StringTable.GetResourceString(718), StringTable.StringTable.GetResourceString(86406));
 			}
 			INordetiaImageService imageService = Mvx.IoCProvider.Resolve<INordetiaImageService>();
 			ILibraryService libraryService = Mvx.IoCProvider.Resolve<ILibraryService>();
 			IJobQueue jobQueue = Mvx.IoCProvider.Resolve<IJobQueue>();
-			string text = array[0];
+			string folderPath = parts[0];
 			try
 			{
 				// Only a folder inside a known library can be refreshed.
-				Library library = libraryService.FindLibraryFromPath(text);
+				Library library = libraryService.FindLibraryFromPath(folderPath);
 				if (library != null)
 				{
-					List<long> list = new List<long>();
+					List<long> imageIds = new List<long>();
 					// JoinExisting joins a surrounding scope if one is open, so saving may include
 					// its pending changes.
 					using (IDbContextScope dbContextScope = this.GetScopeFactory().Create(DbContextScopeOption.JoinExisting))
 					{
 						// Images are looked up by the folder's path relative to the library root.
-						string text2 = IOUtilities.MakeRelativePath(text, library.Path);
-						foreach (ImageFile imageFile in imageService.GetNordetiaImageFilesInFolder(library.Id, text2, true))
+						string relativeFolderPath = IOUtilities.MakeRelativePath(folderPath, library.Path);
+						foreach (ImageFile imageFile in imageService.GetNordetiaImageFilesInFolder(library.Id, relativeFolderPath, true))
 						{
 							// File rows without an image are skipped.
 							if (imageFile.NordetiaImage != null)
 							{
 								imageFile.NordetiaImage.MetadataVersion = imageFile.NordetiaImage.MetadataProcessed + 1;
 								imageFile.NordetiaImage.DirtyMetadataSections = MetadataSections.All;
-								list.Add(imageFile.NordetiaImageId);
+								imageIds.Add(imageFile.NordetiaImageId);
 								imageService.Update(imageFile.NordetiaImage);
 							}
 						}
@@ -67,7 +67,7 @@ namespace PipeHandlers.FolderMetadata
 						dbContextScope.SaveChanges();
 					}
 					// VeryHigh priority puts this ahead of per-file refreshes, which use High.
-					UpdateDirtyImagesMetadataJob updateDirtyImagesMetadataJob = new UpdateDirtyImagesMetadataJob(list.ToArray(), JobPriority.VeryHigh);
+					UpdateDirtyImagesMetadataJob updateDirtyImagesMetadataJob = new UpdateDirtyImagesMetadataJob(imageIds.ToArray(), JobPriority.VeryHigh);
 					jobQueue.EnqueueJob(updateDirtyImagesMetadataJob);
 				}
 				else

@@ -25,21 +25,21 @@ namespace PipeHandlers.FolderScan
 		{
 			FolderScanPipeHandler.Logger.Debug(StringTable.StringTable.GetResourceString(87094));
 			// Exactly one folder path is accepted; a payload containing '|' is rejected.
-			string[] array = pipeMessage.Payload.Split(new char[] { '|' });
-			if (array == null || array.Length != 1)
+			string[] parts = pipeMessage.Payload.Split(new char[] { '|' });
+			if (parts == null || parts.Length != 1)
 			{
 				return PipeMessage.CreatePipeMessage(StringTable.StringTable.GetResourceString(718), StringTable.StringTable.GetResourceString(86406));
 			}
 			ILibraryService libraryService = Mvx.IoCProvider.Resolve<ILibraryService>();
 			IJobQueue jobQueue = Mvx.IoCProvider.Resolve<IJobQueue>();
-			string text = array[0];
+			string folderPath = parts[0];
 			try
 			{
-				Library library = libraryService.FindLibraryFromPath(text);
+				Library library = libraryService.FindLibraryFromPath(folderPath);
 				if (library != null)
 				{
 					// Only queues the scan, so the reply does not wait for the scan to finish.
-					jobQueue.EnqueueFolderScan(library.Id, text, true, JobPriority.VeryHigh);
+					jobQueue.EnqueueFolderScan(library.Id, folderPath, true, JobPriority.VeryHigh);
 				}
 				else
 				{

@@ -37,8 +37,8 @@ namespace PipeHandlers.MetadataRefresh
 			MetadataRefreshPipeHandler.Logger.Trace(StringTable.StringTable.GetResourceString(86708), pipeMessage.ToString());
 			// Invalid file paths are stripped before splitting; if all are stripped, the payload
 			// yields one empty entry.
-			string text = Mvx.IoCProvider.Resolve<IPipeServer>().RemoveInvalidFilePathFromPipeMessage(pipeMessage.Payload);
-			pipeMessage = PipeMessage.CreatePipeMessage(pipeMessage.MessageType, text);
+			string validPayload = Mvx.IoCProvider.Resolve<IPipeServer>().RemoveInvalidFilePathFromPipeMessage(pipeMessage.Payload);
+			pipeMessage = PipeMessage.CreatePipeMessage(pipeMessage.MessageType, validPayload);
 			MetadataRefreshPipeHandler.Logger.Trace(StringTable.StringTable.GetResourceString(86772), pipeMessage.ToString());
 			// String.Split never returns null or an empty array, so the first entry is the real
 			// check for empty input.
@@ -85,52 +85,52 @@ namespace PipeHandlers.MetadataRefresh
 					INordetiaImageService imageService = Mvx.IoCProvider.Resolve<INordetiaImageService>();
 					IImageFileManagerService imageFileManager = Mvx.IoCProvider.Resolve<IImageFileManagerService>();
 					IJobQueue jobQueue = Mvx.IoCProvider.Resolve<IJobQueue>();
-					int num = 0;
-					List<long> list = new List<long>();
+					int pathIndex = 0;
+					List<long> imageIds = new List<long>();
 					// One scope covers every path, so all updates are saved together by the single
 					// SaveChanges below.
 					using (IDbContextScope dbContextScope = Owner.GetScopeFactory().Create(DbContextScopeOption.JoinExisting))
 					{
-						while (num < paths.Length)
+						while (pathIndex < paths.Length)
 						{
-							string text = paths[num];
-							MetadataRefreshPipeHandler.Logger.Debug(StringTable.StringTable.GetResourceString(89388), text);
-							Library library = libraryService.FindLibraryFromPath(text);
+							string path = paths[pathIndex];
+							MetadataRefreshPipeHandler.Logger.Debug(StringTable.StringTable.GetResourceString(89388), path);
+							Library library = libraryService.FindLibraryFromPath(path);
 							// Paths outside any library are skipped with a warning; the rest of
 							// the batch still runs.
 							if (library == null)
 							{
-								MetadataRefreshPipeHandler.Logger.Warn(StringTable.StringTable.GetResourceString(89430), text);
+								MetadataRefreshPipeHandler.Logger.Warn(StringTable.StringTable.GetResourceString(89430), path);
 							}
 							else
 							{
-								NordetiaImage nordetiaImage = imageService.GetNordetiaImage(library, text);
+								NordetiaImage nordetiaImage = imageService.GetNordetiaImage(library, path);
 								if (nordetiaImage == null)
 								{
 									MetadataRefreshPipeHandler.Logger.Info(StringTable.StringTable.GetResourceString(89496));
 									// An unknown file inside a library is registered first, and
 									// the new image's id is queued.
-									ImageFileOperationResult imageFileOperationResult = imageFileManager.FileCreated(library, text);
-									list.Add(imageFileOperationResult.NordetiaImage.Id);
+									ImageFileOperationResult imageFileOperationResult = imageFileManager.FileCreated(library, path);
+									imageIds.Add(imageFileOperationResult.NordetiaImage.Id);
 								}
 								else
 								{
-									MetadataRefreshPipeHandler.Logger.Debug(StringTable.StringTable.GetResourceString(89604), text);
+									MetadataRefreshPipeHandler.Logger.Debug(StringTable.StringTable.GetResourceString(89604), path);
 									// Setting the version one past the processed one, e.g. 7
 									// processed gives 8, together with all sections dirty, marks
 									// the image for a full refresh.
 									nordetiaImage.MetadataVersion = nordetiaImage.MetadataProcessed + 1;
 									nordetiaImage.DirtyMetadataSections = MetadataSections.All;
 									imageService.Update(nordetiaImage);
-									list.Add(nordetiaImage.Id);
+									imageIds.Add(nordetiaImage.Id);
 								}
 							}
-							num++;
+							pathIndex++;
 						}
 						dbContextScope.SaveChanges();
 					}
 					// The job is queued even when no id was collected, with an empty id array.
-					UpdateDirtyImagesMetadataJob updateDirtyImagesMetadataJob = new UpdateDirtyImagesMetadataJob(list.ToArray(), JobPriority.High);
+					UpdateDirtyImagesMetadataJob updateDirtyImagesMetadataJob = new UpdateDirtyImagesMetadataJob(imageIds.ToArray(), JobPriority.High);
 					jobQueue.EnqueueJob(updateDirtyImagesMetadataJob);
 					MetadataRefreshPipeHandler.Logger.Debug(StringTable.StringTable.GetResourceString(89740));
 				}

@@ -34,13 +34,13 @@ namespace PipeHandlers.SearchNavigation
 			{
 				return PipeMessage.CreatePipeMessage(StringTable.StringTable.GetResourceString(718), StringTable.StringTable.GetResourceString(86406));
 			}
-			string text = state.paths[0];
+			string folderPath = state.paths[0];
 			Library library = null;
 			ILibraryService libraryService = Mvx.IoCProvider.Resolve<ILibraryService>();
 			// A read-only scope is enough because the library lookup writes nothing.
 			using (IDbContextReadOnlyScope dbContextScope = this.GetScopeFactory().CreateReadOnly(DbContextScopeOption.JoinExisting))
 			{
-				library = libraryService.FindLibraryFromPath(text);
+				library = libraryService.FindLibraryFromPath(folderPath);
 			}
 			if (library == null)
 			{

@@ -25,10 +25,10 @@ namespace PipeHandlers.SettingsNavigation
 		{
 			SettingsNavigationState state = new SettingsNavigationState();
 			SettingsNavigationPipeHandler.Logger.Debug(StringTable.StringTable.GetResourceString(86186), pipeMessage.ToString());
-			string[] array = pipeMessage.Payload.Split(new char[] { '|' });
+			string[] parts = pipeMessage.Payload.Split(new char[] { '|' });
 			// The payload carries no data, but it must still split into exactly one part, so any
 			// '|' is rejected.
-			if (array == null || array.Length != 1)
+			if (parts == null || parts.Length != 1)
 			{
 				return PipeMessage.CreatePipeMessage(StringTable.StringTable.GetResourceString(718), StringTable.StringTable.GetResourceString(86406));
 			}
