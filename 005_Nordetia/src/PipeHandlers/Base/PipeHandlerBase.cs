@@ -16,16 +16,13 @@ namespace PipeHandlers.Base
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool IsMatch(PipeMessage pipeMessage)
 		{
-			bool result;
 			if (pipeMessage == null)
 			{
-				result = false;
-				return result;
+				return false;
 			}
 			if (pipeMessage.Payload != CommandName)
 			{
-				result = false;
-				return result;
+				return false;
 			}
 			return true;
 		}
