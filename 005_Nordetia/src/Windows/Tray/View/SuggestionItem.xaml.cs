@@ -50,8 +50,7 @@ namespace Nordetia.Windows.Tray.View
 			var confirmClosure = new ConfirmClosure();
 			// A null or non-matching DataContext means no command is queued at all.
 			confirmClosure.viewModel = (base.DataContext as SuggestionItemViewModel);
-			bool flag = confirmClosure.viewModel != null;
-			if (flag)
+			if (confirmClosure.viewModel != null)
 			{
 				// Queued at Background priority so the command runs after the storyboard's
 				// completion handling and pending layout and render work finish, not inside the
@@ -65,8 +64,7 @@ namespace Nordetia.Windows.Tray.View
 		{
 			var rejectClosure = new RejectClosure();
 			rejectClosure.viewModel = (base.DataContext as SuggestionItemViewModel);
-			bool flag = rejectClosure.viewModel != null;
-			if (flag)
+			if (rejectClosure.viewModel != null)
 			{
 				base.Dispatcher.BeginInvoke(new Action(rejectClosure.ExecuteReject), DispatcherPriority.Background);
 			}
@@ -76,8 +74,7 @@ namespace Nordetia.Windows.Tray.View
 		{
 			var commitClosure = new CommitClosure();
 			commitClosure.viewModel = (base.DataContext as SuggestionItemViewModel);
-			bool flag = commitClosure.viewModel != null;
-			if (flag)
+			if (commitClosure.viewModel != null)
 			{
 				base.Dispatcher.BeginInvoke(new Action(commitClosure.ExecuteCommit), DispatcherPriority.Background);
 			}
@@ -86,28 +83,26 @@ namespace Nordetia.Windows.Tray.View
 		private void OnLoaded(object sender, RoutedEventArgs e)
 		{
 			var suggestionItemViewModel = base.DataContext as SuggestionItemViewModel;
-			bool flag = suggestionItemViewModel != null;
-			if (flag)
+			if (suggestionItemViewModel != null)
 			{
 				// Only thumbnails narrower than 100 get resized; wider ones keep the sizes set in
 				// XAML. This runs once on Loaded, so a later DataContext or size change is not
 				// picked up.
-				bool flag2 = suggestionItemViewModel.FaceThumbnailSizeW < 100;
-				if (flag2)
+				if (suggestionItemViewModel.FaceThumbnailSizeW < 100)
 				{
-					this.wrpPanelActionButtons.Width = (double)suggestionItemViewModel.WrapPanelWidth;
-					this.confirmButton.Height = (double)suggestionItemViewModel.ButtonHeight;
-					this.confirmButton.Width = (double)suggestionItemViewModel.ButtonWidth;
+					this.wrpPanelActionButtons.Width = suggestionItemViewModel.WrapPanelWidth;
+					this.confirmButton.Height = suggestionItemViewModel.ButtonHeight;
+					this.confirmButton.Width = suggestionItemViewModel.ButtonWidth;
 					this.confirmButton.Margin = suggestionItemViewModel.ButtonMargin;
-					this.rejectButton.Height = (double)suggestionItemViewModel.ButtonHeight;
-					this.rejectButton.Width = (double)suggestionItemViewModel.ButtonWidth;
+					this.rejectButton.Height = suggestionItemViewModel.ButtonHeight;
+					this.rejectButton.Width = suggestionItemViewModel.ButtonWidth;
 					this.rejectButton.Margin = suggestionItemViewModel.ButtonMargin;
-					this.reassignButton.Height = (double)suggestionItemViewModel.ButtonHeight;
-					this.reassignButton.Width = (double)suggestionItemViewModel.ButtonWidth;
+					this.reassignButton.Height = suggestionItemViewModel.ButtonHeight;
+					this.reassignButton.Width = suggestionItemViewModel.ButtonWidth;
 					this.reassignButton.Margin = suggestionItemViewModel.ButtonMargin;
 					// Height and width share one value, so the dot stays circular.
-					this.sourceDot.Height = (double)suggestionItemViewModel.SourceDotSize;
-					this.sourceDot.Width = (double)suggestionItemViewModel.SourceDotSize;
+					this.sourceDot.Height = suggestionItemViewModel.SourceDotSize;
+					this.sourceDot.Width = suggestionItemViewModel.SourceDotSize;
 				}
 			}
 		}
