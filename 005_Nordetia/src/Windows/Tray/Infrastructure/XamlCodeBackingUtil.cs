@@ -33,31 +33,31 @@ namespace Nordetia.Windows.Tray.Infrastructure {
         /// <returns>A element of type T (wlikn should be set be the caller of this method) or null if the element couldn't be found.</returns>
         public static T FindChild<T>(DependencyObject parent, string childName)where T: DependencyObject {
             if ( parent == null ) return null;
-            T obj = null; // traverse element tree to find element
+            T foundChild = null; // traverse element tree to find element
             // Depth-first; the first match found ends the search, and children that are not T are
             // searched into before their later siblings.
             for ( int i = 0, count = VisualTreeHelper.GetChildrenCount(parent); i < count; i++ ) {
                 DependencyObject child = VisualTreeHelper.GetChild(parent, i);
                 // A child of type T is never searched into, even when its name does not match.
                 if ( child is T == false ) {
-                    obj = FindChild<T>(child, childName);
-                    if ( obj != null ) break;
+                    foundChild = FindChild<T>(child, childName);
+                    if ( foundChild != null ) break;
                     continue;
                 }
 
                 // With a null or empty name the first element of type T is returned.
                 if ( !string.IsNullOrEmpty(childName) ) {
-                    var frameWorkEleement = child as FrameworkElement;
-                    if ( frameWorkEleement == null || frameWorkEleement.Name != childName ) continue;
-                    obj = ( T ) child;
+                    var frameworkElement = child as FrameworkElement;
+                    if ( frameworkElement == null || frameworkElement.Name != childName ) continue;
+                    foundChild = ( T ) child;
                     break;
                 }
 
-                obj = ( T ) child;
+                foundChild = ( T ) child;
                 break;
             }
 
-            return obj;
+            return foundChild;
         }
 
         public static T FindParent<T>(DependencyObject child)where T: DependencyObject {

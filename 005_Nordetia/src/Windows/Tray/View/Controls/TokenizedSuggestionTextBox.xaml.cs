@@ -136,8 +136,8 @@ public partial class TokenizedSuggestionTextBox : UserControl
     {
         if (e.Key == Key.Up)
         {
-            var obj = (ListView)sender;
-            if (obj.Items.Count > 0 && obj.SelectedIndex == 0)
+            var listView = (ListView)sender;
+            if (listView.Items.Count > 0 && listView.SelectedIndex == 0)
             {
                 // Queued at Input priority so focus moves after the list has finished with the
                 // key.

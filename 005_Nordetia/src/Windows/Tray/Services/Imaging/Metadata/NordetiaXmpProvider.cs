@@ -884,12 +884,12 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                 Xml rdfRoot = FindRdfRootNodeOrDefault(xml);
                 using (object.ReferenceEquals(rdfRoot, xml) ? null : rdfRoot)
                 {
-                    int num = rdfRoot.NumChildrenHavingTag(@"rdf:Description");
+                    int descriptionCount = rdfRoot.NumChildrenHavingTag(@"rdf:Description");
                     if (Logger.IsTraceEnabled)
                     {
-                        Logger.Trace(@"found '{0}' descriptions", num);
+                        Logger.Trace(@"found '{0}' descriptions", descriptionCount);
                     }
-                    for (var i = 0; i < num; i++)
+                    for (var i = 0; i < descriptionCount; i++)
                     {
                         using (Xml rdfDescriptor = rdfRoot.GetNthChildWithTag(@"rdf:Description", i))
                         {
