@@ -18,9 +18,9 @@ namespace Nordetia.Windows.Tray.Imaging
         /// </summary>
         public const string MicrosoftPhotoLocationCreatedLatitude = ":GPSLatitude";
         public const string MicrosoftPhotoLocationCreatedLongitude = ":GPSLongitude";
-        public const string MpRegListRegions = "MP:RegionInfo";
-        public const string MpSpRegionListVersion = "mwg-rs:Regions";
-        public const string MpStAreaH = "MPRI:Regions";
+        public const string MpRegionInfo = "MP:RegionInfo";
+        public const string MwgRsRegions = "mwg-rs:Regions";
+        public const string MpriRegions = "MPRI:Regions";
     }
 
     public static class XmpAttributes
@@ -29,7 +29,7 @@ namespace Nordetia.Windows.Tray.Imaging
         /// <summary>
         /// Put before a namespace prefix to name its declaration.
         /// </summary>
-        public const string RdfAboutUnitSply = "xmlns:";
+        public const string XmlnsPrefix = "xmlns:";
     }
 
     public static class XmpFields
@@ -38,7 +38,7 @@ namespace Nordetia.Windows.Tray.Imaging
         /// <summary>
         /// The prefix for the coordinate elements when the XMP declares none of its own.
         /// </summary>
-        public const string MicrosoftPhotoLocationCreatedAll = "exif";
+        public const string ExifPrefix = "exif";
     }
 
     public static class XmpNamespaces
@@ -74,11 +74,11 @@ namespace Nordetia.Windows.Tray.Imaging
         public const string LongCoordWest = "W";
     }
 
-    public static class FarmWedding
+    public static class XmpRdf
     {
         /// <summary>
         /// The RDF element under x:xmpmeta.
         /// </summary>
-        public const string RdfTitle = "rdf:RDF";
+        public const string RdfRoot = "rdf:RDF";
     }
 }

@@ -293,7 +293,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			try
 			{
-				Xml microsoftPhotoRoot = xmpLocationRoot.FindChild(FarmWedding.RdfTitle);
+				Xml microsoftPhotoRoot = xmpLocationRoot.FindChild(XmpRdf.RdfRoot);
 
 				if (_GPSLocation != null
 					&& _GPSLocation.IsValidCoordinate)
@@ -302,7 +302,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 					// coordinates below that leave the existing entries untouched.
 					if (_GPSLocation.Dimension >= GpsPosition.Dimensions.XY)
 					{
-						string nodePrefix = XmpFields.MicrosoftPhotoLocationCreatedAll;
+						string nodePrefix = XmpFields.ExifPrefix;
 						// nodePrefix is passed by ref, and the value it returns is used to build
 						// the latitude and longitude child tags below.
 						Xml mpLocationCreatedProps = MetadataXmlWriter.FindEntryByValuePrefix(microsoftPhotoRoot, XmpElements.RdfDescription, ref nodePrefix);
@@ -394,7 +394,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 						}
 						mpLocCreateParentRef = new Xml();
 						mpLocCreateParentRef.Tag = XmpTags.RdfDescription;
-						mpLocCreateParentRef.AddAttribute(XmpAttributes.RdfAboutUnitSply + nodePrefix22, XmpNamespaces.MicrosoftPhotoPrefix);
+						mpLocCreateParentRef.AddAttribute(XmpAttributes.XmlnsPrefix + nodePrefix22, XmpNamespaces.MicrosoftPhotoPrefix);
 						if (!microsoftPhotoRoot.AddChildTree(mpLocCreateParentRef))
 						{
 							Logger.Warn("Failed to add {0} to {1}");
@@ -430,14 +430,14 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		{
 			Logger.Trace("Begin");
 
-			Xml mpRegionInfoTree = xmlDataRoot.FindChild(FarmWedding.RdfTitle);
+			Xml mpRegionInfoTree = xmlDataRoot.FindChild(XmpRdf.RdfRoot);
 
 			//  Prune the existing region entries
 			MetadataXmlWriter.PruneEmptyEntries(mpRegionInfoTree, new string[]
 			{
-				XmpElements.MpRegListRegions,
-				XmpElements.MpSpRegionListVersion,
-				XmpElements.MpStAreaH
+				XmpElements.MpRegionInfo,
+				XmpElements.MwgRsRegions,
+				XmpElements.MpriRegions
 			});
 
 			// These start out empty so that Dispose below is always safe, even when the
