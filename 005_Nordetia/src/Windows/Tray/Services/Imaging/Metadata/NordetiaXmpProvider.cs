@@ -252,27 +252,27 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                                             region.Name = this.GetAttributeContentOrDefault(regionListItemRoot, @"mwg-rs:Name");
                                             region.Type = this.GetAttributeContentOrDefault(regionListItemRoot, @"mwg-rs:Type");
                                             // specific area node
-                                            Xml areaRoot19 = regionListItemRoot.FindChild(@"mwg-rs:Area");
-                                            if (areaRoot19 != null)
+                                            Xml areaRoot = regionListItemRoot.FindChild(@"mwg-rs:Area");
+                                            if (areaRoot != null)
                                             {
                                                 // get unit
-                                                string unit = this.GetAttributeContentOrDefault(areaRoot19, @"stArea:unit");
+                                                string unit = this.GetAttributeContentOrDefault(areaRoot, @"stArea:unit");
                                                 // An area without a unit is taken as normalized.
                                                 if (unit == null)
                                                 {
                                                     unit = @"normalized";
                                                 }
                                                 // get x,y,w,h
-                                                double x = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:x"), CultureInfo.InvariantCulture);
-                                                double y = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:y"), CultureInfo.InvariantCulture);
-                                                double w = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:w"), CultureInfo.InvariantCulture);
-                                                double h = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:h"), CultureInfo.InvariantCulture);
+                                                double x = Double.Parse(this.GetAttributeContentOrDefault(areaRoot, @"stArea:x"), CultureInfo.InvariantCulture);
+                                                double y = Double.Parse(this.GetAttributeContentOrDefault(areaRoot, @"stArea:y"), CultureInfo.InvariantCulture);
+                                                double w = Double.Parse(this.GetAttributeContentOrDefault(areaRoot, @"stArea:w"), CultureInfo.InvariantCulture);
+                                                double h = Double.Parse(this.GetAttributeContentOrDefault(areaRoot, @"stArea:h"), CultureInfo.InvariantCulture);
 
                                                 region.Area = new MwgArea(w, h, x, y, unit);
 
                                                 // add to region container
                                                 regionContainer.RegionList.Add(region);
-                                                areaRoot19.Dispose();
+                                                areaRoot.Dispose();
                                             }
                                             else
                                             {
@@ -474,38 +474,38 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             regionList = regionList.FindOrAddNewChild(@"rdf:Bag");
 
             // Iterate all regions
-            List<MwgRegion> regionList2 = regions.RegionList;
-            if (regionList2 != null)
+            List<MwgRegion> regionEntries = regions.RegionList;
+            if (regionEntries != null)
             {
                 if (Logger.IsTraceEnabled)
                 {
-                    Logger.Trace(@"generating mwg region nodes. Count: {0}", regionList2.Count);
+                    Logger.Trace(@"generating mwg region nodes. Count: {0}", regionEntries.Count);
                 }
 
-                for (int i = 0; i < regionList2.Count; ++i)
+                for (int i = 0; i < regionEntries.Count; ++i)
                 {
                     if (Logger.IsTraceEnabled)
                     {
                         Logger.Trace(@"generating mwg region node: '{0}'", i);
                     }
-                    MwgRegion reg = regionList2[i];
+                    MwgRegion reg = regionEntries[i];
 
                     Xml rdfLi = new Xml();
                     rdfLi.Tag = @"rdf:li";
 
-                    Xml descriptionNode2 = rdfLi.FindOrAddNewChild(@"rdf:Description");
-                    descriptionNode2.AddAttribute(@"mwg-rs:Name", XmlEncodeString(reg.Name));
+                    Xml descriptionNode = rdfLi.FindOrAddNewChild(@"rdf:Description");
+                    descriptionNode.AddAttribute(@"mwg-rs:Name", XmlEncodeString(reg.Name));
                     // Every region is written as type Face, whatever type it had on reading.
-                    descriptionNode2.AddAttribute(@"mwg-rs:Type", @"Face");
+                    descriptionNode.AddAttribute(@"mwg-rs:Type", @"Face");
 
                     // area node
-                    Xml areaNode = descriptionNode2.FindOrAddNewChild(@"mwg-rs:Area");
+                    Xml areaNode = descriptionNode.FindOrAddNewChild(@"mwg-rs:Area");
                     // Coordinates are written with the invariant culture, so the decimal point is
                     // always '.' and the values read back with the invariant culture parse.
-                    areaNode.AddAttribute(@"stArea:x", ((double)reg.Area.X).ToString(CultureInfo.InvariantCulture));
-                    areaNode.AddAttribute(@"stArea:y", ((double)reg.Area.Y).ToString(CultureInfo.InvariantCulture));
-                    areaNode.AddAttribute(@"stArea:w", ((double)reg.Area.W).ToString(CultureInfo.InvariantCulture));
-                    areaNode.AddAttribute(@"stArea:h", ((double)reg.Area.H).ToString(CultureInfo.InvariantCulture));
+                    areaNode.AddAttribute(@"stArea:x", reg.Area.X.ToString(CultureInfo.InvariantCulture));
+                    areaNode.AddAttribute(@"stArea:y", reg.Area.Y.ToString(CultureInfo.InvariantCulture));
+                    areaNode.AddAttribute(@"stArea:w", reg.Area.W.ToString(CultureInfo.InvariantCulture));
+                    areaNode.AddAttribute(@"stArea:h", reg.Area.H.ToString(CultureInfo.InvariantCulture));
                     areaNode.AddAttribute(@"stArea:unit", @"normalized");
                     // add childtree
                     regionList.AddChildTree(rdfLi);
@@ -555,11 +555,11 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             Xml regionList = regionRoot.FindOrAddNewChild(@"MPRI:Regions").FindOrAddNewChild(@"rdf:Bag");
 
             // Iterate all regions
-            List<MwgRegion> regionList2 = regions.RegionList;
-            if (regionList2 != null)
+            List<MwgRegion> regionEntries = regions.RegionList;
+            if (regionEntries != null)
             {
-                Logger.Trace($@"generating microsoft region nodes. Count: {regionList2.Count}");
-                foreach (var reg in regionList2)
+                Logger.Trace($@"generating microsoft region nodes. Count: {regionEntries.Count}");
+                foreach (var reg in regionEntries)
                 {
                     Logger.Trace(@"generating microsoft region node: " + reg.Name);
 
