@@ -90,12 +90,12 @@ namespace MetadataXmlBridge
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Chilkat.Xml FindEntryByValue(Chilkat.Xml xml, string value)
         {
-            string x3PrefixTmp = null;
-            return FindEntryByValuePrefix(xml, value, ref x3PrefixTmp);
+            string ignoredPrefix = null;
+            return FindEntryByValuePrefix(xml, value, ref ignoredPrefix);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static Chilkat.Xml FindEntryByValuePrefix(Chilkat.Xml xml, string value, ref string x3Prefix)
+        public static Chilkat.Xml FindEntryByValuePrefix(Chilkat.Xml xml, string value, ref string namespacePrefix)
         {
             if (Logger.IsTraceEnabled)
             {
@@ -131,7 +131,7 @@ namespace MetadataXmlBridge
                             // "photoshop". Callers build element names from it so they match the
                             // file's own declaration.
                             string[] parts = atrName.Split(':');
-                            x3Prefix = parts[1];
+                            namespacePrefix = parts[1];
                             return child;
                         }
                     }
@@ -439,11 +439,11 @@ namespace MetadataXmlBridge
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static Chilkat.Xml BuildAddressXml(Nordetia.Core.Imaging.Metadata.Address address, string x3Prefix, string ms)
+        public static Chilkat.Xml BuildAddressXml(Nordetia.Core.Imaging.Metadata.Address address, string namespacePrefix, string tagName)
         {
             Chilkat.Xml xml = new Chilkat.Xml();
 
-            xml.Tag = x3Prefix + ":" + ms;
+            xml.Tag = namespacePrefix + ":" + tagName;
             Chilkat.Xml xmlRdf = xml.FindOrAddNewChild("rdf:Bag");
             Chilkat.Xml xmlRdfDesc = new Chilkat.Xml();
             xmlRdfDesc.Tag = "rdf:li";
@@ -452,25 +452,25 @@ namespace MetadataXmlBridge
             if (!string.IsNullOrWhiteSpace(address.Country))
             {
                 // Country name
-                xmlRdfDesc.NewChild2(x3Prefix + ":CountryName", address.Country);
+                xmlRdfDesc.NewChild2(namespacePrefix + ":CountryName", address.Country);
             }
 
             if (!string.IsNullOrWhiteSpace(address.City))
             {
                 // City
-                xmlRdfDesc.NewChild2(x3Prefix + ":City", address.City);
+                xmlRdfDesc.NewChild2(namespacePrefix + ":City", address.City);
             }
 
             if (!string.IsNullOrWhiteSpace(address.Region))
             {
                 // State province
-                xmlRdfDesc.NewChild2(x3Prefix + ":State", address.Region);
+                xmlRdfDesc.NewChild2(namespacePrefix + ":State", address.Region);
             }
 
             if (!string.IsNullOrWhiteSpace(address.AddressLine))
             {
                 // Location Address
-                xmlRdfDesc.NewChild2(x3Prefix + ":Address", address.AddressLine);
+                xmlRdfDesc.NewChild2(namespacePrefix + ":Address", address.AddressLine);
             }
 
             xmlRdf.AddChildTree(xmlRdfDesc);
@@ -496,11 +496,11 @@ namespace MetadataXmlBridge
 
             // This is the fallback prefix, and it matches the namespace declared below when a new
             // description has to be created.
-            string X3Prefix = "photoshop";
+            string namespacePrefix = "photoshop";
 
-            // When a description already declares the namespace, X3Prefix becomes that declared
-            // prefix so the new element resolves to the same namespace.
-            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/photoshop/1.0/", ref X3Prefix);
+            // When a description already declares the namespace, namespacePrefix becomes that
+            // declared prefix so the new element resolves to the same namespace.
+            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/photoshop/1.0/", ref namespacePrefix);
 
             if (xmpPSNode == null)
             {
@@ -512,7 +512,7 @@ namespace MetadataXmlBridge
             }
 
             var useNewNode = new Chilkat.Xml();
-            useNewNode.Tag = X3Prefix + ":City";
+            useNewNode.Tag = namespacePrefix + ":City";
 
             Chilkat.Xml Rdf = useNewNode.FindOrAddNewChild("rdf:Alt");
             Rdf.AddAttribute("xml:lang", "x-default");
@@ -539,9 +539,9 @@ namespace MetadataXmlBridge
 
             PruneEmptyEntries(xmp, tagToRemove);
 
-            string X3Prefix = "photoshop";
+            string namespacePrefix = "photoshop";
 
-            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/photoshop/1.0/", ref X3Prefix);
+            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/photoshop/1.0/", ref namespacePrefix);
 
             if (xmpPSNode == null)
             {
@@ -553,7 +553,7 @@ namespace MetadataXmlBridge
             }
 
             var psStateNode = new Chilkat.Xml();
-            psStateNode.Tag = X3Prefix + ":State";
+            psStateNode.Tag = namespacePrefix + ":State";
 
             Chilkat.Xml Rdf = psStateNode.FindOrAddNewChild("rdf:Alt");
             Rdf.AddAttribute("xml:lang", "x-default");
@@ -583,9 +583,9 @@ namespace MetadataXmlBridge
             // below.
             PruneEmptyEntries(xmp, tagToRemove);
 
-            string X3Prefix = "exif";
+            string namespacePrefix = "exif";
 
-            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/exif/1.0/", ref X3Prefix);
+            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/exif/1.0/", ref namespacePrefix);
 
             if (xmpPSNode == null)
             {
@@ -597,7 +597,7 @@ namespace MetadataXmlBridge
             }
 
             Chilkat.Xml xmpDateTimeCreated = new Chilkat.Xml();
-            xmpDateTimeCreated.Tag = X3Prefix + ":DateTimeOriginal";
+            xmpDateTimeCreated.Tag = namespacePrefix + ":DateTimeOriginal";
             xmpDateTimeCreated.Content = dateTakenStr;
 
             xmpPSNode.AddChildTree(xmpDateTimeCreated);

@@ -383,9 +383,9 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				// are.
 				if (_locationCreated != null && !_locationCreated.Empty)
 				{
-					string nodePrefix22 = XmpNamespaces.MicrosoftPhotoNamespace;
+					string nodePrefix = XmpNamespaces.MicrosoftPhotoNamespace;
 					Xml mpLocCreateParentRef =
-						MetadataXmlWriter.FindEntryByValuePrefix(microsoftPhotoRoot, XmpNamespaces.MicrosoftPhotoPrefix, ref nodePrefix22);
+						MetadataXmlWriter.FindEntryByValuePrefix(microsoftPhotoRoot, XmpNamespaces.MicrosoftPhotoPrefix, ref nodePrefix);
 					if (mpLocCreateParentRef == null)
 					{
 						if (Logger.IsTraceEnabled)
@@ -394,14 +394,14 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 						}
 						mpLocCreateParentRef = new Xml();
 						mpLocCreateParentRef.Tag = XmpTags.RdfDescription;
-						mpLocCreateParentRef.AddAttribute(XmpAttributes.XmlnsPrefix + nodePrefix22, XmpNamespaces.MicrosoftPhotoPrefix);
+						mpLocCreateParentRef.AddAttribute(XmpAttributes.XmlnsPrefix + nodePrefix, XmpNamespaces.MicrosoftPhotoPrefix);
 						if (!microsoftPhotoRoot.AddChildTree(mpLocCreateParentRef))
 						{
 							Logger.Warn("Failed to add {0} to {1}");
 						}
 					}
 
-					var regionProps = MetadataXmlWriter.BuildAddressXml(_locationCreated, nodePrefix22, "ModernPhotoShop Location - MPLC ");
+					var regionProps = MetadataXmlWriter.BuildAddressXml(_locationCreated, nodePrefix, "ModernPhotoShop Location - MPLC ");
 					mpLocCreateParentRef.AddChildTree(regionProps);
 					mpLocCreateParentRef.Dispose();
 				}
