@@ -292,23 +292,23 @@ namespace MetadataXmlBridge
             var regionList = mwgRs.FindOrAddNewChild("mwg-rs:RegionList");
             regionList = regionList.FindOrAddNewChild("rdf:Bag");
 
-            List<Nordetia.Core.Imaging.Metadata.MwgRegion> list = regions.RegionList;
+            List<Nordetia.Core.Imaging.Metadata.MwgRegion> regionEntries = regions.RegionList;
 
-            if (list != null)
+            if (regionEntries != null)
             {
                 if (Logger.IsTraceEnabled)
                 {
-                    Logger.Trace("Total Region Count {0}", list.Count);
+                    Logger.Trace("Total Region Count {0}", regionEntries.Count);
                 }
 
-                for (int i = 0; i < list.Count; i++)
+                for (int i = 0; i < regionEntries.Count; i++)
                 {
                     if (Logger.IsTraceEnabled)
                     {
                         Logger.Trace("Processing MWG region index {0}", i);
                     }
 
-                    Nordetia.Core.Imaging.Metadata.MwgRegion region = list[i];
+                    Nordetia.Core.Imaging.Metadata.MwgRegion region = regionEntries[i];
 
                     var listItem = new Chilkat.Xml();
                     listItem.Tag = "rdf:li";
@@ -366,13 +366,13 @@ namespace MetadataXmlBridge
             msRef.AddAttribute("rdf:parseType", "Resource");
             Chilkat.Xml msRegList = msRef.FindOrAddNewChild("MPRI:Regions").FindOrAddNewChild("rdf:Bag");
 
-            List<Nordetia.Core.Imaging.Metadata.MwgRegion> list = regions.RegionList;
+            List<Nordetia.Core.Imaging.Metadata.MwgRegion> regionEntries = regions.RegionList;
 
-            if (list != null)
+            if (regionEntries != null)
             {
-                Logger.Trace(string.Format("Total Region Count {0}", list.Count));
+                Logger.Trace(string.Format("Total Region Count {0}", regionEntries.Count));
 
-                foreach (Nordetia.Core.Imaging.Metadata.MwgRegion region in list)
+                foreach (Nordetia.Core.Imaging.Metadata.MwgRegion region in regionEntries)
                 {
                     Logger.Trace("Creating region for " + region.Name);
 

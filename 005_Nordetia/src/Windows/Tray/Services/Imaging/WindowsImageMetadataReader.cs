@@ -87,10 +87,10 @@ public class WindowsImageMetadataReader : ImageMetadataReaderBase
 		}
 		if (base.ImageFileType.IsFeatureMetadataSupported(MetadataFeatures.ReadSidecarXmp))
 		{
-			string text = IOUtilities.BuildXmpSidecarFilePath(base.FilePath);
-			if (File.Exists(text))
+			string sidecarPath = IOUtilities.BuildXmpSidecarFilePath(base.FilePath);
+			if (File.Exists(sidecarPath))
 			{
-				ImageXmpMetadata imageXmpMetadata = LoadSidecarXmpMetadata(text);
+				ImageXmpMetadata imageXmpMetadata = LoadSidecarXmpMetadata(sidecarPath);
 				// The sidecar metadata date overwrites the embedded one even when it is null.
 				// DateTaken keeps the EXIF value and falls back to the sidecar one.
 				result.MetadataDate = imageXmpMetadata.MetadataDate;
@@ -148,12 +148,12 @@ public class WindowsImageMetadataReader : ImageMetadataReaderBase
 		}
 		if (base.ImageFileType.IsFeatureMetadataSupported(MetadataFeatures.ReadSidecarXmp))
 		{
-			string text = IOUtilities.BuildXmpSidecarFilePath(base.FilePath);
-			if (File.Exists(text))
+			string sidecarPath = IOUtilities.BuildXmpSidecarFilePath(base.FilePath);
+			if (File.Exists(sidecarPath))
 			{
 				// A sidecar replaces the embedded XMP result as a whole, with no merging. A field
 				// present only in the embedded XMP is lost once a sidecar exists.
-				imageXmpMetadata = LoadSidecarXmpMetadata(text);
+				imageXmpMetadata = LoadSidecarXmpMetadata(sidecarPath);
 			}
 		}
 		ImageMetadata imageMetadata = new ImageMetadata
