@@ -65,7 +65,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		public void SetDateTimeTaken(DateTime? dateTimeTaken)
 		{
             Logger.Debug("Setting date time taken: " + dateTimeTaken + "...");
-            LogAccessVerifier();
+            EnsureInitialized();
 			if (dateTimeTaken == null)
 			{
 				_stringBuilder.Append("-DateTimeOriginal= ");
@@ -92,7 +92,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		public void SetDescription(string description)
 		{
             Logger.Debug("Setting description: " + description + "...");
-            LogAccessVerifier();
+            EnsureInitialized();
 			description = EscapeString(description);
 			_stringBuilder.Append(@"-ImageDescription=""" + description + @""" -Description=""" + description + @""" ");
 			_verifyCharacterEncoding = true;
@@ -102,7 +102,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		public void SetLocationCreated(GpsPosition gpsPosition, Address address)
 		{
             Logger.Debug("Setting location created...");
-            LogAccessVerifier();
+            EnsureInitialized();
 
 			//gps
 			if (gpsPosition == null || gpsPosition.IsValidCoordinate == false)
@@ -180,7 +180,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		{
             Logger.Debug("Setting keywords (" + keywords?.Count() + ")...");
 
-			LogAccessVerifier();
+			EnsureInitialized();
 			if (keywords != null && keywords.Any())
 			{
 				foreach (string s in keywords)
@@ -205,7 +205,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		{
             Logger.Debug("Setting orientation: " + orientation + "...");
 
-			LogAccessVerifier();
+			EnsureInitialized();
 			// "#": the number itself, not matched against exiftool's orientation names.
 			_stringBuilder.Append(@"-orientation#=""" + (int)orientation + @""" ");
 		}
@@ -215,7 +215,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		{
             Logger.Debug("Setting title: " + title + "...");
 
-			LogAccessVerifier();
+			EnsureInitialized();
 			title = EscapeString(title);
 			_stringBuilder.Append(@"-title=""" + title + @""" ");
 		}
@@ -225,7 +225,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		{
             Logger.Debug("Setting author: " + author + "...");
 
-			LogAccessVerifier();
+			EnsureInitialized();
 			_stringBuilder.Append(@"-Artist=""" + EscapeString(author) + @""" ");
 		}
 
@@ -234,7 +234,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		{
             Logger.Debug("Setting copyright: " + copyright + "...");
 
-			LogAccessVerifier();
+			EnsureInitialized();
 			_stringBuilder.Append(@"-Copyright=""" + EscapeString(copyright) + @""" ");
 		}
 
@@ -336,7 +336,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void LogAccessVerifier()
+		private void EnsureInitialized()
 		{
 			if (!_isInitialized)
 			{
