@@ -16,7 +16,7 @@ internal class ZoomPanel : Control
     private        EventHandler                           contentScalarChanged;
     private        Canvas                                 content;
     private        Point                                  contentOffset;
-    private        Point                                  mosueLoc;
+    private        Point                                  dragStart;
     private        TransformGroup                         transformGroup;
     public static  readonly DependencyProperty            OverlayContentProperty;
     public static  readonly DependencyProperty            BitmapSourceProperty;
@@ -274,7 +274,7 @@ internal class ZoomPanel : Control
         if(content == null) return;
         var translateTransform = getTranslateTransform();
 
-        mosueLoc      = e.GetPosition(this);
+        dragStart     = e.GetPosition(this);
         // The translate at press time is the base that the drag delta is added to.
         contentOffset = new Point(translateTransform.X, translateTransform.Y);
 
@@ -303,9 +303,9 @@ internal class ZoomPanel : Control
 
             // This is the press point minus the current point, so subtracting it from the stored
             // offset moves the content with the cursor.
-            var mousePosition = mosueLoc - e.GetPosition(this);
-            var xc            = contentOffset.X - mousePosition.X;
-            var yc            = contentOffset.Y - mousePosition.Y;
+            var dragDelta     = dragStart - e.GetPosition(this);
+            var xc            = contentOffset.X - dragDelta.X;
+            var yc            = contentOffset.Y - dragDelta.Y;
             var toDest        = new Point(xc, yc);
             var locThis       = TranslatePoint(toDest, this);
             var locChild      = content.TranslatePoint(new Point(0, 0), this);
