@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Media.Imaging;
-using TS = Nordetia.Repository.Models.ImageFileType;
 
 using Chilkat;
 
@@ -59,15 +58,15 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		}
 		#region Private Methods
 
-		BitmapEncoder GetImageFileTypeEncoder(TS imageType)
+		BitmapEncoder GetImageFileTypeEncoder(ImageFileType imageType)
 		{
 			switch (imageType)
 			{
-				case TS.Jpeg:
+				case ImageFileType.Jpeg:
 					return new JpegBitmapEncoder();
-				case TS.Png:
+				case ImageFileType.Png:
 					return new PngBitmapEncoder();
-				case TS.Tiff:
+				case ImageFileType.Tiff:
 					return new TiffBitmapEncoder();
 				default:
 					return null;
@@ -550,7 +549,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			Logger.Trace("End.");
 		}
 
-		private BitmapEncoder GetBitmapImageEncoder(TS fileType, string sourceImagePath)
+		private BitmapEncoder GetBitmapImageEncoder(ImageFileType fileType, string sourceImagePath)
 		{
 			// Returns null for file types other than JPEG, PNG and TIFF, and encoder.Frames below
 			// would then throw.
@@ -694,7 +693,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		/// overwritten; this works because the source is fully cached in memory first (see
 		/// BitmapCacheOption.OnLoad).
 		/// </summary>
-		void RunTransformationSaveToImagePath(TS imageType, string pathCurrentExtension, string pathFinal = "")
+		void RunTransformationSaveToImagePath(ImageFileType imageType, string pathCurrentExtension, string pathFinal = "")
 		{
 			// Run the transformation
 			var bitmapEncoder = GetBitmapImageEncoder(imageType, pathCurrentExtension);
@@ -716,7 +715,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			// Get the image file type
 			var fileType = ImageFileUtilities.GetImageFileType(imageFilePath);
-			if (fileType == TS.Unsupported)
+			if (fileType == ImageFileType.Unsupported)
 			{
 				throw new InvalidOperationException("The current file type is not supported");
 			}
@@ -724,7 +723,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			// PNG orientation is applied by re-encoding the pixels rotated, not by writing an
 			// orientation tag. This runs before StartMetadataWriteOperation, so the EXIF session
 			// works on the file that has already been rotated.
-			if (fileType == TS.Png
+			if (fileType == ImageFileType.Png
 				&& (_metaDataToUpdate & MetadataSections.Orientation) == MetadataSections.Orientation)
 			{
 				RunTransformationSaveToImagePath(fileType, imageFilePath);
@@ -790,7 +789,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			// Orientation goes into EXIF only for non-PNG files, because PNG files were physically
 			// rotated above.
-			if (fileType != TS.Png
+			if (fileType != ImageFileType.Png
 				&& (_metaDataToUpdate & MetadataSections.Orientation) == MetadataSections.Orientation)
 			{
 				_exifSession.SetOrientation(_orientation);
