@@ -230,20 +230,20 @@ namespace Nordetia.Windows.Tray.View
 
 
                     int defaultThumbnailWidthWithMargin = databaseZoom + borderSizeW;
-                    int defaultThumbnailHeigthWithMargin = (int)(databaseZoom + databaseZoom / 2 + 38);
+                    int defaultThumbnailHeightWithMargin = databaseZoom + databaseZoom / 2 + 38;
 
                     // Nombre de face affichable par cluster
-                    int _currentRowsByCluster = (int)(ItemGalleryContainerHeight.ActualHeight / defaultThumbnailHeigthWithMargin) == 0 ? 1 : (int)(ItemGalleryContainerHeight.ActualHeight / defaultThumbnailHeigthWithMargin);
+                    int rowsByCluster = (int)(ItemGalleryContainerHeight.ActualHeight / defaultThumbnailHeightWithMargin) == 0 ? 1 : (int)(ItemGalleryContainerHeight.ActualHeight / defaultThumbnailHeightWithMargin);
 
                     // Nombre de visage par ligne / la largeur affiche deux fois l'espace a cote du gridsplitter, mais avec celle du dessus on trouve le meme resultat
-                    int _currentFacesByRow = (int)(ItemGalleryContainerWidth.ActualWidth / defaultThumbnailWidthWithMargin);
+                    int facesByRow = (int)(ItemGalleryContainerWidth.ActualWidth / defaultThumbnailWidthWithMargin);
 
                     // The flag is raised only while the layout values are written, so the view
                     // model can tell these updates come from a resize.
                     vm.ScreenSizeChanged = true;
-                    vm.facesByRow = _currentFacesByRow;//Use to calculate when Zoom modifie
-                    vm.rowsByCluster = _currentRowsByCluster;
-                    vm.MaxFaceDisplay = _currentFacesByRow * _currentRowsByCluster;      //maximum face is rows*facebyrow
+                    vm.facesByRow = facesByRow;//Use to calculate when Zoom modifie
+                    vm.rowsByCluster = rowsByCluster;
+                    vm.MaxFaceDisplay = facesByRow * rowsByCluster;      //maximum face is rows*facebyrow
 
                     // The image panel is capped at a third of the view width before its size is
                     // saved.
