@@ -118,8 +118,8 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                 return null;
 
             // Same guard as for the metadata date: an absent DateCreated yields null.
-            string str = xmp.GetSimpleStr(rootNode, "photoshop:DateCreated");
-            if (string.IsNullOrEmpty(str))
+            string strDate = xmp.GetSimpleStr(rootNode, "photoshop:DateCreated");
+            if (string.IsNullOrEmpty(strDate))
                 return null;
 
             return xmp.GetSimpleDate(rootNode, "photoshop:DateCreated");
@@ -149,22 +149,22 @@ namespace Nordetia.Windows.Tray.Services.Imaging
             Xml descriptionNode = MetadataXmlWriter.FindEntryByValue(rdfNode, "rdf:Description");
             if (descriptionNode != null)
             {
-                Xml dctiveNode = descriptionNode.FindChild("dc:description");
-                if (dctiveNode != null)
+                Xml dcDescriptionNode = descriptionNode.FindChild("dc:description");
+                if (dcDescriptionNode != null)
                 {
                     // FirstChild2 moves this node itself one level down. The first call steps into
                     // the container (for example rdf:Alt), and the second into its first entry
                     // (for example rdf:li). Only the first language alternative is returned.
-                    if (dctiveNode.FirstChild2())
+                    if (dcDescriptionNode.FirstChild2())
                     {
-                        if (dctiveNode.FirstChild2())
+                        if (dcDescriptionNode.FirstChild2())
                         {
-                            description = dctiveNode.Content;
+                            description = dcDescriptionNode.Content;
                         }
                     }
                     // The node has moved, but it is still the object returned by FindChild, so
                     // disposing it releases that handle.
-                    dctiveNode.Dispose();
+                    dcDescriptionNode.Dispose();
                 }
 
                 descriptionNode.Dispose();
@@ -383,11 +383,11 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                                             // Without stArea:unit the area is taken as pixel
                                             // coordinates.
                                             string type = "pixel";
-                                            Xml detaNode = areaNode.FindChild(nodeLevel + "stArea:unit");
-                                            if (detaNode != null)
+                                            Xml unitNode = areaNode.FindChild(nodeLevel + "stArea:unit");
+                                            if (unitNode != null)
                                             {
-                                                type = detaNode.Content;
-                                                detaNode.Dispose();
+                                                type = unitNode.Content;
+                                                unitNode.Dispose();
                                             }
 
                                             region.Area = new MwgArea(width, height, x, y, type);
@@ -428,28 +428,28 @@ namespace Nordetia.Windows.Tray.Services.Imaging
                 {
                     // Flat keywords are added first and in file order. Duplicates inside
                     // dc:subject are kept.
-                    var sa = xmp.GetArray(rootNode, "dc:subject");
-                    if (sa != null && sa.Count > 0)
+                    var subjects = xmp.GetArray(rootNode, "dc:subject");
+                    if (subjects != null && subjects.Count > 0)
                     {
-                        for (int i = 0; i < sa.Count; i++)
+                        for (int i = 0; i < subjects.Count; i++)
                         {
                             // Entity-encoded values are decoded, so "Tom &amp; Jerry" becomes "Tom
                             // & Jerry".
-                            result.Add(HttpUtility.HtmlDecode(sa.GetString(i)));
+                            result.Add(HttpUtility.HtmlDecode(subjects.GetString(i)));
                         }
                     }
                     // Hierarchical subjects are appended after the flat ones, skipping any value
                     // already present in the list. The check is an ordinal, case-sensitive string
                     // comparison.
-                    sa = xmp.GetArray(rootNode, "lr:hierarchicalSubject");
-                    if (sa != null && sa.Count > 0)
+                    subjects = xmp.GetArray(rootNode, "lr:hierarchicalSubject");
+                    if (subjects != null && subjects.Count > 0)
                     {
-                        for (int i = 0; i < sa.Count; i++)
+                        for (int i = 0; i < subjects.Count; i++)
                         {
-                            string sub = HttpUtility.HtmlDecode(sa.GetString(i));
-                            if (!result.Contains(sub))
+                            string subject = HttpUtility.HtmlDecode(subjects.GetString(i));
+                            if (!result.Contains(subject))
                             {
-                                result.Add(sub);
+                                result.Add(subject);
                             }
                         }
                     }

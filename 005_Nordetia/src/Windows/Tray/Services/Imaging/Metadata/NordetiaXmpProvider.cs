@@ -119,9 +119,9 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
         {
             if (!mIsValid) return null;
             string description = null;
-            using (var tmp = mXmp.GetEmbedded(0))
+            using (var xml = mXmp.GetEmbedded(0))
             {
-                var rdfRoot = FindRdfRootNodeOrDefault(tmp);
+                var rdfRoot = FindRdfRootNodeOrDefault(xml);
                 var rdfDescription = FindRdfDescriptionNodeMatchingNamespace(rdfRoot, NordetiaXmpProvider.NS_DCPURL);
                 if (rdfDescription != null)
                 {
@@ -371,13 +371,13 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                         {
                             for (int i = 0; i < names.Count; i++)
                             {
-                                var nname = HttpUtility.HtmlDecode(names.GetString(i));
+                                var subject = HttpUtility.HtmlDecode(names.GetString(i));
                                 // Keywords already taken from the digiKam tag list are not added
                                 // again, so a keyword present in both lists appears only once.
                                 // Repeated keywords inside the digiKam list itself are kept.
-                                if (!subjects.Contains(nname))
+                                if (!subjects.Contains(subject))
                                 {
-                                    subjects.Add(nname);
+                                    subjects.Add(subject);
                                 }
                             }
                         }
@@ -976,19 +976,19 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             for (int i = 0; i < xml.NumAttributes; ++i)
             {
                 String name = xml.GetAttributeName(i);
-                bool test = (attributeName == name);
+                bool isMatch = (attributeName == name);
 
                 // handle explicit ns reference
-                if (!test && name.Contains(@":"))
+                if (!isMatch && name.Contains(@":"))
                 {
                     var splitNsName = name.Split(new[] { ':' });
                     if (splitNsName.Length == 2)
                     {
-                        test = (splitNsName[1] == attributeName.Substring(attributeName.IndexOf(':') + 1));
+                        isMatch = (splitNsName[1] == attributeName.Substring(attributeName.IndexOf(':') + 1));
                     }
                 }
 
-                if (test)
+                if (isMatch)
                 {
                     return HttpUtility.HtmlDecode(xml.GetAttributeValue(i));
                 }
