@@ -22,13 +22,13 @@ namespace MetadataXmlBridge
                 Logger.Trace("tagsToRemove:{0}", string.Join("|", tags));
             }
 
-            int rCount = xml.NumChildrenHavingTag("rdf:Description");
+            int descriptionCount = xml.NumChildrenHavingTag("rdf:Description");
 
             var removeList = new List<int>();
 
             // Indexes are only collected here, because removing a description inside this loop
             // would shift the later ones and skip entries.
-            for (int i = 0; i < rCount; ++i)
+            for (int i = 0; i < descriptionCount; ++i)
             {
                 Chilkat.Xml child = xml.GetNthChildWithTag("rdf:Description", i);
 
@@ -162,26 +162,26 @@ namespace MetadataXmlBridge
                 var xmp = ResolveRootNode(root);
                 using (ReferenceEquals(xmp, root) ? null : xmp)
                 {
-                    int rCount = xmp.NumChildrenHavingTag("rdf:Description");
+                    int descriptionCount = xmp.NumChildrenHavingTag("rdf:Description");
 
                     if (Logger.IsTraceEnabled)
                     {
-                        Logger.Trace("xml.rdfCount:{0}", rCount);
+                        Logger.Trace("xml.rdfCount:{0}", descriptionCount);
                     }
 
-                    for (int i = 0; i < rCount; ++i)
+                    for (int i = 0; i < descriptionCount; ++i)
                     {
                         using (Chilkat.Xml child = xmp.GetNthChildWithTag("rdf:Description", i))
                         {
-                            string att = child.GetAttrValue("rdf:about");
+                            string about = child.GetAttrValue("rdf:about");
 
                             // A null value means the attribute is absent, so it is added. An empty
                             // value is already in the wanted form and is left alone.
-                            if (att == null)
+                            if (about == null)
                             {
                                 child.AddAttribute("rdf:about", string.Empty);
                             }
-                            else if (att != string.Empty)
+                            else if (about != string.Empty)
                             {
                                 // The attribute is removed before it is re-added so the
                                 // description does not end up holding two rdf:about attributes.
@@ -522,7 +522,7 @@ namespace MetadataXmlBridge
 
             xmpPSNode.AddChildTree(useNewNode);
 
-            Logger.Trace("SetCityName done");
+            Logger.Trace("SetLocalizedText done");
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -563,7 +563,7 @@ namespace MetadataXmlBridge
 
             xmpPSNode.AddChildTree(psStateNode);
 
-            Logger.Trace("SetProvinceState done");
+            Logger.Trace("SetLocalizedValue done");
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
