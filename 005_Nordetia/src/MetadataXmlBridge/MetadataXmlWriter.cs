@@ -481,7 +481,7 @@ namespace MetadataXmlBridge
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void SetLocalizedText(Chilkat.Xml root, string city)
+        public static void SetCityName(Chilkat.Xml root, string city)
         {
             if (Logger.IsTraceEnabled)
             {
@@ -522,11 +522,11 @@ namespace MetadataXmlBridge
 
             xmpPSNode.AddChildTree(useNewNode);
 
-            Logger.Trace("SetLocalizedText done");
+            Logger.Trace("SetCityName done");
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void SetLocalizedValue(Chilkat.Xml root, string state)
+        public static void SetProvinceState(Chilkat.Xml root, string state)
         {
             if (Logger.IsTraceEnabled)
             {
@@ -563,7 +563,7 @@ namespace MetadataXmlBridge
 
             xmpPSNode.AddChildTree(psStateNode);
 
-            Logger.Trace("SetLocalizedValue done");
+            Logger.Trace("SetProvinceState done");
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -236,14 +236,14 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			{
 				// A null title is written as an empty string, which clears the existing value
 				// instead of leaving it unchanged.
-				MetadataXmlWriter.SetLocalizedValue(xml, _title ?? string.Empty);
+				MetadataXmlWriter.SetProvinceState(xml, _title ?? string.Empty);
 				xmpRequiresUpdate = true;
 			}
 
 			// Description
 			if (settings.ExportDescription == true && (_metaDataToUpdate & MetadataSections.Description) == MetadataSections.Description)
 			{
-				MetadataXmlWriter.SetLocalizedText(xml, _description ?? string.Empty);
+				MetadataXmlWriter.SetCityName(xml, _description ?? string.Empty);
 				xmpRequiresUpdate = true;
 			}
 
