@@ -511,16 +511,16 @@ namespace MetadataXmlBridge
                 xmp.AddChildTree(xmpPSNode);
             }
 
-            var useNewNode = new Chilkat.Xml();
-            useNewNode.Tag = namespacePrefix + ":City";
+            var cityNode = new Chilkat.Xml();
+            cityNode.Tag = namespacePrefix + ":City";
 
-            Chilkat.Xml Rdf = useNewNode.FindOrAddNewChild("rdf:Alt");
-            Rdf.AddAttribute("xml:lang", "x-default");
-            Chilkat.Xml Rec = Rdf.FindOrAddNewChild("rdf:li");
-            Rec.AddAttribute("rdf:parseType", "Resource");
-            Rec.Content = city;
+            Chilkat.Xml altNode = cityNode.FindOrAddNewChild("rdf:Alt");
+            altNode.AddAttribute("xml:lang", "x-default");
+            Chilkat.Xml liNode = altNode.FindOrAddNewChild("rdf:li");
+            liNode.AddAttribute("rdf:parseType", "Resource");
+            liNode.Content = city;
 
-            xmpPSNode.AddChildTree(useNewNode);
+            xmpPSNode.AddChildTree(cityNode);
 
             Logger.Trace("SetCityName done");
         }
@@ -555,11 +555,11 @@ namespace MetadataXmlBridge
             var psStateNode = new Chilkat.Xml();
             psStateNode.Tag = namespacePrefix + ":State";
 
-            Chilkat.Xml Rdf = psStateNode.FindOrAddNewChild("rdf:Alt");
-            Rdf.AddAttribute("xml:lang", "x-default");
-            Chilkat.Xml Rec = Rdf.FindOrAddNewChild("rdf:li");
-            Rec.AddAttribute("rdf:parseType", "Resource");
-            Rec.Content = state;
+            Chilkat.Xml altNode = psStateNode.FindOrAddNewChild("rdf:Alt");
+            altNode.AddAttribute("xml:lang", "x-default");
+            Chilkat.Xml liNode = altNode.FindOrAddNewChild("rdf:li");
+            liNode.AddAttribute("rdf:parseType", "Resource");
+            liNode.Content = state;
 
             xmpPSNode.AddChildTree(psStateNode);
 
@@ -585,22 +585,22 @@ namespace MetadataXmlBridge
 
             string namespacePrefix = "exif";
 
-            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/exif/1.0/", ref namespacePrefix);
+            Chilkat.Xml xmpExifNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/exif/1.0/", ref namespacePrefix);
 
-            if (xmpPSNode == null)
+            if (xmpExifNode == null)
             {
-                xmpPSNode = new Chilkat.Xml();
-                xmpPSNode.Tag = "rdf:Description";
-                xmpPSNode.AddAttribute("rdf:about", string.Empty);
-                xmpPSNode.AddAttribute("xmlns:exif", "http://ns.adobe.com/exif/1.0/");
-                xmp.AddChildTree(xmpPSNode);
+                xmpExifNode = new Chilkat.Xml();
+                xmpExifNode.Tag = "rdf:Description";
+                xmpExifNode.AddAttribute("rdf:about", string.Empty);
+                xmpExifNode.AddAttribute("xmlns:exif", "http://ns.adobe.com/exif/1.0/");
+                xmp.AddChildTree(xmpExifNode);
             }
 
             Chilkat.Xml xmpDateTimeCreated = new Chilkat.Xml();
             xmpDateTimeCreated.Tag = namespacePrefix + ":DateTimeOriginal";
             xmpDateTimeCreated.Content = dateTakenStr;
 
-            xmpPSNode.AddChildTree(xmpDateTimeCreated);
+            xmpExifNode.AddChildTree(xmpDateTimeCreated);
 
             Logger.Trace("Date Taken Original done");
         }
