@@ -292,7 +292,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			try
 			{
-				Xml microsoftPhotoRoot = xmpLocationRoot.FindChild(XmpRdf.RdfRoot);
+				Xml rdfRoot = xmpLocationRoot.FindChild(XmpRdf.RdfRoot);
 
 				if (_GPSLocation != null
 					&& _GPSLocation.IsValidCoordinate)
@@ -304,7 +304,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 						string nodePrefix = XmpFields.ExifPrefix;
 						// nodePrefix is passed by ref, and the value it returns is used to build
 						// the latitude and longitude child tags below.
-						Xml mpLocationCreatedProps = MetadataXmlWriter.FindEntryByValuePrefix(microsoftPhotoRoot, XmpElements.RdfDescription, ref nodePrefix);
+						Xml mpLocationCreatedProps = MetadataXmlWriter.FindEntryByValuePrefix(rdfRoot, XmpElements.RdfDescription, ref nodePrefix);
 						if (mpLocationCreatedProps == null)
 						{
 							mpLocationCreatedProps = new Xml()
@@ -312,7 +312,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 								Tag = XmpTags.RdfDescription
 							};
 							mpLocationCreatedProps.AddAttribute(XmpAttributes.RdfAbout, XmpElements.RdfDescription);
-							if (!microsoftPhotoRoot.AddChildTree(mpLocationCreatedProps))
+							if (!rdfRoot.AddChildTree(mpLocationCreatedProps))
 							{
 								Logger.Warn("Failed to add {0} to {1}");
 							}
@@ -364,7 +364,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				else
 				{
 					// No valid coordinates: remove the coordinate entries from the XMP tree.
-					MetadataXmlWriter.PruneEmptyEntries(microsoftPhotoRoot, new string[]
+					MetadataXmlWriter.PruneEmptyEntries(rdfRoot, new string[]
 					{
 						XmpElements.MicrosoftPhotoLocationCreatedLatitude,
 						XmpElements.MicrosoftPhotoLocationCreatedLongitude
@@ -373,7 +373,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 				// This runs in both branches, so an empty location-created container left behind
 				// by the removal above is dropped too.
-				MetadataXmlWriter.PruneEmptyEntries(microsoftPhotoRoot, new string[]
+				MetadataXmlWriter.PruneEmptyEntries(rdfRoot, new string[]
 				{
 					XmpElements.MicrosoftPhotoLocationCreated
 				});
@@ -384,7 +384,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				{
 					string nodePrefix = XmpNamespaces.MicrosoftPhotoNamespace;
 					Xml mpLocCreateParentRef =
-						MetadataXmlWriter.FindEntryByValuePrefix(microsoftPhotoRoot, XmpNamespaces.MicrosoftPhotoPrefix, ref nodePrefix);
+						MetadataXmlWriter.FindEntryByValuePrefix(rdfRoot, XmpNamespaces.MicrosoftPhotoPrefix, ref nodePrefix);
 					if (mpLocCreateParentRef == null)
 					{
 						if (Logger.IsTraceEnabled)
@@ -394,7 +394,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 						mpLocCreateParentRef = new Xml();
 						mpLocCreateParentRef.Tag = XmpTags.RdfDescription;
 						mpLocCreateParentRef.AddAttribute(XmpAttributes.XmlnsPrefix + nodePrefix, XmpNamespaces.MicrosoftPhotoPrefix);
-						if (!microsoftPhotoRoot.AddChildTree(mpLocCreateParentRef))
+						if (!rdfRoot.AddChildTree(mpLocCreateParentRef))
 						{
 							Logger.Warn("Failed to add {0} to {1}");
 						}
@@ -429,10 +429,10 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		{
 			Logger.Trace("Begin");
 
-			Xml mpRegionInfoTree = xmlDataRoot.FindChild(XmpRdf.RdfRoot);
+			Xml rdfRoot = xmlDataRoot.FindChild(XmpRdf.RdfRoot);
 
 			//  Prune the existing region entries
-			MetadataXmlWriter.PruneEmptyEntries(mpRegionInfoTree, new string[]
+			MetadataXmlWriter.PruneEmptyEntries(rdfRoot, new string[]
 			{
 				XmpElements.MpRegionInfo,
 				XmpElements.MwgRsRegions,
@@ -478,13 +478,13 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			if (hasValidInputData)
 			{
 				Logger.Trace("Adding mpRegionInfoTree...");
-				if (!mpRegionInfoTree.AddChildTree(mwgRootListWrapper))
+				if (!rdfRoot.AddChildTree(mwgRootListWrapper))
 				{
 					Logger.Warn("Failed to add {0} to {1}");
 				}
 
 				Logger.Trace("Adding mpRegionInfoTree reg reg reg...");
-				if (!mpRegionInfoTree.AddChildTree(mpSpRegionsOutput))
+				if (!rdfRoot.AddChildTree(mpSpRegionsOutput))
 				{
 					Logger.Warn("Failed to add {0} to {1}");
 				}
