@@ -7,6 +7,6 @@ namespace Nordetia.Windows.Tray.Ipc
     {
         void Start();
         void Stop();
-        string RemoveInvalidFilePathFromPipeMessage(string path);
+        string RemoveInvalidFilePathFromPipeMessage(string payload);
     }
 }

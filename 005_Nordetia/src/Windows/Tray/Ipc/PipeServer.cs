@@ -167,13 +167,13 @@ public class PipeServer : MvxMainThreadDispatchingObject, IPipeServer
         Logger.Debug("Closed pipe server `ProcessIPCQueue`");
     }
 
-    public string RemoveInvalidFilePathFromPipeMessage(string path)
+    public string RemoveInvalidFilePathFromPipeMessage(string payload)
     {
         // Returns the paths from a '|'-delimited payload that pass the checks, joined by '|'
         // again. It returns an empty string if the first path's directory has an invalid path
         // character.
         string result = string.Empty;
-        string[] paths = path.Split(new char[] { '|' }).ToArray();
+        string[] paths = payload.Split(new char[] { '|' });
         // Only the first path's directory is checked for invalid path characters. The other paths
         // have only their file names checked.
         string segment = Path.GetDirectoryName(paths[0]);
