@@ -258,10 +258,10 @@ public partial class TokenizedSuggestionTextBox : UserControl
     private void AddToken()
     {
         // Add the selected suggested tag.
-        var spotifyTag = SuggestedTokenList.SelectedItem as string;
-        if (!string.IsNullOrEmpty(spotifyTag))
+        var selectedToken = SuggestedTokenList.SelectedItem as string;
+        if (!string.IsNullOrEmpty(selectedToken))
         {
-            AddTokenEventHandler(spotifyTag);
+            AddTokenEventHandler(selectedToken);
         }
     }
 
