@@ -96,7 +96,7 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
 				if (EnableAnimation)
 				{
 					// True only for children that have been arranged before.
-					var oldChild = _newElements.Contains(child);
+					var oldChild = _arrangedElements.Contains(child);
 
 					var translateTransform = child.RenderTransform as TranslateTransform;
 					child.Arrange(new Rect(0, 0, child.DesiredSize.Width, lineSize.Height));
@@ -107,7 +107,7 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
 						// once, so it does not slide in from the corner.
 						translateTransform.BeginAnimation(TranslateTransform.XProperty, CreateDoubleAnimation(x, x, TimeSpan.FromMilliseconds(0)), HandoffBehavior.SnapshotAndReplace);
 						translateTransform.BeginAnimation(TranslateTransform.YProperty, CreateDoubleAnimation(y, y, TimeSpan.FromMilliseconds(0)), HandoffBehavior.SnapshotAndReplace);
-						_newElements.Add(child);
+						_arrangedElements.Add(child);
 					}
 					else
 					{
@@ -127,7 +127,7 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
 
 		private DoubleAnimation AnimateDoubleAnimation(double pos, TimeSpan duration)
 		{
-			var BounceAnim = new DoubleAnimation
+			return new DoubleAnimation
 			{
 				To = pos,
 				Duration = duration,
@@ -136,12 +136,11 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
 					EasingMode = EasingMode.EaseOut
 				}
 			};
-			return BounceAnim;
 		}
 
 		private DoubleAnimation CreateDoubleAnimation(double from, double to, TimeSpan duration)
 		{
-			var BounceAnim = new DoubleAnimation
+			return new DoubleAnimation
 			{
 				From = from,
 				To = to,
@@ -151,14 +150,13 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
 					EasingMode = EasingMode.EaseOut
 				}
 			};
-			return BounceAnim;
 		}
 
 		/// <summary>
 		/// Children that have been placed at least once; removed children are dropped so a re-added
 		/// element snaps into place again.
 		/// </summary>
-		private readonly HashSet<UIElement> _newElements = new HashSet<UIElement>();
+		private readonly HashSet<UIElement> _arrangedElements = new HashSet<UIElement>();
 
 		protected override void OnVisualChildrenChanged(DependencyObject visualAdded, DependencyObject visualRemoved)
 		{
@@ -179,9 +177,9 @@ namespace Nordetia.Windows.Tray.Wpf.Controls
 			if (visualRemoved != null)
 			{
 				var visualObj = visualRemoved as UIElement;
-				if (visualObj != null && _newElements.Contains(visualObj))
+				if (visualObj != null && _arrangedElements.Contains(visualObj))
 				{
-					_newElements.Remove(visualObj);
+					_arrangedElements.Remove(visualObj);
 				}
 			}
 		}
