@@ -16,7 +16,7 @@ namespace Nordetia.Windows.Tray.Services
         private readonly IPlatformServices _platformServices;
         private readonly ILicenseManagerService _licenseManagerService;
         
-        private int _latestversionid;
+        private int _latestVersionId;
         private string _latestVersionString;
         private string _clientInstallerUrl;
         private bool _pollingComplete = false;
@@ -39,7 +39,7 @@ namespace Nordetia.Windows.Tray.Services
                 if (result != null)
                 {
                     _latestVersionString = result.LatestVersion;
-                    _latestversionid = result.LatestVersionId;
+                    _latestVersionId = result.LatestVersionId;
                     _clientInstallerUrl = result.Url;
                     _pollingComplete = true;
                 }
@@ -65,7 +65,7 @@ namespace Nordetia.Windows.Tray.Services
             // A latest version id of zero or less means no successful check yet, so the answer is
             // null (unknown) rather than false. For example, latest 512 against local build 498
             // returns true.
-            return _latestversionid > 0 ? _latestversionid > versionId : (bool?)null;
+            return _latestVersionId > 0 ? _latestVersionId > versionId : (bool?)null;
         }
     }
 }
