@@ -79,10 +79,9 @@ namespace Startup
                 {
                     installCampaignParameters.PubId = _platformRegistryService.ReadString(RegistryLocation.LocalMachine, InstallCampaignParameters.PubIdKeyName);
                 }
-                var templateId = InstallCampaignParameters.TemplateIdKeyName;
-                if (_platformRegistryService.KeyExists(RegistryLocation.LocalMachine, templateId))
+                if (_platformRegistryService.KeyExists(RegistryLocation.LocalMachine, InstallCampaignParameters.TemplateIdKeyName))
                 {
-                    installCampaignParameters.TemplateId = _platformRegistryService.ReadString(RegistryLocation.LocalMachine, templateId);
+                    installCampaignParameters.TemplateId = _platformRegistryService.ReadString(RegistryLocation.LocalMachine, InstallCampaignParameters.TemplateIdKeyName);
                 }
 
                 return installCampaignParameters;
