@@ -22,13 +22,13 @@ namespace MetadataXmlBridge
                 Logger.Trace("tagsToRemove:{0}", string.Join("|", tags));
             }
 
-            int rCount = xml.NumChildrenHavingTag("rdf:Description");
+            int descriptionCount = xml.NumChildrenHavingTag("rdf:Description");
 
             var removeList = new List<int>();
 
             // Indexes are only collected here, because removing a description inside this loop
             // would shift the later ones and skip entries.
-            for (int i = 0; i < rCount; ++i)
+            for (int i = 0; i < descriptionCount; ++i)
             {
                 Chilkat.Xml child = xml.GetNthChildWithTag("rdf:Description", i);
 
@@ -90,12 +90,12 @@ namespace MetadataXmlBridge
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Chilkat.Xml FindEntryByValue(Chilkat.Xml xml, string value)
         {
-            string x3PrefixTmp = null;
-            return FindEntryByValuePrefix(xml, value, ref x3PrefixTmp);
+            string ignoredPrefix = null;
+            return FindEntryByValuePrefix(xml, value, ref ignoredPrefix);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static Chilkat.Xml FindEntryByValuePrefix(Chilkat.Xml xml, string value, ref string x3Prefix)
+        public static Chilkat.Xml FindEntryByValuePrefix(Chilkat.Xml xml, string value, ref string namespacePrefix)
         {
             if (Logger.IsTraceEnabled)
             {
@@ -131,7 +131,7 @@ namespace MetadataXmlBridge
                             // "photoshop". Callers build element names from it so they match the
                             // file's own declaration.
                             string[] parts = atrName.Split(':');
-                            x3Prefix = parts[1];
+                            namespacePrefix = parts[1];
                             return child;
                         }
                     }
@@ -162,26 +162,26 @@ namespace MetadataXmlBridge
                 var xmp = ResolveRootNode(root);
                 using (ReferenceEquals(xmp, root) ? null : xmp)
                 {
-                    int rCount = xmp.NumChildrenHavingTag("rdf:Description");
+                    int descriptionCount = xmp.NumChildrenHavingTag("rdf:Description");
 
                     if (Logger.IsTraceEnabled)
                     {
-                        Logger.Trace("xml.rdfCount:{0}", rCount);
+                        Logger.Trace("xml.rdfCount:{0}", descriptionCount);
                     }
 
-                    for (int i = 0; i < rCount; ++i)
+                    for (int i = 0; i < descriptionCount; ++i)
                     {
                         using (Chilkat.Xml child = xmp.GetNthChildWithTag("rdf:Description", i))
                         {
-                            string att = child.GetAttrValue("rdf:about");
+                            string about = child.GetAttrValue("rdf:about");
 
                             // A null value means the attribute is absent, so it is added. An empty
                             // value is already in the wanted form and is left alone.
-                            if (att == null)
+                            if (about == null)
                             {
                                 child.AddAttribute("rdf:about", string.Empty);
                             }
-                            else if (att != string.Empty)
+                            else if (about != string.Empty)
                             {
                                 // The attribute is removed before it is re-added so the
                                 // description does not end up holding two rdf:about attributes.
@@ -292,23 +292,23 @@ namespace MetadataXmlBridge
             var regionList = mwgRs.FindOrAddNewChild("mwg-rs:RegionList");
             regionList = regionList.FindOrAddNewChild("rdf:Bag");
 
-            List<Nordetia.Core.Imaging.Metadata.MwgRegion> list = regions.RegionList;
+            List<Nordetia.Core.Imaging.Metadata.MwgRegion> regionEntries = regions.RegionList;
 
-            if (list != null)
+            if (regionEntries != null)
             {
                 if (Logger.IsTraceEnabled)
                 {
-                    Logger.Trace("Total Region Count {0}", list.Count);
+                    Logger.Trace("Total Region Count {0}", regionEntries.Count);
                 }
 
-                for (int i = 0; i < list.Count; i++)
+                for (int i = 0; i < regionEntries.Count; i++)
                 {
                     if (Logger.IsTraceEnabled)
                     {
                         Logger.Trace("Processing MWG region index {0}", i);
                     }
 
-                    Nordetia.Core.Imaging.Metadata.MwgRegion region = list[i];
+                    Nordetia.Core.Imaging.Metadata.MwgRegion region = regionEntries[i];
 
                     var listItem = new Chilkat.Xml();
                     listItem.Tag = "rdf:li";
@@ -366,13 +366,13 @@ namespace MetadataXmlBridge
             msRef.AddAttribute("rdf:parseType", "Resource");
             Chilkat.Xml msRegList = msRef.FindOrAddNewChild("MPRI:Regions").FindOrAddNewChild("rdf:Bag");
 
-            List<Nordetia.Core.Imaging.Metadata.MwgRegion> list = regions.RegionList;
+            List<Nordetia.Core.Imaging.Metadata.MwgRegion> regionEntries = regions.RegionList;
 
-            if (list != null)
+            if (regionEntries != null)
             {
-                Logger.Trace(string.Format("Total Region Count {0}", list.Count));
+                Logger.Trace(string.Format("Total Region Count {0}", regionEntries.Count));
 
-                foreach (Nordetia.Core.Imaging.Metadata.MwgRegion region in list)
+                foreach (Nordetia.Core.Imaging.Metadata.MwgRegion region in regionEntries)
                 {
                     Logger.Trace("Creating region for " + region.Name);
 
@@ -439,11 +439,11 @@ namespace MetadataXmlBridge
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static Chilkat.Xml BuildAddressXml(Nordetia.Core.Imaging.Metadata.Address address, string x3Prefix, string ms)
+        public static Chilkat.Xml BuildAddressXml(Nordetia.Core.Imaging.Metadata.Address address, string namespacePrefix, string tagName)
         {
             Chilkat.Xml xml = new Chilkat.Xml();
 
-            xml.Tag = x3Prefix + ":" + ms;
+            xml.Tag = namespacePrefix + ":" + tagName;
             Chilkat.Xml xmlRdf = xml.FindOrAddNewChild("rdf:Bag");
             Chilkat.Xml xmlRdfDesc = new Chilkat.Xml();
             xmlRdfDesc.Tag = "rdf:li";
@@ -452,25 +452,25 @@ namespace MetadataXmlBridge
             if (!string.IsNullOrWhiteSpace(address.Country))
             {
                 // Country name
-                xmlRdfDesc.NewChild2(x3Prefix + ":CountryName", address.Country);
+                xmlRdfDesc.NewChild2(namespacePrefix + ":CountryName", address.Country);
             }
 
             if (!string.IsNullOrWhiteSpace(address.City))
             {
                 // City
-                xmlRdfDesc.NewChild2(x3Prefix + ":City", address.City);
+                xmlRdfDesc.NewChild2(namespacePrefix + ":City", address.City);
             }
 
             if (!string.IsNullOrWhiteSpace(address.Region))
             {
                 // State province
-                xmlRdfDesc.NewChild2(x3Prefix + ":State", address.Region);
+                xmlRdfDesc.NewChild2(namespacePrefix + ":State", address.Region);
             }
 
             if (!string.IsNullOrWhiteSpace(address.AddressLine))
             {
                 // Location Address
-                xmlRdfDesc.NewChild2(x3Prefix + ":Address", address.AddressLine);
+                xmlRdfDesc.NewChild2(namespacePrefix + ":Address", address.AddressLine);
             }
 
             xmlRdf.AddChildTree(xmlRdfDesc);
@@ -481,7 +481,7 @@ namespace MetadataXmlBridge
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void SetLocalizedText(Chilkat.Xml root, string city)
+        public static void SetCityName(Chilkat.Xml root, string city)
         {
             if (Logger.IsTraceEnabled)
             {
@@ -496,11 +496,11 @@ namespace MetadataXmlBridge
 
             // This is the fallback prefix, and it matches the namespace declared below when a new
             // description has to be created.
-            string X3Prefix = "photoshop";
+            string namespacePrefix = "photoshop";
 
-            // When a description already declares the namespace, X3Prefix becomes that declared
-            // prefix so the new element resolves to the same namespace.
-            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/photoshop/1.0/", ref X3Prefix);
+            // When a description already declares the namespace, namespacePrefix becomes that
+            // declared prefix so the new element resolves to the same namespace.
+            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/photoshop/1.0/", ref namespacePrefix);
 
             if (xmpPSNode == null)
             {
@@ -511,22 +511,22 @@ namespace MetadataXmlBridge
                 xmp.AddChildTree(xmpPSNode);
             }
 
-            var useNewNode = new Chilkat.Xml();
-            useNewNode.Tag = X3Prefix + ":City";
+            var cityNode = new Chilkat.Xml();
+            cityNode.Tag = namespacePrefix + ":City";
 
-            Chilkat.Xml Rdf = useNewNode.FindOrAddNewChild("rdf:Alt");
-            Rdf.AddAttribute("xml:lang", "x-default");
-            Chilkat.Xml Rec = Rdf.FindOrAddNewChild("rdf:li");
-            Rec.AddAttribute("rdf:parseType", "Resource");
-            Rec.Content = city;
+            Chilkat.Xml altNode = cityNode.FindOrAddNewChild("rdf:Alt");
+            altNode.AddAttribute("xml:lang", "x-default");
+            Chilkat.Xml liNode = altNode.FindOrAddNewChild("rdf:li");
+            liNode.AddAttribute("rdf:parseType", "Resource");
+            liNode.Content = city;
 
-            xmpPSNode.AddChildTree(useNewNode);
+            xmpPSNode.AddChildTree(cityNode);
 
             Logger.Trace("SetCityName done");
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void SetLocalizedValue(Chilkat.Xml root, string state)
+        public static void SetProvinceState(Chilkat.Xml root, string state)
         {
             if (Logger.IsTraceEnabled)
             {
@@ -539,9 +539,9 @@ namespace MetadataXmlBridge
 
             PruneEmptyEntries(xmp, tagToRemove);
 
-            string X3Prefix = "photoshop";
+            string namespacePrefix = "photoshop";
 
-            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/photoshop/1.0/", ref X3Prefix);
+            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/photoshop/1.0/", ref namespacePrefix);
 
             if (xmpPSNode == null)
             {
@@ -553,13 +553,13 @@ namespace MetadataXmlBridge
             }
 
             var psStateNode = new Chilkat.Xml();
-            psStateNode.Tag = X3Prefix + ":State";
+            psStateNode.Tag = namespacePrefix + ":State";
 
-            Chilkat.Xml Rdf = psStateNode.FindOrAddNewChild("rdf:Alt");
-            Rdf.AddAttribute("xml:lang", "x-default");
-            Chilkat.Xml Rec = Rdf.FindOrAddNewChild("rdf:li");
-            Rec.AddAttribute("rdf:parseType", "Resource");
-            Rec.Content = state;
+            Chilkat.Xml altNode = psStateNode.FindOrAddNewChild("rdf:Alt");
+            altNode.AddAttribute("xml:lang", "x-default");
+            Chilkat.Xml liNode = altNode.FindOrAddNewChild("rdf:li");
+            liNode.AddAttribute("rdf:parseType", "Resource");
+            liNode.Content = state;
 
             xmpPSNode.AddChildTree(psStateNode);
 
@@ -583,24 +583,24 @@ namespace MetadataXmlBridge
             // below.
             PruneEmptyEntries(xmp, tagToRemove);
 
-            string X3Prefix = "exif";
+            string namespacePrefix = "exif";
 
-            Chilkat.Xml xmpPSNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/exif/1.0/", ref X3Prefix);
+            Chilkat.Xml xmpExifNode = FindEntryByValuePrefix(xmp, "http://ns.adobe.com/exif/1.0/", ref namespacePrefix);
 
-            if (xmpPSNode == null)
+            if (xmpExifNode == null)
             {
-                xmpPSNode = new Chilkat.Xml();
-                xmpPSNode.Tag = "rdf:Description";
-                xmpPSNode.AddAttribute("rdf:about", string.Empty);
-                xmpPSNode.AddAttribute("xmlns:exif", "http://ns.adobe.com/exif/1.0/");
-                xmp.AddChildTree(xmpPSNode);
+                xmpExifNode = new Chilkat.Xml();
+                xmpExifNode.Tag = "rdf:Description";
+                xmpExifNode.AddAttribute("rdf:about", string.Empty);
+                xmpExifNode.AddAttribute("xmlns:exif", "http://ns.adobe.com/exif/1.0/");
+                xmp.AddChildTree(xmpExifNode);
             }
 
             Chilkat.Xml xmpDateTimeCreated = new Chilkat.Xml();
-            xmpDateTimeCreated.Tag = X3Prefix + ":DateTimeOriginal";
+            xmpDateTimeCreated.Tag = namespacePrefix + ":DateTimeOriginal";
             xmpDateTimeCreated.Content = dateTakenStr;
 
-            xmpPSNode.AddChildTree(xmpDateTimeCreated);
+            xmpExifNode.AddChildTree(xmpDateTimeCreated);
 
             Logger.Trace("Date Taken Original done");
         }

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Media.Imaging;
-using TS = Nordetia.Repository.Models.ImageFileType;
 
 using Chilkat;
 
@@ -59,15 +58,15 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		}
 		#region Private Methods
 
-		BitmapEncoder GetImageFileTypeEncoder(TS imageType)
+		BitmapEncoder GetImageFileTypeEncoder(ImageFileType imageType)
 		{
 			switch (imageType)
 			{
-				case TS.Jpeg:
+				case ImageFileType.Jpeg:
 					return new JpegBitmapEncoder();
-				case TS.Png:
+				case ImageFileType.Png:
 					return new PngBitmapEncoder();
-				case TS.Tiff:
+				case ImageFileType.Tiff:
 					return new TiffBitmapEncoder();
 				default:
 					return null;
@@ -237,14 +236,14 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			{
 				// A null title is written as an empty string, which clears the existing value
 				// instead of leaving it unchanged.
-				MetadataXmlWriter.SetLocalizedValue(xml, _title ?? string.Empty);
+				MetadataXmlWriter.SetProvinceState(xml, _title ?? string.Empty);
 				xmpRequiresUpdate = true;
 			}
 
 			// Description
 			if (settings.ExportDescription == true && (_metaDataToUpdate & MetadataSections.Description) == MetadataSections.Description)
 			{
-				MetadataXmlWriter.SetLocalizedText(xml, _description ?? string.Empty);
+				MetadataXmlWriter.SetCityName(xml, _description ?? string.Empty);
 				xmpRequiresUpdate = true;
 			}
 
@@ -293,7 +292,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			try
 			{
-				Xml microsoftPhotoRoot = xmpLocationRoot.FindChild(FarmWedding.RdfTitle);
+				Xml rdfRoot = xmpLocationRoot.FindChild(XmpRdf.RdfRoot);
 
 				if (_GPSLocation != null
 					&& _GPSLocation.IsValidCoordinate)
@@ -302,10 +301,10 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 					// coordinates below that leave the existing entries untouched.
 					if (_GPSLocation.Dimension >= GpsPosition.Dimensions.XY)
 					{
-						string nodePrefix = XmpFields.MicrosoftPhotoLocationCreatedAll;
+						string nodePrefix = XmpFields.ExifPrefix;
 						// nodePrefix is passed by ref, and the value it returns is used to build
 						// the latitude and longitude child tags below.
-						Xml mpLocationCreatedProps = MetadataXmlWriter.FindEntryByValuePrefix(microsoftPhotoRoot, XmpElements.RdfDescription, ref nodePrefix);
+						Xml mpLocationCreatedProps = MetadataXmlWriter.FindEntryByValuePrefix(rdfRoot, XmpElements.RdfDescription, ref nodePrefix);
 						if (mpLocationCreatedProps == null)
 						{
 							mpLocationCreatedProps = new Xml()
@@ -313,7 +312,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 								Tag = XmpTags.RdfDescription
 							};
 							mpLocationCreatedProps.AddAttribute(XmpAttributes.RdfAbout, XmpElements.RdfDescription);
-							if (!microsoftPhotoRoot.AddChildTree(mpLocationCreatedProps))
+							if (!rdfRoot.AddChildTree(mpLocationCreatedProps))
 							{
 								Logger.Warn("Failed to add {0} to {1}");
 							}
@@ -365,7 +364,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				else
 				{
 					// No valid coordinates: remove the coordinate entries from the XMP tree.
-					MetadataXmlWriter.PruneEmptyEntries(microsoftPhotoRoot, new string[]
+					MetadataXmlWriter.PruneEmptyEntries(rdfRoot, new string[]
 					{
 						XmpElements.MicrosoftPhotoLocationCreatedLatitude,
 						XmpElements.MicrosoftPhotoLocationCreatedLongitude
@@ -374,7 +373,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 				// This runs in both branches, so an empty location-created container left behind
 				// by the removal above is dropped too.
-				MetadataXmlWriter.PruneEmptyEntries(microsoftPhotoRoot, new string[]
+				MetadataXmlWriter.PruneEmptyEntries(rdfRoot, new string[]
 				{
 					XmpElements.MicrosoftPhotoLocationCreated
 				});
@@ -383,9 +382,9 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 				// are.
 				if (_locationCreated != null && !_locationCreated.Empty)
 				{
-					string nodePrefix22 = XmpNamespaces.MicrosoftPhotoNamespace;
+					string nodePrefix = XmpNamespaces.MicrosoftPhotoNamespace;
 					Xml mpLocCreateParentRef =
-						MetadataXmlWriter.FindEntryByValuePrefix(microsoftPhotoRoot, XmpNamespaces.MicrosoftPhotoPrefix, ref nodePrefix22);
+						MetadataXmlWriter.FindEntryByValuePrefix(rdfRoot, XmpNamespaces.MicrosoftPhotoPrefix, ref nodePrefix);
 					if (mpLocCreateParentRef == null)
 					{
 						if (Logger.IsTraceEnabled)
@@ -394,14 +393,14 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 						}
 						mpLocCreateParentRef = new Xml();
 						mpLocCreateParentRef.Tag = XmpTags.RdfDescription;
-						mpLocCreateParentRef.AddAttribute(XmpAttributes.RdfAboutUnitSply + nodePrefix22, XmpNamespaces.MicrosoftPhotoPrefix);
-						if (!microsoftPhotoRoot.AddChildTree(mpLocCreateParentRef))
+						mpLocCreateParentRef.AddAttribute(XmpAttributes.XmlnsPrefix + nodePrefix, XmpNamespaces.MicrosoftPhotoPrefix);
+						if (!rdfRoot.AddChildTree(mpLocCreateParentRef))
 						{
 							Logger.Warn("Failed to add {0} to {1}");
 						}
 					}
 
-					var regionProps = MetadataXmlWriter.BuildAddressXml(_locationCreated, nodePrefix22, "ModernPhotoShop Location - MPLC ");
+					var regionProps = MetadataXmlWriter.BuildAddressXml(_locationCreated, nodePrefix, "ModernPhotoShop Location - MPLC ");
 					mpLocCreateParentRef.AddChildTree(regionProps);
 					mpLocCreateParentRef.Dispose();
 				}
@@ -430,14 +429,14 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		{
 			Logger.Trace("Begin");
 
-			Xml mpRegionInfoTree = xmlDataRoot.FindChild(FarmWedding.RdfTitle);
+			Xml rdfRoot = xmlDataRoot.FindChild(XmpRdf.RdfRoot);
 
 			//  Prune the existing region entries
-			MetadataXmlWriter.PruneEmptyEntries(mpRegionInfoTree, new string[]
+			MetadataXmlWriter.PruneEmptyEntries(rdfRoot, new string[]
 			{
-				XmpElements.MpRegListRegions,
-				XmpElements.MpSpRegionListVersion,
-				XmpElements.MpStAreaH
+				XmpElements.MpRegionInfo,
+				XmpElements.MwgRsRegions,
+				XmpElements.MpriRegions
 			});
 
 			// These start out empty so that Dispose below is always safe, even when the
@@ -479,13 +478,13 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			if (hasValidInputData)
 			{
 				Logger.Trace("Adding mpRegionInfoTree...");
-				if (!mpRegionInfoTree.AddChildTree(mwgRootListWrapper))
+				if (!rdfRoot.AddChildTree(mwgRootListWrapper))
 				{
 					Logger.Warn("Failed to add {0} to {1}");
 				}
 
 				Logger.Trace("Adding mpRegionInfoTree reg reg reg...");
-				if (!mpRegionInfoTree.AddChildTree(mpSpRegionsOutput))
+				if (!rdfRoot.AddChildTree(mpSpRegionsOutput))
 				{
 					Logger.Warn("Failed to add {0} to {1}");
 				}
@@ -550,7 +549,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			Logger.Trace("End.");
 		}
 
-		private BitmapEncoder GetBitmapImageEncoder(TS fileType, string sourceImagePath)
+		private BitmapEncoder GetBitmapImageEncoder(ImageFileType fileType, string sourceImagePath)
 		{
 			// Returns null for file types other than JPEG, PNG and TIFF, and encoder.Frames below
 			// would then throw.
@@ -694,7 +693,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 		/// overwritten; this works because the source is fully cached in memory first (see
 		/// BitmapCacheOption.OnLoad).
 		/// </summary>
-		void RunTransformationSaveToImagePath(TS imageType, string pathCurrentExtension, string pathFinal = "")
+		void RunTransformationSaveToImagePath(ImageFileType imageType, string pathCurrentExtension, string pathFinal = "")
 		{
 			// Run the transformation
 			var bitmapEncoder = GetBitmapImageEncoder(imageType, pathCurrentExtension);
@@ -716,7 +715,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			// Get the image file type
 			var fileType = ImageFileUtilities.GetImageFileType(imageFilePath);
-			if (fileType == TS.Unsupported)
+			if (fileType == ImageFileType.Unsupported)
 			{
 				throw new InvalidOperationException("The current file type is not supported");
 			}
@@ -724,7 +723,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			// PNG orientation is applied by re-encoding the pixels rotated, not by writing an
 			// orientation tag. This runs before StartMetadataWriteOperation, so the EXIF session
 			// works on the file that has already been rotated.
-			if (fileType == TS.Png
+			if (fileType == ImageFileType.Png
 				&& (_metaDataToUpdate & MetadataSections.Orientation) == MetadataSections.Orientation)
 			{
 				RunTransformationSaveToImagePath(fileType, imageFilePath);
@@ -790,7 +789,7 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 			// Orientation goes into EXIF only for non-PNG files, because PNG files were physically
 			// rotated above.
-			if (fileType != TS.Png
+			if (fileType != ImageFileType.Png
 				&& (_metaDataToUpdate & MetadataSections.Orientation) == MetadataSections.Orientation)
 			{
 				_exifSession.SetOrientation(_orientation);

@@ -119,9 +119,9 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
         {
             if (!mIsValid) return null;
             string description = null;
-            using (var tmp = mXmp.GetEmbedded(0))
+            using (var xml = mXmp.GetEmbedded(0))
             {
-                var rdfRoot = FindRdfRootNodeOrDefault(tmp);
+                var rdfRoot = FindRdfRootNodeOrDefault(xml);
                 var rdfDescription = FindRdfDescriptionNodeMatchingNamespace(rdfRoot, NordetiaXmpProvider.NS_DCPURL);
                 if (rdfDescription != null)
                 {
@@ -252,27 +252,27 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                                             region.Name = this.GetAttributeContentOrDefault(regionListItemRoot, @"mwg-rs:Name");
                                             region.Type = this.GetAttributeContentOrDefault(regionListItemRoot, @"mwg-rs:Type");
                                             // specific area node
-                                            Xml areaRoot19 = regionListItemRoot.FindChild(@"mwg-rs:Area");
-                                            if (areaRoot19 != null)
+                                            Xml areaRoot = regionListItemRoot.FindChild(@"mwg-rs:Area");
+                                            if (areaRoot != null)
                                             {
                                                 // get unit
-                                                string unit = this.GetAttributeContentOrDefault(areaRoot19, @"stArea:unit");
+                                                string unit = this.GetAttributeContentOrDefault(areaRoot, @"stArea:unit");
                                                 // An area without a unit is taken as normalized.
                                                 if (unit == null)
                                                 {
                                                     unit = @"normalized";
                                                 }
                                                 // get x,y,w,h
-                                                double x = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:x"), CultureInfo.InvariantCulture);
-                                                double y = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:y"), CultureInfo.InvariantCulture);
-                                                double w = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:w"), CultureInfo.InvariantCulture);
-                                                double h = Double.Parse(this.GetAttributeContentOrDefault(areaRoot19, @"stArea:h"), CultureInfo.InvariantCulture);
+                                                double x = Double.Parse(this.GetAttributeContentOrDefault(areaRoot, @"stArea:x"), CultureInfo.InvariantCulture);
+                                                double y = Double.Parse(this.GetAttributeContentOrDefault(areaRoot, @"stArea:y"), CultureInfo.InvariantCulture);
+                                                double w = Double.Parse(this.GetAttributeContentOrDefault(areaRoot, @"stArea:w"), CultureInfo.InvariantCulture);
+                                                double h = Double.Parse(this.GetAttributeContentOrDefault(areaRoot, @"stArea:h"), CultureInfo.InvariantCulture);
 
                                                 region.Area = new MwgArea(w, h, x, y, unit);
 
                                                 // add to region container
                                                 regionContainer.RegionList.Add(region);
-                                                areaRoot19.Dispose();
+                                                areaRoot.Dispose();
                                             }
                                             else
                                             {
@@ -371,13 +371,13 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                         {
                             for (int i = 0; i < names.Count; i++)
                             {
-                                var nname = HttpUtility.HtmlDecode(names.GetString(i));
+                                var subject = HttpUtility.HtmlDecode(names.GetString(i));
                                 // Keywords already taken from the digiKam tag list are not added
                                 // again, so a keyword present in both lists appears only once.
                                 // Repeated keywords inside the digiKam list itself are kept.
-                                if (!subjects.Contains(nname))
+                                if (!subjects.Contains(subject))
                                 {
-                                    subjects.Add(nname);
+                                    subjects.Add(subject);
                                 }
                             }
                         }
@@ -474,38 +474,38 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             regionList = regionList.FindOrAddNewChild(@"rdf:Bag");
 
             // Iterate all regions
-            List<MwgRegion> regionList2 = regions.RegionList;
-            if (regionList2 != null)
+            List<MwgRegion> regionEntries = regions.RegionList;
+            if (regionEntries != null)
             {
                 if (Logger.IsTraceEnabled)
                 {
-                    Logger.Trace(@"generating mwg region nodes. Count: {0}", regionList2.Count);
+                    Logger.Trace(@"generating mwg region nodes. Count: {0}", regionEntries.Count);
                 }
 
-                for (int i = 0; i < regionList2.Count; ++i)
+                for (int i = 0; i < regionEntries.Count; ++i)
                 {
                     if (Logger.IsTraceEnabled)
                     {
                         Logger.Trace(@"generating mwg region node: '{0}'", i);
                     }
-                    MwgRegion reg = regionList2[i];
+                    MwgRegion reg = regionEntries[i];
 
                     Xml rdfLi = new Xml();
                     rdfLi.Tag = @"rdf:li";
 
-                    Xml descriptionNode2 = rdfLi.FindOrAddNewChild(@"rdf:Description");
-                    descriptionNode2.AddAttribute(@"mwg-rs:Name", XmlEncodeString(reg.Name));
+                    Xml descriptionNode = rdfLi.FindOrAddNewChild(@"rdf:Description");
+                    descriptionNode.AddAttribute(@"mwg-rs:Name", XmlEncodeString(reg.Name));
                     // Every region is written as type Face, whatever type it had on reading.
-                    descriptionNode2.AddAttribute(@"mwg-rs:Type", @"Face");
+                    descriptionNode.AddAttribute(@"mwg-rs:Type", @"Face");
 
                     // area node
-                    Xml areaNode = descriptionNode2.FindOrAddNewChild(@"mwg-rs:Area");
+                    Xml areaNode = descriptionNode.FindOrAddNewChild(@"mwg-rs:Area");
                     // Coordinates are written with the invariant culture, so the decimal point is
                     // always '.' and the values read back with the invariant culture parse.
-                    areaNode.AddAttribute(@"stArea:x", ((double)reg.Area.X).ToString(CultureInfo.InvariantCulture));
-                    areaNode.AddAttribute(@"stArea:y", ((double)reg.Area.Y).ToString(CultureInfo.InvariantCulture));
-                    areaNode.AddAttribute(@"stArea:w", ((double)reg.Area.W).ToString(CultureInfo.InvariantCulture));
-                    areaNode.AddAttribute(@"stArea:h", ((double)reg.Area.H).ToString(CultureInfo.InvariantCulture));
+                    areaNode.AddAttribute(@"stArea:x", reg.Area.X.ToString(CultureInfo.InvariantCulture));
+                    areaNode.AddAttribute(@"stArea:y", reg.Area.Y.ToString(CultureInfo.InvariantCulture));
+                    areaNode.AddAttribute(@"stArea:w", reg.Area.W.ToString(CultureInfo.InvariantCulture));
+                    areaNode.AddAttribute(@"stArea:h", reg.Area.H.ToString(CultureInfo.InvariantCulture));
                     areaNode.AddAttribute(@"stArea:unit", @"normalized");
                     // add childtree
                     regionList.AddChildTree(rdfLi);
@@ -555,11 +555,11 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             Xml regionList = regionRoot.FindOrAddNewChild(@"MPRI:Regions").FindOrAddNewChild(@"rdf:Bag");
 
             // Iterate all regions
-            List<MwgRegion> regionList2 = regions.RegionList;
-            if (regionList2 != null)
+            List<MwgRegion> regionEntries = regions.RegionList;
+            if (regionEntries != null)
             {
-                Logger.Trace($@"generating microsoft region nodes. Count: {regionList2.Count}");
-                foreach (var reg in regionList2)
+                Logger.Trace($@"generating microsoft region nodes. Count: {regionEntries.Count}");
+                foreach (var reg in regionEntries)
                 {
                     Logger.Trace(@"generating microsoft region node: " + reg.Name);
 
@@ -884,12 +884,12 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
                 Xml rdfRoot = FindRdfRootNodeOrDefault(xml);
                 using (object.ReferenceEquals(rdfRoot, xml) ? null : rdfRoot)
                 {
-                    int num = rdfRoot.NumChildrenHavingTag(@"rdf:Description");
+                    int descriptionCount = rdfRoot.NumChildrenHavingTag(@"rdf:Description");
                     if (Logger.IsTraceEnabled)
                     {
-                        Logger.Trace(@"found '{0}' descriptions", num);
+                        Logger.Trace(@"found '{0}' descriptions", descriptionCount);
                     }
-                    for (var i = 0; i < num; i++)
+                    for (var i = 0; i < descriptionCount; i++)
                     {
                         using (Xml rdfDescriptor = rdfRoot.GetNthChildWithTag(@"rdf:Description", i))
                         {
@@ -976,19 +976,19 @@ namespace Nordetia.Windows.Tray.Services.Imaging.Metadata
             for (int i = 0; i < xml.NumAttributes; ++i)
             {
                 String name = xml.GetAttributeName(i);
-                bool test = (attributeName == name);
+                bool isMatch = (attributeName == name);
 
                 // handle explicit ns reference
-                if (!test && name.Contains(@":"))
+                if (!isMatch && name.Contains(@":"))
                 {
                     var splitNsName = name.Split(new[] { ':' });
                     if (splitNsName.Length == 2)
                     {
-                        test = (splitNsName[1] == attributeName.Substring(attributeName.IndexOf(':') + 1));
+                        isMatch = (splitNsName[1] == attributeName.Substring(attributeName.IndexOf(':') + 1));
                     }
                 }
 
-                if (test)
+                if (isMatch)
                 {
                     return HttpUtility.HtmlDecode(xml.GetAttributeValue(i));
                 }
