@@ -189,8 +189,9 @@ namespace Nordetia.ViewModels.Stats
         }
 
         /// <summary>
-        /// From the left-out piece StatsViewModel.3.cs. NordetiaImageStatus has no Error status, so
-        /// every image flagged as failed is looked at; the captions section is Description here.
+        /// From the left-out piece StatsViewModel.OtherVersionLoadStats.cs. NordetiaImageStatus has no
+        /// Error status, so every image flagged as failed is looked at; the captions section is
+        /// Description here.
         /// </summary>
         private async Task<int> RepairFileMissingMetadataWriteFailuresAsync(CancellationToken cancellationToken)
         {
