@@ -3,15 +3,6 @@ using Nordetia.Repository.Models;
 
 namespace Nordetia.Core.Services
 {
-    public class ImageFileManagerServiceOptions
-    {
-        /// <summary>
-        /// Defaults to true, so callers must turn progress reporting off explicitly.
-        /// </summary>
-        public bool ReportTask { get; set; } = true;
-        public bool ForceUpdate { get; set; } = false;
-    }
-
     /// <summary>
     /// RemovedNordetiaImage carries an image that the operation took out, apart from the image it
     /// produced.
