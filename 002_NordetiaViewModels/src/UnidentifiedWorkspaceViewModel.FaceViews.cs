@@ -57,9 +57,9 @@ namespace Nordetia.ViewModels
                             {
                                 for (int i = 0; i < e.NewItems.Count; i++)
                                 {
-                                    TrackedPerson clusterViewModel = (TrackedPerson)e.NewItems[i];
+                                    TrackedPerson cluster = (TrackedPerson)e.NewItems[i];
 
-                                    if (clusterViewModel.Id == selectedClusterInfo.TrackedItemId)
+                                    if (cluster.Id == selectedClusterInfo.TrackedItemId)
                                     {                                        
                                         // Derive the neighbours from the old position before Index
                                         // is overwritten. For example, with Index 4 and the item

@@ -530,28 +530,28 @@ namespace Nordetia.ViewModels
             // Adds every face between the anchor and the clicked face inclusive, in either order.
             // Faces 2 to 5 of 0 to 6: on reaching face 2 one flag turns true and faces are added
             // until the other flag turns true at face 5, which is added before the loop stops.
-            bool incrementer = false;
+            bool anchorReached = false;
             bool lastClickedItemReached = false;
 
-            foreach (var wvm in UnidentifiedFaceViewModels)
+            foreach (var faceItem in UnidentifiedFaceViewModels)
             {
-                if (wvm == faceViewModel)
+                if (faceItem == faceViewModel)
                 {
                     lastClickedItemReached = true;
                 }
-                if (wvm == lastSelectedFaceItem)
+                if (faceItem == lastSelectedFaceItem)
                 {
-                    incrementer = true;
+                    anchorReached = true;
                 }
 
                 // Exactly one flag set means the walk is inside the range.
-                if (incrementer != lastClickedItemReached)
+                if (anchorReached != lastClickedItemReached)
                 {
-                    AddToSelections(wvm);
+                    AddToSelections(faceItem);
                 }
-                else if (incrementer && lastClickedItemReached)
+                else if (anchorReached && lastClickedItemReached)
                 {
-                    AddToSelections(wvm);
+                    AddToSelections(faceItem);
                     break;
                 }
             }

@@ -808,32 +808,32 @@ namespace Nordetia.ViewModels
         {
             // Counts the loaded face view models that are not yet marked, which may be only the
             // shown pages.
-            var numSelectedFaces = UnidentifiedFaceViewModels.Count(vm => !vm.IsMarkedWithIntendedAction);
+            var unmarkedLoadedFacesCount = UnidentifiedFaceViewModels.Count(vm => !vm.IsMarkedWithIntendedAction);
             // Ids of faces already carrying an intended action, so they are left out of the full
             // count.
-            var selectedFaceIds = new HashSet<long>(facesWithIntendedActions.Select(vm => vm.Face.Id));
+            var markedFaceIds = new HashSet<long>(facesWithIntendedActions.Select(vm => vm.Face.Id));
             var unidentifiedFacesView = GetCurrentUnidentifiedFacesView();
 
             var totalFacesInCluster = 0;
             if (unidentifiedFacesView != null)
             {
                 foreach (var face in unidentifiedFacesView)
-                    if (!selectedFaceIds.Contains(face.Id))
+                    if (!markedFaceIds.Contains(face.Id))
                         totalFacesInCluster++;
             }
             else
             {
                 // Without a full view, the loaded faces are the only known total.
-                totalFacesInCluster = numSelectedFaces;
+                totalFacesInCluster = unmarkedLoadedFacesCount;
             }
 
             // When more pages exist, the user chooses between all remaining faces and only the
             // loaded ones. Example: 12 shown and unmarked out of 40 remaining gives Yes for 40, No
             // for 12, and Cancel to abort.
-            if (IsDisplayingMoreButton && totalFacesInCluster > numSelectedFaces)
+            if (IsDisplayingMoreButton && totalFacesInCluster > unmarkedLoadedFacesCount)
             {
                 var confirmResult = dialogService.ConfirmDialogYesNoCancel(
-                    string.Format(Strings.Unidentified_NamePaged_Body, numSelectedFaces, totalFacesInCluster),
+                    string.Format(Strings.Unidentified_NamePaged_Body, unmarkedLoadedFacesCount, totalFacesInCluster),
                     Strings.Unidentified_NamePaged_Title);
                 if (confirmResult == DialogResult.Cancel)
                     return false;
