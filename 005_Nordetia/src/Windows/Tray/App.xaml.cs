@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Bootstrap2;
-using ChnIm9TmvmO7wB6Vmk;
 using Microsoft.Shell;
 using MvvmCross;
 using MvvmCross.Core;

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 
-namespace ChnIm9TmvmO7wB6Vmk
+namespace Nordetia.Windows.Tray
 {
 	internal class ExecutionParameters
 	{
