@@ -17,7 +17,6 @@ using Nordetia.Core.Services;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Windows.Tray.Ipc;
 using Nordetia.ViewModels;
-using PFqQJUGkFvg0qKPbmR;
 using Application = System.Windows.Application;
 
 namespace Nordetia.Windows.Tray.Services

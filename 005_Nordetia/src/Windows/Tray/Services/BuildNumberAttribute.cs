@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 
-namespace PFqQJUGkFvg0qKPbmR
+namespace Nordetia.Windows.Tray.Services
 {
 	/// <summary>
 	/// Applied only to assemblies; the parameterless form leaves BuildNumber at 0.
