@@ -1,5 +1,5 @@
 // Test helper: fills the MvvmCross stand-in's container the way the app does: the real Nordetia.ViewModels.App.Initialize,
-// then ekpOuRdHarlSC4ktyp.AppSetup.InitializeLastChance's registrations with the app's own classes wherever they run
+// then Nordetia.Windows.Tray.AppSetup.InitializeLastChance's registrations with the app's own classes wherever they run
 // without WPF; what needs WPF or Windows gets the small test doubles at the bottom of this file. The app's data folder
 // (PlatformServices: LocalApplicationData, which is $XDG_DATA_HOME on Linux) is the test's temp folder.
 using System.Collections.Concurrent;

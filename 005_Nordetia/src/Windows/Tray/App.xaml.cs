@@ -172,7 +172,7 @@ namespace Nordetia.Windows.Tray
 
     protected override void RegisterSetup()
         {
-            this.RegisterSetupType<ekpOuRdHarlSC4ktyp.AppSetup>();
+            this.RegisterSetupType<AppSetup>();
         }
 
         public override void ApplicationInitialized()

@@ -19,9 +19,9 @@ using Nordetia.Windows.Tray.Ipc;
 using Nordetia.Windows.Tray.Services;
 using Nordetia.Windows.Tray.Services.Imaging;
 
-namespace ekpOuRdHarlSC4ktyp
+namespace Nordetia.Windows.Tray
 {
-	internal class AppSetup : MvxWpfSetup<App>
+	internal class AppSetup : MvxWpfSetup<Nordetia.ViewModels.App>
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public AppSetup()
