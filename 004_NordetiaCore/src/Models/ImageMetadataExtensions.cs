@@ -59,7 +59,7 @@ namespace Nordetia.Core.Models
                     // stored by its centre, because MetadataFaceRegion X/Y hold the centre of the
                     // face, not its top-left corner.
                     var pRect = Imaging.Metadata.MetadataExtensions.ToRectangle(region.Area, appliesTo);
-                    var center = jSlLVTfwlN01HheYbew.RectangleExtensions.GetCenter(pRect);
+                    var center = RectangleExtensions.GetCenter(pRect);
 
                     // Names are trimmed here, and the later sources compare against these trimmed
                     // names when checking for duplicates.

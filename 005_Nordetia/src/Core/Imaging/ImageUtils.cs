@@ -6,7 +6,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using jSlLVTfwlN01HheYbew;
+using Nordetia.Core.Utility;
 using Nordetia.Repository.Models;
 using Nordetia.Utils;
 

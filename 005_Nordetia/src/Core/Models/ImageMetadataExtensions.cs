@@ -8,7 +8,7 @@ using Nordetia.Core.Imaging.Metadata;
 using Nordetia.Core.Services.Imaging;
 using Nordetia.Repository.Models;
 using NLog;
-using jSlLVTfwlN01HheYbew;
+using Nordetia.Core.Utility;
 
 namespace Nordetia.Core.Models
 {

@@ -1,8 +1,7 @@
 using System;
 using System.Drawing;
-using Nordetia.Core.Utility;
 
-namespace jSlLVTfwlN01HheYbew
+namespace Nordetia.Core.Utility
 {
     internal static class RectangleExtensions
     {
