@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Bootstrap2;
+using Bootstrap;
 using Microsoft.Shell;
 using MvvmCross;
 using MvvmCross.Core;

@@ -1,7 +1,7 @@
 using NLog;
 using NLog.Config;
 
-namespace Bootstrap2 {
+namespace Bootstrap {
     using Nordetia.Windows.Tray.Services;
 
     internal static class LogConfigurator {
