@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Security;
 
-namespace Interop2
+namespace Interop
 {
 	[SuppressUnmanagedCodeSecurity]
 	internal static class NativeCommandLine
