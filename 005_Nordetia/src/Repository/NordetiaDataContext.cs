@@ -126,7 +126,7 @@ namespace Nordetia.Repository
             modelBuilder.ApplyConfiguration(new Nordetia.Persistence.People.PersonConfiguration());
             modelBuilder.ApplyConfiguration(new Nordetia.Persistence.Suggestions.SuggestionConfiguration());
             modelBuilder.ApplyConfiguration(new LibraryConfigurations.LibraryConfiguration());
-            modelBuilder.ApplyConfiguration(new Nordetia.Persistence.AppSettings2.SettingsConfiguration());
+            modelBuilder.ApplyConfiguration(new Nordetia.Persistence.AppSettings.SettingsConfiguration());
             modelBuilder.ApplyConfiguration(new ScheduledJobMappings.ScheduledJobConfiguration());
             modelBuilder.ApplyConfiguration(new KeywordMappings.KeywordConfiguration());
             modelBuilder.ApplyConfiguration(new NordetiaImageKeywordMappings.NordetiaImageKeywordConfiguration());

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Nordetia.Repository.Models;
 
-namespace Nordetia.Persistence.AppSettings2
+namespace Nordetia.Persistence.AppSettings
 {
     /// <summary>
     /// Settings rows are mapped by key only; every other property uses the default mapping.
