@@ -129,7 +129,7 @@ namespace Nordetia.Windows.Tray.View
                     this.ImagePanel.MaxWidth = (int)(this.ActualWidth / 3);
                     this.workspaceViewStateManagerService.SetImagePanelSize(
                         this.ImagePanel,
-                        TttpProperties.ImagePanelWidth,
+                        SuggestionsViewStateKeys.ImagePanelWidth,
                         this.ActualWidth);
 
                     viewModel.ScreenSizeChanged = false;

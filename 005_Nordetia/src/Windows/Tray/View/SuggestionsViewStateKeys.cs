@@ -5,7 +5,7 @@ namespace Nordetia.Windows.Tray.View
     /// <summary>
     /// Keys the suggestions workspace view stores its view state under.
     /// </summary>
-    internal static class TttpProperties
+    internal static class SuggestionsViewStateKeys
     {
         /// <summary>
         /// Registry key of the suggestions view's image panel width, the one the workspace view
