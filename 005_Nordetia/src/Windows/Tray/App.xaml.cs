@@ -352,13 +352,13 @@ namespace Nordetia.Windows.Tray
         {
             if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                bool shftIsDown = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
+                bool shiftIsDown = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
                 bool altIsDown = (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt;
                 bool wndIsDown = (Keyboard.Modifiers & ModifierKeys.Windows) == ModifierKeys.Windows;
 
                 // Only a bare Ctrl combination counts. Ctrl+Shift+Z, Ctrl+Alt+Y and the like are
                 // ignored.
-                if (!shftIsDown && !altIsDown && !wndIsDown)
+                if (!shiftIsDown && !altIsDown && !wndIsDown)
                 {
                     // The command manager is resolved lazily on the first hotkey, since the IoC
                     // container is not ready when the handler is registered in OnStartup.
