@@ -86,24 +86,24 @@ namespace Nordetia.Windows.Tray
                     // ApplicationInitialized and OnActivated.
                     app._startAsLastSessionMinimized = argsParser.GetSilentMode();
                     app._campaign = argsParser.Campaign;
-                    app._detCvUrl = argsParser.GetFirstValue();
-                    app._recPcaUrl = argsParser.GetSecondValue();
+                    app._detCvUrl = argsParser.GetDetCvApiUrl();
+                    app._recPcaUrl = argsParser.GetRecPcaApiUrl();
 
 
                     _log.Info("MINIMIZED ARG: {0}", argsParser.GetSilentMode());
                     if (!string.IsNullOrEmpty(argsParser.Campaign))
                         _log.Info("CAMPAIGN ARG: {0}", argsParser.Campaign);
-                    if (!string.IsNullOrEmpty(argsParser.GetFirstValue()))
-                        _log.Info("DetCv URL ARG: {0}", argsParser.GetFirstValue());
-                    if (!string.IsNullOrEmpty(argsParser.GetSecondValue()))
-                        _log.Info("RecPca URL ARG: {0}", argsParser.GetSecondValue());
+                    if (!string.IsNullOrEmpty(argsParser.GetDetCvApiUrl()))
+                        _log.Info("DetCv URL ARG: {0}", argsParser.GetDetCvApiUrl());
+                    if (!string.IsNullOrEmpty(argsParser.GetRecPcaApiUrl()))
+                        _log.Info("RecPca URL ARG: {0}", argsParser.GetRecPcaApiUrl());
 
-                    // A third value on the first launch is refused. The message is shown and Main
+                    // A file path on the first launch is refused. The message is shown and Main
                     // returns before Run, so no window or tray icon is ever created.
-                    if (!string.IsNullOrEmpty(argsParser.GetThirdValue()))
+                    if (!string.IsNullOrEmpty(argsParser.GetFilePath()))
                     {
-                        _log.Info("CLI ARG: {0}", argsParser.GetThirdValue());
-                        MessageBox.Show("cannot process file arg: " + argsParser.GetThirdValue(), "ok", MessageBoxButton.OK, MessageBoxImage.Stop);
+                        _log.Info("CLI ARG: {0}", argsParser.GetFilePath());
+                        MessageBox.Show("cannot process file arg: " + argsParser.GetFilePath(), "ok", MessageBoxButton.OK, MessageBoxImage.Stop);
                         return;
                     }
                 }
@@ -140,11 +140,11 @@ namespace Nordetia.Windows.Tray
                 var arguments = args.ToArray();
                 var argsService = new ExecutionParameters(arguments);
 
-                // When a later instance forwards a third value, it is opened in the photo viewer
+                // When a later instance forwards a file path, it is opened in the photo viewer
                 // and the main window stays as it is.
-                if (!string.IsNullOrEmpty(argsService.GetThirdValue()))
+                if (!string.IsNullOrEmpty(argsService.GetFilePath()))
                 {
-                    _log.Info("CLI ARG, do not restore the app: " + argsService.GetThirdValue());
+                    _log.Info("CLI ARG, do not restore the app: " + argsService.GetFilePath());
                     restoreApp = false;
 
                     var capturedArgs = argsService;
@@ -155,7 +155,7 @@ namespace Nordetia.Windows.Tray
                     // dispatcher handler.
                     Application.Current.Dispatcher.BeginInvoke(new Action(async () =>
                     {
-                        await navigationUtilitiesService.DisplayImageFileInPhotoViewer(capturedArgs.GetThirdValue());
+                        await navigationUtilitiesService.DisplayImageFileInPhotoViewer(capturedArgs.GetFilePath());
                     }));
                 }
             }

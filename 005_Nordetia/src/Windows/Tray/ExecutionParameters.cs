@@ -9,11 +9,11 @@ namespace Nordetia.Windows.Tray
 
 		private string campaign;
 
-		private string firstValue = null;
+		private string detCvApiUrl = null;
 
-		private string secondValue = null;
+		private string recPcaApiUrl = null;
 
-		private string thirdValue = null;
+		private string filePath = null;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool GetSilentMode()
@@ -42,46 +42,46 @@ namespace Nordetia.Windows.Tray
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public string GetFirstValue()
+		public string GetDetCvApiUrl()
 		{
-			return firstValue;
+			return detCvApiUrl;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void SetFirstValue(string value)
+		private void SetDetCvApiUrl(string value)
 		{
-			firstValue = value;
+			detCvApiUrl = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public string GetSecondValue()
+		public string GetRecPcaApiUrl()
 		{
-			return secondValue;
+			return recPcaApiUrl;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void SetSecondValue(string value)
+		private void SetRecPcaApiUrl(string value)
 		{
-			secondValue = value;
+			recPcaApiUrl = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public string GetThirdValue()
+		public string GetFilePath()
 		{
-			return thirdValue;
+			return filePath;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void SetThirdValue(string value)
+		private void SetFilePath(string value)
 		{
-			thirdValue = value;
+			filePath = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public ExecutionParameters(string[] args)
 		{
 			// Null or empty args leave every value at its default: not silent, no campaign, and
-			// all three values null.
+			// both URLs and the file path null.
 			bool hasArgs = args != null && args.Length != 0;
 			if (hasArgs)
 			{
@@ -89,7 +89,7 @@ namespace Nordetia.Windows.Tray
 				// the executable path does not count as a lone file argument.
 				args = RemoveEntryAssemblyArguments(args);
 				bool parseNamedArguments = true;
-				// A lone argument that names an existing file is taken as the third value, and
+				// A lone argument that names an existing file is taken as the file path, and
 				// named parsing is then skipped.
 				bool singleArgument = args.Length == 1;
 				if (singleArgument)
@@ -105,7 +105,7 @@ namespace Nordetia.Windows.Tray
 							bool exists = new System.IO.FileInfo(path).Exists;
 							if (exists)
 							{
-								SetThirdValue(path.Replace(StringTable.StringTable.GetResourceString(3210), ""));
+								SetFilePath(path.Replace(StringTable.StringTable.GetResourceString(3210), ""));
 								parseNamedArguments = false;
 							}
 						}
@@ -148,17 +148,17 @@ namespace Nordetia.Windows.Tray
 												{
 													if (key == StringTable.StringTable.GetResourceString(3308))
 													{
-														SetThirdValue(value.Replace(StringTable.StringTable.GetResourceString(3210), ""));
+														SetFilePath(value.Replace(StringTable.StringTable.GetResourceString(3210), ""));
 													}
 												}
 												else
 												{
-													this.SetSecondValue(value.Replace(StringTable.StringTable.GetResourceString(3210), ""));
+													this.SetRecPcaApiUrl(value.Replace(StringTable.StringTable.GetResourceString(3210), ""));
 												}
 											}
 											else
 											{
-												this.SetFirstValue(value.Replace(StringTable.StringTable.GetResourceString(3210), ""));
+												this.SetDetCvApiUrl(value.Replace(StringTable.StringTable.GetResourceString(3210), ""));
 											}
 										}
 										else
