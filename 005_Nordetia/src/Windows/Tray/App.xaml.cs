@@ -138,16 +138,16 @@ namespace Nordetia.Windows.Tray
             if (args != null && args.Count > 0)
             {
                 var arguments = args.ToArray();
-                var argsService = new ExecutionParameters(arguments);
+                var argsParser = new ExecutionParameters(arguments);
 
                 // When a later instance forwards a file path, it is opened in the photo viewer
                 // and the main window stays as it is.
-                if (!string.IsNullOrEmpty(argsService.GetFilePath()))
+                if (!string.IsNullOrEmpty(argsParser.GetFilePath()))
                 {
-                    _log.Info("CLI ARG, do not restore the app: " + argsService.GetFilePath());
+                    _log.Info("CLI ARG, do not restore the app: " + argsParser.GetFilePath());
                     restoreApp = false;
 
-                    var capturedArgs = argsService;
+                    var capturedArgs = argsParser;
                     var navigationUtilitiesService = Mvx.IoCProvider.Resolve<INavigationUtilitiesService>();
 
                     // This is queued onto the UI dispatcher because the viewer call touches UI.
