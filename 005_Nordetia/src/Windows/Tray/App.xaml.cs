@@ -147,7 +147,6 @@ namespace Nordetia.Windows.Tray
                     _log.Info("CLI ARG, do not restore the app: " + argsParser.GetFilePath());
                     restoreApp = false;
 
-                    var capturedArgs = argsParser;
                     var navigationUtilitiesService = Mvx.IoCProvider.Resolve<INavigationUtilitiesService>();
 
                     // This is queued onto the UI dispatcher because the viewer call touches UI.
@@ -155,7 +154,7 @@ namespace Nordetia.Windows.Tray
                     // dispatcher handler.
                     Application.Current.Dispatcher.BeginInvoke(new Action(async () =>
                     {
-                        await navigationUtilitiesService.DisplayImageFileInPhotoViewer(capturedArgs.GetFilePath());
+                        await navigationUtilitiesService.DisplayImageFileInPhotoViewer(argsParser.GetFilePath());
                     }));
                 }
             }
