@@ -234,7 +234,7 @@ namespace Nordetia.Windows.Tray.Services
         {
             // Lists the two data stores and their side files (-wal, -shm and -journal), plus
             // at most one backup; nothing is deleted here.
-            List<string> FilesToDelete = new List<string>()
+            List<string> dataFiles = new List<string>()
             {
                 Path.Combine(_localDataFolder, ResClient.GetResourceString("CORE_DATA_FILE_NAME")),
                 Path.Combine(_localDataFolder, ResClient.GetResourceString("TRAY_DATA_FILE_NAME")),
@@ -251,11 +251,11 @@ namespace Nordetia.Windows.Tray.Services
             {
                 if (Path.GetFileName(filename).EndsWith(ResClient.GetResourceString("FILE_SUFFIX_BACKUP")))
                 {
-                    FilesToDelete.Add(filename);
+                    dataFiles.Add(filename);
                     break;
                 }
             }
-            return FilesToDelete;
+            return dataFiles;
         }
 
         public void PreventSleep()
