@@ -13,7 +13,6 @@ using Nordetia.Core.Services.Imaging;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Repository;
-using Nordetia.ViewModels;
 using Nordetia.Windows.Tray.Infrastructure;
 using Nordetia.Windows.Tray.Ipc;
 using Nordetia.Windows.Tray.Services;
