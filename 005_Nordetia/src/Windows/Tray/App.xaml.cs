@@ -11,8 +11,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Bootstrap2;
-using ChnIm9TmvmO7wB6Vmk;
+using Bootstrap;
 using Microsoft.Shell;
 using MvvmCross;
 using MvvmCross.Core;
@@ -87,24 +86,24 @@ namespace Nordetia.Windows.Tray
                     // ApplicationInitialized and OnActivated.
                     app._startAsLastSessionMinimized = argsParser.GetSilentMode();
                     app._campaign = argsParser.Campaign;
-                    app._detCvUrl = argsParser.GetFirstValue();
-                    app._recPcaUrl = argsParser.GetSecondValue();
+                    app._detCvUrl = argsParser.GetDetCvApiUrl();
+                    app._recPcaUrl = argsParser.GetRecPcaApiUrl();
 
 
                     _log.Info("MINIMIZED ARG: {0}", argsParser.GetSilentMode());
                     if (!string.IsNullOrEmpty(argsParser.Campaign))
                         _log.Info("CAMPAIGN ARG: {0}", argsParser.Campaign);
-                    if (!string.IsNullOrEmpty(argsParser.GetFirstValue()))
-                        _log.Info("DetCv URL ARG: {0}", argsParser.GetFirstValue());
-                    if (!string.IsNullOrEmpty(argsParser.GetSecondValue()))
-                        _log.Info("RecPca URL ARG: {0}", argsParser.GetSecondValue());
+                    if (!string.IsNullOrEmpty(argsParser.GetDetCvApiUrl()))
+                        _log.Info("DetCv URL ARG: {0}", argsParser.GetDetCvApiUrl());
+                    if (!string.IsNullOrEmpty(argsParser.GetRecPcaApiUrl()))
+                        _log.Info("RecPca URL ARG: {0}", argsParser.GetRecPcaApiUrl());
 
-                    // A third value on the first launch is refused. The message is shown and Main
+                    // A file path on the first launch is refused. The message is shown and Main
                     // returns before Run, so no window or tray icon is ever created.
-                    if (!string.IsNullOrEmpty(argsParser.GetThirdValue()))
+                    if (!string.IsNullOrEmpty(argsParser.GetFilePath()))
                     {
-                        _log.Info("CLI ARG: {0}", argsParser.GetThirdValue());
-                        MessageBox.Show("cannot process file arg: " + argsParser.GetThirdValue(), "ok", MessageBoxButton.OK, MessageBoxImage.Stop);
+                        _log.Info("CLI ARG: {0}", argsParser.GetFilePath());
+                        MessageBox.Show("cannot process file arg: " + argsParser.GetFilePath(), "ok", MessageBoxButton.OK, MessageBoxImage.Stop);
                         return;
                     }
                 }
@@ -139,16 +138,15 @@ namespace Nordetia.Windows.Tray
             if (args != null && args.Count > 0)
             {
                 var arguments = args.ToArray();
-                var argsService = new ExecutionParameters(arguments);
+                var argsParser = new ExecutionParameters(arguments);
 
-                // When a later instance forwards a third value, it is opened in the photo viewer
+                // When a later instance forwards a file path, it is opened in the photo viewer
                 // and the main window stays as it is.
-                if (!string.IsNullOrEmpty(argsService.GetThirdValue()))
+                if (!string.IsNullOrEmpty(argsParser.GetFilePath()))
                 {
-                    _log.Info("CLI ARG, do not restore the app: " + argsService.GetThirdValue());
+                    _log.Info("CLI ARG, do not restore the app: " + argsParser.GetFilePath());
                     restoreApp = false;
 
-                    var capturedArgs = argsService;
                     var navigationUtilitiesService = Mvx.IoCProvider.Resolve<INavigationUtilitiesService>();
 
                     // This is queued onto the UI dispatcher because the viewer call touches UI.
@@ -156,7 +154,7 @@ namespace Nordetia.Windows.Tray
                     // dispatcher handler.
                     Application.Current.Dispatcher.BeginInvoke(new Action(async () =>
                     {
-                        await navigationUtilitiesService.DisplayImageFileInPhotoViewer(capturedArgs.GetThirdValue());
+                        await navigationUtilitiesService.DisplayImageFileInPhotoViewer(argsParser.GetFilePath());
                     }));
                 }
             }
@@ -173,7 +171,7 @@ namespace Nordetia.Windows.Tray
 
     protected override void RegisterSetup()
         {
-            this.RegisterSetupType<ekpOuRdHarlSC4ktyp.AppSetup>();
+            this.RegisterSetupType<AppSetup>();
         }
 
         public override void ApplicationInitialized()
@@ -353,13 +351,13 @@ namespace Nordetia.Windows.Tray
         {
             if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                bool shftIsDown = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
+                bool shiftIsDown = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
                 bool altIsDown = (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt;
                 bool wndIsDown = (Keyboard.Modifiers & ModifierKeys.Windows) == ModifierKeys.Windows;
 
                 // Only a bare Ctrl combination counts. Ctrl+Shift+Z, Ctrl+Alt+Y and the like are
                 // ignored.
-                if (!shftIsDown && !altIsDown && !wndIsDown)
+                if (!shiftIsDown && !altIsDown && !wndIsDown)
                 {
                     // The command manager is resolved lazily on the first hotkey, since the IoC
                     // container is not ready when the handler is registered in OnStartup.

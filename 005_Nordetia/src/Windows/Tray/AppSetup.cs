@@ -13,15 +13,14 @@ using Nordetia.Core.Services.Imaging;
 using Nordetia.Core.Services.Licensing;
 using Nordetia.Core.Services.Platform;
 using Nordetia.Repository;
-using Nordetia.ViewModels;
 using Nordetia.Windows.Tray.Infrastructure;
 using Nordetia.Windows.Tray.Ipc;
 using Nordetia.Windows.Tray.Services;
 using Nordetia.Windows.Tray.Services.Imaging;
 
-namespace ekpOuRdHarlSC4ktyp
+namespace Nordetia.Windows.Tray
 {
-	internal class AppSetup : MvxWpfSetup<App>
+	internal class AppSetup : MvxWpfSetup<Nordetia.ViewModels.App>
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public AppSetup()
