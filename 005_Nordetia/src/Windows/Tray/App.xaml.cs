@@ -116,7 +116,7 @@ namespace Nordetia.Windows.Tray
                 // The theme reads keys from Application.Current.Resources, so this has to run
                 // after the App is constructed and InitializeComponent has loaded its resources.
                 // It also has to run before Run creates any window.
-                MagicIt();
+                ApplyFluentTheme();
 
                 app.Run();
                 // OnExit assigns this task while Run is shutting down, so waiting here keeps the
@@ -506,7 +506,7 @@ namespace Nordetia.Windows.Tray
             }
         }
 
-        private static void MagicIt()
+        private static void ApplyFluentTheme()
         {
             StyleManager.ApplicationTheme = new FluentTheme();
 
