@@ -113,8 +113,8 @@ public class DataBackupAndRestoreService : ServiceBase, IDataBackupAndRestoreSer
         // Cached context options would otherwise keep pointing at the database files about to be
         // replaced.
         var contextFactory = Mvx.IoCProvider.Resolve<Zejji.Entity.IDbContextFactory>();
-        if (contextFactory is DbContextFactory nordeTiaDbContextFactory)
-            nordeTiaDbContextFactory.ClearCachedOptions();
+        if (contextFactory is DbContextFactory nordetiaContextFactory)
+            nordetiaContextFactory.ClearCachedOptions();
 
         // Safety backup of the current data before anything is deleted.
         await CreateDataBackupArchive(platformServices.LocalDataFolder);
