@@ -29,7 +29,7 @@ namespace Nordetia.Core.Collections
 		public event PropertyChangedEventHandler PropertyChanged;
 		
 		// Private fields
-		private int _changeListeners = 0;
+		private int _batchDepth = 0;
 		private long[] _keys = new long[0];
 		private SortedList<long,int> _spotTable = new SortedList<long, int>(10);
 		private int _count = 0;
@@ -97,12 +97,12 @@ namespace Nordetia.Core.Collections
 			switch (args.Action)
 			{
 				case NotifyCollectionChangedAction.Add:
-					var nIEnumerable = args.NewItems.Cast<KeyValuePair<long,T>>();
-					HandleAddedItems(nIEnumerable.Select(e => e.Value).ToList(), args.NewStartingIndex);
+					var addedPairs = args.NewItems.Cast<KeyValuePair<long,T>>();
+					HandleAddedItems(addedPairs.Select(e => e.Value).ToList(), args.NewStartingIndex);
 					break;
 				case NotifyCollectionChangedAction.Remove:
-					var oIEnumerable = args.OldItems.Cast<KeyValuePair<long,T>>();
-					HandleRemovedItems(args.OldStartingIndex, oIEnumerable.Select(e => e.Value).ToList());
+					var removedPairs = args.OldItems.Cast<KeyValuePair<long,T>>();
+					HandleRemovedItems(args.OldStartingIndex, removedPairs.Select(e => e.Value).ToList());
 					break;
 				case NotifyCollectionChangedAction.Replace:
 					var OldItems = args.OldItems.Cast<KeyValuePair<long,T>>().Select(e => e.Value).ToList();
@@ -254,7 +254,7 @@ namespace Nordetia.Core.Collections
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		void BeginBatch()
 		{
-			_changeListeners++;
+			_batchDepth++;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -262,9 +262,9 @@ namespace Nordetia.Core.Collections
 		{
 			// Batches may nest. The counter never goes below zero, so an extra EndBatch cannot
 			// leave notifications suppressed.
-			_changeListeners--;
-			if (_changeListeners <= 0)
-				_changeListeners = 0;
+			_batchDepth--;
+			if (_batchDepth <= 0)
+				_batchDepth = 0;
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -544,12 +544,12 @@ namespace Nordetia.Core.Collections
 		{
 			// Grows by doubling and starts at 10 from empty. For example, capacities go 0, 10, 20,
 			// 40. If doubling is still too small, the requested minimum is used.
-			int num = (_keys.Length == 0) ? 10 : (_keys.Length * 2);
-			if (num < min)
+			int newCapacity = (_keys.Length == 0) ? 10 : (_keys.Length * 2);
+			if (newCapacity < min)
 			{
-				num = min;
+				newCapacity = min;
 			}
-			Capacity = num;
+			Capacity = newCapacity;
 		}
 		#endregion
 
@@ -667,7 +667,7 @@ namespace Nordetia.Core.Collections
 		{
 			// While a batch is open, notifications are dropped, not queued. Callers must raise a
 			// Refresh after the batch ends.
-			if (_changeListeners <= 0 && CollectionChanged != null)
+			if (_batchDepth <= 0 && CollectionChanged != null)
 			{
 				CollectionChanged(this, args);
 			}
@@ -676,7 +676,7 @@ namespace Nordetia.Core.Collections
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		void OnPropertyChanged(PropertyChangedEventArgs args)
 		{
-			if (_changeListeners <= 0 && PropertyChanged != null)
+			if (_batchDepth <= 0 && PropertyChanged != null)
 			{
 				PropertyChanged(this, args);
 			}
@@ -904,8 +904,8 @@ namespace Nordetia.Core.Collections
 		/// </summary>
 		class ViewEnumerator: IEnumerator<T>
 		{
-			ImmutableDictionary<long, T> al;
-			long[] array;
+			ImmutableDictionary<long, T> snapshot;
+			long[] keys;
 			int Index;
 			int Len;
 
@@ -913,8 +913,8 @@ namespace Nordetia.Core.Collections
 			internal ViewEnumerator(EntityCollectionView<T> list)
 			{
 				this.Len = list.Count;
-				this.al = list._sourceCollection.ToImmutableDictionary();
-				this.array = list._keys;
+				this.snapshot = list._sourceCollection.ToImmutableDictionary();
+				this.keys = list._keys;
 				Reset();
 			}
 
@@ -925,7 +925,7 @@ namespace Nordetia.Core.Collections
 				{
 					if (Index < 0 || Index > Len - 1)
 						throw new ArgumentOutOfRangeException(nameof(Index));
-					return this.al[array[Index]];
+					return this.snapshot[keys[Index]];
 				}
 			}
 
