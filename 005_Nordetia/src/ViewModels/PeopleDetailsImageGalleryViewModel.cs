@@ -462,7 +462,7 @@ namespace Nordetia.ViewModels
 				// The sort is chosen by comparing the category label. Images without a date use
 				// DateTime.MinValue, so they sort before every dated image.
 				Func<NordetiaImage, object> sortKeySelector = SelectedSortCategory.Label.Equals(Strings.Image_Sort_Date)
-					? (Func<NordetiaImage, object>)((NordetiaImage x) => x.ImageDate ?? DateTime.MinValue)
+					? (NordetiaImage x) => x.ImageDate ?? DateTime.MinValue
 					: (NordetiaImage x) => x.Name;
 
 				List<NordetiaImage> nordetiaImages = new List<NordetiaImage>();
@@ -722,7 +722,7 @@ namespace Nordetia.ViewModels
 					var nordetiaImageId = faceItem.ImageFile.NordetiaImageId;
 					if (nordetiaImageId != null)
 					{
-						var image = _nordetiaImageService.GetNordetiaImageFiles((long)nordetiaImageId).Result;
+						var image = _nordetiaImageService.GetNordetiaImageFiles(nordetiaImageId).Result;
 						// A duplicate or missing image stops the update with an alert, and the
 						// details pane keeps what it showed before.
 						if (nordetiaImagesFromSelectedImages.Contains(image) || image == null)

@@ -348,7 +348,7 @@ namespace Nordetia.Core.Collections
 			// 30% each item is inserted by binary search and gets its own Add notification.
 			// Otherwise the whole view is rebuilt once. For example, 2 added to a source of 10
 			// gives 0.2 and an incremental insert, while 3 of 10 gives exactly 0.3 and a rebuild.
-			var percent = (double)value.Count / (double)_sourceCollection.Count;
+			var percent = (double)value.Count / _sourceCollection.Count;
 			if (percent < .3)
 			{
 				var filtered = FilterValues(value);

@@ -47,10 +47,10 @@ namespace Nordetia.Core.Utility
             var center = rect.GetCenter();
             var val = new ProportionalRegion
             {
-                Cx = (double) center.X/(double) imageSize.Width,
-                Cy = (double) center.Y/(double) imageSize.Height,
-                Width = (double) rect.Width/(double) imageSize.Width,
-                Height = (double) rect.Height/(double) imageSize.Height
+                Cx = (double) center.X/imageSize.Width,
+                Cy = (double) center.Y/imageSize.Height,
+                Width = (double) rect.Width/imageSize.Width,
+                Height = (double) rect.Height/imageSize.Height
             };
             return val;
         }
