@@ -1648,18 +1648,14 @@ namespace Nordetia.ViewModels
 
         private ISet<long> GetPhotoIdsForPhotoViewer()
         {
-            ISet<long> photoIds = new HashSet<long>();
-
             // Composes a set with all photo ids of the selected faces for the photo viewer
-            photoIds = new HashSet<long>(
+            return new HashSet<long>(
                     this.selectedFaceGalleryItemViewModels
                     .Where(vm => vm.Face.NordetiaImageId.HasValue)
                     .Select(vm => vm.Face.NordetiaImageId.Value)
                     .Distinct()
                     .ToList()
                 );
-
-            return photoIds;
         }
 
         public override void PrepareParametersToPassover()

@@ -15,10 +15,9 @@ namespace Nordetia.Core.Utility
 			HashSet<T2> hashSet = new HashSet<T2>();
 			foreach (T item in items)
 			{
-				T v = item;
-				if (hashSet.Add(key(v)))
+				if (hashSet.Add(key(item)))
 				{
-					yield return v;
+					yield return item;
 				}
 			}
 		}

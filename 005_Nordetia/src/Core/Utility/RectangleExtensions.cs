@@ -26,9 +26,7 @@ namespace Nordetia.Core.Utility
             var yDist = y1 - y0;
             // Squares are computed in int and can overflow for distances past about 46340 per
             // axis.
-            var dist = Math.Sqrt(xDist * xDist + yDist * yDist);
-
-            return dist;
+            return Math.Sqrt(xDist * xDist + yDist * yDist);
         }
 
         public static Point GetCenter(this Rectangle rect)
@@ -45,14 +43,13 @@ namespace Nordetia.Core.Utility
         public static ProportionalRegion ToProportionalRegion(this Rectangle rect, Size imageSize)
         {
             var center = rect.GetCenter();
-            var val = new ProportionalRegion
+            return new ProportionalRegion
             {
                 Cx = (double) center.X/imageSize.Width,
                 Cy = (double) center.Y/imageSize.Height,
                 Width = (double) rect.Width/imageSize.Width,
                 Height = (double) rect.Height/imageSize.Height
             };
-            return val;
         }
 
         public static Rectangle RotateRectangle(this Rectangle rect, Size imageSize, int rotate)

@@ -18,8 +18,7 @@ namespace Nordetia.Core.Imaging.Metadata
             var relativeRegionCenterY = area.Y * imageDimensions.Height;
             var relativeRegionWidth = area.W * imageDimensions.Width;
             var relativeRegionHeight = area.H * imageDimensions.Height;
-            var dd = new Rectangle((int)(relativeRegionCenterX - (relativeRegionWidth / 2.0d)), (int)(relativeRegionCenterY - (relativeRegionHeight / 2.0d)), (int)relativeRegionWidth, (int)relativeRegionHeight);
-            return dd;
+            return new Rectangle((int)(relativeRegionCenterX - (relativeRegionWidth / 2.0d)), (int)(relativeRegionCenterY - (relativeRegionHeight / 2.0d)), (int)relativeRegionWidth, (int)relativeRegionHeight);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -28,11 +27,9 @@ namespace Nordetia.Core.Imaging.Metadata
             // Gives left, top, width and height. LeftBottom uses its own formula measured from 1.
             // Every other orientation moves the centre to the top-left, so X 0.5 and W 0.2 become
             // left 0.4.
-            var mwgArea = orientation == ExifOrientation.LeftBottom
+            return orientation == ExifOrientation.LeftBottom
                 ? new[] { (1D - area.X - area.H/2.0D), (1D - area.Y - area.W/2.0D), area.W, area.H }
                 : new[] { (area.X - area.W / 2.0d), (area.Y - area.H / 2.0d), area.W, area.H };
-
-            return mwgArea;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -64,8 +61,7 @@ namespace Nordetia.Core.Imaging.Metadata
                     relativeRegionTop = imageRegion.Left * imageDimensions.Height - relativeRegionHeight;
                     break;
             }
-            var dd = new Rectangle((int)relativeRegionLeft, (int)relativeRegionTop, (int)relativeRegionWidth, (int)relativeRegionHeight);
-            return dd;
+            return new Rectangle((int)relativeRegionLeft, (int)relativeRegionTop, (int)relativeRegionWidth, (int)relativeRegionHeight);
         }
     }
 }

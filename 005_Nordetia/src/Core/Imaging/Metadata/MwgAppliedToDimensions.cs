@@ -41,8 +41,7 @@ namespace Nordetia.Core.Imaging.Metadata
         public bool IsValid()
         {
             // A zero in either value means no usable size. Unit is not checked.
-            var isValid = Height > 0 && Width > 0;
-            return isValid;
+            return Height > 0 && Width > 0;
         }
     }
 }
