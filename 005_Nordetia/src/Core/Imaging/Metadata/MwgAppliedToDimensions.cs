@@ -10,7 +10,7 @@ namespace Nordetia.Core.Imaging.Metadata
     public class MwgAppliedToDimensions
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)] private uint _height;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)] private uint _weight;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)] private uint _width;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)] private string _unit;
 
         public uint Height
@@ -24,9 +24,9 @@ namespace Nordetia.Core.Imaging.Metadata
         public uint Width
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => _weight;
+            get => _width;
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set => _weight = value;
+            set => _width = value;
         }
 
         public string Unit
