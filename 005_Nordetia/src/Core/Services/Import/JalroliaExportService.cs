@@ -157,17 +157,17 @@ namespace Nordetia.Core.Services.Import
                                     // relativepath is taken relative to the library root; a null
                                     // value leaves the path ending in "/".
                                     string path = exportPath + "/" + reader[8]?.ToString();
-                                    var mData = new FileData();
-                                    mData.AlbumCollection = new List<AlbumData>();
-                                    mData.ImageId = imageId;
-                                    mData.Path = path;
-                                    mData.PersonDataCollection = new List<PersonData>();
+                                    var fileData = new FileData();
+                                    fileData.AlbumCollection = new List<AlbumData>();
+                                    fileData.ImageId = imageId;
+                                    fileData.Path = path;
+                                    fileData.PersonDataCollection = new List<PersonData>();
 
                                     try
                                     {
                                         // A failed album lookup still adds the image, with an
                                         // empty album list, through the finally block.
-                                        mData.AlbumCollection = GetAlbumDataCollection(connectionString, imageId);
+                                        fileData.AlbumCollection = GetAlbumDataCollection(connectionString, imageId);
                                     }
                                     catch(Exception e)
                                     {
@@ -177,12 +177,12 @@ namespace Nordetia.Core.Services.Import
                                     }
                                     finally
                                     {
-                                        fileDataMap.Add(imageId, mData);
+                                        fileDataMap.Add(imageId, fileData);
                                     }                                
                                 }
 
 
-                                bool createPersonData = false;
+                                bool isDuplicate = false;
                                 var personName = reader[0] as string;
                                 // These casts assume integer columns; a NULL or non-integer value
                                 // throws an InvalidCastException.
@@ -208,12 +208,12 @@ namespace Nordetia.Core.Services.Import
                                 {
                                     if (Math.Abs(tempX - person.X) <= 0.01 && Math.Abs(tempY - person.Y) <= 0.01 && Math.Abs(tempW - person.Width) <= 0.01 && Math.Abs(tempH - person.Height) <= 0.01)
                                     {
-                                        createPersonData = true;
+                                        isDuplicate = true;
                                         break;
                                     }
                                 }
 
-                                if (!createPersonData)
+                                if (!isDuplicate)
                                 {
                                     PersonData person = new PersonData();
                                     person.Name = personName;
@@ -266,9 +266,9 @@ namespace Nordetia.Core.Services.Import
                         {
                             while (reader.Read())
                             {
-                                AlbumData mdata = new AlbumData();
-                                mdata.Name = reader[0] as string;
-                                AlbumDataCollection.Add(mdata);
+                                AlbumData albumData = new AlbumData();
+                                albumData.Name = reader[0] as string;
+                                AlbumDataCollection.Add(albumData);
                             }
                         }
                     }
