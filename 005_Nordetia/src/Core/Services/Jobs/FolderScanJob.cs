@@ -486,11 +486,11 @@ namespace Nordetia.Core.Services.Jobs
 
                     // Files to process are the new files on disk not excluded by rules, plus known
                     // records flagged as changed or force-rescanned.
-                    var excludedActualFileInFolder = new List<string>(actualFilesInFolder.Where(s => !excludedFilesInFolder.Contains(s)));
-                    excludedActualFileInFolder.AddRange(addedImageFiles.Select(s => EntityExtensions.GetAbsoluteFilePath(s, library)).Where(s => !excludedFilesInFolder.Contains(s)));
+                    var filesToProcess = new List<string>(actualFilesInFolder.Where(s => !excludedFilesInFolder.Contains(s)));
+                    filesToProcess.AddRange(addedImageFiles.Select(s => EntityExtensions.GetAbsoluteFilePath(s, library)).Where(s => !excludedFilesInFolder.Contains(s)));
 
                     // Update the progress counter for the folder scan job
-                    int newProcessedImageCount = _folderScanJobProgress.ProgressCounters.ProcessedImageCount + (filesInDirectory.Length - excludedActualFileInFolder.Count);
+                    int newProcessedImageCount = _folderScanJobProgress.ProgressCounters.ProcessedImageCount + (filesInDirectory.Length - filesToProcess.Count);
                     string taskMessage = string.Format(Strings.Task_FolderScanJob_ScanningFolder, adjustedPath);
                     TaskReportingService.ReportOngoingEvent(
                         _folderScanJobProgress.ProgressCounters.TaskId,
@@ -505,7 +505,7 @@ namespace Nordetia.Core.Services.Jobs
                     // Use a dictionary to store the image files we should face-detect and face-recognize
                     Dictionary<long, NordetiaImage> faceDetectionAndRecognitionImagesList = new Dictionary<long, NordetiaImage>();
 
-                    foreach (var fileTarget in excludedActualFileInFolder)
+                    foreach (var fileTarget in filesToProcess)
                     {
                         try
                         {
