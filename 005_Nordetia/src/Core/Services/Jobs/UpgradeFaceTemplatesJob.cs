@@ -138,8 +138,8 @@ namespace Nordetia.Core.Services.Jobs
                             break;
                         }
 
-                        var isRerunJob = true;
-                        var detectOnly = false;
+                        var forceRescanAll = true;
+                        var submitSdkFaces = false;
 
                         var libraryId = library.Id;
                         var libraryPath = library.Path;
@@ -159,7 +159,7 @@ namespace Nordetia.Core.Services.Jobs
                             }
                         }
 
-                        var folderScanJob = new FolderScanJob(libraryId, libraryPath, isRerunJob, Priority, detectOnly, prevProgress);
+                        var folderScanJob = new FolderScanJob(libraryId, libraryPath, forceRescanAll, Priority, submitSdkFaces, prevProgress);
                         try
                         {
                             // The handler is attached only for the duration of this scan and
