@@ -37,7 +37,7 @@ namespace Nordetia.Core.Utility
 			int pIndex = 0;
 			int sIndex = 0;
 			int startIndex = 0;
-			bool exitLoop = false;
+			bool afterStar = false;
 			if (string.IsNullOrEmpty(pattern))
 			{
 				return false;
@@ -75,11 +75,11 @@ namespace Nordetia.Core.Utility
 				var strChar = testString[sIndex];
 				// After a star, skip string characters until one equals the next pattern
 				// character; there is no backtracking after that point.
-				if (exitLoop)
+				if (afterStar)
 				{
 					if (patChar == strChar)
 					{
-						exitLoop = false;
+						afterStar = false;
 					}
 					else
 					{
@@ -88,7 +88,7 @@ namespace Nordetia.Core.Utility
 				}
 				else if (patChar == '*')
 				{
-					exitLoop = true;
+					afterStar = true;
 					pIndex++;
 				}
 				else
