@@ -293,8 +293,8 @@ namespace Nordetia.ViewModels
 					var imagesToAddToPhotoDetails = new HashSet<NordetiaImage>();
 					foreach (var id in trackedFaceIdsToUpdate)
 					{
-						var tI = await _nordetiaImageService.GetNordetiaImageFiles(id);
-						imagesToAddToPhotoDetails.Add(tI);
+						var nordetiaImage = await _nordetiaImageService.GetNordetiaImageFiles(id);
+						imagesToAddToPhotoDetails.Add(nordetiaImage);
 					}
 					PhotoDetailsPaneViewModel.UpdateDisplayedImages(imagesToAddToPhotoDetails);
 				}
@@ -391,15 +391,15 @@ namespace Nordetia.ViewModels
 			_imagesPopulated = true;
 		}
 
-		private IList<NordetiaImage> SortIList(IList<NordetiaImage> nordetiaImages, SortDescription X)
+		private IList<NordetiaImage> SortIList(IList<NordetiaImage> nordetiaImages, SortDescription sortDescription)
 		{
-			if (X.Direction == ListSortDirection.Ascending)
+			if (sortDescription.Direction == ListSortDirection.Ascending)
 			{
-				nordetiaImages = nordetiaImages.OrderBy(x => x.GetType().GetProperty(X.PropertyName)!.GetValue(x, null)).ToList();
+				nordetiaImages = nordetiaImages.OrderBy(x => x.GetType().GetProperty(sortDescription.PropertyName)!.GetValue(x, null)).ToList();
 			}
 			else
 			{
-				nordetiaImages = nordetiaImages.OrderByDescending(x => x.GetType().GetProperty(X.PropertyName)!.GetValue(x, null)).ToList();
+				nordetiaImages = nordetiaImages.OrderByDescending(x => x.GetType().GetProperty(sortDescription.PropertyName)!.GetValue(x, null)).ToList();
 			}
 			return nordetiaImages;
 		}
@@ -541,7 +541,7 @@ namespace Nordetia.ViewModels
 		public async void FocusedImage(PeopleDetailsImageGalleryItemViewModel viewModel)
 		{
 			var imageFiles = new List<ImageFile>();
-			var faceIdToImageFileIdMap = new Dictionary<long, long>();
+			var selectedFaceIds = new Dictionary<long, long>();
 			using (var scope = DbContextScopeFactory.CreateReadOnly())
 			{
 				foreach (var itemViewModel in ImageGalleryItemViewModels)
@@ -552,13 +552,13 @@ namespace Nordetia.ViewModels
 						// so the face id is 0.
 						var trackedFaceId = NordetiaDataProvider.Faces.Where(x => x.Value.PersonId == Parameter.Id && x.Value.NordetiaImageId == itemViewModel.ImageFile.NordetiaImageId).FirstOrDefault().Key;
 						// Dictionary.Add throws if two items share a NordetiaImageId.
-						faceIdToImageFileIdMap.Add(itemViewModel.ImageFile.NordetiaImageId, trackedFaceId);
+						selectedFaceIds.Add(itemViewModel.ImageFile.NordetiaImageId, trackedFaceId);
 						imageFiles.Add(itemViewModel.ImageFile);
 					}
 				}
 			}
 
-			var parameter = new PhotoViewerViewModelParams { ImageFiles = imageFiles, ImageFileToDisplay = viewModel.ImageFile.Id, SelectedFaceIds = faceIdToImageFileIdMap };
+			var parameter = new PhotoViewerViewModelParams { ImageFiles = imageFiles, ImageFileToDisplay = viewModel.ImageFile.Id, SelectedFaceIds = selectedFaceIds };
 			await NavigationService.Navigate<PhotoViewerViewModel, PhotoViewerViewModelParams>(parameter);
 		}
 
@@ -717,9 +717,9 @@ namespace Nordetia.ViewModels
 			ISet<NordetiaImage> nordetiaImagesFromSelectedImages = new HashSet<NordetiaImage>();
 			using (var scope = DbContextScopeFactory.CreateReadOnly())
 			{
-				foreach (var faceItem in _selectedImages)
+				foreach (var imageItem in _selectedImages)
 				{
-					var nordetiaImageId = faceItem.ImageFile.NordetiaImageId;
+					var nordetiaImageId = imageItem.ImageFile.NordetiaImageId;
 					if (nordetiaImageId != null)
 					{
 						var image = _nordetiaImageService.GetNordetiaImageFiles(nordetiaImageId).Result;
@@ -756,24 +756,24 @@ namespace Nordetia.ViewModels
 		public async void DisplaySelectedInPhotoViewer()
 		{
 			var imagesFiles = new List<ImageFile>();
-			var outParameter = new Dictionary<long, long>();
+			var selectedFaceIds = new Dictionary<long, long>();
 			if (_selectedImages.Count > 1)
 			{
-				var trackedFaceIds = _selectedImages.Select(x => x.ImageFile.NordetiaImageId).ToList();
+				var nordetiaImageIds = _selectedImages.Select(x => x.ImageFile.NordetiaImageId).ToList();
 				IList<NordetiaImage> nordetiaImages = new List<NordetiaImage>();
 				using (var scope = DbContextScopeFactory.CreateReadOnly())
 				{
-					foreach (var faceId in trackedFaceIds)
+					foreach (var nordetiaImageId in nordetiaImageIds)
 					{
-						var nordetiaImage = await _nordetiaImageService.GetNordetiaImageFiles(faceId);
+						var nordetiaImage = await _nordetiaImageService.GetNordetiaImageFiles(nordetiaImageId);
 						var imageFile = nordetiaImage?.ImageFiles.FirstOrDefault();
 						if (nordetiaImage == null || !nordetiaImage.ImageFiles.Any())
 						{
 							OnMissingInformationFromDatabase();
 							return;
 						}
-						var trackedFaceId = NordetiaDataProvider.Faces.Where(x => x.Value.PersonId == Parameter.Id && x.Value.NordetiaImageId == faceId).FirstOrDefault().Key;
-						outParameter.Add(imageFile.NordetiaImageId, trackedFaceId);
+						var trackedFaceId = NordetiaDataProvider.Faces.Where(x => x.Value.PersonId == Parameter.Id && x.Value.NordetiaImageId == nordetiaImageId).FirstOrDefault().Key;
+						selectedFaceIds.Add(imageFile.NordetiaImageId, trackedFaceId);
 						nordetiaImages.Add(nordetiaImage);
 					}
 				}
@@ -787,7 +787,7 @@ namespace Nordetia.ViewModels
 				// One selected image is passed as it is, with no database lookup.
 				imagesFiles = new List<ImageFile>() { _selectedImages.FirstOrDefault()!.ImageFile! };
 				var focussedImageFileFaceId = NordetiaDataProvider.Faces.Where(x => x.Value.PersonId == Parameter.Id && x.Value.NordetiaImageId == imagesFiles[0].NordetiaImageId).FirstOrDefault().Key;
-				outParameter.Add(imagesFiles.FirstOrDefault()!.NordetiaImageId, focussedImageFileFaceId);
+				selectedFaceIds.Add(imagesFiles.FirstOrDefault()!.NordetiaImageId, focussedImageFileFaceId);
 			}
 			else
 			{
@@ -797,7 +797,7 @@ namespace Nordetia.ViewModels
 
 			if (imagesFiles.Any())
 			{
-				var parameter = new PhotoViewerViewModelParams { ImageFiles = imagesFiles, SelectedFaceIds = outParameter };
+				var parameter = new PhotoViewerViewModelParams { ImageFiles = imagesFiles, SelectedFaceIds = selectedFaceIds };
 				await NavigationService.Navigate<PhotoViewerViewModel, PhotoViewerViewModelParams>(parameter);
 			}
 		}
