@@ -1175,30 +1175,30 @@ namespace Nordetia.ViewModels
             // works whichever of them comes first in the gallery. The second boundary is also
             // marked, and then the loop stops. When the clicked face is the reference face itself,
             // both boundaries are passed at once, so it is marked on its own and the loop stops.
-            bool readinessToDeselect = false;
-            bool deselectionReady = false;
+            bool anchorPassed = false;
+            bool clickedFacePassed = false;
 
             foreach (var viewModel in this.FaceGalleryItemViewModels)
             {
                 // If the acquired thumbnail is the last touched
                 if (viewModel == selectedViewModel)
                 {
-                    deselectionReady = true;
-                    readinessToDeselect |= viewModel == this.lastSelectedFaceGalleryItemViewModel;
+                    clickedFacePassed = true;
+                    anchorPassed |= viewModel == this.lastSelectedFaceGalleryItemViewModel;
                 }
                 // If the acquired thumbnail is the reference for marking range
                 else if (viewModel == this.lastSelectedFaceGalleryItemViewModel)
                 {
-                    readinessToDeselect = true;
+                    anchorPassed = true;
                 }
 
                 // Mark everything between both boundaries
-                if (readinessToDeselect != deselectionReady)
+                if (anchorPassed != clickedFacePassed)
                 {
                     SelectAndPreselect(viewModel);
                 }
                 // The second boundary ends the range
-                else if (readinessToDeselect && deselectionReady)
+                else if (anchorPassed && clickedFacePassed)
                 {
                     SelectAndPreselect(viewModel);
                     break;
@@ -1388,7 +1388,7 @@ namespace Nordetia.ViewModels
         {
             // A set is used because several selected faces can come from the same photo, and that
             // photo should be shown once.
-            ISet<NordetiaImage> file = new HashSet<NordetiaImage>();
+            ISet<NordetiaImage> selectedImages = new HashSet<NordetiaImage>();
 
             using (DbContextScopeFactory.CreateReadOnly())
             {
@@ -1400,11 +1400,11 @@ namespace Nordetia.ViewModels
                         // Each image lookup is waited on synchronously inside the read-only scope,
                         // so the scope stays open until every image has been loaded.
                         NordetiaImage nordetiaImage = NordetiaImageService.GetNordetiaImageFiles(nordetiaImageIdNullable.Value).Result;
-                        file.Add(nordetiaImage);
+                        selectedImages.Add(nordetiaImage);
                     }
                 }
 
-                this.PhotoDetailsPaneViewModel.UpdateDisplayedImages(file);
+                this.PhotoDetailsPaneViewModel.UpdateDisplayedImages(selectedImages);
             }
 
             // The pane highlights a face only when exactly one face is selected. With none or
@@ -1505,7 +1505,7 @@ namespace Nordetia.ViewModels
             // face with the lowest ID is the one linked to it.
             var selectedFaces = this.selectedFaceGalleryItemViewModels.Select(vm => vm.Face).OrderBy(f => f.Id).ToList();
 
-            var selectedFaceImagPaths = new List<ImageFile>();
+            var selectedImageFiles = new List<ImageFile>();
             var selectedFaceIds = new Dictionary<long, long>();
 
             using (DbContextScopeFactory.CreateReadOnly())
@@ -1518,26 +1518,26 @@ namespace Nordetia.ViewModels
                     if (!nordetiaImageId.HasValue) continue;
 
                     var nordetiaImage = await this.NordetiaImageService.GetNordetiaImageFiles(nordetiaImageId.Value);
-                    var selectedFace = nordetiaImage?.ImageFiles.FirstOrDefault();
+                    var imageFile = nordetiaImage?.ImageFiles.FirstOrDefault();
 
-                    if (nordetiaImage != null && selectedFace != null)
+                    if (nordetiaImage != null && imageFile != null)
                     {
                         // Each photo is added only once, keyed by image ID, and is linked to the
                         // first selected face found on it.
                         if (!selectedFaceIds.ContainsKey(nordetiaImage.Id))
                         {
                             selectedFaceIds.Add(nordetiaImage.Id, face.Id);
-                            selectedFaceImagPaths.Add(selectedFace);
+                            selectedImageFiles.Add(imageFile);
                         }
                     }
                 }
             }
 
-            if (selectedFaceImagPaths.Any())
+            if (selectedImageFiles.Any())
             {
                 var photoViewerViewModelParams = new PhotoViewerViewModelParams()
                 {
-                    ImageFiles = selectedFaceImagPaths,
+                    ImageFiles = selectedImageFiles,
                     SelectedFaceIds = selectedFaceIds
                 };
 
