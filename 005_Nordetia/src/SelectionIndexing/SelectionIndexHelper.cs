@@ -165,10 +165,10 @@ namespace SelectionIndexing
         /// <summary>
         /// Matches gallery images by ImageFile Id rather than by reference.
         /// </summary>
-        public static int FindGalleryImageSlotIndex(int pageIndex, int pageSize, bool processGalleryFocus, ISet<PeopleDetailsImageGalleryItemViewModel> selectedFaces, MvxObservableCollection<PeopleDetailsImageGalleryItemViewModel> items)
+        public static int FindGalleryImageSlotIndex(int pageIndex, int pageSize, bool processGalleryFocus, ISet<PeopleDetailsImageGalleryItemViewModel> selectedImages, MvxObservableCollection<PeopleDetailsImageGalleryItemViewModel> items)
         {
             int newPageIndex = pageIndex;
-            if (selectedFaces.Count > 0 && processGalleryFocus)
+            if (selectedImages.Count > 0 && processGalleryFocus)
             {
                 int i = 0;
                 bool found = false;
@@ -176,7 +176,7 @@ namespace SelectionIndexing
 
                 foreach (var item in items)
                 {
-                    if (item.ImageFile.Id == selectedFaces.First().ImageFile.Id)
+                    if (item.ImageFile.Id == selectedImages.First().ImageFile.Id)
                     {
                         for (int page = 1; page <= lastPageIndex; ++page)
                         {
