@@ -127,7 +127,7 @@ namespace Nordetia.ViewModels
 
             // The always-true filter makes the view mirror every suggestion, not just the current
             // page.
-            allEntitiesCollectionView = new EntityCollectionView<TrackedSuggestion>(NordetiaDataProvider.Suggestions, uda => true);
+            allEntitiesCollectionView = new EntityCollectionView<TrackedSuggestion>(NordetiaDataProvider.Suggestions, suggestion => true);
             allEntitiesCollectionView.CollectionChanged += AllEntitiesCollectionView_CollectionChanged;
         }
 
