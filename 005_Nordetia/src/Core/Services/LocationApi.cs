@@ -63,8 +63,8 @@ namespace Nordetia.Core.Services
 
         public async Task<NominatimReverseLookupResponse> ReverseLookup(double latitude, double longitude)
         {
-            NominatimReverseLookupRequest searchRequest = new NominatimReverseLookupRequest { Latitude = latitude, Longitude = longitude };
-            var normalizedUrl = searchRequest.GetEncodedUrl();
+            NominatimReverseLookupRequest lookupRequest = new NominatimReverseLookupRequest { Latitude = latitude, Longitude = longitude };
+            var normalizedUrl = lookupRequest.GetEncodedUrl();
 
             Init(normalizedUrl);
 
