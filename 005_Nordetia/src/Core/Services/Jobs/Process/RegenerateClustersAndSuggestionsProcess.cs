@@ -296,7 +296,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 
 		private async Task RemoveSuggestions()
 		{
-			void RemoveSuggestions(Suggestion suggestion)
+			void RemoveSuggestion(Suggestion suggestion)
 			{
 				// The returned task is not awaited. The deletion is persisted by SaveChangesAsync
 				// on the enclosing scope.
@@ -309,7 +309,7 @@ namespace Nordetia.Core.Services.Jobs.Process
 				var suggestions = _suggestionService
 					.GetQueryable();
 
-				await suggestions.ForEachAsync(RemoveSuggestions);
+				await suggestions.ForEachAsync(RemoveSuggestion);
 
 				await dbContextScope.SaveChangesAsync();
 			}
