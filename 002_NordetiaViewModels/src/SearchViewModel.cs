@@ -94,9 +94,9 @@ namespace Nordetia.ViewModels
         /// </summary>
         private bool keepTiff = true;
         /// <summary>
-        /// Whether to include Hiec files in the search.
+        /// Whether to include HEIC files in the search.
         /// </summary>
-        private bool keepHiec = true;
+        private bool keepHeic = true;
         /// <summary>
         /// Whether to include raw files in the search.
         /// </summary>
@@ -122,7 +122,7 @@ namespace Nordetia.ViewModels
         public bool KeepJpeg { get => keepJpeg; set => SetProperty(ref keepJpeg, value); }
         public bool KeepPng { get => keepPng; set => SetProperty(ref keepPng, value); }
         public bool KeepTiff { get => keepTiff; set => SetProperty(ref keepTiff, value); }
-        public bool KeepHeic { get => keepHiec; set => SetProperty(ref keepHiec, value); }
+        public bool KeepHeic { get => keepHeic; set => SetProperty(ref keepHeic, value); }
         public bool KeepRaw { get => keepRaw; set => SetProperty(ref keepRaw, value); }
         public bool ShowRaw { get => showRaw; set => SetProperty(ref showRaw, value); }
         public DateTime? StartDate { get => startDate; set => SetProperty(ref startDate, value); }
@@ -796,14 +796,14 @@ namespace Nordetia.ViewModels
 
                     using (var dbScope = DbContextScopeFactory.Create(DbContextScopeOption.JoinExisting))
                     {
-                        var include = await imageFileService.GetWithSearchCriteria(latestUsedFileSearchCriteria);
-                        var t  = include
+                        var matchingFilesQuery = await imageFileService.GetWithSearchCriteria(latestUsedFileSearchCriteria);
+                        var orderedFilesQuery = matchingFilesQuery
                             .OrderBy(i => i.Name)
                             .ThenBy(i => i.Path);
 
                         // The token comes from this search's own source, captured before the task
                         // started, so a later search replacing the field does not affect it.
-                        var query = await t.ToListAsync(cancelTokenSource.Token);
+                        var matchingFiles = await orderedFilesQuery.ToListAsync(cancelTokenSource.Token);
 
                         // Throws if a cancellation arrived after the query finished. The catch
                         // below then clears the results on the UI thread, so a cancelled search
@@ -812,7 +812,7 @@ namespace Nordetia.ViewModels
 
                         // Deduplicate by NordetiaImageId: multiple ImageFile rows can share the same NordetiaImageId
                         // (JPEG + RAW, exact duplicates, etc.). The photo is what matters for the search results.
-                        var groupResults = query
+                        var groupResults = matchingFiles
                             .GroupBy(i => i.NordetiaImageId)
                             .Select(g => 
                             {

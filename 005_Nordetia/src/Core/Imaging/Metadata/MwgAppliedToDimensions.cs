@@ -10,7 +10,7 @@ namespace Nordetia.Core.Imaging.Metadata
     public class MwgAppliedToDimensions
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)] private uint _height;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)] private uint _weight;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)] private uint _width;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)] private string _unit;
 
         public uint Height
@@ -24,9 +24,9 @@ namespace Nordetia.Core.Imaging.Metadata
         public uint Width
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => _weight;
+            get => _width;
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set => _weight = value;
+            set => _width = value;
         }
 
         public string Unit
@@ -41,8 +41,7 @@ namespace Nordetia.Core.Imaging.Metadata
         public bool IsValid()
         {
             // A zero in either value means no usable size. Unit is not checked.
-            var isValid = Height > 0 && Width > 0;
-            return isValid;
+            return Height > 0 && Width > 0;
         }
     }
 }
