@@ -539,8 +539,8 @@ namespace Nordetia.ViewModels
         }
 
         /// <summary>
-        /// Builds the two tab items and subscribes to events. ViewDisappearing undoes both, but
-        /// MainTopNavCommands is never cleared, so appearing again adds more items.
+        /// Builds the two tab items and subscribes to events. ViewDisappearing undoes both, so
+        /// appearing again builds the items anew.
         /// </summary>
         public override void ViewAppearing()
         {
@@ -647,6 +647,7 @@ namespace Nordetia.ViewModels
             {
                 commonTopNavItemViewModel.Dispose();
             }
+            MainTopNavCommands.Clear();
         }
 
         public override void ViewDisappeared()
