@@ -658,6 +658,7 @@ namespace Nordetia.ViewModels
 
 			foreach (var topNavEntry in MainTopNavCommands)
 				topNavEntry.Dispose();
+			MainTopNavCommands.Clear();
 		}
 
 		public override void ViewDisappeared()
