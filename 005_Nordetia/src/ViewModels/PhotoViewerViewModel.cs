@@ -343,10 +343,10 @@ namespace Nordetia.ViewModels
 				});
 
 		public MvxCommand RotateImageLeftCommand => _rotateImageLeftCommand ??=
-			new MvxCommand(async () => await RotateImage(RotationDirection.CW90));
+			new MvxCommand(async () => await RotateImage(RotationDirection.CCW90));
 
 		public MvxCommand RotateImageRightCommand => _rotateImageRightCommand ??=
-			new MvxCommand(async () => await RotateImage(RotationDirection.CCW90));
+			new MvxCommand(async () => await RotateImage(RotationDirection.CW90));
 
 		public MvxCommand DeleteUnidentifiedFacesCommand => _deleteUnidentifiedFacesCommand ??= new MvxCommand(() =>
 		{
