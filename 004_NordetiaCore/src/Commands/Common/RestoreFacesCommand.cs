@@ -193,6 +193,22 @@ namespace Nordetia.Core.Commands.Common
                 await dbcontextScope.SaveChangesAsync();
             }
 
+            // The queued people get a new main face in a separate scope, after the deletes are
+            // saved, so the choice cannot fall on a face that was just deleted.
+            if (affectedPeopleRequiringMainFace.Any())
+            {
+                using (var dbContextScope = DbContextScopeFactory.Create())
+                {
+                    foreach (var affectedPersonId in affectedPeopleRequiringMainFace)
+                    {
+                        await PeopleService.UpdateThumbnail(affectedPersonId);
+                        entityChangeTracker.UpdateModifiedPerson(await PeopleService.FindAsync(affectedPersonId));
+                    }
+
+                    await dbContextScope.SaveChangesAsync();
+                }
+            }
+
             // Only API-tracked faces are removed from the recognition service, after the local
             // deletes are saved.
             var apiTrackedFaces = GetApiTrackedFaces(trackedFaces);

@@ -187,6 +187,22 @@ namespace Nordetia.Core.Commands.Common
                 await dbContextScope.SaveChangesAsync();
             }
 
+            // The recorded people get a new thumbnail in a separate scope, after the deletes are
+            // saved, so the choice cannot fall on a face that was just deleted.
+            if (_reassignedPeopleThumbnails.Any())
+            {
+                using (var dbContextScope = DbContextScopeFactory.Create())
+                {
+                    foreach (long personId in _reassignedPeopleThumbnails)
+                    {
+                        await PeopleService.UpdateThumbnail(personId);
+                        entityChangeTracker.UpdateModifiedPerson(await PeopleService.FindAsync(personId));
+                    }
+
+                    await dbContextScope.SaveChangesAsync();
+                }
+            }
+
             var apiTrackedFaces = GetApiTrackedFaces(_trackedFaces);
             if (apiTrackedFaces.Any())
             {
