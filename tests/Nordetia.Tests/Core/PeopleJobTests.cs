@@ -3,7 +3,9 @@ using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Commands.Entity;
 using Nordetia.Core.Commands.Suggestions;
 using Nordetia.Core.Services.Api;
+using Nordetia.Core.Services.DataStore;
 using Nordetia.Core.Services.Platform;
+using Nordetia.Repository;
 using Nordetia.ViewModels;
 using Xunit;
 
@@ -119,6 +121,34 @@ public class PeopleJobTests
         // Undo brings the group back under a new id; Redo deletes that one.
         await ExecuteUndoRedo(commands, new DeletePersonGroupCommand(family),
             done => Assert.Equal(!done, l.App.Read(db => db.PersonGroups.Any(g => g.Name == "Family"))));
+    }
+
+    [Fact]
+    public async Task A_new_name_takes_a_face_without_thumbnail_and_an_undone_restore_of_a_main_face_picks_another()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        void Change(long faceId, Action<Nordetia.Repository.Models.Face> change)
+        {
+            using var scope = l.App.Scopes.Create();
+            change(scope.DbContexts.Get<NordetiaDataContext>().Faces.Find(faceId));
+            scope.SaveChanges();
+        }
+
+        // A face without a thumbnail, as the catalogue allows (the people service passes over such faces).
+        Change(l.Bob.Id, f => f.ThumbnailId = null);
+        l.App.Resolve<INordetiaDataProviderService>().Faces[l.Bob.Id].ThumbnailId = null;
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob"))));
+        Assert.Equal("Bob", l.Face(l.Bob.Id).Person?.Name);
+
+        // Ann's main face deleted with its person kept (as the statistics' duplicate repair leaves one), restored, and the
+        // restore undone: Ann takes her other face.
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id, l.Ann2.Id }, "Ann"))));
+        Assert.Equal(l.Ann1.ThumbnailId, l.Face(l.Ann1.Id).Person.ThumbnailId);
+        Change(l.Ann1.Id, f => f.Deleted = true);
+        await ExecuteUndoRedo(commands, new RestoreFacesCommand(new[] { l.Ann1.Id }),
+            done => Assert.Equal(!done, l.Face(l.Ann1.Id).Deleted));
+        Assert.Equal(l.Ann2.ThumbnailId, l.Face(l.Ann2.Id).Person.ThumbnailId);
     }
 
     [Fact]

@@ -72,8 +72,10 @@ namespace Nordetia.Core.Commands.Common
                 using (var dbContextScope = DbContextScopeFactory.Create())
                 {
                     // A new person takes the thumbnail of the first selected face that has one; if
-                    // none of the faces has a thumbnail this throws before anything is saved.
-                    person = PeopleService.CreateNewIdentifiedPerson(personName, affectedFaces.FirstOrDefault(f => f.ThumbnailId.HasValue).ThumbnailId.Value);
+                    // none of the faces has a thumbnail the person starts without one.
+                    var thumbnailId = affectedFaces.FirstOrDefault(f => f.ThumbnailId.HasValue)?.ThumbnailId;
+                    person = PeopleService.CreateNewIdentifiedPerson(personName, thumbnailId.GetValueOrDefault());
+                    person.ThumbnailId = thumbnailId;
                     await PeopleService.AddAsync(person, false);
                     await SqliteBusyRetry.RunAsync(() => dbContextScope.SaveChangesAsync(), logger, "AssociateFacesToPersonCommand CreatePerson");
                 }

@@ -64,10 +64,10 @@ namespace Nordetia.Core.Commands.Common
                     using (var dbContextScope = DbContextScopeFactory.Create())
                     {
                         // The first face that has a ThumbnailId becomes the new person's
-                        // thumbnail. If no face has one, FirstOrDefault returns null and the
-                        // member access throws.
-                        var identifier = _facesWereWorkedWith.FirstOrDefault(f => f.ThumbnailId != null).ThumbnailId;
-                        targetPerson = PeopleService.CreateNewIdentifiedPerson(_personName, identifier.Value);
+                        // thumbnail. If no face has one, the person starts without a thumbnail.
+                        var identifier = _facesWereWorkedWith.FirstOrDefault(f => f.ThumbnailId != null)?.ThumbnailId;
+                        targetPerson = PeopleService.CreateNewIdentifiedPerson(_personName, identifier.GetValueOrDefault());
+                        targetPerson.ThumbnailId = identifier;
                         await PeopleService.AddAsync(targetPerson);
                         await dbContextScope.SaveChangesAsync();
                     }
