@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using MvvmCross;
 using Nordetia.Core.Services.Entities;
@@ -13,6 +14,7 @@ namespace Nordetia.Core.Commands.People
     {
         private readonly long groupId;
         private readonly long[] personIds;
+        private long[] addedIds = new long[0];
 
         public AddPeopleToGroupCommand(long groupId, long[] personIds)
         {
@@ -22,8 +24,8 @@ namespace Nordetia.Core.Commands.People
         }
 
         /// <summary>
-        /// Undo removes only these person ids from this group, so it does not depend on later
-        /// changes elsewhere.
+        /// Undo removes only the person ids Execute added to this group, so it does not depend on
+        /// later changes elsewhere.
         /// </summary>
         public override Task<bool> CanUndo()
         {
@@ -42,6 +44,10 @@ namespace Nordetia.Core.Commands.People
 
             using (var scope = DbContextScopeFactory.Create())
             {
+                // Only the ids that are not members yet are recorded, so Undo leaves earlier
+                // members in the group.
+                var before = await groupService.LoadGroupWithCurrentMembersAsync(groupId);
+                addedIds = personIds.Where(id => before == null || !before.Members.Any(m => m.PersonId == id)).ToArray();
                 await groupService.AddMembersAsync(groupId, personIds);
                 // Changes are saved before reloading so the reloaded group reflects the new
                 // memberships.
@@ -74,9 +80,8 @@ namespace Nordetia.Core.Commands.People
 
             using (var scope = DbContextScopeFactory.Create())
             {
-                // Removes exactly the ids given at construction, including any that were already
-                // members before Execute ran.
-                await groupService.RemoveMembersAsync(groupId, personIds);
+                // Removes only the ids Execute added, not any that were already members before.
+                await groupService.RemoveMembersAsync(groupId, addedIds);
                 await scope.SaveChangesAsync();
 
                 var updatedGroup = await groupService.LoadGroupWithCurrentMembersAsync(groupId);
