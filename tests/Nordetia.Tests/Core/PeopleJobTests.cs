@@ -1,6 +1,7 @@
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Commands.Entity;
+using Nordetia.Core.Commands.People;
 using Nordetia.Core.Commands.Suggestions;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.DataStore;
@@ -121,6 +122,27 @@ public class PeopleJobTests
         // Undo brings the group back under a new id; Redo deletes that one.
         await ExecuteUndoRedo(commands, new DeletePersonGroupCommand(family),
             done => Assert.Equal(!done, l.App.Read(db => db.PersonGroups.Any(g => g.Name == "Family"))));
+    }
+
+    [Fact]
+    public async Task Adding_and_removing_group_members_undone_leaves_earlier_members_in_and_non_members_out()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id }, "Ann"))));
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob"))));
+        var (ann, bob) = (l.Face(l.Ann1.Id).PersonId.Value, l.Face(l.Bob.Id).PersonId.Value);
+        Assert.True(await commands.Execute(new CreatePersonGroupCommand("Family")));
+        var family = l.App.Read(db => db.PersonGroups.Single(g => g.Name == "Family")).Id;
+        long[] Members() => l.App.Read(db => db.PersonGroupMembers.Where(m => m.PersonGroupId == family).Select(m => m.PersonId).OrderBy(id => id).ToArray());
+        Assert.True(await commands.Execute(new AddPeopleToGroupCommand(family, new[] { ann })));
+
+        // Ann, already a member, is added with Bob; then (that add undone) Bob, not a member, is removed with Ann.
+        await ExecuteUndoRedo(commands, new AddPeopleToGroupCommand(family, new[] { ann, bob }),
+            done => Assert.Equal(done ? new[] { ann, bob } : new[] { ann }, Members()));
+        Assert.True(await Step(commands.Undo));
+        await ExecuteUndoRedo(commands, new RemovePeopleFromGroupCommand(family, new[] { ann, bob }),
+            done => Assert.Equal(done ? new long[0] : new[] { ann }, Members()));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Nordetia.Core.Services.Entities;
 using Nordetia.Core.Services.FileProcessing;
@@ -18,6 +19,7 @@ namespace Nordetia.Core.Commands.Entity
         /// </summary>
         private readonly long groupId;
         private readonly long[] personIds;
+        private long[] removedIds = new long[0];
 
         public RemovePeopleFromGroupCommand(long groupId, long[] personIds)
         {
@@ -37,8 +39,11 @@ namespace Nordetia.Core.Commands.Entity
 
             using (IDbContextScope scope = DbContextScopeFactory.Create())
             {
-                // Changes are saved before the group is reloaded so that the reload reflects the
-                // reduced membership.
+                // Only the ids that are members now are recorded, so Undo adds back no one who
+                // was not. Changes are saved before the group is reloaded so that the reload
+                // reflects the reduced membership.
+                var before = await groupService.LoadGroupWithCurrentMembersAsync(groupId);
+                removedIds = personIds.Where(id => before != null && before.Members.Any(m => m.PersonId == id)).ToArray();
                 await groupService.RemoveMembersAsync(groupId, personIds);
                 await scope.SaveChangesAsync();
 
@@ -64,9 +69,8 @@ namespace Nordetia.Core.Commands.Entity
 
             using (IDbContextScope scope = DbContextScopeFactory.Create())
             {
-                // Undo adds back exactly the ids passed to the constructor, whether or not each
-                // one was a member before Execute ran.
-                await groupService.AddMembersAsync(groupId, personIds);
+                // Undo adds back only the ids Execute removed, so non-members stay out.
+                await groupService.AddMembersAsync(groupId, removedIds);
                 await scope.SaveChangesAsync();
 
                 var group = await groupService.LoadGroupWithCurrentMembersAsync(groupId);
