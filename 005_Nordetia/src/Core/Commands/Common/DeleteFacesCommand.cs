@@ -159,9 +159,6 @@ namespace Nordetia.Core.Commands.Common
 
                     // Mark image as dirty to resync metadata changes
                     entityChangeTracker.AddImageWithDirtyMetadata(deletedFace.NordetiaImageId.Value, MetadataSections.FaceRegions);
-
-                    // also delete face at face recognition service
-                    await _faceRecognitionService.DeleteFaces(new[] { trackedFace.ExternalId });
                 }
 
                 // All face and suggestion changes are saved together, so a failure here leaves the
