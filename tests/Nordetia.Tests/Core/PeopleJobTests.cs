@@ -146,7 +146,7 @@ public class PeopleJobTests
     }
 
     [Fact]
-    public async Task A_new_name_takes_a_face_without_thumbnail_and_an_undone_restore_of_a_main_face_picks_another()
+    public async Task A_person_named_from_a_face_without_thumbnail_is_brought_back_by_undo_and_an_undone_restore_of_a_main_face_picks_another()
     {
         using var l = await FaceLibrary.Create();
         var commands = l.App.Resolve<ICommandManagerService>();
@@ -162,6 +162,10 @@ public class PeopleJobTests
         l.App.Resolve<INordetiaDataProviderService>().Faces[l.Bob.Id].ThumbnailId = null;
         Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob"))));
         Assert.Equal("Bob", l.Face(l.Bob.Id).Person?.Name);
+        // Deleting Bob's only face removes him; the undo brings him back, still without a thumbnail.
+        Assert.True(await Step(() => commands.Execute(new DeleteFacesCommand(new[] { l.Bob.Id }))));
+        Assert.True(await Step(commands.Undo));
+        Assert.False(l.Face(l.Bob.Id).Deleted);
 
         // Ann's main face deleted with its person kept (as the statistics' duplicate repair leaves one), restored, and the
         // restore undone: Ann takes her other face.

@@ -324,7 +324,7 @@ namespace Nordetia.Core.Commands.Common
                         var person = PeopleService.Find(trackedFace.PersonId.Value);
                         // A previous owner that no longer exists is recreated with its old id from
                         // the snapshot, as unidentified or identified as it was; an identified one
-                        // must have had a thumbnail.
+                        // keeps the thumbnail it had, or none.
                         if (person == null)
                         {
                             var displacedPerson = displacedPeople[trackedFace.PersonId.Value];
@@ -332,7 +332,10 @@ namespace Nordetia.Core.Commands.Common
                             if (displacedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                 person = PeopleService.CreateNewUnidentifiedPerson(displacedPerson.ExternalClusterId);
                             else
-                                person = PeopleService.CreateNewIdentifiedPerson(displacedPerson.Name, displacedPerson.ThumbnailId.Value);
+                            {
+                                person = PeopleService.CreateNewIdentifiedPerson(displacedPerson.Name, displacedPerson.ThumbnailId.GetValueOrDefault());
+                                person.ThumbnailId = displacedPerson.ThumbnailId;
+                            }
                             person.Id = trackedFace.PersonId.Value;
 
                             await PeopleService.AddAsync(person, false);

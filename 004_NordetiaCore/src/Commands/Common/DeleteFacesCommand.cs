@@ -245,7 +245,11 @@ namespace Nordetia.Core.Commands.Common {
                             if (originalPerson.IdentificationStatus == Repository.Models.PersonIdentificationStatus.NotIdentified)
                                 person = PeopleService.CreateNewUnidentifiedPerson(originalPerson.ExternalClusterId);
                             else
-                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, (long)originalPerson.ThumbnailId);
+                            {
+                                // A person who had no thumbnail comes back without one.
+                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId.GetValueOrDefault());
+                                person.ThumbnailId = originalPerson.ThumbnailId;
+                            }
 
                             person.Id = trackedFace.PersonId.Value;
                             await PeopleService.AddAsync(person, false);

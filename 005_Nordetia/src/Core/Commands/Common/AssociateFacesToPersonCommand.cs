@@ -343,7 +343,10 @@ namespace Nordetia.Core.Commands.Common
                             if (trackedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                 originalPerson = PeopleService.CreateNewUnidentifiedPerson(trackedPerson.ExternalClusterId);
                             else
-                                originalPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.Value);
+                            {
+                                originalPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.GetValueOrDefault());
+                                originalPerson.ThumbnailId = trackedPerson.ThumbnailId;
+                            }
 
                             // The old Id is reused so that the restored face rows and any other
                             // data keyed by this Id point at the same person again.

@@ -247,9 +247,10 @@ namespace Nordetia.Core.Commands.Common
                             }
                             else
                             {
-                                // Recreating an identified person needs the captured thumbnail id.
-                                // A snapshot without one makes Value throw.
-                                associatedPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.Value);
+                                // Recreating an identified person takes the captured thumbnail id.
+                                // A snapshot without one gives a person without a thumbnail.
+                                associatedPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.GetValueOrDefault());
+                                associatedPerson.ThumbnailId = trackedPerson.ThumbnailId;
                             }
 
                             //need to update _tracedPeople entry to match Id of newly added associatedPerson, otherwise NordetiaApiFace addition will FK violate on PersonId
