@@ -1,9 +1,12 @@
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
 using Nordetia.Core.Commands.Entity;
+using Nordetia.Core.Commands.People;
 using Nordetia.Core.Commands.Suggestions;
 using Nordetia.Core.Services.Api;
+using Nordetia.Core.Services.DataStore;
 using Nordetia.Core.Services.Platform;
+using Nordetia.Repository;
 using Nordetia.ViewModels;
 using Xunit;
 
@@ -119,6 +122,59 @@ public class PeopleJobTests
         // Undo brings the group back under a new id; Redo deletes that one.
         await ExecuteUndoRedo(commands, new DeletePersonGroupCommand(family),
             done => Assert.Equal(!done, l.App.Read(db => db.PersonGroups.Any(g => g.Name == "Family"))));
+    }
+
+    [Fact]
+    public async Task Adding_and_removing_group_members_undone_leaves_earlier_members_in_and_non_members_out()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id }, "Ann"))));
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob"))));
+        var (ann, bob) = (l.Face(l.Ann1.Id).PersonId.Value, l.Face(l.Bob.Id).PersonId.Value);
+        Assert.True(await commands.Execute(new CreatePersonGroupCommand("Family")));
+        var family = l.App.Read(db => db.PersonGroups.Single(g => g.Name == "Family")).Id;
+        long[] Members() => l.App.Read(db => db.PersonGroupMembers.Where(m => m.PersonGroupId == family).Select(m => m.PersonId).OrderBy(id => id).ToArray());
+        Assert.True(await commands.Execute(new AddPeopleToGroupCommand(family, new[] { ann })));
+
+        // Ann, already a member, is added with Bob; then (that add undone) Bob, not a member, is removed with Ann.
+        await ExecuteUndoRedo(commands, new AddPeopleToGroupCommand(family, new[] { ann, bob }),
+            done => Assert.Equal(done ? new[] { ann, bob } : new[] { ann }, Members()));
+        Assert.True(await Step(commands.Undo));
+        await ExecuteUndoRedo(commands, new RemovePeopleFromGroupCommand(family, new[] { ann, bob }),
+            done => Assert.Equal(done ? new long[0] : new[] { ann }, Members()));
+    }
+
+    [Fact]
+    public async Task A_person_named_from_a_face_without_thumbnail_is_brought_back_by_undo_and_an_undone_restore_of_a_main_face_picks_another()
+    {
+        using var l = await FaceLibrary.Create();
+        var commands = l.App.Resolve<ICommandManagerService>();
+        void Change(long faceId, Action<Nordetia.Repository.Models.Face> change)
+        {
+            using var scope = l.App.Scopes.Create();
+            change(scope.DbContexts.Get<NordetiaDataContext>().Faces.Find(faceId));
+            scope.SaveChanges();
+        }
+
+        // A face without a thumbnail, as the catalogue allows (the people service passes over such faces).
+        Change(l.Bob.Id, f => f.ThumbnailId = null);
+        l.App.Resolve<INordetiaDataProviderService>().Faces[l.Bob.Id].ThumbnailId = null;
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob"))));
+        Assert.Equal("Bob", l.Face(l.Bob.Id).Person?.Name);
+        // Deleting Bob's only face removes him; the undo brings him back, still without a thumbnail.
+        Assert.True(await Step(() => commands.Execute(new DeleteFacesCommand(new[] { l.Bob.Id }))));
+        Assert.True(await Step(commands.Undo));
+        Assert.False(l.Face(l.Bob.Id).Deleted);
+
+        // Ann's main face deleted with its person kept (as the statistics' duplicate repair leaves one), restored, and the
+        // restore undone: Ann takes her other face.
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id, l.Ann2.Id }, "Ann"))));
+        Assert.Equal(l.Ann1.ThumbnailId, l.Face(l.Ann1.Id).Person.ThumbnailId);
+        Change(l.Ann1.Id, f => f.Deleted = true);
+        await ExecuteUndoRedo(commands, new RestoreFacesCommand(new[] { l.Ann1.Id }),
+            done => Assert.Equal(!done, l.Face(l.Ann1.Id).Deleted));
+        Assert.Equal(l.Ann2.ThumbnailId, l.Face(l.Ann2.Id).Person.ThumbnailId);
     }
 
     [Fact]

@@ -72,8 +72,10 @@ namespace Nordetia.Core.Commands.Common
                 using (var dbContextScope = DbContextScopeFactory.Create())
                 {
                     // A new person takes the thumbnail of the first selected face that has one; if
-                    // none of the faces has a thumbnail this throws before anything is saved.
-                    person = PeopleService.CreateNewIdentifiedPerson(personName, affectedFaces.FirstOrDefault(f => f.ThumbnailId.HasValue).ThumbnailId.Value);
+                    // none of the faces has a thumbnail the person starts without one.
+                    var thumbnailId = affectedFaces.FirstOrDefault(f => f.ThumbnailId.HasValue)?.ThumbnailId;
+                    person = PeopleService.CreateNewIdentifiedPerson(personName, thumbnailId.GetValueOrDefault());
+                    person.ThumbnailId = thumbnailId;
                     await PeopleService.AddAsync(person, false);
                     await SqliteBusyRetry.RunAsync(() => dbContextScope.SaveChangesAsync(), logger, "AssociateFacesToPersonCommand CreatePerson");
                 }
@@ -322,7 +324,7 @@ namespace Nordetia.Core.Commands.Common
                         var person = PeopleService.Find(trackedFace.PersonId.Value);
                         // A previous owner that no longer exists is recreated with its old id from
                         // the snapshot, as unidentified or identified as it was; an identified one
-                        // must have had a thumbnail.
+                        // keeps the thumbnail it had, or none.
                         if (person == null)
                         {
                             var displacedPerson = displacedPeople[trackedFace.PersonId.Value];
@@ -330,7 +332,10 @@ namespace Nordetia.Core.Commands.Common
                             if (displacedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                 person = PeopleService.CreateNewUnidentifiedPerson(displacedPerson.ExternalClusterId);
                             else
-                                person = PeopleService.CreateNewIdentifiedPerson(displacedPerson.Name, displacedPerson.ThumbnailId.Value);
+                            {
+                                person = PeopleService.CreateNewIdentifiedPerson(displacedPerson.Name, displacedPerson.ThumbnailId.GetValueOrDefault());
+                                person.ThumbnailId = displacedPerson.ThumbnailId;
+                            }
                             person.Id = trackedFace.PersonId.Value;
 
                             await PeopleService.AddAsync(person, false);
