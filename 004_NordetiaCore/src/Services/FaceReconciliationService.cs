@@ -522,13 +522,13 @@ public class FaceReconciliationService:ServiceBase, IFaceReconciliationService
 				break;
 			// A quarter turn swaps the axes, so width and height trade places along with the
 			// center coordinates.
-			case 6:
+			case 8:
 				transformedCenterX = 1 - centerY;
 				transformedCenterY = centerX;
 				transformedWidth = height;
 				transformedHeight = width;
 				break;
-			case 8:
+			case 6:
 				transformedCenterX = centerY;
 				transformedCenterY = 1 - centerX;
 				transformedWidth = height;

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Models;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Api;
 using Nordetia.Core.Services.Entities;
@@ -135,5 +136,17 @@ public class FaceJobTests
         var result = new FaceReconciliationService().ReconcileApiFaces(new NordetiaImage(), faces);
         Assert.Equal(new[] { faces[0], faces[2] }, result.DesiredApiFaces);
         Assert.Equal(new[] { faces[1] }, result.ExcludedApiFaces);
+    }
+
+    [Fact]
+    public void A_metadata_face_on_a_photo_turned_right_by_exif_is_matched_to_the_detection_on_the_stored_pixels()
+    {
+        // Stored 1000x600, EXIF 6 (shown turned 90° clockwise). The face is detected on the stored pixels around (200, 150);
+        // the metadata region says the same face as fractions of the shown photo (0.75, 0.2), sized by the stored image.
+        var detected = new FaceDetectionResult { FaceId = "f", Quality = 0.9f, Box = new Box { Cx = 200, Cy = 150, Width = 100, Height = 100 } };
+        var region = new MetadataFaceRegion { X = 750, Y = 120, Width = 167, Height = 60, PersonName = "Ann" };
+
+        var result = new FaceReconciliationService().ReconcileMetadataFaces(new NordetiaImage { Width = 1000, Height = 600, ExifOrientation = 6 }, new[] { region }, new[] { detected });
+        Assert.Same(detected, Assert.Single(result.AllResults).ApiFace);
     }
 }
