@@ -392,10 +392,10 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			string output = Execute(command);
 			if (output.Contains("Character encoding:"))
 			{
-				int colonIndex = output.IndexOf(':');
+				int colonIndex = output.IndexOf(':', output.IndexOf("Character encoding:"));
 				if (colonIndex >= 0)
 				{
-					return output.Substring(colonIndex + 1).Replace(Environment.NewLine, String.Empty).Trim();
+					return output.Substring(colonIndex + 1).Split('\n')[0].Trim();
 				}
 			}
 			return String.Empty;
