@@ -17,12 +17,12 @@ namespace Nordetia.Core.Services.Jobs
     {
         /// <summary>
         /// These indexes must match the numeric values of JobPriority, because queues is indexed by
-        /// (int)priority. A priority value outside 0..2 would go out of range on queues.
+        /// (int)priority. A priority value outside 0..3 would go out of range on queues.
         /// </summary>
         private static readonly int Low = 0;
         private static readonly int Normal = 1;
         private static readonly int High = 2;
-        private static readonly int QueueCount = 3;
+        private static readonly int QueueCount = 4;
 
 
         /// Concurrency Safe Section
@@ -30,11 +30,11 @@ namespace Nordetia.Core.Services.Jobs
         private Queue<IJob>[] queues = new Queue<IJob>[QueueCount];
         /// <summary>
         /// Listed lowest first; Peek reads it from the last entry backwards, so the effective order
-        /// is High, Normal, Low.
+        /// is VeryHigh, High, Normal, Low.
         /// </summary>
         private int[] _maintainOrder = new int[]
         {
-            (int) JobPriority.Low, (int) JobPriority.Normal, (int) JobPriority.High, // Always process High priority first. Continue down to lowest priority.
+            (int) JobPriority.Low, (int) JobPriority.Normal, (int) JobPriority.High, (int) JobPriority.VeryHigh, // Always process VeryHigh priority first. Continue down to lowest priority.
         };
         #region Service Dependency
 
@@ -46,7 +46,7 @@ namespace Nordetia.Core.Services.Jobs
         public event EventHandler<JobEnqueuedEventArgs> JobEnqueued;
 
         /// <summary>
-        /// Sums the jobs waiting across all three priorities.
+        /// Sums the jobs waiting across all four priorities.
         /// </summary>
         public int Count() { return queues.Sum(q => q.Count); }
 
@@ -74,8 +74,8 @@ namespace Nordetia.Core.Services.Jobs
         {
             lock (queueLock)
             {
-                // Walks the queue indexes from the top down, so index 2 (High) is checked before 1
-                // (Normal) and 0 (Low). The first non-empty queue's head is returned without being
+                // Walks the queue indexes from the top down, so index 3 (VeryHigh) is checked before 2
+                // (High), 1 (Normal) and 0 (Low). The first non-empty queue's head is returned without being
                 // removed. With jobs waiting at Low and High only, the High head is returned.
                 for (int i = _maintainOrder.Length - 1; i >= 0; i--)
                 {
