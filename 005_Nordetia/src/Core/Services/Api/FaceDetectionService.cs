@@ -65,6 +65,11 @@ namespace Nordetia.Core.Services.Api
 
         public async Task<ImageFaceDetectionResult[]> GetCompletedJobs()
         {
+            return await GetCompletedJobs(null);
+        }
+
+        private async Task<ImageFaceDetectionResult[]> GetCompletedJobs(string onlyHandle)
+        {
             List<ImageFaceDetectionResult> results = new List<ImageFaceDetectionResult>();
 
             string[] requestHandles;
@@ -72,7 +77,7 @@ namespace Nordetia.Core.Services.Api
             {
                 // Handles are copied under the lock so the status request runs outside it and new
                 // jobs can be added meanwhile.
-                requestHandles = _pendingJobs.Select(x => x.JobHandle).ToArray();
+                requestHandles = _pendingJobs.Where(x => onlyHandle == null || x.JobHandle == onlyHandle).Select(x => x.JobHandle).ToArray();
             }
 
             JobStatusResponse[] jobs = await _faceDetectionApi.GetJobStatus(requestHandles.ToArray());
@@ -149,18 +154,20 @@ namespace Nordetia.Core.Services.Api
             // The image file is passed as the job state, so each result can be matched back to the
             // file that was scanned.
             var job = await EnqueueImageForDetection(nordetiaImage, imageFile);
+            if (job == null)
+                return null;
 
             do
             {
-                // Returns the first finished result of any caller, not necessarily this job, and
-                // consumes it from the shared list.
-                var results = await GetCompletedJobs();
+                // Polls only this job's handle, so other callers' finished results stay in the
+                // shared list for them.
+                var results = await GetCompletedJobs(job.JobHandle);
                 if (results.Length > 0)
                 {
                     return results[0];
                 }
 
-                // Polls every 200 ms with no time limit; the loop only ends once some job
+                // Polls every 200 ms with no time limit; the loop only ends once this job
                 // finishes.
                 await Task.Delay(200);
             } while (true);
