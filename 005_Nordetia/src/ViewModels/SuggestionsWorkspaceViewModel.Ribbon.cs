@@ -21,11 +21,11 @@ namespace Nordetia.ViewModels
             }
             try
             {
+                // Raising focusedIndex before the first await marks the commit as in progress for
+                // the guard above until the finally block lowers it.
+                focusedIndex = focusedIndex + 1;
                 IsCommittingIntendedActions = true;
                 await RaisePropertyChanged(nameof(IsCommittingIntendedActions));
-                // Raising focusedIndex marks the commit as in progress for the guard above until
-                // the finally block lowers it.
-                focusedIndex = focusedIndex + 1;
                 await FlushPendingAsync();
             }
             finally

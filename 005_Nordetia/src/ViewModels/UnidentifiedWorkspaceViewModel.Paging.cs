@@ -32,12 +32,11 @@ namespace Nordetia.ViewModels
             {
                 try
                 {
+                    // Incremented before the first await, so a call that re-enters while the
+                    // busy flag is announced or during ProcessFacesAsync sees a nonzero value.
+                    pendingFaceIndex++;
                     IsCommittingIntendedActions = true;
                     await this.RaisePropertyChanged("IsCommittingIntendedActions");
-                    // Incremented only after the busy flag is raised and announced, and before the
-                    // await, so a call that re-enters during ProcessFacesAsync sees a nonzero
-                    // value.
-                    pendingFaceIndex++;
 
                     await ProcessFacesAsync();
                 }
