@@ -490,12 +490,12 @@ namespace Nordetia.ViewModels
                         }
                         break;
                     case NotifyCollectionChangedAction.Remove:
-                        // Each RemoveAt shifts the later items down by one, so an index that keeps
-                        // increasing skips items. For example, removing 2 items from index 3
-                        // removes the items originally at 3 and 5.
+                        // Each RemoveAt shifts the later items down by one, so every removal is
+                        // made at the start index. For example, removing 2 items from index 3
+                        // removes the items originally at 3 and 4.
                         for (int i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; i++)
                         {
-                            AllIdentifiedPeople.RemoveAt(i);
+                            AllIdentifiedPeople.RemoveAt(e.OldStartingIndex);
                         }
                         break;
                 }

@@ -541,7 +541,7 @@ namespace Nordetia.ViewModels
                     case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
                         for (var i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; ++i)
                         {
-                            AllIdentifiedPeople.RemoveAt(i);
+                            AllIdentifiedPeople.RemoveAt(e.OldStartingIndex);
                         }
 
                         break;
@@ -586,7 +586,7 @@ namespace Nordetia.ViewModels
                     case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
                         for (var i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; ++i)
                         {
-                            AllKeywords.RemoveAt(i);
+                            AllKeywords.RemoveAt(e.OldStartingIndex);
                         }
 
                         break;
