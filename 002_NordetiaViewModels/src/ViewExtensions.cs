@@ -108,8 +108,8 @@ namespace Nordetia.ViewModels
         }
 
         /// <summary>
-        /// Overload for a view of people: each person's Id is compared with the kept suggestion's
-        /// FaceId, so a page is found only where those values agree.
+        /// Overload for a view of people with one suggestion each: each person's Id is compared
+        /// with the kept suggestion's PersonId, the person it suggests.
         /// </summary>
         public static int SetSuggestedNewDisplayedPageNumber(
             int displayedPageNumber,
@@ -129,7 +129,7 @@ namespace Nordetia.ViewModels
                 int totalPages = (peopleWithOneSuggestionView.Count / maxFaceDisplayed) + 1;
                 foreach (TrackedPerson personInView in peopleWithOneSuggestionView)
                 {
-                    if (personInView.Id == suggestionToKeep.First().Suggestion.FaceId)
+                    if (personInView.Id == suggestionToKeep.First().Suggestion.PersonId)
                     {
                         for (int i = 1; i <= totalPages; i++)
                         {
