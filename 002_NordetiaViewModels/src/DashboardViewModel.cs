@@ -881,8 +881,8 @@ namespace Nordetia.ViewModels
 				{
 					var metadataResult = dialogService.ConfirmDialogOkCancel(Resources.Strings.MetadataUpdateAfterScanPrompt_Body, Resources.Strings.MetadataUpdateAfterScanPrompt_Title);
 					// Deferred metadata exports are ended before the user's answer is acted on.
-					// They are ended again in the outer finally, so every path, including early
-					// returns and exceptions, releases the deferral.
+					// They are ended again in the outer finally, so every path of a user-initiated
+					// scan, including exceptions, releases the deferral.
 					jobQueue.EndDeferDirtyMetadataExports(false);
 
 					if (metadataResult == DialogResult.OK)
@@ -897,8 +897,10 @@ namespace Nordetia.ViewModels
 			}
 			finally
 			{
-				// Runs on every path out of the try, including the early return for background
-				// scans. The call is made a second time when the metadata prompt has already run.
+				// Runs on every path out of the try. The early return for background scans comes
+				// before the try: only a user-initiated scan begins the deferral, and ending it there
+				// would end a user scan's batch that is still running. The call is made a second
+				// time when the metadata prompt has already run.
 				jobQueue.EndDeferDirtyMetadataExports(false);
 			}
 		}
