@@ -259,7 +259,7 @@ namespace Nordetia.ViewModels
             {
                 async void RotateImageLeftAction()
                 {
-                    await RotateImage(RotationDirection.CW90);
+                    await RotateImage(RotationDirection.CCW90);
                 }
 
                 return _ = _rotateImageLeftCommand ??
@@ -275,7 +275,7 @@ namespace Nordetia.ViewModels
             {
                 async void RotateImageRightAction()
                 {
-                    await RotateImage(RotationDirection.CCW90);
+                    await RotateImage(RotationDirection.CW90);
                 }
 
                 return _ = _rotateImageRightCommand ??

@@ -173,11 +173,11 @@ namespace Nordetia.ViewModels.Search
 
         private MvxCommand? _RotateLeftCommand;
         public MvxCommand RotateLeftCommand =>
-            _RotateLeftCommand ?? (_RotateLeftCommand = new MvxCommand(async () => await parent.RotateImage(RotationDirection.CW90, this)));
+            _RotateLeftCommand ?? (_RotateLeftCommand = new MvxCommand(async () => await parent.RotateImage(RotationDirection.CCW90, this)));
 
         private MvxCommand? _RotateRightCommand;
         public MvxCommand RotateRightCommand =>
-            _RotateRightCommand ?? (_RotateRightCommand = new MvxCommand(async () => await parent.RotateImage(RotationDirection.CCW90, this)));
+            _RotateRightCommand ?? (_RotateRightCommand = new MvxCommand(async () => await parent.RotateImage(RotationDirection.CW90, this)));
 
         //
         // Method to force a full update
