@@ -1187,9 +1187,9 @@ namespace Nordetia.ViewModels
                     case NotifyCollectionChangedAction.Remove:
                         for (int i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; i++)
                         {
-                            var keywordToRemove = AssociatedKeywords[i];
+                            var keywordToRemove = AssociatedKeywords[e.OldStartingIndex];
                             keywordToRemove.Selected = false;
-                            AssociatedKeywords.RemoveAt(i);
+                            AssociatedKeywords.RemoveAt(e.OldStartingIndex);
                         }
                         break;
 

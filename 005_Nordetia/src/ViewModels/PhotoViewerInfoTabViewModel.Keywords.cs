@@ -70,14 +70,14 @@ namespace Nordetia.ViewModels
 
 					case NotifyCollectionChangedAction.Remove:
 					{
-						// The index advances while RemoveAt shifts later items down. For a single
-						// removed item, the usual case, only OldStartingIndex is touched.
+						// RemoveAt shifts later items down, so each removal is made at
+						// OldStartingIndex.
 						for (int i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; ++i)
 						{
-							CommonKeywordItemViewModel keyword = AssociatedKeywords[i];
+							CommonKeywordItemViewModel keyword = AssociatedKeywords[e.OldStartingIndex];
 							// Deselects the entry before it leaves the collection.
 							keyword.Selected = false;
-							AssociatedKeywords.RemoveAt(i);
+							AssociatedKeywords.RemoveAt(e.OldStartingIndex);
 						}
 					}
 						break;

@@ -267,10 +267,10 @@ public partial class PhotoViewerInfoTabViewModel : NordetiaViewModel<PhotoViewer
                         }
                         else
                         {
-                            AllKeywords.RemoveAt(i);
+                            AllKeywords.RemoveAt(e.OldStartingIndex);
                         }
 
-                        AllKeywordStrings.RemoveAt(i);
+                        AllKeywordStrings.RemoveAt(e.OldStartingIndex);
                     }
 
                     break;
