@@ -195,7 +195,8 @@ namespace Nordetia.Core.Commands.Entity
                             }
                             else
                             {
-                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId.Value);
+                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId.GetValueOrDefault());
+                                person.ThumbnailId = originalPerson.ThumbnailId;
                             }
 
                             //Make sure the restored person maintains the same Id

@@ -199,9 +199,10 @@ namespace Nordetia.Core.Commands.Common
                             }
                             else
                             {
-                                // Identified people are rebuilt from name and thumbnail, so
-                                // ThumbnailId must have a value for them.
-                                sourcePerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.Value);
+                                // Identified people are rebuilt from name and thumbnail, or
+                                // without one if they had none.
+                                sourcePerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.GetValueOrDefault());
+                                sourcePerson.ThumbnailId = trackedPerson.ThumbnailId;
                             }
 
                             // The old id is restored so the saved faces, which still hold that id,
