@@ -146,7 +146,7 @@ public class PeopleJobTests
     }
 
     [Fact]
-    public async Task A_person_named_from_a_face_without_thumbnail_is_brought_back_by_undo_and_an_undone_restore_of_a_main_face_picks_another()
+    public async Task People_without_a_thumbnail_come_back_on_undo_a_suggested_face_is_named_and_an_undone_restore_of_a_main_face_picks_another()
     {
         using var l = await FaceLibrary.Create();
         var commands = l.App.Resolve<ICommandManagerService>();
@@ -162,6 +162,14 @@ public class PeopleJobTests
         l.App.Resolve<INordetiaDataProviderService>().Faces[l.Bob.Id].ThumbnailId = null;
         Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob"))));
         Assert.Equal("Bob", l.Face(l.Bob.Id).Person?.Name);
+        // Merging Bob into Ann, undone, brings him back still without a thumbnail; Ann2, suggested as Ann, is then named Ann.
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id }, "Ann"))));
+        var ann = l.Face(l.Ann1.Id).PersonId.Value;
+        Assert.True(await Step(() => commands.Execute(new MergePeopleCommand(new[] { l.Face(l.Bob.Id).PersonId.Value }, ann))));
+        Assert.True(await Step(commands.Undo));
+        Assert.Equal("Bob", l.Face(l.Bob.Id).Person?.Name);
+        Assert.True(await CoreContainer.WaitUntil(() => l.Face(l.Ann2.Id).Suggestion?.PersonId == ann));
+        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann2.Id }, "Ann"))));
         // Deleting Bob's only face removes him; the undo brings him back, still without a thumbnail.
         Assert.True(await Step(() => commands.Execute(new DeleteFacesCommand(new[] { l.Bob.Id }))));
         Assert.True(await Step(commands.Undo));
@@ -169,7 +177,6 @@ public class PeopleJobTests
 
         // Ann's main face deleted with its person kept (as the statistics' duplicate repair leaves one), restored, and the
         // restore undone: Ann takes her other face.
-        Assert.True(await Step(() => commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Ann1.Id, l.Ann2.Id }, "Ann"))));
         Assert.Equal(l.Ann1.ThumbnailId, l.Face(l.Ann1.Id).Person.ThumbnailId);
         Change(l.Ann1.Id, f => f.Deleted = true);
         await ExecuteUndoRedo(commands, new RestoreFacesCommand(new[] { l.Ann1.Id }),

@@ -263,7 +263,7 @@ namespace Nordetia.Core.Commands.Common
                         // Other suggestions of the target person on the same image are rejected in
                         // the recognition service, and their face ids kept so Undo can reverse the
                         // rejection.
-                        var otherSuggestions = (await suggestionService.GetSuggestionsForImage(face.NordetiaImageId.Value)).Where(s => (s.PersonId == targetPersonId));
+                        var otherSuggestions = (await suggestionService.GetSuggestionsForImage(face.NordetiaImageId.Value)).Where(s => (s.PersonId == targetPersonId && s.FaceId != face.Id));
                         if (otherSuggestions.Any())
                         {
                             foreach (var suggestion in otherSuggestions)

@@ -264,7 +264,7 @@ namespace Nordetia.Core.Commands.Common
                         entityChangeTracker.AddImageWithDirtyMetadata(face2Update.NordetiaImageId.Value, MetadataSections.FaceRegions);
 
                         // Other faces in the same image can't be the target person, reject those suggestions.
-                        var suggestionsForImage = (await _suggestionService.GetSuggestionsForImage(face2Update.NordetiaImageId.Value)).Where(x => x.PersonId == _createdPersonId);
+                        var suggestionsForImage = (await _suggestionService.GetSuggestionsForImage(face2Update.NordetiaImageId.Value)).Where(x => x.PersonId == _createdPersonId && x.FaceId != face2Update.Id);
 
                         if (suggestionsForImage.Any())
                         {
