@@ -259,7 +259,7 @@ namespace Nordetia.ViewModels
             {
                 async void RotateImageLeftAction()
                 {
-                    await RotateImage(RotationDirection.CW90);
+                    await RotateImage(RotationDirection.CCW90);
                 }
 
                 return _ = _rotateImageLeftCommand ??
@@ -275,7 +275,7 @@ namespace Nordetia.ViewModels
             {
                 async void RotateImageRightAction()
                 {
-                    await RotateImage(RotationDirection.CCW90);
+                    await RotateImage(RotationDirection.CW90);
                 }
 
                 return _ = _rotateImageRightCommand ??
@@ -541,7 +541,7 @@ namespace Nordetia.ViewModels
                     case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
                         for (var i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; ++i)
                         {
-                            AllIdentifiedPeople.RemoveAt(i);
+                            AllIdentifiedPeople.RemoveAt(e.OldStartingIndex);
                         }
 
                         break;
@@ -586,7 +586,7 @@ namespace Nordetia.ViewModels
                     case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
                         for (var i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; ++i)
                         {
-                            AllKeywords.RemoveAt(i);
+                            AllKeywords.RemoveAt(e.OldStartingIndex);
                         }
 
                         break;

@@ -64,10 +64,10 @@ namespace Nordetia.Core.Commands.Common
                     using (var dbContextScope = DbContextScopeFactory.Create())
                     {
                         // The first face that has a ThumbnailId becomes the new person's
-                        // thumbnail. If no face has one, FirstOrDefault returns null and the
-                        // member access throws.
-                        var identifier = _facesWereWorkedWith.FirstOrDefault(f => f.ThumbnailId != null).ThumbnailId;
-                        targetPerson = PeopleService.CreateNewIdentifiedPerson(_personName, identifier.Value);
+                        // thumbnail. If no face has one, the person starts without a thumbnail.
+                        var identifier = _facesWereWorkedWith.FirstOrDefault(f => f.ThumbnailId != null)?.ThumbnailId;
+                        targetPerson = PeopleService.CreateNewIdentifiedPerson(_personName, identifier.GetValueOrDefault());
+                        targetPerson.ThumbnailId = identifier;
                         await PeopleService.AddAsync(targetPerson);
                         await dbContextScope.SaveChangesAsync();
                     }
@@ -264,7 +264,7 @@ namespace Nordetia.Core.Commands.Common
                         entityChangeTracker.AddImageWithDirtyMetadata(face2Update.NordetiaImageId.Value, MetadataSections.FaceRegions);
 
                         // Other faces in the same image can't be the target person, reject those suggestions.
-                        var suggestionsForImage = (await _suggestionService.GetSuggestionsForImage(face2Update.NordetiaImageId.Value)).Where(x => x.PersonId == _createdPersonId);
+                        var suggestionsForImage = (await _suggestionService.GetSuggestionsForImage(face2Update.NordetiaImageId.Value)).Where(x => x.PersonId == _createdPersonId && x.FaceId != face2Update.Id);
 
                         if (suggestionsForImage.Any())
                         {
@@ -343,7 +343,10 @@ namespace Nordetia.Core.Commands.Common
                             if (trackedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                 originalPerson = PeopleService.CreateNewUnidentifiedPerson(trackedPerson.ExternalClusterId);
                             else
-                                originalPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.Value);
+                            {
+                                originalPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.GetValueOrDefault());
+                                originalPerson.ThumbnailId = trackedPerson.ThumbnailId;
+                            }
 
                             // The old Id is reused so that the restored face rows and any other
                             // data keyed by this Id point at the same person again.
