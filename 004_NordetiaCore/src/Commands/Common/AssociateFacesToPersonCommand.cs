@@ -74,8 +74,7 @@ namespace Nordetia.Core.Commands.Common
                     // A new person takes the thumbnail of the first selected face that has one; if
                     // none of the faces has a thumbnail the person starts without one.
                     var thumbnailId = affectedFaces.FirstOrDefault(f => f.ThumbnailId.HasValue)?.ThumbnailId;
-                    person = PeopleService.CreateNewIdentifiedPerson(personName, thumbnailId.GetValueOrDefault());
-                    person.ThumbnailId = thumbnailId;
+                    person = PeopleService.CreateNewIdentifiedPerson(personName, thumbnailId);
                     await PeopleService.AddAsync(person, false);
                     await SqliteBusyRetry.RunAsync(() => dbContextScope.SaveChangesAsync(), logger, "AssociateFacesToPersonCommand CreatePerson");
                 }
@@ -332,10 +331,7 @@ namespace Nordetia.Core.Commands.Common
                             if (displacedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                 person = PeopleService.CreateNewUnidentifiedPerson(displacedPerson.ExternalClusterId);
                             else
-                            {
-                                person = PeopleService.CreateNewIdentifiedPerson(displacedPerson.Name, displacedPerson.ThumbnailId.GetValueOrDefault());
-                                person.ThumbnailId = displacedPerson.ThumbnailId;
-                            }
+                                person = PeopleService.CreateNewIdentifiedPerson(displacedPerson.Name, displacedPerson.ThumbnailId);
                             person.Id = trackedFace.PersonId.Value;
 
                             await PeopleService.AddAsync(person, false);

@@ -245,11 +245,8 @@ namespace Nordetia.Core.Commands.Common {
                             if (originalPerson.IdentificationStatus == Repository.Models.PersonIdentificationStatus.NotIdentified)
                                 person = PeopleService.CreateNewUnidentifiedPerson(originalPerson.ExternalClusterId);
                             else
-                            {
                                 // A person who had no thumbnail comes back without one.
-                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId.GetValueOrDefault());
-                                person.ThumbnailId = originalPerson.ThumbnailId;
-                            }
+                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId);
 
                             person.Id = trackedFace.PersonId.Value;
                             await PeopleService.AddAsync(person, false);

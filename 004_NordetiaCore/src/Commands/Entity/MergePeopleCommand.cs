@@ -195,8 +195,7 @@ namespace Nordetia.Core.Commands.Entity
                             }
                             else
                             {
-                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId.GetValueOrDefault());
-                                person.ThumbnailId = originalPerson.ThumbnailId;
+                                person = PeopleService.CreateNewIdentifiedPerson(originalPerson.Name, originalPerson.ThumbnailId);
                             }
 
                             //Make sure the restored person maintains the same Id

@@ -49,11 +49,11 @@ namespace Nordetia.Core.Services.Entities
         Task<int> GetCountOfIdentifiedPeople();
         TrackedPerson CreateTrackedPersonEntity(Person entity);
         /// <summary>
-        /// Creates an unidentified person for a cluster or a named person with a thumbnail; both
+        /// Creates an unidentified person for a cluster or a named person with a thumbnail or none; both
         /// return the entity without saving it.
         /// </summary>
         Person CreateNewUnidentifiedPerson(string clusterId);
-        Person CreateNewIdentifiedPerson(string name, long thumbnailId);
+        Person CreateNewIdentifiedPerson(string name, long? thumbnailId);
         /// <summary>
         /// Sets an explicit thumbnail, whereas the overload below picks one itself.
         /// </summary>

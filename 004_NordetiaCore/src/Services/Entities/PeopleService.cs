@@ -369,7 +369,7 @@ namespace Nordetia.Core.Services.Entities
             return newPerson;
         }
 
-        public Person CreateNewIdentifiedPerson(string name, long thumbnailId)
+        public Person CreateNewIdentifiedPerson(string name, long? thumbnailId)
         {
             Person newPerson = new Person
             {

@@ -66,8 +66,7 @@ namespace Nordetia.Core.Commands.Common
                         // The first face that has a ThumbnailId becomes the new person's
                         // thumbnail. If no face has one, the person starts without a thumbnail.
                         var identifier = _facesWereWorkedWith.FirstOrDefault(f => f.ThumbnailId != null)?.ThumbnailId;
-                        targetPerson = PeopleService.CreateNewIdentifiedPerson(_personName, identifier.GetValueOrDefault());
-                        targetPerson.ThumbnailId = identifier;
+                        targetPerson = PeopleService.CreateNewIdentifiedPerson(_personName, identifier);
                         await PeopleService.AddAsync(targetPerson);
                         await dbContextScope.SaveChangesAsync();
                     }
@@ -343,10 +342,7 @@ namespace Nordetia.Core.Commands.Common
                             if (trackedPerson.IdentificationStatus == PersonIdentificationStatus.NotIdentified)
                                 originalPerson = PeopleService.CreateNewUnidentifiedPerson(trackedPerson.ExternalClusterId);
                             else
-                            {
-                                originalPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.GetValueOrDefault());
-                                originalPerson.ThumbnailId = trackedPerson.ThumbnailId;
-                            }
+                                originalPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId);
 
                             // The old Id is reused so that the restored face rows and any other
                             // data keyed by this Id point at the same person again.

@@ -249,8 +249,7 @@ namespace Nordetia.Core.Commands.Common
                             {
                                 // Recreating an identified person takes the captured thumbnail id.
                                 // A snapshot without one gives a person without a thumbnail.
-                                associatedPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.GetValueOrDefault());
-                                associatedPerson.ThumbnailId = trackedPerson.ThumbnailId;
+                                associatedPerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId);
                             }
 
                             //need to update _tracedPeople entry to match Id of newly added associatedPerson, otherwise NordetiaApiFace addition will FK violate on PersonId

@@ -201,8 +201,7 @@ namespace Nordetia.Core.Commands.Common
                             {
                                 // Identified people are rebuilt from name and thumbnail, or
                                 // without one if they had none.
-                                sourcePerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId.GetValueOrDefault());
-                                sourcePerson.ThumbnailId = trackedPerson.ThumbnailId;
+                                sourcePerson = PeopleService.CreateNewIdentifiedPerson(trackedPerson.Name, trackedPerson.ThumbnailId);
                             }
 
                             // The old id is restored so the saved faces, which still hold that id,
