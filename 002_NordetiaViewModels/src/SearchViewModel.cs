@@ -455,13 +455,14 @@ namespace Nordetia.ViewModels
         /// </summary>
         public override void ViewAppeared()
         {
-            // A new count pane is created every time the view appears, so any count shown earlier
-            // is replaced by a blank pane.
+            // A new count pane and results view model are created every time the view appears, and
+            // the current results are handed to them, so a view shown again keeps its results.
             countPaneViewModel = new SearchCountPaneViewModel();
 
             NavigationService.Navigate(countPaneViewModel);
 
             UpdateSearchResultsView(selectedSearchResultStyle);
+            searchResultsViewModel.UpdateSearchResults(searchResults);
 
             // If the search view can be initiated with parameters, then perform a search after loading based on those params
             if (_executeSearchOnInitiate)

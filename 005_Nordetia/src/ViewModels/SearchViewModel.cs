@@ -496,6 +496,7 @@ namespace Nordetia.ViewModels
             NavigationService.Navigate(_searchCountPaneViewModel);
 
             LoadSearchResultView(_searchResultStyle);
+            _searchResultsViewModel.UpdateSearchResults(_searchResults);
 
             if (_setByParameter)
             {

@@ -24,6 +24,15 @@ public class SearchScreenTests
 
         var results = l.App.Views.Showing<SearchResultsBaseViewModel>().SearchResults;
         Assert.Equal(new[] { "ann1.jpg: Ann", "ann2.jpg: ", "bob.jpg: " }, results.Select(r => r.FileName + ": " + r.People));
+
+        // Hidden and shown again: the new results view and count pane show the same items.
+        search.ViewDisappearing();
+        search.ViewDisappeared();
+        search.ViewAppearing();
+        search.ViewAppeared();
+        results = l.App.Views.Showing<SearchResultsBaseViewModel>().SearchResults;
+        Assert.Equal(new[] { "ann1.jpg: Ann", "ann2.jpg: ", "bob.jpg: " }, results.Select(r => r.FileName + ": " + r.People));
+        Assert.Equal(3, l.App.Views.Showing<SearchCountPaneViewModel>().DisplayCount);
     }
 
     [Fact]
