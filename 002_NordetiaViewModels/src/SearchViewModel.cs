@@ -871,7 +871,12 @@ namespace Nordetia.ViewModels
                 catch (OperationCanceledException)
                 {
                     logger.Warn("Search cancelled");
-                    InvokeOnMainThread(() => this.searchResults.Clear());
+                    InvokeOnMainThread(() =>
+                    {
+                        // A newer search has its own results, which this one must not clear.
+                        if (this.searchCancelTokenSource == cancelTokenSource)
+                            this.searchResults.Clear();
+                    });
                 }
                 catch (Exception ex)
                 {

@@ -766,7 +766,14 @@ namespace Nordetia.ViewModels
                     Logger.Warn("Search result processing was cancelled.");
                     // Clearing runs on the main thread because the results list is shared with the
                     // UI-bound result views.
-                    InvokeOnMainThread(() => _searchResults.Clear());
+                    // A newer search has its own results, which this one must not clear.
+                    InvokeOnMainThread(() =>
+                    {
+                        if (_cancellationTokenSource == cancellationTokenSource)
+                        {
+                            _searchResults.Clear();
+                        }
+                    });
                 }
                 catch (Exception e)
                 {
