@@ -131,6 +131,9 @@ public class PhotoJobTests
     [Fact]
     public async Task Changed_details_are_written_back_into_the_file_through_the_registered_image_metadata_writer()
     {
+        // On a machine with a German date and number form (set before the library starts its job thread, which takes it on).
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
         using var l = await FaceLibrary.Create(LicenseType.Full);
         var settings = l.App.Resolve<ISettingsService>();
         var s = settings.GetSettings();
@@ -138,17 +141,24 @@ public class PhotoJobTests
         await settings.UpdateSettings(s);
         var commands = l.App.Resolve<ICommandManagerService>();
         var ids = new List<long> { l.Bob.NordetiaImageId.Value };
+        var path = Path.Combine(l.App.Photos, "faces", "sub", "bob.jpg");
+        string ExifTool(string args)
+        {
+            using var exiftool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("exiftool.exe", $"{args} \"{path}\"") { RedirectStandardOutput = true });
+            return exiftool.StandardOutput.ReadToEnd();
+        }
+        // A rating another program put into the photo's XMP.
+        ExifTool("-overwrite_original -XMP-xmp:Rating=3");
         Assert.True(await commands.Execute(new ChangeImageTitleCommand("Bob at work", ids)));
         Assert.True(await commands.Execute(new AssociateKeywordToImageCommand("work", ids)));
         Assert.True(await commands.Execute(new AssociateFacesToPersonCommand(new[] { l.Bob.Id }, "Bob")));
         Assert.True(await commands.Execute(new ChangeImageDateCommand(new DateTime(2021, 7, 4, 10, 30, 0), DatePrecision.FullDateTime, ids)));
         Assert.True(await commands.Execute(new ChangeImageAuthorCommand("Bob", ids)));
         Assert.True(await commands.Execute(new ChangeImageCopyrightCommand("(c) Bob", ids)));
-        Assert.True(await commands.Execute(new AssociateLocationToImageCommand(ids, null, null, "Norway", "Viken", "Oslo", "Karl Johans gate 1")));
+        Assert.True(await commands.Execute(new AssociateLocationToImageCommand(ids, 59.9132, 10.751, "Norway", "Viken", "Oslo", "Karl Johans gate 1")));
 
         // Publishing the changes queued UpdateDirtyImagesMetadataJob; the background job manager runs it.
         await l.App.RunJobs();
-        var path = Path.Combine(l.App.Photos, "faces", "sub", "bob.jpg");
         var image = l.App.Read(db => db.NordetiaImages.Single(i => i.Id == ids[0]));
         Assert.Equal((MetadataSections.None, null), (image.DirtyMetadataSections, image.MetadataWriteFailureMessage));
         var written = File.ReadAllText(path, Encoding.Latin1);
@@ -156,12 +166,27 @@ public class PhotoJobTests
         // The keyword is in the file's keyword list, which the face regions' names are added to.
         Assert.Contains("<rdf:li>work</rdf:li>", written);
         // What the ExifTool step (ExifToolService) wrote, read back by exiftool.
-        using var exiftool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("exiftool.exe", $"-j -n \"{path}\"") { RedirectStandardOutput = true });
-        var tags = System.Text.Json.JsonDocument.Parse(exiftool.StandardOutput.ReadToEnd()).RootElement[0];
+        var tags = System.Text.Json.JsonDocument.Parse(ExifTool("-j -n")).RootElement[0];
         string[] Tags(params string[] names) => names.Select(n => tags.TryGetProperty(n, out var v) ? v.ToString() : null).ToArray();
         Assert.Equal(new[] { "2021:07:04 10:30:00", "Bob", "(c) Bob" }, Tags("DateTimeOriginal", "Artist", "Copyright"));
         Assert.Equal(new[] { "Norway", "Viken", "Oslo", "Karl Johans gate 1" },
             Tags("LocationCreatedCountryName", "LocationCreatedProvinceState", "LocationCreatedCity", "LocationCreatedSublocation"));
+        // The position to its fraction of a second, and the other program's rating kept, with no backup copy left beside the photo.
+        Assert.Equal(new[] { "59.9132", "N", "10.751", "E", "3" }, Tags("GPSLatitude", "GPSLatitudeRef", "GPSLongitude", "GPSLongitudeRef", "Rating"));
+        Assert.False(File.Exists(path + "_original"));
+
+        // Removing the position takes all of it out of the file.
+        Assert.True(await commands.Execute(new AssociateLocationToImageCommand(ids, null, null, "Norway", "Viken", "Oslo", "Karl Johans gate 1")));
+        await l.App.RunJobs();
+        tags = System.Text.Json.JsonDocument.Parse(ExifTool("-j -n")).RootElement[0];
+        Assert.Equal(new string[4], Tags("GPSLatitude", "GPSLatitudeRef", "GPSLongitude", "GPSLongitudeRef"));
+        written = File.ReadAllText(path, Encoding.Latin1);
+
+        // An ExifTool write that has nothing to write ends its operation, so the next one can start.
+        var exif = l.App.Resolve<Nordetia.Core.Services.Imaging.IIfdMetadataWriterService>();
+        Assert.True(exif.StartMetadataWriteOperation());
+        Assert.True(exif.CommitToImage(path));
+        Assert.True(exif.StartMetadataWriteOperation());
 
         // Switched off in the settings, nothing is written.
         s.ExportImageMetadata = false;
@@ -176,6 +201,7 @@ public class PhotoJobTests
         l.App.Licence.Valid = false;
         Assert.False(await l.App.Resolve<INordetiaImageMetadataWriter>().ConditionallyWriteImageMetadata(ids[0]));
         Assert.Equal(written, File.ReadAllText(path, Encoding.Latin1));
+        System.Globalization.CultureInfo.CurrentCulture = culture;
     }
 
     /// <summary>An XMP packet as x:xmpmeta/rdf:RDF holding the given rdf:Description nodes.</summary>

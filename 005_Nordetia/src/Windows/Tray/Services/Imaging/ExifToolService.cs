@@ -109,6 +109,8 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			{
 				_stringBuilder.Append(@"-gpslatitude= ");
 				_stringBuilder.Append(@"-gpslatituderef= ");
+				_stringBuilder.Append(@"-gpslongitude= ");
+				_stringBuilder.Append(@"-gpslongituderef= ");
 			}
 			else
 			{
@@ -118,12 +120,12 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 
 				//latitude
 				gpsPosition.Latitude.CalculateDegreesMinutesSeconds(out degrees, out minutes, out seconds);
-				_stringBuilder.Append(String.Format(@"-gpslatitude=""{0} {1} {2}"" ", new Object[] { degrees, minutes, seconds }));
+				_stringBuilder.Append(String.Format(CultureInfo.InvariantCulture, @"-gpslatitude=""{0} {1} {2}"" ", new Object[] { degrees, minutes, seconds }));
 				_stringBuilder.Append(String.Format(@"-gpslatituderef=""{0}"" ", gpsPosition.Latitude.Ref));
 
 				//longitude
 				gpsPosition.Longitude.CalculateDegreesMinutesSeconds(out degrees, out minutes, out seconds);
-				_stringBuilder.Append(String.Format(@"-gpslongitude=""{0} {1} {2}"" ", new Object[] { degrees, minutes, seconds }));
+				_stringBuilder.Append(String.Format(CultureInfo.InvariantCulture, @"-gpslongitude=""{0} {1} {2}"" ", new Object[] { degrees, minutes, seconds }));
 				_stringBuilder.Append(String.Format(@"-gpslongituderef=""{0}"" ", gpsPosition.Longitude.Ref));
 			}
 
@@ -266,12 +268,13 @@ namespace Nordetia.Windows.Tray.Services.Imaging
 			if (_stringBuilder.Length <= 0)
 			{
                 Logger.Warn("There was no metadata to write");
+				_isInitialized = false;
                 return true;
 			}
 
 			if (_verifyCharacterEncoding && !String.Equals(GetOriginalCharacterEncodingName(imageFilePath), "utf-8", StringComparison.InvariantCultureIgnoreCase))
 			{
-				Execute(@"-XMP:All= -XMP:All< """ + imageFilePath + @"""");
+				Execute(@"-XMP:All= -XMP:All<XMP:All -overwrite_original """ + imageFilePath + @"""");
 			}
 
 			//build final command
