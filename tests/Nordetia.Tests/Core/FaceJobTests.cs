@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
+using MvvmCross.Plugin.Messenger;
 using Nordetia.Core.Commands;
 using Nordetia.Core.Commands.Common;
+using Nordetia.Core.Messaging;
 using Nordetia.Core.Models;
 using Nordetia.Core.Services;
 using Nordetia.Core.Services.Api;
@@ -106,15 +108,28 @@ public class FaceJobTests
         }
 
         // The settings screen's upgrade command: marks the key Scheduled and schedules UpgradeFaceTemplatesJob, which
-        // clears every face's recognition id and rescans the library, so each face gets a new one.
+        // locks the app, clears every face's recognition id and rescans the library, so each face gets a new one.
+        var locked = false;
+        using var lockSeen = l.App.Resolve<IMvxMessenger>().SubscribeOnMainThread<ApplicationLockUIMessage>(m => locked = m.ShouldLockUi, MvxReference.Strong);
+        var scans = l.App.ScansCompleted.Count;
         var before = l.Faces().Select(f => f.ExternalId).ToList();
         const string key = ApplicationUpgradeService.UPGRADE_FACE_TEMPLATES_SDK_V24_MAY2023;
         await l.App.Resolve<IApplicationUpgradeService>().CheckUpgradeFaceTemplates(key);
         Assert.True(await CoreContainer.WaitUntil(() => l.Faces().All(f => f.ExternalId != null && !before.Contains(f.ExternalId))));
         CatalogueKept();
         // The job then re-adds the faces to recognition and waits for the change processor to go idle. The stand-in
-        // reports them at once, before the job listens: re-adding them once it listens ends the wait.
+        // reports them at once, before the job listens, so the job waits. A screen that opens then pauses the
+        // background jobs: the job stops waiting and unlocks the app, the upgrade is not marked done, and the job
+        // runs again on resume.
         string Upgrade() => l.App.Read(db => db.UpgradeSettings.Find(key)).Value;
+        Assert.True(await CoreContainer.WaitUntil(() => l.App.ScansCompleted.Count > scans));
+        Assert.True(locked);
+        var jobs = l.App.Resolve<IBackgroundJobManagerService>();
+        jobs.Pause(true);
+        Assert.True(await CoreContainer.WaitUntil(() => !locked, 10), "the paused upgrade job still holds the app locked");
+        Assert.Equal("Scheduled", Upgrade());
+        jobs.Pause(false);
+        // Re-adding the faces once the rerun job listens ends its wait.
         for (var until = DateTime.UtcNow.AddSeconds(30); Upgrade() != "Completed" && DateTime.UtcNow < until; await Task.Delay(1000))
             await l.App.Resolve<IFaceRecognitionService>().AddFaces(l.Faces().Select(f => f.ExternalId).ToArray());
         Assert.Equal("Completed", Upgrade());

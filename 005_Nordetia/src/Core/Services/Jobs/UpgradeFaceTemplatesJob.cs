@@ -300,13 +300,15 @@ namespace Nordetia.Core.Services.Jobs
                         
                         // The short delay gives the change processor time to raise its first state
                         // event before polling begins. The poll waits, once a second, until the
-                        // state is Idle or Error; while _stateArgs is null it keeps waiting.
+                        // state is Idle or Error; while _stateArgs is null it keeps waiting. A
+                        // cancellation ends the wait by throwing, so the run fails without marking
+                        // the upgrade done and the job runs again with its saved progress.
                         await Task.Delay(500);
                         await Task.Run(async () =>
                         {
                             while (_stateArgs?.State != FaceRecognitionChangeProcessorState.Idle && _stateArgs?.State != FaceRecognitionChangeProcessorState.Error)
                             {
-                                await Task.Delay(1000);
+                                await Task.Delay(1000, token);
                             }
                         });
                         
