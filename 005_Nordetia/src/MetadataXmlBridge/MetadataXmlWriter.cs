@@ -488,9 +488,9 @@ namespace MetadataXmlBridge
                 Logger.Trace("Setting city to {0}", city);
             }
 
-            Chilkat.Xml xmp = ResolveRootNode(root);
+            Chilkat.Xml xmp = ResolveRootNode(root).FindChild("rdf:RDF");
 
-            string[] tagToRemove = { "Iptc4xmpCore:City" };
+            string[] tagToRemove = { "Iptc4xmpCore:City", "photoshop:City" };
 
             PruneEmptyEntries(xmp, tagToRemove);
 
@@ -533,9 +533,9 @@ namespace MetadataXmlBridge
                 Logger.Trace("State or Province: {0}", state);
             }
 
-            Chilkat.Xml xmp = ResolveRootNode(root);
+            Chilkat.Xml xmp = ResolveRootNode(root).FindChild("rdf:RDF");
 
-            string[] tagToRemove = { "Iptc4xmpCore:ProvinceState" };
+            string[] tagToRemove = { "Iptc4xmpCore:ProvinceState", "photoshop:State" };
 
             PruneEmptyEntries(xmp, tagToRemove);
 
@@ -575,12 +575,12 @@ namespace MetadataXmlBridge
             // e.g. 2017-11-30T14:10:26-08:00
             Logger.Trace("Date Taken Original: {0}", dateTakenStr);
 
-            Chilkat.Xml xmp = ResolveRootNode(root);
+            Chilkat.Xml xmp = ResolveRootNode(root).FindChild("rdf:RDF");
 
-            string[] tagToRemove = { "Iptc4xmpCore:DateCreated" };
+            string[] tagToRemove = { "Iptc4xmpCore:DateCreated", "exif:DateTimeOriginal" };
 
-            // Iptc4xmpCore DateCreated is pruned, so the date ends up only in the exif form added
-            // below.
+            // Iptc4xmpCore DateCreated and an earlier exif date are pruned, so the date ends up
+            // once, in the exif form added below.
             PruneEmptyEntries(xmp, tagToRemove);
 
             string namespacePrefix = "exif";

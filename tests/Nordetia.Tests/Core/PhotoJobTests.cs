@@ -210,6 +210,32 @@ public class PhotoJobTests
     }
 
     [Fact]
+    public void The_city_state_and_date_the_xmp_writer_sets_replace_those_already_in_the_packet()
+    {
+        // The app's XMP setters (MetadataXmlWriter, internal) that WindowsImageMetadataWriter runs on a file's packet.
+        var writer = typeof(NordetiaXmpProvider).Assembly.GetType("MetadataXmlBridge.MetadataXmlWriter", true);
+        // A packet as another program writes it, with a city, a state and an original date inside rdf:RDF.
+        var packet = Packet("<rdf:Description rdf:about=\"\" xmlns:photoshop=\"http://ns.adobe.com/photoshop/1.0/\"><photoshop:City>Bergen</photoshop:City>"
+            + "<photoshop:State>Vestland</photoshop:State></rdf:Description><rdf:Description rdf:about=\"\" xmlns:exif=\"http://ns.adobe.com/exif/1.0/\">"
+            + "<exif:DateTimeOriginal>2020-01-01T12:00:00+01:00</exif:DateTimeOriginal></rdf:Description>");
+        // Set twice, as each write-back of the photo does.
+        for (int run = 0; run < 2; run++)
+        {
+            writer.GetMethod("SetCityName").Invoke(null, new object[] { packet, "Oslo" });
+            writer.GetMethod("SetProvinceState").Invoke(null, new object[] { packet, "Viken" });
+            writer.GetMethod("SetDateValue").Invoke(null, new object[] { packet, (DateTime?)new DateTime(2021, 7, 4, 10, 30, 0) });
+        }
+
+        // Each is in the packet once, with the new value, where XMP readers look for it.
+        var xml = packet.GetXml();
+        int Count(string tag) => xml.Split("<" + tag + ">").Length - 1;
+        Assert.Equal((1, 1, 1), (Count("photoshop:City"), Count("photoshop:State"), Count("exif:DateTimeOriginal")));
+        var xmp = new Xmp();
+        Assert.Equal(("Oslo", "Viken"), (xmp.GetSimpleStr(packet, "photoshop:City"), xmp.GetSimpleStr(packet, "photoshop:State")));
+        Assert.StartsWith("2021-07-04T10:30:00", xmp.GetSimpleStr(packet, "exif:DateTimeOriginal"));
+    }
+
+    [Fact]
     public void The_location_the_xmp_provider_writes_into_a_photo_is_read_back()
     {
         using var c = new CoreContainer();
