@@ -960,6 +960,7 @@ namespace Nordetia.ViewModels
                                 {
                                     CancelFilterAllKeywords();
                                     await PopulateAllKeywords();
+                                    await PopulateAllKeywordStrings();
                                     break;
                                 }
 
@@ -1014,9 +1015,10 @@ namespace Nordetia.ViewModels
                     // Replace events change nothing here.
                     case NotifyCollectionChangedAction.Replace:
                         break;
-                    // Reset and Move rebuild both the full and the associated lists.
+                    // Reset and Move rebuild the full list, its strings and the associated list.
                     default:
                         await PopulateAllKeywords();
+                        await PopulateAllKeywordStrings();
                         await PopulateAssociatedKeywords();
                         break;
                 }

@@ -238,6 +238,7 @@ public partial class PhotoViewerInfoTabViewModel : NordetiaViewModel<PhotoViewer
                             {
                                 CancelPendingWork();
                                 RefreshKeywordCollections();
+                                break;
                             }
                             else
                             {
@@ -264,6 +265,7 @@ public partial class PhotoViewerInfoTabViewModel : NordetiaViewModel<PhotoViewer
                         {
                             CancelPendingWork();
                             RefreshKeywordCollections();
+                            break;
                         }
                         else
                         {
@@ -353,6 +355,7 @@ public partial class PhotoViewerInfoTabViewModel : NordetiaViewModel<PhotoViewer
     {
         // clear current items
         InvokeOnMainThread(ClearKeywords, true);
+        InvokeOnMainThread(ClearKeywordStrings, true);
 
         using (DbContextScopeFactory.CreateReadOnly(DbContextScopeOption.JoinExisting))
         {
