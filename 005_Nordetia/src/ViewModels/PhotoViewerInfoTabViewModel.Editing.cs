@@ -593,9 +593,9 @@ namespace Nordetia.ViewModels
 
     private bool HasDifferentTitles()
     {
-      // Compares every title with the first image's title using Equals on that title, so the first
-      // title must not be null when there are two or more images.
-      bool titleArraySizeAndTypesAreDifferent = images.Count > 1 && images.Select(x => x.Title).Skip(1).Any(t => images.First().Title.Equals(t) is false);
+      // Compares every title with the first image's title using string.Equals, so a null first
+      // title differs from any other title that is not null.
+      bool titleArraySizeAndTypesAreDifferent = images.Count > 1 && images.Select(x => x.Title).Skip(1).Any(t => string.Equals(images.First().Title, t) is false);
       return titleArraySizeAndTypesAreDifferent;
     }
 
@@ -684,7 +684,7 @@ namespace Nordetia.ViewModels
 
     private bool HasDifferentDescriptions()
     {
-      bool descriptionArraySizeAndTypesAreDifferent = images.Count > 1 && images.Select(x => x.Description).Skip(1).Any(d => images.First().Description.Equals(d) is false);
+      bool descriptionArraySizeAndTypesAreDifferent = images.Count > 1 && images.Select(x => x.Description).Skip(1).Any(d => string.Equals(images.First().Description, d) is false);
       return descriptionArraySizeAndTypesAreDifferent;
     }
 
