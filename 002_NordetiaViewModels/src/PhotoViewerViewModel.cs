@@ -517,7 +517,7 @@ namespace Nordetia.ViewModels
 
             selectedImageFile = selectedImageFile ?? imageFiles.FirstOrDefault();
 
-            photoViewerFaceGallery = mvxViewModelLoader.LoadViewModel(MvxViewModelRequest.GetDefaultRequest(typeof(PhotoViewerFaceGalleryViewModel)), selectedImageFile, null) as PhotoViewerFaceGalleryViewModel;
+            PhotoViewerFaceGallery = mvxViewModelLoader.LoadViewModel(MvxViewModelRequest.GetDefaultRequest(typeof(PhotoViewerFaceGalleryViewModel)), selectedImageFile, null) as PhotoViewerFaceGalleryViewModel;
             PhotoViewerFaceGallery.ParentViewModel = this;
 
             // In EditAll mode, load all NordetiaImages so the Details tab can show multi-image aggregate displays

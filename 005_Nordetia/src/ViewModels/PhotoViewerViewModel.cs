@@ -513,7 +513,7 @@ namespace Nordetia.ViewModels
 			// Uses the first file when none has been chosen yet; with an empty list this is null.
 			_selectedImageFile = _selectedImageFile ?? _imageFiles.FirstOrDefault();
 
-			_photoViewerFaceGallery = _mvxViewModelLoader.LoadViewModel<ImageFile>(
+			PhotoViewerFaceGallery = _mvxViewModelLoader.LoadViewModel<ImageFile>(
 				MvxViewModelRequest.GetDefaultRequest(typeof(PhotoViewerFaceGalleryViewModel)),
 				_selectedImageFile,
 				null,
@@ -532,7 +532,7 @@ namespace Nordetia.ViewModels
 
 			PhotoViewerInfoTabViewModelParams photoViewerInfoTabViewModelParams = new PhotoViewerInfoTabViewModelParams(this, Parameter.EditAllMode,false, nordetiaImages);
 
-			_photoViewerInfoTab = _mvxViewModelLoader.LoadViewModel(MvxViewModelRequest.GetDefaultRequest(typeof(PhotoViewerInfoTabViewModel)), photoViewerInfoTabViewModelParams, null, null) as PhotoViewerInfoTabViewModel;
+			PhotoViewerInfoTab = _mvxViewModelLoader.LoadViewModel(MvxViewModelRequest.GetDefaultRequest(typeof(PhotoViewerInfoTabViewModel)), photoViewerInfoTabViewModelParams, null, null) as PhotoViewerInfoTabViewModel;
 
 			UpdateSelectedImage();
 
