@@ -200,19 +200,19 @@ public partial class UnidentifiedWorkspaceViewModel : WorkspaceViewModel, IUnide
 
    public override async void ViewAppearing()
    {
-      int faceCount = await ProcessingQueue.DaoV2.GetUnidentifiedFacesForAllLibrariesNoTracking()
-          .Where(x => x.FaceType == FaceTypeEnum.Jpeg)
-          .CountAsync();
-
-      int photoCount = await ProcessingQueue.DaoV2.GetUntaggedImagesForAllLibrariesNoTracking()
-          .CountAsync();
-
-      int unclusteredFaceCount = await ProcessingQueue.DaoV2.GetUnidentifiedFacesForAllLibrariesNoTracking()
-          .Where(x => x.FaceType == FaceTypeEnum.Jpeg && x.ClusterId == null)
-          .CountAsync();
-
       try
       {
+          int faceCount = await ProcessingQueue.DaoV2.GetUnidentifiedFacesForAllLibrariesNoTracking()
+              .Where(x => x.FaceType == FaceTypeEnum.Jpeg)
+              .CountAsync();
+
+          int photoCount = await ProcessingQueue.DaoV2.GetUntaggedImagesForAllLibrariesNoTracking()
+              .CountAsync();
+
+          int unclusteredFaceCount = await ProcessingQueue.DaoV2.GetUnidentifiedFacesForAllLibrariesNoTracking()
+              .Where(x => x.FaceType == FaceTypeEnum.Jpeg && x.ClusterId == null)
+              .CountAsync();
+
           var localResults = await ProcessingQueue.DaoV2.GetLibrariesAsync(includeSubRecords: true);
           var localFetched = localResults.ToList();
 
