@@ -463,6 +463,11 @@ namespace Nordetia.ViewModels
 						TrackedPerson person = e.NewItems[i] as TrackedPerson;
 						_logger.Debug(StringTable.StringTable.GetResourceString(208032), person.Name);
 						CommonFaceItemViewModel item = CreateFaceItem(person);
+						if (item == null)
+						{
+							ReloadFaceGallery();
+							break;
+						}
 						FaceGalleryItemViewModels.Insert(i + e.NewStartingIndex, item);
 					}
 					break;
@@ -595,7 +600,9 @@ namespace Nordetia.ViewModels
 				FaceGalleryItemViewModels.Clear();
 				foreach (TrackedPerson person in _peopleWindow)
 				{
-					FaceGalleryItemViewModels.Add(CreateFaceItem(person));
+					CommonFaceItemViewModel item = CreateFaceItem(person);
+					if (item != null)
+						FaceGalleryItemViewModels.Add(item);
 				}
 			}
 			finally
@@ -611,7 +618,7 @@ namespace Nordetia.ViewModels
 		}
 
 		/// <summary>
-		/// Returns null for a person without a thumbnail id.
+		/// Returns null for a person without a thumbnail id; the gallery leaves that person out.
 		/// </summary>
 		private CommonFaceItemViewModel CreateFaceItem(TrackedPerson person)
 		{
